@@ -1,0 +1,8 @@
+using System;
+
+namespace RalteTor.Edge.Shared;
+
+/// <summary>
+/// Heartbeat cevabı — `{ Ok, ServerTime }`.
+/// </summary>
+public sealed record HeartbeatResult(bool Ok, DateTimeOffset? ServerTime);

@@ -1,0 +1,25 @@
+using System;
+using Wpf.Ui.Controls;
+
+namespace RalteTor.Edge.UI;
+
+public partial class ReportsWindow : FluentWindow
+{
+    private sealed partial record ShiftDto;
+
+    /// <summary>
+    /// Positional record: value equality over all five fields; Note may be null, the other strings
+    /// not.
+    /// </summary>
+    private sealed record MovementDto(
+        decimal Amount,
+        string Type,
+        string PaymentMethod,
+        string? Note,
+        DateTimeOffset CreatedAt);
+}
+
+/// <summary>
+/// Id is 64-bit; records with equal Id and Name compare equal.
+/// </summary>
+public sealed record TableRef(long Id, string Name);

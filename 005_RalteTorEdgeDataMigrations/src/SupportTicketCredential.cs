@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace RalteTor.Edge.Data.Migrations;
+
+/// <inheritdoc />
+public partial class SupportTicketCredential : Migration
+{
+}

@@ -1,0 +1,41 @@
+namespace RalteTor.Edge.Core;
+
+/// <summary>
+/// Both fields are nullable with defaults, so the request body may omit them; any requirement for a
+/// PIN or reason comes from the handler, not this record.
+/// </summary>
+public sealed record RotateCustomerQrRequest(string? ManagerPin = null, string? Reason = null);
+
+public sealed record UpdateDeviceServiceRequest(
+    string CustomerName,
+    string DeviceName,
+    string? CustomerPhone = null,
+    string? DeviceType = null,
+    string? SerialNumber = null,
+    string? Problem = null,
+    decimal? EstimatedCost = null,
+    string? Notes = null);
+
+public sealed record DeleteCatalogEntryRequest(string? ManagerPin = null, string? Reason = null);
+
+public sealed record ConsoleProbeRequest(string Address);
+
+public sealed record ConsoleCredentialRequest(string RegistKey);
+
+/// <summary>
+/// TableId is nullable, so automation settings can be sent without naming a table.
+/// </summary>
+public sealed record ConsoleAutomationRequest(long? TableId, bool AutomationEnabled, bool WakeOnSessionStart);
+
+/// <summary>
+/// Repeats is optional; the record gives no default or range for it.
+/// </summary>
+public sealed record ConsoleAcceptanceRequest(string Address, int? Repeats);
+
+public sealed record CustomerMessageLocalRequest(
+    long? SessionId = null,
+    long? TableId = null,
+    string? Template = null,
+    string? Title = null,
+    string? Body = null,
+    string? IdempotencyKey = null);

@@ -1,0 +1,14 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using RalteTor.Edge.Data.Auth;
+using RalteTor.Edge.Data.Entities;
+using RalteTor.Edge.Shared.Auth;
+
+namespace RalteTor.Edge.Core
+{
+    /// <summary>
+    /// Request to reset a staff sign-in pattern, authorized by an admin PIN; CredentialId selects
+    /// the credential.
+    /// </summary>
+    public sealed record PatternResetRequest(string AdminPin, long CredentialId);
+}
