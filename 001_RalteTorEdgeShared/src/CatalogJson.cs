@@ -226,8 +226,8 @@ internal static class CatalogJson
         string? remoteJson,
         string entityKey,
         IReadOnlyList<string> comparedFields,
-        string? childKey,
-        Func<JsonElement, List<string>>? childKeys)
+        string? childKey = null,
+        Func<JsonElement, List<string>>? childKeys = null)
     {
         var changed = new List<string>();
         if (string.IsNullOrWhiteSpace(localJson) || string.IsNullOrWhiteSpace(remoteJson))

@@ -80,7 +80,7 @@ public static class CheckoutMath
     /// Tek başına tutar öncelik (amount dolu birakilmisa), yoksa yüzde; her halukarda bakiyeye
     /// kenetlenir.
     /// </summary>
-    public static decimal FlatDiscount(decimal gross, decimal? amount, decimal? percent)
+    public static decimal FlatDiscount(decimal gross, decimal? amount, decimal? percent = null)
     {
         // A given amount wins even when a percent is also set. The percent result is rounded to 2
         // decimals with the default midpoint mode, not AwayFromZero. For example, 250 at 10% gives

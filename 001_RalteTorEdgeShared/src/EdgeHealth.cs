@@ -29,18 +29,6 @@ namespace RalteTor.Edge.Shared
         int? LoyaltyPolicyVersionAck = null);
 
     /// <summary>
-    /// Telemetria do updater do Edge, embarcada no heartbeat. Nullable no
-    /// DTO do heartbeat.
-    /// </summary>
-    public sealed record EdgeUpdateStateDto(
-        string? LastStatus,
-        string? LastTag,
-        string? LastError,
-        DateTimeOffset LastAttempt,
-        DateTimeOffset LastSuccess,
-        int Skipped);
-
-    /// <summary>
     /// Um grupo (EventType, Reason) do outbox descartado do Edge, na forma
     /// agregada.
     /// </summary>

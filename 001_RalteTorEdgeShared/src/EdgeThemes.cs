@@ -38,7 +38,7 @@ public static class EdgeThemes
     /// </summary>
     public static readonly IReadOnlyList<EdgeThemeDefinition> All =
     [
-        new(Id: "neon", DisplayName: "Neon Arena", Description: "Mor-siyah arcade, neon cyan", IsDark: true, Tokens: new Dictionary<string, string>
+        new(Id: "neon", Label: "Neon Arena", Description: "Mor-siyah arcade, neon cyan", IsDark: true, Colors: new Dictionary<string, string>
         {
             ["WinBg"] = "#0A0118",
             ["Surface"] = "#140A26",
@@ -69,7 +69,7 @@ public static class EdgeThemes
             ["StRental"] = "#22D3EE",
             ["ShadowColor"] = "#000000"
         }),
-        new(Id: "midnight", DisplayName: "Midnight", Description: "Koyu lacivert, buz mavisi", IsDark: true, Tokens: new Dictionary<string, string>
+        new(Id: "midnight", Label: "Midnight", Description: "Koyu lacivert, buz mavisi", IsDark: true, Colors: new Dictionary<string, string>
         {
             ["WinBg"] = "#0B1220",
             ["Surface"] = "#111A2E",
@@ -100,7 +100,7 @@ public static class EdgeThemes
             ["StRental"] = "#38BDF8",
             ["ShadowColor"] = "#000000"
         }),
-        new(Id: "karbon", DisplayName: "Karbon", Description: "Siyah karbon, esports yeşil", IsDark: true, Tokens: new Dictionary<string, string>
+        new(Id: "karbon", Label: "Karbon", Description: "Siyah karbon, esports yeşil", IsDark: true, Colors: new Dictionary<string, string>
         {
             ["WinBg"] = "#0A0A0A",
             ["Surface"] = "#161616",
@@ -131,7 +131,7 @@ public static class EdgeThemes
             ["StRental"] = "#FB923C",
             ["ShadowColor"] = "#000000"
         }),
-        new(Id: "aydinlik", DisplayName: "Aydınlık", Description: "Beyaz & temiz, kurumsal", IsDark: false, Tokens: new Dictionary<string, string>
+        new(Id: "aydinlik", Label: "Aydınlık", Description: "Beyaz & temiz, kurumsal", IsDark: false, Colors: new Dictionary<string, string>
         {
             ["WinBg"] = "#F1F5F9",
             ["Surface"] = "#FFFFFF",

@@ -163,7 +163,7 @@ public static class ProductCloudState
             return false;
         }
 
-        var (product, revision, serverId) = root.Value;
+        var (product, serverId, revision) = root.Value;
         var recipe = new List<ProductRecipeState>();
         // includesRecipes records whether the reply carried a recipe array at all. An empty array
         // still counts as true, while a missing or non-array property counts as false, so callers

@@ -25,13 +25,13 @@ public static class PendingPaymentChip
         {
             // Converted to the machine's local time before taking the day and Turkish month name.
             var day = endsAt.ToLocalTime().ToString("d MMMM", Turkish);
-            return new($"Paketiniz {day} bitiyor · bekleyen ödeme {amount}", IsWarning: true, IsVisible: true);
+            return new($"Paketiniz {day} bitiyor · bekleyen ödeme {amount}", Warning: true, Visible: true);
         }
         var plan = pending.PlanName?.Trim();
         return new(
             string.IsNullOrEmpty(plan) ? $"Bekleyen ödeme: {amount}" : $"Bekleyen ödeme: {plan} · {amount}",
-            IsWarning: false,
-            IsVisible: true);
+            Warning: false,
+            Visible: true);
     }
 
     /// <summary>

@@ -1,5 +1,3 @@
-using RalteTor.Edge.ApiClient.Models;
-
 namespace RalteTor.Edge.Shared;
 
 /// <summary>

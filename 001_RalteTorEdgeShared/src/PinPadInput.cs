@@ -1,5 +1,3 @@
-using RalteTor.Edge.ApiClient.Models;
-
 namespace RalteTor.Edge.Shared;
 
 /// <summary>PIN tuş takımının tanıdığı tek bir tuş — tuş dışı herhangi bir olay Ignored olarak gider.</summary>

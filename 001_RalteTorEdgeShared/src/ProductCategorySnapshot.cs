@@ -3,15 +3,6 @@ using System.Text.Json.Nodes;
 
 namespace RalteTor.Edge.Shared;
 
-/// <summary>Estado local de categoria de inventario para escritura y conflictos.</summary>
-public sealed record ProductCategoryStateInput(
-    long Id,
-    string PublicId,
-    int Revision,
-    string Name,
-    int SortOrder,
-    bool IsActive);
-
 public static class ProductCategoryCloudState
 {
     public static string BuildJson(ProductCategoryStateInput category)
@@ -74,10 +65,10 @@ public static class ProductCategoryCloudState
     public static bool TryReadAccepted(string json, out AcceptedCatalogEntity accepted)
     {
         // The out value must be assigned before the early false return.
-        accepted = new AcceptedCatalogEntity(0, 0, [], SetRecipe: false);
+        accepted = new AcceptedCatalogEntity(0, 0, [], HasRecipeItems: false);
         var opened = CatalogJson.OpenAccepted(json, "productCategory");
         if (opened is not { } v) return false;
-        accepted = new AcceptedCatalogEntity(v.remoteId, v.revision, [], SetRecipe: false);
+        accepted = new AcceptedCatalogEntity(v.Id, v.Revision, [], HasRecipeItems: false);
         return true;
     }
 }

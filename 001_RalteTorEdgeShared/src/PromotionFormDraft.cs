@@ -242,7 +242,7 @@ public sealed class PromotionFormDraft
             DaysOfWeek: CampaignDays.ToIso(DayIndexes),
             StartTime: startTime,
             EndTime: endTime,
-            CategoryIds: CategoryIds.Count == 0 ? null : [.. CategoryIds],
+            ApplicableCategories: CategoryIds.Count == 0 ? null : [.. CategoryIds],
             OfflineAllowed: OfflineAllowed,
             UsageLimit: usageLimit,
             UsagePerCustomer: usagePerCustomer,

@@ -60,4 +60,9 @@ public enum ReceiptOutcomeKind
 
     /// <summary>The receiver could not be reached at all.</summary>
     ReceiverUnreachable,
+
+    // Other names the callers use for the same kinds.
+    Unreachable = ReceiverUnreachable, CouldNotReach = ReceiverUnreachable,
+    NeedsPrinterSetup = NotConfigured, NoPrinter = NotConfigured, Unconfigured = NotConfigured,
+    FailedToPrint = PrinterFailed, PrintFailed = PrinterFailed, Problem = PrinterFailed,
 }

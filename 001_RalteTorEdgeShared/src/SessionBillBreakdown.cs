@@ -159,9 +159,9 @@ public sealed class SessionBillBreakdown
                     Math.Max(0, t.Minutes),
                     t.Amount,
                     t.At,
-                    DetailText: tariffLabel + " · " + durate,
+                    Label: tariffLabel + " · " + durate,
                     PanelLabel: fromAblative + " süre · " + durate,
-                    CheckoutLabel: $"{srcTable} · {tariffLabel} · {durate}");
+                    PeriodsGroupLabel: $"{srcTable} · {tariffLabel} · {durate}");
             }).ToList();
 
             var timeSub = timeRows.Sum(r => r.Amount);

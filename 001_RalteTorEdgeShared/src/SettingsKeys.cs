@@ -58,6 +58,32 @@ public static class SettingsKeys
     /// </summary>
     public static readonly IReadOnlyList<string> QrTableOpenModes = new[] { "off", "approval", "auto" };
 
+    // The cloud keys (a field's CloudKey below) that the settings screen posts.
+    public const string MaxDiscountPct = "discount_max_percent";
+    public const string AllowNegativeStock = "allow_negative_stock";
+    public const string LowStockThreshold = "low_stock_threshold";
+    public const string SessionStartToleranceMinutes = "session_start_tolerance_minutes";
+    public const string SessionExpiryToleranceMinutes = "session_expiry_tolerance_minutes";
+    public const string AutoCloseExpiredSessions = "auto_close_expired_sessions";
+    public const string ReceiptFooterMessage = "receipt_footer_message";
+    public const string AutoPrintReceipt = "auto_print_receipt";
+    public const string KitchenEnabled = "kitchen_enabled";
+    public const string BarEnabled = "bar_enabled";
+    public const string KitchenRouteCashierOrders = "kitchen_route_cashier_orders";
+    public const string HighestMinCharge = "highest_min_charge";
+    public const string MinChargePerTariffPeriod = "min_charge_per_tariff_period";
+    public const string ConsolesIntervalSeconds = "consoles_interval_seconds";
+    public const string ConsolesProbeTimeoutSeconds = "consoles_probe_timeout_seconds";
+    public const string ConsolesFreshnessMinutes = "consoles_freshness_minutes";
+    public const string QrTableOpenMode = "qr_table_open_mode";
+    public const string QrWaiterCallEnabled = "qr_waiter_call_enabled";
+    public const string QrCheckRequestEnabled = "qr_check_request_enabled";
+    public const string CustomerAppShowHistory = "customer_app_show_history";
+    public const string CustomerSignupRequiresApproval = "customer_signup_requires_approval";
+
+    /// <summary>An empty footer is stored as empty text; the receipt then prints its default line.</summary>
+    public const string ReceiptFooterDefaultAny = "";
+
     public const string PrinterModeMetaKey = "device.printer.mode";
     public const string PrinterHostMetaKey = "device.printer.host";
     public const string PrinterPortMetaKey = "device.printer.port";
@@ -126,14 +152,14 @@ public static class SettingsKeys
     public static readonly IReadOnlyList<SettingsField> PolicyFields = new[]
     {
         new SettingsField("discount_max_percent", SettingsValueKind.Decimal, MaxDiscountPercentMetaKey,
-            Min: 0m, Max: 100m),
+            Minimum: 0m, Maximum: 100m),
         new SettingsField("allow_negative_stock", SettingsValueKind.Bool, AllowNegativeStockMetaKey),
         new SettingsField("low_stock_threshold", SettingsValueKind.Integer, LowStockThresholdMetaKey,
-            Min: 1m, Max: 100m),
+            Minimum: 1m, Maximum: 100m),
         new SettingsField("session_start_tolerance_minutes", SettingsValueKind.Integer, SessionStartToleranceMetaKey,
-            Min: 0m, Max: 30m),
+            Minimum: 0m, Maximum: 30m),
         new SettingsField("session_expiry_tolerance_minutes", SettingsValueKind.Integer, SessionExpiryToleranceMetaKey,
-            Min: 1m, Max: 10m),
+            Minimum: 1m, Maximum: 10m),
         new SettingsField("auto_close_expired_sessions", SettingsValueKind.Bool, AutoCloseExpiredSessionsMetaKey),
         new SettingsField("receipt_footer_message", SettingsValueKind.String, ReceiptFooterMessageMetaKey, MaxLength: 255),
         new SettingsField("auto_print_receipt", SettingsValueKind.Bool, AutoPrintReceiptMetaKey),
@@ -144,17 +170,17 @@ public static class SettingsKeys
         new SettingsField("min_charge_per_tariff_period", SettingsValueKind.Bool, MinChargePerTariffPeriodMetaKey),
         new SettingsField("loyalty_verification_required", SettingsValueKind.Bool, LoyaltyVerificationRequiredMetaKey),
         new SettingsField("visit_min_minutes", SettingsValueKind.Integer, VisitMinMinutesMetaKey,
-            Min: 0m, Max: 1440m),
+            Minimum: 0m, Maximum: 1440m),
         new SettingsField("visit_min_amount", SettingsValueKind.Decimal, VisitMinAmountMetaKey,
-            Min: 0m, Max: 100000m),
+            Minimum: 0m, Maximum: 100000m),
         new SettingsField("consoles_interval_seconds", SettingsValueKind.Integer, ConsolesMetaKey,
-            JsonProperty: "IntervalSeconds", Min: 15m, Max: 3600m),
+            JsonProperty: "IntervalSeconds", Minimum: 15m, Maximum: 3600m),
         new SettingsField("consoles_probe_timeout_seconds", SettingsValueKind.Integer, ConsolesMetaKey,
-            JsonProperty: "ProbeTimeoutSeconds", Min: 1m, Max: 30m),
+            JsonProperty: "ProbeTimeoutSeconds", Minimum: 1m, Maximum: 30m),
         new SettingsField("consoles_freshness_minutes", SettingsValueKind.Integer, ConsolesMetaKey,
-            JsonProperty: "FreshnessMinutes", Min: 1m, Max: 60m),
+            JsonProperty: "FreshnessMinutes", Minimum: 1m, Maximum: 60m),
         new SettingsField("qr_table_open_mode", SettingsValueKind.Text, QrTableOpenModeMetaKey,
-            AllowedValues: QrTableOpenModes),
+            Choices: QrTableOpenModes),
         new SettingsField("qr_waiter_call_enabled", SettingsValueKind.Bool, QrWaiterCallEnabledMetaKey),
         new SettingsField("qr_check_request_enabled", SettingsValueKind.Bool, QrCheckRequestEnabledMetaKey),
         new SettingsField("customer_app_show_history", SettingsValueKind.Bool, CustomerAppShowHistoryMetaKey),

@@ -161,6 +161,9 @@ public static class SupportTicketCatalog
     public const int MaxRating = 5;
     public const int MaxRatingCommentLength = 1000;
 
+    /// <summary>A star count from MinRating to MaxRating; zero means none picked yet.</summary>
+    public static bool IsValidRating(int rating) => rating >= MinRating && rating <= MaxRating;
+
     /// <summary>
     /// These texts repeat the numbers in MinRating, MaxRating and MaxRatingCommentLength by hand;
     /// change both together.

@@ -131,18 +131,18 @@ public static class TableQuickBarLogic
         var quickSale = EvaluateQuickSale(input);
 
         return new QuickBarEvaluationResult(
-            EffectiveSelectionLabel: effectiveSelectionLabel,
-            HasSelection: hasSelection,
+            SelectedTableChipText: effectiveSelectionLabel,
+            HasSelectedTable: hasSelection,
             OpenUntimed: openUntimed,
             Timed: timed,
             Pause: pause,
             Resume: resume,
             Order: order,
             AttachCustomer: attachCustomer,
-            AttachCustomerBadge: attachCustomerBadge,
+            CustomerBadgeText: attachCustomerBadge,
             RecentClosed: recentClosed,
             Outage: outage,
-            OutageToggleMode: outageToggleMode,
+            OutageResumeMode: outageToggleMode,
             QuickSale: quickSale);
     }
 

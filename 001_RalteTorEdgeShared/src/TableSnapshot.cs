@@ -116,10 +116,10 @@ public static class TableCloudState
     public static bool TryReadAccepted(string json, out AcceptedCatalogEntity accepted)
     {
         // The out value must be assigned even on failure, so it starts zeroed.
-        accepted = new AcceptedCatalogEntity(0, 0, [], SetRecipe: false);
+        accepted = new AcceptedCatalogEntity(0, 0, [], HasRecipeItems: false);
         var opened = CatalogJson.OpenAccepted(json, "table");
         if (opened is not { } v) return false;
-        accepted = new AcceptedCatalogEntity(v.remoteId, v.revision, [], SetRecipe: false);
+        accepted = new AcceptedCatalogEntity(v.Id, v.Revision, [], HasRecipeItems: false);
         return true;
     }
 }

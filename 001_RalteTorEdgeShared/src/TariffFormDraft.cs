@@ -112,11 +112,11 @@ public sealed class TariffFormDraft
         type switch
         {
             "package" => new TariffFieldVisibility(
-                RateLabel: "PAKET FİYATI (₺)", ShowDuration: true, ShowIncrement: false, ShowCategories: true),
+                RateLabel: "PAKET FİYATI (₺)", ShowDuration: true, ShowIncrement: false, ShowSchedulePlan: true),
             "daily" => new TariffFieldVisibility(
-                RateLabel: "GÜNLÜK FİYAT (₺)", ShowDuration: true, ShowIncrement: false, ShowCategories: true),
+                RateLabel: "GÜNLÜK FİYAT (₺)", ShowDuration: true, ShowIncrement: false, ShowSchedulePlan: true),
             _ => new TariffFieldVisibility(
-                RateLabel: "SAATLİK ÜCRET (₺)", ShowDuration: false, ShowIncrement: true, ShowCategories: true),
+                RateLabel: "SAATLİK ÜCRET (₺)", ShowDuration: false, ShowIncrement: true, ShowSchedulePlan: true),
         };
 
     private static readonly string[] ValidTypes = ["hourly", "package", "daily"];
@@ -226,7 +226,7 @@ public sealed class TariffFormDraft
                 IsActive: IsActive,
                 DurationMinutes: durationMinutes,
                 CategoryIds: CategoryIds.Count > 0 ? [.. CategoryIds] : null,
-                Schedule: null),
+                Schedules: null),
             []);
     }
 

@@ -43,7 +43,7 @@ public sealed class TariffWeekPlanEditor
 	/// <summary>Kaydedince yüklenen dilimlerin bir kısmı silinecek ya da yuvarlanacak.</summary>
 	public bool IsLossy => _lossyReasons.Count > 0;
 
-	public IReadOnlySet<(int day, int hour)> Selection => _selection;
+	public IReadOnlySet<(int Day, int Hour)> Selection => _selection;
 	public int SelectedCount => _selection.Count;
 
 	/// <summary>Yüklenenden farklı bir hücre var mı.</summary>

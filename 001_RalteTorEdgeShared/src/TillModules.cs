@@ -84,7 +84,7 @@ public static class TillModules
     /// Holds every enum member, so both FromCloudKey and the watch signature cover a newly added
     /// module without any list to update.
     /// </summary>
-    public static IReadOnlyList<TillModule> All { get; } = Enum.GetValues<TillModule>();
+    public static IReadOnlyList<TillModule> All { get; } = Enum.GetValues<TillModule>().Distinct().ToArray();
 }
 
 /// <summary>Tracks the adopted module switches so a poll reacts only when the

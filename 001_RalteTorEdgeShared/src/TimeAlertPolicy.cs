@@ -10,7 +10,9 @@ public enum TimeAlertKind
     FiveMinutesLeft,
 
     /// <summary>No time left.</summary>
-    Expired
+    Expired,
+
+    ExpiringSoon = FiveMinutesLeft,
 }
 
 /// <summary>

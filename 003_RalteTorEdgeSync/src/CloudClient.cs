@@ -107,7 +107,7 @@ public interface ICloudClient
     // treats that as its normal failure path.
     Task<CustomerMessageResult> SendCustomerMessageAsync(CustomerMessageRequestDto request, CancellationToken ct = default)
         => Task.FromResult(new CustomerMessageResult(false, null, 0, 0, null, false, "offline",
-            "Bulut bağlantısı yok.", TransportOutcomeUnknown: false));
+            "Bulut bağlantısı yok.", StaleGeneration: false));
 
     // Default = not checkable/offline for older test spies.
     Task<AppBroadcastAudienceResult> GetAppBroadcastAudienceAsync(string audience, CancellationToken ct = default)
@@ -118,17 +118,17 @@ public interface ICloudClient
     // = offline for older test spies (the caller treats it as its normal failure path).
     Task<AppBroadcastResult> SendAppBroadcastAsync(AppBroadcastRequestDto request, CancellationToken ct = default)
         => Task.FromResult(new AppBroadcastResult(false, null, 0, false, "offline",
-            "Bulut bağlantısı yok.", TransportOutcomeUnknown: false));
+            "Bulut bağlantısı yok.", StaleGeneration: false));
 
     // Message templates — read-only from the kasa.
     Task<MessageTemplatesResult> GetMessageTemplatesAsync(CancellationToken ct = default)
         => Task.FromResult(new MessageTemplatesResult(false, Array.Empty<MessageTemplateDto>(), "offline",
-            "Bulut bağlantısı yok.", TransportOutcomeUnknown: false));
+            "Bulut bağlantısı yok.", StaleGeneration: false));
 
     // Save template drafts to the cloud (the truth), returning the refreshed list.
     Task<MessageTemplatesResult> SaveMessageTemplatesAsync(IReadOnlyList<MessageTemplateUpdateDto> updates, CancellationToken ct = default)
         => Task.FromResult(new MessageTemplatesResult(false, Array.Empty<MessageTemplateDto>(), "offline",
-            "Bulut bağlantısı yok.", TransportOutcomeUnknown: false));
+            "Bulut bağlantısı yok.", StaleGeneration: false));
 
     // Support tickets. Default implementations are offline for test spies.
     Task<SupportCloudListResult> GetSupportTicketsAsync(long? credentialId, CancellationToken ct = default)
@@ -312,27 +312,27 @@ public sealed class UnpairedCloudClient : ICloudClient
         => Task.FromResult(new PanelTicketResult(false, null, "offline"));
 
     /// <summary>
-    /// An explicit TransportOutcomeUnknown of false tells the caller the message surely was not
+    /// An explicit StaleGeneration of false tells the caller the message surely was not
     /// sent, so it is safe to retry later.
     /// </summary>
     public Task<CustomerMessageResult> SendCustomerMessageAsync(CustomerMessageRequestDto request, CancellationToken ct = default)
         => Task.FromResult(new CustomerMessageResult(false, null, 0, 0, null, false, "offline",
-            Reason, TransportOutcomeUnknown: false));
+            Reason, StaleGeneration: false));
 
     public Task<AppBroadcastAudienceResult> GetAppBroadcastAudienceAsync(string audience, CancellationToken ct = default)
         => Task.FromResult(new AppBroadcastAudienceResult(false, 0, false, "offline", Reason));
 
     public Task<AppBroadcastResult> SendAppBroadcastAsync(AppBroadcastRequestDto request, CancellationToken ct = default)
         => Task.FromResult(new AppBroadcastResult(false, null, 0, false, "offline",
-            Reason, TransportOutcomeUnknown: false));
+            Reason, StaleGeneration: false));
 
     public Task<MessageTemplatesResult> GetMessageTemplatesAsync(CancellationToken ct = default)
         => Task.FromResult(new MessageTemplatesResult(false, Array.Empty<MessageTemplateDto>(), "offline",
-            Reason, TransportOutcomeUnknown: false));
+            Reason, StaleGeneration: false));
 
     public Task<MessageTemplatesResult> SaveMessageTemplatesAsync(IReadOnlyList<MessageTemplateUpdateDto> updates, CancellationToken ct = default)
         => Task.FromResult(new MessageTemplatesResult(false, Array.Empty<MessageTemplateDto>(), "offline",
-            Reason, TransportOutcomeUnknown: false));
+            Reason, StaleGeneration: false));
 
     // Honest tank: mirrors the other mutation methods — no cloud contact while unpaired.
     public Task<ProgramSettingsMutationResult> MutateProgramSettingsAsync(ProgramSettingsMutationDto request, CancellationToken ct = default)
@@ -358,8 +358,8 @@ public sealed class UnpairedCloudClient : ICloudClient
 /// Raised when the cloud rejects the till's edge generation after a data reset. Generation may be
 /// null when none was reported.
 /// </summary>
-public sealed class StaleGenerationException(string resetId, long? generation)
-    : Exception($"Stale edge generation (reset_id={resetId}, generation={generation}).")
+public sealed class StaleGenerationException(string resetId, long? generation, string? message = null)
+    : Exception(message ?? $"Stale edge generation (reset_id={resetId}, generation={generation}).")
 {
     public string ResetId { get; } = resetId;
     public long? Generation { get; } = generation;

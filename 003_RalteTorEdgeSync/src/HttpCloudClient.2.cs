@@ -34,7 +34,7 @@ public sealed partial class HttpCloudClient : ICloudClient
                 baseRevision = request.BaseRevision,
                 payload = payload.RootElement.Clone()
             });
-            response = await fd.SendAsync(requestMessage, ct);
+            response = await _http.SendAsync(requestMessage, ct);
             body = await response.Content.ReadAsStringAsync(ct);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
@@ -48,7 +48,7 @@ public sealed partial class HttpCloudClient : ICloudClient
 
         int status = (int)response.StatusCode;
         if (response.IsSuccessStatusCode)
-            return new CatalogMutationResult(CatalogMutationOutcome.Applied, status, ResponseBody: body);
+            return new CatalogMutationResult(CatalogMutationOutcome.Applied, status, ResponseJson: body);
 
         (string? code, string? message, int? currentRevision) = ReadError(body);
         // A 409 whose body carries error "stale_generation" is a reset fence, checked before the
@@ -56,23 +56,23 @@ public sealed partial class HttpCloudClient : ICloudClient
         // reported as transient.
         if (response.StatusCode == HttpStatusCode.Conflict && ReadFence(body) is not null)
         {
-            return new CatalogMutationResult(CatalogMutationOutcome.Transient, status, "stale_generation", message, ResponseBody: body);
+            return new CatalogMutationResult(CatalogMutationOutcome.Transient, status, "stale_generation", message, ResponseJson: body);
         }
         // Remaining 409 replies are split by body: a duplicate public id first, then any current
         // revision means a revision conflict, otherwise permanent.
         if (response.StatusCode == HttpStatusCode.Conflict)
         {
             if (string.Equals(code, "duplicate_public_id", StringComparison.OrdinalIgnoreCase))
-                return new CatalogMutationResult(CatalogMutationOutcome.Duplicate, status, code, message, ResponseBody: body);
+                return new CatalogMutationResult(CatalogMutationOutcome.Duplicate, status, code, message, ResponseJson: body);
             if (currentRevision.HasValue)
-                return new CatalogMutationResult(CatalogMutationOutcome.Conflict, status, "revision_conflict", message, ResponseBody: body);
+                return new CatalogMutationResult(CatalogMutationOutcome.Conflict, status, "revision_conflict", message, ResponseJson: body);
             // With neither a known code nor a revision, the fallback code is
             // "idempotency_mismatch".
-            return new CatalogMutationResult(CatalogMutationOutcome.Permanent, status, code ?? "idempotency_mismatch", message, ResponseBody: body);
+            return new CatalogMutationResult(CatalogMutationOutcome.Permanent, status, code ?? "idempotency_mismatch", message, ResponseJson: body);
         }
         if (response.StatusCode == HttpStatusCode.Unauthorized)
         {
-            return new CatalogMutationResult(CatalogMutationOutcome.SessionExpired, status, code ?? "unauthorized", message, ResponseBody: body);
+            return new CatalogMutationResult(CatalogMutationOutcome.SessionExpired, status, code ?? "unauthorized", message, ResponseJson: body);
         }
         if (response.StatusCode == HttpStatusCode.TooManyRequests)
         {
@@ -81,7 +81,7 @@ public sealed partial class HttpCloudClient : ICloudClient
         if (response.StatusCode is HttpStatusCode.Forbidden or HttpStatusCode.NotFound or HttpStatusCode.Gone
             or HttpStatusCode.UnprocessableEntity)
         {
-            return new CatalogMutationResult(CatalogMutationOutcome.Permanent, status, code ?? $"http_{status}", message, ResponseBody: body);
+            return new CatalogMutationResult(CatalogMutationOutcome.Permanent, status, code ?? $"http_{status}", message, ResponseJson: body);
         }
 
         // Only 5xx and 408 are retried among the remaining statuses; any other 4xx is permanent.
@@ -118,7 +118,7 @@ public sealed partial class HttpCloudClient : ICloudClient
                 payload = payload.RootElement.Clone(),
                 approval = new ApprovalBody(request.ApproverId, request.ApprovalCode)
             });
-            response = await fd.SendAsync(message, ct);
+            response = await _http.SendAsync(message, ct);
             body = await response.Content.ReadAsStringAsync(ct);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
@@ -201,7 +201,7 @@ public sealed partial class HttpCloudClient : ICloudClient
         string body;
         try
         {
-            response = await fd.PostAsJsonAsync(
+            response = await _http.PostAsJsonAsync(
                 "api/edge/approval-code",
                 new ApprovalCodeBody(
                     request.UserId,
@@ -335,7 +335,7 @@ public sealed partial class HttpCloudClient : ICloudClient
     {
         // Unlike the other calls, network errors and non-success statuses propagate to the caller
         // as exceptions.
-        var resp = await fd.GetAsync("api/edge/sessions", ct);
+        var resp = await _http.GetAsync("api/edge/sessions", ct);
         resp.EnsureSuccessStatusCode();
         var parsed = await resp.Content.ReadFromJsonAsync<RemoteSessionsResponse>(cancellationToken: ct);
         return parsed?.Sessions ?? Array.Empty<RemoteSessionDto>();
@@ -346,7 +346,7 @@ public sealed partial class HttpCloudClient : ICloudClient
         HttpResponseMessage resp;
         try
         {
-            resp = await fd.PostAsJsonAsync(
+            resp = await _http.PostAsJsonAsync(
                 $"api/edge/sessions/{cloudSessionId}/adopt",
                 new { localUuid },
                 ct);

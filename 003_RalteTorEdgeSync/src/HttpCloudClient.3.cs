@@ -22,7 +22,7 @@ public sealed partial class HttpCloudClient : ICloudClient
         {
             // OmitNulls is passed so that an absent reason, credential or request id is not sent
             // as a null field.
-            resp = await fd.PostAsJsonAsync(
+            resp = await _http.PostAsJsonAsync(
                 $"api/edge/sessions/{cloudSessionId}/cancel",
                 new { reason, credentialId, requestId },
                 OmitNulls, ct);
@@ -55,7 +55,7 @@ public sealed partial class HttpCloudClient : ICloudClient
         HttpResponseMessage resp;
         try
         {
-            resp = await fd.PostAsJsonAsync($"api/edge/sessions/{cloudSessionId}/close", command, OmitNulls, ct);
+            resp = await _http.PostAsJsonAsync($"api/edge/sessions/{cloudSessionId}/close", command, OmitNulls, ct);
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
         {
@@ -89,7 +89,8 @@ public sealed partial class HttpCloudClient : ICloudClient
         // The returned session id is always the one that was requested, not one read from the
         // response.
         return new RemoteCloseResult(true, cloudSessionId, body?.AlreadyClosed == true, null, status,
-            body?.Reason, snapshot);
+            body?.Reason, body?.Message, snapshot?.CloseKind, snapshot?.Gross, snapshot?.Discount, snapshot?.Net,
+            snapshot?.CollectedNow, Replayed: body?.Replayed == true);
     }
 
     // ----- destek talepleri -----
@@ -124,7 +125,7 @@ public sealed partial class HttpCloudClient : ICloudClient
     {
         try
         {
-            using var resp = await fd.GetAsync(WithCredential("api/edge/tickets", credentialId), ct);
+            using var resp = await _http.GetAsync(WithCredential("api/edge/tickets", credentialId), ct);
             var raw = await resp.Content.ReadAsStringAsync(ct);
             if (!resp.IsSuccessStatusCode)
             {
@@ -149,7 +150,7 @@ public sealed partial class HttpCloudClient : ICloudClient
     {
         try
         {
-            using var resp = await fd.GetAsync(WithCredential($"api/edge/tickets/{ticketId}", credentialId), ct);
+            using var resp = await _http.GetAsync(WithCredential($"api/edge/tickets/{ticketId}", credentialId), ct);
             var raw = await resp.Content.ReadAsStringAsync(ct);
             if (!resp.IsSuccessStatusCode)
             {
@@ -187,7 +188,7 @@ public sealed partial class HttpCloudClient : ICloudClient
                 ? JsonContent.Create(new { body, credentialId })
                 : ReplyMultipart(body, credentialId, attachments);
 
-            using var resp = await fd.SendAsync(message, ct);
+            using var resp = await _http.SendAsync(message, ct);
             if (resp.IsSuccessStatusCode)
             {
                 var raw = await resp.Content.ReadAsStringAsync(ct);
@@ -261,7 +262,7 @@ public sealed partial class HttpCloudClient : ICloudClient
             AddFormField(form, new StringContent(attachment.AttachmentUuid), "attachmentUuid");
             AddCredential(form, credentialId);
 
-            using var resp = await fd.PostAsync($"api/edge/tickets/{ticketId}/attachments", form, ct);
+            using var resp = await _http.PostAsync($"api/edge/tickets/{ticketId}/attachments", form, ct);
             var raw = await resp.Content.ReadAsStringAsync(ct);
             if (resp.IsSuccessStatusCode)
             {
@@ -295,7 +296,7 @@ public sealed partial class HttpCloudClient : ICloudClient
         try
         {
             var path = $"api/edge/tickets/{ticketId}/attachments/{attachmentId}" + (thumbnail ? "/thumbnail" : string.Empty);
-            using var resp = await fd.GetAsync(WithCredential(path, credentialId), ct);
+            using var resp = await _http.GetAsync(WithCredential(path, credentialId), ct);
             if (!resp.IsSuccessStatusCode)
             {
                 var raw = await resp.Content.ReadAsStringAsync(ct);
@@ -384,7 +385,7 @@ public sealed partial class HttpCloudClient : ICloudClient
     {
         try
         {
-            using var resp = await fd.GetAsync(WithCredential("api/edge/support/notifications", credentialId), ct);
+            using var resp = await _http.GetAsync(WithCredential("api/edge/support/notifications", credentialId), ct);
             var raw = await resp.Content.ReadAsStringAsync(ct);
             if (!resp.IsSuccessStatusCode)
             {
@@ -412,7 +413,7 @@ public sealed partial class HttpCloudClient : ICloudClient
     {
         try
         {
-            using var resp = await fd.PostAsJsonAsync("api/edge/support/notifications/read", ReadBody(ticketId, credentialId), ct);
+            using var resp = await _http.PostAsJsonAsync("api/edge/support/notifications/read", ReadBody(ticketId, credentialId), ct);
             var raw = await resp.Content.ReadAsStringAsync(ct);
             if (!resp.IsSuccessStatusCode)
             {
@@ -441,7 +442,7 @@ public sealed partial class HttpCloudClient : ICloudClient
         {
             using var message = new HttpRequestMessage(HttpMethod.Post, $"api/edge/tickets/{ticketId}/rating");
             message.Content = JsonContent.Create(new { rating, comment, credentialId });
-            using var resp = await fd.SendAsync(message, ct);
+            using var resp = await _http.SendAsync(message, ct);
             var raw = await resp.Content.ReadAsStringAsync(ct);
             if (resp.IsSuccessStatusCode)
             {

@@ -14,7 +14,7 @@ public sealed partial class HttpCloudClient : ICloudClient
     {
         try
         {
-            using var resp = await fd.GetAsync("api/edge/customer-signups", ct);
+            using var resp = await _http.GetAsync("api/edge/customer-signups", ct);
             var raw = await resp.Content.ReadAsStringAsync(ct);
             if (!resp.IsSuccessStatusCode)
             {
@@ -60,7 +60,7 @@ public sealed partial class HttpCloudClient : ICloudClient
 
         try
         {
-            using var resp = await fd.PostAsync(
+            using var resp = await _http.PostAsync(
                 $"api/edge/customer-signups/{customerId}/{decision}",
                 JsonContent.Create(new { }),
                 ct);
@@ -182,7 +182,7 @@ public sealed partial class HttpCloudClient : ICloudClient
                 wireTemplate,
                 wireTitle,
                 wireBody), options: OmitNulls);
-            resp = await fd.SendAsync(message, ct);
+            resp = await _http.SendAsync(message, ct);
             raw = await resp.Content.ReadAsStringAsync(ct);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
@@ -243,7 +243,7 @@ public sealed partial class HttpCloudClient : ICloudClient
         string raw;
         try
         {
-            resp = await fd.GetAsync(
+            resp = await _http.GetAsync(
                 "api/edge/customer-broadcasts/audience?audience=" + Uri.EscapeDataString(audience), ct);
             raw = await resp.Content.ReadAsStringAsync(ct);
         }
@@ -294,7 +294,7 @@ public sealed partial class HttpCloudClient : ICloudClient
                 request.Audience,
                 string.IsNullOrWhiteSpace(request.Title) ? null : request.Title.Trim(),
                 request.Message.Trim()), options: OmitNulls);
-            resp = await fd.SendAsync(message, ct);
+            resp = await _http.SendAsync(message, ct);
             raw = await resp.Content.ReadAsStringAsync(ct);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
@@ -356,7 +356,7 @@ public sealed partial class HttpCloudClient : ICloudClient
     {
         try
         {
-            using var resp = await fd.GetAsync("api/edge/customer-message-templates", ct);
+            using var resp = await _http.GetAsync("api/edge/customer-message-templates", ct);
             var raw = await resp.Content.ReadAsStringAsync(ct);
             return ParseMessageTemplates(resp.StatusCode, raw);
         }
@@ -382,7 +382,7 @@ public sealed partial class HttpCloudClient : ICloudClient
                         NullIfBlank(u.Title),
                         NullIfBlank(u.Body))).ToList()))
             };
-            using var resp = await fd.SendAsync(message, ct);
+            using var resp = await _http.SendAsync(message, ct);
             var raw = await resp.Content.ReadAsStringAsync(ct);
             // Both save and fetch are answered with the full template list, so the same parser
             // serves both.

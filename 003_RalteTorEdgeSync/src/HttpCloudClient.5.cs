@@ -27,7 +27,7 @@ public sealed partial class HttpCloudClient : ICloudClient
     {
         try
         {
-            using var response = await fd.PostAsJsonAsync(
+            using var response = await _http.PostAsJsonAsync(
                 "api/edge/approval/business-password",
                 new BusinessApprovalBody(password),
                 OmitNulls,
@@ -134,7 +134,7 @@ public sealed partial class HttpCloudClient : ICloudClient
             // The 5 second limit covers both the POST and reading the body, because both use the
             // linked token. A caller cancellation also ends here and is reported as offline.
             timeoutCts.CancelAfter(TimeSpan.FromSeconds(5));
-            resp = await fd.PostAsJsonAsync(
+            resp = await _http.PostAsJsonAsync(
                 "api/edge/customers/verify",
                 new
                 {
@@ -161,10 +161,10 @@ public sealed partial class HttpCloudClient : ICloudClient
                 Method: null,
                 PolicyVersion: null,
                 VerifiedVisits: null,
-                ErrorCode: "offline",
-                UserMessage: "İnternet bağlantısı yok.",
+                Error: "offline",
+                Message: "İnternet bağlantısı yok.",
                 RetryAfterSeconds: null,
-                RateLimitRemainingAttempts: null);
+                RemainingAttempts: null);
         }
 
         return ParseCustomerVerifyResponse(resp, raw, defaultMethod: "qr");
@@ -176,7 +176,7 @@ public sealed partial class HttpCloudClient : ICloudClient
         string raw;
         try
         {
-            resp = await fd.PostAsJsonAsync(
+            resp = await _http.PostAsJsonAsync(
                 "api/edge/customers/verify-approval",
                 new
                 {
@@ -203,10 +203,10 @@ public sealed partial class HttpCloudClient : ICloudClient
                 Method: null,
                 PolicyVersion: null,
                 VerifiedVisits: null,
-                ErrorCode: "offline",
-                UserMessage: "İnternet bağlantısı yok — yönetici onay kodu çevrimdışı doğrulanamaz.",
+                Error: "offline",
+                Message: "İnternet bağlantısı yok — yönetici onay kodu çevrimdışı doğrulanamaz.",
                 RetryAfterSeconds: null,
-                RateLimitRemainingAttempts: null);
+                RemainingAttempts: null);
         }
 
         return ParseCustomerVerifyResponse(resp, raw, defaultMethod: "approval");
@@ -230,7 +230,7 @@ public sealed partial class HttpCloudClient : ICloudClient
         string raw;
         try
         {
-            resp = await fd.PostAsJsonAsync(
+            resp = await _http.PostAsJsonAsync(
                 "api/edge/settings/loyalty-policy",
                 new
                 {
@@ -247,8 +247,8 @@ public sealed partial class HttpCloudClient : ICloudClient
             return new LoyaltyPolicyUpdateResultDto(
                 Ok: false,
                 StatusCode: 0,
-                ErrorCode: "offline",
-                UserMessage: "İnternet bağlantısı yok.");
+                Code: "offline",
+                Message: "İnternet bağlantısı yok.");
         }
 
         return ParseLoyaltyPolicyResponse(resp, raw);
@@ -264,7 +264,7 @@ public sealed partial class HttpCloudClient : ICloudClient
             using var doc = JsonDocument.Parse(string.IsNullOrWhiteSpace(raw) ? "{}" : raw);
             var root = doc.RootElement;
             if (root.ValueKind != JsonValueKind.Object)
-                return new LoyaltyPolicyUpdateResultDto(Ok: false, StatusCode: statusCode, ErrorCode: "invalid_json", UserMessage: "Bulut cevabı okunamadı.");
+                return new LoyaltyPolicyUpdateResultDto(Ok: false, StatusCode: statusCode, Code: "invalid_json", Message: "Bulut cevabı okunamadı.");
 
             // The body shape is checked before the status, so a non-object error body reports
             // invalid_json rather than the HTTP error.
@@ -273,8 +273,8 @@ public sealed partial class HttpCloudClient : ICloudClient
                 return new LoyaltyPolicyUpdateResultDto(
                     Ok: false,
                     StatusCode: statusCode,
-                    ErrorCode: ReadString(root, "code"),
-                    UserMessage: ReadString(root, "message"));
+                    Code: ReadString(root, "code"),
+                    Message: ReadString(root, "message"));
             }
 
             // Only real JSON booleans count. A string such as "true" leaves the value null.
@@ -290,8 +290,8 @@ public sealed partial class HttpCloudClient : ICloudClient
             return new LoyaltyPolicyUpdateResultDto(
                 Ok: true,
                 StatusCode: statusCode,
-                ErrorCode: null,
-                UserMessage: null,
+                Code: null,
+                Message: null,
                 LoyaltyVerificationRequired: verification,
                 VisitMinMinutes: ReadInt(root, "visitMinMinutes"),
                 VisitMinAmount: amount,
@@ -300,7 +300,7 @@ public sealed partial class HttpCloudClient : ICloudClient
         }
         catch (JsonException)
         {
-            return new LoyaltyPolicyUpdateResultDto(Ok: false, StatusCode: statusCode, ErrorCode: "invalid_json", UserMessage: "Bulut cevabı okunamadı.");
+            return new LoyaltyPolicyUpdateResultDto(Ok: false, StatusCode: statusCode, Code: "invalid_json", Message: "Bulut cevabı okunamadı.");
         }
     }
 
@@ -327,10 +327,10 @@ public sealed partial class HttpCloudClient : ICloudClient
                     Method: null,
                     PolicyVersion: null,
                     VerifiedVisits: null,
-                    ErrorCode: "empty",
-                    UserMessage: "Bulut boş doğrulama yanıtı döndürdü.",
+                    Error: "empty",
+                    Message: "Bulut boş doğrulama yanıtı döndürdü.",
                     RetryAfterSeconds: null,
-                    RateLimitRemainingAttempts: null);
+                    RemainingAttempts: null);
             }
 
             try
@@ -349,10 +349,10 @@ public sealed partial class HttpCloudClient : ICloudClient
                         Method: null,
                         PolicyVersion: null,
                         VerifiedVisits: null,
-                        ErrorCode: "invalid_json",
-                        UserMessage: "Bulut doğrulama yanıtı okunamadı.",
+                        Error: "invalid_json",
+                        Message: "Bulut doğrulama yanıtı okunamadı.",
                         RetryAfterSeconds: null,
-                        RateLimitRemainingAttempts: null);
+                        RemainingAttempts: null);
                 }
 
                 var code = ReadString(root, "code") ?? ReadString(root, "verificationCode") ?? ReadString(root, "verification_code");
@@ -368,10 +368,10 @@ public sealed partial class HttpCloudClient : ICloudClient
                         Method: null,
                         PolicyVersion: null,
                         VerifiedVisits: null,
-                        ErrorCode: "empty",
-                        UserMessage: "Bulut doğrulama kodu üretmedi.",
+                        Error: "empty",
+                        Message: "Bulut doğrulama kodu üretmedi.",
                         RetryAfterSeconds: null,
-                        RateLimitRemainingAttempts: null);
+                        RemainingAttempts: null);
                 }
 
                 DateTimeOffset? expiresAt = null;
@@ -438,10 +438,10 @@ public sealed partial class HttpCloudClient : ICloudClient
                     Method: method,
                     PolicyVersion: policyVersion,
                     VerifiedVisits: verifiedVisits,
-                    ErrorCode: null,
-                    UserMessage: null,
+                    Error: null,
+                    Message: null,
                     RetryAfterSeconds: null,
-                    RateLimitRemainingAttempts: null);
+                    RemainingAttempts: null);
             }
             catch (JsonException)
             {
@@ -455,10 +455,10 @@ public sealed partial class HttpCloudClient : ICloudClient
                     Method: null,
                     PolicyVersion: null,
                     VerifiedVisits: null,
-                    ErrorCode: "invalid_json",
-                    UserMessage: "Bulut doğrulama yanıtı okunamadı.",
+                    Error: "invalid_json",
+                    Message: "Bulut doğrulama yanıtı okunamadı.",
                     RetryAfterSeconds: null,
-                    RateLimitRemainingAttempts: null);
+                    RemainingAttempts: null);
             }
         }
 
@@ -478,10 +478,10 @@ public sealed partial class HttpCloudClient : ICloudClient
                     Method: null,
                     PolicyVersion: null,
                     VerifiedVisits: null,
-                    ErrorCode: "STALE_GENERATION",
-                    UserMessage: fence.Message,
+                    Error: "STALE_GENERATION",
+                    Message: fence.Message,
                     RetryAfterSeconds: null,
-                    RateLimitRemainingAttempts: null);
+                    RemainingAttempts: null);
         }
 
         var refusal = ReadRefusal(raw);
@@ -522,19 +522,11 @@ public sealed partial class HttpCloudClient : ICloudClient
             Method: null,
             PolicyVersion: null,
             VerifiedVisits: null,
-            ErrorCode: errorCode,
-            UserMessage: userMessage,
+            Error: errorCode,
+            Message: userMessage,
             RetryAfterSeconds: retry,
-            RateLimitRemainingAttempts: refusal?.RemainingAttempts);
+            RemainingAttempts: refusal?.RemainingAttempts);
     }
 
     private sealed record PanelTicketBody(string Ticket);
-
-    private sealed partial record AccountPairBody(
-        string SupportClientId,
-        long SupportAccountId,
-        string ApproverClientId,
-        long ApproverAccountId,
-        string SupportSecret,
-        long SupportTargetAccountId);
 }

@@ -97,7 +97,7 @@ public partial class AppBroadcastWindow : Wpf.Ui.Controls.FluentWindow
         {
             using var req = new HttpRequestMessage(
                 HttpMethod.Get,
-                "/por/broadcast/audience?audience=" + Uri.EscapeDataString(_audience));
+                "/api/local/app-broadcasts/audience?audience=" + Uri.EscapeDataString(_audience));
             AddAuth(req);
             using var resp = await LocalHttp.SendAsync(req);
             var raw = await resp.Content.ReadAsStringAsync();
@@ -169,7 +169,7 @@ public partial class AppBroadcastWindow : Wpf.Ui.Controls.FluentWindow
         SendResult sendResult;
         try
         {
-            using var req = new HttpRequestMessage(HttpMethod.Post, "/por/broadcast");
+            using var req = new HttpRequestMessage(HttpMethod.Post, "/api/local/app-broadcasts");
             AddAuth(req);
             req.Content = JsonContent.Create(new
             {

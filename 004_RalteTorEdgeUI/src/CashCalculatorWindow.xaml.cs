@@ -122,4 +122,45 @@ public partial class CashCalculatorWindow
     }
 
     private static string Money(decimal amount) => amount.ToString("N2", Turkish) + " ₺";
+
+    /// <summary>
+    /// Reads the chosen day's billed revenue from Core's day report (today when no date is
+    /// picked). A failed read leaves no sales figure and shows why.
+    /// </summary>
+    private async Task LoadSalesAsync()
+    {
+        if (_closed || _loading) return;
+        _loading = true;
+        RefreshButton.IsEnabled = false;
+        var day = CalculationDate.SelectedDate ?? DateTime.Today;
+        try
+        {
+            if (CalculationDate.SelectedDate == null)
+            {
+                _settingDate = true;
+                CalculationDate.SelectedDate = day;
+                _settingDate = false;
+            }
+            var summary = await _http.GetFromJsonAsync<SalesSummary>(
+                $"/api/local/reports/summary?date={day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}", _lifetime.Token);
+            _sales = summary?.BilledRevenue;
+            _loadError = _sales == null ? "Günün satış tutarı alınamadı." : null;
+        }
+        catch (Exception ex)
+        {
+            if (_closed) return;
+            UiLog.Error("CashCalculatorWindow.LoadSales", ex);
+            _sales = null;
+            _loadError = "Günün satış tutarı alınamadı — Core çalışıyor mu?";
+        }
+        finally
+        {
+            _loading = false;
+            if (!_closed) RefreshButton.IsEnabled = true;
+        }
+        if (_closed) return;
+        SalesText.Text = _sales is { } sales ? Money(sales) : "—";
+        LoadedAtText.Text = day.ToString("d MMMM yyyy", Turkish) + " · " + DateTime.Now.ToString("HH:mm", Turkish);
+        Recalculate();
+    }
 }

@@ -858,19 +858,3 @@ public partial class ConsolesWindow : FluentWindow
         DetailPane.Visibility = pane == DetailPane ? Visibility.Visible : Visibility.Collapsed;
     }
 }
-
-/// <summary>
-/// A combo box entry for table linking. A null Id stands for "no table" and is sent as a null
-/// tableId on save.
-/// </summary>
-public sealed class ConsoleTableChoice
-{
-    public ConsoleTableChoice(long? id, string name)
-    {
-        Id = id;
-        Name = name;
-    }
-
-    public long? Id { get; }
-    public string Name { get; }
-}

@@ -7,9 +7,6 @@ using System.Windows.Input;
 using System.Windows.Documents;
 using System.Windows.Media;
 using Microsoft.Win32;
-using RalteTor.Edge.Shared.Contracts.Dtos;
-using RalteTor.Edge.UI.Models;
-using RalteTor.Edge.UI.Services;
 using Wpf.Ui.Controls;
 
 namespace RalteTor.Edge.UI;

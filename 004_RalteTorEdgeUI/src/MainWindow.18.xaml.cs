@@ -206,8 +206,3 @@ public sealed class SessionChangeVm
     /// </summary>
     public Visibility MetaVisibility => string.IsNullOrEmpty(MetaText) ? Visibility.Collapsed : Visibility.Visible;
 }
-internal sealed record PeriodRow(long TariffId, string TariffName, DateTimeOffset StartedAt,
-    DateTimeOffset? EndedAt, int Minutes, decimal Amount);
-
-internal sealed record TransferRow(string FromTable, string TariffName, int Minutes,
-    decimal Amount, DateTimeOffset At);

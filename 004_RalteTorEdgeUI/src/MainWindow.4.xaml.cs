@@ -13,7 +13,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 
 using RalteTor.Edge.Shared;
-using RalteTor.Edge.UI.Ui;
 
 using WpfApplication = System.Windows.Application;
 

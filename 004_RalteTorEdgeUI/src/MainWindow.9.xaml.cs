@@ -495,7 +495,7 @@ public partial class MainWindow : FluentWindow
         // here.
         foreach (var other in _tables)
             if (!ReferenceEquals(other, target) && other.DropHint != TableDropHint.None) other.DropHint = TableDropHint.None;
-        target.DropHint = allowed ? TableDropHint.Ok : TableDropHint.Blocked;
+        target.DropHint = allowed ? TableDropHint.Accept : TableDropHint.Reject;
     }
 
     private void OnTableDragLeave(object sender, DragEventArgs e)

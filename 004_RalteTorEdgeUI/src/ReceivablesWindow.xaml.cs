@@ -571,6 +571,22 @@ public partial class ReceivablesWindow : FluentWindow
         }
     }
 
+    /// <summary>
+    /// The collect, delete and customer buttons are enabled only while no request runs and there
+    /// is something to act on: a selected row (with an open remainder to collect), or a selected
+    /// customer (with open debt to collect).
+    /// </summary>
+    private void RefreshCollectButton()
+    {
+        if (CollectButton is null) return;
+        var row = ReceivableList.SelectedItem as ReceivableRowVm;
+        CollectButton.IsEnabled = !_busy && row is { RemainingAmount: > 0 };
+        DeleteReceivableButton.IsEnabled = !_busy && row != null;
+        CustomerCollectButton.IsEnabled = !_busy && _selectedCustomerId != null && _selectedOpenDebt > 0;
+        CustomerAddButton.IsEnabled = !_busy && _selectedCustomerId != null;
+        CustomerClearButton.IsEnabled = !_busy && _selectedCustomerId != null;
+    }
+
     private sealed record ApiError(string Error);
     private sealed record CollectionResult(
         decimal AppliedAmount,

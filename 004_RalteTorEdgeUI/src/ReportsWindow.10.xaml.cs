@@ -5,7 +5,6 @@ namespace RalteTor.Edge.UI;
 
 public partial class ReportsWindow : FluentWindow
 {
-    private sealed partial record ShiftDto;
 
     /// <summary>
     /// Positional record: value equality over all five fields; Note may be null, the other strings
@@ -19,7 +18,3 @@ public partial class ReportsWindow : FluentWindow
         DateTimeOffset CreatedAt);
 }
 
-/// <summary>
-/// Id is 64-bit; records with equal Id and Name compare equal.
-/// </summary>
-public sealed record TableRef(long Id, string Name);

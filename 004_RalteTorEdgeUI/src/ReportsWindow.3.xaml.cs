@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using RalteTor.Edge.Shared;
-using RalteTor.Edge.UI.Dialogs;
 using Wpf.Ui.Controls;
 using Microsoft.Win32;
 using Wpf.Ui.Appearance;

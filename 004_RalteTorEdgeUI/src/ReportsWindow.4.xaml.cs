@@ -7,8 +7,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Globalization;
-using RalteTor.Edge.UI.Models;
-using RalteTor.Edge.UI.Services;
 using Wpf.Ui.Controls;
 using GridLength = System.Windows.GridLength;
 using Grid = System.Windows.Controls.Grid;

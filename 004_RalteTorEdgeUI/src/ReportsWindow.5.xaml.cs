@@ -189,6 +189,4 @@ public partial class ReportsWindow : FluentWindow
         // February to 28 or 29 February, and January rolls back to December of the prior year.
         return (firstOfMonth.AddMonths(-1), firstOfMonth.AddDays(-1));
     }
-
-    private sealed partial record RevenueFocusOption(RevenueFocus Value, string Label);
 }

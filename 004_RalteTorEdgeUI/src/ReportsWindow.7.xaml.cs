@@ -5,23 +5,12 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Windows;
-using RalteTor.Edge.Shared.Contracts.Ui;
-using RalteTor.Edge.UI.Services;
-using RalteTor.Edge.UI.Services.Payments;
 using Cursors = System.Windows.Input.Cursors;
 
 namespace RalteTor.Edge.UI;
 
 public partial class ReportsWindow : Wpf.Ui.Controls.FluentWindow
 {
-    /// <summary>
-    /// Totals for the chosen range. Property names must match the JSON field names the reports
-    /// endpoint returns, because System.Text.Json binds by name. TotalRevenue is read as sent and
-    /// is not recomputed here.
-    /// </summary>
-    private sealed record TotalsDto(
-        int Sessions, int Minutes,
-        decimal SessionRevenue, decimal OrderRevenue, decimal TotalRevenue, decimal Discount);
     /// <summary>
     /// Note is optional and defaults to null when the response leaves it out.
     /// </summary>

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
 using Microsoft.Win32;
-using RalteTor.Edge.Shared.Dtos;
 using Colors      = System.Windows.Media.Colors;
 using Brushes     = System.Windows.Media.Brushes;
 using SolidColorBrush = System.Windows.Media.SolidColorBrush;
@@ -15,7 +14,6 @@ namespace RalteTor.Edge.UI;
 public partial class ReportsWindow : Wpf.Ui.Controls.FluentWindow
 {
     // ─── Modelos UI ─────────────────────────────────────────────────
-    private sealed record TableUsageDto(long TableId, string Name, int Sessions, int Minutes, decimal Revenue);
     /// <summary>
     /// Only the first eleven fields are required; the rest default so shorter payloads still bind,
     /// with TableId 0 and zero totals when absent.

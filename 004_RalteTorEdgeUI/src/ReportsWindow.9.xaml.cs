@@ -7,8 +7,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Windows;
 using Microsoft.Win32;
-using RalteTor.Edge.Shared.Displays;
-using RalteTor.Edge.Shared.Cloud;
 using Wpf.Ui.Controls;
 #pragma warning disable CA1416
 
@@ -16,12 +14,6 @@ namespace RalteTor.Edge.UI;
 
 public partial class ReportsWindow : FluentWindow
 {
-    private sealed record TableCatalogItem(
-        long Id,
-        string Name,
-        string Section,
-        int CategorySort);
-
     /// <summary>
     /// Wraps the product list so a missing or null "Products" field deserializes without error;
     /// callers must handle Products being null.

@@ -8,7 +8,7 @@ public partial class SupportImageWindow : FluentWindow
 {
   readonly bool _confirm;
 
-  public SupportImageWindow(BitmapSource image, bool confirm)
+  public SupportImageWindow(BitmapSource image, bool confirm = false)
   {
     InitializeComponent();
     _confirm = confirm;

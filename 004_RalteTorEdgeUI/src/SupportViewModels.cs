@@ -43,7 +43,7 @@ internal sealed class RetryIdentity
 // Trimmed DTOs below mirror only the fields the support screen reads.
 internal sealed record SupportErrorBody(string Error, string? Code = null);
 
-internal sealed record RatedBody(int? Rating);
+internal sealed record RatedBody(int? Rating, string? Message = null);
 
 internal sealed record SupportListRow(
     long? CloudId,

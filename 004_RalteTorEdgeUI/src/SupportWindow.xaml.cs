@@ -611,7 +611,7 @@ public partial class SupportWindow : FluentWindow
 
         // The new-ticket strip starts with nothing used; the reply strip is configured per ticket
         // in ConfigureReplyStrip.
-        NewTicketStrip.Configure(policy, alreadyUsed: 0);
+        NewTicketStrip.Configure(policy, alreadyOnTicket: 0);
         NewTicketStrip.Visibility = Visibility.Visible;
     }
 

@@ -349,6 +349,34 @@ public partial class TablesWindow : FluentWindow
         NoticeBox.Visibility = Visibility.Collapsed;
     }
 
+    /// <summary>
+    /// Shows the row's state in the form: which of remove, restore, retry, conflict and QR
+    /// actions apply, and a notice for a conflict, a failed send, a pending cloud confirmation or
+    /// an open bill.
+    /// </summary>
+    private void ApplyState(TableManageView model)
+    {
+        var conflict = model.OpenConflictId != null;
+        BtnRemove.Visibility = model.IsActive ? Visibility.Visible : Visibility.Collapsed;
+        BtnRemove.IsEnabled = !model.HasOpenBill;
+        BtnRestore.Visibility = model.IsActive ? Visibility.Collapsed : Visibility.Visible;
+        BtnRetry.Visibility = model.SyncState == "failed" ? Visibility.Visible : Visibility.Collapsed;
+        BtnKeepLocal.Visibility = BtnAcceptRemote.Visibility = conflict ? Visibility.Visible : Visibility.Collapsed;
+        BtnPrintQr.Visibility = model.IsActive && model.Id > 0 ? Visibility.Visible : Visibility.Collapsed;
+        BtnSave.IsEnabled = model.IsActive;
+
+        string? notice = model switch
+        {
+            { OpenConflictId: not null } => "Bu masa kasada ve bulutta farklı değiştirildi. Hangi hâlin kalacağını seçin.",
+            { SyncState: "failed" } => string.IsNullOrWhiteSpace(model.LastError) ? "Buluta gönderilemedi." : "Buluta gönderilemedi: " + model.LastError,
+            { LocalOnly: true } => "Bulut onayı bekliyor.",
+            { HasOpenBill: true } => "Masada açık hesap var; hesap kapanmadan kaldırılamaz.",
+            _ => null,
+        };
+        NoticeText.Text = notice ?? string.Empty;
+        NoticeBox.Visibility = notice == null ? Visibility.Collapsed : Visibility.Visible;
+    }
+
     private void OnNew(object sender, RoutedEventArgs e)
     {
         TableList.SelectedItem = null;

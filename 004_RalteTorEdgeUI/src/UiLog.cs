@@ -1,3 +1,4 @@
+using System.IO;
 using RalteTor.Edge.Shared;
 
 namespace RalteTor.Edge.UI;

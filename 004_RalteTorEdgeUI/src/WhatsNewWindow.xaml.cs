@@ -411,7 +411,7 @@ public partial class WhatsNewWindow : FluentWindow
         // redirect to another address is cancelled, so the player stays on the video.
         core.NavigationStarting += (_, e) =>
         {
-            if (!WhatsNewVideo.TryGetPlayableUri(e.Uri, out _))
+            if (!WhatsNewVideo.TryGetPlayableUri(e.Uri, out var _))
             {
                 e.Cancel = true;
             }

@@ -13,11 +13,11 @@ namespace RalteTor.Edge.Data.Migrations
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
         {
-            // Nullable so existing session rows stay valid without a default; SQLite adds the
+            // Nullable so existing table rows stay valid without a default; SQLite adds the
             // column in place and older rows read as null.
             migrationBuilder.AddColumn<string>(
-                name: "TipoMesa",
-                table: "SesionesMesa",
+                name: "TypeLabel",
+                table: "Tables",
                 type: "TEXT",
                 nullable: true);
         }
@@ -28,8 +28,8 @@ namespace RalteTor.Edge.Data.Migrations
             // Dropping the column discards any stored labels; rolling back loses that data
             // permanently.
             migrationBuilder.DropColumn(
-                name: "TipoMesa",
-                table: "SesionesMesa");
+                name: "TypeLabel",
+                table: "Tables");
         }
     }
 }

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace RalteTor.Edge.Core;
 
 /// <summary>
@@ -20,12 +22,13 @@ public sealed record DeleteCatalogEntryRequest(string? ManagerPin = null, string
 
 public sealed record ConsoleProbeRequest(string Address);
 
-public sealed record ConsoleCredentialRequest(string RegistKey);
+// The till sends the key as "key".
+public sealed record ConsoleCredentialRequest([property: JsonPropertyName("key")] string RegistKey);
 
 /// <summary>
 /// TableId is nullable, so automation settings can be sent without naming a table.
 /// </summary>
-public sealed record ConsoleAutomationRequest(long? TableId, bool AutomationEnabled, bool WakeOnSessionStart);
+public sealed record ConsoleAutomationRequest(long? TableId, [property: JsonPropertyName("enabled")] bool AutomationEnabled, bool WakeOnSessionStart);
 
 /// <summary>
 /// Repeats is optional; the record gives no default or range for it.

@@ -71,7 +71,7 @@ public sealed class AppBroadcastService
             // SaveChangesAsync that follows.
             await _activity.LogAsync("customer.app_broadcast",
                 $"Uygulama duyurusu gönderildi (kasiyer={actorLabel}, kitle={audience}, alıcı={result.RecipientCount})",
-                relatedEntity: "customer_broadcast", relatedId: result.BroadcastId, ct: ct);
+                entityType: "customer_broadcast", entityId: result.BroadcastId, ct: ct);
             await _db.SaveChangesAsync(ct);
         }
 

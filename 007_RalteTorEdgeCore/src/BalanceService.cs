@@ -27,13 +27,13 @@ public sealed class BalanceService
         OverrideResult? approver = null;
         if (!string.IsNullOrWhiteSpace(managerPin))
         {
-            // allowElevation lets an elevated PIN session approve; an invalid PIN fails outright
+            // An invalid PIN fails outright
             // instead of falling through to the role check.
-            approver = await _overrides.VerifyAsync(managerPin, ct, allowElevation: true);
+            approver = await _overrides.VerifyAsync(managerPin, ct);
             if (!approver.Ok) throw new InvalidOperationException("Yönetici onayı geçersiz.");
-            // selfChanged is true only when the role lacks permission, so WithoutSelfApproval can
+            // approvalRequired is true only when the role lacks permission, so WithoutSelfApproval can
             // strip an approval the actor would be granting to themselves.
-            approver = _overrides.WithoutSelfApproval(approver, selfChanged: !rolePermit);
+            approver = _overrides.WithoutSelfApproval(approver, approvalRequired: !rolePermit);
         }
         // The role alone suffices; otherwise the approver must be Ok and able to elevate
         // "wallet.adjust". Returns null when the role permits and no PIN was given.

@@ -68,7 +68,7 @@ public sealed class CatalogDeletionService(EdgeDbContext db, OverrideService ov,
             // Self-approval is rejected before the permission check, so a super manager's own PIN
             // cannot approve their own request; the approver must also be able to elevate to
             // catalog.manage.
-            var verdict = ov.RejectSelfApproval(await ov.VerifyAsync(managerPin, ct, requireSuper: true));
+            var verdict = ov.RejectSelfApproval(await ov.VerifyAsync(managerPin, ct));
             if (!verdict.Ok || !verdict.CanElevate("catalog.manage"))
                 throw new InvalidOperationException($"Kasadan {label} silmek için katalog yetkili yönetici PIN'i gerekli.");
         }
@@ -84,7 +84,7 @@ public sealed class CatalogDeletionService(EdgeDbContext db, OverrideService ov,
         if (activity is not null)
             await activity.LogAsync("catalog.deleted", $"{name} {label} kasadan silindi{(note is null ? string.Empty : " — gerekçe: " + note)}"
                                                         + (approverPinWaived ? " [onaylayan PIN'i sorulmadı — işletme ayarı]" : string.Empty),
-                awayPermission: approverPinWaived ? "permission" : "password", sourceEntity: "catalog", sourceId: id, ct: ct);
+                via: approverPinWaived ? "permission" : "password", entityType: "catalog", entityId: id, ct: ct);
         // The soft-delete, the outbox event and any activity entry are saved together in one
         // SaveChanges, so a failure before this point persists none of them.
         await db.SaveChangesAsync(ct);

@@ -1,14 +1,154 @@
 using RalteTor.Edge.Data;
 using RalteTor.Edge.Shared;
 using Microsoft.EntityFrameworkCore;
+using System.Text.Json;
+using RalteTor.Edge.Sync;
 
 namespace RalteTor.Edge.Core;
 
 public sealed partial class ConfigSyncService
 {
+    private static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
+
+    private readonly EdgeDbContext _db;
+    private readonly ICloudClient _cloud;
+    private readonly RemoteSessionStore _remote;
+
+    /// <summary>Typed cloud client: the HttpClient comes through UseCloudHttpHandler.</summary>
+    public ConfigSyncService(HttpClient http, EdgeDbContext db, RemoteSessionStore remote)
+    {
+        _cloud = new HttpCloudClient(http);
+        _db = db;
+        _remote = remote;
+    }
+
+    public async Task<string?> GetMetaAsync(string key, CancellationToken ct) =>
+        (await _db.Meta.FindAsync([key], ct))?.Value;
+
+    public Task<LicenseStatusDto?> GetLicenseStatusAsync(CancellationToken ct) => ReadJsonAsync<LicenseStatusDto>(LicenseKey, ct);
+
+    public Task<FeatureCatalogDto?> GetFeatureCatalogAsync(CancellationToken ct) => ReadJsonAsync<FeatureCatalogDto>(FeaturesKey, ct);
+
+    public async Task<bool> IsWhiteLabelEnabledAsync(CancellationToken ct) =>
+        string.Equals(await GetMetaAsync(CloudPairingService.WhiteLabelKey, ct), "true", StringComparison.OrdinalIgnoreCase);
+
+    public async Task<BrandIdentity> GetBrandAsync(CancellationToken ct) =>
+        BrandIdentity.Resolve(await IsWhiteLabelEnabledAsync(ct), await GetMetaAsync("cloud.tenantName", ct));
+
+    public Task<ApprovalPolicyDto> GetApprovalPolicyAsync(CancellationToken ct) => ApprovalPolicyStore.ReadAsync(_db, ct);
+
+    /// <summary>Refreshes the mirror of sessions opened on the web; a failure marks it offline.</summary>
+    public async Task RefreshRemoteSessionsAsync(CancellationToken ct)
+    {
+        try
+        {
+            _remote.Set(await _cloud.GetActiveSessionsAsync(ct));
+            _remote.MarkOk(DateTimeOffset.UtcNow);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException or JsonException)
+        {
+            _remote.MarkFailed(DateTimeOffset.UtcNow, ex.Message);
+        }
+    }
+
+    /// <summary>
+    /// Pulls the cloud config (conditional on the stored ETag) and applies it to the local
+    /// snapshot: customers, override credentials, licence, feature catalogue, approval policy and
+    /// programs. Cloud errors propagate (the caller reports offline).
+    /// </summary>
+    public async Task<ConfigSyncResult> PullAsync(CancellationToken ct)
+    {
+        var etag = await GetMetaAsync(ETagKey, ct) ?? "";
+        var pulled = await _cloud.PullConfigAsync(etag, ct);
+        var now = DateTimeOffset.UtcNow;
+        await SetMetaAsync(LastPullKey, now.ToString("O"), ct);
+        if (pulled.NotModified)
+        {
+            await _db.SaveChangesAsync(ct);
+            return new ConfigSyncResult(true, etag, 0, 0, 0, 0, 0, now);
+        }
+
+        var snap = pulled.Snapshot;
+        foreach (var c in snap.Customers)
+            await UpsertSnapshotCustomerAsync(_db, c, now, null, null, ct);
+        foreach (var c in snap.OverrideCredentials)
+        {
+            var row = await _db.OverrideCredentials.FindAsync([c.Id], ct);
+            if (row is null) _db.OverrideCredentials.Add(row = new SnapshotOverrideCredential { Id = c.Id });
+            row.Name = c.Name; row.Role = c.Role; row.RoleSlug = c.RoleSlug; row.CanDiscount = c.CanDiscount;
+            row.PinHash = c.PinHash; row.PinSalt = c.PinSalt;
+            row.PermissionsJson = c.Permissions is null ? null : JsonSerializer.Serialize(c.Permissions);
+            row.SyncedAt = now;
+        }
+        await SetMetaAsync(LicenseKey, snap.LicenseStatus is null ? "" : JsonSerializer.Serialize(snap.LicenseStatus, Web), ct);
+        await SetMetaAsync(FeaturesKey, snap.FeatureCatalog is null ? "" : JsonSerializer.Serialize(snap.FeatureCatalog, Web), ct);
+        await SetMetaAsync("policy.maxDiscountPercent", snap.MaxDiscountPercent.ToString(System.Globalization.CultureInfo.InvariantCulture), ct);
+        if (snap.ApprovalPolicy is not null)
+            await SetMetaAsync(ApprovalPolicyStore.MetaKey, ApprovalPolicyStore.Serialize(snap.ApprovalPolicy), ct);
+        if (snap.Loyalty is not null) await ApplyLoyaltyAsync(snap.Loyalty, ProgramWriteSource.Pull, ct);
+        if (snap.VisitDiscount is not null) await ApplyVisitDiscountAsync(snap.VisitDiscount, ProgramWriteSource.Pull, ct);
+        await SetMetaAsync(ETagKey, snap.ETag, ct);
+        await _db.SaveChangesAsync(ct);
+        return new ConfigSyncResult(false, snap.ETag, snap.Tables.Count, snap.Tariffs.Count, snap.Products.Count,
+            snap.Customers.Count, snap.Devices.Count, now);
+    }
+
+    public Task ApplyAcceptedLoyaltyProgramAsync(LoyaltyProgramDto program, CancellationToken ct) =>
+        SaveAfter(ApplyLoyaltyAsync(program, ProgramWriteSource.Accepted, ct), ct);
+
+    public Task ApplyCloudCurrentLoyaltyProgramAsync(LoyaltyProgramDto program, CancellationToken ct) =>
+        SaveAfter(ApplyLoyaltyAsync(program, ProgramWriteSource.CloudCurrent, ct), ct);
+
+    public Task ApplyAcceptedVisitDiscountProgramAsync(VisitDiscountProgramDto program, CancellationToken ct) =>
+        SaveAfter(ApplyVisitDiscountAsync(program, ProgramWriteSource.Accepted, ct), ct);
+
+    public Task ApplyCloudCurrentVisitDiscountProgramAsync(VisitDiscountProgramDto program, CancellationToken ct) =>
+        SaveAfter(ApplyVisitDiscountAsync(program, ProgramWriteSource.CloudCurrent, ct), ct);
+
+    private const string ETagKey = "config.etag";
+    private const string LastPullKey = "config.lastPullAt";
+    private const string LicenseKey = "config.licenseStatus";
+    private const string FeaturesKey = "config.featureCatalog";
+
+    private async Task SaveAfter(Task apply, CancellationToken ct)
+    {
+        await apply;
+        await _db.SaveChangesAsync(ct);
+    }
+
+    /// <summary>Every source writes the same way: the cloud owns the program.</summary>
+    private Task ApplyLoyaltyAsync(LoyaltyProgramDto program, ProgramWriteSource source, CancellationToken ct) =>
+        SetMetaAsync("policy.loyalty", JsonSerializer.Serialize(program, Web), ct);
+
+    private async Task ApplyVisitDiscountAsync(VisitDiscountProgramDto program, ProgramWriteSource source, CancellationToken ct)
+    {
+        var now = DateTimeOffset.UtcNow;
+        _db.VisitDiscountPrograms.RemoveRange(await _db.VisitDiscountPrograms.ToListAsync(ct));
+        _db.VisitDiscountTiers.RemoveRange(await _db.VisitDiscountTiers.ToListAsync(ct));
+        _db.VisitDiscountPrograms.Add(new SnapshotVisitDiscountProgram { Id = 1, IsActive = program.IsActive, HoldLastTier = program.HoldLastTier, SyncedAt = now });
+        foreach (var t in program.Tiers)
+            _db.VisitDiscountTiers.Add(new SnapshotVisitDiscountTier { Id = t.Id, VisitNumber = t.VisitNumber, DiscountPercent = t.DiscountPercent, SyncedAt = now });
+        await SetMetaAsync("policy.visitDiscount.revision", program.Revision.ToString(System.Globalization.CultureInfo.InvariantCulture), ct);
+    }
+
+    private async Task<T?> ReadJsonAsync<T>(string key, CancellationToken ct) where T : class
+    {
+        var raw = await GetMetaAsync(key, ct);
+        if (string.IsNullOrWhiteSpace(raw)) return null;
+        try { return JsonSerializer.Deserialize<T>(raw, Web); }
+        catch (JsonException) { return null; }
+    }
+
+    private async Task SetMetaAsync(string key, string value, CancellationToken ct)
+    {
+        var m = await _db.Meta.FindAsync([key], ct);
+        if (m is null) _db.Meta.Add(new EdgeMeta { Key = key, Value = value });
+        else m.Value = value;
+    }
+
     // Aplica o cliente vindo do Cloud no snapshot local, sem sobrescrever edições locais
     // de perfil nem saldo/pontos ainda pendentes no outbox.
-    private static async Task<SnapshotCustomer> UpsertSnapshotCustomerAsync(
+    internal static async Task<SnapshotCustomer> UpsertSnapshotCustomerAsync(
         EdgeDbContext db, CustomerDto c, DateTimeOffset now,
         IReadOnlySet<string>? pendingProfileEditUuids, bool? hasUnsyncedMoneyEvents, CancellationToken ct)
     {

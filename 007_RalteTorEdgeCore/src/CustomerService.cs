@@ -250,7 +250,7 @@ public sealed partial class CustomerService
         if (!waived)
         {
             var overrideService = overrides;
-            var verified = await overrideService.VerifyAsync(managerPin, ct, allowStandalone: true);
+            var verified = await overrideService.VerifyAsync(managerPin, ct);
             var result = overrideService.RejectSelfApproval(verified);
             if (!result.Ok)
             {
@@ -273,9 +273,9 @@ public sealed partial class CustomerService
             await activity.LogAsync(
                 "customer.deleted",
                 $"{customer.Name} müşterisi silindi{(cleanReason is null ? string.Empty : " — gerekçe: " + cleanReason)}{(waived ? " [onaylayan PIN'i sorulmadı — işletme ayarı]" : string.Empty)}",
-                actorKind: waived ? "permission" : "password",
-                targetKind: "customer",
-                targetId: customer.Id,
+                via: waived ? "permission" : "password",
+                entityType: "customer",
+                entityId: customer.Id,
                 ct: ct);
         }
         // The soft delete, the waivers, the receivable removals, the outbox rows and the activity
@@ -525,7 +525,7 @@ public sealed partial class CustomerService
         }
         // The approvals policy may waive the manager PIN; otherwise the PIN is verified.
         var overrideResult = await overrides.ApprovalNotAskedAsync(managerPin, "Müşteri QR kartı yenileme", self => self.CanElevate("wallet.adjust"), ct)
-            ?? overrides.RejectSelfApproval(await overrides.VerifyAsync(managerPin, ct, allowStandalone: true));
+            ?? overrides.RejectSelfApproval(await overrides.VerifyAsync(managerPin, ct));
         if (!overrideResult.Ok)
         {
             throw new InvalidOperationException("QR kartı yenilemek için yönetici onayı gerekli.");

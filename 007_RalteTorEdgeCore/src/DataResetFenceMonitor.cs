@@ -58,6 +58,8 @@ public sealed class DataResetFenceMonitor
         }
     }
 
+    public bool IsBlocked => BlockedSince is not null;
+
     public System.DateTimeOffset? BlockedSince
     {
         get { lock (_gate) { return _blockedSince; } }

@@ -30,7 +30,7 @@ public sealed class DiscountReportService
         // The business-day range is checked after loading, since BusinessDay.Of runs in .NET. The
         // database query narrows only by status, free flag, refund, end time and customer.
         var sessions = (await _db.Sessions.AsNoTracking()
-            .Where(session => session.Status == SessionStatus.Closed && !session.IsFree && session.RefundedAt == null
+            .Where(session => session.Status == SessionState.Closed && !session.IsFree && session.RefundedAt == null
                               && session.EndedAt != null
                               && (customerId == null || session.CustomerId == customerId))
             .ToListAsync(ct))

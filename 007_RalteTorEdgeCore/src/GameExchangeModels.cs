@@ -1,11 +1,5 @@
 namespace RalteTor.Edge.Core;
 
-public sealed record GameExchangeItemInput(
-    string Name,
-    decimal UnitPrice,
-    int Quantity,
-    long? GameId = null);
-
 /// <summary>
 /// Carries only the list of items the customer hands over; customer, payment and note fields may be
 /// left null.

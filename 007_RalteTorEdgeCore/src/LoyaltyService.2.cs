@@ -240,9 +240,3 @@ public sealed class LoyaltyService(EdgeDbContext db, RemoteSessionStore? remote 
             .ToList();
     }
 }
-
-/// <summary>Puan kazanım sonucu.</summary>
-public sealed record LoyaltyEarn(int Delta, int LoyaltyPoints);
-
-/// <summary>Puan kullanım/düzeltme sonucu.</summary>
-public sealed record LoyaltyRedeem(bool Ok, int Delta, decimal Amount, int LoyaltyPoints, string Reason);

@@ -1,9 +1,3 @@
-using RalteTor.Edge.Data.Entities;
-using RalteTor.Edge.Data.Orders;
-using RalteTor.Edge.Data.Shifts;
-using RalteTor.Edge.Data.Tables;
-using RalteTor.Edge.Shared.Tables;
-using RalteTor.Edge.Sync.Events;
 
 namespace RalteTor.Edge.Core
 {
@@ -11,12 +5,12 @@ namespace RalteTor.Edge.Core
     /// Order for a table; SessionId is optional and may be null.
     /// </summary>
     public sealed record CreateOrderRequest(long TableId, long? SessionId,
-        List<OrderItemInput> Items);
+        List<OrderItemInput> Items, long? OpenedForSessionId = null);
 
     /// <summary>
     /// By is nullable and ManagerPin defaults to null, so either may be omitted from the request.
     /// </summary>
-    public sealed record DecreaseOrderItemRequest(int? By, string? ManagerPin = null);
+    public sealed record DecreaseOrderItemRequest(int? By, string? ManagerPin = null, int? Quantity = null);
     public sealed record RemoveOrderItemRequest(string? ManagerPin = null);
 
     /// <summary>

@@ -1,8 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using RalteTor.Edge.Data.Auth;
-using RalteTor.Edge.Data.Entities;
-using RalteTor.Edge.Shared.Auth;
 
 namespace RalteTor.Edge.Core
 {

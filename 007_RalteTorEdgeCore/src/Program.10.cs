@@ -5,7 +5,7 @@ using RalteTor.Edge.Data;
 using RalteTor.Edge.Shared;
 using RalteTor.Edge.Sync;
 
-namespace RalteTor.Edge.Core;
+using RalteTor.Edge.Core;
 
 public partial class Program
 {

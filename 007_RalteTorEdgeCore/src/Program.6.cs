@@ -11,8 +11,8 @@ using RalteTor.Edge.Shared;
 public partial class Program
 {
     // Closing bill of a finished session; open tables use the order slip instead.
-    static async Task<IResult> PrintClosedSessionReceiptAsync(long id, AppDb db, SessionService sessions,
-        PrinterService printers, CancellationToken ct)
+    static async Task<IResult> PrintClosedSessionReceiptAsync(long id, EdgeDbContext db, SessionService sessions,
+        PrinterSettingsService printers, CancellationToken ct)
     {
         var session = await db.Sessions.FindAsync(new object[] { id }, ct);
         if (session is null) return Results.NotFound();
@@ -23,7 +23,7 @@ public partial class Program
             var message = session.Status == SessionState.Cancelled
                 ? "Bu hesap iptal edildi; iptal edilen hesabın fişi basılmaz."
                 : "Oturum henüz kapatılmadı; hesap fişi kapanıştan sonra basılır. Açık masa için \"Adisyon Yazdır\"ı kullanın.";
-            return Results.Json(new ErrorResponse<string>(message), statusCode: 409);
+            return Results.Json(new { error = message }, statusCode: 409);
         }
 
         var sessionOrderIds = await db.Orders
@@ -98,6 +98,6 @@ public partial class Program
             session.IsFree ? 0m : session.FreeAmount, pointsEarned, pointsBalance, printer.Columns,
             await SettingsService.ReceiptHeaderAsync(db, ct));
         var printed = await printer.Printer.PrintAsync(receipt, ct);
-        return ReceiptPrintResponse(printers.Logged(printed), receipt);
+        return PrintResult(printers.Logged(printed), receipt);
     }
 }

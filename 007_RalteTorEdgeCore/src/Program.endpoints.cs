@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 using RalteTor.Edge.Data;
 using RalteTor.Edge.Shared;
 
-namespace RalteTor.Edge.Core;
+using RalteTor.Edge.Core;
 
 public partial class Program
 {

@@ -262,6 +262,13 @@ public sealed partial class ReportService
         internal bool MatchesProduct(LocalOrderItem i) => i.ProductId == pid;
     }
 
+    /// <summary>Per-source gross of one transfer target, in the order the sources were met.</summary>
+    private struct ShareAccumulator
+    {
+        public Dictionary<long, decimal> grossBySource;
+        public List<long> sourceOrder;
+    }
+
     private sealed class TransferShareWalker
     {
         public IReadOnlyDictionary<long, LocalSession> sessionsById = null!;

@@ -11,10 +11,8 @@ using RalteTor.Edge.Sync;
 using System.Collections.Concurrent;
 using System.Linq.Expressions;
 
-public sealed partial class ReportService(EdgeDbContext db, EdgeOptions options)
+public sealed partial class ReportService
 {
-    private readonly int _cutoverHour = BusinessDay.CutoverHour(options.BusinessDayCutoverHour);
-    private readonly TimeZoneInfo _zone = BusinessDay.ResolveZone(options.TimeZone);
 
     /// <summary>
     /// Builds the daily report for one business day, resolved through the configured cutover hour

@@ -12,11 +12,6 @@ namespace RalteTor.Edge.Core;
 /// </summary>
 public sealed partial class ReportService
 {
-    private EdgeDbContext db;
-    private readonly int _cutoverHour;
-    private readonly TimeZoneInfo _zone;
-    private readonly TimeProvider _clock;
-
     /// <summary>Trading week (Mon–Sun) containing <paramref name="reference"/>.</summary>
     public async Task<RangeReport> WeeklyAsync(DateTime reference, CancellationToken ct)
     {

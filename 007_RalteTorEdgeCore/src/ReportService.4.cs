@@ -15,8 +15,6 @@ namespace RalteTor.Edge.Core;
 /// </summary>
 public sealed partial class ReportService
 {
-    private readonly EdgeDbContext _db;
-
     public async Task<List<SessionRow>> SessionsAsync(ReportFilter filter, CancellationToken ct)
     {
         // A null filter acts as kind "all" with no location or staff restriction.

@@ -9,8 +9,6 @@ namespace RalteTor.Edge.Core;
 /// </summary>
 public sealed partial class ReportService
 {
-    private readonly EdgeDbContext db;
-
     /// <summary>
     /// Secili araliktaki satis listesi; odeme yontemleri ve musteri adi ayna verisinden elde edilir.<br/>
     /// Tur, masa, kategori ve personel filtreleri uygulanir.

@@ -10,10 +10,6 @@ namespace RalteTor.Edge.Core;
 /// </summary>
 public sealed partial class ReportService
 {
-    private readonly EdgeDbContext _db;
-    private readonly int _cutoverHour;
-    private readonly TimeZoneInfo _zone;
-
     /// <summary>
     /// Builds one bucket per business day from start to end inclusive, then window totals,
     /// discounts and takings by method. start and end are expected to be business days, since each

@@ -13,8 +13,6 @@ namespace RalteTor.Edge.Core;
 // na saída "Repassado" do quadro, e cada sessão real leva só o que efetivamente é dela.
 public sealed partial class ReportService
 {
-    private EdgeDbContext db;
-
     // Quanto cada sessão real fica da conta, dividindo cada repasse entre os pedidos
     // de origem (já na perspectiva da mestre) e a venda própria da origem.
     public static IReadOnlyList<SectionRevenuePart> SectionRevenueParts(

@@ -15,11 +15,6 @@ namespace RalteTor.Edge.Core;
 /// </summary>
 public sealed partial class ReportService
 {
-    private EdgeDbContext _db;
-    private readonly int _cutoverHour;
-    private readonly TimeZoneInfo _zone;
-    private readonly TimeProvider _clock;
-
     /// <summary>Seçili iş günü aralığı için süzgeçli raporu kurar (sınırlar dahil).</summary>
     private async Task<RangeReport> BuildFilteredRangeAsync(
         ReportFilter filter, ResolvedWindow window, string kind, CancellationToken ct)

@@ -9,12 +9,6 @@ namespace RalteTor.Edge.Core;
 public sealed partial class ReportService
 {
     /// <summary>
-    /// Hour at which one business day ends and the next begins, read in the zone below.
-    /// </summary>
-    private readonly int _cutoverHour;
-    private readonly TimeZoneInfo _zone;
-
-    /// <summary>
     /// Ödeme yöntemi kovalarının SABİT gösterim sırası (nakit → kart →
     /// bakiye → havale → kredi → diğer).
     /// </summary>

@@ -28,7 +28,7 @@ namespace RalteTor.Edge.Core
             // All closed and expired sessions of the table are loaded and then sorted in memory,
             // because the sort key mixes EndedAt and StartedAt.
             var closed = await db.Sessions.AsNoTracking()
-                .Where(s => s.TableId == tableId && (((SessionStatus)s.Status) == SessionStatus.Closed || ((SessionStatus)s.Status) == SessionStatus.Expired))
+                .Where(s => s.TableId == tableId && (s.Status == SessionState.Closed || s.Status == SessionState.Expired))
                 .ToListAsync(ct);
 
             var ordered = closed

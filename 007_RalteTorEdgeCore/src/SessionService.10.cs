@@ -11,17 +11,17 @@ public sealed partial class SessionService
     /// </summary>
     public async Task<CustomerAccountView?> GetCustomerAccountAsync(long customerId, CancellationToken ct = default)
     {
-        var customer = await _db.Customers.FindAsync(new object[] { customerId }, ct);
+        var customer = await db.Customers.FindAsync(new object[] { customerId }, ct);
         var ledger = await ListReceivablesAsync(customerId: customerId, ct: ct);
         // Ids are cast to long? so Contains can match the nullable Payment.ReceivableId and
         // translate to SQL IN.
-        var manualIds = await _db.Receivables.AsNoTracking().Where(row => row.CustomerId == customerId).Select(row => (long?)row.Id).ToListAsync(ct);
-        var manualNotes = await _db.Receivables.AsNoTracking().Where(row => row.CustomerId == customerId).ToDictionaryAsync(row => row.Id, row => row.Note, ct);
-        var manualPayments = await _db.Payments.AsNoTracking().Where(payment => manualIds.Contains(payment.ReceivableId)).ToListAsync(ct);
-        var sessionIds = await _db.Sessions.AsNoTracking().Where(session => session.CustomerId == customerId && session.Status == SessionStatus.Closed).Select(session => (long?)session.Id).ToListAsync(ct);
+        var manualIds = await db.Receivables.AsNoTracking().Where(row => row.CustomerId == customerId).Select(row => (long?)row.Id).ToListAsync(ct);
+        var manualNotes = await db.Receivables.AsNoTracking().Where(row => row.CustomerId == customerId).ToDictionaryAsync(row => row.Id, row => row.Note, ct);
+        var manualPayments = await db.Payments.AsNoTracking().Where(payment => manualIds.Contains(payment.ReceivableId)).ToListAsync(ct);
+        var sessionIds = await db.Sessions.AsNoTracking().Where(session => session.CustomerId == customerId && session.Status == SessionState.Closed).Select(session => (long?)session.Id).ToListAsync(ct);
         // Only positive amounts from closed sessions count, so zero or negative rows on a session
         // never show as payments or reduce the paid total.
-        var sessionPayments = await _db.Payments.AsNoTracking().Where(payment => sessionIds.Contains(payment.SessionId) && payment.Amount > 0).ToListAsync(ct);
+        var sessionPayments = await db.Payments.AsNoTracking().Where(payment => sessionIds.Contains(payment.SessionId) && payment.Amount > 0).ToListAsync(ct);
         var payments = new List<CustomerAccountPaymentView>();
         foreach (var payment in manualPayments)
         {
@@ -37,7 +37,7 @@ public sealed partial class SessionService
             if (payment.SessionId is long sid)
             {
                 // One query per session payment; a missing session yields the default table id.
-                var tableId = await _db.Sessions.Where(s => s.Id == sid).Select(s => s.TableId).FirstOrDefaultAsync(ct);
+                var tableId = await db.Sessions.Where(s => s.Id == sid).Select(s => s.TableId).FirstOrDefaultAsync(ct);
                 table = await TableLabelAsync(tableId, ct);
             }
             var description = $"Masa {table}";

@@ -20,16 +20,16 @@ public sealed partial class SessionService
     {
         // FindAsync yields null for a deleted customer. The entries are still built from the
         // customer id.
-        var customer = await _db.Customers.FindAsync(new object[] { customerId }, ct);
+        var customer = await db.Customers.FindAsync(new object[] { customerId }, ct);
 
         var debits = new List<(DateTimeOffset At, string Description, decimal Debit, decimal Credit, string Source, string? Method)>();
 
         // 1) Seanslar — toplam (indirim sonrası) borç; ücretsiz ve iade edilenler hariç.
-        var sessions = await _db.Sessions
-            .Where(s => s.CustomerId == customerId && (int)s.Status == 2 && s.RefundedAt == null && !s.IsFree)
+        var sessions = await db.Sessions
+            .Where(s => s.CustomerId == customerId && s.Status == SessionState.Closed && s.RefundedAt == null && !s.IsFree)
             .ToListAsync(ct);
         var sessionIds = sessions.Select(s => (long?)s.Id).ToList();
-        var sessionPayments = await _db.Payments
+        var sessionPayments = await db.Payments
             .AsNoTracking()
             .Where(p => sessionIds.Contains(p.SessionId) && p.Amount > 0)
             .ToListAsync(ct);
@@ -62,11 +62,11 @@ public sealed partial class SessionService
         }
 
         // 2) Manuel veresiye borçları.
-        var receivables = await _db.Receivables.AsNoTracking()
+        var receivables = await db.Receivables.AsNoTracking()
             .Where(r => r.CustomerId == customerId)
             .ToListAsync(ct);
         var receivableIds = receivables.Select(r => (long?)r.Id).ToList();
-        var receivablePayments = await _db.Payments.AsNoTracking()
+        var receivablePayments = await db.Payments.AsNoTracking()
             .Where(p => receivableIds.Contains(p.ReceivableId) && p.Amount > 0)
             .ToListAsync(ct);
         foreach (var r in receivables)

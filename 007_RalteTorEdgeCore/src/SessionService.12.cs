@@ -20,7 +20,7 @@ public sealed partial class SessionService
         // balance; free and open sessions never appear.
         var sessions = await db.Sessions
             .Where(session =>
-                session.Status == SessionStatus.Closed &&
+                session.Status == SessionState.Closed &&
                 session.CustomerId != null &&
                 session.RefundedAt == null &&
                 session.IsFree == false)
@@ -81,7 +81,7 @@ public sealed partial class SessionService
         var normalized = query?.Trim();
         var sessions = await db.Sessions
             .Where(session =>
-                session.Status == SessionStatus.Closed &&
+                session.Status == SessionState.Closed &&
                 session.CustomerId != null &&
                 session.RefundedAt == null &&
                 session.IsFree == false)

@@ -12,11 +12,11 @@ public sealed partial class SessionService
     public async Task<IReadOnlyList<ReceivableCustomerView>> GetOpenReceivableCustomersAsync(string? query, bool includeSettled = false, CancellationToken ct = default)
     {
         var tallies = new Dictionary<long, CustomerDebtTally>();
-        var sessions = await _db.Sessions.AsNoTracking().Where(session => session.Status == 2 && session.CustomerId != null && session.RefundedAt == null && !session.IsFree).ToListAsync(ct);
+        var sessions = await db.Sessions.AsNoTracking().Where(session => session.Status == SessionState.Closed && session.CustomerId != null && session.RefundedAt == null && !session.IsFree).ToListAsync(ct);
         // The ids are cast to long? so Contains can compare against the nullable SessionId in the
         // query.
         var sessionIds = sessions.Select(session => (long?)session.Id).ToList();
-        var payments = await _db.Payments.AsNoTracking().Where(payment => sessionIds.Contains(payment.SessionId) && payment.Amount > 0).ToListAsync(ct);
+        var payments = await db.Payments.AsNoTracking().Where(payment => sessionIds.Contains(payment.SessionId) && payment.Amount > 0).ToListAsync(ct);
 
         foreach (var session in sessions)
         {
@@ -49,9 +49,9 @@ public sealed partial class SessionService
             }
         }
 
-        var receivables = await _db.Receivables.AsNoTracking().ToListAsync(ct);
+        var receivables = await db.Receivables.AsNoTracking().ToListAsync(ct);
         var receivableIds = receivables.Select(row => (long?)row.Id).ToList();
-        var receivablePayments = await _db.Payments.AsNoTracking()
+        var receivablePayments = await db.Payments.AsNoTracking()
             .Where(payment => receivableIds.Contains(payment.ReceivableId))
             .ToListAsync(ct);
         foreach (var receivable in receivables)
@@ -70,7 +70,7 @@ public sealed partial class SessionService
         }
 
         var ids = tallies.Keys.ToList();
-        var customers = await _db.Customers.AsNoTracking()
+        var customers = await db.Customers.AsNoTracking()
             .Where(customer => ids.Contains(customer.Id))
             .ToDictionaryAsync(customer => customer.Id, ct);
         var keyword = query?.Trim();

@@ -11,8 +11,8 @@ public sealed partial class SessionService
     /// reason is required, and so is reversal authority or a manager PIN with refund rights.
     /// </summary>
     public async Task<SessionView> RefundAsync(
-        long id, string reason, string rolePermit, string? managerPin,
-        bool crossDayApprovedByCaller = false, CancellationToken ct = default)
+        long id, string reason, string? managerPin, CancellationToken ct,
+        bool rolePermit = false, bool crossDayApprovedByCaller = false)
     {
         var s = await RequireAsync(id, ct);
         if (s.RefundedAt is not null) return await ViewAsync(s, ct);            // zaten iade — idempotent
@@ -42,7 +42,7 @@ public sealed partial class SessionService
         var mornedByManager = necessity
             || crossDayApprovedByCaller   // cihaz/Sessions yanı yönetici PIN yolu
             || (isLastDay
-                && await approvals.ApprovalNotAskedAsync(
+                && await ov.ApprovalNotAskedAsync(
                     managerPin, "Farklı iş gününe ait hesabın iadesi",
                     self => self.CanElevate("session.refund"), ct) is not null);
         if (isLastDay && !mornedByManager)
@@ -168,7 +168,7 @@ public sealed partial class SessionService
             .ToListAsync(ct);
         foreach (var o in orders)
         {
-            await StockService.ReturnForOrderItemsAsync(db, o.Items, ct, stockTracking);
+            await StockService.ReturnForOrderItemsAsync(db, o.Items, ct, actor);
             o.Status = "refunded";
             Enqueue(o.LocalUuid, "order.updated", new
             {

@@ -11,8 +11,8 @@ public sealed partial class SessionService
     /// promotion redemptions, reopens paid orders, and puts the session, table and station back
     /// into use, all saved in one commit.
     /// </summary>
-    public async Task<SessionView> ReopenAsync(long id, string? managerPin, CancellationToken ct,
-        bool rolePermit = false, bool actorHoldsPermission = false, string? reason = null)
+    public async Task<SessionView> ReopenAsync(long id, string? reason, string? managerPin, CancellationToken ct,
+        bool rolePermit = false, bool actorHoldsPermission = false)
     {
         var s = await RequireAsync(id, ct);
         // Guards run before any write, so a rejected request changes nothing; refunded bills,
@@ -30,13 +30,13 @@ public sealed partial class SessionService
 
         // When the approval policy waives the PIN, authBy stays null and the log entry is marked
         // as recorded by permission instead of password.
-        var waived = await ApprovalPolicyStore.WaivesAsync(_db, ApprovalAction.ReopenSession, actorHoldsPermission, managerPin, ct);
+        var waived = await ApprovalPolicyStore.WaivesAsync(db, ApprovalAction.ReopenSession, actorHoldsPermission, managerPin, ct);
         long? authBy = null;
         if (!waived)
         {
             // A manager cannot approve their own reopen, and the approver must be able to elevate
             // to "session.reopen".
-            var approval = _overrides.RejectSelfApproval(await _overrides.VerifyAsync(managerPin, ct, true));
+            var approval = ov.RejectSelfApproval(await ov.VerifyAsync(managerPin, ct, true));
             if (approval is null || !approval.Ok || !approval.CanElevate("session.reopen"))
                 throw new InvalidOperationException("Hesabı geri almak için geri alma yetkili yönetici PIN'i gerekli.");
             authBy = approval.UserId;
@@ -47,7 +47,7 @@ public sealed partial class SessionService
         // A session with no EndedAt is ranked by its start time instead.
         var closedAt = s.EndedAt ?? s.StartedAt;
 
-        var otherClosings = await _db.Sessions
+        var otherClosings = await db.Sessions
             .Where(x => x.TableId == tableId && x.Id != sessionId && x.Status == SessionState.Closed)
             .Select(x => x.EndedAt)
             .ToListAsync(ct);
@@ -58,24 +58,24 @@ public sealed partial class SessionService
 
         // Reopening sets the table back to occupied, so it must not already hold an open or paused
         // session.
-        if (await _db.Sessions.AnyAsync(x => x.TableId == tableId
+        if (await db.Sessions.AnyAsync(x => x.TableId == tableId
                 && (x.Status == SessionState.Open || x.Status == SessionState.Paused), ct))
             throw new InvalidOperationException("Masada açık oturum var — geri almadan önce o hesabı kapatın.");
 
         // With no open shift, cash and card refunds are recorded without a shift and the reopen is
         // flagged as off-shift.
-        var shift = await _db.Shifts.FirstOrDefaultAsync(x => x.ClosedAt == null, ct);
+        var shift = await db.Shifts.FirstOrDefaultAsync(x => x.ClosedAt == null, ct);
         var shiftId = shift?.Id;
 
         // Providers that are not relational get no transaction and rely on the single
         // SaveChangesAsync at the end.
-        await using var tx = _db.Database.IsRelational() ? await _db.Database.BeginTransactionAsync(ct) : null;
+        await using var tx = db.Database.IsRelational() ? await db.Database.BeginTransactionAsync(ct) : null;
 
         var now = _clock.GetUtcNow();
         var why = reason.Trim();
         var originShiftId = await OriginShiftIdAsync(sessionId, ct);
 
-        var payments = await _db.Payments.Where(p => p.SessionId == sessionId).ToListAsync(ct);
+        var payments = await db.Payments.Where(p => p.SessionId == sessionId).ToListAsync(ct);
         // Originals already carrying a reversal keyed ReopenLinkPrefix + their LocalUuid are
         // skipped, so a bill reopened and closed again is never refunded twice for the same
         // payment.
@@ -88,7 +88,7 @@ public sealed partial class SessionService
             switch (payment.Method)
             {
                 case "cash":
-                    _db.CashMovements.Add(new LocalCashMovement
+                    db.CashMovements.Add(new LocalCashMovement
                     {
                         ShiftId = shiftId, Amount = payment.Amount, Type = "out", PaymentMethod = "cash",
                         Note = "reopen " + s.LocalUuid, CreatedAt = now
@@ -96,7 +96,7 @@ public sealed partial class SessionService
                     cashOut += payment.Amount;
                     break;
                 case "card":
-                    _db.CashMovements.Add(new LocalCashMovement
+                    db.CashMovements.Add(new LocalCashMovement
                     {
                         ShiftId = shiftId, Amount = payment.Amount, Type = "out", PaymentMethod = "card",
                         Note = "reopen " + s.LocalUuid, CreatedAt = now
@@ -108,7 +108,7 @@ public sealed partial class SessionService
                     // still gets its reversal row but returns no balance.
                     if (payment.CustomerId is long customerId)
                     {
-                        var customer = await _db.Customers.FindAsync(new object[] { customerId }, ct);
+                        var customer = await db.Customers.FindAsync(new object[] { customerId }, ct);
                         if (customer != null)
                         {
                             var before = customer.Balance;
@@ -119,8 +119,8 @@ public sealed partial class SessionService
                                 BalanceBefore = before, BalanceAfter = customer.Balance, AuthBy = authBy,
                                 PaymentMethod = "balance", SessionId = sessionId, PaymentId = payment.Id, CreatedAt = now
                             };
-                            _db.BalanceMovements.Add(movement);
-                            OutboxWriter.EnqueueBalanceMovement(_db, movement, "customer.balance.refunded", s.LocalUuid, payment.LocalUuid, null);
+                            db.BalanceMovements.Add(movement);
+                            OutboxWriter.EnqueueBalanceMovement(db, movement, "customer.balance.refunded", s.LocalUuid, payment.LocalUuid, null);
                             balanceBack += payment.Amount;
                         }
                     }
@@ -128,7 +128,7 @@ public sealed partial class SessionService
             }
             // Every reversed payment, whatever its method, gets a negative mirror row so the
             // session's payments net to zero.
-            _db.Payments.Add(new LocalPayment
+            db.Payments.Add(new LocalPayment
             {
                 SessionId = sessionId, CustomerId = payment.CustomerId, Amount = -payment.Amount, Method = payment.Method,
                 Type = "reversal", Note = "Geri alma: " + why, TakenAt = now,
@@ -136,14 +136,14 @@ public sealed partial class SessionService
             });
         }
 
-        var loyalty = await _db.LoyaltyMovements.Where(m => m.SessionId == sessionId).ToListAsync(ct);
+        var loyalty = await db.LoyaltyMovements.Where(m => m.SessionId == sessionId).ToListAsync(ct);
         var reversedLoyalty = AlreadyReopenReversed(loyalty.Select(m => m.IdempotencyKey));
         decimal pointsTakenBack = 0;
         // Earned points are clawed back only down to zero: with 30 earned and 20 left, 20 are
         // taken and the balance ends at 0.
         foreach (var earned in loyalty.Where(m => m.Delta > 0 && m.Reason != "refund" && !reversedLoyalty.Contains(m.LocalUuid)))
         {
-            var customer = await _db.Customers.FindAsync(new object[] { earned.CustomerId }, ct);
+            var customer = await db.Customers.FindAsync(new object[] { earned.CustomerId }, ct);
             if (customer == null) continue;
             var taken = Math.Min(earned.Delta, customer.LoyaltyPoints);
             var before = customer.LoyaltyPoints;
@@ -154,14 +154,14 @@ public sealed partial class SessionService
                 PointsBefore = before, PointsAfter = customer.LoyaltyPoints,
                 IdempotencyKey = ReopenLinkPrefix + earned.LocalUuid, CreatedAt = now
             };
-            _db.LoyaltyMovements.Add(movement);
-            OutboxWriter.EnqueueLoyaltyMovement(_db, movement, "customer.points.adjusted", s.LocalUuid, null, null, null, null);
+            db.LoyaltyMovements.Add(movement);
+            OutboxWriter.EnqueueLoyaltyMovement(db, movement, "customer.points.adjusted", s.LocalUuid, null, null, null, null);
             pointsTakenBack += taken;
         }
         // Spent points are returned in full, carrying the original monetary value along.
         foreach (var spent in loyalty.Where(m => m.Delta < 0 && m.Reason != "refund" && !reversedLoyalty.Contains(m.LocalUuid)))
         {
-            var customer = await _db.Customers.FindAsync(new object[] { spent.CustomerId }, ct);
+            var customer = await db.Customers.FindAsync(new object[] { spent.CustomerId }, ct);
             if (customer == null) continue;
             var back = -spent.Delta;
             var before = customer.LoyaltyPoints;
@@ -172,17 +172,17 @@ public sealed partial class SessionService
                 MonetaryValue = spent.MonetaryValue, PointsBefore = before, PointsAfter = customer.LoyaltyPoints,
                 IdempotencyKey = ReopenLinkPrefix + spent.LocalUuid, CreatedAt = now
             };
-            _db.LoyaltyMovements.Add(movement);
-            OutboxWriter.EnqueueLoyaltyMovement(_db, movement, "customer.points.refunded", s.LocalUuid, null, null, null, null);
+            db.LoyaltyMovements.Add(movement);
+            OutboxWriter.EnqueueLoyaltyMovement(db, movement, "customer.points.refunded", s.LocalUuid, null, null, null, null);
         }
 
-        var couponUsages = await _db.CouponUsages.Where(u => u.SessionId == sessionId).ToListAsync(ct);
+        var couponUsages = await db.CouponUsages.Where(u => u.SessionId == sessionId).ToListAsync(ct);
         var reversedCouponUsages = AlreadyReopenReversed(couponUsages.Select(u => u.IdempotencyKey));
         decimal couponBack = 0;
         // Coupon and promotion usage counts are decremented but never below zero.
         foreach (var usage in couponUsages.Where(u => u.DiscountAmount > 0 && !reversedCouponUsages.Contains(u.LocalUuid)))
         {
-            var coupon = await _db.Coupons.FindAsync(new object[] { usage.CouponId }, ct);
+            var coupon = await db.Coupons.FindAsync(new object[] { usage.CouponId }, ct);
             if (coupon != null && coupon.UsageCount > 0)
                 coupon.UsageCount -= 1;
             var reversal = new LocalCouponUsage
@@ -191,20 +191,20 @@ public sealed partial class SessionService
                 DiscountAmount = -usage.DiscountAmount, CouponCode = usage.CouponCode, DiscountType = usage.DiscountType,
                 BasketTotal = usage.BasketTotal, IdempotencyKey = ReopenLinkPrefix + usage.LocalUuid, CreatedAt = now
             };
-            _db.CouponUsages.Add(reversal);
-            OutboxWriter.EnqueueCouponRefund(_db, usage, reversal.LocalUuid, usage.CouponId, s.LocalUuid);
+            db.CouponUsages.Add(reversal);
+            OutboxWriter.EnqueueCouponRefund(db, usage, reversal.LocalUuid, usage.CouponId, s.LocalUuid);
             couponBack += usage.DiscountAmount;
         }
 
-        var redemptions = await _db.PromotionRedemptions.Where(r => r.SessionId == sessionId).ToListAsync(ct);
+        var redemptions = await db.PromotionRedemptions.Where(r => r.SessionId == sessionId).ToListAsync(ct);
         var reversedRedemptions = AlreadyReopenReversed(redemptions.Select(r => r.IdempotencyKey));
         decimal promotionBack = 0;
         foreach (var redemption in redemptions.Where(r => r.DiscountAmount > 0 && !reversedRedemptions.Contains(r.LocalUuid)))
         {
-            var promotion = await _db.Promotions.FindAsync(new object[] { redemption.PromotionId }, ct);
+            var promotion = await db.Promotions.FindAsync(new object[] { redemption.PromotionId }, ct);
             if (promotion != null && promotion.UsageCount > 0)
                 promotion.UsageCount -= 1;
-            _db.PromotionRedemptions.Add(new LocalPromotionRedemption
+            db.PromotionRedemptions.Add(new LocalPromotionRedemption
             {
                 PromotionId = redemption.PromotionId, CustomerId = redemption.CustomerId, SessionId = sessionId,
                 DiscountAmount = -redemption.DiscountAmount, BasketTotal = redemption.BasketTotal,
@@ -214,7 +214,7 @@ public sealed partial class SessionService
         }
 
         // Only paid orders are reopened, and their ids go into the reopen event.
-        var paidOrders = await _db.Orders.Where(o => o.SessionId == sessionId && o.Status == "paid").ToListAsync(ct);
+        var paidOrders = await db.Orders.Where(o => o.SessionId == sessionId && o.Status == "paid").ToListAsync(ct);
         foreach (var order in paidOrders)
         {
             order.Status = "open";
@@ -222,7 +222,7 @@ public sealed partial class SessionService
         }
 
         // Only the latest tariff period is reopened; earlier periods keep their billed minutes.
-        var period = await _db.SessionTariffPeriods
+        var period = await db.SessionTariffPeriods
             .Where(p => p.SessionId == sessionId)
             .OrderByDescending(p => p.Id)
             .FirstOrDefaultAsync(ct);
@@ -249,9 +249,9 @@ public sealed partial class SessionService
         await SetTableStatusAsync(tableId, "occupied", ct);
         // The station unlock lasts PlannedMinutes * 60 seconds, for example 90 minutes gives 5400;
         // with no plan it is 0.
-        await AgentService.EnqueueForStationAsync(_db, tableId, "unlock", new { seconds = (s.PlannedMinutes ?? 0) * 60 }, ct);
+        await AgentService.EnqueueForStationAsync(db, tableId, "unlock", new { seconds = (s.PlannedMinutes ?? 0) * 60 }, ct);
 
-        _db.Reversals.Add(new LocalReversal
+        db.Reversals.Add(new LocalReversal
         {
             SessionId = sessionId, Reason = why, AuthBy = authBy, OriginShiftId = originShiftId, CreatedAt = now
         });
@@ -259,10 +259,10 @@ public sealed partial class SessionService
         var eventKeyPrefix = s.LocalUuid + ":";
         // The sequence counts earlier reopen events for this session, so the second reopen is
         // sequence 2 and each event key stays distinct.
-        var previous = await _db.Outbox.CountAsync(o => o.EventType == "session.reopened" && o.IdempotencyKey.StartsWith(eventKeyPrefix), ct);
+        var previous = await db.Outbox.CountAsync(o => o.EventType == "session.reopened" && o.IdempotencyKey.StartsWith(eventKeyPrefix), ct);
         var sequence = previous + 1;
         ResetCustomerProof(s);
-        OutboxWriter.EnqueueSessionReopened(_db, s.LocalUuid, sequence, new
+        OutboxWriter.EnqueueSessionReopened(db, s.LocalUuid, sequence, new
         {
             version = 1,
             reason = why,
@@ -290,7 +290,7 @@ public sealed partial class SessionService
             ct, cashOut + cardOut + balanceBack, waived ? "permission" : "password", sessionId, "session");
 
         // Everything above is staged in the context and written only here, before the commit.
-        await _db.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         if (tx != null)
             await tx.CommitAsync(ct);
         return await ViewAsync(s, ct);

@@ -10,13 +10,13 @@ public sealed partial class SessionService
     private async Task RefundChangeDueAsync(LocalSession s, decimal changeDue, DateTimeOffset now, CancellationToken ct)
     {
         // Without an open shift, shiftId stays null and the cash-out is still logged.
-        var shift = await _db.Shifts.FirstOrDefaultAsync(x => x.ClosedAt == null, ct);
+        var shift = await db.Shifts.FirstOrDefaultAsync(x => x.ClosedAt == null, ct);
         long? shiftId = shift?.Id;
 
         // Sorting runs in memory after ToListAsync, because SQLite under EF Core cannot order by
         // DateTimeOffset on the server. Only positive amounts are loaded, so earlier refund rows
         // are never walked as sources.
-        var payments = (await _db.Payments
+        var payments = (await db.Payments
                 .Where(p => p.SessionId == s.Id && p.Amount > 0m)
                 .ToListAsync(ct))
             .OrderByDescending(p => p.TakenAt)
@@ -34,7 +34,7 @@ public sealed partial class SessionService
             {
                 case "cash":
                 case "card":
-                    _db.CashMovements.Add(new LocalCashMovement
+                    db.CashMovements.Add(new LocalCashMovement
                     {
                         ShiftId = shiftId,
                         Amount = amount,
@@ -42,7 +42,7 @@ public sealed partial class SessionService
                         PaymentMethod = payment.Method,
                         Note = "change " + s.LocalUuid,
                         CreatedAt = now,
-                        CredentialId = _station?.CredentialId,
+                        CredentialId = actor?.CredentialId,
                     });
                     remaining -= amount;
                     break;
@@ -50,7 +50,7 @@ public sealed partial class SessionService
                     // A balance payment with no customer, or an unknown customer, is skipped
                     // without reducing remaining, so the next older payment covers that share.
                     if (payment.CustomerId is not long customerId) break;
-                    var customer = await _db.Customers.FindAsync(new object[] { customerId }, ct);
+                    var customer = await db.Customers.FindAsync(new object[] { customerId }, ct);
                     if (customer == null) break;
                     decimal balanceBefore = customer.Balance;
                     customer.Balance += amount;
@@ -66,8 +66,8 @@ public sealed partial class SessionService
                         PaymentId = payment.Id,
                         CreatedAt = now,
                     };
-                    _db.BalanceMovements.Add(movement);
-                    OutboxWriter.EnqueueBalanceMovement(_db, movement, "customer.balance.refunded", s.LocalUuid, payment.LocalUuid, null);
+                    db.BalanceMovements.Add(movement);
+                    OutboxWriter.EnqueueBalanceMovement(db, movement, "customer.balance.refunded", s.LocalUuid, payment.LocalUuid, null);
                     remaining -= amount;
                     break;
             }

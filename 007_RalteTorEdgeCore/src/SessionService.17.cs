@@ -17,16 +17,16 @@ public sealed partial class SessionService
     /// İsteğe bağlı ek peşin nakit ya da kartla alınır. Süre peşinin altına iniyorsa işletme
     /// ayarı ya da yetkili yönetici PIN'i ve gerekçe gerekir.
     /// </summary>
-    public async Task<SessionView> TimeLimitAsync(
-        long id, TimeLimitChange change, Func<string, bool> actorHoldsPermission, CancellationToken ct = default)
+    public async Task<SessionView> SetTimeLimitAsync(
+        long id, TimeLimitChange change, CancellationToken ct, bool actorHoldsPermission = false)
     {
-        await using var tx = ghl.Database.IsRelational()
-            ? await ghl.Database.BeginTransactionAsync(ct) : null;
+        await using var tx = db.Database.IsRelational()
+            ? await db.Database.BeginTransactionAsync(ct) : null;
         var s = await RequireAsync(id, ct);
         var paymentKey = TimeLimitPaymentKey(change.IdempotencyKey);
         // A payment already recorded under this derived key means the same request ran before, so
         // the current view is returned and nothing is applied twice.
-        if (paymentKey is not null && await ghl.Payments.AnyAsync(p => p.IdempotencyKey == paymentKey, ct))
+        if (paymentKey is not null && await db.Payments.AnyAsync(p => p.IdempotencyKey == paymentKey, ct))
             return await ViewAsync(s, ct);
         if (s.Status is not (SessionState.Active or SessionState.Paused))
             throw new InvalidOperationException("Yalnız açık oturumların süre sınırı düzenlenebilir.");
@@ -79,7 +79,7 @@ public sealed partial class SessionService
             // A shop policy can waive the PIN. The reason is still required below, and the log
             // marks that no PIN was asked.
             var waived = await ApprovalPolicyStore.WaivesAsync(
-                ghl, ApprovalAction.SessionEdit, actorHoldsPermission, change.ManagerPin, ct);
+                db, ApprovalAction.SessionEdit, actorHoldsPermission, change.ManagerPin, ct);
             approvedByPolicy = waived;
         }
         if (approvedByPolicy && reasonText is null)
@@ -97,10 +97,10 @@ public sealed partial class SessionService
                 throw new ManagerPinRequiredException(reason);
             // Self-approval is allowed through verification so that a failed PIN is reported
             // first, then rejected separately by RejectSelfApproval.
-            var decision = await ghm.VerifyAsync(change.ManagerPin, ct, allowSelfApproval: true);
+            var decision = await ov.VerifyAsync(change.ManagerPin, ct, allowSelfApproval: true);
             approval = decision;
             if (!decision.Ok) throw new ManagerPinRequiredException("Yönetici onayı geçersiz.");
-            ghm.RejectSelfApproval(decision);
+            ov.RejectSelfApproval(decision);
             // Either the edit-start or the refund elevation is enough to approve a cut below the
             // prepayment.
             if (!decision.CanElevate("session.edit_start") && !decision.CanElevate("session.refund"))
@@ -143,7 +143,7 @@ public sealed partial class SessionService
         // stays locked.
         if (s.PlannedMinutes is null || SessionMath.RemainingSeconds(s, now) > 0)
         {
-            await AgentService.EnqueueForStationAsync(ghl, s.TableId, "unlock",
+            await AgentService.EnqueueForStationAsync(db, s.TableId, "unlock",
                 new { remainingSeconds = Math.Max(0, SessionMath.RemainingSeconds(s, now) ?? 0) }, ct);
         }
 
@@ -161,7 +161,7 @@ public sealed partial class SessionService
         });
 
         var label = await TableLabelAsync(s.TableId, ct);
-        var head = $"Masa {label} (#{s.Id}) süre sınırı {ghx(oldPlanned)} → {ghx(after)}";
+        var head = $"Masa {label} (#{s.Id}) süre sınırı {TimeoutLabel(oldPlanned)} → {TimeoutLabel(after)}";
         var amountPart = change.TotalAmount is { } amount
             ? " (" + TimeLimitRules.Money(amount) + " karşılığı)"
             : string.Empty;
@@ -169,7 +169,7 @@ public sealed partial class SessionService
             ? $" · ek peşin {TimeLimitRules.Money(prepaidTopUp)} ({(prepaidMethod == "card" ? "kart" : "nakit")})"
             : string.Empty;
         var approverPart = approval is not null
-            ? " · peşin altına indirildi, onaylayan: " + await ghm.ApproverLabelAsync(approval, ct)
+            ? " · peşin altına indirildi, onaylayan: " + await ov.ApproverLabelAsync(approval, ct)
             : string.Empty;
         var text = string.Concat(
             head,
@@ -184,7 +184,7 @@ public sealed partial class SessionService
             s.Id, "session");
         // Session and log changes are saved before the payment is collected, all inside the one
         // transaction when the provider is relational.
-        await ghl.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
 
         if (prepaidTopUp > 0)
         {

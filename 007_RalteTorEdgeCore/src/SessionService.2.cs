@@ -26,13 +26,13 @@ public sealed partial class SessionService
         var (ovRes, _, via) = await AuthorizeReversalAsync(rolePermit, managerPin, "session.cancel",
             "Oturum iptali için iptal yetkisi veya iptal yetkili yönetici PIN'i gerekli.", ct);
         // Açık adisyonların içindeki ürüne bağlı stok geri yüklenir.
-        var orders = await ghl.Orders.Include(o => o.Items)
+        var orders = await db.Orders.Include(o => o.Items)
             .Where(o => o.SessionId == s.Id && o.Status == "open").ToListAsync(ct);
         foreach (var o in orders)
         {
             // Stock is returned before the order is marked cancelled, and both are saved in the
             // single SaveChangesAsync at the end.
-            await StockService.ReturnForOrderItemsAsync(ghl, o.Items, ct, ght);
+            await StockService.ReturnForOrderItemsAsync(db, o.Items, ct, actor);
             o.Status = "cancelled";
             Enqueue(o.LocalUuid, "order.updated", new { o.Total, Status = "cancelled", Finalized = true });
             // Oturum iptali, içindeki açık adisyonları da siliyor — her biri ayrı bir
@@ -46,15 +46,15 @@ public sealed partial class SessionService
         await SetTableStatusAsync(s.TableId, "available", ct);
         await CloseSeatedReservationAsync(s.Id, true, ct);
         // 16.3/16.4: iptal, oturumdaki mutfak kalemlerini ekrandan kaldırır.
-        await SweepKitchenQueueAsync(s.Id, "cancelled", ct);
+        await CloseOpenKitchenItemsAsync(s.Id, "cancelled", ct);
         // 14.19: oturum iptali canlı QR "Açık" oturumu da kapatır (aksi halde telefondaki eski
         // token/oturum iptali sonrası yeniden oturum açabilirdi).
-        await CustomerInboxService.CloseForSessionAsync(ghl, s.LocalUuid, s.EndedAt!.Value, ct);
-        await AgentService.EnqueueForStationAsync(ghl, s.TableId, "lock", new { reason = "session_cancelled" }, ct);
+        await CustomerInboxService.CloseForSessionAsync(db, s.LocalUuid, s.EndedAt!.Value, ct);
+        await AgentService.EnqueueForStationAsync(db, s.TableId, "lock", new { reason = "session_cancelled" }, ct);
         // The trimmed reason is used in the event, the reversal and the log, so all three store
         // the same text.
         Enqueue(s.LocalUuid, "session.cancelled", new { Reason = reason.Trim(), AuthorizedBy = ovRes?.UserId, Ended = s.EndedAt });
-        ghl.Reversals.Add(new LocalReversal
+        db.Reversals.Add(new LocalReversal
         {
             SessionId = s.Id, Reason = reason.Trim(), AuthBy = ovRes?.UserId,
             OriginShiftId = await OriginShiftIdAsync(s.Id, ct), CreatedAt = s.EndedAt!.Value
@@ -64,7 +64,7 @@ public sealed partial class SessionService
             ct, null, via, s.Id, "session");
         // Everything is written in one save at the end; an exception before this line leaves
         // nothing persisted in this context.
-        await ghl.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         return await ViewAsync(s, ct);
     }
 
@@ -81,13 +81,13 @@ public sealed partial class SessionService
         if (endedAt < s.StartedAt) endedAt = s.StartedAt;
         var paymentMethod = string.IsNullOrWhiteSpace(closure.PaymentMethod) ? "cash" : closure.PaymentMethod;
 
-        var orders = await ghl.Orders.Include(o => o.Items)
+        var orders = await db.Orders.Include(o => o.Items)
             .Where(o => o.SessionId == s.Id && o.Status == "open").ToListAsync(ct);
         foreach (var o in orders)
         {
             o.Status = "paid";
             Enqueue(o.LocalUuid, "order.updated", new { o.Total, Status = "paid", Finalized = true, Closed = true });
-            OutboxWriter.EnqueueOrderFinalized(ghl, o, s.LocalUuid, paymentMethod, ght);
+            OutboxWriter.EnqueueOrderFinalized(db, o, s.LocalUuid, paymentMethod, actor);
         }
 
         // 15.8: duraklatılmış oturumda açık kalan duraklatma aralığı kapanış anında kapatılır
@@ -140,19 +140,19 @@ public sealed partial class SessionService
                 Type = "final", Note = "Panelden kapatıldı", TakenAt = endedAt,
                 SyncStatus = SyncStatus.Pending
             };
-            ghl.Payments.Add(payment);
+            db.Payments.Add(payment);
             // Only these three methods are passed to PaymentRouter; other methods are recorded as
             // payment rows only.
             if (pay.Method is "cash" or "card" or "transfer")
-                await PaymentRouter.SettleAsync(ghl, payment, pay.Method, s.CustomerId, s.Id, null, ct, ght);
+                await PaymentRouter.SettleAsync(db, payment, pay.Method, s.CustomerId, s.Id, null, ct, actor);
         }
 
         await SetTableStatusAsync(s.TableId, "available", ct);
         await CloseSeatedReservationAsync(s.Id, false, ct);
         // 16.3: oturum panelden kapanınca da kart Bugün/Dün filtresinden düşer.
-        await SweepKitchenQueueAsync(s.Id, "served", ct);
-        await AgentService.EnqueueForStationAsync(ghl, s.TableId, "lock", new { reason = "session_closed" }, ct);
-        await CustomerInboxService.CloseForSessionAsync(ghl, s.LocalUuid, endedAt, ct);
+        await CloseOpenKitchenItemsAsync(s.Id, "served", ct);
+        await AgentService.EnqueueForStationAsync(db, s.TableId, "lock", new { reason = "session_closed" }, ct);
+        await CustomerInboxService.CloseForSessionAsync(db, s.LocalUuid, endedAt, ct);
 
         // 14.5: panelden kapatma da oturum-kapanış kaydı bırakır.
         var masa = await TableLabelAsync(s.TableId, ct);
@@ -164,7 +164,7 @@ public sealed partial class SessionService
         await LogAsync("session.closed", note, ct, s.IsFree ? s.FreeAmount : s.PaidAmount,
             null, s.Id, "session");
 
-        await ghl.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         return PanelCommandResult.Applied;
     }
 
@@ -182,7 +182,7 @@ public sealed partial class SessionService
             var label = await TableLabelAsync(s.TableId, ct);
             await LogAsync("session.paused", $"Masa {label} süresi doldu — panel duraklatmayı kalıcı yaptı (#{s.Id})",
                 ct, null, null, s.Id, "session");
-            await ghl.SaveChangesAsync(ct);
+            await db.SaveChangesAsync(ct);
             return PanelCommandResult.Applied;
         }
         // A pause that is already permanent keeps its original interval; no second open interval
@@ -198,7 +198,7 @@ public sealed partial class SessionService
         var table = await TableLabelAsync(s.TableId, ct);
         await LogAsync("session.paused", $"Masa {table} oturumu panelden duraklatıldı (#{s.Id})",
             ct, null, null, s.Id, "session");
-        await ghl.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         return PanelCommandResult.Applied;
     }
 
@@ -209,7 +209,7 @@ public sealed partial class SessionService
         var key = $"panel-payment:{panelPayment.CloudPaymentId}";
         // The key check comes before loading the session, so a duplicate delivery reports Already
         // even if the session has since closed.
-        if (await ghl.Payments.AnyAsync(p => p.IdempotencyKey == key, ct)) return PanelCommandResult.Already;
+        if (await db.Payments.AnyAsync(p => p.IdempotencyKey == key, ct)) return PanelCommandResult.Already;
         var s = await RequireAsync(id, ct);
         if (s.Status is not (SessionState.Open or SessionState.Paused)) return PanelCommandResult.NotOpen;
         var amount = Math.Round(panelPayment.Amount, 2, MidpointRounding.AwayFromZero);
@@ -220,16 +220,16 @@ public sealed partial class SessionService
             Note = string.IsNullOrWhiteSpace(panelPayment.Note) ? "Panelde alındı" : panelPayment.Note,
             TakenAt = PanelMoment(s, panelPayment.PaidAt), IdempotencyKey = key, SyncStatus = SyncStatus.Pending
         };
-        ghl.Payments.Add(payment);
+        db.Payments.Add(payment);
         // PaidAmount is raised in the same save as the payment row, so the running total and the
         // payment rows change together or not at all.
         s.PaidAmount = Math.Round(s.PaidAmount + amount, 2, MidpointRounding.AwayFromZero);
         if (panelPayment.Method is "cash" or "card" or "transfer")
-            await PaymentRouter.SettleAsync(ghl, payment, panelPayment.Method, s.CustomerId, s.Id, null, ct, ght);
+            await PaymentRouter.SettleAsync(db, payment, panelPayment.Method, s.CustomerId, s.Id, null, ct, actor);
         var label = await TableLabelAsync(s.TableId, ct);
         await LogAsync("session.payment", $"Masa {label}: panelde ₺{amount:N2} ara tahsilat alındı ({panelPayment.Method}) (#{s.Id})",
             ct, amount, null, s.Id, "session");
-        await ghl.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         return PanelCommandResult.Applied;
     }
 
@@ -288,7 +288,7 @@ public sealed partial class SessionService
         var key = string.IsNullOrWhiteSpace(idempotencyKey) ? null : idempotencyKey.Trim();
         // A repeated key returns the current view before the status check, so a retry after the
         // session has closed still succeeds instead of throwing.
-        if (key != null && await ghl.Payments.AnyAsync(p => p.IdempotencyKey == key, ct))
+        if (key != null && await db.Payments.AnyAsync(p => p.IdempotencyKey == key, ct))
             return await ViewAsync(s, ct);
         if (s.Status is not (SessionState.Open or SessionState.Paused))
             throw new InvalidOperationException("Yalnız açık oturumdan ara tahsilat alınabilir.");
@@ -311,21 +311,21 @@ public sealed partial class SessionService
             Method = method, Type = paymentType, Note = note,
             TakenAt = _clock.GetUtcNow(), IdempotencyKey = key
         };
-        ghl.Payments.Add(payment);
+        db.Payments.Add(payment);
         s.PaidAmount = Math.Round(s.PaidAmount + amount, 2, MidpointRounding.AwayFromZero);
-        OutboxWriter.EnqueueSessionPayment(ghl, payment, s.LocalUuid, paymentType, ght);
-        await PaymentRouter.SettleAsync(ghl, payment, method, payer, s.Id, null, ct, ght);
+        OutboxWriter.EnqueueSessionPayment(db, payment, s.LocalUuid, paymentType, actor);
+        await PaymentRouter.SettleAsync(db, payment, method, payer, s.Id, null, ct, actor);
         try
         {
-            await ghl.SaveChangesAsync(ct);
+            await db.SaveChangesAsync(ct);
         }
         catch (DbUpdateException) when (key != null)
         {
             // Aynı anahtarla eşzamanlı yazılmış tahsilat: mevcut kaydın görünümü döner.
-            ghl.ChangeTracker.Clear();
+            db.ChangeTracker.Clear();
             // Only a unique-key clash counts as a duplicate; if no row with this key exists, the
             // failure had another cause and is rethrown.
-            if (!await ghl.Payments.AnyAsync(p => p.IdempotencyKey == key, ct))
+            if (!await db.Payments.AnyAsync(p => p.IdempotencyKey == key, ct))
                 throw;
             // After ChangeTracker.Clear the earlier entity is detached and its PaidAmount
             // increment was never saved, so the session is reloaded to return the state the

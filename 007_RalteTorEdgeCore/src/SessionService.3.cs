@@ -34,14 +34,14 @@ public sealed partial class SessionService
             throw new InvalidOperationException("Tutar en az ₺0,01 olmalı.");
         }
 
-        var customer = await ghl.Customers.FindAsync([customerId], ct);
+        var customer = await db.Customers.FindAsync([customerId], ct);
         var customerName = customer?.Name ?? $"Silinmiş müşteri (#{customerId})";
 
         // Every payment made by one collection gets a key of the form "{key}#manual-{id}" or
         // "{key}#session-{id}", so a prefix match finds all of them. Example: key "abc" yields
         // "abc#manual-7" and "abc#session-12".
         var prefix = $"{key}#";
-        var existingPayments = await ghl.Payments.AsNoTracking()
+        var existingPayments = await db.Payments.AsNoTracking()
             .Where(payment => payment.IdempotencyKey != null && payment.IdempotencyKey.StartsWith(prefix))
             .ToListAsync(ct);
         // A repeated request returns what was already collected under this key, with the open debt
@@ -167,7 +167,7 @@ public sealed partial class SessionService
 
     private async Task<List<ReceivableView>> ManualReceivableViewsAsync(long? customerId, CancellationToken ct)
     {
-        var query = ghl.Receivables.AsNoTracking();
+        var query = db.Receivables.AsNoTracking();
         if (customerId is { } cid)
         {
             query = query.Where(row => row.CustomerId == cid);
@@ -183,10 +183,10 @@ public sealed partial class SessionService
         // The ids are cast to nullable because payment.ReceivableId is compared as nullable inside
         // Contains.
         var ids = receivables.Select(row => (long?)row.Id).ToList();
-        var payments = await ghl.Payments.AsNoTracking()
+        var payments = await db.Payments.AsNoTracking()
             .Where(payment => ids.Contains(payment.ReceivableId))
             .ToListAsync(ct);
-        var customers = await ghl.Customers.AsNoTracking()
+        var customers = await db.Customers.AsNoTracking()
             .Where(customer => receivables.Select(row => row.CustomerId).Contains(customer.Id))
             .ToDictionaryAsync(customer => customer.Id, customer => customer.Name, ct);
 
@@ -228,14 +228,14 @@ public sealed partial class SessionService
         OverrideResult? approver = null;
         if (!string.IsNullOrWhiteSpace(managerPin))
         {
-            approver = await ghm.VerifyAsync(managerPin, ct, requirePinLogin: true);
+            approver = await ov.VerifyAsync(managerPin, ct, requirePinLogin: true);
             if (!approver.Ok)
             {
                 throw new InvalidOperationException("Yönetici onayı geçersiz.");
             }
 
             // Self-approval is blocked only when the caller lacks the role permit.
-            approver = ghm.WithoutSelfApproval(approver, enforce: !rolePermit);
+            approver = ov.WithoutSelfApproval(approver, enforce: !rolePermit);
         }
 
         if (!rolePermit)
@@ -246,7 +246,7 @@ public sealed partial class SessionService
             }
         }
 
-        var customer = await ghl.Customers.FindAsync([customerId], ct)
+        var customer = await db.Customers.FindAsync([customerId], ct)
             ?? throw new InvalidOperationException("Alacak için müşteri seçilmelidir.");
 
         amount = decimal.Round(amount, 2, MidpointRounding.AwayFromZero);
@@ -262,15 +262,15 @@ public sealed partial class SessionService
             Amount = amount,
             Note = string.IsNullOrEmpty(cleanNote) ? null : cleanNote,
             CreatedAt = _clock.GetUtcNow(),
-            CredentialId = ght?.CredentialId,
-            CreatedBy = ght?.UserName,
+            CredentialId = actor?.CredentialId,
+            CreatedBy = actor?.UserName,
             AuthorizedBy = approver?.UserId,
         };
 
-        ghl.Receivables.Add(row);
+        db.Receivables.Add(row);
         // The outbox key is built from the local uuid plus the event name, so queuing the same
         // event twice for this row produces one upload entry.
-        OutboxWriter.EnqueueWithKey(ghl, $"{row.LocalUuid}:receivable.created", "receivable.created",
+        OutboxWriter.EnqueueWithKey(db, $"{row.LocalUuid}:receivable.created", "receivable.created",
             new
             {
                 v = 1,
@@ -279,7 +279,7 @@ public sealed partial class SessionService
                 amount,
                 note = row.Note,
                 createdAt = row.CreatedAt,
-            }, ght);
+            }, actor);
 
         await LogAsync(
             "receivable.created",
@@ -287,11 +287,11 @@ public sealed partial class SessionService
                 (row.Note is null ? string.Empty : " — " + row.Note),
             ct,
             amount: amount,
-            approvedVia: approver is null ? null : "password",
-            targetId: customerId,
-            targetType: "customer");
+            via: approver is null ? null : "password",
+            entityId: customerId,
+            entityType: "customer");
         // The row, the outbox entry and the log entry are saved together in one SaveChanges call.
-        await ghl.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
 
         var views = await ManualReceivableViewsAsync(customerId, ct);
         // The view is read after saving, because only then is row.Id assigned.
@@ -312,12 +312,12 @@ public sealed partial class SessionService
             throw new InvalidOperationException("Tahsilat işlem anahtarı gerekli.");
         }
 
-        var row = await ghl.Receivables.FirstOrDefaultAsync(x => x.Id == receivableId, ct)
+        var row = await db.Receivables.FirstOrDefaultAsync(x => x.Id == receivableId, ct)
             ?? throw new KeyNotFoundException($"Alacak bulunamadı (#{receivableId}).");
 
         // A key that was already used for this receivable returns its current view without
         // charging again. The same key used on a different receivable is rejected.
-        var duplicate = await ghl.Payments.FirstOrDefaultAsync(payment => payment.IdempotencyKey == key, ct);
+        var duplicate = await db.Payments.FirstOrDefaultAsync(payment => payment.IdempotencyKey == key, ct);
         if (duplicate is not null)
         {
             if (duplicate.ReceivableId != row.Id)
@@ -356,7 +356,7 @@ public sealed partial class SessionService
 
         if (normalizedMethod == "balance")
         {
-            var snap = await ghl.Customers.FindAsync([row.CustomerId], ct) ?? throw new InvalidOperationException("Müşteri bulunamadı.");
+            var snap = await db.Customers.FindAsync([row.CustomerId], ct) ?? throw new InvalidOperationException("Müşteri bulunamadı.");
             if (snap.Balance < amount)
             {
                 throw new InvalidOperationException("Yetersiz bakiye.");
@@ -376,8 +376,8 @@ public sealed partial class SessionService
             IdempotencyKey = key,
         };
 
-        ghl.Payments.Add(payment);
-        OutboxWriter.EnqueueWithKey(ghl, $"{payment.LocalUuid}:receivable.payment", "receivable.payment",
+        db.Payments.Add(payment);
+        OutboxWriter.EnqueueWithKey(db, $"{payment.LocalUuid}:receivable.payment", "receivable.payment",
             new
             {
                 v = 1,
@@ -387,31 +387,31 @@ public sealed partial class SessionService
                 amount,
                 method = normalizedMethod,
                 takenAt = at,
-            }, ght);
+            }, actor);
 
         // Settlement is routed by method, which covers cash, card and the customer's stored
         // balance, and it runs before the single save so both are stored together.
-        await PaymentRouter.SettleAsync(ghl, payment, normalizedMethod, customerId: row.CustomerId, ct: ct, staff: ght);
+        await PaymentRouter.SettleAsync(db, payment, normalizedMethod, row.CustomerId, null, null, ct, actor);
         await LogAsync(
             "receivable.collected",
             $"{before.CustomerName} alacağından ₺{amount:N2} tahsil edildi (cari #{row.Id})",
             ct,
             amount: amount,
-            targetId: row.CustomerId,
-            targetType: "customer");
+            entityId: row.CustomerId,
+            entityType: "customer");
         // A save can fail when a parallel request stored the same key first. If the stored payment
         // with this key belongs to this receivable, the failure is treated as a replay and the
         // current view is returned. Any other failure is thrown again.
         try
         {
-            await ghl.SaveChangesAsync(ct);
+            await db.SaveChangesAsync(ct);
         }
         catch (DbUpdateException)
         {
             // Clearing the change tracker drops the failed pending entities so the query below
             // reads from the database.
-            ghl.ChangeTracker.Clear();
-            var saved = await ghl.Payments.FirstOrDefaultAsync(x => x.IdempotencyKey == key, ct);
+            db.ChangeTracker.Clear();
+            var saved = await db.Payments.FirstOrDefaultAsync(x => x.IdempotencyKey == key, ct);
             if (saved?.ReceivableId != row.Id)
             {
                 throw;
@@ -424,14 +424,14 @@ public sealed partial class SessionService
 
     public async Task<bool> DeleteManualReceivableAsync(long receivableId, CancellationToken ct)
     {
-        var row = await ghl.Receivables.FirstOrDefaultAsync(x => x.Id == receivableId, ct)
+        var row = await db.Receivables.FirstOrDefaultAsync(x => x.Id == receivableId, ct)
             ?? throw new KeyNotFoundException($"Alacak bulunamadı (#{receivableId}).");
 
-        var customer = await ghl.Customers.FindAsync([row.CustomerId], ct);
+        var customer = await db.Customers.FindAsync([row.CustomerId], ct);
         var customerName = customer?.Name ?? $"Müşteri #{row.CustomerId}";
 
-        ghl.Receivables.Remove(row);
-        OutboxWriter.EnqueueWithKey(ghl, $"{row.LocalUuid}:receivable.deleted", "receivable.deleted",
+        db.Receivables.Remove(row);
+        OutboxWriter.EnqueueWithKey(db, $"{row.LocalUuid}:receivable.deleted", "receivable.deleted",
             new
             {
                 v = 1,
@@ -439,25 +439,25 @@ public sealed partial class SessionService
                 receivableId = row.Id,
                 customerId = row.CustomerId,
                 deletedAt = _clock.GetUtcNow(),
-            }, ght);
+            }, actor);
 
         await LogAsync(
             "receivable.deleted",
             $"{customerName} adına açılmış ₺{row.Amount:N2} tutarındaki alacak kaydı silindi (#{row.Id})",
             ct,
             amount: row.Amount,
-            targetId: row.CustomerId,
-            targetType: "customer");
-        await ghl.SaveChangesAsync(ct);
+            entityId: row.CustomerId,
+            entityType: "customer");
+        await db.SaveChangesAsync(ct);
         return true;
     }
 
     public async Task<ClearReceivablesResult> ClearCustomerReceivablesAsync(long customerId, string? reason, CancellationToken ct)
     {
-        var customer = await ghl.Customers.FindAsync([customerId], ct);
+        var customer = await db.Customers.FindAsync([customerId], ct);
         var customerName = customer?.Name ?? $"Silinmiş müşteri (#{customerId})";
 
-        var manualRows = await ghl.Receivables
+        var manualRows = await db.Receivables
             .Where(x => x.CustomerId == customerId)
             .ToListAsync(ct);
 
@@ -469,8 +469,8 @@ public sealed partial class SessionService
             // The cleared total adds the full original amount of each manual debt, including any
             // part that was already paid.
             clearedTotal += row.Amount;
-            ghl.Receivables.Remove(row);
-            OutboxWriter.EnqueueWithKey(ghl, $"{row.LocalUuid}:receivable.deleted", "receivable.deleted",
+            db.Receivables.Remove(row);
+            OutboxWriter.EnqueueWithKey(db, $"{row.LocalUuid}:receivable.deleted", "receivable.deleted",
                 new
                 {
                     v = 1,
@@ -478,11 +478,11 @@ public sealed partial class SessionService
                     receivableId = row.Id,
                     customerId = row.CustomerId,
                     deletedAt = _clock.GetUtcNow(),
-                }, ght);
+                }, actor);
         }
 
         // Only closed, unrefunded, non-free sessions can hold a session debt.
-        var openSessions = await ghl.Sessions
+        var openSessions = await db.Sessions
             .Where(s => s.CustomerId == customerId
                 && s.Status == SessionState.Closed
                 && s.RefundedAt == null
@@ -506,7 +506,7 @@ public sealed partial class SessionService
                     ? "Alacak terkin / test temizleme"
                     : reason.Trim();
                 sessionCount++;
-                OutboxWriter.EnqueueWithKey(ghl, $"{session.LocalUuid}:session.waived", "session.waived",
+                OutboxWriter.EnqueueWithKey(db, $"{session.LocalUuid}:session.waived", "session.waived",
                     new
                     {
                         v = 1,
@@ -515,7 +515,7 @@ public sealed partial class SessionService
                         amount = open,
                         reason = session.DiscountReason,
                         waivedAt = _clock.GetUtcNow(),
-                    }, ght);
+                    }, actor);
             }
         }
 
@@ -524,11 +524,11 @@ public sealed partial class SessionService
             $"{customerName} müşterisinin tüm borçları temizlendi ({manualCount} cari, {sessionCount} oturum, toplam ₺{clearedTotal:N2})",
             ct,
             amount: clearedTotal,
-            targetId: customerId,
-            targetType: "customer");
+            entityId: customerId,
+            entityType: "customer");
         // Manual deletions, session waivers, the outbox entries and the log entry are all saved in
         // one SaveChanges call.
-        await ghl.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
 
         return new ClearReceivablesResult(customerId, customerName, manualCount, sessionCount, clearedTotal);
     }
@@ -549,7 +549,7 @@ public sealed partial class SessionService
         {
             session.DiscountAmount += open;
             session.DiscountReason = string.IsNullOrWhiteSpace(reason) ? "Alacak terkin" : reason.Trim();
-            OutboxWriter.EnqueueWithKey(ghl, $"{session.LocalUuid}:session.waived", "session.waived",
+            OutboxWriter.EnqueueWithKey(db, $"{session.LocalUuid}:session.waived", "session.waived",
                 new
                 {
                     v = 1,
@@ -558,15 +558,15 @@ public sealed partial class SessionService
                     amount = open,
                     reason = session.DiscountReason,
                     waivedAt = _clock.GetUtcNow(),
-                }, ght);
+                }, actor);
             await LogAsync(
                 "session.receivable.waived",
                 $"Masa oturumunun (#{session.Id}) kalan ₺{open:N2} alacağı terkin edildi",
                 ct,
                 amount: open,
-                targetId: session.Id,
-                targetType: "session");
-            await ghl.SaveChangesAsync(ct);
+                entityId: session.Id,
+                entityType: "session");
+            await db.SaveChangesAsync(ct);
         }
 
         return await ReceivableViewAsync(session, ct);

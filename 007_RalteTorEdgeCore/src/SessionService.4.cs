@@ -64,7 +64,7 @@ public sealed partial class SessionService
         // Balance payments keep their original customer.
         if (s.Id > 0)
         {
-            var unpaid = await ghl.Payments
+            var unpaid = await db.Payments
                 .Where(p => p.SessionId == s.Id && p.Method != "balance" && p.CustomerId != customerId)
                 .ToListAsync(ct);
             foreach (var payment in unpaid) payment.CustomerId = customerId;
@@ -80,7 +80,7 @@ public sealed partial class SessionService
                 ? $"Masa {await TableLabelAsync(s.TableId, ct)} hesabından (#{s.Id}) müşteri bağı kaldırıldı"
                 : $"Masa {await TableLabelAsync(s.TableId, ct)} hesabına (#{s.Id}) müşteri tanıtıldı: {customer.Name}",
             ct,
-            localSessionId: s.Id);
+            entityId: s.Id);
     }
 
     /// <summary>
@@ -96,14 +96,13 @@ public sealed partial class SessionService
             throw new InvalidOperationException("Kapanmış/aktarılmış oturum taşınamaz.");
         if (targetTableId == s.TableId) return await ViewAsync(s, ct);      // no-op — aynı masa kalır
 
-        var target = await ghl.Tables.FindAsync([targetTableId], ct)
+        var target = await db.Tables.FindAsync([targetTableId], ct)
             ?? throw new KeyNotFoundException($"table {targetTableId} not found");
         var targetHasOpenSession = await HasOpenSessionOnTableAsync(targetTableId, ct);
         if (TableAvailabilityGate.MoveBlockMessage(TableAvailabilityGate.Evaluate(
                 targetTableId,
                 target,
-                targetHasOpenSession: targetHasOpenSession,
-                localKdsActive: false)) is { } availabilityReason)
+                hasOpenSession: targetHasOpenSession)) is { } availabilityReason)
         {
             throw new InvalidOperationException(availabilityReason);
         }
@@ -126,18 +125,18 @@ public sealed partial class SessionService
         s.TableId = targetTableId;
         target.Status = "occupied";
         // Only open orders follow the session; closed orders keep the table they were served on.
-        var openOrders = await ghl.Orders.Where(o => o.SessionId == s.Id && o.Status == "open").ToListAsync(ct);
+        var openOrders = await db.Orders.Where(o => o.SessionId == s.Id && o.Status == "open").ToListAsync(ct);
         foreach (var o in openOrders) o.TableId = targetTableId;                // fişler hâlâ aynı oturumun
 
         Enqueue(s.LocalUuid, "session.moved", new { fromTableId, toTableId = targetTableId, orderIds = openOrders.Select(o => o.Id).ToArray() });
-        var moveApprovalNote = longOpenApprover is not null ? " — onaylayan: " + await ghm.ApproverLabelAsync(longOpenApprover, ct)
+        var moveApprovalNote = longOpenApprover is not null ? " — onaylayan: " + await ov.ApproverLabelAsync(longOpenApprover, ct)
             : longOpenPinWaived ? " [onaylayan PIN'i sorulmadı — işletme ayarı]" : string.Empty;
         await LogAsync("session.transferred",
             $"Oturum (#{s.Id}) Masa {await TableLabelAsync(fromTableId, ct)} → Masa {target.Name} taşındı{moveApprovalNote}",
             ct,
-            overriddenBy: longOpenApprover is not null ? "password" : longOpenPinWaived ? "permission" : null,
-            localSessionId: s.Id);
-        await ghl.SaveChangesAsync(ct);
+            via: longOpenApprover is not null ? "password" : longOpenPinWaived ? "permission" : null,
+            entityId: s.Id);
+        await db.SaveChangesAsync(ct);
         return await ViewAsync(s, ct);
     }
 
@@ -160,8 +159,8 @@ public sealed partial class SessionService
         // The gate serialises swaps within this process and the transaction covers the reads and
         // writes below, so two overlapping swaps cannot both pass the layout checks.
         using var _ = await swapGate.EnterAsync(ct);
-        await using var tx = ghl.Database.IsRelational()
-            ? await ghl.Database.BeginTransactionAsync(ct)
+        await using var tx = db.Database.IsRelational()
+            ? await db.Database.BeginTransactionAsync(ct)
             : null;
 
         var source = await RequireAsync(sourceId, ct);
@@ -192,7 +191,7 @@ public sealed partial class SessionService
                 "Masa yerleşimi bu ekran açıldıktan sonra değişti. Masaları yenileyip tekrar deneyin.");
         }
 
-        var tables = await ghl.Tables
+        var tables = await db.Tables
             .Where(table => table.Id == expectedSourceTableId || table.Id == expectedTargetTableId)
             .ToListAsync(ct);
         if (tables.Count != 2)
@@ -200,7 +199,7 @@ public sealed partial class SessionService
 
         // A third open or paused session on either table would be left sharing a table after the
         // swap, so the whole operation is refused instead.
-        var otherTableSessionOpen = await ghl.Sessions.AnyAsync(session =>
+        var otherTableSessionOpen = await db.Sessions.AnyAsync(session =>
             session.Id != sourceId
             && session.Id != targetId
             && (session.Status == SessionState.Open || session.Status == SessionState.Paused)
@@ -215,7 +214,7 @@ public sealed partial class SessionService
         sourceTable.Status = "occupied";
         targetTable.Status = "occupied";
 
-        var openOrders = await ghl.Orders
+        var openOrders = await db.Orders
             .Where(order => (order.SessionId == sourceId || order.SessionId == targetId) && order.Status == "open")
             .ToListAsync(ct);
         // Each open order follows its own session: orders of the source session go to the target
@@ -237,9 +236,9 @@ public sealed partial class SessionService
             "session.swapped",
             $"Masa {sourceTable.Name} (#{source.Id}) ↔ Masa {targetTable.Name} (#{target.Id}) yer değiştirildi",
             ct,
-            localSessionId: source.Id);
+            entityId: source.Id);
 
-        await ghl.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         if (tx is not null) await tx.CommitAsync(ct);
         return await ViewAsync(source, ct);
     }
@@ -278,8 +277,8 @@ public sealed partial class SessionService
         {
             // The approver must be a back-office manager other than the acting user and must be
             // allowed to elevate "session.edit_start".
-            var verified = await ghm.VerifyAsync(managerPin, ct, requireBackoffice: true);
-            var approver = ghm.RejectSelfApproval(verified);
+            var verified = await ov.VerifyAsync(managerPin, ct, requireBackoffice: true);
+            var approver = ov.RejectSelfApproval(verified);
             if (approver is null || !approver.Ok || !approver.CanElevate("session.edit_start"))
             {
                 throw new ManagerPinRequiredException(
@@ -311,12 +310,12 @@ public sealed partial class SessionService
         await LogAsync("session.start_edited",
             $"Masa {await TableLabelAsync(s.TableId, ct)} (#{s.Id}) başlangıç saati {previousStartedAt.LocalDateTime:dd.MM.yyyy HH:mm} → {startedAt.LocalDateTime:dd.MM.yyyy HH:mm} değiştirildi" +
             (beyondTolerance
-                ? $" (tolerans aşımı, {shiftMinutes:N0} dk — {(pinApprover is null ? "PIN'siz düzeltme yetkisi" : "yönetici onayı, onaylayan: " + await ghm.ApproverLabelAsync(pinApprover, ct))})"
+                ? $" (tolerans aşımı, {shiftMinutes:N0} dk — {(pinApprover is null ? "PIN'siz düzeltme yetkisi" : "yönetici onayı, onaylayan: " + await ov.ApproverLabelAsync(pinApprover, ct))})"
                 : string.Empty),
             ct,
-            overriddenBy: beyondTolerance ? (pinApprover is null ? "permission" : "password") : null,
-            localSessionId: s.Id);
-        await ghl.SaveChangesAsync(ct);
+            via: beyondTolerance ? (pinApprover is null ? "permission" : "password") : null,
+            entityId: s.Id);
+        await db.SaveChangesAsync(ct);
         return await ViewAsync(s, ct);
     }
 
@@ -354,8 +353,8 @@ public sealed partial class SessionService
             // Clearing this makes a manual pause immune to the auto-resume timer.
             s.AutoPauseEndsAt = null;
             var pauseTable = await TableLabelAsync(s.TableId, ct);
-            await LogAsync("session.paused", $"Masa {pauseTable} oturumu duraklatıldı (#{s.Id})", ct, localSessionId: s.Id);
-            await ghl.SaveChangesAsync(ct);
+            await LogAsync("session.paused", $"Masa {pauseTable} oturumu duraklatıldı (#{s.Id})", ct, entityId: s.Id);
+            await db.SaveChangesAsync(ct);
         }
         else if (s.Status == SessionState.Paused
                  && s.AutoPauseEndsAt is not null)
@@ -366,8 +365,8 @@ public sealed partial class SessionService
             await LogAsync(
                 "session.paused",
                 $"Masa {pauseTable} süresi doldu — kasiyer duraklatmayı kalıcı yaptı (#{s.Id})",
-                ct, localSessionId: s.Id);
-            await ghl.SaveChangesAsync(ct);
+                ct, entityId: s.Id);
+            await db.SaveChangesAsync(ct);
         }
 
         return await ViewAsync(s, ct);
@@ -405,18 +404,18 @@ public sealed partial class SessionService
             // resumes only sessions that carry it.
             s.AutoPauseEndsAt = now.AddMinutes(toleranceMinutes);
             s.AutoPausedPlannedMinutes = planned;
-            OutboxWriter.Enqueue(ghl, s.LocalUuid, "session.paused", new { at = now });
-            await AgentService.EnqueueForStationAsync(ghl, s.TableId, "lock",
+            OutboxWriter.Enqueue(db, s.LocalUuid, "session.paused", new { at = now });
+            await AgentService.EnqueueForStationAsync(db, s.TableId, "lock",
                 new { reason = "time_expired", toleranceMinutes }, ct);
             var expiredTable = await TableLabelAsync(s.TableId, ct);
             await LogSystemAsync("session.paused", $"Masa {expiredTable} süresi doldu — otomatik duraklatıldı (#{s.Id}, {toleranceMinutes} dk tolerans)", ct, s.Id);
-            await ghl.SaveChangesAsync(ct);
+            await db.SaveChangesAsync(ct);
         }
         return await ViewAsync(s, ct);
     }
 
     public Task<bool> IsLockableAsync(long tableId, CancellationToken ct) =>
-        ghl.AgentDevices.AnyAsync(a => a.StationId == tableId, ct);
+        db.AgentDevices.AnyAsync(a => a.StationId == tableId, ct);
 
     /// <summary>Tolerans süresi dolmuş duraklatılmış oturumu otomatik devam ettirir.</summary>
     public async Task<SessionView> AutoResumeExpiredAsync(long id, CancellationToken ct = default)
@@ -436,12 +435,12 @@ public sealed partial class SessionService
             s.PausedIntervalsJson = SessionMath.WriteIntervals(intervals);
             s.Status = SessionState.Open;
             s.AutoPauseEndsAt = null;
-            OutboxWriter.Enqueue(ghl, s.LocalUuid, "session.resumed", new { at = now });
-            await AgentService.EnqueueForStationAsync(ghl, s.TableId, "unlock",
+            OutboxWriter.Enqueue(db, s.LocalUuid, "session.resumed", new { at = now });
+            await AgentService.EnqueueForStationAsync(db, s.TableId, "unlock",
                 new { restart = 0, restored = true }, ct);
             var resumeTable = await TableLabelAsync(s.TableId, ct);
             await LogSystemAsync("session.resumed", $"Masa {resumeTable} tolerans süresi doldu — otomatik devam ettirildi (#{s.Id})", ct, s.Id);
-            await ghl.SaveChangesAsync(ct);
+            await db.SaveChangesAsync(ct);
         }
 
         return await ViewAsync(s, ct);

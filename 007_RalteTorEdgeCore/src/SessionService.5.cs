@@ -21,7 +21,7 @@ public sealed partial class SessionService
         var scopedTableIds = tableIds?.ToList();
         // Ids are read up front so each session is paused through the single-session path, which
         // applies its own checks and side effects one at a time.
-        var sessionIds = await ghl.Sessions
+        var sessionIds = await db.Sessions
             .Where(session => session.Status == SessionState.Open
                 && (scopedTableIds == null || scopedTableIds.Contains(session.TableId)))
             .Select(session => session.Id)
@@ -41,7 +41,7 @@ public sealed partial class SessionService
     public async Task<BulkSessionControlResult> ResumeAllAsync(CancellationToken ct, IReadOnlySet<long>? tableIds = null)
     {
         var scopedTableIds = tableIds?.ToList();
-        var sessionIds = await ghl.Sessions
+        var sessionIds = await db.Sessions
             .Where(session => session.Status == SessionState.Paused
                 && (scopedTableIds == null || scopedTableIds.Contains(session.TableId)))
             .Select(session => session.Id)
@@ -94,9 +94,9 @@ public sealed partial class SessionService
         // run without it.
         IDbContextTransaction? readConsistencyLock = null;
 
-        if (ghl.Database.IsRelational())
+        if (db.Database.IsRelational())
         {
-            readConsistencyLock = await ghl.Database.BeginTransactionAsync(ct);
+            readConsistencyLock = await db.Database.BeginTransactionAsync(ct);
         }
 
         try
@@ -107,12 +107,12 @@ public sealed partial class SessionService
             if (sourceElapsedMinutes < 0)
                 sourceElapsedMinutes = 0;
 
-            var sourceTariffName = (await ghl.Tariffs.FindAsync(new object[] { source.TariffId }, ct))?.Name;
+            var sourceTariffName = (await db.Tariffs.FindAsync(new object[] { source.TariffId }, ct))?.Name;
             var sourceTime = await BillSittingAsync(source, now, sourceElapsedMinutes, ct);
-            var sourceTable = await ghl.Tables.FindAsync(new object[] { source.TableId }, ct);
+            var sourceTable = await db.Tables.FindAsync(new object[] { source.TableId }, ct);
             var sourceTableName = sourceTable?.Name ?? source.TableId.ToString();
 
-            var listSrcOrders = await ghl.Orders.Where(o => o.SessionId == source.Id && o.Status == "open")
+            var listSrcOrders = await db.Orders.Where(o => o.SessionId == source.Id && o.Status == "open")
                 .ToListAsync(ct);
 
             decimal transferOrderAmount = 0m;
@@ -152,7 +152,7 @@ public sealed partial class SessionService
 
             target.TransferredAmount += totalTransfer;
 
-            ghl.SessionTransfers.Add(new LocalSessionTransfer
+            db.SessionTransfers.Add(new LocalSessionTransfer
             {
                 FromSessionId = source.Id,
                 ToSessionId = target.Id,
@@ -170,7 +170,7 @@ public sealed partial class SessionService
             source.TotalAmount = decimal.Zero;
 
             await SetTableStatusAsync(source.TableId, "available", ct);
-            await AgentService.EnqueueForStationAsync(ghl, source.TableId, "lock", new { reason = "session_transferred" }, ct);
+            await AgentService.EnqueueForStationAsync(db, source.TableId, "lock", new { reason = "session_transferred" }, ct);
 
             Enqueue(source.LocalUuid, "session.transferred", new
             {
@@ -189,7 +189,7 @@ public sealed partial class SessionService
             });
 
             var note = longOpenApprover is not null
-                ? $" — onaylayan: {await ghm.ApproverLabelAsync(longOpenApprover, ct)}"
+                ? $" — onaylayan: {await ov.ApproverLabelAsync(longOpenApprover, ct)}"
                 : longOpenPinWaived ? " [onaylayan PIN'i sorulmadı — işletme ayarı]"
                 : string.Empty;
 
@@ -202,7 +202,7 @@ public sealed partial class SessionService
 
             // All tracked changes (orders, both sessions, transfer row) are saved together before
             // the commit.
-            await ghl.SaveChangesAsync(ct);
+            await db.SaveChangesAsync(ct);
 
             if (readConsistencyLock is not null)
                 await readConsistencyLock.CommitAsync(ct);
@@ -225,7 +225,7 @@ public sealed partial class SessionService
 
     public async Task<IReadOnlyList<SessionView>> ListActiveAsync(CancellationToken ct)
     {
-        var sessions = await ghl.Sessions
+        var sessions = await db.Sessions
             .Where(s => s.Status == SessionState.Open || s.Status == SessionState.Paused)
             .ToListAsync(ct);
 
@@ -268,13 +268,13 @@ public sealed partial class SessionService
             return (frozenTariff, frozenSchedules);
         }
 
-        var liveTariff = await ghl.Tariffs.AsNoTracking().FirstOrDefaultAsync(x => x.Id == tariffId, ct);
+        var liveTariff = await db.Tariffs.AsNoTracking().FirstOrDefaultAsync(x => x.Id == tariffId, ct);
         // Live tariffs are priced with the legacy slot rule; the instance is untracked, so this
         // change is never saved back.
         if (liveTariff is not null)
             liveTariff.SlotRule = TariffSlotRule.Legacy;
 
-        var schedules = await ghl.TariffSchedules
+        var schedules = await db.TariffSchedules
             .Where(x => x.TariffId == tariffId)
             .OrderBy(x => x.Id)
             .ToListAsync(ct);
@@ -287,13 +287,13 @@ public sealed partial class SessionService
     /// </summary>
     private async Task FreezePricingAsync(LocalSession s, long tariffId, DateTimeOffset now, CancellationToken ct)
     {
-        var tariff = await ghl.Tariffs.FindAsync(new object[] { tariffId }, ct);
+        var tariff = await db.Tariffs.FindAsync(new object[] { tariffId }, ct);
         // An unknown tariff id leaves the existing snapshot unchanged.
         if (tariff is null)
             return;
 
         // Schedules are ordered by Id so the frozen contract lists them in a stable order.
-        var schedules = await ghl.TariffSchedules
+        var schedules = await db.TariffSchedules
             .Where(x => x.TariffId == tariffId)
             .OrderBy(x => x.Id)
             .ToListAsync(ct);
@@ -303,17 +303,17 @@ public sealed partial class SessionService
         var openingContract = SessionPricingContract.FromJson(s.PricingSnapshotJson);
         var highestMinCharge = openingContract is not null
             ? openingContract.Tariff.HighestMinCharge
-            : await SettingsService.HighestMinChargeAsync(ghl, ct);
+            : await SettingsService.HighestMinChargeAsync(db, ct);
         var minChargePerPeriod = openingContract is not null
             ? openingContract.Tariff.MinChargePerPeriod
-            : await SettingsService.MinChargePerTariffPeriodAsync(ghl, ct);
+            : await SettingsService.MinChargePerTariffPeriodAsync(db, ct);
 
         s.PricingSnapshotJson = SessionPricingContract.FromRows(tariff, schedules, now, highestMinCharge, minChargePerPeriod).ToJson();
     }
 
     private async Task<LocalSession> RequireAsync(long id, CancellationToken ct)
     {
-        var session = await ghl.Sessions.FindAsync(new object[] { id }, ct);
+        var session = await db.Sessions.FindAsync(new object[] { id }, ct);
         return session ?? throw new KeyNotFoundException($"session {id} not found");
     }
 

@@ -19,7 +19,7 @@ public sealed partial class SessionService
     {
         // Ordering by Id keeps the periods in the order they were opened, which the sitting
         // calculation and anchor selection depend on.
-        var rows = await ghl.SessionTariffPeriods.Where(p => p.SessionId == s.Id).OrderBy(p => p.Id)
+        var rows = await db.SessionTariffPeriods.Where(p => p.SessionId == s.Id).OrderBy(p => p.Id)
             .ToListAsync(ct);
         var closed = rows.Where(p => p.EndedAt != null).ToList();
 
@@ -77,7 +77,7 @@ public sealed partial class SessionService
 
     /// <summary>Açık (henüz kapanmamış) faturalanan kesim satırı.</summary>
     private async Task<LocalSessionTariffPeriod?> FindRunningPeriodAsync(long sessionId, CancellationToken ct) =>
-        await ghl.SessionTariffPeriods.Where(p => p.SessionId == sessionId && p.EndedAt == null)
+        await db.SessionTariffPeriods.Where(p => p.SessionId == sessionId && p.EndedAt == null)
             .OrderByDescending(p => p.Id).FirstOrDefaultAsync(ct);
 
     /// <summary>
@@ -160,14 +160,14 @@ public sealed partial class SessionService
             {
                 SessionId = s.Id,
                 TariffId = s.TariffId,
-                TariffName = (await ghl.Tariffs.FindAsync(new object?[] { s.TariffId }, ct))?.Name
+                TariffName = (await db.Tariffs.FindAsync(new object?[] { s.TariffId }, ct))?.Name
                              ?? $"#{s.TariffId}",
                 StartedAt = s.StartedAt,
                 PlayerCount = s.PlayerCount,
                 PricingSnapshotJson = s.PricingSnapshotJson,
                 CreatedAt = s.StartedAt
             };
-            ghl.SessionTariffPeriods.Add(running);
+            db.SessionTariffPeriods.Add(running);
         }
 
         // A closed period always ends at now with the minutes counted since the session's current
@@ -179,7 +179,7 @@ public sealed partial class SessionService
     /// <summary>Oturumun güncel tarifiyle yeni bir açık kesim ekler.</summary>
     private void OpenPeriod(LocalSession s, string tariffName, DateTimeOffset now)
     {
-        ghl.SessionTariffPeriods.Add(new LocalSessionTariffPeriod
+        db.SessionTariffPeriods.Add(new LocalSessionTariffPeriod
         {
             SessionId = s.Id,
             TariffId = s.TariffId,
@@ -207,7 +207,7 @@ public sealed partial class SessionService
     private async Task<IReadOnlyList<SessionTariffPeriodView>?> PeriodsViewAsync(LocalSession s,
         DateTimeOffset upTo, decimal? reconcileToTimeAmount, CancellationToken ct)
     {
-        var rows = await ghl.SessionTariffPeriods.Where(p => p.SessionId == s.Id).OrderBy(p => p.Id)
+        var rows = await db.SessionTariffPeriods.Where(p => p.SessionId == s.Id).OrderBy(p => p.Id)
             .ToListAsync(ct);
         if (rows.Count == 0)
             return null;
@@ -220,7 +220,7 @@ public sealed partial class SessionService
     public async Task<IReadOnlyList<SessionTariffPeriodView>?> PeriodsForReceiptAsync(
         LocalSession session, decimal timeAmount, CancellationToken ct = default)
     {
-        var rows = await ghl.SessionTariffPeriods.Where(p => p.SessionId == session.Id).OrderBy(p => p.Id)
+        var rows = await db.SessionTariffPeriods.Where(p => p.SessionId == session.Id).OrderBy(p => p.Id)
             .ToListAsync(ct);
         if (rows.Count == 0)
             return null;
@@ -264,7 +264,7 @@ public sealed partial class SessionService
         // allowed category. A table that cannot be found is refused as well.
         if (scope.IsRestricted)
         {
-            var table = await ghl.Tables.AsNoTracking().FirstOrDefaultAsync(t => t.Id == session.TableId, ct);
+            var table = await db.Tables.AsNoTracking().FirstOrDefaultAsync(t => t.Id == session.TableId, ct);
             if (table is null || !scope.Allows(table.CategoryId))
                 throw new ReportScopeDeniedException("Bu bölümün raporuna yetkiniz yok.");
         }
@@ -300,17 +300,17 @@ public sealed partial class SessionService
     /// </summary>
     private async Task LogPricingDiagnosticAsync(LocalSession session)
     {
-        if (ghw is null)
+        if (logger is null)
             return;
         try
         {
             var diagnostic = await PricingDiagnosticAsync(session, CancellationToken.None);
-            ghw.LogInformation("{PricingDiagnostic}", diagnostic.LogLine);
+            logger.LogInformation("{PricingDiagnostic}", diagnostic.LogLine);
         }
         catch (Exception ex)
         {
             // Tanı kaydı başarısız olsa da işlem sürer.
-            ghw.LogWarning(
+            logger.LogWarning(
                 ex,
                 "Oturum #{SessionId} fiyat tanısı okunamadı; işlem etkilenmedi.",
                 session.Id);
@@ -360,7 +360,7 @@ public sealed partial class SessionService
 
     private async Task<IReadOnlyList<SessionTransferView>> TransfersViewAsync(long sessionId, CancellationToken ct)
     {
-        var rows = await ghl.SessionTransfers.AsNoTracking().Where(t => t.ToSessionId == sessionId).ToListAsync(ct);
+        var rows = await db.SessionTransfers.AsNoTracking().Where(t => t.ToSessionId == sessionId).ToListAsync(ct);
         var views = new List<SessionTransferView>(rows.Count);
 
         // Transfers are listed oldest first; Id breaks ties between rows with the same CreatedAt.
@@ -374,7 +374,7 @@ public sealed partial class SessionService
     {
         // The session is required to have a customer; a null CustomerId throws here.
         var customerId = session.CustomerId!.Value;
-        var customer = await ghl.Customers.FindAsync(new object?[] { customerId }, ct);
+        var customer = await db.Customers.FindAsync(new object?[] { customerId }, ct);
         // A deleted customer still gets a receivable line, labelled with the old id.
         var customerName = customer?.Name ?? $"Silinmiş müşteri (#{customerId})";
         var tableName = await TableLabelAsync(session.TableId, ct);

@@ -16,7 +16,7 @@ public sealed partial class SessionService
     /// </summary>
     private async Task CloseSeatedReservationAsync(long sessionId, bool revertToBooked, CancellationToken ct)
     {
-        LocalReservation? holder = await ghl.Reservations
+        LocalReservation? holder = await db.Reservations
             .FirstOrDefaultAsync(r => r.SessionId == sessionId, ct);
         // Only the first booking linked to this session is examined; if it is not 'seated' nothing
         // changes, even when another booking shares the session.
@@ -153,7 +153,7 @@ public sealed partial class SessionService
     /// <summary>Session start tolerance in minutes; 30 when the setting is absent, unparsable or negative.</summary>
     private async Task<int> ReadStartToleranceMinutesAsync(CancellationToken ct)
     {
-        string? raw = await ghl.Meta
+        string? raw = await db.Meta
             .Where(m => m.Key == "settings.sessionStartToleranceMinutes")
             .Select(m => m.Value)
             .FirstOrDefaultAsync(ct);
@@ -178,7 +178,7 @@ public sealed partial class SessionService
         var (_, _, via) = await AuthorizeReversalAsync(rolePermit, managerPin, "device.manage",
             "Masa durumunu değiştirmek için cihaz yönetimi yetkisi veya yönetici PIN'i gerekli.", ct);
 
-        SnapshotTable table = await ghl.Tables.FindAsync(new object[] { tableId }, ct)
+        SnapshotTable table = await db.Tables.FindAsync(new object[] { tableId }, ct)
             ?? throw new KeyNotFoundException($"table {tableId} not found");
         string previous = table.Status;
         // An unchanged status returns before the session and booking checks, so no event, log or
@@ -191,8 +191,8 @@ public sealed partial class SessionService
         // Only Active and Paused sessions block maintenance; any other session status does not
         // count as open.
         if (status == "maintenance"
-            && await ghl.Sessions.AnyAsync(x => x.TableId == tableId
-                && (x.Status == SessionStatus.Active || x.Status == SessionStatus.Paused), ct))
+            && await db.Sessions.AnyAsync(x => x.TableId == tableId
+                && (x.Status == SessionState.Active || x.Status == SessionState.Paused), ct))
         {
             throw new InvalidOperationException("Masada açık oturum var — önce hesabı kapatın.");
         }
@@ -207,7 +207,7 @@ public sealed partial class SessionService
         // Only 'booked' and 'confirmed' count as holding the masa; a 'seated' booking is not
         // checked here.
         if (status == "available"
-            && await ghl.Reservations.AnyAsync(r => r.TableId == tableId
+            && await db.Reservations.AnyAsync(r => r.TableId == tableId
                 && (r.Status == "booked" || r.Status == "confirmed"), ct))
         {
             throw new InvalidOperationException("Masayı tutan bir rezervasyon var — önce rezervasyonu iptal edin.");
@@ -233,14 +233,14 @@ public sealed partial class SessionService
         // routes log null.
         await LogAsync("table.status_changed", logNote, ct, null,
             via == "password" ? "password" : null, tableId, "table");
-        await ghl.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         return new { tableId = tableId, status = status, previous = previous, changed = true };
     }
 
     private async Task SetTableStatusAsync(long tableId, string status, CancellationToken ct)
     {
         // A missing table is silently ignored, unlike SetTableServiceStatusAsync which throws.
-        SnapshotTable? table = await ghl.Tables.FindAsync(new object[] { tableId }, ct);
+        SnapshotTable? table = await db.Tables.FindAsync(new object[] { tableId }, ct);
         if (table != null)
         {
             table.Status = status;
@@ -248,7 +248,7 @@ public sealed partial class SessionService
     }
 
     private void Enqueue(string localUuid, string eventType, object payload)
-        => OutboxWriter.Enqueue(ghl, localUuid, eventType, payload, ght);
+        => OutboxWriter.Enqueue(db, localUuid, eventType, payload, actor);
 
     /// <summary>Human text for a timeout override: "30 dk" or "süresiz".</summary>
     internal static string TimeoutLabel(int? minutes) => minutes is { } m ? $"{m} dk" : "süresiz";

@@ -57,15 +57,15 @@ public async Task<SessionView> ExtendAsync(long id, int minutes, CancellationTok
             await LogAsync("session.resumed",
                 string.Format("Masa {0} süre eklenerek devam ettirildi (#{1})",
                               await TableLabelAsync(s.TableId, ct), s.Id),
-                ct, sessionId: s.Id, entityType: "session");
+                ct, entityId: s.Id, entityType: "session");
         }
         // Computed after resuming, so the unlock reflects the now-active session.
         var remaining = SessionMath.RemainingSeconds(s, now);
         if (remaining is > 0)
-            await AgentService.EnqueueForStationAsync(ghl, s.TableId, "unlock",
+            await AgentService.EnqueueForStationAsync(db, s.TableId, "unlock",
                 new { maxSeconds = Math.Max(0, remaining!.Value) }, ct);
         // Saves the session change and the queued unlock together.
-        await ghl.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         var view = await ViewAsync(s, ct);
         var note = await UpcomingReservationNoteAsync(s.TableId, view.RemainingSeconds, ct);
         return note is null ? view : view with { ReservationNote = note };

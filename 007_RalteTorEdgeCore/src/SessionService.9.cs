@@ -11,16 +11,13 @@ public sealed partial class SessionService
     /// ve tahsilat kaydedilir. <paramref name="freeClose"/> ile ikramlı kapatma,
     /// <paramref name="finalPayment"/> ile kısmi tahsilat (veresiye) yapılabilir.
     /// </summary>
-    public async Task<SessionView> CloseAsync(string id, List<SlotSellDto>? slots, string paymentMethod,
-        long? customerId, bool useBonus = false, bool updateCustomerActivity = true, bool freeClose = false,
-        string? freeReason = null, string? managerPin = null, decimal? finalPayment = null,
-        DateTimeOffset? quotedAt = null, PermissionPermit? freeRolePermit = null,
-        string? freeManagerPin = null,
-        string? discountCodeInput = null, DiscountSelection? discount = null,
-        bool applyVisitDiscount = false, bool applyCampaign = false, string? couponCode = null,
-        int? pointsToRedeem = null, string? cashAmount = null, string? cardAmount = null,
-        bool longOpenActorHoldsPermission = false,
-        IReadOnlyList<DiscountLine>? discountBreakdown = null, CancellationToken ct = default)
+    public async Task<SessionView> CloseAsync(long id, string paymentMethod,
+        long? customerId, DiscountInput? discount, string? couponCode, int? pointsToRedeem, bool useBonus,
+        decimal? finalPayment, bool freeClose, string? freeReason, string? freeManagerPin, CancellationToken ct,
+        DateTimeOffset? quotedAt = null, IReadOnlyList<DiscountLine>? discountBreakdown = null,
+        bool freeRolePermit = false, decimal? cashAmount = null, decimal? cardAmount = null,
+        bool applyVisitDiscount = false, bool applyCampaign = false, string? managerPin = null,
+        bool longOpenActorHoldsPermission = false)
     {
         // Free close picks no method, so method validation is skipped here.
         if (!freeClose) // ikramlı kapatmada yöntem seçilmez
@@ -167,12 +164,12 @@ public sealed partial class SessionService
             && !(pointsToRedeem is > 0))
         {
             var localNow = _clock.GetLocalNow();
-            VisitDiscountOffer visit = applyVisitDiscount && visitDiscountService is not null && effectiveCustomerId is long visitCustomer
-                ? await visitDiscountService.ComputeForCustomerAsync(visitCustomer, safe, localNow, ct,
+            VisitDiscountOffer visit = applyVisitDiscount && visitDiscounts is not null && effectiveCustomerId is long visitCustomer
+                ? await visitDiscounts.ComputeForCustomerAsync(visitCustomer, safe, localNow, ct,
                     session.CustomerVerifiedVisitDaysJson)
                 : new(false, 0, 0m, 0m, 0m, 0, 0m);
-            var campaign = applyCampaign && campaignService is not null
-                ? await campaignService.ComputeAsync(session.ArrivedAt ?? session.StartedAt, effectiveCustomerId,
+            var campaign = applyCampaign && campaigns is not null
+                ? await campaigns.ComputeAsync(session.ArrivedAt ?? session.StartedAt, effectiveCustomerId,
                     safe, localNow, ct)
                 : new CampaignOffer(false, 0L, string.Empty, string.Empty, 0m, 0m, 0m, true);
             // Combine decides whether the visit discount, the campaign or both may apply together.
@@ -202,17 +199,17 @@ public sealed partial class SessionService
         var discountAmount = 0m;
         if (!string.IsNullOrEmpty(couponCode))
         {
-            var check = await couponService.ValidateAsync(couponCode, safe, effectiveCustomerId, ct);
+            var check = await coupons.ValidateAsync(couponCode, safe, effectiveCustomerId, ct);
             discountAmount = check.Valid ? check.Discount : 0m;
             discountReason = check.Valid ? $"Kupon: {check.Code}" : $"Kupon (geçersiz): {couponCode}";
             discountKind = "coupon";
             if (check.Valid && discountAmount > 0)
-                await couponService.RecordUsageAsync(couponCode, effectiveCustomerId, session.Id, discountAmount,
+                await coupons.RecordUsageAsync(couponCode, effectiveCustomerId, session.Id, discountAmount,
                     ct, safe, session.LocalUuid, null, null);
         }
         else if (pointsToRedeem is > 0 && effectiveCustomerId is long cid)
         {
-            var redeem = await loyaltyService.RedeemAsync(cid, pointsToRedeem.Value, ct,
+            var redeem = await loyalty.RedeemAsync(cid, pointsToRedeem.Value, ct,
                 session.Id, session.LocalUuid, safe, session.CustomerVerificationCode,
                 session.CustomerBindVersion <= 0 ? null : session.CustomerBindVersion);
             if (!redeem.Ok)
@@ -223,7 +220,7 @@ public sealed partial class SessionService
         }
         else if (discount is not null)
         {
-            (manualDiscount, authorizedBy) = await DiscountPolicy.ApplyAsync(security, db, safe, discount, ct);
+            (manualDiscount, authorizedBy) = await DiscountPolicy.ApplyAsync(ov, db, safe, discount, ct);
             // A manual discount adds to any visit or campaign discount already gathered, rather
             // than replacing it.
             discountAmount = manualDiscount + autoDiscount;
@@ -256,13 +253,13 @@ public sealed partial class SessionService
                 ? new List<long>()
                 : (await db.Products.Where(p => productIds.Contains(p.Id) && p.CategoryId != null)
                     .Select(p => p.CategoryId!.Value).ToListAsync(ct)).Distinct().ToList();
-            var promotions = await promotionService.EvaluateAsync(safe, effectiveCustomerId, categoryIds, ct);
-            if (promotions.Applies && promotions.Discount > 0)
+            var promo = await promotions.EvaluateAsync(safe, effectiveCustomerId, categoryIds, ct);
+            if (promo.Applies && promo.Discount > 0)
             {
-                discountAmount = promotions.Discount;
-                discountReason = $"Kampanya: {promotions.Name}";
+                discountAmount = promo.Discount;
+                discountReason = $"Kampanya: {promo.Name}";
                 discountKind = "promotion";
-                await promotionService.RecordRedemptionAsync(promotions.PromotionId, effectiveCustomerId,
+                await promotions.RecordRedemptionAsync(promo.PromotionId, effectiveCustomerId,
                     session.Id, discountAmount, safe, ct, session.LocalUuid);
             }
         }
@@ -312,7 +309,7 @@ public sealed partial class SessionService
 
         await SetTableStatusAsync(session.TableId, "available", ct);
         await CloseSeatedReservationAsync(session.Id, false, ct);
-        await SweepKitchenQueueAsync(session.Id, "served", ct);
+        await CloseOpenKitchenItemsAsync(session.Id, "served", ct);
         await AgentService.EnqueueForStationAsync(db, session.TableId, "lock", new { reason = "session_closed" }, ct);
 
         if (discountAmount > 0)
@@ -371,7 +368,7 @@ public sealed partial class SessionService
         var overpaid = session.IsFree ? 0m : Math.Round(paidSoFar - net, 2, MidpointRounding.AwayFromZero);
         if (overpaid < 0) overpaid = 0m;
         if (overpaid > 0)
-            await ReturnOverpaymentAsync(session, overpaid, endedAt, ct);
+            await RefundChangeDueAsync(session, overpaid, endedAt, ct);
 
         // After a refund the customer has paid exactly the net amount, so totalPaid is net rather
         // than prepaid plus collected.
@@ -466,7 +463,7 @@ public sealed partial class SessionService
             // long-open approver is named, if any.
             var approver = freePasswordUsed == "password" ? freeApprover : longOpenApproval;
             var authMethod = freePasswordUsed == "password" || longOpenApproval is not null ? "password" : null;
-            var approvedBy = approver is null ? "" : " — onaylayan: " + await security.ApproverLabelAsync(approver, ct);
+            var approvedBy = approver is null ? "" : " — onaylayan: " + await ov.ApproverLabelAsync(approver, ct);
             var message = $"Masa {tableLabel} ücretsiz kapatıldı (#{session.Id}) — ₺{net:N2} ikram edildi " +
                 $"({session.FreeReason}){approvedBy}";
             await LogAsync("session.free", message, ct, net, authMethod, session.Id, "session");
@@ -484,7 +481,7 @@ public sealed partial class SessionService
                         ? $" — ₺{overpaid:N2} peşin fazlası iade edildi"
                         : string.Empty;
             var longOpenNote = longOpenApproval is not null
-                ? " — onaylayan: " + await security.ApproverLabelAsync(longOpenApproval, ct)
+                ? " — onaylayan: " + await ov.ApproverLabelAsync(longOpenApproval, ct)
                 : longOpenLocalFallback ? " [onaylayan PIN'i sorulmadı — işletme ayarı]" : string.Empty;
             await LogAsync("session.closed",
                 $"Masa {tableLabel} hesabı kapatıldı (#{session.Id}) — ₺{totalPaid:N2} tahsil edildi " +
@@ -495,7 +492,7 @@ public sealed partial class SessionService
             {
                 var approver = freePasswordUsed == "password" ? freeApprover : longOpenApproval;
                 var authMethod = freePasswordUsed == "password" || longOpenApproval is not null ? "password" : null;
-                var approvedBy = approver is null ? "" : " — onaylayan: " + await security.ApproverLabelAsync(approver, ct);
+                var approvedBy = approver is null ? "" : " — onaylayan: " + await ov.ApproverLabelAsync(approver, ct);
                 await LogAsync("session.free",
                     $"Masa {tableLabel} hesabının kalanı ikram edildi (#{session.Id}) — ₺{totalPaid:N2} tahsil edildi, " +
                     $"₺{freeRemainder:N2} ikram ({session.FreeReason}){approvedBy}",
@@ -511,8 +508,8 @@ public sealed partial class SessionService
             // Points are earned on the amount actually paid, and only when benefits are allowed.
             // Otherwise the current balance is reported with zero earned.
             earn = totalPaid > 0 & benefitsAllowed
-                ? await loyaltyService.EarnAsync(earnCustomerId, totalPaid, ct, session.Id, session.LocalUuid, null)
-                : new LoyaltyEarn(0, await loyaltyService.PointsAsync(earnCustomerId, ct));
+                ? await loyalty.EarnAsync(earnCustomerId, totalPaid, ct, session.Id, session.LocalUuid, null)
+                : new LoyaltyEarn(0, await loyalty.PointsAsync(earnCustomerId, ct));
         }
 
         // All changes, outbox events and payments made during the close are saved together here.

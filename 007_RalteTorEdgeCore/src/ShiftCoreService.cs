@@ -1,11 +1,9 @@
-using RalteTor.Edge.Data.Entities;
-using RalteTor.Edge.Data.Shifts;
-using RalteTor.Edge.Shared.Orders;
-using RalteTor.Edge.Sync.Events;
+using System.Text.Json.Serialization;
 
 namespace RalteTor.Edge.Core
 {
-    public sealed record OpenShiftRequest(string OpenedBy, decimal OpeningFloat);
+    // The till sends the opener as "cashier".
+    public sealed record OpenShiftRequest([property: JsonPropertyName("cashier")] string OpenedBy, decimal OpeningFloat);
 
     /// <summary>
     /// Closes out the counted cash and opens for the incoming staff member with their own float;
@@ -19,8 +17,8 @@ namespace RalteTor.Edge.Core
     /// Type and Note are free text; MutationId is optional and defaults to null.
     /// </summary>
     public sealed record CashMovementRequest(
-        decimal Amount, string Type, string Note,
-        string? MutationId = null);
+        decimal Amount, string Type, [property: JsonPropertyName("reason")] string Note,
+        [property: JsonPropertyName("idempotencyKey")] string? MutationId = null);
 
     public sealed record CloseShiftRequest(decimal CountedCash);
 }

@@ -272,7 +272,7 @@ public sealed class TableEditorService(EdgeDbContext db)
     private async Task EnsureNoOpenBillAsync(long tableId, CancellationToken ct)
     {
         var busy = await _db.Sessions.AnyAsync(
-            s => s.TableId == tableId && (s.Status == SessionStatus.Active || s.Status == SessionStatus.Paused), ct);
+            s => s.TableId == tableId && (s.Status == SessionState.Active || s.Status == SessionState.Paused), ct);
         if (busy) throw new CatalogValidationException("Açık hesabı olan masa kaldırılamaz.");
     }
 

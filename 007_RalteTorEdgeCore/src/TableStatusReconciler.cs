@@ -87,7 +87,7 @@ public static class TableStatusReconciler
     {
         // Paused sessions count as open, so a paused table stays or becomes occupied.
         var openTableIds = await db.Sessions
-            .Where(s => s.Status == SessionStatus.Open || s.Status == SessionStatus.Paused)
+            .Where(s => s.Status == SessionState.Open || s.Status == SessionState.Paused)
             .Select(s => s.TableId)
             .Distinct()
             .ToListAsync(ct);

@@ -7,4 +7,4 @@ namespace RalteTor.Edge.Core;
 /// request.
 /// </summary>
 public sealed record DuplicateTariffRequest(string Name);
-public sealed record SetProductRecipeRequest(List<ProductRecipeLineDraft> Items);
+public sealed record SetProductRecipeRequest(List<ProductRecipeLineDraft> Lines);

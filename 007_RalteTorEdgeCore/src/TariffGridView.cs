@@ -81,7 +81,7 @@ public static class TariffGridView
             // The opening fee falls back to the base fee on its own, independent of the price. A
             // slot can therefore override one value and not the other.
             var openingFee = slot?.OpeningFee ?? baseOpeningFee;
-            // IsSurge and IsOffPeak compare against the base rate, so at most one of them is true.
+            // IsSurcharge and IsDiscount compare against the base rate, so at most one of them is true.
             // A cell priced at exactly the base rate has neither set.
             return new TariffCellView(hour, price, openingFee,
                 price > baseRate, price < baseRate, slot is not null, slot?.MinCharge);

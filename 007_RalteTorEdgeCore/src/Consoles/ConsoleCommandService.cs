@@ -563,15 +563,3 @@ public sealed class ConsoleCommandService
         return TimeSpan.FromSeconds(baseSeconds * factor);
     }
 }
-
-/// <summary>Bir döngü turunun özeti.</summary>
-public sealed record ConsoleCommandRound(
-    int Executed,
-    int Completed,
-    int Deferred,
-    int Failed,
-    int AwaitingConfirmation,
-    int Recovery)
-{
-    public static readonly ConsoleCommandRound Empty = new(0, 0, 0, 0, 0, 0);
-}

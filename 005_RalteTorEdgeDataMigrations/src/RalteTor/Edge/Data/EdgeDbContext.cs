@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Storage;
+using RalteTor.Edge.Shared;
 
 namespace RalteTor.Edge.Data;
 
@@ -266,8 +267,8 @@ public class EdgeDbContext : DbContext
             .HasIndex(x => x.ConsoleDeviceId)
             .IsUnique()
             .HasFilter("\"State\" IN (" +
-                ((int)RemoteCommandState.Queued) + ", " +
-                ((int)RemoteCommandState.Dispatched) + ")");
+                ((int)ConsoleCommandState.Queued) + ", " +
+                ((int)ConsoleCommandState.Running) + ")");
         b.Entity<LocalConsoleCommand>()
             .HasIndex(x => new { x.State, x.DueAt });
 

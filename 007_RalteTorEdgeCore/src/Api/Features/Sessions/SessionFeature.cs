@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using RalteTor.Edge.Core.Api.Filters;
+using static RalteTor.Edge.Core.Api.Filters.EndpointFilters;
 using RalteTor.Edge.Data;
 using RalteTor.Edge.Shared;
 
@@ -107,11 +108,10 @@ public static partial class SessionFeature
         // Forcing an opening needs the "session.open_blocked" authority on top of section
         // coverage; a plain opening does not.
         if (req.Force && !ctx.HasAuthority("session.open_blocked")) return Results.StatusCode(403);
-        // Openings from this endpoint never carry a prepaid campaign and always pass
-        // allowStartAfter as true.
+        // Openings from this endpoint seat a matching reservation by default (seatReservation).
         var view = await sessions.OpenAsync(req.TableId, req.TariffId, req.CustomerId, req.PlannedMinutes, ct,
             req.PrepaidAmount, req.PrepaidMethod, req.PlayerCount, req.Force,
-            prepaidCampaignId: null, timeBudgetAmount: req.TimeBudgetAmount, allowStartAfter: true);
+            timeBudgetAmount: req.TimeBudgetAmount);
         return Results.Ok(view);
     }
 

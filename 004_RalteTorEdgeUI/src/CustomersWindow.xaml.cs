@@ -577,7 +577,7 @@ public partial class CustomersWindow
                 {
                     amount,
                     method,
-                    pin = approval.ManagerPin,
+                    managerPin = approval.ManagerPin,
                     idempotencyKey = Guid.NewGuid().ToString("N"),
                     note = Blank(TopUpNote.Text),
                 },

@@ -1,0 +1,7 @@
+namespace RalteTor.Edge.Shared;
+
+/// <summary>How a table call is labelled.</summary>
+public enum WaiterCallLabel
+{
+    Waiter, Staff,
+}

@@ -1,0 +1,20 @@
+namespace RalteTor.Edge.Data;
+
+public class TariffSyncConflict
+{
+    public long Id { get; set; }
+    public string? BaseSnapshotJson { get; set; }
+    public string ConflictingFieldsJson { get; set; } = "";
+    public DateTimeOffset DetectedAt { get; set; }
+    public string DetectedSource { get; set; } = "";
+    public int LocalRevision { get; set; }
+    public string LocalSnapshotJson { get; set; } = "";
+    public long LocalTariffId { get; set; }
+    public string RelatedOperationIdsJson { get; set; } = "";
+    public int RemoteRevision { get; set; }
+    public string RemoteSnapshotJson { get; set; } = "";
+    public string? ResolutionType { get; set; }
+    public DateTimeOffset? ResolvedAt { get; set; }
+    public TariffConflictState State { get; set; }
+    public string TariffPublicId { get; set; } = "";
+}

@@ -1,0 +1,34 @@
+using Microsoft.EntityFrameworkCore;
+using RalteTor.Edge.Data;
+using RalteTor.Edge.Sync;
+
+namespace RalteTor.Edge.Core;
+
+/// <summary>What one start-up bootstrap did.</summary>
+public sealed record BootstrapResult(string? DataSource, IReadOnlyList<string> AppliedMigrations, bool CloudPaired);
+
+/// <summary>
+/// Start-up work, run once per boot and safe to repeat: applies the Data migrations to the SQLite
+/// file and loads the stored cloud token into the token cache the cloud client reads.
+/// </summary>
+public sealed class BootstrapService(EdgeDbContext db, IEdgeTokenStore tokens)
+{
+    /// <summary>The steps this run took, in order (read after <see cref="RunAsync"/>).</summary>
+    public IReadOnlyList<string> Channels => _channels;
+    private readonly List<string> _channels = [];
+
+    public async Task<BootstrapResult> RunAsync(CancellationToken ct)
+    {
+        var pending = (await db.Database.GetPendingMigrationsAsync(ct)).ToList();
+        await db.Database.MigrateAsync(ct);
+        _channels.Add($"migrations: {pending.Count} applied");
+
+        // The token is stored protected (SecretProtector); an unreadable one leaves the edge unpaired.
+        var stored = (await db.Meta.FindAsync([CloudPairingService.TokenKey], ct))?.Value;
+        var token = SecretProtector.Unprotect(stored);
+        tokens.SetCache(token);
+        _channels.Add(string.IsNullOrWhiteSpace(token) ? "cloud: not paired" : "cloud: token loaded");
+
+        return new BootstrapResult(db.Database.GetDbConnection().DataSource, pending, !string.IsNullOrWhiteSpace(token));
+    }
+}

@@ -1,0 +1,14 @@
+using Microsoft.Extensions.Logging;
+
+namespace RalteTor.Edge.Core;
+
+/// <summary>Writes the start-up bootstrap summary to the log.</summary>
+public sealed class BootstrapSummaryReporter(ILogger<BootstrapSummaryReporter> log)
+{
+    public void Report(BootstrapResult result, IReadOnlyList<string> channels)
+    {
+        log.LogInformation("Bootstrap: veritabanı {DataSource}, {Count} migration uygulandı, bulut eşli: {Paired}.",
+            result.DataSource, result.AppliedMigrations.Count, result.CloudPaired);
+        foreach (var step in channels) log.LogInformation("Bootstrap: {Step}", step);
+    }
+}
