@@ -83,7 +83,7 @@ public sealed class CatalogManageService
         // A table has an open bill when any session is Active or Billing. The HashSet gives a
         // constant-time lookup for each row.
         var openBills = (await _db.Sessions
-            .Where(s => s.Status == SessionStatus.Active || s.Status == SessionStatus.Billing)
+            .Where(s => s.Status == SessionState.Active || s.Status == SessionState.Billing)
             .Select(s => s.TableId)
             .ToListAsync(ct)).ToHashSet();
 
@@ -107,11 +107,11 @@ public sealed class CatalogManageService
                 row.Icon,
                 row.Type,
                 row.IsActive,
-                IsLocalDraft: row.Id < 0,
+                LocalOnly: row.Id < 0,
                 HasOpenBill: openBills.Contains(row.Id),
                 SyncState: SyncStateOf(ops, openConflict),
-                LocalConflictId: openConflict,
-                LastSyncError: lastError,
+                OpenConflictId: openConflict,
+                LastError: lastError,
                 TypeLabel: row.TypeLabel);
         }).ToList();
     }
@@ -190,14 +190,14 @@ public sealed class CatalogManageService
         // Only conflicts still Open count; resolved ones never affect the state shown on screen.
         var conflicts = await _db.CatalogSyncConflicts
             .Where(c => c.EntityType == entityType
-                && c.State == SyncConflictState.Open
+                && c.State == CatalogConflictState.Open
                 && publicIds.Contains(c.EntityPublicId))
             .ToListAsync(ct);
         return (mutations, conflicts);
     }
 
     /// <summary>
-    /// These are the states counted in PendingMutationCount. Failed is not among them, and Rejected
+    /// These are the states counted in PendingOps. Failed is not among them, and Rejected
     /// is counted here even though SyncStateOf does not check for it.
     /// </summary>
     static readonly CatalogMutationState[] PendingStates =
@@ -250,10 +250,10 @@ public sealed class CatalogManageService
             string.IsNullOrWhiteSpace(row.PrepStation) ? "none" : row.PrepStation,
             row.SortOrder,
             recipe,
-            IsLocalDraft: row.Id < 0,
+            LocalOnly: row.Id < 0,
             SyncState: SyncStateOf(ops, openConflict),
-            LocalConflictId: openConflict,
-            PendingMutationCount: ops.Count(m => PendingStates.Contains(m.State)));
+            OpenConflictId: openConflict,
+            PendingOps: ops.Count(m => PendingStates.Contains(m.State)));
     }
 
     static ProductCategoryManageView Describe(
@@ -270,10 +270,10 @@ public sealed class CatalogManageService
             row.Name,
             row.SortOrder,
             row.IsActive,
-            IsLocalDraft: row.Id < 0,
+            LocalOnly: row.Id < 0,
             SyncState: SyncStateOf(ops, openConflict),
-            LocalConflictId: openConflict,
-            PendingMutationCount: ops.Count(m => PendingStates.Contains(m.State)));
+            OpenConflictId: openConflict,
+            PendingOps: ops.Count(m => PendingStates.Contains(m.State)));
     }
 
     /// <summary>
@@ -313,10 +313,10 @@ public sealed class CatalogManageService
             row.Priority,
             row.IsActive,
             row.UsageCount,
-            IsLocalDraft: row.Id < 0,
+            LocalOnly: row.Id < 0,
             SyncState: SyncStateOf(ops, openConflict),
-            LocalConflictId: openConflict,
-            PendingMutationCount: ops.Count(m => PendingStates.Contains(m.State)));
+            OpenConflictId: openConflict,
+            PendingOps: ops.Count(m => PendingStates.Contains(m.State)));
     }
 
     /// <summary>
@@ -348,10 +348,10 @@ public sealed class CatalogManageService
             row.EndsOn,
             row.StacksWithVisitDiscount,
             row.IsActive,
-            IsLocalDraft: row.Id < 0,
+            LocalOnly: row.Id < 0,
             SyncState: SyncStateOf(ops, openConflict),
-            LocalConflictId: openConflict,
-            PendingMutationCount: ops.Count(m => PendingStates.Contains(m.State)));
+            OpenConflictId: openConflict,
+            PendingOps: ops.Count(m => PendingStates.Contains(m.State)));
     }
 
     /// <summary>

@@ -45,6 +45,7 @@ public sealed class CloudAuthMonitor
             return _nextRetryAt is { } at && now < at;
     }
     public DateTimeOffset? InvalidSince { get { lock (_gate) return _invalidSince; } }
+    public bool IsAuthInvalid => InvalidSince is not null;
     public DateTimeOffset? NextRetryAt { get { lock (_gate) return _nextRetryAt; } }
     public int ConsecutiveFailures { get { lock (_gate) return _consecutiveFailures; } }
     /// <summary>

@@ -225,4 +225,4 @@ public sealed partial class ConfigSyncService
     }
 }
 
-public sealed record CouponValidation(bool Valid, decimal Discount, string Message, string? Code, string? Name);
+public sealed record CouponValidation(bool Valid, decimal Discount, string Message, string? Code = null, string? Name = null);

@@ -59,7 +59,7 @@ public sealed class CustomerMessageBroadcastService
     {
         // Yalnızca LocalUuid'si olan açık / devam eden seansları al.
         var active = await _db.Sessions
-                .Where(s => (s.Status == SessionStatus.Open || s.Status == SessionStatus.Ongoing)
+                .Where(s => (s.Status == SessionState.Open || s.Status == SessionState.Ongoing)
                             && s.LocalUuid != null && s.LocalUuid != "")
                 .OrderBy(s => s.Id)
                 .Select(s => new { s.Id, s.TableId, s.LocalUuid })

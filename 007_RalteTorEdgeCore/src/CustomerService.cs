@@ -162,7 +162,7 @@ public sealed partial class CustomerService
         }
         // Status 0 and 1 are treated as open sessions. Status 2 below is treated as closed and
         // possibly unpaid.
-        var open = await db.Sessions.AnyAsync(s => s.CustomerId == customerId && (s.Status == 0 || s.Status == 1), ct);
+        var open = await db.Sessions.AnyAsync(s => s.CustomerId == customerId && (s.Status == 0 || s.Status == SessionState.Paused), ct);
         if (open)
         {
             throw new InvalidOperationException("Müşterinin açık oturumu var — önce masadaki hesabı kapatın.");
@@ -177,7 +177,7 @@ public sealed partial class CustomerService
             // rows are removed. The open-session check above already refused while a live session
             // belonged to this customer.
             var sessions = await db.Sessions
-                .Where(s => s.CustomerId == customerId && s.Status == 2 && s.RefundedAt == null && !s.IsFree)
+                .Where(s => s.CustomerId == customerId && s.Status == SessionState.Closed && s.RefundedAt == null && !s.IsFree)
                 .ToListAsync(ct);
             foreach (var s in sessions)
             {
@@ -229,7 +229,7 @@ public sealed partial class CustomerService
                     $"Müşterinin ₺{customer.Balance:N2} bakiyesi var — önce bakiyeyi sıfırlayın.");
             }
             var unsettled = (await db.Sessions
-                .Where(s => s.CustomerId == customerId && s.Status == 2 && s.RefundedAt == null && !s.IsFree)
+                .Where(s => s.CustomerId == customerId && s.Status == SessionState.Closed && s.RefundedAt == null && !s.IsFree)
                 .Select(s => new { s.TotalAmount, s.DiscountAmount, s.PaidAmount })
                 .ToListAsync(ct))
                 .Sum(bill => Math.Max(0m, Math.Round(bill.TotalAmount - bill.DiscountAmount - bill.PaidAmount, 2, MidpointRounding.AwayFromZero)));
@@ -336,7 +336,7 @@ public sealed partial class CustomerService
                 // The shared upsert preserves an incoming tombstone, so a delete can never
                 // be resurrected into the live sales cache.
                 var fresh = await ConfigSyncService.UpsertSnapshotCustomerAsync(
-                    db, dto, DateTimeOffset.UtcNow, ct: ct);
+                    db, dto, DateTimeOffset.UtcNow, null, null, ct);
                 await db.SaveChangesAsync(ct);
                 // If the upserted row is a tombstone, the lookup reports no match rather than
                 // returning a deleted customer.

@@ -385,7 +385,7 @@ public sealed class DeviceServiceService
         s.SerialNumber, s.Problem, s.Status, DeviceServiceStatus.Label(s.Status),
         s.EstimatedCost, s.FinalCost, s.IsPaid, s.ReceivedAt, s.ReadyAt, s.DeliveredAt,
         s.Notes, s.StaffName, s.CreatedAt,
-        SyncedToCloud: s.SyncStatus == SyncStatus.Synced,
+        PendingCloud: s.SyncStatus != SyncStatus.Synced,
         Events: events?.Select(e => new DeviceServiceEventView(
             e.Id, e.Status, DeviceServiceStatus.Label(e.Status), e.Note, e.StaffName, e.CreatedAt)).ToList());
 

@@ -29,10 +29,10 @@ public sealed class GamepadAssetService
         var assets = await _db.GamepadAssets.AsNoTracking().ToListAsync(ct);
         return new GamepadStatsDto(
             TotalCount: assets.Count,
-            InUseAtTables: assets.Count(a => a.Status == "in_use"),
-            SpareInStorage: assets.Count(a => a.Status == "spare"),
-            InRepairService: assets.Count(a => a.Status == "in_service"),
-            BrokenOut: assets.Count(a => a.Status == "broken"));
+            InUseCount: assets.Count(a => a.Status == "in_use"),
+            SpareCount: assets.Count(a => a.Status == "spare"),
+            InServiceCount: assets.Count(a => a.Status == "in_service"),
+            BrokenCount: assets.Count(a => a.Status == "broken"));
     }
 
     /// <summary>Tüm kolları veya filtreli kolleksiyonu listeler.</summary>

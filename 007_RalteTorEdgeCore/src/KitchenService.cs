@@ -193,7 +193,7 @@ public sealed class KitchenService
             TableName: tableName,
             Name: name1,
             Quantity: quantity,
-            KitchenStatus: "preparing",
+            Status: "preparing",
             Station: station,
             CreatedAt: inboxItem.CreatedAt,
             ReadyAt: null,

@@ -160,6 +160,10 @@ public sealed partial class PromotionService
         return discount;
     }
 
+    // "Süresiz · sınırsız": no end date and no usage cap, overall or per customer.
+    public static bool IsUnbounded(SnapshotPromotion promo) =>
+        promo.EndsAt is null && promo.UsageLimit is null && promo.UsagePerCustomer is null;
+
     // Local redemption record plus an outbox event so the cloud can record it too. Does not
     // save or open its own transaction — that is left to the caller.
     public async Task RecordRedemptionAsync(long promotionId, long? customerId, long? sessionId, decimal discount, decimal basketTotal, CancellationToken ct, string? sessionLocalUuid = null)

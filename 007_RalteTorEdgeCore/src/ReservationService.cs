@@ -15,7 +15,7 @@ public sealed class ReservationService
     }
     /// <summary>
     /// Rezervasyonlu bir masaya müşteri oturduğunda çağrılır (#22).
-    /// SessionService.OpenAsync'i unpaid=true ve rezervasyon kimliğiyle çağırır.
+    /// SessionService.OpenAsync'i rezervasyon kimliğiyle çağırır.
     /// </summary>
     public async Task<SessionView> SeatAsync(long id, long tariffId, int? plannedMinutes, CancellationToken ct,
         decimal prepaidAmount = 0m, string prepaidMethod = "cash", int playerCount = 1,
@@ -31,11 +31,11 @@ public sealed class ReservationService
             throw new InvalidOperationException("Bu rezervasyon kapanmış; yeniden oturulamaz.");
         // A blank or whitespace payment method falls back to "cash".
         var method = string.IsNullOrWhiteSpace(prepaidMethod) ? "cash" : prepaidMethod.Trim();
-        // The session opens unpaid and paused, linked to this reservation id. Status changes for
-        // the reservation and table are left to SessionService.OpenAsync.
+        // The session opens linked to this reservation id. Status changes for the reservation and
+        // table are left to SessionService.OpenAsync.
         var view = await _sessions.OpenAsync(tableId, tariffId, customerId ?? res.CustomerId, plannedMinutes, ct,
-            prepaidAmount, method, playerCount, unpaid: true,
-            reservationId: res.Id, timeBudgetAmount: timeBudgetAmount, pause: true);
+            prepaidAmount, method, playerCount,
+            reservationId: res.Id, timeBudgetAmount: timeBudgetAmount);
         return view;
     }
 
@@ -276,19 +276,19 @@ public sealed class ReservationService
         if (earliest is not null)
         {
             await CancelAsync(earliest.Id, ct);
-            // Changed reports true only when the table was not flagged reserved before the cancel.
+            // TableReleased reports true only when the table was not flagged reserved before the cancel.
             // The table status is read before CancelAsync runs, and the entity is the tracked
             // instance.
             return new TableReleaseResult(tableId, earliest.Id, earliest.CustomerName,
-                Changed: table.Status != "reserved");
+                TableReleased: table.Status != "reserved");
         }
         // With no pending reservation left, a table still flagged reserved is forced available
-        // through the session service, which also clears any cleaning request.
+        // through the session service.
         if (table.Status != "reserved")
-            return new TableReleaseResult(tableId, null, null, Changed: false);
-        await _sessions.SetTableServiceStatusAsync(tableId, "available",
-            note: "Açık rezervasyonu kalmayan masa serbest bırakıldı", ct: ct, clearCleaningRequest: true);
-        return new TableReleaseResult(tableId, null, null, Changed: true);
+            return new TableReleaseResult(tableId, null, null, TableReleased: false);
+        await _sessions.SetTableServiceStatusAsync(tableId, "available", null,
+            "Açık rezervasyonu kalmayan masa serbest bırakıldı", ct, rolePermit: true);
+        return new TableReleaseResult(tableId, null, null, TableReleased: true);
     }
 
     /// <summary>

@@ -66,6 +66,14 @@ namespace RalteTor.Edge.Core
                 hasMore && rows.Count > 0 ? rows[^1].SessionId.ToString(CultureInfo.InvariantCulture) : null);
         }
 
+        /// <summary>One closed session as a history row: the closing payment's method and the user who closed it.</summary>
+        private static TableHistoryRow HistoryRow(LocalSession session, IReadOnlyList<LocalPayment> payments,
+            IReadOnlyList<LocalActivityLog> closeRows) =>
+            new(session.Id, session.ArrivedAt ?? session.StartedAt, session.EndedAt, DurationMinutes(session),
+                session.TotalAmount, session.DiscountAmount, session.PaidAmount, ClosingMethod(payments, session.Id),
+                session.IsFree, ClosedBy(closeRows, session.Id), session.RefundedAt is not null,
+                session.Status == SessionState.Cancelled, session.FreeAmount);
+
         /// <summary>
         /// A session with no end time sorts by its start time.
         /// </summary>

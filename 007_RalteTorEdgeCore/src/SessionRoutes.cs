@@ -4,136 +4,138 @@ using RalteTor.Edge.Core.Api.Features.Sessions;
 using RalteTor.Edge.Data;
 using RalteTor.Edge.Shared;
 
-namespace RalteTor.Edge.Core;
-
-/// <summary>Body of an order refund as the till sends it.</summary>
-public sealed record OrderRefundRequest(string? Reason = null, string? Pin = null);
-
-/// <summary>
-/// The money loop's till routes (/api/local): table sessions, orders and kitchen, payments and
-/// receivables, checkout discounts and the tables admin, with the services they need.
-/// </summary>
-public static class SessionRoutes
+namespace RalteTor.Edge.Core
 {
-    public static IServiceCollection AddSessionServices(this IServiceCollection services)
+    /// <summary>Body of an order refund as the till sends it.</summary>
+    public sealed record OrderRefundRequest(string? Reason = null, string? Pin = null);
+
+    /// <summary>
+    /// The money loop's till routes (/api/local): table sessions, orders and kitchen, payments and
+    /// receivables, checkout discounts and the tables admin, with the services they need.
+    /// </summary>
+    public static class SessionRoutes
     {
-        services.TryAddSingleton(TimeProvider.System);
-        services.TryAddSingleton<RemoteSessionStore>();
-        services.TryAddSingleton(SessionSwapGate.Shared);
-        services.TryAddScoped<OverrideService>();
-        services.TryAddScoped<ActivityLogService>();
-        services.TryAddScoped<CouponService>();
-        services.TryAddScoped<LoyaltyService>();
-        services.TryAddScoped<PromotionService>();
-        services.TryAddScoped<VisitDiscountService>();
-        services.TryAddScoped<CustomerCampaignService>();
-        services.TryAddScoped<SessionService>();
-        services.TryAddScoped<OrderService>();
-        services.TryAddScoped<KitchenService>();
-        services.TryAddScoped<DiscountCatalogService>();
-        services.TryAddScoped<TableEditorService>();
-        services.TryAddScoped<TableSectionGuard>();
-        services.TryAddScoped<SessionHistoryService>();
-        services.TryAddScoped<SessionAdoptionService>();
-        services.TryAddScoped<ReservationService>();
-        services.TryAddScoped<CatalogManageService>();
-        return services;
-    }
-
-    public static IEndpointRouteBuilder MapSessionRoutes(this IEndpointRouteBuilder app)
-    {
-        var api = app.MapGroup("/api/local");
-
-        // Sessions and tables
-        api.MapGet("/sessions", SessionFeature.Active);
-        api.MapPost("/sessions", SessionFeature.Open);
-        api.MapPost("/sessions/pause-all", SessionFeature.PauseAll);
-        api.MapPost("/sessions/resume-all", SessionFeature.ResumeAll);
-        api.MapPost("/sessions/quote-minutes", SessionFeature.QuoteOpening);
-        api.MapGet("/sessions/{id:long}/quote-minutes", SessionFeature.QuoteSession);
-        api.MapGet("/sessions/{id:long}/detail", SessionFeature.Get);
-        api.MapPost("/sessions/{id:long}/transfer-to", SessionFeature.TransferInto);
-        api.MapGet("/tables/{tableId:long}/history", SessionFeature.TableHistory);
-        api.MapPut("/tables/{id:long}/status", SessionFeature.SetTableStatus);
-        api.MapGet("/tables", ListLiveTablesAsync);
-        api.MapGet("/snapshot", SnapshotAsync);
-        api.MapGet("/tables/{id:long}/closed-today", async (HttpContext ctx, long id, ReportService reports, CancellationToken ct) =>
-            Results.Ok(await reports.GetClosedTodayAsync(id, global::Program.StationSectionScope(ctx), ct)));
-        api.MapPost("/tables/{id:long}/release-reservation", async (long id, ReservationService reservations, CancellationToken ct) =>
-            Results.Ok(await reservations.ReleaseTableAsync(id, ct)));
-
-        // Orders
-        api.MapGet("/orders", async (OrderService orders, CancellationToken ct) => Results.Ok(await orders.ListOpenAsync(ct)));
-        api.MapPost("/orders", async (CreateOrderRequest req, OrderService orders, CancellationToken ct) =>
-            Results.Ok(await orders.CreateAsync(req.TableId, req.SessionId ?? req.OpenedForSessionId, req.Items, ct)));
-        api.MapPost("/orders/{id:long}/items", async (long id, OrderItemInput item, OrderService orders, CancellationToken ct) =>
-            Results.Ok(await orders.AddItemAsync(id, item, ct)));
-        api.MapPost("/orders/{id:long}/items/{itemId:long}/decrease", async (HttpContext ctx, long id, long itemId,
-            DecreaseOrderItemRequest req, OrderService orders, CancellationToken ct) =>
-            Results.Ok(await orders.DecreaseItemAsync(id, itemId, req.By ?? req.Quantity ?? 1, ct,
-                global::Program.PermissionGrant(ctx, "order.remove"), req.ManagerPin)));
-        api.MapPost("/orders/{id:long}/items/{itemId:long}/remove", async (HttpContext ctx, long id, long itemId,
-            RemoveOrderItemRequest? req, OrderService orders, CancellationToken ct) =>
-            Results.Ok(await orders.RemoveItemAsync(id, itemId, ct, global::Program.PermissionGrant(ctx, "order.remove"), req?.ManagerPin)));
-        api.MapPost("/orders/{id:long}/refund", async (HttpContext ctx, long id, OrderRefundRequest req, OrderService orders, CancellationToken ct) =>
-            Results.Ok(await orders.RefundAsync(id, req.Reason, req.Pin, ct, global::Program.PermissionGrant(ctx, "session.refund"))));
-
-        // Payments and receivables
-        api.MapPost("/orders/{id:long}/pay", async (HttpContext ctx, long id, PayRequest req, OrderService orders, CancellationToken ct) =>
-            Results.Ok(await orders.PayAsync(id, req.Method, req.CustomerId, global::Program.ResolveDiscount(ctx, req.Discount), ct)));
-        api.MapPost("/sessions/{id:long}/collect", SessionFeature.CollectPayment);
-        api.MapGet("/receivables", SessionFeature.ListReceivables);
-        api.MapPost("/receivables", SessionFeature.CreateReceivable);
-        api.MapGet("/receivables/by-customer", SessionFeature.ListReceivablesByCustomer);
-        api.MapPost("/receivables/customers/{id:long}/clear", SessionFeature.ClearReceivables);
-        api.MapPost("/receivables/customers/{id:long}/collect", SessionFeature.CollectCustomerReceivables);
-        api.MapPost("/receivables/manual/{id:long}/collect", SessionFeature.CollectManualReceivable);
-        api.MapPost("/receivables/manual/{id:long}/delete", SessionFeature.DeleteDebitReceivable);
-        api.MapPost("/receivables/sessions/{id:long}/waive", SessionFeature.ClearReceivable);
-        api.MapPost("/receivables/{id:long}/collect", SessionFeature.CollectReceivable);
-
-        // Checkout discounts
-        api.MapGet("/checkout-visibility", async (SettingsService settings, CancellationToken ct) =>
-            Results.Ok((await settings.GetAsync(ct)).Checkout));
-        api.MapGet("/coupons/usable", async (CouponService coupons, CancellationToken ct) =>
-            Results.Ok(new { usable = await coupons.HasUsableAsync(ct) }));
-        api.MapPost("/coupons/validate", async (CouponValidateRequest req, CouponService coupons, CancellationToken ct) =>
-            Results.Ok(await coupons.ValidateAsync(req.Code, req.SessionAmount, req.CustomerId, ct)));
-        api.MapGet("/discount-catalog", async (DiscountCatalogService catalog, CancellationToken ct) => Results.Ok(await catalog.GetAsync(ct)));
-
-        global::Program.MapSessionHandlers(app);
-        return app;
-    }
-
-    /// <summary>Body of a coupon check at checkout.</summary>
-    public sealed record CouponValidateRequest(string Code, decimal SessionAmount, long? CustomerId = null);
-
-    /// <summary>The floor: every active table with its running session, in section order.</summary>
-    private static async Task<IResult> ListLiveTablesAsync(HttpContext ctx, EdgeDbContext db, SessionService sessions,
-        TableSectionGuard sections, CancellationToken ct)
-    {
-        var covered = await sections.CoveredTableIdsAsync(global::Program.StationSectionScope(ctx), ct);
-        var tables = (await db.Tables.AsNoTracking().Where(t => t.IsActive).ToListAsync(ct))
-            .Where(t => covered is null || covered.Contains(t.Id))
-            .OrderBy(t => t.CategorySort).ThenBy(t => t.Name, StringComparer.CurrentCulture).ToList();
-        var open = (await sessions.ListActiveAsync(ct)).GroupBy(s => s.TableId).ToDictionary(g => g.Key, g => g.First());
-        return Results.Ok(tables.Select(t => new
+        public static IServiceCollection AddSessionServices(this IServiceCollection services)
         {
-            id = t.Id, name = t.Name, zone = t.Zone, type = t.Type, occupied = open.ContainsKey(t.Id),
-            session = open.GetValueOrDefault(t.Id), categorySort = t.CategorySort, categoryName = t.CategoryName,
-            defaultTariffId = t.DefaultTariffId, categoryId = t.CategoryId, status = t.Status, icon = t.Icon, typeLabel = t.TypeLabel,
-        }));
+            services.TryAddSingleton(TimeProvider.System);
+            services.TryAddSingleton<RemoteSessionStore>();
+            services.TryAddSingleton(SessionSwapGate.Shared);
+            services.TryAddScoped<OverrideService>();
+            services.TryAddScoped<ActivityLogService>();
+            services.TryAddScoped<CouponService>();
+            services.TryAddScoped<LoyaltyService>();
+            services.TryAddScoped<PromotionService>();
+            services.TryAddScoped<VisitDiscountService>();
+            services.TryAddScoped<CustomerCampaignService>();
+            services.TryAddScoped<SessionService>();
+            services.TryAddScoped<OrderService>();
+            services.TryAddScoped<KitchenService>();
+            services.TryAddScoped<DiscountCatalogService>();
+            services.TryAddScoped<TableEditorService>();
+            services.TryAddScoped<TableSectionGuard>();
+            services.TryAddScoped<SessionHistoryService>();
+            services.TryAddScoped<SessionAdoptionService>();
+            services.TryAddScoped<ReservationService>();
+            services.TryAddScoped<CatalogManageService>();
+            return services;
+        }
+
+        public static IEndpointRouteBuilder MapSessionRoutes(this IEndpointRouteBuilder app)
+        {
+            var api = app.MapGroup("/api/local");
+
+            // Sessions and tables
+            api.MapGet("/sessions", SessionFeature.Active);
+            api.MapPost("/sessions", SessionFeature.Open);
+            api.MapPost("/sessions/pause-all", SessionFeature.PauseAll);
+            api.MapPost("/sessions/resume-all", SessionFeature.ResumeAll);
+            api.MapPost("/sessions/quote-minutes", SessionFeature.QuoteOpening);
+            api.MapGet("/sessions/{id:long}/quote-minutes", SessionFeature.QuoteSession);
+            api.MapGet("/sessions/{id:long}/detail", SessionFeature.Get);
+            api.MapPost("/sessions/{id:long}/transfer-to", SessionFeature.TransferInto);
+            api.MapGet("/tables/{tableId:long}/history", SessionFeature.TableHistory);
+            api.MapPut("/tables/{id:long}/status", SessionFeature.SetTableStatus);
+            api.MapGet("/tables", ListLiveTablesAsync);
+            api.MapGet("/snapshot", SnapshotAsync);
+            api.MapGet("/tables/{id:long}/closed-today", async (HttpContext ctx, long id, ReportService reports, CancellationToken ct) =>
+                Results.Ok(await reports.GetClosedTodayAsync(id, global::Program.StationSectionScope(ctx), ct)));
+            api.MapPost("/tables/{id:long}/release-reservation", async (long id, ReservationService reservations, CancellationToken ct) =>
+                Results.Ok(await reservations.ReleaseTableAsync(id, ct)));
+
+            // Orders
+            api.MapGet("/orders", async (OrderService orders, CancellationToken ct) => Results.Ok(await orders.ListOpenAsync(ct)));
+            api.MapPost("/orders", async (CreateOrderRequest req, OrderService orders, CancellationToken ct) =>
+                Results.Ok(await orders.CreateAsync(req.TableId, req.SessionId ?? req.OpenedForSessionId, req.Items, ct)));
+            api.MapPost("/orders/{id:long}/items", async (long id, OrderItemInput item, OrderService orders, CancellationToken ct) =>
+                Results.Ok(await orders.AddItemAsync(id, item, ct)));
+            api.MapPost("/orders/{id:long}/items/{itemId:long}/decrease", async (HttpContext ctx, long id, long itemId,
+                DecreaseOrderItemRequest req, OrderService orders, CancellationToken ct) =>
+                Results.Ok(await orders.DecreaseItemAsync(id, itemId, req.By ?? req.Quantity ?? 1, ct,
+                    global::Program.PermissionGrant(ctx, "order.remove"), req.ManagerPin)));
+            api.MapPost("/orders/{id:long}/items/{itemId:long}/remove", async (HttpContext ctx, long id, long itemId,
+                RemoveOrderItemRequest? req, OrderService orders, CancellationToken ct) =>
+                Results.Ok(await orders.RemoveItemAsync(id, itemId, ct, global::Program.PermissionGrant(ctx, "order.remove"), req?.ManagerPin)));
+            api.MapPost("/orders/{id:long}/refund", async (HttpContext ctx, long id, OrderRefundRequest req, OrderService orders, CancellationToken ct) =>
+                Results.Ok(await orders.RefundAsync(id, req.Reason, req.Pin, ct, global::Program.PermissionGrant(ctx, "session.refund"))));
+
+            // Payments and receivables
+            api.MapPost("/orders/{id:long}/pay", async (HttpContext ctx, long id, PayRequest req, OrderService orders, CancellationToken ct) =>
+                Results.Ok(await orders.PayAsync(id, req.Method, req.CustomerId, global::Program.ResolveDiscount(ctx, req.Discount), ct)));
+            api.MapPost("/sessions/{id:long}/collect", SessionFeature.CollectPayment);
+            api.MapGet("/receivables", SessionFeature.ListReceivables);
+            api.MapPost("/receivables", SessionFeature.CreateReceivable);
+            api.MapGet("/receivables/by-customer", SessionFeature.ListReceivablesByCustomer);
+            api.MapPost("/receivables/customers/{id:long}/clear", SessionFeature.ClearReceivables);
+            api.MapPost("/receivables/customers/{id:long}/collect", SessionFeature.CollectCustomerReceivables);
+            api.MapPost("/receivables/manual/{id:long}/collect", SessionFeature.CollectManualReceivable);
+            api.MapPost("/receivables/manual/{id:long}/delete", SessionFeature.DeleteDebitReceivable);
+            api.MapPost("/receivables/sessions/{id:long}/waive", SessionFeature.ClearReceivable);
+            api.MapPost("/receivables/{id:long}/collect", SessionFeature.CollectReceivable);
+
+            // Checkout discounts
+            api.MapGet("/checkout-visibility", async (SettingsService settings, CancellationToken ct) =>
+                Results.Ok((await settings.GetAsync(ct)).Checkout));
+            api.MapGet("/coupons/usable", async (CouponService coupons, CancellationToken ct) =>
+                Results.Ok(new { usable = await coupons.HasUsableAsync(ct) }));
+            api.MapPost("/coupons/validate", async (CouponValidateRequest req, CouponService coupons, CancellationToken ct) =>
+                Results.Ok(await coupons.ValidateAsync(req.Code, req.SessionAmount, req.CustomerId, ct)));
+            api.MapGet("/discount-catalog", async (DiscountCatalogService catalog, CancellationToken ct) => Results.Ok(await catalog.GetAsync(ct)));
+
+            global::Program.MapSessionHandlers(app);
+            return app;
+        }
+
+        /// <summary>Body of a coupon check at checkout.</summary>
+        public sealed record CouponValidateRequest(string Code, decimal SessionAmount, long? CustomerId = null);
+
+        /// <summary>The floor: every active table with its running session, in section order.</summary>
+        private static async Task<IResult> ListLiveTablesAsync(HttpContext ctx, EdgeDbContext db, SessionService sessions,
+            TableSectionGuard sections, CancellationToken ct)
+        {
+            var covered = await sections.CoveredTableIdsAsync(global::Program.StationSectionScope(ctx), ct);
+            var tables = (await db.Tables.AsNoTracking().Where(t => t.IsActive).ToListAsync(ct))
+                .Where(t => covered is null || covered.Contains(t.Id))
+                .OrderBy(t => t.CategorySort).ThenBy(t => t.Name, StringComparer.CurrentCulture).ToList();
+            var open = (await sessions.ListActiveAsync(ct)).GroupBy(s => s.TableId).ToDictionary(g => g.Key, g => g.First());
+            return Results.Ok(tables.Select(t => new
+            {
+                id = t.Id, name = t.Name, zone = t.Zone, type = t.Type, occupied = open.ContainsKey(t.Id),
+                session = open.GetValueOrDefault(t.Id), categorySort = t.CategorySort, categoryName = t.CategoryName,
+                defaultTariffId = t.DefaultTariffId, categoryId = t.CategoryId, status = t.Status, icon = t.Icon, typeLabel = t.TypeLabel,
+            }));
+        }
+
+        /// <summary>The till's catalogue snapshot: tariffs, products, customers and product groups.</summary>
+        private static async Task<IResult> SnapshotAsync(EdgeDbContext db, CancellationToken ct) => Results.Ok(new
+        {
+            tariffs = await db.Tariffs.AsNoTracking().ToListAsync(ct),
+            products = await db.Products.AsNoTracking().ToListAsync(ct),
+            customers = await db.Customers.AsNoTracking().Where(c => c.DeletedAt == null)
+                .Select(c => new { c.Id, c.Name, c.Balance, c.LoyaltyPoints }).ToListAsync(ct),
+            productCategories = await db.ProductCategories.AsNoTracking().ToListAsync(ct),
+        });
     }
 
-    /// <summary>The till's catalogue snapshot: tariffs, products, customers and product groups.</summary>
-    private static async Task<IResult> SnapshotAsync(EdgeDbContext db, CancellationToken ct) => Results.Ok(new
-    {
-        tariffs = await db.Tariffs.AsNoTracking().ToListAsync(ct),
-        products = await db.Products.AsNoTracking().ToListAsync(ct),
-        customers = await db.Customers.AsNoTracking().Where(c => c.DeletedAt == null)
-            .Select(c => new { c.Id, c.Name, c.Balance, c.LoyaltyPoints }).ToListAsync(ct),
-        productCategories = await db.ProductCategories.AsNoTracking().ToListAsync(ct),
-    });
 }
 
 /// <summary>Maps the session-area handlers that live on Program (Program.10, Program.Handlers).</summary>

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using RalteTor.Edge.Data;
+using RalteTor.Edge.Shared;
 
 namespace RalteTor.Edge.Core;
 

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using RalteTor.Edge.Data;
+using RalteTor.Edge.Shared;
 
 namespace RalteTor.Edge.Core;
 
@@ -93,8 +94,8 @@ public sealed partial class SessionService
             entries.Add(new CustomerLedgerEntry(item.At, item.Description, item.Debit, item.Credit, runningBalance, item.Source, item.Method));
         }
 
-        var totalDebit = Math.Round(entries.Sum(e => e.Debit), 2, MidpointRounding.AwayFromZero);
-        var totalCredit = Math.Round(entries.Sum(e => e.Credit), 2, MidpointRounding.AwayFromZero);
+        var totalDebit = Math.Round(entries.Sum(e => e.Debt), 2, MidpointRounding.AwayFromZero);
+        var totalCredit = Math.Round(entries.Sum(e => e.Payment), 2, MidpointRounding.AwayFromZero);
         // If the customer record is gone, a placeholder name is used and the ledger is still
         // built, so this never returns null.
         var customerName = customer?.Name ?? $"Silinmiş müşteri (#{customerId})";

@@ -11,68 +11,6 @@ namespace RalteTor.Edge.Core;
 
 public sealed partial class SessionService
 {
-    public async Task<IReadOnlyList<ReceivableView>> SearchReceivablesAsync(
-    string? query,
-    long? customerId,
-    CancellationToken ct)
-    {
-        // Only closed, charged sessions with a customer that were not refunded can carry a
-        // balance; free and open sessions never appear.
-        var sessions = await db.Sessions
-            .Where(session =>
-                session.Status == SessionState.Closed &&
-                session.CustomerId != null &&
-                session.RefundedAt == null &&
-                session.IsFree == false)
-            .ToListAsync(ct);
-
-        // Sorted in memory after loading the matching sessions.
-        sessions = sessions.OrderByDescending(session => session.EndedAt).ToList();
-
-        var normalized = query?.Trim();
-        var rows = new List<ReceivableView>();
-
-        foreach (var session in sessions)
-        {
-            // Filtering by customer happens after loading, so every qualifying session is fetched
-            // regardless of customerId.
-            if (customerId.HasValue && session.CustomerId != customerId)
-                continue;
-
-            var row = await ReceivableViewAsync(session, ct);
-            // Fully paid or overpaid sessions are hidden; a remaining amount of exactly zero is
-            // treated as settled.
-            if (row.RemainingAmount <= 0)
-                continue;
-
-            // A blank or whitespace query matches everything; the comparison ignores case under
-            // the current culture.
-            if (string.IsNullOrWhiteSpace(normalized) ||
-                row.CustomerName.Contains(normalized, StringComparison.CurrentCultureIgnoreCase) ||
-                row.TableName.Contains(normalized, StringComparison.CurrentCultureIgnoreCase))
-                rows.Add(row);
-        }
-
-        var manualRows = await ManualReceivableViewsAsync(customerId, ct);
-        foreach (var row in manualRows)
-        {
-            if (row.RemainingAmount <= 0)
-                continue;
-            // Manual debts are searched by note instead of table name; a null note is treated as
-            // empty so it never matches a non-empty query.
-            if (string.IsNullOrWhiteSpace(normalized) ||
-                row.CustomerName.Contains(normalized, StringComparison.CurrentCultureIgnoreCase) ||
-                (row.Note ?? string.Empty).Contains(normalized, StringComparison.CurrentCultureIgnoreCase))
-                rows.Add(row);
-        }
-
-        var result = new List<ReceivableView>();
-        // Session and manual rows are merged into one list, newest close first, so the two sources
-        // interleave by time.
-        result.AddRange(rows.OrderByDescending(row => row.ClosedAt));
-        return result;
-    }
-
     public async Task<IReadOnlyList<ReceivableCustomerView>> SearchReceivableCustomersAsync(
         string? query,
         bool includeSettled,

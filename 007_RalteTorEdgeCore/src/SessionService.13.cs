@@ -1,4 +1,5 @@
 using RalteTor.Edge.Data;
+using RalteTor.Edge.Shared;
 using Microsoft.EntityFrameworkCore;
 
 namespace RalteTor.Edge.Core;

@@ -97,7 +97,7 @@ public sealed partial class SessionService
                 throw new ManagerPinRequiredException(reason);
             // Self-approval is allowed through verification so that a failed PIN is reported
             // first, then rejected separately by RejectSelfApproval.
-            var decision = await ov.VerifyAsync(change.ManagerPin, ct, allowSelfApproval: true);
+            var decision = await ov.VerifyAsync(change.ManagerPin, ct, true);
             approval = decision;
             if (!decision.Ok) throw new ManagerPinRequiredException("Yönetici onayı geçersiz.");
             ov.RejectSelfApproval(decision);

@@ -228,14 +228,14 @@ public sealed partial class SessionService
         OverrideResult? approver = null;
         if (!string.IsNullOrWhiteSpace(managerPin))
         {
-            approver = await ov.VerifyAsync(managerPin, ct, requirePinLogin: true);
+            approver = await ov.VerifyAsync(managerPin, ct, true);
             if (!approver.Ok)
             {
                 throw new InvalidOperationException("Yönetici onayı geçersiz.");
             }
 
             // Self-approval is blocked only when the caller lacks the role permit.
-            approver = ov.WithoutSelfApproval(approver, enforce: !rolePermit);
+            approver = ov.WithoutSelfApproval(approver, !rolePermit);
         }
 
         if (!rolePermit)

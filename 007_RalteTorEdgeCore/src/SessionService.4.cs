@@ -277,7 +277,7 @@ public sealed partial class SessionService
         {
             // The approver must be a back-office manager other than the acting user and must be
             // allowed to elevate "session.edit_start".
-            var verified = await ov.VerifyAsync(managerPin, ct, requireBackoffice: true);
+            var verified = await ov.VerifyAsync(managerPin, ct, true);
             var approver = ov.RejectSelfApproval(verified);
             if (approver is null || !approver.Ok || !approver.CanElevate("session.edit_start"))
             {

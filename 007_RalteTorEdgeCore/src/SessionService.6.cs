@@ -129,7 +129,7 @@ public sealed partial class SessionService
         // Rounding is to two places with midpoints away from zero, for example 12.345 becomes
         // 12.35, matching the other money roundings in this class.
         return Math.Round(
-            TariffPricing.VariableOnly(tariff, schedule, minutes, Tenant(from), Tenant(to),
+            (decimal)TariffPricing.VariableOnly(tariff, schedule, minutes, Tenant(from), Tenant(to),
                 PausesWithin(s, from, to)), 2, MidpointRounding.AwayFromZero);
     }
 

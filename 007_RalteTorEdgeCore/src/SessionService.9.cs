@@ -413,7 +413,7 @@ public sealed partial class SessionService
             PartialFree = freeRemainder > 0,
             FreeAmount = freeRemainder,
             AppliedDiscount = discountAmount,
-            DiscountBreakdown = breakdown.Select(line => new { line.Type, line.Amount, line.Note }).ToList(),
+            DiscountBreakdown = breakdown.Select(line => new { line.Type, line.Amount, Note = line.Label }).ToList(),
             Final = true,
             OverpaidAmount = overpaid,
             CustomerProof = effectiveCustomerId.HasValue ? session.CustomerProof ?? "manual" : null,

@@ -51,7 +51,7 @@ public sealed partial class SessionService(
             if (!auth.Ok) throw new InvalidOperationException("Yönetici onayı geçersiz.");
             // When the caller already holds the role, self-confirmation is not in play; when they
             // lack it, the PIN holder may not be the operator approving their own reversal.
-            auth = ov.WithoutSelfApproval(auth, selfConfirmPossible: !rolePermit);
+            auth = ov.WithoutSelfApproval(auth, !rolePermit);
         }
         // A valid PIN that lacks the named permission does not by itself throw; it only fails when
         // the role is also missing.
@@ -71,7 +71,7 @@ public sealed partial class SessionService(
         {
             auth = await ov.VerifyAsync(freeManagerPin, ct, true);
             if (!auth.Ok) throw new InvalidOperationException("Yönetici onayı geçersiz.");
-            auth = ov.WithoutSelfApproval(auth, selfConfirmPossible: !rolePermit);
+            auth = ov.WithoutSelfApproval(auth, !rolePermit);
         }
         var viaPin = auth is { Ok: true } && auth.CanElevate("session.free");
         // The role is checked before the PIN result, so a holder of the role passes even with a

@@ -217,7 +217,7 @@ public sealed class ShiftService
         // 0.005 becomes 0.01.
         var expected = Math.Round(shift.OpeningFloat + cashSales + cashIn - cashOut, 2, MidpointRounding.AwayFromZero);
         // Variance stays null until the shift has a closing count.
-        var variance = shift.ClosingCount is null ? null : Math.Round(shift.ClosingCount.Value - expected, 2, MidpointRounding.AwayFromZero);
+        var variance = shift.ClosingCount is null ? (decimal?)null : Math.Round(shift.ClosingCount.Value - expected, 2, MidpointRounding.AwayFromZero);
         // Dönemsiz hareketler (önceki kapanış ile bu açılış arası) ayrı özet.
         var orphans = await OutOfShiftBeforeAsync(shift, ct);
         // Turnuva tahsilatı ayrı toplam — nakit kasa hesabına girmez.
@@ -225,11 +225,11 @@ public sealed class ShiftService
         return new ShiftSummary(shift.Id, shift.OpenedBy, shift.OpenedAt, shift.ClosedAt,
             shift.OpeningFloat, cashSales, cashIn, cashOut, expected, shift.ClosingCount, variance,
             CardSales: cardSales, BalanceSales: balanceSales, TotalSales: totalSales,
-            SaleCount: sales.Count, OtherSales: otherSales,
+            SessionCount: sales.Count, OtherSales: otherSales,
             TransferSales: transferSales, CreditSales: creditSales,
-            OrphanCashOut: orphans.Where(m => m.Type == "out").Sum(m => m.Amount), OrphanCount: orphans.Count,
-            OrphanCashIn: orphans.Where(m => m.Type != "out").Sum(m => m.Amount),
-            TournamentEntryTaken: tournamentTaken);
+            OutOfShiftOut: orphans.Where(m => m.Type == "out").Sum(m => m.Amount), OutOfShiftCount: orphans.Count,
+            OutOfShiftIn: orphans.Where(m => m.Type != "out").Sum(m => m.Amount),
+            LegacyTournamentEntries: tournamentTaken);
     }
 
     /// <summary>Önceki vardiya kapanışı ile bu vardiyanın açılışı arasındaki hareketler.</summary>

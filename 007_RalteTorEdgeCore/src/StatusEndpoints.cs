@@ -14,7 +14,7 @@ public static class StatusEndpoints
     {
         // Every route in this group, including status, is limited to localhost callers through
         // RequireLocalhost.
-        var group = app.MapGroup("/api").RequireLocalhost();
+        var group = app.MapGroup("/api/local").RequireLocalhost();
 
 // Status
         group.MapGet("/status", async (DataResetFenceMonitor fence, CloudAuthMonitor cloudAuth, RemoteSessionStore remote, EdgeDbContext db, CancellationToken ct, ConfigSyncService config, StationTicketQueue stationTickets) =>
@@ -38,7 +38,7 @@ public static class StatusEndpoints
                 snapshotTariffs = await db.Tariffs.CountAsync(ct),
                 snapshotProducts = await db.Products.CountAsync(ct),
                 snapshotCustomers = await db.Customers.CountAsync(c => c.DeletedAt == null, ct),
-                activeSessions = await db.Sessions.CountAsync(s => s.Status == SessionStatus.Active || s.Status == SessionStatus.Paused, ct),
+                activeSessions = await db.Sessions.CountAsync(s => s.Status == SessionState.Active || s.Status == SessionState.Paused, ct),
                 outboxPending = await db.Outbox.CountAsync(o => o.SyncedAt == null && o.SkippedAt == null, ct),
                 outboxSkipped = await db.Outbox.CountAsync(o => o.SkippedAt != null && o.SyncedAt == null, ct),
                 lastSyncError = await db.Outbox

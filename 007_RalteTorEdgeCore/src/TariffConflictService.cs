@@ -74,7 +74,7 @@ public sealed class TariffConflictService
         // schedule replacement.
         if (ParseList(conflict.ConflictingFieldsJson).Contains("schedules", StringComparer.Ordinal))
         {
-            await editor.UpdateSchedulesAsync(row.Id, schedules.Select(TariffEditorService.ToDraft).ToList(), ct, replaceAll: true);
+            await editor.UpdateSchedulesAsync(row.Id, schedules.Select(TariffEditorService.ToDraft).ToList(), ct, clearPlan: true);
         }
         return await MarkResolvedAsync(conflict, "keep_local", ct);
     }

@@ -65,7 +65,7 @@ public sealed partial class TariffManageService(EdgeDbContext db)
 
         var mutations = await db.TariffMutations.Where(m => publicIds.Contains(m.TariffPublicId)).ToListAsync(ct);
         var conflicts = await db.TariffSyncConflicts
-            .Where(c => c.State == TariffSyncConflictState.Open && publicIds.Contains(c.TariffPublicId))
+            .Where(c => c.State == TariffConflictState.Open && publicIds.Contains(c.TariffPublicId))
             .ToListAsync(ct);
         return (mutations, conflicts);
     }
@@ -107,20 +107,20 @@ public sealed partial class TariffManageService(EdgeDbContext db)
             RoundingType: row.RoundingType,
             IsActive: row.IsActive,
             DurationMinutes: row.DurationMinutes,
-            CategoryOptionIds: TariffEditorService.ParseCategoryIds(row.CategoryIdsJson) ?? Array.Empty<long>(),
+            CategoryIds: TariffEditorService.ParseCategoryIds(row.CategoryIdsJson) ?? Array.Empty<long>(),
             Schedules: allSchedules
                 .Where(s => s.TariffId == row.Id)
                 .OrderBy(s => s.DayOfWeek ?? int.MaxValue)
                 .ThenBy(s => s.StartTime, StringComparer.Ordinal)
                 .Select(s => new TariffManageScheduleView(s.Id, s.DayOfWeek, s.StartTime, s.EndTime, s.Price, s.OpeningFee, s.IsActive, s.MinCharge))
                 .ToList(),
-            HasCreateOperation: ops.Any(m => m.OperationType == TariffMutationType.Create
-                                             && m.State != TariffMutationState.Acked),
-            IsServerCanonical: row.Id < 0,
+            Archived: ops.Any(m => m.OperationType == TariffMutationType.Archive
+                                   && m.State != TariffMutationState.Superseded),
+            LocalOnly: row.Id < 0,
             SyncState: SyncStateOf(ops, openConflictId),
             OpenConflictId: openConflictId,
-            PendingCount: ops.Count(m => PendingStates.Contains(m.State)),
-            LastRejectionMessage: ops
+            PendingOps: ops.Count(m => PendingStates.Contains(m.State)),
+            RejectedChange: ops
                 .Where(m => m.State == TariffMutationState.Rejected)
                 .OrderByDescending(m => m.Id)
                 .Select(m => TariffSyncLabels.RejectionSentence(m.LastErrorCode, m.LastErrorMessage))
@@ -132,6 +132,9 @@ public sealed partial class TariffManageService(EdgeDbContext db)
     /// sends, and sends outrank queued work. A tariff with one Rejected and one Sent mutation
     /// reports "failed", not "syncing".
     /// </summary>
+    private static readonly TariffMutationState[] PendingStates =
+        { TariffMutationState.Pending, TariffMutationState.Sending, TariffMutationState.Rejected, TariffMutationState.Conflict };
+
     private static string SyncStateOf(IReadOnlyCollection<TariffMutation> ops, long? openConflictId)
     {
         if (openConflictId.HasValue) return "conflict";

@@ -48,7 +48,7 @@ public sealed class TournamentService
                 HouseCutPercent: t.HouseCutPercent,
                 Status: t.Status,
                 ParticipantCount: pCount,
-                MatchCount: mTotal,
+                TotalMatches: mTotal,
                 CompletedMatches: mCompleted,
                 WinnerName: t.WinnerName,
                 CreatedAt: t.CreatedAt,
@@ -92,8 +92,8 @@ public sealed class TournamentService
             EntryFee: t.EntryFee,
             PrizePool: t.PrizePool,
             HouseCutPercent: t.HouseCutPercent,
-            TotalPrizePool: totalPrizePool,
-            HouseProfit: houseProfit,
+            TotalFeesCollected: totalPrizePool,
+            HouseEarnings: houseProfit,
             Status: t.Status,
             WinnerName: t.WinnerName,
             RunnerUpName: t.RunnerUpName,
@@ -116,7 +116,7 @@ public sealed class TournamentService
                 FinalRank: p.FinalRank,
                 PrizeAmount: p.PrizeAmount,
                 RegisteredAt: p.RegisteredAt,
-                IsPrizePaid: p.PaymentMethod?.Contains("prize_paid") == true
+                PrizePaid: p.PaymentMethod?.Contains("prize_paid") == true
             )).ToList(),
             Matches: matches.Select(m => new TournamentMatchDto(
                 Id: m.Id,
@@ -179,7 +179,7 @@ public sealed class TournamentService
             HouseCutPercent: t.HouseCutPercent,
             Status: t.Status,
             ParticipantCount: 0,
-            MatchCount: 0,
+            TotalMatches: 0,
             CompletedMatches: 0,
             WinnerName: null,
             CreatedAt: t.CreatedAt,
@@ -293,7 +293,7 @@ public sealed class TournamentService
             FinalRank: participant.FinalRank,
             PrizeAmount: participant.PrizeAmount,
             RegisteredAt: participant.RegisteredAt,
-            IsPrizePaid: participant.PaymentMethod?.Contains("prize_paid") == true
+            PrizePaid: participant.PaymentMethod?.Contains("prize_paid") == true
         );
     }
 
@@ -429,7 +429,7 @@ public sealed class TournamentService
             FinalRank: p.FinalRank,
             PrizeAmount: p.PrizeAmount,
             RegisteredAt: p.RegisteredAt,
-            IsPrizePaid: true
+            PrizePaid: true
         );
     }
 

@@ -18,7 +18,7 @@ public sealed record UpdateFloorState(
     public static async Task<UpdateFloorState> MeasureAsync(EdgeDbContext db, CancellationToken ct)
     {
         // Paused sessions count as open, so a paused table still blocks installing.
-        var openSessions = await db.Sessions.CountAsync(s => s.Status == SessionStatus.Open || s.Status == SessionStatus.Paused, ct);
+        var openSessions = await db.Sessions.CountAsync(s => s.Status == SessionState.Open || s.Status == SessionState.Paused, ct);
         // Orders tied to a session are left out here, since the session count already covers them.
         var openOrders = await db.Orders.CountAsync(o => o.Status == "open" && o.SessionId == null, ct);
         // An outbox row is cleared either by syncing or by being skipped; either timestamp removes

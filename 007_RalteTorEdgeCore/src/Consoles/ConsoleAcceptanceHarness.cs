@@ -179,9 +179,9 @@ public sealed class ConsoleAcceptanceHarness
             RunId: runId,
             JsonlPath: jsonlPath,
             MarkdownPath: markdownPath,
-            TotalAttempts: attempts.Count,
-            TotalReplies: attempts.Sum(a => a.Replies),
-            Answers: matrix,
+            Attempts: attempts.Count,
+            Replies: attempts.Sum(a => a.Replies),
+            Matrix: matrix,
             Failures: failures);
     }
 

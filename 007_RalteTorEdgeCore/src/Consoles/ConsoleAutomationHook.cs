@@ -100,7 +100,7 @@ public sealed class ConsoleAutomationHook
             // One wake per session, however many times the start-up is retried: the deterministic key
             // is what stops a retry from waking the console twice.
             var result = await commands.EnqueueAsync(new ConsoleCommandRequest(
-                ConsoleId: device.Id,
+                ConsoleDeviceId: device.Id,
                 Kind: ConsoleCommandKind.Wake,
                 Source: ConsoleCommandSource.System,
                 IdempotencyKey: IdempotencyKeyFor(device.Id, sessionId),

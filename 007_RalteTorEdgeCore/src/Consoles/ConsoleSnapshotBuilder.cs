@@ -120,7 +120,7 @@ public sealed class ConsoleSnapshotBuilder
         string? runningAppName = view.RunningAppName;
         string? runningAppTitleId = view.RunningAppTitleId;
         DateTimeOffset lastSeenAt = view.LastSeenAt;
-        int? tableId = view.TableId;
+        long? tableId = view.TableId;
         bool paired = view.Paired;
         // automationReady is taken from Paired, so the two fields always carry the same value.
         bool automationReady = view.Paired;
