@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
+using RalteTor.Edge.Shared;
 using Wpf.Ui.Controls;
 
 namespace RalteTor.Edge.UI;

@@ -620,6 +620,44 @@ public sealed partial class CommandInboxService
         return Task.CompletedTask;
     }
 
+    /// <summary>
+    /// Applies a refund or cancel made in the cloud panel to the matching session of this till;
+    /// the outcome is acked to the cloud either way.
+    /// </summary>
+    private async Task ApplySessionReversalAsync(EdgeCommandDto command, CancellationToken ct)
+    {
+        var payload = ReadSessionReversalPayload(command.PayloadJson);
+        if (payload is null || _sessions is null)
+        {
+            await AckCommandAsync(command, false, payload is null ? "invalid_payload" : "unsupported",
+                payload is null ? "Komut gövdesi okunamadı (oturum kimliği yok)." : "Bu düğümde oturum motoru bağlı değil.", ct);
+            return;
+        }
+        var session = await _db.Sessions.FirstOrDefaultAsync(row => row.LocalUuid == payload.SessionUuid, ct);
+        if (session is null)
+        {
+            await AckCommandAsync(command, false, AckNotFound, "Hesap bu kasada bulunamadı.", ct);
+            return;
+        }
+        _station?.AdoptCloud(payload.RequestedByName, payload.RequestedByUserId);
+        var reason = string.IsNullOrWhiteSpace(payload.Reason) ? "Bulut panelinden" : payload.Reason!;
+        try
+        {
+            // The panel user was authorised in the cloud; the role permit stands for that.
+            if (command.Kind == SessionRefundKind)
+                await _sessions.RefundAsync(session.Id, reason, null, ct, rolePermit: true,
+                    crossDayApprovedByCaller: payload.GrantsCrossDayApproval("session.refund"));
+            else
+                await _sessions.CancelAsync(session.Id, reason, null!, ct, rolePermit: true);
+        }
+        catch (InvalidOperationException ex)
+        {
+            await AckCommandAsync(command, false, "rejected", ex.Message, ct);
+            return;
+        }
+        await AckCommandAsync(command, true, AckApplied, null, ct);
+    }
+
     /// <summary>Cloud iade/iptal komutunun gövdesini okur; gövde okunamazsa ya da oturum kimliği yoksa <c>null</c>.</summary>
     private static SessionReversalPayload? ReadSessionReversalPayload(string? payloadJson)
     {

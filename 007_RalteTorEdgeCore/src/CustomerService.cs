@@ -552,9 +552,9 @@ public sealed partial class CustomerService
             await activity.LogAsync(
                 "customer.qr_rotated",
                 $"{customer.Name} müşterisinin QR kartı yenilendi{(cleanReason is null ? string.Empty : " — gerekçe: " + cleanReason)}{(overrideResult.ViaApprovalsOff ? " [onay sorulmadı — işletme ayarı]" : string.Empty)}",
-                actorKind: overrideResult.ViaApprovalsOff ? "approvals_off" : "password",
-                targetKind: "customer",
-                targetId: customer.Id,
+                via: overrideResult.ViaApprovalsOff ? "approvals_off" : "password",
+                entityType: "customer",
+                entityId: customer.Id,
                 ct: ct);
         }
         await db.SaveChangesAsync(ct);

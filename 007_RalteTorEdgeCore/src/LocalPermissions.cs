@@ -292,6 +292,7 @@ public static class LocalPermissions
         Allow("GET", "api/local/roles"),
         Allow("GET", "api/local/snapshot"),
         Allow("GET", "api/local/tariffs"),
+        Allow("GET", "api/local/tariff-rates"),
         Allow("GET", "api/local/tariffs/manage"),
         Allow("GET", "api/local/tariffs/categories"),
         Allow("GET", "api/local/tariff-conflicts"),

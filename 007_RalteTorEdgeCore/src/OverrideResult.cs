@@ -10,7 +10,7 @@ public sealed record OverrideResult(
     long? UserId,
     string Role,
     bool CanDiscount,
-    string Error,
+    string? Error = null,
     string? RoleSlug = null,
     IReadOnlyList<string>? Permissions = null,
     bool ViaBusinessPassword = false,

@@ -38,12 +38,15 @@ builder.Host
     .UseSerilog((ctx, services, cfg) => cfg
         .ReadFrom.Configuration(ctx.Configuration)
         .WriteTo.Console()
+        .WriteTo.Sink(services.GetRequiredService<InMemoryLogBuffer>())
         .WriteTo.File(Path.Combine(coreRoot, "Logs", "edge-core-.log"),
             rollingInterval: RollingInterval.Day,
             retainedFileCountLimit: 14));
 
 // --- Servisler ---
 builder.Services.AddEdgeData();
+AddStartServices(builder.Services);
+builder.Services.AddCatalogServices().AddCustomerServices();
 // Scoped services get one instance per request. Singletons below are shared across all requests
 // and background work.
 builder.Services.AddScoped<BootstrapService>();
@@ -376,7 +379,7 @@ app.Use(async (ctx, next) =>
 });
 
 // Kapatılmış modül kayıtları (yalnız yönetici).
-app.MapGet("/api/local/closed-modules", async (HttpContext ctx, EdgeDbContext db,
+app.MapGet("/api/local/closed-module-records", async (HttpContext ctx, EdgeDbContext db,
     ClosedModuleRecordService records, CancellationToken ct) =>
 {
     // Only a stored non-admin session is refused. When no session was stored because login is not
@@ -388,15 +391,15 @@ app.MapGet("/api/local/closed-modules", async (HttpContext ctx, EdgeDbContext db
     return Results.Ok(await records.ListAsync(switches, ct));
 });
 
-app.MapGet("/api/local/config/status", async (ConfigSyncService config, CancellationToken ct) =>
+app.MapGet("/api/local/license-status", async (ConfigSyncService config, CancellationToken ct) =>
 {
     var lastPullAt = await config.GetMetaAsync("config.lastPullAt", ct);
     var license = await config.GetLicenseStatusAsync(ct);
     var features = await config.GetFeatureCatalogAsync(ct);
-    return Results.Ok(new { lastPullAt, license, features });
+    return Results.Ok(new { lastConfigPullAt = lastPullAt, licenseStatus = license, featureCatalog = features });
 });
 
-app.MapGet("/api/local/branding", async (ConfigSyncService config, CancellationToken ct) =>
+app.MapGet("/api/local/branding/status", async (ConfigSyncService config, CancellationToken ct) =>
 {
     var tenantName = await config.GetMetaAsync("cloud.tenantName", ct);
     var whiteLabel = await config.IsWhiteLabelEnabledAsync(ct);
@@ -452,7 +455,7 @@ app.MapDelete("/api/local/tournaments/participants/{id:long}", async (long id, T
     }
 });
 
-app.MapPost("/api/local/tournaments/participants/{id:long}/prize", async (long id, TournamentService tournaments,
+app.MapPost("/api/local/tournaments/participants/{id:long}/pay-prize", async (long id, TournamentService tournaments,
     CancellationToken ct) =>
 {
     try
@@ -490,7 +493,7 @@ app.MapPost("/api/local/tournaments/{id:long}/cancel", async (long id, Tournamen
     }
 });
 
-app.MapPost("/api/local/tournaments/{id:long}/bracket", async (long id, TournamentService tournaments,
+app.MapPost("/api/local/tournaments/{id:long}/generate-bracket", async (long id, TournamentService tournaments,
     CancellationToken ct) =>
 {
     try
@@ -503,7 +506,7 @@ app.MapPost("/api/local/tournaments/{id:long}/bracket", async (long id, Tourname
     }
 });
 
-app.MapPost("/api/local/tournaments/matches/{id:long}/table", async (long id, AssignMatchTableRequest req,
+app.MapPost("/api/local/tournaments/matches/{id:long}/assign-table", async (long id, AssignMatchTableRequest req,
     TournamentService tournaments, CancellationToken ct) =>
 {
     try
@@ -550,14 +553,18 @@ app.MapPost("/api/local/config/pull", async (ConfigSyncService config, ILoggerFa
 
 app.MapGet("/api/local/roles", async (RolePermissionService roles, CancellationToken ct) =>
 {
-    // PermissionCatalog entries are tuples: Item1 is the code, Item2 the group, Item3 the label.
+    // PermissionCatalog entries are tuples: Item1 is the code, Item2 the label, Item3 the group.
     var permissions = PermissionCatalog.Items
-        .Select(i => new { code = i.Item1, group = i.Item2, label = i.Item3 })
+        .Select(i => new { key = i.Item1, label = i.Item2, group = i.Item3 })
         .ToList();
     var roleList = await roles.ListAsync(ct);
     var reportCategories = await roles.ReportCategoriesAsync(ct);
-    return Results.Ok(new { permissions, roles = roleList, reportCategories });
+    return Results.Ok(new { catalog = permissions, roles = roleList, reportCategories });
 });
+
+MapStartRoutes(app);
+MapCatalogRoutes(app);
+MapCustomerRoutes(app);
 
 app.Run();
 

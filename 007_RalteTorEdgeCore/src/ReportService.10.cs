@@ -9,6 +9,22 @@ public sealed partial class ReportService
 {
     private sealed partial class SessionListScope
     {
+        public ReportFilter filter = null!;
+        public Dictionary<long, SnapshotTable> tableById = null!;
+        public Dictionary<long, string> categoryNames = null!;
+        public Dictionary<long, string> tariffs = null!;
+        public Dictionary<long, string> methodsBySession = null!;
+        public Dictionary<long, IReadOnlyList<SessionTariffPeriodView>> periodsBySession = null!;
+        public Dictionary<long, LocalSession> sessionsById = null!;
+        public Dictionary<long, TransferShare> sharesBySource = null!;
+        public Dictionary<long, List<TransferShare>> sharesByTarget = null!;
+        public Dictionary<long, List<LocalOrder>> ordersBySession = null!;
+        public Dictionary<long, SectionRevenuePart> partsByOrigin = null!;
+        public Dictionary<long, string> cashiersBySession = null!;
+        public HashSet<long>? staffSessionIds;
+        public bool hasLocationFilter;
+        public Func<LocalSession, bool> MatchesWindow = null!;
+
         internal bool Includes(LocalSession s)
         {
             if (!ReportService.MatchesLocation(filter, s.TableId, false, tableById, categoryNames))
@@ -163,7 +179,7 @@ public sealed partial class ReportService
 
     private sealed class CounterSaleFilter
     {
-        public ReportService.ResolvedWindow window = null!;
+        public ReportService.ResolvedWindow window;
         public ReportService service = null!;
         public HashSet<long>? staffOrderIds;
         public ReportFilter filter = null!;
@@ -203,7 +219,7 @@ public sealed partial class ReportService
 
     private sealed class SessionDetailFilter
     {
-        public ReportService.ResolvedWindow window = null!;
+        public ReportService.ResolvedWindow window;
         public ReportService service = null!;
         public ReportFilter filter = null!;
         public Dictionary<long, SnapshotTable> tableById = null!;
@@ -354,7 +370,7 @@ public sealed partial class ReportService
 
     private sealed partial class DailySummaryScope
     {
-        public ReportService.ResolvedWindow window = null!;
+        public ReportService.ResolvedWindow window;
         public ReportService service = null!;
         public ReportFilter filter = null!;
         public Dictionary<long, SnapshotTable> tableById = null!;

@@ -42,7 +42,11 @@ public sealed record ReportFilter(
 /// <summary>Linha bruta da sessão.</summary>
 public sealed record ClosedTodayRow(
     long Id, long TableId, string TableName, DateTimeOffset EndedAt, decimal Total,
-    DateTimeOffset? RefundedAt, bool HasCustomer);
+    DateTimeOffset? RefundedAt, bool HasCustomer)
+{
+    public ClosedTodayRow(SessionRow row)
+        : this(row.Id, row.TableId, row.TableName, row.EndedAt, row.Total, row.RefundedAt, row.CustomerId.HasValue) { }
+}
 
 public sealed record ReportStaffOption(long Id, string Name);
 public sealed record ProductReportRow(long? ProductId, string Name, int Quantity, decimal Total);

@@ -68,8 +68,8 @@ public sealed partial class ReportService
         if (!hasStartBound && !hasEndBound)
         {
             return new ReportFilter(
-                StartUtc: null,
-                EndUtcExclusive: null,
+                From: null,
+                To: null,
                 Zones: normalizedZones,
                 TableId: tableId,
                 ProductId: productId,
@@ -92,8 +92,8 @@ public sealed partial class ReportService
             var fullDayStartUtc = ToZoneInstant(rangeStartDay.AddHours(_cutoverHour));
             var fullDayEndUtc = ToZoneInstant(rangeEndDay.AddDays(1).AddHours(_cutoverHour));
             return new ReportFilter(
-                StartUtc: fullDayStartUtc,
-                EndUtcExclusive: fullDayEndUtc.AddTicks(-1),
+                From: fullDayStartUtc,
+                To: fullDayEndUtc.AddTicks(-1),
                 Zones: normalizedZones,
                 TableId: tableId,
                 ProductId: productId,
@@ -140,8 +140,8 @@ public sealed partial class ReportService
             throw new InvalidOperationException("Bitiş zamanı başlangıçtan önce olamaz.");
 
         return new ReportFilter(
-            StartUtc: startUtc,
-            EndUtcExclusive: endUtc,
+            From: startUtc,
+            To: endUtc,
             Zones: normalizedZones,
             TableId: tableId,
             ProductId: productId,
@@ -284,124 +284,6 @@ public sealed partial class ReportService
     /// Per-session rows (newest first) for the trading days between <paramref name="start"/> and
     /// <paramref name="end"/>, inclusive of both ends.
     /// </summary>
-    public async Task<List<SessionRow>> SessionsAsync(DateTime start, DateTime end, CancellationToken ct)
-    {
-        var from = TradingDayOf(start);
-        var to = TradingDayOf(end);
-        if (to < from) (from, to) = (to, from);
-
-        var tables = await db.Tables.ToListAsync(ct);
-        var tableById = tables.ToDictionary(t => t.Id);
-        var categoryNames = (await db.TableCategories.ToListAsync(ct))
-            .ToDictionary(c => c.Id, c => c.Name);
-        var tariffs = await db.Tariffs.ToListAsync(ct);
-        var tariffNames = tariffs.ToDictionary(t => t.Id, t => t.Name);
-        var payments = await db.Payments.ToListAsync(ct);
-        // Voided payments are ignored; when a session has several payments, the first remaining
-        // method stands for the whole session.
-        var methodsBySession = payments
-            .Where(p => p.Voided == 0)
-            .GroupBy(p => p.SessionId)
-            .ToDictionary(g => g.Key, g => g.Select(p => p.Method).FirstOrDefault());
-        var periodsBySession = (await db.SessionTariffPeriods.ToListAsync(ct))
-            .GroupBy(p => p.SessionId)
-            .ToDictionary(
-                g => g.Key,
-                g => (IReadOnlyList<SessionTariffPeriodView>)g.Select(SessionTariffPeriodView.From).ToArray());
-        // Voided orders are excluded, and a total of zero or less is shown as zero.
-        var ordersBySession = (await db.Orders.ToListAsync(ct))
-            .Where(o => o.Voided == 0)
-            .GroupBy(o => o.SessionId)
-            .ToDictionary(g => g.Key, g => g.Sum(o => o.Quantity * o.UnitPrice));
-        // The latest cashier attribution change per session gives the current cashier name shown
-        // alongside the recorded one.
-        var cashiersBySession = (await db.ActivityLogs.ToListAsync(ct))
-            .Where(l => l.Kind == ActivityLogKinds.SessionCashierAttributionChange
-                && l.SessionId is not null)
-            .GroupBy(l => l.SessionId!.Value)
-            .ToDictionary(
-                g => g.Key,
-                g => g.OrderByDescending(l => l.At).First().ActorName);
-
-        var sessions = await db.Sessions.ToListAsync(ct);
-        return sessions
-            .Where(s =>
-            {
-                // Sessions whose table no longer exists are left out, which also keeps the later
-                // lookup by table id from failing.
-                if (!tableById.TryGetValue(s.TableId, out _)) return false;
-                // Selection uses the local calendar day of check-in, while the row's day number
-                // below uses the business day with cutover; a session after midnight but before
-                // cutover can be selected for one date and labelled with the day before.
-                var day = CalendarDay(s.CheckInAt.ToLocalTime().LocalDateTime);
-                return day >= from && day <= to;
-            })
-            .OrderByDescending(s => s.EndTime ?? s.CheckInAt)
-            .Select(s =>
-            {
-                var t = tableById[s.TableId];
-                var day = BusinessDay.Of(s.CheckInAt, _cutoverHour, _zone);
-                var categoryName = t.CategoryId is { } cid && categoryNames.TryGetValue(cid, out var cn)
-                    ? cn
-                    : t.CategoryName;
-                // Cashier evidence exists only when a cashier was recorded; without it the row's
-                // cashier is null.
-                var evidence = s.CashierRecordedAt is null ? null : SessionCashierEvidence.From(
-                    new CashierEvidenceSnapshot(
-                        s.CashierCredentialId,
-                        s.CashierName,
-                        s.CashierRole,
-                        s.CashierRecordedAt,
-                        s.Id,
-                        s.TableId,
-                        s.TableName,
-                        s.StartTime,
-                        s.IsAborted,
-                        s.Tariff1Changes,
-                        s.Tariff2Changes,
-                        0),
-                    s.State,
-                    s.EndTime,
-                    s.AmountPaid,
-                    s.TotalAmount,
-                    null);
-                var cashier = evidence is SessionCashierEvidence.Recorded recorded
-                    ? new ClosedSessionCashierView(
-                        recorded.CredentialId,
-                        recorded.Name,
-                        recorded.Role,
-                        recorded.RecordedAt,
-                        evidence.Reconciliation.DisplaysWarning,
-                        evidence.Reconciliation.Conflicts,
-                        cashiersBySession.TryGetValue(s.Id, out var currentName)
-                            ? currentName
-                            : recorded.Name)
-                    : null;
-                return new SessionRow(
-                    s.Id,
-                    s.CheckInAt.ToLocalTime().LocalDateTime,
-                    s.EndTime?.ToLocalTime().LocalDateTime,
-                    DateOnly.FromDateTime(day).DayNumber,
-                    t.Id,
-                    t.Name,
-                    t.Zone,
-                    categoryName,
-                    s.DurationMinutes,
-                    s.TariffAmount,
-                    ordersBySession.TryGetValue(s.Id, out var orderAmount) && orderAmount > 0 ? orderAmount : 0m,
-                    s.Tip,
-                    s.TotalAmount,
-                    SessionRow.HasOpenWork(s.State),
-                    s.BillingLines,
-                    PaymentMethods.Normalize(methodsBySession.TryGetValue(s.Id, out var m) ? m : null),
-                    s.AmountPaid,
-                    ResolvedLineLabels(s.Tariff1Name, s.Tariff1Id, tariffNames, t.Tariff1Name),
-                    ResolvedLineLabels(s.Tariff2Name, s.Tariff2Id, tariffNames, t.Tariff2Name),
-                    periodsBySession.TryGetValue(s.Id, out var periods)
-                        ? periods
-                        : [],
-                    cashier);
-            })
-            .ToList();
-    }
+    public Task<List<SessionRow>> SessionsAsync(DateTime start, DateTime end, CancellationToken ct)
+        => SessionsAsync(CreateFilter(start, end), ct);
 }

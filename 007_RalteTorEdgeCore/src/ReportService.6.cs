@@ -137,10 +137,10 @@ public sealed partial class ReportService
         decimal changeGiven)
     {
         var takenByMethod = taken
-            .GroupBy(p => CanonicalMethod(p.Method))
+            .GroupBy(p => PaymentBucket(p.Method))
             .ToDictionary(g => g.Key, g => (Amount: g.Sum(p => p.Amount), Count: g.Count()), StringComparer.Ordinal);
         var reversedByMethod = reversed
-            .GroupBy(p => CanonicalMethod(p.Method))
+            .GroupBy(p => PaymentBucket(p.Method))
             .ToDictionary(g => g.Key, g => g.Sum(p => p.Amount), StringComparer.Ordinal);
 
         var collections = new List<MethodCollection>();
@@ -294,7 +294,7 @@ public sealed partial class ReportService
                     {
                         if (!grossBySource.ContainsKey(from)) sourceOrder.Add(from);
                         grossBySource[from] = grossBySource.GetValueOrDefault(from, 0m)
-                                              + (leg.AmountCharged * (decimal)factor);
+                                              + (leg.Amount * (decimal)factor);
                         continue;
                     }
 
@@ -312,7 +312,7 @@ public sealed partial class ReportService
                     {
                         if (!grossBySource.ContainsKey(from)) sourceOrder.Add(from);
                         grossBySource[from] = grossBySource.GetValueOrDefault(from, 0m)
-                                              + leg.AmountCharged;
+                                              + leg.Amount;
                         continue;
                     }
                     WalkIncoming(from, upd, factor2);

@@ -113,24 +113,8 @@ public sealed partial class ReportService
     private async Task<HashSet<long>> CashierQuickSaleIdsAsync(long credentialId, CancellationToken ct)
         => await CashierEntityIdsAsync(credentialId, "order", ["sale.quick"], ct);
 
-    // O CashierCredentialId só chega pelo LocalAuditRecord.Details (JSON).
-    private async Task<HashSet<long>> CashierEntityIdsAsync(
+    // The cashier of a session or sale is the credential on its activity-log entries.
+    private Task<HashSet<long>> CashierEntityIdsAsync(
         long credentialId, string entityType, string[] actions, CancellationToken ct)
-    {
-        // Details is JSON, so the cashier filter cannot run in SQL; every matching record is
-        // loaded and checked in memory.
-        var records = await db.AuditRecords.AsNoTracking()
-            .Where(r => r.EntityType == entityType && actions.Contains(r.Action) && r.Details != null)
-            .ToListAsync(ct);
-        var ids = new HashSet<long>();
-        foreach (var record in records)
-        {
-            // Records whose Details hold a different cashier id are skipped; non-numeric entity
-            // ids are ignored rather than failing.
-            if (ExtractCashierId(record.Details) != credentialId) continue;
-            if (long.TryParse(record.EntityId, NumberStyles.Integer, CultureInfo.InvariantCulture, out long id))
-                ids.Add(id);
-        }
-        return ids;
-    }
+        => LoadEntityIdsByCredentialAsync(entityType, actions, credentialId, ct);
 }

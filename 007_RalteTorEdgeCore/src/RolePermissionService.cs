@@ -41,7 +41,7 @@ public sealed class RolePermissionService
 
     /// <summary>Geçerli yetki anahtarları — bulut katalogu ile aynı (PermissionCatalog, Items).</summary>
     private static readonly IReadOnlySet<string> KnownKeys = PermissionCatalog.Items
-        .Select(i => i.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        .Select(i => i.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
     private readonly EdgeDbContext _db;
 
@@ -83,8 +83,8 @@ public sealed class RolePermissionService
                     : defined
                         ? list.Where(KnownKeys.Contains).ToList()
                         : [.. PermissionCatalog.Items
-                            .Where(i => RoleDefaults.GrantsByDefault(slug, i.Key))
-                            .Select(i => i.Key)];
+                            .Where(i => RoleDefaults.GrantsByDefault(slug, i.Id))
+                            .Select(i => i.Id)];
 
                 return new RoleView(
                     slug,
@@ -177,7 +177,7 @@ public sealed class RolePermissionService
 
         // Katalogdaki sıra — gönderimler ve karşılaştırmalar kararlı kalsın.
         var ordered = PermissionCatalog.Items
-            .Select(i => i.Key)
+            .Select(i => i.Id)
             .Where(k => clean.Contains(k, StringComparer.OrdinalIgnoreCase))
             .ToList();
 

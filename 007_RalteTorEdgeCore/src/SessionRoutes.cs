@@ -37,6 +37,7 @@ namespace RalteTor.Edge.Core
             services.TryAddScoped<SessionAdoptionService>();
             services.TryAddScoped<ReservationService>();
             services.TryAddScoped<CatalogManageService>();
+        services.AddHostedService<WatchdogService>();
             return services;
         }
 

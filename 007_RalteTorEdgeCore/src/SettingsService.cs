@@ -46,9 +46,9 @@ public sealed class SettingsService
         // Built from the meta as read, before any SetMeta, so a rejection reports the stored state
         // and the pending flag from before the call.
         SettingsSaveResult Rejected(string error) => new(
-            Accepted: false,
+            Ok: false,
             Error: error,
-            AppliedCount: 0,
+            Applied: 0,
             BaseRevision: baseRevision,
             View: BuildView(meta, pendingBefore));
 
@@ -424,8 +424,8 @@ public sealed class SettingsService
 
         return new SettingsView(
             Revision: ReadInt(meta, "settings.revision") ?? 0,
-            HasPendingEdit: pending,
-            IsKnownFromCloud: meta.ContainsKey("settings.revision"),
+            PendingSync: pending,
+            CloudDelivered: meta.ContainsKey("settings.revision"),
 
             Checkout: checkout,
 

@@ -88,7 +88,7 @@ public sealed class SyncService
             log.FailCount = pending.Count;
             log.FinishedAt = DateTimeOffset.UtcNow;
             await _db.SaveChangesAsync(ct);
-            return new SyncResult(pending.Count, 0, pending.Count, log.Id, ResetRequired: true, AuthInvalid: false);
+            return new SyncResult(pending.Count, 0, pending.Count, log.Id, ResetPending: true, AuthInvalid: false);
         }
         catch (Exception ex) when (IsAuthError(ex))
         {
@@ -103,7 +103,7 @@ public sealed class SyncService
             log.FailCount = pending.Count;
             log.FinishedAt = DateTimeOffset.UtcNow;
             await _db.SaveChangesAsync(ct);
-            return new SyncResult(pending.Count, 0, pending.Count, log.Id, ResetRequired: false, AuthInvalid: true);
+            return new SyncResult(pending.Count, 0, pending.Count, log.Id, ResetPending: false, AuthInvalid: true);
         }
         catch (Exception ex) when (pending.Count > 1)
         {
@@ -177,7 +177,7 @@ public sealed class SyncService
                 log.FailCount = pending.Count;
                 log.FinishedAt = DateTimeOffset.UtcNow;
                 await _db.SaveChangesAsync(ct);
-                return new SyncResult(pending.Count, 0, pending.Count, log.Id, ResetRequired: false, AuthInvalid: false);
+                return new SyncResult(pending.Count, 0, pending.Count, log.Id, ResetPending: false, AuthInvalid: false);
             }
         }
         catch (Exception ex)

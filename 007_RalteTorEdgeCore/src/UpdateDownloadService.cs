@@ -134,6 +134,42 @@ public sealed class UpdateDownloadService
     }
 
     /// <summary>
+    /// Reads the manifest (Update:ManifestUrl), and when a newer release is offered downloads its
+    /// package, verifies SHA256 and signature and stages it with its record for the installer.
+    /// </summary>
+    public async Task<UpdateStageResult> DownloadAndStageAsync(CancellationToken ct)
+    {
+        var current = typeof(UpdateDownloadService).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
+        var manifestUrl = _configuration["Update:ManifestUrl"];
+        if (string.IsNullOrWhiteSpace(manifestUrl))
+            return new UpdateStageResult(false, current, "Update:ManifestUrl yapılandırılmamış.");
+        var http = _httpFactory.CreateClient(nameof(UpdateDownloadService));
+        var manifest = UpdateService.ParseManifest(await http.GetStringAsync(manifestUrl, ct).ConfigureAwait(false));
+        var check = _updates.Check(manifest, current, _configuration["Update:Channel"] ?? "stable");
+        if (!check.UpdateAvailable || check.Release is not { } release)
+            return new UpdateStageResult(false, check.TargetVersion ?? current, check.Reason);
+        if (await StagedPackageMatchesAsync(_paths.PackagePath, release, ct).ConfigureAwait(false))
+        {
+            await RefreshStagedRecordAsync(release, ct).ConfigureAwait(false);
+            return new UpdateStageResult(true, release.Version, "Paket zaten hazır.", _paths.PackagePath, release.Mandatory);
+        }
+        if (release.SizeBytes > MaxPackageBytes)
+            return new UpdateStageResult(false, release.Version, "Paket boyutu sınırı aşıyor.");
+        var bytes = await http.GetByteArrayAsync(release.Url, ct).ConfigureAwait(false);
+        if (bytes.LongLength > MaxPackageBytes || !_updates.VerifyPackage(bytes, release))
+            return new UpdateStageResult(false, release.Version, "Paket doğrulanamadı (SHA256/imza).");
+        Directory.CreateDirectory(_paths.StageDirectory);
+        await File.WriteAllBytesAsync(_paths.PackagePath, bytes, ct).ConfigureAwait(false);
+        await File.WriteAllTextAsync(_paths.StagedRecordPath, JsonSerializer.Serialize(new
+        {
+            targetVersion = release.Version, sha256 = release.Sha256, sizeBytes = bytes.LongLength,
+            signature = release.Signature, mandatory = release.Mandatory, sourceRevision = release.SourceRevision,
+        }), ct).ConfigureAwait(false);
+        _logger.LogInformation("Güncelleme paketi hazırlandı: v{Version}.", release.Version);
+        return new UpdateStageResult(true, release.Version, "Paket hazırlandı.", _paths.PackagePath, release.Mandatory);
+    }
+
+    /// <summary>
     /// Varsayılan yollardaki <c>update-info.json</c> kaydını okur.
     /// </summary>
     public static JsonElement? ReadStagedInfo() => UpdateStagePaths.Default.ReadStagedInfo();

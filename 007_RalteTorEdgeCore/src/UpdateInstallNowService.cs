@@ -115,8 +115,8 @@ public sealed class UpdateInstallNowService
 
             try
             {
-                host.Launch(new UpdateApplyLaunch(scriptPath, paths.InstallDirectory, ForceWhenConfirmed: false,
-                    AttemptMarkerPath: marker, LogPath: logPath, ApiPort: LocalApiPort.Resolve(configuration)));
+                host.Launch(new UpdateApplyLaunch(scriptPath, paths.InstallDirectory, Unattended: false,
+                    AttemptMarker: marker, LogPath: logPath, HealthPort: LocalApiPort.Resolve(configuration)));
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
                 or Win32Exception or InvalidOperationException)

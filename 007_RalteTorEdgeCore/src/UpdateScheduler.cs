@@ -307,14 +307,14 @@ public sealed class UpdateScheduler : BackgroundService
         UpdateInstallDecision Decide(bool uiRunning) =>
             UpdateInstallPolicy.Decide(new UpdateInstallContext(
                 AutoInstall: configuration.GetValue("Update:AutoInstall", true),
-                IsElevated: host.IsElevated,
-                CanAttempt: journal.CanAttempt(version),
+                Elevated: host.IsElevated,
+                AttemptsLeft: journal.CanAttempt(version),
                 AttemptedThisRun: _attemptedThisRun,
-                AttemptMarkerExists: File.Exists(attemptMarker),
-                UiRunning: uiRunning,
-                ScriptFound: script is not null,
+                AttemptMarkerPresent: File.Exists(attemptMarker),
+                KasaUiRunning: uiRunning,
+                ApplyScriptFound: script is not null,
                 Mandatory: mandatory,
-                InstallScriptRunning: journal.InstallScriptRunning()));
+                InstallRunning: journal.InstallScriptRunning()));
     }
 
     /// <summary>
