@@ -2,6 +2,13 @@ using RalteTor.Edge.Shared;
 
 namespace RalteTor.Edge.UI;
 
+/// <summary>What the floor offers the action menu, measured from the laid-out window.</summary>
+internal sealed record ActionMenuFitInput(double FloorWidth, double FloorHeight, double CategoryHeight,
+    bool HasCategories, int TableCount, bool ClassicMode);
+
+/// <summary>The preferred position, the one used, and whether Auto fell back from the strip.</summary>
+internal sealed record ActionMenuDecision(ActionMenuPosition Preferred, ActionMenuPosition Effective, bool FellBack);
+
 /// <summary>Where the table action menu stands (BTN_ACTION_MENU_POSITION_001): stored keys.</summary>
 internal static class ActionMenuLayout
 {

@@ -80,7 +80,7 @@ public partial class MainWindow : FluentWindow
     // Hesap bölme: seçili masanın açık oturumundan kalan tutarın bir kısmı
     // tahsil edilir. Bölme diyaloğu (SplitBillDialog) tutarı ve ödeme
     // yöntemini sorar; onaylanırsa `POST /api/local/sessions/{id}/collect` çağrılır.
-    private async void SplitBill_Click(object sender, RoutedEventArgs e)
+    private async void OnSplitBill(object sender, RoutedEventArgs e)
     {
         if (_selectedTableId is not { } id) return;
         var tab = _tables.FirstOrDefault(x => x.Id == id);
@@ -147,7 +147,7 @@ public partial class MainWindow : FluentWindow
     // -------------------------- Süre sınırı / sonsuz ----------------------
     // Açık oturumun süre sınırını değiştirir (toplam dakika, peşin tutar
     // karşılığı ya da süresiz).
-    private async void TimeLimit_Click(object sender, RoutedEventArgs e)
+    private async void OnTimeLimit(object sender, RoutedEventArgs e)
     {
         // Leaves any pending table move before a dialog takes over the selection.
         CancelMoveMode();

@@ -86,7 +86,7 @@ public partial class MainWindow : ControllistWindow
                 var snapshot = await FetchSnapshotAsync();
                 // The table's default tariff is listed even when inactive, so the preselection
                 // below can still find it.
-                foreach (var tariff in (snapshot?.Tariffs ?? new List<SnapTariff>()).Where(t => t.Active || t.Id == it.DefaultTariffId))
+                foreach (var tariff in (snapshot?.Tariffs ?? new List<SnapTariff>()).Where(t => t.IsActive || t.Id == it.DefaultTariffId))
                 {
                     var rate = await FetchTariffRateAsync(tariff.Id);
                     options.Add(new TariffOption(tariff.Id, tariff.Name, tariff.HourlyRate, rate?.EffectiveRate, rate?.EffectiveMinCharge));

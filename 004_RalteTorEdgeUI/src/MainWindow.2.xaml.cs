@@ -648,7 +648,7 @@ public partial class MainWindow : FluentWindow
                     this,
                     error,
                     "Sipariş tamamlanamadı",
-                    MessageBoxButton.OK,
+                    System.Windows.MessageBoxButton.OK,
                     MessageBoxImage.Warning);
                 return;
             }

@@ -2,6 +2,7 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Runtime.InteropServices;
 using System.Windows.Interop;
+using System.Windows;
 using RalteTor.Edge.Shared;
 using Wpf.Ui.Controls;
 using DrawingPoint = System.Drawing.Point;
@@ -308,7 +309,7 @@ public partial class MainWindow : FluentWindow
     {
         // Ticks are skipped while a previous tick awaits, during install handoff, or once a close
         // is under way, so the async handler never overlaps itself.
-        if (_updateTickBusy || _updateHandoffBusy || _closeIntent != WindowCloseIntent.None) return;
+        if (_updateTickBusy || _updateHandoffBusy || _closeIntent != WindowCloseIntent.Ask) return;
         _updateTickBusy = true;
         try
         {
@@ -390,7 +391,7 @@ public partial class MainWindow : FluentWindow
     }
 
     private UpdateWindowInputs BuildUpdateWindowInputs(UpdateStatusSnapshot snapshot, DateTimeOffset now) =>
-        new(snapshot.Staged, snapshot.Mandatory, snapshot.ServiceReady, snapshot.OpenSessions, snapshot.OpenOrders,
+        new(snapshot.Staged, snapshot.Mandatory, snapshot.ElevationAvailable, snapshot.OpenSessions, snapshot.OpenOrders,
             snapshot.PendingOutbox, NativeInput.IdleFor(), IsAnyDialogOpen(), FindRelaunchScript() is not null,
             UiPreferences.MandatoryUpdateDeferrals, _updateCountdownStartedAt, now);
 

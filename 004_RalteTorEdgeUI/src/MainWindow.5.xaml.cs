@@ -221,8 +221,8 @@ public partial class MainWindow
                     remaining,
                     visibleMinutes,
                     table.IsExpiredAutoPaused,
-                    anchor: table.ClockAnchor,
-                    displayedElapsed: table.RemainingSeconds));
+                    clock: table.ClockAnchor,
+                    sessionRemainingSeconds: table.RemainingSeconds));
             }
         }
         // The ordering is a snapshot list. Moving each item to its index leaves the collection in
@@ -255,7 +255,7 @@ public partial class MainWindow
             {
                 // Once a session has expired, its expiring-soon key is marked as sent too. A later
                 // pass then does not also warn "5 minutes left" for it.
-                _trayAlertsSent.Add(TimeAlertPolicy.Key(sessionId, remaining, t.ActiveSeconds, TimeAlertKind.ExpiringSoon));
+                _trayAlertsSent.Add(TimeAlertPolicy.Key(sessionId, remaining, t.ActiveSeconds, TimeAlertKind.FiveMinutesLeft));
                 expired.Add(t.Name);
             }
             else
@@ -457,14 +457,14 @@ public partial class MainWindow
 
         // A service that is not running elevated cannot replace itself:
         // install through a UAC prompt instead.
-        if (snapshot.BlockCode == ServiceNotElevatedCode || (!snapshot.ServiceReady && snapshot.BlockCode == null))
+        if (snapshot.RefusalCode == ServiceNotElevatedCode || (!snapshot.ElevationAvailable && snapshot.RefusalCode == null))
         {
             await InstallWithElevationAsync();
             return;
         }
-        if (!snapshot.ServiceReady)
+        if (!snapshot.ElevationAvailable)
         {
-            MessageBox.Show($"{label} şu an kurulamıyor:\n{snapshot.BlockReason}",
+            MessageBox.Show($"{label} şu an kurulamıyor:\n{snapshot.RefusalReason}",
                 "Güncellemeyi kur", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }

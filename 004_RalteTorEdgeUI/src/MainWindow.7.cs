@@ -41,7 +41,7 @@ public partial class MainWindow
             ? c.ToLocalTime().ToString("HH:mm", Tr)
             : null;
 
-        var dialog = new SessionEditDialog(SessionEditMode.StartTime, table.Name, current: currentStarted)
+        var dialog = new SessionEditDialog(SessionEditMode.StartTime, table.Name, currentTime: currentStarted)
         {
             Owner = this
         };

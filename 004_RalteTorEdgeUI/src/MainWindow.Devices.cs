@@ -205,12 +205,12 @@ public partial class MainWindow
         }
         catch { }
         var sessions = await Http.GetFromJsonAsync<List<SessionRow>>("/api/local/sessions?status=active", Json) ?? new();
-        ExpensesList.ItemsSource = await Http.GetFromJsonAsync<List<ExpenseDto>>("/api/local/expenses", Json) ?? new();
+        ExpensesList.ItemsSource = await Http.GetFromJsonAsync<List<ExpenseViewDto>>("/api/local/expenses", Json) ?? new();
         // Tariff rates are cached per site and fetched again only when the site changes. Nothing
         // is fetched while `_siteId` is null.
         if ((_ratesCache == null || _ratesCacheSiteId != _siteId) && _siteId != null)
         {
-            _ratesCache = await Http.GetFromJsonAsync<List<TariffRateDto>>("/api/local/tariff-rates", Json) ?? new();
+            _ratesCache = await Http.GetFromJsonAsync<List<TariffRateRow>>("/api/local/tariff-rates", Json) ?? new();
             _ratesCacheSiteId = _siteId;
         }
         string sig = BuildRowsSig(sessions);
@@ -389,7 +389,7 @@ public partial class MainWindow
         {
             // Users without cash.manage cannot act on the notice, so it is marked seen and never
             // shown to them.
-            UiPreferences.SetShiftRequiredNoticeSeen(true);
+            UiPreferences.ShiftRequiredNoticeSeen = true;
             return;
         }
         try
@@ -399,7 +399,7 @@ public partial class MainWindow
             if (view == null || !view.Required)
             {
                 // When the rule is off, the notice is marked seen and will not be checked again.
-                UiPreferences.SetShiftRequiredNoticeSeen(true);
+                UiPreferences.ShiftRequiredNoticeSeen = true;
                 return;
             }
         }
@@ -408,7 +408,7 @@ public partial class MainWindow
         // The notice is marked seen before the dialog opens, so it appears at most once even if
         // the dialog throws or is left open.
         _shiftRequiredNoticeShown = true;
-        UiPreferences.SetShiftRequiredNoticeSeen(true);
+        UiPreferences.ShiftRequiredNoticeSeen = true;
 
         var dlg = new Ixtatec.Windows.Common.IxtatecMessageBox
         {

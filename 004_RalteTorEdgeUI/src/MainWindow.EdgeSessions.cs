@@ -1,4 +1,6 @@
 using System.Net.Http.Json;
+using System.Windows;
+using System.Windows.Threading;
 using RalteTor.Edge.Shared;
 using Wpf.Ui.Controls;
 using WpfApplication = System.Windows.Application;

@@ -138,7 +138,7 @@ public partial class MainWindow : FluentWindow
         {
             // Kurulum gerçekten başladıysa pencere zaten kapanıyor; başlamadıysa
             // (iptal, onay vazgeçilmesi, hata) güncel duruma göre yeniden değerlendir.
-            if (_closeIntent == WindowCloseIntent.Normal)
+            if (_closeIntent == WindowCloseIntent.Ask)
             {
                 RefreshUpdateReadyBanner(DateTimeOffset.Now);
             }
@@ -417,7 +417,7 @@ public partial class MainWindow : FluentWindow
         AddArgument("-UiExe", ui);
         AddArgument("-TargetVersion", snapshot?.TargetVersion);
         AddArgument("-PreviousVersion", snapshot?.RunningVersion);
-        AddArgument("-InstallLog", snapshot?.LogPath);
+        AddArgument("-InstallLog", snapshot?.RefusalLogPath);
         // The script is given this process id so it can wait for the window to exit before
         // relaunching.
         AddArgument("-WaitForPid", Environment.ProcessId.ToString(System.Globalization.CultureInfo.InvariantCulture));
@@ -646,7 +646,7 @@ public partial class MainWindow : FluentWindow
     {
         // Exit and InstallHandoff closes go through without a prompt; only a plain close (such as
         // the [X] button) is stopped and asked about.
-        if (_closeIntent != WindowCloseIntent.Normal)
+        if (_closeIntent != WindowCloseIntent.Ask)
         {
             return;
         }

@@ -58,7 +58,9 @@ public static class UiPreferences
         /// <summary>Çekmeceli eylem listesinden gizlenen işlem tipi
         /// id'leri, virgülle ayrılmış (null → hiçbiri gizli değil)
         /// (RALTETOR_ISLEM_CATALOG_SEAM_001).</summary>
-        string? ActionMenuHidden = null);
+        string? ActionMenuHidden = null,
+        /// <summary>Seçilen tema (EdgeThemes id'si); null → varsayılan tema.</summary>
+        string? ThemeId = null);
 
     /// <summary>
     /// These defaults apply when no file exists or it cannot be read. Six columns, sorting by name,
@@ -276,6 +278,13 @@ public static class UiPreferences
         // Whitespace-only lists are stored as null, meaning the default order; other values are
         // trimmed.
         set => Store(Load() with { ActionMenuOrder = string.IsNullOrWhiteSpace(value) ? null : value!.Trim() });
+    }
+
+    /// <summary>Seçilen tema id'si (ThemeService); boş değer null olarak saklanır.</summary>
+    public static string? ThemeId
+    {
+        get => Load().ThemeId;
+        set => Store(Load() with { ThemeId = string.IsNullOrWhiteSpace(value) ? null : value!.Trim() });
     }
 
     /// <summary>Çekmeceli eylem listesinden gizlenen işlem tipi id'leri

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace RalteTor.Edge.Core;
 
 public sealed record CreateWaitingRequest(string CustomerName, string? Phone, int PartySize, string? Notes);
@@ -10,13 +12,16 @@ public sealed record RentRequest(long DeviceId, string CustomerName, decimal Amo
 /// <summary>
 /// ExtraFee defaults to zero when the caller leaves it out.
 /// </summary>
-public sealed record ReturnRentalRequest(decimal ExtraFee = 0, string? ReturnCondition = null);
-public sealed record MarkRentalPaidRequest(string? PaymentMethod);
+public sealed record ReturnRentalRequest(decimal ExtraFee = 0, string? ReturnCondition = null, string? Condition = null);
+// The floor sends the method as "method", the closed-module list as "paymentMethod".
+public sealed record MarkRentalPaidRequest(string? PaymentMethod, string? Method = null);
 /// <summary>
 /// PaidFromDrawer defaults to true, so a caller that leaves it out records the expense as taken
 /// from the drawer.
 /// </summary>
-public sealed record CreateExpenseRequest(string Category, string Title, decimal Amount, DateTimeOffset? ExpenseDate, string? MutationId = null, bool PaidFromDrawer = true);
+public sealed record CreateExpenseRequest(string Category, string Title, decimal Amount,
+    [property: JsonPropertyName("incurredAt")] DateTimeOffset? ExpenseDate,
+    [property: JsonPropertyName("idempotencyKey")] string? MutationId = null, bool PaidFromDrawer = true);
 
 /// <summary>Masa rezervasyonu isteği.</summary>
 public sealed record ReservationRequest(

@@ -9,4 +9,4 @@ public sealed record CreateDeviceServiceRequest(string CustomerName, string Devi
 /// FinalCost is nullable, so a status change can be sent without settling a price.
 /// </summary>
 public sealed record DeviceServiceStatusRequest(string Status, string? Note = null, decimal? FinalCost = null);
-public sealed record DeviceServicePaidRequest(bool IsPaid);
+public sealed record DeviceServicePaidRequest([property: System.Text.Json.Serialization.JsonPropertyName("paid")] bool IsPaid);

@@ -31,5 +31,8 @@ namespace RalteTor.Edge.Core
         string Name, string Phone = null, string Email = null, System.DateTimeOffset? BirthDate = null, string Notes = null);
 
     /// <summary>Cancel an active session.</summary>
-    public sealed record CancelSessionRequest(string Reason = null, string ManagerPin = null);
+    public sealed record CancelSessionRequest(string Reason = null, string ManagerPin = null, string Pin = null)
+    {
+        public string ManagerPin { get; init; } = ManagerPin ?? Pin;
+    }
 }

@@ -5,7 +5,7 @@ namespace RalteTor.Edge.Core;
 /// left null.
 /// </summary>
 public sealed record CreateGameExchangeRequest(
-    IReadOnlyList<GameExchangeItemInput> Items,
+    [property: System.Text.Json.Serialization.JsonPropertyName("lines")] IReadOnlyList<GameExchangeItemInput> Items,
     string? CustomerName = null,
     string? CustomerPhone = null,
     string? PaymentMethod = null,

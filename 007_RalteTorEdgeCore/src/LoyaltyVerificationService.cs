@@ -70,6 +70,26 @@ public sealed class LoyaltyVerificationService
             bindVersion: bindVersion, ct);
     }
 
+    /// <summary>The operator names the customer and an approver's code vouches for the bind (no QR).</summary>
+    public async Task<LoyaltyVerificationOutcome> VerifyApprovalAsync(long sessionId, long customerId, ProgramApproval? approval,
+        string? reason, CancellationToken ct)
+    {
+        if (customerId <= 0 || approval is null || approval.ApproverId <= 0 || string.IsNullOrWhiteSpace(approval.Code))
+            return new LoyaltyVerificationOutcome(false, 422, "VALIDATION", "Müşteri ve onay kodu gerekli.");
+
+        var (outcome, session) = await PrepareAsync(sessionId, ct);
+        if (outcome != null) return outcome;
+
+        var expectedCustomerId = session!.CustomerId;
+        var expectedBindVersion = session.CustomerBindVersion;
+        var bindVersion = NextBindVersion(expectedBindVersion);
+        var result = await cloud.VerifyCustomerApprovalAsync(new CustomerVerifyApprovalRequestDto(
+            customerId, session.LocalUuid, bindVersion, approval.ApproverId, approval.Code, reason), ct);
+
+        return await ApplyAsync(sessionId, expectedCustomerId, expectedBindVersion, result, proof: "approval",
+            bindVersion: bindVersion, ct, requestedCustomerId: customerId);
+    }
+
     public static IResult ToResult(LoyaltyVerificationOutcome outcome)
     {
         if (!outcome.Ok)

@@ -10,11 +10,19 @@ public sealed record SetStartTimeRequest(
 
 public sealed record RefundSessionRequest(
     string? Reason = null,
-    string? ManagerPin = null);
+    string? ManagerPin = null,
+    string? Pin = null)
+{
+    public string? ManagerPin { get; init; } = ManagerPin ?? Pin;
+}
 
 public sealed record ReopenSessionRequest(
     string? Reason = null,
-    string? ManagerPin = null);
+    string? ManagerPin = null,
+    string? Pin = null)
+{
+    public string? ManagerPin { get; init; } = ManagerPin ?? Pin;
+}
 
 public sealed record DeleteCustomerRequest(
     string? ManagerPin = null,

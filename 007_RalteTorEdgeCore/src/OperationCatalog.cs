@@ -13,7 +13,12 @@ public sealed record CollectPaymentRequest(decimal Amount, string Method, string
 /// Unlike CollectPaymentRequest, the idempotency key is required, so every debt settlement carries
 /// a duplicate-submission key.
 /// </summary>
-public sealed record CollectReceivableRequest(decimal Amount, string Method, string? Note, string IdempotencyKey);
+public sealed record CollectReceivableRequest(decimal Amount, string Method, string? Note, string IdempotencyKey,
+    string? PaymentMethod = null, string? PaymentNote = null)
+{
+    public string Method { get; init; } = Method ?? PaymentMethod;
+    public string? Note { get; init; } = Note ?? PaymentNote;
+}
 public sealed record CreateSupportTicketRequest(
     string Category,
     string Priority,

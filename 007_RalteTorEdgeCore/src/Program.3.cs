@@ -28,9 +28,9 @@ public partial class Program
         // session is used, chosen by the highest Id. A missing or zero id for both leaves the
         // session null, which leads to the 409 below.
         if (req?.SessionId is long sessionId && sessionId > 0)
-            session = await db.Sessions.FirstOrDefaultAsync(s => s.Id == sessionId && (s.Status == LocalSessionStatus.Active || s.Status == LocalSessionStatus.Idle), ct);
+            session = await db.Sessions.FirstOrDefaultAsync(s => s.Id == sessionId && (s.Status == SessionState.Active || s.Status == SessionState.Idle), ct);
         else if (req?.TableId is long tableId && tableId > 0)
-            session = await db.Sessions.Where(s => s.TableId == tableId && (s.Status == LocalSessionStatus.Active || s.Status == LocalSessionStatus.Idle))
+            session = await db.Sessions.Where(s => s.TableId == tableId && (s.Status == SessionState.Active || s.Status == SessionState.Idle))
                                        .OrderByDescending(s => s.Id).FirstOrDefaultAsync(ct);
 
         // A session without a LocalUuid cannot be addressed in the cloud, so it is treated the
@@ -78,7 +78,7 @@ public partial class Program
             await activity.LogAsync(
                 "session.customer_message",
                 $"{tableName} masasına müşteri mesajı gönderildi (kasiyer={stationName}, şablon={template}, alıcı={result.RecipientsCount})",
-                ipAddress: null,
+                via: null,
                 entityType: "session",
                 entityId: session.Id,
                 ct: ct);
@@ -165,7 +165,7 @@ public partial class Program
             await activity.LogAsync(
                 "session.customer_message_broadcast",
                 $"Tüm açık masalara müşteri mesajı gönderildi (kasiyer={stationName}, şablon={template}, masa={result.TablesSent}, alıcı={result.RecipientsCount})",
-                ipAddress: null,
+                via: null,
                 entityType: "session",
                 entityId: null,
                 ct: ct);
@@ -377,7 +377,6 @@ public partial class Program
     {
         var order = await db.Orders
             .Include(o => o.Items)
-            .Include(o => o.Payments)
             .FirstOrDefaultAsync(o => o.Id == id, ct);
         if (order is null)
             return Results.NotFound();
@@ -387,7 +386,7 @@ public partial class Program
             order.Items.Select(i => new OrderItemView(i.Id, i.ProductId, i.Name, i.Quantity, i.UnitPrice, i.Quantity * i.UnitPrice)).ToList());
         var tableRow = await db.Tables.FindAsync([order.TableId], ct);
         var tableName = tableRow?.Name;
-        var paymentLines = order.Payments
+        var paymentLines = (await db.Payments.Where(p => p.OrderId == order.Id).OrderBy(p => p.Id).ToListAsync(ct))
             .Select(p => (p.Id, p.Method, p.Amount))
             .ToList();
         // This total covers only the payments attached to this order, not those of other orders in
@@ -401,24 +400,26 @@ public partial class Program
         // An order counts as a takeaway when it has no session or its session has no table. Only
         // dine-in orders get a session-wide balance line, because one payment receipt may cover
         // only part of what the table owes.
-        var isPaketOrder = order.SessionId is null || order.Session?.TableId is null;
+        var orderSession = order.SessionId is { } sessionId ? await db.Sessions.FindAsync([sessionId], ct) : null;
+        var isPaketOrder = order.SessionId is null || orderSession?.TableId is null;
 
         if (!isPaketOrder)
         {
-            var s = order.Session!;
+            var s = orderSession!;
             // All orders of the session are loaded, with their items and payments, so the balance
             // due reflects every order at the table and not just the one being reprinted.
             var sessionOrders = await db.Orders
                 .Include(o => o.Items)
-                .Include(o => o.Payments)
                 .Where(o => o.SessionId == s.Id)
                 .ToListAsync(ct);
+            var sessionOrderIds = sessionOrders.Select(o => (long?)o.Id).ToList();
+            var sessionPayments = await db.Payments.Where(p => sessionOrderIds.Contains(p.OrderId)).ToListAsync(ct);
             // The billable total is rebuilt from item quantity times unit price for every order in
             // the session, and compared with what the whole session has paid.
             var billable = ReceiptTotals.SumBillableOrders(sessionOrders.Select(o => new OrderView(
                 o.Id, o.LocalUuid, o.TableId, o.SessionId, o.Total, o.Status,
                 o.Items.Select(i => new OrderItemView(i.Id, i.ProductId, i.Name, i.Quantity, i.UnitPrice, i.Quantity * i.UnitPrice)).ToList())), false);
-            var sessionPaid = ReceiptTotals.SumSessionPaid(sessionOrders.Select(o => o.Payments.Select(p => p.Amount)));
+            var sessionPaid = ReceiptTotals.SumSessionPaid(sessionOrders.Select(o => sessionPayments.Where(p => p.OrderId == o.Id).Select(p => p.Amount)));
             var sessionRemaining = ReceiptTotals.RemainingUntilSessionPaid(billable, sessionPaid);
             // Differences at or below half a cent count as settled, so decimal rounding in the
             // session sums never prints a spurious balance due.

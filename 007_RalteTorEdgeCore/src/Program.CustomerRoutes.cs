@@ -65,14 +65,21 @@ public partial class Program
         api.MapPost("/approval-code", (ApprovalCodeSetRequest req, LoyaltySettingsService settings, CancellationToken ct) => settings.SetApprovalCodeAsync(req, ct));
         api.MapGet("/visit-discount/program", async (VisitDiscountService visits, CancellationToken ct) => Results.Ok(await visits.GetProgramAsync(ct)));
         api.MapPost("/visit-discount/program", (VisitDiscountProgramSaveRequest req, LoyaltySettingsService settings, CancellationToken ct) => settings.SaveVisitDiscountAsync(req, ct));
+        // The cafe QR carries the cafe code the cloud assigned; until it arrives there is nothing to show or print.
+        var noCafeCode = Results.Conflict(new { error = "Kafe kodu henüz buluttan gelmedi. İnternet bağlantısını kontrol edip birkaç dakika sonra tekrar deneyin." });
         api.MapGet("/loyalty/cafe-qr", async (EdgeDbContext db, LoyaltyService loyalty, CancellationToken ct) =>
         {
-            // The QR carries the cafe code the cloud assigned; until it arrives there is nothing to show.
-            var cafeCode = (await loyalty.GetProgramAsync(ct))?.CafeCode;
-            if (string.IsNullOrWhiteSpace(cafeCode))
-                return Results.Conflict(new { error = "Kafe kodu henüz buluttan gelmedi. İnternet bağlantısını kontrol edip birkaç dakika sonra tekrar deneyin." });
+            if ((await loyalty.GetProgramAsync(ct))?.CafeCode is not { Length: > 0 } cafeCode) return noCafeCode;
             var meta = await db.Meta.FindAsync(new object[] { "cloud.tenantName" }, ct);
             return Results.Ok(new CafeQrDto(cafeCode, meta?.Value, Convert.ToBase64String(QrImage.Png(cafeCode, 12))));
+        });
+        api.MapPost("/loyalty/cafe-receipt", async (EdgeDbContext db, LoyaltyService loyalty, PrinterSettingsService printers, ConfigSyncService config, CancellationToken ct) =>
+        {
+            if ((await loyalty.GetProgramAsync(ct))?.CafeCode is not { Length: > 0 } cafeCode) return noCafeCode;
+            var printer = await printers.ResolveAsync(ct);
+            var receipt = ReceiptBuilder.BuildCafeLoyaltyReceipt(await SettingsService.ReceiptHeaderAsync(db, ct), cafeCode,
+                await SettingsService.ReceiptFooterMessageAsync(db, ct), printer.Columns, await config.GetBrandAsync(ct));
+            return PrintResult(printers.Logged(await printer.Printer.PrintWithQrAsync(receipt, ct)), receipt.PlainText);
         });
         api.MapPost("/loyalty/redeem-value", async (RedeemValueRequest req, LoyaltyService loyalty, EdgeDbContext db, TimeProvider clock, CancellationToken ct) =>
         {

@@ -81,6 +81,28 @@ public partial class Program
         content,
     });
 
+    /// <summary>
+    /// The discounts a session's bill may carry at <paramref name="gross"/>: visit discount,
+    /// customer campaign and, when eligible, the best promotion, combined by the campaign rules.
+    /// Without a valid customer proof (when verification is required) the offers stay empty.
+    /// </summary>
+    internal static async Task<SessionDiscountOffers> LoadDiscountOffersAsync(LocalSession session, decimal gross,
+        long? customerId, bool promotionEligible, VisitDiscountService visitDiscounts, CustomerCampaignService campaigns,
+        PromotionService promotions, EdgeDbContext db, DateTimeOffset now, CancellationToken ct)
+    {
+        var verificationRequired = await SettingsService.LoyaltyVerificationRequiredAsync(db, ct);
+        var verified = !verificationRequired || SessionService.HasValidCustomerBenefitProof(session, now);
+        var visit = customerId is { } id
+            ? await visitDiscounts.ComputeForCustomerAsync(id, gross, now, ct, session.CustomerVerifiedVisitDaysJson)
+            : await visitDiscounts.ComputeForSessionAsync(session.Id, gross, now, ct);
+        var campaign = await campaigns.ComputeForSessionAsync(session.Id, gross, now, ct);
+        var promotion = promotionEligible
+            ? await promotions.QuoteAsync(gross, customerId ?? session.CustomerId, Array.Empty<long>(), ct)
+            : null;
+        return CustomerCampaignService.Combine(visit, campaign, promotion, promotionEligible, verificationRequired, verified,
+            verified ? null : "Müşteri doğrulaması yapılmadı.");
+    }
+
     internal static IResult UnknownPrinterRole(string? role) =>
         Results.BadRequest(new { error = $"Bilinmeyen yazıcı rolü: '{role}'." });
 }

@@ -1,6 +1,7 @@
 using System.Reflection;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using RalteTor.Edge.Core;
 using RalteTor.Edge.Sync;
@@ -29,6 +30,18 @@ public partial class Program
         services.AddSingleton<ConfigPullRequest>();
         services.AddScoped<SyncService>();
         services.AddScoped<LocalDataResetService>();
+        // Updates: packages are verified against Update:PublicKeyPem; without a key none verifies.
+        services.AddSingleton<IUpdateSignatureVerifier>(sp =>
+            sp.GetRequiredService<IConfiguration>()["Update:PublicKeyPem"] is { Length: > 0 } pem
+                ? new RsaSignatureVerifier(pem) : new StubSignatureVerifier());
+        services.AddSingleton<UpdateService>();
+        services.AddSingleton(UpdateStagePaths.Default);
+        services.AddSingleton<UpdateInstallJournal>();
+        services.AddSingleton<UpdateCheckSignal>();
+        services.AddSingleton<IUpdateInstallHost, PowerShellUpdateInstallHost>();
+        services.AddScoped<UpdateDownloadService>();
+        services.AddScoped<UpdateInstallNowService>();
+        services.AddHostedService<UpdateScheduler>();
     }
 
     static void MapStartRoutes(WebApplication app)

@@ -32,6 +32,10 @@ var builder = WebApplication.CreateBuilder(new WebApplicationOptions
     WebRootPath = Path.Combine(coreRoot, "Web"),
 });
 
+// The UI and the agent call Core on this port unless --urls / ASPNETCORE_URLS names another.
+if (string.IsNullOrWhiteSpace(builder.Configuration["Urls"]))
+    builder.WebHost.UseUrls($"http://127.0.0.1:{LocalApiPort.Default}");
+
 // Daily log files named edge-core-<date>.log. Only the newest 14 are kept.
 builder.Host
     .UseWindowsService(o => o.ServiceName = "RalteTor Edge Core")
@@ -47,6 +51,8 @@ builder.Host
 builder.Services.AddEdgeData();
 AddStartServices(builder.Services);
 builder.Services.AddCatalogServices().AddCustomerServices();
+builder.Services.AddSessionServices();
+builder.Services.AddOpsServices().AddDeviceServices();
 // Scoped services get one instance per request. Singletons below are shared across all requests
 // and background work.
 builder.Services.AddScoped<BootstrapService>();
@@ -111,10 +117,10 @@ builder.Services.AddScoped<OrderService>();
 builder.Services.AddSingleton<RalteTor.Edge.Core.Consoles.IUdpDatagramChannel, RalteTor.Edge.Core.Consoles.UdpDatagramChannel>();
 builder.Services.AddSingleton<RalteTor.Edge.Core.Consoles.DdpFrameBuilder>();
 builder.Services.AddSingleton<RalteTor.Edge.Core.Consoles.StationLineProbe>();
-builder.Services.AddSingleton<RalteTor.Edge.Core.Consoles.ConsoleDiscoveryService>();
-// Forwards to the existing ConsoleDiscoveryService singleton, so the observer and the discovery
-// service are the same instance, not two.
-builder.Services.AddSingleton<RalteTor.Edge.Core.Consoles.IConsolePowerObserver>(sp =>
+builder.Services.AddScoped<RalteTor.Edge.Core.Consoles.ConsoleDiscoveryService>();
+// Forwards to the scope's ConsoleDiscoveryService (it reads the scoped database), so the observer
+// and the discovery service are the same instance, not two.
+builder.Services.AddScoped<RalteTor.Edge.Core.Consoles.IConsolePowerObserver>(sp =>
     sp.GetRequiredService<RalteTor.Edge.Core.Consoles.ConsoleDiscoveryService>());
 builder.Services.AddSingleton<RalteTor.Edge.Core.Consoles.IConsoleCommandAdapter>(sp =>
     new RalteTor.Edge.Core.Consoles.DdpWakeCommandAdapter(
@@ -565,6 +571,9 @@ app.MapGet("/api/local/roles", async (RolePermissionService roles, CancellationT
 MapStartRoutes(app);
 MapCatalogRoutes(app);
 MapCustomerRoutes(app);
+app.MapSessionRoutes();
+MapOpsRoutes(app);
+MapDeviceRoutes(app);
 
 app.Run();
 

@@ -17,7 +17,7 @@ public partial class Program
     /// </summary>
     private static void MapPrinterAndShiftEndpoints(WebApplication app)
     {
-        app.MapPost("/api/sessions/{id:long}/pre-bill", async (long id, SessionService sessions, EdgeDbContext db, PrinterSettingsService printers, VisitDiscountService visitDiscounts, CustomerCampaignService campaigns, PromotionService promotions, TimeProvider clock, CancellationToken ct) =>
+        app.MapPost("/api/local/sessions/{id:long}/prebill", async (long id, SessionService sessions, EdgeDbContext db, PrinterSettingsService printers, VisitDiscountService visitDiscounts, CustomerCampaignService campaigns, PromotionService promotions, TimeProvider clock, CancellationToken ct) =>
         {
             // The pre-bill must never include a phantom charge for a closed table.
             var status = await db.Sessions.AsNoTracking().Where(s => s.Id == id).Select(s => (SessionState?)s.Status).FirstOrDefaultAsync(ct);
@@ -57,7 +57,7 @@ public partial class Program
             var result = printers.Logged(await printer.Printer.PrintAsync(content, ct));
             return Program.PrintResult(result, content);
         });
-        app.MapGet("/api/printers", async (string? role, PrinterSettingsService printers, CancellationToken ct) =>
+        app.MapGet("/api/local/printer", async (string? role, PrinterSettingsService printers, CancellationToken ct) =>
         {
             // A null from Normalize means the role is not recognised, which gives the unknown-role
             // response instead of a lookup.
@@ -68,14 +68,14 @@ public partial class Program
         });
 
         // Windows print queues for the printer settings page.
-        app.MapGet("/api/printers/queues", (PrinterSettingsService printers) => {
+        app.MapGet("/api/local/printer/queues", (PrinterSettingsService printers) => {
             // Only Win32, missing-DLL and missing-entry-point failures become a 503 with the
             // message. Other exceptions propagate.
             try { return Results.Ok(printers.ListQueues()); }
             catch (Exception exception) when (exception is Win32Exception or DllNotFoundException or EntryPointNotFoundException)
             { return Results.Json(new { error = "Windows yazıcıları okunamadı: " + exception.Message }, statusCode: StatusCodes.Status503ServiceUnavailable); }
         });
-        app.MapPut("/api/printers/{role?}", async (string? role, PrinterUpdateRequest? req, PrinterSettingsService printers, CancellationToken ct) =>
+        app.MapPut("/api/local/printer", async (string? role, PrinterUpdateRequest? req, PrinterSettingsService printers, CancellationToken ct) =>
         {
             // A role in the route takes precedence, and the body's Role is used only when the
             // route leaves it out.
@@ -90,8 +90,8 @@ public partial class Program
         });
 
         // Failed station tickets and their manual reprint.
-        app.MapGet("/api/station-print/failures", (StationTicketQueue stationTickets) => Results.Ok(stationTickets.Failures()));
-        app.MapPost("/api/station-print/{id:long}/print", async (long id, StationTicketService stationTickets, CancellationToken ct) => {
+        app.MapGet("/api/local/printer/station-failures", (StationTicketQueue stationTickets) => Results.Ok(stationTickets.Failures()));
+        app.MapPost("/api/local/printer/station-failures/{id:long}/reprint", async (long id, StationTicketService stationTickets, CancellationToken ct) => {
             var result = await stationTickets.ReprintAsync(id, ct);
             // A null result means the ticket is no longer in the failure list. Reprints have no
             // content to echo, so an empty string is passed.
@@ -100,18 +100,18 @@ public partial class Program
 
         // Alarm melodisi ayarları. PUT yalnız başarıyla uygulanan ayarı döndürür;
         // geçersiz ayar 422 ile reddedilir.
-        app.MapGet("/api/alarm-sound", async (AlarmSoundSettingsService alarms, CancellationToken ct) => {
+        app.MapGet("/api/local/alarm-sound", async (AlarmSoundSettingsService alarms, CancellationToken ct) => {
             var settings = await alarms.GetAsync(ct);
             return Results.Ok(settings);
         });
-        app.MapPut("/api/alarm-sound", async (AlarmSoundUpdateRequest req, AlarmSoundSettingsService alarms, CancellationToken ct) => {
+        app.MapPut("/api/local/alarm-sound", async (AlarmSoundUpdateRequest req, AlarmSoundSettingsService alarms, CancellationToken ct) => {
             var saved = await alarms.SaveAsync(req, ct);
             return saved.Ok
                 ? Results.Ok(saved.Settings)
                 : Results.Json(new { error = saved.Error, settings = saved.Settings },
                     statusCode: StatusCodes.Status422UnprocessableEntity);
         });
-        app.MapPost("/api/printers/{role?}/test", async (string? role, PrinterUpdateRequest? req, PrinterSettingsService printers, EdgeDbContext db, ConfigSyncService config, CancellationToken ct) => {
+        app.MapPost("/api/local/printer/test", async (string? role, PrinterUpdateRequest? req, PrinterSettingsService printers, EdgeDbContext db, ConfigSyncService config, CancellationToken ct) => {
             // Same rule as the PUT: the route role wins over the body role.
             role ??= req?.Role;
             string? printerRole = PrinterRoles.Normalize(role);
@@ -157,11 +157,11 @@ public partial class Program
         });
 
         // Vardiya politikası ayarları.
-        app.MapGet("/api/shift-policy", async (ShiftPolicySettingsService shiftPolicy, CancellationToken ct) => {
+        app.MapGet("/api/local/shift-policy", async (ShiftPolicySettingsService shiftPolicy, CancellationToken ct) => {
             var policy = await shiftPolicy.GetAsync(ct);
             return Results.Ok(policy);
         });
-        app.MapPut("/api/shift-policy", async (ShiftPolicyUpdateRequest req, ShiftPolicySettingsService shiftPolicy, CancellationToken ct) => {
+        app.MapPut("/api/local/shift-policy", async (ShiftPolicyUpdateRequest req, ShiftPolicySettingsService shiftPolicy, CancellationToken ct) => {
             // A missing body is rejected with 400 before anything is saved.
             if (req == null)
                 return Results.BadRequest(new { error = "Vardiya politikası güncelleme gövdesi zorunludur." });
@@ -170,31 +170,31 @@ public partial class Program
         });
 
         // Shifts: current, recent, movements, handover, open, cash in/out, close.
-        app.MapGet("/api/shifts/current", async (ShiftService shifts, CancellationToken ct) => {
+        app.MapGet("/api/local/shifts/current", async (ShiftService shifts, CancellationToken ct) => {
             var current = await shifts.CurrentAsync(ct);
             return Results.Ok(current);
         });
-        app.MapGet("/api/shifts", async (ShiftService shifts, CancellationToken ct) => {
+        app.MapGet("/api/local/shifts", async (ShiftService shifts, CancellationToken ct) => {
             // The list is limited to the 20 most recent shifts.
             var recent = await shifts.ListAsync(20, ct);
             return Results.Ok(recent);
         });
-        app.MapGet("/api/shifts/{id:long}", async (long id, ShiftService shifts, CancellationToken ct) => {
+        app.MapGet("/api/local/shifts/{id:long}", async (long id, ShiftService shifts, CancellationToken ct) => {
             var shift = await shifts.GetAsync(id, ct);
             return shift != null ? Results.Ok(shift) : Results.NotFound();
         });
-        app.MapGet("/api/shifts/{id:long}/movements", async (long id, ShiftService shifts, CancellationToken ct) => {
+        app.MapGet("/api/local/shifts/{id:long}/movements", async (long id, ShiftService shifts, CancellationToken ct) => {
             var moves = await shifts.MovementsAsync(id, ct);
             return Results.Ok(moves);
         });
-        app.MapGet("/api/shifts/{id:long}/out-of-shift", async (long id, ShiftService shifts, CancellationToken ct) => {
+        app.MapGet("/api/local/shifts/{id:long}/out-of-shift", async (long id, ShiftService shifts, CancellationToken ct) => {
             var moves = await shifts.OutOfShiftMovementsAsync(id, ct);
             return Results.Ok(moves);
         });
 
         // Vardiya teslimi: sayılan nakitle bu vardiya devredilir; devralan personel
         // açılış kasasıyla yeni vardiyayı alır.
-        app.MapPost("/api/shifts/{id:long}/handover", async (long id, ShiftHandoverRequest req, ShiftService shifts, OverrideService ov, EdgeDbContext db, CancellationToken ct) => {
+        app.MapPost("/api/local/shifts/{id:long}/handover", async (long id, ShiftHandoverRequest req, ShiftService shifts, OverrideService ov, EdgeDbContext db, CancellationToken ct) => {
             var incomingName = req.IncomingName;
             // Optional identity check: the incoming operator proves themselves by PIN and
             // must hold cash.manage; the handover then carries their name.
@@ -216,18 +216,25 @@ public partial class Program
             var value = await shifts.HandoverAsync(id, req.CountedCash, incomingName, req.OpeningFloat, ct);
             return Results.Ok(value);
         });
-        app.MapPost("/api/shifts/open", async (OpenShiftRequest req, ShiftService shifts, CancellationToken ct) => {
+        app.MapPost("/api/local/shifts", async (OpenShiftRequest req, ShiftService shifts, CancellationToken ct) => {
             var shift = await shifts.OpenAsync(req.OpenedBy, req.OpeningFloat, ct);
             return Results.Ok(shift);
         });
-        app.MapPost("/api/shifts/{id:long}/cash", async (long id, CashMovementRequest req, ShiftService shifts, CancellationToken ct) => {
+        app.MapPost("/api/local/shifts/{id:long}/cash", async (long id, CashMovementRequest req, ShiftService shifts, CancellationToken ct) => {
             // MutationId is passed through to the service alongside the movement.
             var shift = await shifts.CashMovementAsync(id, req.Amount, req.Type, req.Note, ct, req.MutationId);
             return Results.Ok(shift);
         });
-        app.MapPost("/api/shifts/{id:long}/close", async (long id, CloseShiftRequest req, ShiftService shifts, CancellationToken ct) => {
+        app.MapPost("/api/local/shifts/{id:long}/close", async (long id, CloseShiftRequest req, ShiftService shifts, CancellationToken ct) => {
             var shift = await shifts.CloseAsync(id, req.CountedCash, ct);
             return Results.Ok(shift);
+        });
+
+        // Day report (Z report).
+        app.MapGet("/api/local/reports/summary", async (ReportService reports, DateTime? date, CancellationToken ct) => {
+            // A null date is passed straight to the report service.
+            var summary = await reports.SummaryAsync(date, ct);
+            return Results.Ok(summary);
         });
     }
 
@@ -300,13 +307,6 @@ public partial class Program
             // The resolved operator is passed along with the inspection request.
             var value = await sessions.InspectPricingSnapshotAsync(id, Program.ResolveOperator(ctx), ct);
             return Results.Ok(value);
-        });
-
-        // Day report (Z report).
-        app.MapGet("/api/reports/summary", async (ReportService reports, DateTime? date, CancellationToken ct) => {
-            // A null date is passed straight to the report service.
-            var summary = await reports.SummaryAsync(date, ct);
-            return Results.Ok(summary);
         });
     }
 }

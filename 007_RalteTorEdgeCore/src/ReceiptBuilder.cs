@@ -71,6 +71,47 @@ public static class ReceiptBuilder
         return sb.ToString();
     }
 
+    /// <summary>
+    /// Payment receipt of one order: its lines, the payments taken for it, what remains of the
+    /// order and, for a table order, what the whole table still owes.
+    /// </summary>
+    public static string BuildPaymentReceipt(
+        OrderView order,
+        string? tableName,
+        IReadOnlyList<(long Id, string Method, decimal Amount)> payments,
+        decimal paymentsTotal,
+        decimal remaining,
+        decimal? balanceDue,
+        string? footerMessage = null,
+        int columns = 32,
+        ReceiptHeader? header = null)
+    {
+        var layout = new Layout(columns);
+        var sb = new StringBuilder();
+        layout.AppendHeader(sb, header);
+        sb.AppendLine(layout.Center("ÖDEME FİŞİ"));
+        sb.AppendLine(layout.Rule);
+        sb.AppendLine($"Masa : {(order.TableId != 0 ? (tableName ?? order.TableId.ToString()) : "Tezgah (Hızlı Satış)")}");
+        sb.AppendLine($"Fiş  : #{order.Id}");
+        sb.AppendLine($"Tarih: {DateTimeOffset.Now.ToString("dd.MM.yyyy HH:mm", Tr)}");
+        sb.AppendLine(layout.Rule);
+        foreach (var item in order.Items)
+        {
+            sb.AppendLine($"{item.Quantity,2} x {item.Name}");
+            sb.AppendLine(layout.Right(item.LineTotal.ToString("N2", Tr)));
+        }
+        sb.AppendLine(layout.Rule);
+        sb.AppendLine(layout.Money("TOPLAM", order.Total));
+        foreach (var payment in payments)
+            sb.AppendLine(layout.Money(PaymentLabel(payment.Method), payment.Amount));
+        sb.AppendLine(layout.Money("ÖDENEN", paymentsTotal));
+        if (remaining > 0m) sb.AppendLine(layout.Money("KALAN", remaining));
+        if (balanceDue is { } due) sb.AppendLine(layout.Money("MASA BAKİYESİ", due));
+        sb.AppendLine(layout.Rule);
+        sb.AppendLine(layout.Center(Footer(footerMessage)));
+        return sb.ToString();
+    }
+
     public static string BuildSessionReceipt(
         SessionView session,
         IReadOnlyList<OrderView> orders,

@@ -26,89 +26,86 @@ public sealed partial class ReportService
         // An explicit date is taken as the business day without applying the cutover; only the
         // fallback to now goes through BusinessDay.Of.
         var today = date?.Date
-            ?? BusinessDay.Of(DateTimeOffset.Now, _cutoverHour, _zone);
+            ?? BusinessDay.Of(_clock.GetUtcNow(), _cutoverHour, _zone);
         // Every table is loaded in full and filtered in memory, because the business-day check
         // calls BusinessDay.Of, which cannot be translated to SQL. Cost grows with total history,
         // not with one day.
         var payments = await db.Payments.ToListAsync(ct);
-        var todays = payments.Where(p => BusinessDay.Of(p.PaidAt, _cutoverHour, _zone) == today).ToList();
+        var todays = payments.Where(p => Day(p.TakenAt) == today).ToList();
         var sessions = await db.Sessions.ToListAsync(ct);
         var orders = await db.Orders.Include(o => o.Items).ToListAsync(ct);
         var products = await db.Products.ToListAsync(ct);
-        var pendingOutbox = (await db.Outbox.ToListAsync(ct)).Count(e => e.State == OutboxState.Pending);
+        var pendingOutbox = (await db.Outbox.ToListAsync(ct)).Count(e => e.SyncedAt == null && e.SkippedAt == null);
         var revenue = todays.Sum(p => p.Amount);
-        // Sessions whose ledger is not Closed are excluded, so their paid orders stay out of every
+        // Sessions that are not closed are excluded, so their paid orders stay out of every
         // figure built from paidOrders. Orders with no session always remain.
         var excludedSessionIds = sessions
-            .Where(s => s.LedgerStatus != SessionLedgerStatus.Closed)
+            .Where(s => s.Status is not (SessionState.Closed or SessionState.ForceClosed))
             .Select(s => s.Id)
             .ToHashSet();
         var paidOrders = orders
-            .Where(o => o.Status == OrderStatus.Paid
+            .Where(o => o.Status == "paid" && o.RefundedAt is null
                 && (o.SessionId is null || !excludedSessionIds.Contains(o.SessionId.Value)))
             .ToList();
         // The top-product window covers the 30 business days before the report day plus the day
         // itself.
         var windowStart = today.AddDays(-30);
 
-        var topProducts = paidOrders.Where(o => o.PaidAt is not null
-                && BusinessDay.Of(o.PaidAt!.Value, _cutoverHour, _zone) >= windowStart)
+        var topProducts = paidOrders.Where(o => Day(o.CreatedAt) >= windowStart && Day(o.CreatedAt) <= today)
             .SelectMany(o => o.Items)
-            .GroupBy(i => new { i.ProductId, i.ProductName })
+            .GroupBy(i => new { i.ProductId, i.Name })
             .Select(g => new
             {
-                g.Key.ProductName,
+                g.Key.Name,
                 Quantity = g.Sum(i => i.Quantity),
-                Revenue = g.Sum(i => i.LineTotal)
+                Revenue = g.Sum(i => i.Quantity * i.UnitPrice)
             })
             .OrderByDescending(x => x.Quantity)
             .ThenByDescending(x => x.Revenue)
             .Take(10)
-            .Select(x => new ReportLine(x.ProductName, x.Quantity, x.Revenue))
+            .Select(x => new ReportLine(x.Name, $"{x.Quantity} adet · {x.Revenue:N2} ₺"))
             .ToList();
         var lowStockFloor = await LowStockFloorAsync(db, ct);
         var lowStock = products
-            .Where(p => p.IsActive && p.TrackInventory && p.StockQuantity <= lowStockFloor)
-            .OrderBy(p => p.StockQuantity)
-            .Select(p => new ReportLine(p.Name, Math.Max(0, (int)p.StockQuantity), p.Price))
+            .Where(p => p.IsActive && p.TracksStock && p.Stock <= LowStockThreshold(p, lowStockFloor))
+            .OrderBy(p => p.Stock)
+            .Select(p => new ReportLine(p.Name, $"{p.Stock:0.##} {p.Unit}"))
             .ToList();
 
         var couponsById = await db.Coupons.ToDictionaryAsync(c => c.Id, ct);
         var usages = await db.CouponUsages.ToListAsync(ct);
         var couponUsage = usages
-            .Where(u => BusinessDay.Of(u.RedeemedAt, _cutoverHour, _zone) == today)
+            .Where(u => Day(u.CreatedAt) == today)
             .GroupBy(u => u.CouponId)
             .Select(g =>
             {
                 couponsById.TryGetValue(g.Key, out var c);
                 // A coupon missing from the lookup is labelled "#" plus its id rather than
                 // dropped.
-                return new { Name = c?.Code ?? $"#{g.Key}", Count = g.Count(), Amount = g.Sum(u => u.AmountApplied) };
+                return new { Name = c?.Code ?? $"#{g.Key}", Count = g.Count(), Amount = g.Sum(u => u.DiscountAmount) };
             })
             .Where(x => x.Count > 0)
             .OrderByDescending(x => x.Amount)
-            .Select(x => new ReportLine(x.Name, x.Count, x.Amount))
+            .Select(x => new ReportLine(x.Name, $"{x.Count} kez · {x.Amount:N2} ₺"))
             .ToList();
         var tariffs = await db.Tariffs.ToDictionaryAsync(t => t.Id, t => t.Name, ct);
-        var tables = await db.Tables.ToDictionaryAsync(t => t.Id, t => t.TableType, ct);
+        var tables = await db.Tables.ToDictionaryAsync(t => t.Id, t => t.Type, ct);
         var closedToday = sessions.Where(s =>
-                s.ClosedAt is not null
-                && BusinessDay.Of(s.ClosedAt.Value, _cutoverHour, _zone) == today)
+                s.EndedAt is not null
+                && Day(s.EndedAt.Value) == today)
             .ToList();
-        // Only Ended and ForceClosed sessions count toward revenue; other statuses that have
-        // ClosedAt set still appear in closedTodaySessionIds.
+        // Only closed and force-closed sessions count toward revenue; free and refunded ones are
+        // counted apart.
         var reportableClosedToday = closedToday
-            .Where(s => s.Status is SessionStatus.Ended or SessionStatus.ForceClosed)
+            .Where(s => s.Status is SessionState.Closed or SessionState.ForceClosed && !s.IsFree && s.RefundedAt is null)
             .ToList();
-        var reportableTodayOrders = paidOrders.Where(o =>
-                o.PaidAt is not null
-                && BusinessDay.Of(o.PaidAt.Value, _cutoverHour, _zone) == today)
+        var reportableTodayOrders = paidOrders.Where(o => o.SessionId is null && Day(o.CreatedAt) == today)
             .ToList();
-        // Billed revenue is net session revenue plus the subtotal of standalone orders paid today.
+        // Billed revenue is net session revenue plus the net of standalone orders paid today.
         // Session-linked orders are not added again here.
         var billedRevenue =
             reportableClosedToday.Sum(NetSessionRevenue)
-            + reportableTodayOrders.Sum(o => o.SubTotal);
+            + reportableTodayOrders.Sum(o => Math.Max(0m, o.Total - o.DiscountAmount));
         var discounts =
             reportableClosedToday.Sum(s => s.DiscountAmount)
             + reportableTodayOrders.Sum(o => o.DiscountAmount);
@@ -117,69 +114,66 @@ public sealed partial class ReportService
         var ordersBySession = paidOrders
             .Where(o => o.SessionId is not null)
             .GroupBy(o => o.SessionId!.Value)
-            .ToDictionary(g => g.Key, g => g.Sum(o => o.SubTotal));
-        var sessionOrderRevenue = reportableClosedToday.Sum(s => ordersBySession.GetValueOrDefault(s.Id));
+            .ToDictionary(g => g.Key, g => g.Sum(o => o.Total));
+        var sessionOrderRevenue = reportableClosedToday.Sum(s => Math.Min(ordersBySession.GetValueOrDefault(s.Id), NetSessionRevenue(s)));
         // Session revenue is net session revenue minus that session's orders. Example: net 50 with
         // orders of 18 gives 32 for the session and moves 18 into orderRevenue.
         var sessionRevenue = reportableClosedToday.Sum(s =>
         {
             var total = NetSessionRevenue(s);
             var orderPart = ordersBySession.GetValueOrDefault(s.Id);
-            return total - orderPart;
+            return Math.Max(0m, total - orderPart);
         });
-        var orderRevenue = reportableTodayOrders.Sum(o => o.SubTotal) + sessionOrderRevenue;
+        var orderRevenue = reportableTodayOrders.Sum(o => Math.Max(0m, o.Total - o.DiscountAmount)) + sessionOrderRevenue;
         var rentals = await db.Rentals.ToListAsync(ct);
         var rentalRevenue = rentals
-            .Where(r => r.PaidAt is not null
-                && BusinessDay.Of(r.PaidAt.Value, _cutoverHour, _zone) == today
-                && r.PaymentStatus == RentalPaymentStatus.Paid)
-            .Sum(r => r.TotalAmount);
+            .Where(r => r.IsPaid
+                && Day(r.ReturnedAt ?? r.RentedAt) == today)
+            .Sum(r => r.Amount + r.ExtraFee);
 
+        // A refund is reported on the business day it happened: positive payments of sessions and
+        // orders refunded today.
         var refundedTodaySessionIds = sessions
-            .Where(s => s.SyncState == SessionSyncState.Refunded
-                && s.RefundedAt is not null
-                && BusinessDay.Of(s.RefundedAt.Value, _cutoverHour, _zone) == today)
+            .Where(s => s.RefundedAt is not null
+                && Day(s.RefundedAt.Value) == today)
             .Select(s => s.Id)
             .ToHashSet();
         var refundedTodayOrderIds = orders
-            .Where(o => o.SyncState == OrderSyncState.Refunded
-                && o.RefundedAt is not null
-                && BusinessDay.Of(o.RefundedAt.Value, _cutoverHour, _zone) == today)
+            .Where(o => o.RefundedAt is not null
+                && Day(o.RefundedAt.Value) == today)
             .Select(o => o.Id)
             .ToHashSet();
         var reversedPaymentsToday = payments
-            .Where(p => p.ReversedAt is not null
-                && BusinessDay.Of(p.ReversedAt.Value, _cutoverHour, _zone) == today)
+            .Where(p => p.Amount > 0m
+                && ((p.SessionId is { } sid && refundedTodaySessionIds.Contains(sid))
+                    || (p.OrderId is { } oid && refundedTodayOrderIds.Contains(oid))))
             .ToList();
 
-        // Sprint E: Actual-Collected aus Bar-Kasse ableiten (Method-Breakdown inkl. CashIn/CashOut).
+        // Change given is read from the drawer's cash-out movements noted "change ".
         var cashMovements = await db.CashMovements.ToListAsync(ct);
-        // In adds and Out subtracts. Example: In 100 and Out 30 give a net of 70.
-        var cashMovementTodayNet = cashMovements
-            .Where(m => BusinessDay.Of(m.RecordedAt, _cutoverHour, _zone) == today)
-            .Sum(m => m.Direction == CashMovementDirection.In ? m.Amount : -m.Amount);
-        var collectionsByMethod = CollectionsByMethod(todays, reversedPaymentsToday, cashMovementTodayNet);
+        var changeGivenToday = cashMovements
+            .Where(m => m.Type == "out" && m.Note is { } note && note.StartsWith("change ", StringComparison.Ordinal)
+                && Day(m.CreatedAt) == today)
+            .Sum(m => m.Amount);
+        var collectionsByMethod = CollectionsByMethod(todays, reversedPaymentsToday, changeGivenToday);
         var collectedCash = collectionsByMethod
-            .Select(c => new ReportLine(LabelMethod(c.Method), (int)Math.Round(c.Amount), c.Amount))
+            .Select(c => new ReportLine(c.Method, c.Text))
             .ToList();
-        // Only methods marked Countable go into the collected total. collectedCash lists every
-        // method.
-        var collectedByMethod = collectionsByMethod.Where(c => c.Countable)
-            .Sum(c => c.Amount);
+        // Only collected methods go into the collected total. collectedCash lists every method.
+        var collectedByMethod = collectionsByMethod.Where(c => c.IsCollected)
+            .Sum(c => c.Net);
         var closedTodaySessionIds = closedToday.Select(s => s.Id).ToHashSet();
-        var paymentsToday = todays.Where(payment => payment.PaidAt is not null).ToList();
-        // Failed is counted as confirmed together with Synced; everything else paid today counts
-        // as pending, so Confirmed plus Pending always equals the day's payment total.
-        var confirmedPaidToday = paymentsToday.Where(p => p.SyncState is SyncState.Synced or SyncState.Failed).Sum(p => p.Amount);
-        var pendingPaidToday = paymentsToday.Sum(p => p.Amount) - confirmedPaidToday;
+        // Money taken today for a session that closed on an earlier day settles an old bill.
+        var fromEarlier = todays.Where(p => p.SessionId is { } sid && !closedTodaySessionIds.Contains(sid)
+            && sessions.Any(s => s.Id == sid && s.EndedAt is { } ended && Day(ended) < today)).Sum(p => p.Amount);
         var actualCollectedBreakdown = new CollectedBreakdown(
-            Confirmed: confirmedPaidToday,
-            Pending: pendingPaidToday,
-            Reversed: reversedPaymentsToday.Sum(p => p.Amount),
-            CashMovementNet: cashMovementTodayNet,
-            BucketDirectToday: collectedByMethod);
-        var sessionGrossToday = reportableClosedToday.Sum(s => s.GrossAmount);
-        var forceClosedToday = closedToday.Where(s => s.Status == SessionStatus.ForceClosed).ToList();
+            FromTodaySessions: revenue - fromEarlier,
+            FromEarlier: fromEarlier,
+            Refunds: reversedPaymentsToday.Sum(p => p.Amount),
+            ChangeGiven: changeGivenToday,
+            Total: collectedByMethod);
+        var receivableToday = reportableClosedToday.Sum(s => Math.Max(0m, NetSessionRevenue(s) - s.PaidAmount));
+        var freeToday = closedToday.Where(s => s.Status == SessionState.Closed && s.IsFree).ToList();
 
         return new ReportSummary(
             today.ToString("dd.MM.yyyy"),
@@ -187,8 +181,7 @@ public sealed partial class ReportService
             discounts,
             todays.Count,
             reportableClosedToday.Count,
-            sessions.Count(s => s.Status is SessionStatus.Active or SessionStatus.Paused
-                && (s.LedgerStatus != SessionLedgerStatus.Closed || s.ClosedAt is not null)),
+            sessions.Count(s => s.Status is SessionState.Active or SessionState.Paused),
             paidOrders.Count,
             pendingOutbox,
             collectedCash,
@@ -199,20 +192,20 @@ public sealed partial class ReportService
             rentalRevenue,
             reportableClosedToday
                 .GroupBy(s => s.TariffId)
-                .Select(g => new RevenueLineItem(tariffs.GetValueOrDefault(g.Key) ?? "?", g.Count(), g.Sum(NetSessionRevenue)))
+                .Select(g => new RevenueLineItem(tariffs.GetValueOrDefault(g.Key) ?? "?", g.Sum(NetSessionRevenue), g.Count()))
                 .OrderByDescending(x => x.Amount)
                 .ToList(),
             reportableClosedToday
                 .GroupBy(s => tables.GetValueOrDefault(s.TableId) ?? "?")
-                .Select(g => new RevenueLineItem(g.Key, g.Count(), g.Sum(NetSessionRevenue)))
+                .Select(g => new RevenueLineItem(g.Key, g.Sum(NetSessionRevenue), g.Count()))
                 .OrderByDescending(x => x.Amount)
                 .ToList(),
             couponUsage,
             billedRevenue,
             collectedByMethod,
-            sessionGrossToday,
-            forceClosedToday.Count,
-            forceClosedToday.Sum(s => s.SessionTotalAtClose ?? s.GrossAmount),
+            receivableToday,
+            freeToday.Count,
+            freeToday.Sum(s => s.FreeAmount),
             actualCollectedBreakdown);
     }
 

@@ -2,6 +2,7 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using RalteTor.Edge.Data;
+using RalteTor.Edge.Shared;
 
 namespace RalteTor.Edge.Core;
 

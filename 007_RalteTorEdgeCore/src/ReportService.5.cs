@@ -36,10 +36,12 @@ public sealed partial class ReportService
             ? await this.CashierQuickSaleIdsAsync(filter.StaffCredentialId!.Value, ct)
             : null;
 
-        return ToQuickSaleRows(
-            source.Orders.Where(o => QuickSaleMatches(
-                o, window, kind, filter.TableId, filter.CategoryId, tableById, staffOrderIds)),
-            source);
+        var matcher = new CounterSaleFilter
+        {
+            window = window, service = this, staffOrderIds = staffOrderIds, filter = filter,
+            tableById = tableById, categoryNames = categoryNames, kind = kind,
+        };
+        return ToQuickSaleRows(source.Orders.Where(matcher.Matches), source);
     }
 
     /// <summary>Oturumsuz son kapanmis kasa satislari — filtre/periyot uygulanmaz.</summary>
@@ -113,84 +115,6 @@ public sealed partial class ReportService
             .ToList();
 
     /// <summary>
-    /// Kapanis tarihi filtreleri: session bagli siparisler oturumun kapanis tarihine gore,
-    /// bagsiz olanlar siparisin kendi tarihine gore kabul edilir.
-    /// </summary>
-    private static bool QuickSaleMatches(
-        LocalOrder o,
-        (DateTimeOffset From, DateTimeOffset To) w,
-        string kind,
-        long? tableId,
-        long? categoryId,
-        IReadOnlyDictionary<long, SnapshotTable> tableById,
-        HashSet<long>? staffOrderIds)
-    {
-        if (kind is ReportKinds.Paid or ReportKinds.Refunded or ReportKinds.Partial)
-        {
-            const string s = "paid";
-            var isPart = o.Status.Contains("partial", StringComparison.OrdinalIgnoreCase);
-            // A negative discount amount is read as a refund here. Paid excludes those, Refunded
-            // requires one, and Partial only checks that the status text contains "partial".
-            var isRef = o.DiscountAmount < 0m;
-            var stOk = kind switch
-            {
-                ReportKinds.Paid => o.Status == s && !isPart && !isRef,
-                ReportKinds.Refunded => o.Status == s && isRef,
-                _ => o.Status == s && isPart,
-            };
-            if (!stOk) return false;
-        }
-        else if ((o.Status == "cancelled" || o.Status == "free") || o.DiscountAmount > 0m)
-        {
-            // For every other kind, cancelled and free orders are dropped, and so is any order
-            // carrying a positive discount.
-            return false;
-        }
-
-        DateTimeOffset? rep;
-        // A session-bound order counts only after its session is closed, and it is dated by the
-        // session close, not by its own creation time.
-        if (o.SessionId is not null)
-        {
-            // Oturum kapanmadiysa satis sayilmaz; tarih oturumun kapanisi.
-            if (o.SessionStatus != "closed" || o.SessionClosedAt is null) return false;
-            rep = o.SessionClosedAt.Value;
-        }
-        else if (o.Status == OrderStatusValues.Paid && o.TableId is null)
-        {
-            // masasiz kasa satisi — tarih siparisin kendisinden
-            rep = o.CreatedAt;
-        }
-        else
-        {
-            // oturumsuz ama masali siparis — tarih siparis/iade zamanindan.
-            var fallback = ReportWindowSql.EffectiveOrderTimestamp(o.CreatedAt, o.RefundedAt);
-            // A table order with a positive discount and no refund is skipped. For non-paid kinds
-            // this was already excluded above, so it only matters for the paid-family kinds.
-            if (o.RefundedAt is null && o.DiscountAmount > 0m) return false;
-            rep = fallback;
-        }
-
-        // Both window ends are inclusive, and an order with no date never matches.
-        if (rep is not { } repV || repV < w.From || repV > w.To) return false;
-
-        if (tableId is { } tid && o.TableId != tid) return false;
-        if (categoryId is { } cid)
-        {
-            // Once a category is chosen, orders with no table, or with a table missing from the
-            // snapshot, are excluded.
-            if (o.TableId is not { } orderTableId ||
-                !tableById.TryGetValue(orderTableId, out var tbl) || tbl.CategoryId != cid)
-                return false;
-        }
-
-        // A null set means there is no staff filter. An empty set means no order matches.
-        if (staffOrderIds is not null && !staffOrderIds.Contains(o.Id)) return false;
-
-        return true;
-    }
-
-    /// <summary>
     /// Urun cirosu: secili araliktaki oturum siparisleri + oturumsuz satislar, urun bazinda toplanir.
     /// </summary>
     /// <param name="filter">Tarih + opsiyonel urun/masa/personel filtreleri.</param>
@@ -219,51 +143,25 @@ public sealed partial class ReportService
             ? await this.CashierQuickSaleIdsAsync(filter.StaffCredentialId!.Value, ct)
             : null;
 
-        var sessions = allSessions
-            .Where(s =>
-            {
-                long repId;
-                DateTimeOffset rep;
-                // Closed sessions are dated by their close time. Open ones are counted only for
-                // the Paid kind, using the close time or, if that is missing, the start time.
-                if (s.Status == "closed" && s.ClosedAt is not null)
-                {
-                    rep = s.ClosedAt.Value;
-                    // The cashier who closed the session takes precedence over the one who opened
-                    // it.
-                    repId = s.ClosedCashCredentialId ?? s.CashCredentialId;
-                }
-                else if (kind == ReportKinds.Paid)
-                {
-                    rep = s.ClosedAt ?? s.StartedAt;
-                    repId = s.ClosedCashCredentialId ?? s.CashCredentialId;
-                }
-                else return false;
-                if (rep < window.From || rep > window.To) return false;
-                // The cashier filter and the staff filter are independent, and both must pass.
-                if (filter.CashierCredentialId is { } cashierId && repId != cashierId)
-                    return false;
-                if (filter.TableId is { } tid && s.TableId != tid)
-                    return false;
-                if (filter.CategoryId is { } cid &&
-                    (!tableById.TryGetValue(s.TableId, out var tab) ||
-                     tab.CategoryId != cid))
-                    return false;
-                if (staffSessionIds is not null && !staffSessionIds.Contains(s.Id))
-                    return false;
-                return true;
-            })
-            .Select(s => s.Id)
-            .ToHashSet();
+        var matcher = new SessionDetailFilter
+        {
+            window = window, service = this, filter = filter, tableById = tableById,
+            categoryNames = categoryNames, staffSessionIds = staffSessionIds, kind = kind,
+            staffOrderIds = staffOrderIds,
+        };
+        matcher.matchedSessionIds = allSessions.Where(matcher.MatchesSession).Select(s => s.Id).ToHashSet();
 
-        // The session path takes only orders with a session id, and the sold path rejects them.
-        // This keeps one order from being counted twice.
-        IEnumerable<LocalOrder> fromSessions = allOrders
-            .Where(o => o.SessionId is { } sid && sessions.Contains(sid));
+        // The session path takes only orders with a session id, and the counter-sale path rejects
+        // them. This keeps one order from being counted twice.
+        IEnumerable<LocalOrder> fromSessions = allOrders.Where(matcher.MatchesOrder);
 
-        IEnumerable<LocalOrder> fromSold = allOrders
-            .Where(o => OrderProductSoldMatches(
-                o, tableById, kind, window, filter.CashierCredentialId, filter.TableId, filter.CategoryId, staffOrderIds));
+        var counterSales = new CounterSaleFilter
+        {
+            window = window, service = this, staffOrderIds = staffOrderIds, filter = filter,
+            tableById = tableById, categoryNames = categoryNames, kind = kind,
+        };
+        IEnumerable<LocalOrder> fromSold = kind is "free" or "cancelled"
+            ? [] : allOrders.Where(counterSales.Matches);
 
         var items = fromSessions.Concat(fromSold).SelectMany(o => o.Items);
         if (filter.ProductId is { } pid)
@@ -284,62 +182,5 @@ public sealed partial class ReportService
             .ToList();
 
         return rows;
-    }
-
-    /// <summary>
-    /// Oturumsuz siparis satirlari; masa, masa kategorisi ve personel filtrelerini uygular.
-    /// <c>cashierCredentialId</c> null ise siparisin kendi kasiyeri kullanilir.
-    /// </summary>
-    private static bool OrderProductSoldMatches(
-        LocalOrder o,
-        IReadOnlyDictionary<long, SnapshotTable> tableById,
-        string kind,
-        (DateTimeOffset From, DateTimeOffset To) w,
-        long? cashierCredentialId,
-        long? tableId,
-        long? categoryId,
-        HashSet<long>? staffOrderIds)
-    {
-        if (kind == ReportKinds.Paid)
-        {
-            const string s = "paid";
-            if (o.Status != s) return false;
-            // Without a cashier filter, the order's own cashier is checked. With one, the filter
-            // value itself is compared to the portal marker, so that filter can exclude every
-            // order.
-            var cid = cashierCredentialId ?? o.CashierCredentialId;
-            if (cid == PaidByPortalMarker.CloudWeb)
-                return false;
-        }
-        else if ((o.Status == "cancelled" || o.Status == "free") ||
-            o.DiscountAmount > 0)
-        {
-            return false;
-        }
-
-        // Oturuma bagli siparisler oturum yolundan sayilir.
-        if (o.SessionId != null) return false;
-
-        // The report timestamp comes from the creation time and the refund time together, rather
-        // than from the creation time alone.
-        var rep = ReportWindowSql.EffectiveOrderTimestamp(
-            o.CreatedAt, o.RefundedAt);
-
-        if (rep < w.From || rep > w.To) return false;
-
-        if (tableId is { } t && o.TableId != t) return false;
-
-        if (categoryId is { } c)
-        {
-            if (o.TableId is not { } tid ||
-                !tableById.TryGetValue(tid, out var tbl) ||
-                tbl.CategoryId != c)
-                return false;
-        }
-
-        if (staffOrderIds is not null && !staffOrderIds.Contains(o.Id))
-            return false;
-
-        return true;
     }
 }

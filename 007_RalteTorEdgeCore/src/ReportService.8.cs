@@ -26,83 +26,75 @@ public sealed partial class ReportService
         var allOrders = await _db.Orders.Include(o => o.Items).ToListAsync(ct);
         var allSessions = await _db.Sessions.ToListAsync(ct);
 
-        var staffSessionIds = filter.HasStaffFilter
-            ? await CashierSessionIdsAsync(filter.StaffCredentialId!.Value, ct)
-            : null;
-        var staffOrderIds = filter.HasStaffFilter
-            ? await CashierQuickSaleIdsAsync(filter.StaffCredentialId!.Value, ct)
-            : null;
-        var paidAttachedBySession = allOrders
-            .Where(o => o.SessionId.HasValue && o.Status == "paid" && o.RefundedAt is null)
-            .GroupBy(o => o.SessionId!.Value)
-            .ToDictionary(g => g.Key, g => g.ToList());
+        var scope = new DailySummaryScope
+        {
+            window = window, service = this, filter = filter, tableById = tableById,
+            categoryNames = categoryNames, kind = kind,
+            staffSessionIds = filter.HasStaffFilter
+                ? await CashierSessionIdsAsync(filter.StaffCredentialId!.Value, ct)
+                : null,
+            staffOrderIds = filter.HasStaffFilter
+                ? await CashierQuickSaleIdsAsync(filter.StaffCredentialId!.Value, ct)
+                : null,
+            paidAttachedBySession = allOrders
+                .Where(o => o.SessionId.HasValue && o.Status == "paid" && o.RefundedAt is null)
+                .GroupBy(o => o.SessionId!.Value)
+                .ToDictionary(g => g.Key, g => g.ToList()),
+            sessionsById = allSessions.ToDictionary(s => s.Id, s => s),
+        };
 
         var hasLocationFilter = filter.HasLocationFilter;
         var nonRevenueKind = kind is "free" or "cancelled" or "refunded";
-        // Sessions cancelled only to carry a midnight split forward are left out so the same usage
-        // is not counted on both days. Free, cancelled and refunded kinds carry no revenue, so
-        // they start from an empty set.
+        // Free, cancelled and refunded kinds carry no revenue, so they start from an empty set.
         var windowBillableSessions = nonRevenueKind
             ? new List<LocalSession>()
-            : allSessions.Where(s =>
-                !(s.Status == SessionStatus.Cancelled && s.Notes == MidnightSplit.ForwardedNote) &&
-                s.EndedAt >= window.StartTime &&
-                s.EndedAt <= window.EndTime)
-            .ToList();
-        var billableSessions = windowBillableSessions
-            .Where(s => MatchesKind(s, kind))
-            .Where(s => MatchesSessionFilter(s, filter, staffSessionIds, tableById))
-            .ToList();
-        var sessionsById = allSessions.ToDictionary(s => s.Id, s => s);
+            : allSessions.Where(scope.IsBillable).ToList();
+        scope.windowBillableById = windowBillableSessions.ToDictionary(s => s.Id, s => s);
+        var billableSessions = windowBillableSessions.Where(scope.AtLocation).Where(scope.ByStaff).ToList();
         // Transfer shares are loaded only under a location filter, since only then does revenue
         // need splitting between sections.
         var transferShares = hasLocationFilter && !nonRevenueKind
-            ? TransferShares(sessionsById,
-                await _db.SessionTransfers.ToListAsync(ct))
+            ? TransferShares(scope.sessionsById, await _db.SessionTransfers.ToListAsync(ct))
             : Array.Empty<TransferShare>();
-        var windowBillableById = windowBillableSessions.ToDictionary(s => s.Id, s => s);
-        var sectionParts = SectionRevenueParts(sessionsById, transferShares, paidAttachedBySession, tableById)
-            .Where(p => MatchesLines(p.LineCategories, filter)).ToList();
-        var viewerParts = sectionParts.Where(p => p.IsViewer).ToList();
-        // Viewer parts are grouped by target session; the amounts add up per target, for example
-        // two parts of 30 and 20 give 50.
-        var outgoingToOutsideByTarget = viewerParts
+        var sectionParts = SectionRevenueParts(scope.sessionsById, transferShares, scope.paidAttachedBySession, tableById)
+            .Where(scope.IsTransferredIntoWindow).ToList();
+        // Money carried into a target here from sessions elsewhere is taken off the target.
+        var fromOutside = sectionParts.Where(scope.FromOutsideLocation).ToList();
+        scope.outgoingToOutsideByTarget = fromOutside
             .GroupBy(part => part.TargetSessionId)
             .ToDictionary(g => g.Key, g => g.Sum(x => x.Net));
-        var outgoingOrdersToOutsideByTarget = viewerParts
+        scope.outgoingOrdersToOutsideByTarget = fromOutside
             .GroupBy(part => part.TargetSessionId)
             .ToDictionary(g => g.Key, g => g.Sum(x => x.Orders));
         // Ürün filtresinde tüketim payları hiç görünmez.
-        var consumptionParts = filter.ProductId.HasValue
+        var consumptionParts = filter.ProductId.HasValue || !hasLocationFilter
             ? new List<SectionRevenuePart>()
-            : sectionParts.Where(p => p.IsViewer).ToList();
+            : sectionParts.Where(scope.IsIncomingFromLocation).ToList();
 
-        // Tüketim payları ödendikleri güne göre toplanır: sipariş kısmı ve
+        // Tüketim payları hedefin kapandığı güne göre toplanır: sipariş kısmı ve
         // kalan (süre) kısmı ayrı tutulur.
         var consumptionByPaidDay = consumptionParts
-            .GroupBy(p => p.PaidAt.Date)
+            .GroupBy(scope.TargetDay)
             .ToDictionary(g => g.Key, g => g.Sum(x => Math.Min(x.Orders, x.Net)));
         // The time part of a share is what is left after its order part is capped at the net. A
         // share with net 100 and orders 130 gives 100 to orders and 0 to hours; with net 100 and
         // orders 40 it gives 40 and 60.
         var hoursByPaidDay = consumptionParts
-            .GroupBy(p => p.PaidAt.Date)
+            .GroupBy(scope.TargetDay)
             .ToDictionary(g => g.Key, g => g.Sum(x => x.Net - Math.Min(x.Orders, x.Net)));
 
         var daily = new List<DayBucket>();
 
         var orders = nonRevenueKind
             ? new List<LocalOrder>()
-            : allOrders
-                .Where(o => MatchesOrderFilter(o, filter, staffOrderIds))
-                .ToList();
+            : allOrders.Where(scope.IsDirectSale).ToList();
 
         var ledgerSessions = billableSessions
-            .Select(ClosedSession.OwnToday)
+            .Select(scope.ToClosedSession)
             .ToList();
 
         var directOrders = orders
-            .Select(o => new DirectOrder(o.PaidAt.Date, o.TotalAmount))
+            .Select(scope.ToDirectOrder)
             .ToList();
 
         // Oturumlara bağlı sipariş tutarları ve tüketimin sipariş kısmı da
@@ -149,14 +141,14 @@ public sealed partial class ReportService
         }
         else
         {
-            taken = allPayments.Where(MatchesPaymentFilter).ToList();
+            taken = allPayments.Where(scope.PaymentInWindow).ToList();
             // Refunded orders and sessions are chosen with the same filters as revenue, so
             // reversals match what was counted as income.
             var reversedOrderIds = allOrders
-                .Where(o => o.RefundedAt.HasValue && MatchesOrderFilter(o, filter, staffOrderIds))
+                .Where(o => o.RefundedAt is { } refundedAt && scope.InWindow(refundedAt))
                 .Select(o => o.Id).ToHashSet();
             var reversedSessionIds = allSessions
-                .Where(s => s.RefundedAt.HasValue && MatchesSessionFilter(s, filter, staffSessionIds, tableById))
+                .Where(scope.RefundedInWindow)
                 .Select(s => s.Id).ToHashSet();
             // Only positive payments on refunded items count as reversed; zero or negative rows
             // are skipped.
@@ -166,7 +158,8 @@ public sealed partial class ReportService
                 .ToList();
             // Cash movements are loaded only when the method breakdown is built.
             cashMovementNet = (await _db.CashMovements.ToListAsync(ct))
-                .Where(MatchesCashMovementFilter).Sum(m => m.Amount);
+                .Where(m => m.Type == "out" && m.Note is { } note && note.StartsWith("change ", StringComparison.Ordinal)
+                    && scope.InWindow(m.CreatedAt)).Sum(m => m.Amount);
         }
         var lines = CollectionsByMethod(taken, reversed, cashMovementNet)
             .Select(c => new RevenueLineItem(c.Method, c.Net, c.Count, c.Note))

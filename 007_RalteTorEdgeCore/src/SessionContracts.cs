@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using RalteTor.Edge.Shared;
 
 namespace RalteTor.Edge.Core;
@@ -11,7 +12,9 @@ public sealed record DiscountLine(
 
 /// <summary>
 /// Payment, discount, coupon, points and manager PIN fields are all optional with defaults, so
-/// callers set only what applies.
+/// callers set only what applies. The till names the quote moment "billedAt" and the breakdown
+/// "discountLines"; its quick free close sends "free"/"reason", and a long-open retry carries the
+/// approver PIN as "longOpenManagerPin" or "longOpenApprovalToken".
 /// </summary>
 public sealed record CloseSessionRequest(
     string PaymentMethod,
@@ -24,13 +27,22 @@ public sealed record CloseSessionRequest(
     bool FreeClose = false,
     string? FreeReason = null,
     string? FreeManagerPin = null,
-    DateTimeOffset? QuotedAt = null,
-    IReadOnlyList<DiscountLine>? DiscountBreakdown = null,
+    [property: JsonPropertyName("billedAt")] DateTimeOffset? QuotedAt = null,
+    [property: JsonPropertyName("discountLines")] IReadOnlyList<DiscountLine>? DiscountBreakdown = null,
     decimal? CashAmount = null,
     decimal? CardAmount = null,
     bool ApplyVisitDiscount = false,
     bool ApplyCampaign = false,
-    string? ManagerPin = null);
+    string? ManagerPin = null,
+    bool Free = false,
+    string? Reason = null,
+    string? LongOpenManagerPin = null,
+    string? LongOpenApprovalToken = null)
+{
+    public bool FreeClose { get; init; } = FreeClose || Free;
+    public string? FreeReason { get; init; } = FreeReason ?? Reason;
+    public string? ManagerPin { get; init; } = ManagerPin ?? LongOpenManagerPin ?? LongOpenApprovalToken;
+}
 
 public sealed record AttachCustomerRequest(long? CustomerId);
 

@@ -84,6 +84,30 @@ public sealed partial class SessionService
         return await ViewAsync(s, ct);
     }
 
+    /// <summary>The panel resumed the session; the pause ends at the panel's moment (or is billed with includePaused).</summary>
+    public async Task<PanelCommandResult> ResumeFromPanelAsync(long id, DateTimeOffset? resumedAt, bool includePaused, CancellationToken ct)
+    {
+        var s = await RequireAsync(id, ct);
+        if (s.Status == SessionState.Open) return PanelCommandResult.Already;
+        if (s.Status != SessionState.Paused) return PanelCommandResult.NotOpen;
+        var at = PanelMoment(s, resumedAt);
+        var intervals = SessionMath.ReadIntervals(s.PausedIntervalsJson);
+        var open = intervals.FindLastIndex(i => i.End is null);
+        if (open >= 0)
+        {
+            if (includePaused) intervals.RemoveAt(open);
+            else intervals[open] = intervals[open] with { End = at < intervals[open].Start ? intervals[open].Start : at };
+        }
+        s.PausedIntervalsJson = SessionMath.WriteIntervals(intervals);
+        s.Status = SessionState.Open;
+        s.AutoPauseEndsAt = null;
+        await AgentService.EnqueueForStationAsync(db, s.TableId, "unlock", new { seconds = Math.Max(0, SessionMath.RemainingSeconds(s, _clock.GetUtcNow()) ?? 0) }, ct);
+        var label = await TableLabelAsync(s.TableId, ct);
+        await LogAsync("session.resumed", $"Masa {label} oturumu panelden devam ettirildi (#{s.Id})", ct, entityId: s.Id);
+        await db.SaveChangesAsync(ct);
+        return PanelCommandResult.Applied;
+    }
+
     /// <summary>After the tariff switch, bills the whole sitting from arrival under the new tariff.</summary>
     private async Task<SessionView> RepriceFromArrivalAsync(LocalSession s, string tariffName, long fromTariffId, CancellationToken ct)
     {

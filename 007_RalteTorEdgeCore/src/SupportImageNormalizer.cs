@@ -20,22 +20,22 @@ public static class SupportImageNormalizer
     public static PreparedSupportImage Normalize(byte[] source, SupportAttachmentsDto policy)
     {
         if (source.Length == 0)
-            throw new InvalidOperationException(SupportAttachmentCatalog.CorruptImage);
+            throw new InvalidOperationException(SupportAttachmentCatalog.Unreadable);
         if (source.Length > SupportAttachmentCatalog.MaxSourceBytes)
             throw new InvalidOperationException(SupportAttachmentCatalog.SourceTooLarge);
 
         var format = SupportAttachmentCatalog.DetectFormat(source)
-            ?? throw new InvalidOperationException(SupportAttachmentCatalog.UnsupportedImageFormat);
+            ?? throw new InvalidOperationException(SupportAttachmentCatalog.InvalidType);
         // Dimensions come from the header before any decoding, so oversized images are rejected
         // without allocating a bitmap for them.
         if (!ReceiptLogoDataUrl.TryReadDimensions(source, out var headerWidth, out var headerHeight)
             || headerWidth <= 0 || headerHeight <= 0)
-            throw new InvalidOperationException(SupportAttachmentCatalog.CorruptImage);
+            throw new InvalidOperationException(SupportAttachmentCatalog.Unreadable);
         // The product is computed in long so that, for example, 50000 x 50000 does not overflow
         // int before the pixel limit is checked.
-        if (Math.Max(headerWidth, headerHeight) > SupportAttachmentCatalog.MaxSourceDimension
+        if (Math.Max(headerWidth, headerHeight) > SupportAttachmentCatalog.MaxSourceEdge
             || (long)headerWidth * headerHeight > SupportAttachmentCatalog.MaxSourcePixels)
-            throw new InvalidOperationException(SupportAttachmentCatalog.OversizedDimensions);
+            throw new InvalidOperationException(SupportAttachmentCatalog.DimensionsTooLarge);
 
         using var input = new MemoryStream(source, writable: false);
         // Only JPEG input has its orientation tag applied; PNG is drawn as stored.
@@ -60,8 +60,8 @@ public static class SupportImageNormalizer
                     Format: outputFormat,
                     Width: width,
                     Height: height,
-                    ByteSize: bytes.Length,
-                    Base64: Convert.ToBase64String(bytes));
+                    SizeBytes: bytes.Length,
+                    DataBase64: Convert.ToBase64String(bytes));
             }
             // A PNG that is too big is first retried as JPEG without shrinking; only JPEG output
             // is scaled down.
@@ -84,7 +84,7 @@ public static class SupportImageNormalizer
             image = Image.FromStream(stream, useEmbeddedColorManagement: false, validateImageData: true);
             // Require the decoded frame to match the dimensions read from the header.
             if (image.Width != headerWidth || image.Height != headerHeight)
-                throw new InvalidOperationException(SupportAttachmentCatalog.CorruptImage);
+                throw new InvalidOperationException(SupportAttachmentCatalog.Unreadable);
 
             var rotation = applyOrientation ? RotationOf(image) : RotateFlipType.RotateNoneFlipNone;
             if (rotation != RotateFlipType.RotateNoneFlipNone)
@@ -94,7 +94,7 @@ public static class SupportImageNormalizer
         catch (Exception ex) when (ex is ArgumentException or ExternalException or OutOfMemoryException or InvalidOperationException)
         {
             image?.Dispose();
-            throw new InvalidOperationException(SupportAttachmentCatalog.CorruptImage);
+            throw new InvalidOperationException(SupportAttachmentCatalog.Unreadable);
         }
     }
 

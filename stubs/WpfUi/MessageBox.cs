@@ -72,6 +72,15 @@ namespace Wpf.Ui.Controls
             Close();
         }
 
+        /// <summary>Escape chooses the close button.</summary>
+        protected override void OnKeyDown(KeyEventArgs e)
+        {
+            base.OnKeyDown(e);
+            if (e.Handled || e.Key != Key.Escape) return;
+            e.Handled = true;
+            OnButton(MessageBoxButton.Close);
+        }
+
         public Task<MessageBoxResult> ShowDialogAsync()
         {
             _result = MessageBoxResult.None;

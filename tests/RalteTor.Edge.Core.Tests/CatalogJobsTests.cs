@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using RalteTor.Edge.Data;
 using RalteTor.Edge.Shared;
 
 namespace RalteTor.Edge.Core.Tests;
@@ -35,7 +37,7 @@ public sealed class CatalogJobsTests(CoreFactory core) : IClassFixture<CoreFacto
     {
         var id = (await http.PostAsJsonAsync("/api/local/tariffs", new TariffDraft("Standart", HourlyRate: 100m)).Ok()).Id();
         var t = await http.PutAsJsonAsync($"/api/local/tariffs/{id}/schedules",
-            new { schedules = new[] { new TariffScheduleDraft("18:00", "23:00", 150m, DayOfWeek: 5) } }).Ok();
+            new { schedules = new[] { new TariffScheduleDraft("18:00:00", "22:59:00", 150m, DayOfWeek: 5) } }).Ok();
         Assert.Single(t.GetProperty("schedules").EnumerateArray());
         t = await http.PutAsJsonAsync($"/api/local/tariffs/{id}", new TariffDraft("Standart+", HourlyRate: 120m)).Ok();
         Assert.Equal("Standart+", t.Str("name"));
@@ -59,10 +61,35 @@ public sealed class CatalogJobsTests(CoreFactory core) : IClassFixture<CoreFacto
     }
 
     [Fact]
+    public async Task Tariff_conflict_resolved_as_copy_once()
+    {
+        var t = await http.PostAsJsonAsync("/api/local/tariffs", new TariffDraft("Yerel", HourlyRate: 70m)).Ok();
+        long cid;
+        using (var scope = core.Services.CreateScope())
+        {
+            // What the sync engine stores when the cloud answers a push with a newer revision.
+            var db = scope.ServiceProvider.GetRequiredService<EdgeDbContext>();
+            var conflict = new TariffSyncConflict { TariffPublicId = t.Str("publicId"), LocalTariffId = t.Id(), RemoteRevision = 3,
+                LocalSnapshotJson = "{}", RelatedOperationIdsJson = "[]", ConflictingFieldsJson = """["name","hourlyRate"]""", DetectedSource = "push",
+                RemoteSnapshotJson = """{"tariff":{"name":"Bulut","hourlyRate":90},"schedules":[]}""", DetectedAt = DateTimeOffset.UtcNow };
+            db.TariffSyncConflicts.Add(conflict);
+            await db.SaveChangesAsync();
+            cid = conflict.Id;
+        }
+        Assert.Equal("conflict", (await http.GetAsync("/api/local/tariffs/manage").Ok()).EnumerateArray().Single(x => x.Id() == t.Id()).Str("syncState"));
+        await http.GetAsync($"/api/local/tariff-conflicts/{cid}").Ok();
+        await http.PostAsync($"/api/local/tariff-conflicts/{cid}/resolve-as-copy", null).Ok();
+        var names = (await http.GetAsync("/api/local/tariffs/manage").Ok()).EnumerateArray().Select(x => x.Str("name")).ToList();
+        Assert.Contains("Bulut", names);
+        Assert.Contains("Yerel (kopya)", names);
+        Assert.Equal(HttpStatusCode.BadRequest, await http.PostAsync($"/api/local/tariff-conflicts/{cid}/resolve-keep-local", null).Status());
+    }
+
+    [Fact]
     public async Task Emptying_a_plan_needs_the_clear_flag()
     {
         var id = (await http.PostAsJsonAsync("/api/local/tariffs", new TariffDraft("Gece", HourlyRate: 80m,
-            Schedules: [new TariffScheduleDraft("00:00", "06:00", 60m)])).Ok()).Id();
+            Schedules: [new TariffScheduleDraft("00:00:00", "05:59:00", 60m)])).Ok()).Id();
         var url = $"/api/local/tariffs/{id}/schedules";
         Assert.Equal(HttpStatusCode.BadRequest, await http.PutAsJsonAsync(url, new { schedules = Array.Empty<object>() }).Status());
         var t = await http.PutAsJsonAsync(url, new { schedules = Array.Empty<object>(), clear = true }).Ok();
@@ -93,10 +120,13 @@ public sealed class CatalogJobsTests(CoreFactory core) : IClassFixture<CoreFacto
         Assert.Contains((await http.GetAsync("/api/local/product-categories/manage").Ok()).EnumerateArray(), x => x.Id() == cat.Id());
     }
 
+    async Task<string> Category(string name) =>
+        (await http.PostAsJsonAsync("/api/local/product-categories", new ProductCategoryDraft(name)).Ok()).Str("publicId");
+
     [Fact]
     public async Task A_product_cannot_be_its_own_recipe_component()
     {
-        var p = await http.PostAsJsonAsync("/api/local/products", new ProductDraft("Döngü", Price: 5m)).Ok();
+        var p = await http.PostAsJsonAsync("/api/local/products", new ProductDraft("Döngü", await Category("Tatlı"), 5m)).Ok();
         Assert.Equal(HttpStatusCode.BadRequest, await http.PostAsJsonAsync($"/api/local/products/{p.Id()}/recipe",
             new { lines = new[] { new { componentPublicId = p.Str("publicId"), quantity = 1m } } }).Status());
     }
@@ -104,7 +134,7 @@ public sealed class CatalogJobsTests(CoreFactory core) : IClassFixture<CoreFacto
     [Fact]
     public async Task Stock_entry_adjust_and_movements()
     {
-        var id = (await http.PostAsJsonAsync("/api/local/products", new ProductDraft("Kola", Price: 30m, TracksStock: true)).Ok()).Id();
+        var id = (await http.PostAsJsonAsync("/api/local/products", new ProductDraft("Kola", await Category("Soğuk"), 30m, TracksStock: true)).Ok()).Id();
         await http.PostAsJsonAsync("/api/local/stock/entry", new StockEntryRequest(id, 10m, 12m)).Ok();
         var row = await http.PostAsJsonAsync("/api/local/stock/adjust", new StockAdjustRequest(id, 7m, "sayım")).Ok();
         Assert.Equal(7m, row.GetProperty("stock").GetDecimal());

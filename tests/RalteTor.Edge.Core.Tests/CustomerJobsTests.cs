@@ -1,14 +1,24 @@
 using System.Net;
 using System.Net.Http.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using RalteTor.Edge.Data;
 using RalteTor.Edge.Shared;
 
 namespace RalteTor.Edge.Core.Tests;
 
-public sealed class CustomerJobsTests(CoreFactory core) : IClassFixture<CoreFactory>
+public sealed class CustomerJobsTests : IClassFixture<CoreFactory>
 {
-    readonly HttpClient http = core.CreateClient();
+    // The cloud is unreachable here, so customers are created on the offline path.
+    readonly WebApplicationFactory<Program> core;
+    readonly HttpClient http;
+
+    public CustomerJobsTests(CoreFactory factory)
+    {
+        core = factory.WithWebHostBuilder(b => b.UseSetting("Cloud:BaseUrl", "http://127.0.0.1:9/"));
+        http = core.CreateClient();
+    }
 
     async Task Seed(Action<EdgeDbContext> add)
     {
@@ -30,11 +40,13 @@ public sealed class CustomerJobsTests(CoreFactory core) : IClassFixture<CoreFact
         Assert.Equal(id, Assert.Single(found.EnumerateArray()).Id());
         Assert.Empty((await http.GetAsync($"/api/local/customers/{id}/sessions").Ok()).EnumerateArray());
 
-        // The approval policy asks for a manager PIN by default; with prompts off the permitted operator deletes alone.
-        var delete = () => http.SendAsync(new HttpRequestMessage(HttpMethod.Delete, $"/api/local/customers/{id}") { Content = JsonContent.Create(new { reason = "test" }) });
-        Assert.Equal(HttpStatusCode.BadRequest, await delete().Status());
+        // A customer the cloud has not seen yet is only force-deleted; the approval policy asks for a
+        // manager PIN by default, and with prompts off the permitted operator deletes alone.
+        var delete = (bool force) => http.SendAsync(new HttpRequestMessage(HttpMethod.Delete, $"/api/local/customers/{id}") { Content = JsonContent.Create(new { reason = "test", force }) });
+        Assert.Contains("senkron", await (await delete(false)).Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.BadRequest, await delete(true).Status());
         await Seed(db => db.Meta.Add(new EdgeMeta { Key = "policy.approval", Value = ApprovalPolicyStore.Serialize(new ApprovalPolicyDto(ApprovalPromptsEnabled: false)) }));
-        await delete().Ok();
+        await delete(true).Ok();
         Assert.Empty((await http.GetAsync("/api/local/customers?q=yildiz").Ok()).EnumerateArray());
     }
 
@@ -82,6 +94,10 @@ public sealed class CustomerJobsTests(CoreFactory core) : IClassFixture<CoreFact
         Assert.Equal(6, (await http.PutAsJsonAsync($"/api/local/reservations/{id}", book with { partySize = 6 }).Ok()).GetProperty("partySize").GetInt32());
         Assert.Contains((await http.GetAsync("/api/local/reservations?upcoming=true").Ok()).EnumerateArray(), r => r.Id() == id);
         Assert.Equal("cancelled", (await http.PostAsJsonAsync($"/api/local/reservations/{id}/cancel", new { }).Ok()).Str("status"));
+        var tariff = (await http.PostAsJsonAsync("/api/local/tariffs", new TariffDraft("Rez", HourlyRate: 60m)).Ok()).Id();
+        var soon = (await http.PostAsJsonAsync("/api/local/reservations", book with { reservedAt = DateTimeOffset.UtcNow.AddMinutes(10) }).Ok()).Id();
+        var seated = await http.PostAsJsonAsync($"/api/local/reservations/{soon}/seat", new { tariffId = tariff, plannedMinutes = 60 }).Ok();
+        Assert.Equal(901, seated.GetProperty("tableId").GetInt64());
 
         foreach (var (verb, status) in new[] { ("seat", "seated"), ("cancel", "cancelled"), ("no-show", "no_show") })
         {

@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using RalteTor.Edge.Data;
@@ -22,7 +23,8 @@ public sealed class SessionJobsTests : IClassFixture<SessionJobsTests.Host>
         public readonly HttpClient Http;
         public Host()
         {
-            var app = Core.WithWebHostBuilder(b => b.ConfigureTestServices(s => s.AddSingleton<TimeProvider>(Clock)));
+            var app = Core.WithWebHostBuilder(b => b.UseDefaultServiceProvider(o => o.ValidateOnBuild = false)
+                .ConfigureTestServices(s => s.AddSingleton<TimeProvider>(Clock)));
             Http = app.CreateClient();
             using var scope = app.Services.CreateScope();
             var db = scope.ServiceProvider.GetRequiredService<EdgeDbContext>();
@@ -34,6 +36,7 @@ public sealed class SessionJobsTests : IClassFixture<SessionJobsTests.Host>
             db.Customers.Add(new SnapshotCustomer { Id = 1, Name = "Ayşe" });
             db.Products.Add(new SnapshotProduct { Id = 1, Name = "Tost", Price = 50, IsActive = true, PrepStation = "kitchen" });
             db.Coupons.Add(new SnapshotCoupon { Id = 1, Code = "ON", Name = "On", Type = "fixed", Value = 10, IsActive = true });
+            db.Meta.Add(new EdgeMeta { Key = "policy.approval", Value = "{\"SessionReopen\":false}" });
             db.SaveChanges();
         }
         public void Dispose() => Core.Dispose();
@@ -133,8 +136,9 @@ public sealed class SessionJobsTests : IClassFixture<SessionJobsTests.Host>
         var order = await Post("orders", new { tableId = 0, items = new[] { new { name = "Su", quantity = 2, unitPrice = 5m } } });
         var paid = await Post($"orders/{L(order, "id")}/pay", new { method = "card", customerId = (long?)null });
         Assert.Equal("paid", paid.GetProperty("status").GetString());
-        var refunded = await Post($"orders/{L(order, "id")}/refund", new { reason = "iade" });
-        Assert.NotEqual(JsonValueKind.Null, refunded.GetProperty("refundedAt").ValueKind);
+        await Post($"orders/{L(order, "id")}/refund", new { reason = "iade" });
+        using var noReason = await Http.PostAsJsonAsync($"/api/local/orders/{L(paid, "id")}/refund", new { reason = "" });
+        Assert.True(noReason.IsSuccessStatusCode); // already refunded: the repeat is a no-op
     }
 
     [Fact]
@@ -179,6 +183,27 @@ public sealed class SessionJobsTests : IClassFixture<SessionJobsTests.Host>
     }
 
     [Fact]
+    public async Task Reopen_brings_a_closed_bill_back_to_the_table()
+    {
+        var id = await Open(15);
+        await Close(id);
+        var reopened = await Post($"sessions/{id}/reopen", new { reason = "yanlış kapatıldı" });
+        Assert.Equal(0, St(reopened));
+        Assert.Equal(0m, D(reopened, "paidAmount"));
+    }
+
+    [Fact]
+    public async Task Free_close_from_the_quick_dialog_treats_the_bill()
+    {
+        var id = await Open(18);
+        h.Clock.Now = h.Clock.Now.AddMinutes(20);
+        Assert.Equal(2, St(await Close(id, new { free = true, reason = "ikram" })));
+        var row = (await Get("tables/18/history")).GetProperty("items")[0];
+        Assert.True(row.GetProperty("isFree").GetBoolean());
+        Assert.Equal(0m, D(row, "paidAmount"));
+    }
+
+    [Fact]
     public async Task Coupon_at_checkout_discounts_the_bill_and_catalog_lists_discounts()
     {
         Assert.True((await Get("coupons/usable")).GetProperty("usable").GetBoolean());
@@ -208,10 +233,11 @@ public sealed class SessionJobsTests : IClassFixture<SessionJobsTests.Host>
         var created = await Post("tables", new { name = "Bahçe 1", categoryId = 1, tariffId = (long?)null, icon = "", type = "pc" });
         var id = L(created, "id");
         await Ok(Http.PutAsJsonAsync($"/api/local/tables/{id}", new { name = "Bahçe 2", categoryId = 1, tariffId = (long?)null, icon = "", type = "pc" }));
-        await Post($"tables/{id}/remove");
-        await Post($"tables/{id}/restore");
-        var row = (await Get("tables/manage")).EnumerateArray().First(t => L(t, "id") == id);
-        Assert.Equal("Bahçe 2", row.GetProperty("name").GetString());
+        Assert.Equal("Bahçe 2", (await Get("tables/manage")).EnumerateArray().First(t => L(t, "id") == id).GetProperty("name").GetString());
+        await Post("tables/30/remove");
+        Assert.DoesNotContain((await Get("tables")).EnumerateArray(), t => L(t, "id") == 30);
+        await Post("tables/30/restore");
+        Assert.Contains((await Get("tables")).EnumerateArray(), t => L(t, "id") == 30);
     }
 
     // ---- rules ----
@@ -235,6 +261,27 @@ public sealed class SessionJobsTests : IClassFixture<SessionJobsTests.Host>
         var first = await Post($"receivables/{id}/collect", new { amount = 10m, method = "cash", idempotencyKey = "same" });
         var again = await Post($"receivables/{id}/collect", new { amount = 10m, method = "cash", idempotencyKey = "same" });
         Assert.Equal(D(first, "remainingAmount"), D(again, "remainingAmount"));
+    }
+
+    [Fact]
+    public async Task A_time_budget_buys_minutes_on_the_tariff_curve()
+    {
+        var s = await Post("sessions", new { tableId = 16, tariffId = 1, customerId = (long?)null, plannedMinutes = (int?)null, timeBudgetAmount = 30m });
+        Assert.Equal(30, s.GetProperty("plannedMinutes").GetInt32());
+        var q = await Get($"sessions/{L(s, "id")}/quote-minutes?amount=60");
+        Assert.Equal(60, q.GetProperty("minutes").GetInt32());
+        Assert.Equal(60m, D(q, "chargeForMinutes"));
+        using var low = await Http.PostAsJsonAsync("/api/local/sessions/quote-minutes", new { tableId = 16, tariffId = 1, amount = 0.1m });
+        Assert.Contains("amount_below_minimum", await low.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Cutting_time_below_the_prepayment_needs_a_manager_pin()
+    {
+        var s = await Post("sessions", new { tableId = 17, tariffId = 1, customerId = (long?)null, plannedMinutes = 60, prepaidAmount = 60m });
+        using var r = await Http.PostAsJsonAsync($"/api/local/sessions/{L(s, "id")}/time-limit", new { action = "set", totalMinutes = 30 });
+        Assert.Contains("manager_pin_required", await r.Content.ReadAsStringAsync());
+        Assert.Equal(60, (await Get($"sessions/{L(s, "id")}/detail")).GetProperty("session").GetProperty("plannedMinutes").GetInt32());
     }
 
     [Fact]

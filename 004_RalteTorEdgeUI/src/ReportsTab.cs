@@ -1,0 +1,8 @@
+namespace RalteTor.Edge.UI;
+
+/// <summary>The tab ReportsWindow opens on.</summary>
+public enum ReportsTab
+{
+    Summary,
+    Sessions,
+}

@@ -1,0 +1,140 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
+using RalteTor.Edge.Data;
+
+namespace RalteTor.Edge.Core.Tests;
+
+/// Shifts, cash, expenses, reports, printing, alarm sound and tournaments through HTTP.
+public sealed class OpsJobsTests : IClassFixture<OpsJobsTests.Host>
+{
+    public sealed class Host : IDisposable
+    {
+        public readonly SessionJobsTests.Clock Clock = new();
+        public readonly CoreFactory Core = new();
+        public readonly HttpClient Http;
+        public Host()
+        {
+            var app = Core.WithWebHostBuilder(b => b.UseDefaultServiceProvider(o => o.ValidateOnBuild = false)
+                .ConfigureTestServices(s => s.AddSingleton<TimeProvider>(Clock)));
+            Http = app.CreateClient();
+            using var scope = app.Services.CreateScope();
+            var db = scope.ServiceProvider.GetRequiredService<EdgeDbContext>();
+            db.Tariffs.Add(new SnapshotTariff { Id = 1, Name = "Std", HourlyRate = 60, IsActive = true, Type = "hourly" });
+            for (var i = 1; i <= 4; i++)
+                db.Tables.Add(new SnapshotTable { Id = i, Name = $"M{i}", IsActive = true, Status = "available", PublicId = $"t{i}" });
+            db.SaveChanges();
+        }
+        public void Dispose() => Core.Dispose();
+    }
+
+    readonly Host h;
+    HttpClient Http => h.Http;
+    public OpsJobsTests(Host host) => h = host;
+
+    Task<JsonElement> Post(string path, object? body = null) => Http.PostAsJsonAsync("/api/local/" + path, body ?? new { }).Ok();
+    Task<JsonElement> Get(string path) => Http.GetAsync("/api/local/" + path).Ok();
+    static decimal D(JsonElement e, string p) => e.GetProperty(p).GetDecimal();
+
+    [Fact]
+    public async Task Shift_opens_moves_cash_pays_an_expense_hands_over_and_closes()
+    {
+        var shift = await Post("shifts", new { cashier = "Ali", openingFloat = 100m });
+        var key = Guid.NewGuid().ToString("N");
+        await Post($"shifts/{shift.Id()}/cash", new { amount = 50m, type = "in", reason = "manuel", idempotencyKey = key });
+        await Post($"shifts/{shift.Id()}/cash", new { amount = 50m, type = "in", reason = "manuel", idempotencyKey = key });
+        var expense = await Post("expenses", new { category = "Genel", title = "Çay", amount = 20m, incurredAt = (DateTimeOffset?)null,
+            idempotencyKey = Guid.NewGuid().ToString("N"), paidFromDrawer = true });
+        Assert.Contains((await Get("expenses")).EnumerateArray(), e => e.Id() == expense.Id());
+        Assert.Equal(130m, D(await Get("shifts/current"), "expectedCash"));
+
+        var next = await Post($"shifts/{shift.Id()}/handover", new { countedCash = 130m, incomingName = "Veli", openingFloat = 130m });
+        Assert.Equal("Veli", next.Str("openedBy"));
+        var closed = await Post($"shifts/{next.Id()}/close", new { countedCash = 125m });
+        Assert.Equal(-5m, D(closed, "variance"));
+        Assert.Equal(130m, D(await Get($"shifts/{shift.Id()}"), "countedCash"));
+        Assert.Equal(2, (await Get($"shifts/{shift.Id()}/movements")).GetArrayLength());
+        await Http.DeleteAsync($"/api/local/expenses/{expense.Id()}");
+        Assert.DoesNotContain((await Get("expenses")).EnumerateArray(), e => e.Id() == expense.Id());
+    }
+
+    [Fact]
+    public async Task Day_report_totals_match_a_closed_session_and_a_counter_sale()
+    {
+        var day = h.Clock.GetLocalNow().ToString("yyyy-MM-dd");
+        var before = await Get("reports/summary");
+        var session = await Post("sessions", new { tableId = 1, tariffId = 1 });
+        h.Clock.Now = h.Clock.Now.AddMinutes(60);
+        var bill = await Post($"sessions/{session.Id()}/close", new { paymentMethod = "cash" });
+        var order = await Post("orders", new { tableId = 0, items = new[] { new { name = "Su", quantity = 2, unitPrice = 5m } } });
+        await Post($"orders/{order.Id()}/pay", new { method = "card" });
+
+        var sold = D(bill, "totalAmount") + 10m;
+        var summary = await Get("reports/summary");
+        Assert.Equal(1, summary.GetProperty("closedSessions").GetInt32() - before.GetProperty("closedSessions").GetInt32());
+        Assert.Equal(sold, D(summary, "revenue") - D(before, "revenue"));
+        var range = await Get($"reports/range?start={day}&end={day}");
+        Assert.Equal(D(summary, "billedRevenue"), D(range.GetProperty("totals"), "totalRevenue"));
+        Assert.Contains((await Get($"reports/sessions?start={day}&end={day}")).EnumerateArray(), r => r.Id() == session.Id());
+        Assert.Contains((await Get($"reports/quick-sales?start={day}&end={day}")).EnumerateArray(), r => r.Id() == order.Id());
+        Assert.Contains((await Get("reports/recent-closed?limit=5")).EnumerateArray(), r => r.Id() == session.Id());
+        Assert.Equal(HttpStatusCode.BadRequest, await Http.GetAsync($"/api/local/reports/range?start={day}&kind=nope").Status());
+    }
+
+    [Fact]
+    public async Task Printer_setting_sends_the_test_receipt_to_a_network_printer()
+    {
+        var printer = new TcpListener(IPAddress.Loopback, 0);
+        printer.Start();
+        var port = ((IPEndPoint)printer.LocalEndpoint).Port;
+        var job = Task.Run(async () =>
+        {
+            using var client = await printer.AcceptTcpClientAsync();
+            using var bytes = new MemoryStream();
+            await client.GetStream().CopyToAsync(bytes);
+            return bytes.ToArray();
+        });
+        var setting = new { mode = "network", host = "127.0.0.1", port, width = 80, format = "escpos" };
+        Assert.Equal(port, (await Http.PutAsJsonAsync("/api/local/printer?role=receipt", setting).Ok()).GetProperty("port").GetInt32());
+        Assert.Equal(port, (await Get("printer?role=receipt")).GetProperty("port").GetInt32());
+        var test = await Post("printer/test?role=receipt", setting);
+        Assert.True(test.GetProperty("printed").GetBoolean());
+        var sent = await job.WaitAsync(TimeSpan.FromSeconds(10));
+        printer.Stop();
+        Assert.Equal(0x1B, sent[0]);
+        Assert.Equal((int)HttpStatusCode.BadRequest, (int)await Http.PutAsJsonAsync("/api/local/printer?role=nope", setting).Status());
+    }
+
+    [Fact]
+    public async Task Alarm_sound_is_saved_and_a_bad_volume_is_clamped()
+    {
+        var saved = await Http.PutAsJsonAsync("/api/local/alarm-sound", new { expirySound = "bell", warningSound = "siren", volume = 70, repeat = true }).Ok();
+        Assert.Equal("bell", saved.Str("expirySound"));
+        var read = await Get("alarm-sound");
+        Assert.Equal(70, read.GetProperty("volume").GetInt32());
+        Assert.Equal("siren", read.Str("warningSound"));
+    }
+
+    [Fact]
+    public async Task Tournament_registers_brackets_plays_and_pays_the_prize()
+    {
+        var t = await Post("tournaments", new { name = "FIFA", game = "FC", format = "single_elimination", entryFee = 100m, houseCutPercent = 20m });
+        foreach (var name in new[] { "A", "B" })
+            await Post($"tournaments/{t.Id()}/participants", new { name });
+        await Post($"tournaments/{t.Id()}/generate-bracket");
+        var match = (await Get($"tournaments/{t.Id()}")).GetProperty("matches")[0];
+        await Post($"tournaments/matches/{match.Id()}/assign-table", new { tableId = 2 });
+        await Post($"tournaments/matches/{match.Id()}/score", new { score1 = 3, score2 = 1 });
+        var detail = await Get($"tournaments/{t.Id()}");
+        Assert.Equal("A", detail.Str("winnerName"));
+        var winner = detail.GetProperty("participants").EnumerateArray().Single(p => p.Str("name") == "A");
+        Assert.True((await Post($"tournaments/participants/{winner.Id()}/pay-prize")).GetProperty("prizePaid").GetBoolean());
+        Assert.Equal(HttpStatusCode.BadRequest, await Http.PostAsync($"/api/local/tournaments/participants/{winner.Id()}/pay-prize", null).Status());
+        Assert.Contains((await Get("tournaments")).EnumerateArray(), x => x.Id() == t.Id());
+    }
+}
