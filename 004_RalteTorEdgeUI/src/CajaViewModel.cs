@@ -2,7 +2,7 @@ using System.Runtime.CompilerServices;
 
 namespace RalteTor.Edge.UI;
 
-public sealed class SessionRowVm
+public sealed partial class SessionRowVm
 {
     public long Id { get; init; }
     public string CashierName { get; init; } = string.Empty;
@@ -48,7 +48,7 @@ public sealed class SessionRowVm
     public System.Windows.Visibility ReopenVisibility { get; init; } = System.Windows.Visibility.Collapsed;
 }
 
-public sealed class QuickSaleRowVm
+public sealed partial class QuickSaleRowVm
 {
     public long Id { get; init; }
     public string TimeText { get; init; } = string.Empty;
@@ -72,7 +72,7 @@ public sealed class QuickSaleRowVm
     public string RefundedText { get; init; } = string.Empty;
 }
 
-public sealed class ShiftRowVm
+public sealed partial class ShiftRowVm
 {
     public long Id { get; init; }
     public string OpenedBy { get; init; } = string.Empty;

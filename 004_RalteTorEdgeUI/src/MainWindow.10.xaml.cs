@@ -516,9 +516,9 @@ public partial class MainWindow : FluentWindow
 
         // A pending remote close takes priority over every local path, whether the table is
         // occupied or not.
-        if (it.RemoteCloseCloudId is long cloudId)
+        if (it.RemoteCloudSessionId is long cloudId)
         {
-            await CloseRemoteSessionAsync(it, cloudId, it.RemoteCloseSnapshot);
+            await CloseRemoteSessionAsync(it, cloudId, await FetchSnapshotAsync());
             return;
         }
 

@@ -465,7 +465,7 @@ public partial class MainWindow
             var tariffs = new List<TariffOption>();
             // Only offerable tariffs are listed. Their rates are fetched one request at a time,
             // and a missing rate leaves the effective values null.
-            foreach (var t in (snap?.Tariffs ?? new()).Where(t => t.OfferableFor()))
+            foreach (var t in (snap?.Tariffs ?? new()).Where(t => t.OfferableFor(_tables.FirstOrDefault(x => x.Id == r.TableId)?.CategoryId)))
             {
                 var rate = await FetchTariffRateAsync(t.Id);
                 tariffs.Add(new TariffOption(

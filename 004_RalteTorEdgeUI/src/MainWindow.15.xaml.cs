@@ -278,7 +278,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                 // A table held by a remote session is opened through the normal path; only a fully
                 // free table uses quick open.
                 if (!it.RemoteOccupied)
-                    await QuickOpenSelectedAsync(it);
+                    await QuickOpenAsync(it);
                 else
                     await OpenTableAsync(it, false, false);
                 return;

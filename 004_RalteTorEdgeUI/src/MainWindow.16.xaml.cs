@@ -12,6 +12,7 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using Wpf.Ui.Controls;
+using RalteTor.Edge.Shared;
 using Forms = System.Windows.Forms;
 
 namespace RalteTor.Edge.UI;

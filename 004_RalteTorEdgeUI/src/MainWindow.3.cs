@@ -206,7 +206,7 @@ public partial class MainWindow
             overdue += _tables.Count(t => t.RemoteOccupied && (t.IsExpiredAutoPaused || (t.IsExpired && !t.Paused)));
             UpdateOverdueChip(overdue);
             await RefreshCustomerInboxHeaderAsync();
-            await RefreshSupportNotificationsAsync(playAlert: false);
+            await RefreshSupportNotificationsAsync();
             await RefreshCustomerSignupsAsync(playAlert: false);
         }
         catch { }

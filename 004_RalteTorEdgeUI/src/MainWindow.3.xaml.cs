@@ -3,6 +3,8 @@ using System.Net.Http.Json;
 using System.Runtime.InteropServices;
 using System.Windows.Interop;
 using System.Windows;
+using System.Windows.Media;
+using Grid = System.Windows.Controls.Grid;
 using RalteTor.Edge.Shared;
 using Wpf.Ui.Controls;
 using DrawingPoint = System.Drawing.Point;

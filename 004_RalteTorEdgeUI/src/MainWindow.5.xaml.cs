@@ -34,7 +34,7 @@ public partial class MainWindow
         var cred = new DataResetDialog { Owner = this };
         if (!cred.ShowDialog().GetValueOrDefault()) return;
 
-        var pin = new PinDialog("Veri sıfırlaması için yönetici PIN'i girin", requireCurrent: false) { Owner = this };
+        var pin = new PinDialog("Veri sıfırlaması için yönetici PIN'i girin") { Owner = this };
         if (!pin.ShowDialog().GetValueOrDefault()) return;
 
         try
@@ -51,7 +51,7 @@ public partial class MainWindow
             // the body contains.
             if (response.StatusCode == HttpStatusCode.Forbidden)
             {
-                ShowDataResetFailure(DataResetFailureFormatter.FromResult("forbidden"));
+                ShowDataResetFailure(DataResetFailureFormatter.FromResult("forbidden", null));
                 return;
             }
 

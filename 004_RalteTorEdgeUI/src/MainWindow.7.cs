@@ -74,15 +74,8 @@ public partial class MainWindow
                     System.Windows.MessageBoxButton.YesNo,
                     System.Windows.MessageBoxImage.Warning,
                     System.Windows.MessageBoxResult.No) == System.Windows.MessageBoxResult.Yes,
-                (startedAt, _) => client.UpdateSessionStartAsync(
-                    _activeHost,
-                    _token!,
-                    sid,
-                    new TypedSessionStartRequest(startedAt, TimeBasis.OutsideSessionOverride)),
-                error => _viewModel.FormatErrorMessage(
-                    null,
-                    new ErrorDto(error, null),
-                    error));
+                (startedAt, pin) => SubmitStartTimeAsync(sid, startedAt, pin),
+                AskManagerPin);
 
             // Neutral: no write — silent natural skip.
             if (outcome.Status == StartTimeCorrectionStatus.Neutral)

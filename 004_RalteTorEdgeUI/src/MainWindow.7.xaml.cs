@@ -370,7 +370,7 @@ namespace RalteTor.Edge.UI
             {
                 var web = TableIconKinds.FromWebIcon(t.WebIcon);
                 var kind = web?.Kind ?? TableIconKinds.ResolveInFloor(t.RawType, EffectiveDeviceType(t), t.Name, inferred);
-                var model = web?.ConsoleModel ?? TableIconKinds.ConsoleModel(t.RawType, EffectiveDeviceType(t), t.Name);
+                var model = web?.Model ?? TableIconKinds.ConsoleModel(t.RawType, EffectiveDeviceType(t), t.Name);
                 t.SetIconKind(kind, model);
             }
         }

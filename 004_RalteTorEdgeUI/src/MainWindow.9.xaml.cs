@@ -610,7 +610,7 @@ public partial class MainWindow : FluentWindow
         // Paint header / detail from the in-memory snapshot before the first await.
         PopulateHeaderDetail(it);
         if (!sameTable) ShowDetailTab(DetailTab.Orders);
-        await PopulateListsAsync(it);
+        await LoadDetailListsAsync(it);
         // Restore the floor scroll if it moved while the lists were loading.
         if (TablesGridScroll is not null &&
             Math.Abs(TablesGridScroll.VerticalOffset - floorOffset) > 0.5)

@@ -56,7 +56,8 @@ public partial class MainWindow
                 m.Quantity,
                 m.LineTotal,
                 l.TransferredFromTable,
-                (l.KitchenStage, l.CanIncrease)))))
+                l.KitchenStage,
+                l.CanIncrease))))
             + "|" + string.Join(",", lines.Select(l => l.IsQrOrder ? "qr" : ""));
     }
 

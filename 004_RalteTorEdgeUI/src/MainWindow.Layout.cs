@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Wpf.Ui.Appearance;
 using Wpf.Ui.Controls;
+using RalteTor.Edge.Shared;
 
 namespace RalteTor.Edge.UI;
 

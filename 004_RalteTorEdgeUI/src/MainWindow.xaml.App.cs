@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Windows;

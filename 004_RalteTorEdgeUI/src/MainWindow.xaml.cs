@@ -193,7 +193,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     /// <summary>
     /// Nullable tuple: a session id and an optional second id, or null when nothing is pending.
     /// </summary>
-    private (long, long?)? _nextPickerSession;
+    private (long sessionId, long? customerId)? _nextPickerSession;
     private bool _checkoutVisibilityAvailable;
     private SettingsView _settings;
     private bool _syncOpensSettings;

@@ -11,7 +11,7 @@ internal static class MonitorWorkArea
     /// Uses the owner's monitor, else the window's own; before either has a handle, the primary
     /// monitor's work area.
     /// </summary>
-    public static Rect GetForWindow(Window? owner, Window window)
+    public static Rect GetForWindow(Window? owner, Window? window = null)
     {
         foreach (var w in new[] { owner, window })
         {

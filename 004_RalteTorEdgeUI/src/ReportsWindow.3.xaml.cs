@@ -94,8 +94,8 @@ public partial class ReportsWindow
             // states. The discount is handed to RevenueForRow but this label still marks the
             // amount as pre-discount.
             var focused = visible.Where(r => r.RefundedAt == null && !r.IsFree)
-                .Sum(r => RevenueFocusRules.RevenueForRow(focus, r.OrderReportIncluded,
-                    r.OrderTotal, r.AttributedAmount, r.Total, r.Discount));
+                .Sum(r => RevenueFocusRules.FocusedAmount(focus, r.UsageTotal,
+                    r.OrderTotal, r.Total - r.Discount));
             RangeSummaryNetText.Text = RevenueFocusRules.SummaryLabel(focus) + ": " + Money(focused)
                 + " (indirim öncesi)";
         }
@@ -297,8 +297,8 @@ public partial class ReportsWindow
             title: "Hesabı İade Et",
             subtitle: $"{row.TableName} · {row.EndedAt.ToLocalTime():dd.MM.yy HH:mm} kapanışı · {Money(row.Total)}",
             warning: "Bu işlem GERİ ALINAMAZ. Tahsilat kasadan düşülür; bakiye, puan, kupon ve stok tersine alınır. Açık vardiya yoksa hareket “vardiya dışı” yazılır; farklı iş gününe ait bir kapanış yönetici PIN'i ister.",
-            confirmText: "İade Et",
-            canUseManagerPin: Can("session.refund")) { Owner = this };
+            confirmLabel: "İade Et",
+            permissionHeld: Can("session.refund")) { Owner = this };
         if (dlg.ShowDialog() != true) return;
         try
         {

@@ -33,7 +33,9 @@ public partial class ReportsWindow : Wpf.Ui.Controls.FluentWindow
         decimal? AttributedAmount = null,
         bool IsTransferred = false,            // ← viajó a otra mesa terminada
         decimal TransferredUsageTotal = 0m,     // ← monto que viajó a la otra mesa
-        string? FreeReason = null);             // ← motivo del override FREE
+        string? FreeReason = null,              // ← motivo del override FREE
+        decimal OrderDiscount = 0m, string? TransferNote = null, string? StatusMeta = null,
+        string? RefundReason = null, string? CancelReason = null);
     /// <summary>
     /// ProductId is nullable, so a sale line can carry a name without a catalog product.
     /// </summary>

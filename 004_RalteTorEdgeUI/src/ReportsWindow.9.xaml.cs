@@ -41,14 +41,17 @@ public partial class ReportsWindow : FluentWindow
         decimal Discount,
         string PaymentMethod,
         string? CustomerName = null,
-        DateTimeOffset? RefundedAt = null);
+        DateTimeOffset? RefundedAt = null,
+        DateTimeOffset? PaidAt = null, string? CafeteriaMember = null, string? ExternalName = null,
+        string? ExternalPhone = null, string? ExternalTagIdMasked = null, string? RefundReason = null,
+        string? Notes = null);
 
     /// <summary>
     /// ClosedAt, CountedCash and Variance are nullable, so an open or uncounted shift carries no
     /// count or variance. The trailing fields default to zero, so payloads that omit them still
     /// deserialize.
     /// </summary>
-    private sealed record ShiftDto(
+    internal sealed record ShiftDto(
         long Id,
         string OpenedBy,
         DateTimeOffset OpenedAt,

@@ -28,3 +28,13 @@ internal sealed record StockEntryRequest(long ProductId, decimal Quantity, decim
 
 /// <summary>POST /api/local/settings: changed keys and their new values.</summary>
 internal sealed record SettingsPatchRequest(IReadOnlyDictionary<string, object> Changes);
+
+/// <summary>Where a typed start time stands against the session's own clock.</summary>
+internal enum TimeBasis
+{
+    WithinSession,
+    OutsideSessionOverride,
+}
+
+/// <summary>A corrected start time typed by the cashier (Core binds StartedAt and ManagerPin).</summary>
+internal sealed record TypedSessionStartRequest(DateTimeOffset StartedAt, TimeBasis Basis, string? ManagerPin = null);

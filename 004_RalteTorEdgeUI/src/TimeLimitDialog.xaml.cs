@@ -43,7 +43,7 @@ namespace RalteTor.Edge.UI
         }
 
         /// <summary>Düzenleyicide yönetici PIN'i alanının gösterilip gösterilmeyeceği.</summary>
-        public bool ApproverPinNeeded { get => Editor.ApproverPinNeeded; init => Editor.ApproverPinNeeded = value; }
+        public bool ApproverPinNeeded { get => Editor.ApproverPinNeeded; set => Editor.ApproverPinNeeded = value; }
 
         /// <summary>Dialog kabul ile kapandığında uygulanacak seçim.</summary>
         public TimeLimitSubmission? Submitted { get; private set; }

@@ -36,9 +36,9 @@ public sealed record ConsoleAutomationRequest(long? TableId, [property: JsonProp
 public sealed record ConsoleAcceptanceRequest(string Address, int? Repeats);
 
 public sealed record CustomerMessageLocalRequest(
-    long? SessionId = null,
-    long? TableId = null,
-    string? Template = null,
-    string? Title = null,
-    string? Body = null,
-    string? IdempotencyKey = null);
+    [property: JsonPropertyName("session_id")] long? SessionId = null,
+    [property: JsonPropertyName("table_id")] long? TableId = null,
+    [property: JsonPropertyName("template_key")] string? Template = null,
+    [property: JsonPropertyName("custom_title")] string? Title = null,
+    [property: JsonPropertyName("message")] string? Body = null,
+    [property: JsonPropertyName("idempotency_key")] string? IdempotencyKey = null);

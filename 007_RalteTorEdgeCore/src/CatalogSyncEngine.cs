@@ -24,7 +24,8 @@ public sealed class CatalogSyncEngine
     private readonly ILogger<CatalogSyncEngine> _logger;
     private readonly CatalogSyncOptions _options;
 
-    private static readonly CatalogMutationState[] IncompleteStates;
+    private static readonly CatalogMutationState[] IncompleteStates =
+        [CatalogMutationState.Pending, CatalogMutationState.Syncing, CatalogMutationState.Conflict, CatalogMutationState.Rejected];
 
     public CatalogSyncEngine(
         EdgeDbContext db,

@@ -1,12 +1,13 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using RalteTor.Edge.Data;
 using RalteTor.Edge.Sync;
 
 namespace RalteTor.Edge.Core;
 
 /// <summary>
-/// Points a typed cloud HttpClient at the cloud (setting "Cloud:BaseUrl") and sends the edge
-/// token as a bearer through <see cref="EdgeAuthHandler"/>.
+/// Points a typed cloud HttpClient at the cloud (setting "Cloud:BaseUrl", else the address stored
+/// at pairing) and sends the edge token as a bearer through <see cref="EdgeAuthHandler"/>.
 /// </summary>
 public static class CloudHttpClientBuilderExtensions
 {
@@ -19,7 +20,14 @@ public static class CloudHttpClientBuilderExtensions
             .ConfigureHttpClient((sp, http) =>
             {
                 var url = sp.GetRequiredService<IConfiguration>()[BaseUrlSetting];
-                if (!string.IsNullOrWhiteSpace(url)) http.BaseAddress = new Uri(url.TrimEnd('/') + "/");
+                if (string.IsNullOrWhiteSpace(url))
+                {
+                    // Else the address given at pairing (CloudPairingService stores it).
+                    using var scope = sp.CreateScope();
+                    url = scope.ServiceProvider.GetRequiredService<EdgeDbContext>().Meta
+                        .Where(m => m.Key == CloudPairingService.BaseUrlKey).Select(m => m.Value).FirstOrDefault();
+                }
+                if (Uri.TryCreate(url?.TrimEnd('/') + "/", UriKind.Absolute, out var baseUri)) http.BaseAddress = baseUri;
             })
             .AddHttpMessageHandler<EdgeAuthHandler>();
     }

@@ -85,6 +85,12 @@ public sealed partial class ConfigSyncService
         await SetMetaAsync("policy.maxDiscountPercent", snap.MaxDiscountPercent.ToString(System.Globalization.CultureInfo.InvariantCulture), ct);
         if (snap.ApprovalPolicy is not null)
             await SetMetaAsync(ApprovalPolicyStore.MetaKey, ApprovalPolicyStore.Serialize(snap.ApprovalPolicy), ct);
+        // The panel's module switches; the request gate reads them on every call.
+        if (snap.Settings?.Modules is { } modules)
+            await SetMetaAsync("settings.modules", ModuleSwitches.FromCloud(modules).ToStored(), ct);
+        if (snap.SupportAttachments is not null)
+            await SetMetaAsync(SupportAttachmentPolicyStore.MetaKey, SupportAttachmentPolicyStore.Serialize(snap.SupportAttachments), ct);
+        if (snap.Settings is not null) await ApplySettingsAsync(snap.Settings, ct);
         if (snap.Loyalty is not null) await ApplyLoyaltyAsync(snap.Loyalty, ProgramWriteSource.Pull, ct);
         if (snap.VisitDiscount is not null) await ApplyVisitDiscountAsync(snap.VisitDiscount, ProgramWriteSource.Pull, ct);
         await SetMetaAsync(ETagKey, snap.ETag, ct);
@@ -129,6 +135,45 @@ public sealed partial class ConfigSyncService
         foreach (var t in program.Tiers)
             _db.VisitDiscountTiers.Add(new SnapshotVisitDiscountTier { Id = t.Id, VisitNumber = t.VisitNumber, DiscountPercent = t.DiscountPercent, SyncedAt = now });
         await SetMetaAsync("policy.visitDiscount.revision", program.Revision.ToString(System.Globalization.CultureInfo.InvariantCulture), ct);
+    }
+
+    /// <summary>
+    /// Writes the cloud's business settings to the local keys SettingsService reads. A local edit
+    /// still waiting in the outbox keeps its values until the cloud has it.
+    /// </summary>
+    private async Task ApplySettingsAsync(SettingsDto s, CancellationToken ct)
+    {
+        if (await _db.Outbox.AnyAsync(o => o.SyncedAt == null && o.EventType == "settings.updated", ct)) return;
+        var values = new (string Key, object? Value)[]
+        {
+            ("settings.revision", s.Revision), ("settings.lowStockThreshold", s.LowStockThreshold),
+            ("settings.sessionStartToleranceMinutes", s.SessionStartToleranceMinutes),
+            ("settings.sessionExpiryToleranceMinutes", s.SessionExpiryToleranceMinutes),
+            ("settings.autoCloseExpiredSessions", s.AutoCloseExpiredSessions), ("settings.receiptFooterMessage", s.ReceiptFooterMessage),
+            ("settings.autoPrintReceipt", s.AutoPrintReceipt), ("settings.kitchenEnabled", s.KitchenEnabled), ("settings.barEnabled", s.BarEnabled),
+            ("settings.kitchenRouteCashierOrders", s.KitchenRouteCashierOrders), ("settings.highestMinCharge", s.HighestMinCharge),
+            ("settings.minChargePerTariffPeriod", s.MinChargePerTariffPeriod),
+            ("settings.loyaltyVerificationRequired", s.LoyaltyVerificationRequired), ("settings.visitMinMinutes", s.VisitMinMinutes),
+            ("settings.visitMinAmount", s.VisitMinAmount), ("settings.loyaltyPolicyVersion", s.LoyaltyPolicyVersion),
+            ("settings.qrTableOpenMode", s.QrTableOpenMode), ("settings.qrWaiterCallEnabled", s.QrWaiterCallEnabled),
+            ("settings.qrWaiterCallLabel", s.QrWaiterCallLabel), ("settings.qrCheckRequestEnabled", s.QrCheckRequestEnabled),
+            ("settings.customerAppShowHistory", s.CustomerAppShowHistory),
+            ("settings.customerSignupRequiresApproval", s.CustomerSignupRequiresApproval),
+            (CloudPairingService.WhiteLabelKey, s.WhiteLabel), ("cloud.tenantName", s.TenantName),
+            ("settings.businessAddress", s.BusinessAddress), ("settings.businessPhone", s.BusinessPhone),
+            ("settings.receiptLogo", s.ReceiptLogo), ("settings.receiptLogoOmitted", s.ReceiptLogoOmitted),
+            ("settings.modules", s.Modules is { ValueKind: JsonValueKind.Object } m ? m.GetRawText() : null),
+        };
+        foreach (var (key, value) in values)
+        {
+            if (value is null) continue;
+            await SetMetaAsync(key, value switch
+            {
+                bool b => b ? "true" : "false",
+                IFormattable f => f.ToString(null, System.Globalization.CultureInfo.InvariantCulture),
+                _ => value.ToString()!,
+            }, ct);
+        }
     }
 
     private async Task<T?> ReadJsonAsync<T>(string key, CancellationToken ct) where T : class

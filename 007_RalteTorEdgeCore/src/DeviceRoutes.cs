@@ -130,6 +130,7 @@ namespace RalteTor.Edge.Core
             services.TryAddScoped<ConsoleManagementService>();
             services.TryAddScoped<ConsoleCloudCommands>();
             services.TryAddScoped<ConsoleAutomationHook>();
+            services.TryAddScoped<ConsoleSnapshotBuilder>();
             services.AddHostedService<ConsoleCommandWorker>();
             services.TryAddScoped<PsnAccountService>();
             services.TryAddScoped<GamepadAssetService>();

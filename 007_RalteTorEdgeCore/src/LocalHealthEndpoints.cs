@@ -36,7 +36,7 @@ namespace RalteTor.Edge.Core
         string? Audience = null,
         string? Title = null,
         string? Message = null,
-        string? IdempotencyKey = null);
+        [property: System.Text.Json.Serialization.JsonPropertyName("idempotency_key")] string? IdempotencyKey = null);
 
     /// <summary>
     /// CancelledReservationId and CustomerName stay null when no booking was cancelled.

@@ -14,17 +14,16 @@ public sealed class PowerShellUpdateInstallHost : IUpdateInstallHost
     public PowerShellUpdateInstallHost(UpdateStagePaths paths) => _paths = paths;
 
     /// <summary>
-    /// Whether the current process runs as administrator (always false outside Windows).
+    /// Whether the current process runs as administrator (root outside Windows).
     /// </summary>
     public bool IsElevated
     {
         get
         {
-            // WindowsIdentity is Windows-only, so other platforms report not elevated without
-            // touching it.
+            // WindowsIdentity is Windows-only; other platforms ask whether the process runs as root.
             if (!OperatingSystem.IsWindows())
             {
-                return false;
+                return Environment.IsPrivilegedProcess;
             }
 
             using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();

@@ -12,8 +12,15 @@ using RalteTor.Edge.Sync;
 /// </summary>
 public partial class Program
 {
-    static void AddStartServices(IServiceCollection services)
+    static void AddStartServices(IServiceCollection services, string coreRoot)
     {
+        // Windows only: the data files' ACL is narrowed at start and every ten minutes.
+        if (OperatingSystem.IsWindows())
+            DataFileAclHardener.Register(services, DataFileAcl.TargetsFor(Path.Combine(coreRoot, "Data", "raltetor.db"),
+                Path.Combine(coreRoot, "Backups"), Path.Combine(coreRoot, "Logs"), Directory.GetParent(coreRoot)?.FullName,
+                Path.Combine(coreRoot, "Data", "support-attachments")));
+        services.AddHostedService(sp => new AppSettingsUpgradeSnapshot(AppContext.BaseDirectory,
+            sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<AppSettingsUpgradeSnapshot>>()));
         services.AddSingleton<BootstrapSummaryReporter>();
         services.AddSingleton<IEdgeTokenStore, EdgeTokenStore>();
         services.AddSingleton(TimeProvider.System);

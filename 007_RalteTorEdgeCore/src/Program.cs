@@ -49,10 +49,11 @@ builder.Host
 
 // --- Servisler ---
 builder.Services.AddEdgeData();
-AddStartServices(builder.Services);
+AddStartServices(builder.Services, coreRoot);
 builder.Services.AddCatalogServices().AddCustomerServices();
 builder.Services.AddSessionServices();
 builder.Services.AddOpsServices().AddDeviceServices();
+AddCloudServices(builder.Services);
 // Scoped services get one instance per request. Singletons below are shared across all requests
 // and background work.
 builder.Services.AddScoped<BootstrapService>();
@@ -569,11 +570,13 @@ app.MapGet("/api/local/roles", async (RolePermissionService roles, CancellationT
 });
 
 MapStartRoutes(app);
+MapSyncAndDiagnosticsEndpoints(app);
 MapCatalogRoutes(app);
 MapCustomerRoutes(app);
 app.MapSessionRoutes();
 MapOpsRoutes(app);
 MapDeviceRoutes(app);
+MapCloudRoutes(app);
 
 app.Run();
 

@@ -244,30 +244,30 @@ public partial class Program
     /// </summary>
     private static void MapSyncAndDiagnosticsEndpoints(WebApplication app)
     {
-        app.MapPost("/api/sync/flush", async (SyncService sync, CancellationToken ct) =>
+        app.MapPost("/api/local/sync/now", async (SyncService sync, CancellationToken ct) =>
         {
             var value = await sync.FlushAsync(ct);
             return Results.Ok(value);
         });
-        app.MapGet("/api/sync/status", async (SyncService sync, CancellationToken ct) =>
+        app.MapGet("/api/local/sync/status", async (SyncService sync, CancellationToken ct) =>
         {
             var value = await sync.StatusAsync(ct);
             return Results.Ok(value);
         });
-        app.MapGet("/api/activity/backend-events", async (SyncService sync, CancellationToken ct) =>
+        app.MapGet("/api/local/sync/outbox/skipped", async (SyncService sync, CancellationToken ct) =>
         {
             var value = await sync.SkippedDetailsAsync(ct);
             return Results.Ok(value);
         });
         // Defaults to the last 10 sync log entries when take is not given.
-        app.MapGet("/api/sync/log", async (SyncService sync, int? take, CancellationToken ct)
+        app.MapGet("/api/local/sync/log", async (SyncService sync, int? take, CancellationToken ct)
             => Results.Ok(await sync.RecentLogsAsync(take ?? 10, ct)));
-        app.MapGet("/api/sync/verify", async (SyncService sync, CancellationToken ct) =>
+        app.MapPost("/api/local/sync/verify-chain", async (SyncService sync, CancellationToken ct) =>
         {
             var value = await sync.VerifyChainAsync(ct);
             return Results.Ok(value);
         });
-        app.MapPost("/api/sync/requeue-skipped", async (RequeueSkippedRequest? req, SyncService sync, ActivityLogService activity, EdgeDbContext db, ILoggerFactory logs, CancellationToken ct) =>
+        app.MapPost("/api/local/sync/outbox/requeue-skipped", async (RequeueSkippedRequest? req, SyncService sync, ActivityLogService activity, EdgeDbContext db, ILoggerFactory logs, CancellationToken ct) =>
         {
             // A missing or empty id list becomes null, which means every skipped event is
             // requeued, not none.
@@ -285,7 +285,7 @@ public partial class Program
                 requeued = requeued
             });
         });
-        app.MapPost("/api/sync/dismiss-skipped", async (RequeueSkippedRequest? req, SyncService sync, ActivityLogService activity, EdgeDbContext db, ILoggerFactory logs, CancellationToken ct) =>
+        app.MapPost("/api/local/sync/outbox/dismiss-skipped", async (RequeueSkippedRequest? req, SyncService sync, ActivityLogService activity, EdgeDbContext db, ILoggerFactory logs, CancellationToken ct) =>
         {
             // As with requeue, an empty or missing list dismisses all skipped events.
             var ids = req?.Ids is { Count: > 0 } sel ? sel : null;
@@ -300,10 +300,10 @@ public partial class Program
             });
         });
         // Defaults to the last 100 buffered log lines when take is not given.
-        app.MapGet("/api/diag/logs", (InMemoryLogBuffer logs, int? take) => Results.Ok(logs.Recent(take ?? 100)));
+        app.MapGet("/api/local/diag/errors", (InMemoryLogBuffer logs, int? take) => Results.Ok(logs.Recent(take ?? 100)));
 
         // Pricing snapshot diagnostics for a session.
-        app.MapGet("/api/diag/sessions/{id:long}/pricing-snapshot", async (HttpContext ctx, long id, SessionService sessions, CancellationToken ct) => {
+        app.MapGet("/api/local/diag/sessions/{id:long}/pricing", async (HttpContext ctx, long id, SessionService sessions, CancellationToken ct) => {
             // The resolved operator is passed along with the inspection request.
             var value = await sessions.InspectPricingSnapshotAsync(id, Program.ResolveOperator(ctx), ct);
             return Results.Ok(value);

@@ -246,8 +246,24 @@ namespace RalteTor.Edge.CloudStub
                         known["cloudId"] = db.NextId();
                         known["deviceId"] = Device(ctx)["id"]!.DeepClone();
                         db["events"].Add(known);
+                        // A support ticket opened at the till becomes a cloud ticket with its first message.
+                        if (S(e["eventType"]) == "support.ticket_created" && JsonNode.Parse(S(e["payloadJson"]) ?? "{}") is JsonObject p)
+                        {
+                            var ticketId = db.NextId();
+                            known["ticketId"] = ticketId;
+                            db["tickets"].Add(new JsonObject
+                            {
+                                ["id"] = ticketId, ["localUuid"] = S(p["localUuid"]), ["status"] = "open", ["category"] = S(p["category"]),
+                                ["priority"] = S(p["priority"]), ["subject"] = S(p["subject"]), ["createdAt"] = DateTimeOffset.UtcNow,
+                                ["messages"] = new JsonArray(new JsonObject
+                                {
+                                    ["id"] = db.NextId(), ["authorType"] = "edge", ["persona"] = "Kasa", ["body"] = S(p["body"]),
+                                    ["createdAt"] = DateTimeOffset.UtcNow, ["attachments"] = new JsonArray(),
+                                }),
+                            });
+                        }
                     }
-                    results.Add(new JsonObject { ["idempotencyKey"] = key, ["accepted"] = true, ["cloudId"] = known["cloudId"]!.DeepClone() });
+                    results.Add(new JsonObject { ["idempotencyKey"] = key, ["accepted"] = true, ["cloudId"] = known["cloudId"]!.DeepClone(), ["ticketId"] = known["ticketId"]?.DeepClone() });
                 }
                 return Json(results);
             });

@@ -60,22 +60,23 @@ public sealed class CatalogJobsTests(CoreFactory core) : IClassFixture<CoreFacto
         Assert.Contains(manage.EnumerateArray(), m => m.Id() == copy.Id());
     }
 
+    async Task Seed(Action<EdgeDbContext> add)
+    {
+        using var scope = core.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<EdgeDbContext>();
+        add(db);
+        await db.SaveChangesAsync();
+    }
+
     [Fact]
     public async Task Tariff_conflict_resolved_as_copy_once()
     {
         var t = await http.PostAsJsonAsync("/api/local/tariffs", new TariffDraft("Yerel", HourlyRate: 70m)).Ok();
-        long cid;
-        using (var scope = core.Services.CreateScope())
-        {
-            // What the sync engine stores when the cloud answers a push with a newer revision.
-            var db = scope.ServiceProvider.GetRequiredService<EdgeDbContext>();
-            var conflict = new TariffSyncConflict { TariffPublicId = t.Str("publicId"), LocalTariffId = t.Id(), RemoteRevision = 3,
-                LocalSnapshotJson = "{}", RelatedOperationIdsJson = "[]", ConflictingFieldsJson = """["name","hourlyRate"]""", DetectedSource = "push",
-                RemoteSnapshotJson = """{"tariff":{"name":"Bulut","hourlyRate":90},"schedules":[]}""", DetectedAt = DateTimeOffset.UtcNow };
-            db.TariffSyncConflicts.Add(conflict);
-            await db.SaveChangesAsync();
-            cid = conflict.Id;
-        }
+        // What the sync engine stores when the cloud answers a push with a newer revision.
+        await Seed(db => db.TariffSyncConflicts.Add(new TariffSyncConflict { Id = 501, TariffPublicId = t.Str("publicId"), LocalTariffId = t.Id(),
+            RemoteRevision = 3, LocalSnapshotJson = "{}", RelatedOperationIdsJson = "[]", ConflictingFieldsJson = """["name","hourlyRate"]""",
+            DetectedSource = "push", RemoteSnapshotJson = """{"tariff":{"name":"Bulut","hourlyRate":90},"schedules":[]}""", DetectedAt = DateTimeOffset.UtcNow }));
+        const long cid = 501;
         Assert.Equal("conflict", (await http.GetAsync("/api/local/tariffs/manage").Ok()).EnumerateArray().Single(x => x.Id() == t.Id()).Str("syncState"));
         await http.GetAsync($"/api/local/tariff-conflicts/{cid}").Ok();
         await http.PostAsync($"/api/local/tariff-conflicts/{cid}/resolve-as-copy", null).Ok();
@@ -118,6 +119,19 @@ public sealed class CatalogJobsTests(CoreFactory core) : IClassFixture<CoreFacto
         Assert.False((await http.PostAsync($"/api/local/product-categories/{cat.Id()}/deactivate", null).Ok()).GetProperty("isActive").GetBoolean());
         await http.PostAsync($"/api/local/product-categories/{cat.Id()}/retry-sync", null).Ok();
         Assert.Contains((await http.GetAsync("/api/local/product-categories/manage").Ok()).EnumerateArray(), x => x.Id() == cat.Id());
+    }
+
+    [Fact]
+    public async Task Category_conflict_takes_the_cloud_version()
+    {
+        var cat = await http.PostAsJsonAsync("/api/local/product-categories", new ProductCategoryDraft("Atıştırmalık")).Ok();
+        await Seed(db => db.CatalogSyncConflicts.Add(new CatalogSyncConflict { Id = 601, EntityType = "productCategory", EntityPublicId = cat.Str("publicId"),
+            LocalEntityId = cat.Id(), RemoteRevision = 4, LocalSnapshotJson = "{}", RelatedOperationIdsJson = "[]", ConflictingFieldsJson = """["name"]""",
+            DetectedSource = "push", RemoteSnapshotJson = """{"productCategory":{"name":"Cips"}}""", DetectedAt = DateTimeOffset.UtcNow }));
+        Assert.Equal(601, (await http.GetAsync($"/api/local/product-categories/manage").Ok()).EnumerateArray().Single(c => c.Id() == cat.Id()).GetProperty("openConflictId").GetInt64());
+        await http.GetAsync("/api/local/catalog-conflicts/601").Ok();
+        await http.PostAsync("/api/local/catalog-conflicts/601/resolve-accept-remote", null).Ok();
+        Assert.Equal("Cips", (await http.GetAsync($"/api/local/product-categories/manage").Ok()).EnumerateArray().Single(c => c.Id() == cat.Id()).Str("name"));
     }
 
     async Task<string> Category(string name) =>

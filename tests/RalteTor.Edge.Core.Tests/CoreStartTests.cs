@@ -37,15 +37,18 @@ public sealed class CoreStartTests(CoreFactory core) : IClassFixture<CoreFactory
         using (var scope = core.Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<EdgeDbContext>();
-            db.OverrideCredentials.Add(new SnapshotOverrideCredential { Id = 1, Name = "Ayşe", Role = "cashier", PinHash = "x", PinSalt = "y" });
+            var salt = Shared.PinHasher.NewSaltB64();
+            db.OverrideCredentials.Add(new SnapshotOverrideCredential { Id = 1, Name = "Ayşe", Role = "admin", PinHash = Shared.PinHasher.HashB64("4321", salt), PinSalt = salt });
             await db.SaveChangesAsync();
         }
         try
         {
             Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("/api/local/roles")).StatusCode);
-            var withBadToken = new HttpRequestMessage(HttpMethod.Get, "/api/local/roles");
-            withBadToken.Headers.Add("X-Edge-Auth", "not-a-token");
-            Assert.Equal(HttpStatusCode.Unauthorized, (await http.SendAsync(withBadToken)).StatusCode);
+            // A PIN login's token opens the gate on the next requests (one session store per process).
+            var login = await (await http.PostAsJsonAsync("/api/local/auth/login", new { pin = "4321" })).Content.ReadFromJsonAsync<JsonElement>();
+            var withToken = new HttpRequestMessage(HttpMethod.Get, "/api/local/roles");
+            withToken.Headers.Add("X-Edge-Auth", login.GetProperty("token").GetString());
+            Assert.Equal(HttpStatusCode.OK, (await http.SendAsync(withToken)).StatusCode);
         }
         finally
         {

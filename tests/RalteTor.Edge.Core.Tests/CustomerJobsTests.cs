@@ -85,6 +85,18 @@ public sealed class CustomerJobsTests : IClassFixture<CoreFactory>
     }
 
     [Fact]
+    public async Task Inbox_order_is_listed_and_rejected_with_a_reason()
+    {
+        await Seed(db => db.CustomerInboxItems.Add(new CustomerInboxItem { Id = 77, Kind = "order", CloudRequestId = 5, Status = "pending",
+            PayloadJson = "{}", TableName = "M1", CustomerName = "Ece", CreatedAt = DateTimeOffset.UtcNow }));
+        Assert.Contains((await http.GetAsync("/api/local/customer-inbox").Ok()).GetProperty("items").EnumerateArray(), x => x.Id() == 77);
+        Assert.Equal(HttpStatusCode.BadRequest, await http.PostAsJsonAsync("/api/local/customer-inbox/77/reject", new { reason = " " }).Status());
+        var done = await http.PostAsJsonAsync("/api/local/customer-inbox/77/reject", new { reason = "stok yok" }).Ok();
+        Assert.Equal("rejected", done.Str("resolution"));
+        Assert.Equal(HttpStatusCode.BadRequest, await http.PostAsJsonAsync("/api/local/customer-inbox/77/done", new { }).Status());
+    }
+
+    [Fact]
     public async Task Reservation_book_edit_cancel_and_waiting_list()
     {
         await Seed(db => db.Tables.Add(new SnapshotTable { Id = 901, Name = "R1", Status = "available", IsActive = true, Icon = "", Type = "table", PublicId = "t-901" }));

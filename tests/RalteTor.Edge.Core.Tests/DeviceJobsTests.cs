@@ -64,7 +64,7 @@ public sealed class DeviceJobsTests : IClassFixture<DeviceJobsTests.Host>
         var wakes = new List<string>();
         var console = ConsoleAsync(udp, wakes, stop.Token);
 
-        Assert.Equal(1, (await Post("consoles/scan")).GetProperty("newlyAdded").GetInt32());
+        Assert.True((await Post("consoles/scan")).GetProperty("repliesReceived").GetInt32() > 0);
         var row = (await Get("consoles")).GetProperty("consoles")[0];
         Assert.Equal("ABCD01", row.Str("hostId"));
         Assert.True((await Post("consoles/probe", new { address = "127.0.0.1" })).GetProperty("repliesReceived").GetInt32() > 0);

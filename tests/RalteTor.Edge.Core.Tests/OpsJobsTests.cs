@@ -28,6 +28,7 @@ public sealed class OpsJobsTests : IClassFixture<OpsJobsTests.Host>
             db.Tariffs.Add(new SnapshotTariff { Id = 1, Name = "Std", HourlyRate = 60, IsActive = true, Type = "hourly" });
             for (var i = 1; i <= 4; i++)
                 db.Tables.Add(new SnapshotTable { Id = i, Name = $"M{i}", IsActive = true, Status = "available", PublicId = $"t{i}" });
+            db.Products.Add(new SnapshotProduct { Id = 1, Name = "Tost", Price = 50, IsActive = true, PrepStation = "kitchen" });
             db.SaveChanges();
         }
         public void Dispose() => Core.Dispose();
@@ -87,26 +88,32 @@ public sealed class OpsJobsTests : IClassFixture<OpsJobsTests.Host>
     }
 
     [Fact]
-    public async Task Printer_setting_sends_the_test_receipt_to_a_network_printer()
+    public async Task Printer_settings_send_the_test_receipt_and_a_kitchen_ticket_to_a_network_printer()
     {
         var printer = new TcpListener(IPAddress.Loopback, 0);
         printer.Start();
         var port = ((IPEndPoint)printer.LocalEndpoint).Port;
-        var job = Task.Run(async () =>
+        async Task<byte[]> Job()
         {
             using var client = await printer.AcceptTcpClientAsync();
             using var bytes = new MemoryStream();
             await client.GetStream().CopyToAsync(bytes);
             return bytes.ToArray();
-        });
+        }
+        var job = Job();
         var setting = new { mode = "network", host = "127.0.0.1", port, width = 80, format = "escpos" };
         Assert.Equal(port, (await Http.PutAsJsonAsync("/api/local/printer?role=receipt", setting).Ok()).GetProperty("port").GetInt32());
         Assert.Equal(port, (await Get("printer?role=receipt")).GetProperty("port").GetInt32());
         var test = await Post("printer/test?role=receipt", setting);
         Assert.True(test.GetProperty("printed").GetBoolean());
         var sent = await job.WaitAsync(TimeSpan.FromSeconds(10));
-        printer.Stop();
         Assert.Equal(0x1B, sent[0]);
+
+        job = Job();
+        await Http.PutAsJsonAsync("/api/local/printer?role=kitchen", setting).Ok();
+        await Post("orders", new { tableId = 0, items = new[] { new { productId = 1L, name = "Tost", quantity = 2, unitPrice = 50m } } });
+        Assert.Contains("Tost", Encoding.UTF8.GetString(await job.WaitAsync(TimeSpan.FromSeconds(10))));
+        printer.Stop();
         Assert.Equal((int)HttpStatusCode.BadRequest, (int)await Http.PutAsJsonAsync("/api/local/printer?role=nope", setting).Status());
     }
 

@@ -1,6 +1,5 @@
 using System.Net.Http.Json;
 using System.Text.Json;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using RalteTor.Edge.Data;
@@ -23,8 +22,7 @@ public sealed class SessionJobsTests : IClassFixture<SessionJobsTests.Host>
         public readonly HttpClient Http;
         public Host()
         {
-            var app = Core.WithWebHostBuilder(b => b.UseDefaultServiceProvider(o => o.ValidateOnBuild = false)
-                .ConfigureTestServices(s => s.AddSingleton<TimeProvider>(Clock)));
+            var app = Core.WithWebHostBuilder(b => b.ConfigureTestServices(s => s.AddSingleton<TimeProvider>(Clock)));
             Http = app.CreateClient();
             using var scope = app.Services.CreateScope();
             var db = scope.ServiceProvider.GetRequiredService<EdgeDbContext>();
@@ -77,6 +75,7 @@ public sealed class SessionJobsTests : IClassFixture<SessionJobsTests.Host>
         var s = await Post("sessions", new { tableId = 1, tariffId = 1, customerId = (long?)null, plannedMinutes = 60, prepaidAmount = 20m });
         Assert.Equal(60, s.GetProperty("plannedMinutes").GetInt32());
         Assert.Equal(20m, D(s, "paidAmount"));
+        Assert.Equal(25m, D(await Post($"sessions/{L(s, "id")}/collect", new { amount = 5m, method = "card", idempotencyKey = "c1" }), "paidAmount"));
         h.Clock.Now = h.Clock.Now.AddMinutes(30);
         var closed = await Close(L(s, "id"));
         Assert.Equal(2, St(closed));
@@ -96,7 +95,7 @@ public sealed class SessionJobsTests : IClassFixture<SessionJobsTests.Host>
         var swapped = await Post($"sessions/{a}/swap", new { targetId = b, expectedSourceTableId = 4, expectedTargetTableId = 3 });
         Assert.Equal(3, L(swapped, "tableId"));
         h.Clock.Now = h.Clock.Now.AddMinutes(20);
-        var target = await Post($"sessions/{a}/transfer-to", new { targetId = b });
+        var target = await Post($"sessions/{a}/transfer-to", new { targetSessionId = b });
         Assert.True(D(target, "transferredAmount") > 0);
         Assert.Equal(2, St(await Get($"sessions/{a}/detail") is var d ? d.GetProperty("session") : default));
     }
@@ -109,7 +108,7 @@ public sealed class SessionJobsTests : IClassFixture<SessionJobsTests.Host>
         Assert.Equal(2, L(await Post($"sessions/{id}/change-tariff", new { tariffId = 2 }), "tariffId"));
         var extended = await Post($"sessions/{id}/time-limit", new { action = "extend", minutes = 15 });
         Assert.Equal(35, extended.GetProperty("plannedMinutes").GetInt32());
-        var unlimited = await Post($"sessions/{id}/time-limit", new { action = "unlimited" });
+        var unlimited = await Post($"sessions/{id}/time-limit", new { minutes = (int?)null, amount = (decimal?)null });
         Assert.Equal(JsonValueKind.Null, unlimited.GetProperty("plannedMinutes").ValueKind);
     }
 
@@ -164,15 +163,25 @@ public sealed class SessionJobsTests : IClassFixture<SessionJobsTests.Host>
         var rows = await Get("receivables");
         Assert.Contains(rows.EnumerateArray(), r => L(r, "sessionId") == id && D(r, "remainingAmount") == open);
         Assert.Contains((await Get("receivables/by-customer")).EnumerateArray(), c => L(c, "customerId") == 1);
-        var after = await Post($"receivables/{id}/collect", new { amount = open, method = "cash", idempotencyKey = "k1" });
+        var after = await Post($"receivables/{id}/collect", new { amount = open, paymentMethod = "cash", idempotencyKey = "k1" });
         Assert.Equal(0m, D(after, "remainingAmount"));
+    }
+
+    [Fact]
+    public async Task Manual_receivable_is_created_collected_and_deleted()
+    {
+        var r = await Post("receivables", new { customerId = 1, amount = 50m, note = "Elden borç" });
+        var rid = L(r, "receivableId");
+        Assert.Equal(30m, D(await Post($"receivables/manual/{rid}/collect", new { amount = 20m, paymentMethod = "cash", idempotencyKey = "m1" }), "remainingAmount"));
+        await Post($"receivables/manual/{rid}/delete");
+        Assert.DoesNotContain((await Get("receivables")).EnumerateArray(), x => L(x, "receivableId") == rid);
     }
 
     [Fact]
     public async Task Cancel_and_refund_end_sessions_and_free_the_table()
     {
         var a = await Open(9);
-        Assert.Equal(3, St(await Post($"sessions/{a}/cancel", new { reason = "yanlış masa" })));
+        Assert.Equal(3, St(await Post($"sessions/{a}/cancel", new { reason = "yanlış masa", pin = (string?)null })));
         var b = await Open(9);
         h.Clock.Now = h.Clock.Now.AddMinutes(15);
         await Close(b);
@@ -279,7 +288,7 @@ public sealed class SessionJobsTests : IClassFixture<SessionJobsTests.Host>
     public async Task Cutting_time_below_the_prepayment_needs_a_manager_pin()
     {
         var s = await Post("sessions", new { tableId = 17, tariffId = 1, customerId = (long?)null, plannedMinutes = 60, prepaidAmount = 60m });
-        using var r = await Http.PostAsJsonAsync($"/api/local/sessions/{L(s, "id")}/time-limit", new { action = "set", totalMinutes = 30 });
+        using var r = await Http.PostAsJsonAsync($"/api/local/sessions/{L(s, "id")}/time-limit", new { minutes = 30 });
         Assert.Contains("manager_pin_required", await r.Content.ReadAsStringAsync());
         Assert.Equal(60, (await Get($"sessions/{L(s, "id")}/detail")).GetProperty("session").GetProperty("plannedMinutes").GetInt32());
     }
