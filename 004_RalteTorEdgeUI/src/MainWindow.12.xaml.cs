@@ -72,7 +72,7 @@ public partial class MainWindow
                 saleCustomerId = cid;
             }
             var items = dlg.Items.Select(i => new
-                { productId = i.ProductId, productName = i.Name, quantity = i.Quantity, unitPrice = i.UnitPrice }).ToList();
+                { productId = i.ProductId, name = i.Name, quantity = i.Quantity, unitPrice = i.UnitPrice }).ToList();
             // tableId 0 is what marks this as a counter sale. The order is created with no
             // customer; the chosen customer is sent only with the pay request.
             var orderResp = await Http.PostAsJsonAsync("/api/local/orders",

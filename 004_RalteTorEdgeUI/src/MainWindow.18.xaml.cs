@@ -90,9 +90,9 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             // The second payload is used only when a retry with force is needed; it carries the
             // same fields plus the force flag.
             var resp = await OpenSessionWithOverrideAsync(
-                new { tableId = it.Id, tariffId, plannedMinutes = planned, prepaid, paymentMethod = "cash", timeBudget },
+                new { tableId = it.Id, tariffId, plannedMinutes = planned, prepaidAmount = prepaid, prepaidMethod = "cash", timeBudgetAmount = timeBudget },
                 it,
-                force => new { tableId = id, tariffId, plannedMinutes = planned, prepaid, paymentMethod = "cash", timeBudget, force },
+                force => new { tableId = id, tariffId, plannedMinutes = planned, prepaidAmount = prepaid, prepaidMethod = "cash", timeBudgetAmount = timeBudget, force },
                 false);
             // A null response means no request result to report, so nothing is shown here.
             if (resp is null)

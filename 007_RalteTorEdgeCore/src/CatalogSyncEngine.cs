@@ -25,7 +25,7 @@ public sealed class CatalogSyncEngine
     private readonly CatalogSyncOptions _options;
 
     private static readonly CatalogMutationState[] IncompleteStates =
-        [CatalogMutationState.Pending, CatalogMutationState.Syncing, CatalogMutationState.Conflict, CatalogMutationState.Rejected];
+        new[] { CatalogMutationState.Pending, CatalogMutationState.Syncing, CatalogMutationState.Conflict, CatalogMutationState.Rejected };
 
     public CatalogSyncEngine(
         EdgeDbContext db,

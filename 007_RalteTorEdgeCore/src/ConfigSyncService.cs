@@ -85,11 +85,9 @@ public sealed partial class ConfigSyncService
         await SetMetaAsync("policy.maxDiscountPercent", snap.MaxDiscountPercent.ToString(System.Globalization.CultureInfo.InvariantCulture), ct);
         if (snap.ApprovalPolicy is not null)
             await SetMetaAsync(ApprovalPolicyStore.MetaKey, ApprovalPolicyStore.Serialize(snap.ApprovalPolicy), ct);
-        // The panel's module switches; the request gate reads them on every call.
-        if (snap.Settings?.Modules is { } modules)
-            await SetMetaAsync("settings.modules", ModuleSwitches.FromCloud(modules).ToStored(), ct);
         if (snap.SupportAttachments is not null)
             await SetMetaAsync(SupportAttachmentPolicyStore.MetaKey, SupportAttachmentPolicyStore.Serialize(snap.SupportAttachments), ct);
+        await ApplyCatalogAsync(snap, now, ct);
         if (snap.Settings is not null) await ApplySettingsAsync(snap.Settings, ct);
         if (snap.Loyalty is not null) await ApplyLoyaltyAsync(snap.Loyalty, ProgramWriteSource.Pull, ct);
         if (snap.VisitDiscount is not null) await ApplyVisitDiscountAsync(snap.VisitDiscount, ProgramWriteSource.Pull, ct);
@@ -135,6 +133,62 @@ public sealed partial class ConfigSyncService
         foreach (var t in program.Tiers)
             _db.VisitDiscountTiers.Add(new SnapshotVisitDiscountTier { Id = t.Id, VisitNumber = t.VisitNumber, DiscountPercent = t.DiscountPercent, SyncedAt = now });
         await SetMetaAsync("policy.visitDiscount.revision", program.Revision.ToString(System.Globalization.CultureInfo.InvariantCulture), ct);
+    }
+
+    /// <summary>
+    /// Upserts the cloud's tables, tariffs, products, their categories and devices by id. A row
+    /// with a local edit still on its way to the cloud (an incomplete mutation) keeps the local
+    /// values; nothing is deleted here.
+    /// </summary>
+    private async Task ApplyCatalogAsync(ConfigSnapshotDto snap, DateTimeOffset now, CancellationToken ct)
+    {
+        var done = new[] { CatalogMutationState.Completed, CatalogMutationState.Cancelled };
+        var busy = (await _db.CatalogMutations.Where(m => !done.Contains(m.State)).Select(m => m.EntityPublicId).ToListAsync(ct))
+            .Concat(await _db.TariffMutations.Where(m => m.State != TariffMutationState.Synced && m.State != TariffMutationState.Cancelled && m.State != TariffMutationState.Superseded)
+                .Select(m => m.TariffPublicId).ToListAsync(ct))
+            .ToHashSet(StringComparer.Ordinal);
+        bool Busy(string? publicId) => publicId is not null && busy.Contains(publicId);
+
+        foreach (var c in snap.TableCategories ?? [])
+        {
+            var row = await _db.TableCategories.FindAsync([c.Id], ct) ?? _db.TableCategories.Add(new SnapshotTableCategory { Id = c.Id }).Entity;
+            (row.Name, row.SortOrder, row.DefaultTariffId, row.SyncedAt) = (c.Name, c.SortOrder, c.DefaultTariffId, now);
+        }
+        foreach (var t in snap.Tables.Where(t => !Busy(t.PublicId)))
+        {
+            var row = await _db.Tables.FindAsync([t.Id], ct) ?? _db.Tables.Add(new SnapshotTable { Id = t.Id }).Entity;
+            (row.Name, row.Status, row.CategoryId, row.Zone, row.Type, row.CategorySort, row.CategoryName) = (t.Name, t.Status, t.CategoryId, t.Zone, t.Type, t.CategorySort, t.CategoryName);
+            (row.DefaultTariffId, row.Icon, row.PublicId, row.Revision, row.IsActive) = (t.DefaultTariffId, t.Icon, t.PublicId, t.Revision, t.IsActive);
+            (row.OwnDefaultTariffId, row.DefaultTariffPublicId, row.TypeLabel, row.SyncedAt) = (t.OwnDefaultTariffId, t.DefaultTariffPublicId, t.TypeLabel, now);
+            row.LastSyncedJson = TableCloudState.BuildJson(CatalogLocalState.Describe(row));
+        }
+        foreach (var t in snap.Tariffs.Where(t => !Busy(t.PublicId)))
+        {
+            var row = await _db.Tariffs.FindAsync([t.Id], ct) ?? _db.Tariffs.Add(new SnapshotTariff { Id = t.Id }).Entity;
+            (row.Name, row.HourlyRate, row.Type, row.OpeningFee, row.MinimumMinutes, row.IncrementMinutes) = (t.Name, t.HourlyRate, t.Type, t.OpeningFee, t.MinimumMinutes, t.IncrementMinutes);
+            (row.IncrementPrice, row.MinCharge, row.RoundingStep, row.RoundingType, row.IsActive) = (t.IncrementPrice, t.MinCharge, t.RoundingStep, t.RoundingType, t.IsActive);
+            (row.DurationMinutes, row.MinDurationMinutes, row.CloudUpdatedAt, row.PublicId, row.Revision, row.SyncedAt) = (t.DurationMinutes, t.MinDurationMinutes, t.UpdatedAt, t.PublicId, t.Revision, now);
+            row.CategoryIdsJson = t.CategoryIds is null ? null : JsonSerializer.Serialize(t.CategoryIds);
+        }
+        foreach (var c in (snap.ProductCategories ?? []).Where(c => !Busy(c.PublicId)))
+        {
+            var row = await _db.ProductCategories.FindAsync([c.Id], ct) ?? _db.ProductCategories.Add(new SnapshotProductCategory { Id = c.Id, IsActive = true }).Entity;
+            (row.Name, row.SortOrder, row.PublicId, row.Revision, row.SyncedAt) = (c.Name, c.SortOrder, c.PublicId, c.Revision, now);
+            row.LastSyncedJson = ProductCategoryCloudState.BuildJson(CatalogLocalState.Describe(row));
+        }
+        foreach (var p in snap.Products.Where(p => !Busy(p.PublicId)))
+        {
+            var row = await _db.Products.FindAsync([p.Id], ct) ?? _db.Products.Add(new SnapshotProduct { Id = p.Id }).Entity;
+            var state = CatalogLocalState.Describe(p, row);
+            (row.Name, row.Price, row.CategoryId, row.Stock, row.TracksStock, row.MinStock, row.IsActive) = (p.Name, p.Price, p.CategoryId, p.Stock, p.TracksStock, p.MinStock, p.IsActive);
+            (row.PrepStation, row.Barcode, row.PublicId, row.Revision, row.CategoryPublicId) = (p.PrepStation, p.Barcode, state.PublicId, p.Revision, state.CategoryPublicId);
+            (row.Cost, row.TaxRate, row.Description, row.Unit, row.IsIngredient, row.SortOrder, row.SyncedAt) = (state.Cost, state.TaxRate, state.Description, state.Unit ?? "", state.IsIngredient, state.SortOrder, now);
+        }
+        foreach (var d in snap.Devices)
+        {
+            var row = await _db.Devices.FindAsync([d.Id], ct) ?? _db.Devices.Add(new SnapshotDevice { Id = d.Id }).Entity;
+            (row.DeviceNo, row.Name, row.Type, row.Status, row.SyncedAt) = (d.DeviceNo, d.Name ?? "", d.Type, d.Status, now);
+        }
     }
 
     /// <summary>

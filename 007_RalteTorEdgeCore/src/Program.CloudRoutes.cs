@@ -76,10 +76,10 @@ public partial class Program
         {
             var r = await cloud.RequestPanelTicketAsync(Station(ctx)?.CredentialId ?? 0, ct);
             if (!r.Ok || string.IsNullOrWhiteSpace(r.Ticket))
-                return Results.Json(new { error = r.Error }, statusCode: r.Error == "unauthorized" ? 401 : 503);
+                return Results.Json(new { error = r.Error }, statusCode: r.Error switch { "offline" => 503, "forbidden" => 403, "rate_limited" => 429, _ => 502 });
             var baseUrl = cfg[CloudHttpClientBuilderExtensions.BaseUrlSetting]
                 ?? await db.Meta.Where(m => m.Key == CloudPairingService.BaseUrlKey).Select(m => m.Value).FirstOrDefaultAsync(ct);
-            return Results.Ok(new { url = $"{baseUrl?.TrimEnd('/')}/panel/exchange?ticket={Uri.EscapeDataString(r.Ticket)}" });
+            return Results.Ok(new { url = ManagementPanelLink.Build(baseUrl, r.Ticket) });
         });
 
         // ---- Diagnostics ----

@@ -26,7 +26,7 @@ public sealed record RemoteCloseRequest(
 /// </summary>
 public sealed record RemoteCancelRequest(
     string? Reason = null,
-    string? RequestId = null
+    [property: System.Text.Json.Serialization.JsonPropertyName("idempotencyKey")] string? RequestId = null
 );
 
 /// <summary>

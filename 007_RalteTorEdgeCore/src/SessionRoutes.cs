@@ -53,6 +53,8 @@ namespace RalteTor.Edge.Core
             api.MapPost("/sessions/quote-minutes", SessionFeature.QuoteOpening);
             api.MapGet("/sessions/{id:long}/quote-minutes", SessionFeature.QuoteSession);
             api.MapGet("/sessions/{id:long}/detail", SessionFeature.Get);
+            api.MapGet("/sessions/{id:long}/timeline", SessionFeature.Timeline);
+            api.MapGet("/sessions/{id:long}/changes", SessionFeature.Changes);
             api.MapPost("/sessions/{id:long}/transfer-to", SessionFeature.TransferInto);
             api.MapGet("/tables/{tableId:long}/history", SessionFeature.TableHistory);
             api.MapPut("/tables/{id:long}/status", SessionFeature.SetTableStatus);
@@ -101,6 +103,19 @@ namespace RalteTor.Edge.Core
             api.MapPost("/coupons/validate", async (CouponValidateRequest req, CouponService coupons, CancellationToken ct) =>
                 Results.Ok(await coupons.ValidateAsync(req.Code, req.SessionAmount, req.CustomerId, ct)));
             api.MapGet("/discount-catalog", async (DiscountCatalogService catalog, CancellationToken ct) => Results.Ok(await catalog.GetAsync(ct)));
+            // A manual discount (amount, coupon or points) takes the place of a promotion.
+            api.MapGet("/sessions/{id:long}/discount-offers", async (long id, decimal? amount, long? customerId, decimal? discount,
+                string? couponCode, int? points, SessionService sessions, VisitDiscountService visitDiscounts,
+                CustomerCampaignService campaigns, PromotionService promotions, EdgeDbContext db, TimeProvider clock, CancellationToken ct) =>
+            {
+                if (await db.Sessions.FindAsync([id], ct) is not { } session)
+                    return Results.NotFound(new { message = "Oturum bulunamadı." });
+                var view = amount is null ? (await sessions.ListActiveAsync(ct)).FirstOrDefault(v => v.Id == id) : null;
+                var total = amount ?? (view is null ? 0m : view.LiveAmount + view.OpenOrdersTotal + view.TransferredAmount);
+                var hasManualDiscount = !string.IsNullOrWhiteSpace(couponCode) || points > 0 || discount > 0m;
+                return Results.Ok(await global::Program.LoadDiscountOffersAsync(session, total, customerId, !hasManualDiscount,
+                    visitDiscounts, campaigns, promotions, db, clock.GetLocalNow(), ct));
+            });
 
             global::Program.MapSessionHandlers(app);
             return app;
@@ -111,7 +126,7 @@ namespace RalteTor.Edge.Core
 
         /// <summary>The floor: every active table with its running session, in section order.</summary>
         private static async Task<IResult> ListLiveTablesAsync(HttpContext ctx, EdgeDbContext db, SessionService sessions,
-            TableSectionGuard sections, CancellationToken ct)
+            TableSectionGuard sections, RemoteSessionStore remote, CancellationToken ct)
         {
             var covered = await sections.CoveredTableIdsAsync(global::Program.StationSectionScope(ctx), ct);
             var tables = (await db.Tables.AsNoTracking().Where(t => t.IsActive).ToListAsync(ct))
@@ -123,6 +138,11 @@ namespace RalteTor.Edge.Core
                 id = t.Id, name = t.Name, zone = t.Zone, type = t.Type, occupied = open.ContainsKey(t.Id),
                 session = open.GetValueOrDefault(t.Id), categorySort = t.CategorySort, categoryName = t.CategoryName,
                 defaultTariffId = t.DefaultTariffId, categoryId = t.CategoryId, status = t.Status, icon = t.Icon, typeLabel = t.TypeLabel,
+                // A session opened on the web: shown on a free table, a conflict on a busy one; adoptable as AdoptAsync allows.
+                remoteSession = remote.ForTable(t.Id), remoteOccupied = remote.ForTable(t.Id) is not null && !open.ContainsKey(t.Id),
+                conflict = remote.ForTable(t.Id) is not null && open.ContainsKey(t.Id),
+                conflictCloudSessionId = open.ContainsKey(t.Id) ? remote.ForTable(t.Id)?.CloudSessionId : null,
+                adoptable = remote.ForTable(t.Id) is { OwnerTillName: null } && !open.ContainsKey(t.Id),
             }));
         }
 

@@ -30,17 +30,17 @@ public static class StatusEndpoints
                 fence.IsBlocked,
                 fence.BlockedSince,
                 fence.Reason,
-                cloudAuth.IsAuthInvalid,
+                cloudAuthInvalid = cloudAuth.IsAuthInvalid,
                 cloudAuthWarning = cloudAuth.CurrentWarning,
-                lastPullOk = remote.Online,
-                snapshotTables = await db.Tables.CountAsync(ct),
+                online = remote.Online,
+                tables = await db.Tables.CountAsync(ct),
                 snapshotOverrideCredentials = await db.OverrideCredentials.CountAsync(c => c.PinHash != "", ct),
                 snapshotTariffs = await db.Tariffs.CountAsync(ct),
                 snapshotProducts = await db.Products.CountAsync(ct),
                 snapshotCustomers = await db.Customers.CountAsync(c => c.DeletedAt == null, ct),
                 activeSessions = await db.Sessions.CountAsync(s => s.Status == SessionState.Active || s.Status == SessionState.Paused, ct),
-                outboxPending = await db.Outbox.CountAsync(o => o.SyncedAt == null && o.SkippedAt == null, ct),
-                outboxSkipped = await db.Outbox.CountAsync(o => o.SkippedAt != null && o.SyncedAt == null, ct),
+                pendingOutbox = await db.Outbox.CountAsync(o => o.SyncedAt == null && o.SkippedAt == null, ct),
+                skippedOutbox = await db.Outbox.CountAsync(o => o.SkippedAt != null && o.SyncedAt == null, ct),
                 lastSyncError = await db.Outbox
                     .Where(o => o.SyncedAt == null && o.SkippedAt == null && o.LastError != null)
                     .OrderByDescending(o => o.Id)
@@ -48,12 +48,12 @@ public static class StatusEndpoints
                     .FirstOrDefaultAsync(ct),
                 configEtag = await config.GetMetaAsync("config.etag", ct),
                 configLastPullAt = await config.GetMetaAsync("config.lastPullAt", ct),
-                cloudTenantName = await config.GetMetaAsync("cloud.tenantName", ct),
-                whiteLabelViolated = await config.IsWhiteLabelEnabledAsync(ct),
+                tenantName = await config.GetMetaAsync("cloud.tenantName", ct),
+                whiteLabel = await config.IsWhiteLabelEnabledAsync(ct),
                 latestStationFailureId = stationTickets.LatestFailureId,
-                staffPinMaxDigits = StaffPinLengths.MaxDigits((await ApprovalPolicyStore.ReadAsync(db, ct)).PinLength),
+                pinMaxDigits = StaffPinLengths.MaxDigits((await ApprovalPolicyStore.ReadAsync(db, ct)).PinLength),
                 approvalPromptsEnabled = (await ApprovalPolicyStore.ReadAsync(db, ct)).ApprovalPromptsEnabled,
-                modules = (await SettingsService.ModuleSwitchesAsync(db, ct)).ToStored()
+                modulesSignature = (await SettingsService.ModuleSwitchesAsync(db, ct)).ToStored()
             });
         })
 .WithTags("Diagnostics")

@@ -311,6 +311,12 @@ namespace RalteTor.Edge.CloudStub
                     ["resetCustomerWallets"] = B(body["resetCustomerWallets"]), ["idempotencyKey"] = S(body["idempotencyKey"]),
                 };
                 db["resets"].Add(reset);
+                // Each till applies the reset when it pulls this command.
+                db["commands"].Add(new JsonObject
+                {
+                    ["id"] = db.NextId(), ["kind"] = "data.reset",
+                    ["payloadJson"] = new JsonObject { ["resetId"] = S(reset["resetId"]), ["generation"] = db.Generation }.ToJsonString(),
+                });
                 if (B(body["resetCustomerWallets"])) foreach (var c in db["customers"]) c["balance"] = 0;
                 return Json(new JsonObject { ["success"] = true, ["resetId"] = S(reset["resetId"]), ["generation"] = db.Generation, ["alreadyRunning"] = false });
             });
@@ -320,7 +326,7 @@ namespace RalteTor.Edge.CloudStub
                 if (reset is null) return Error(404, "not_found", "Sıfırlama bulunamadı.");
                 reset["state"] = S(body["state"]);
                 reset["result"] = body.DeepClone();
-                if (S(body["state"]) == "completed") Device(ctx)["generation"] = L(reset["generation"]);
+                if (S(body["state"]) == "applied") Device(ctx)["generation"] = L(reset["generation"]);
                 return Results.Ok();
             });
         }

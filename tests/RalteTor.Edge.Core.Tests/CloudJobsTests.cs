@@ -84,6 +84,7 @@ public sealed class CloudJobsTests
         Assert.False(refused.GetProperty("ok").GetBoolean());
         await h.Pair();
 
+        Assert.Contains("/auth/exchange#t=", (await h.Http.PostAsync("/api/local/panel/ticket", null).Ok()).Str("url"));
         await h.Http.PostAsync("/api/local/config/pull", null).Ok();
         Assert.Equal("Kafe Yıldız", (await h.Http.GetAsync("/api/local/branding/status").Ok()).Str("tenantName"));
         // The stand-in's licence always refuses, and the till shows it so.
@@ -110,7 +111,7 @@ public sealed class CloudJobsTests
     public async Task Status_and_diagnostics()
     {
         await using var h = await Host.StartAsync();
-        Assert.Equal(0, (await h.Http.GetAsync("/api/local/status").Ok()).GetProperty("outboxPending").GetInt32());
+        Assert.Equal(0, (await h.Http.GetAsync("/api/local/status").Ok()).GetProperty("pendingOutbox").GetInt32());
         var diag = await h.Http.GetAsync("/api/local/diag").Ok();
         Assert.Equal("cloud", diag.GetProperty("cloud").Str("mode"));
         Assert.Equal(0, diag.GetProperty("schema").GetProperty("pendingMigrations").GetInt32());
@@ -165,6 +166,8 @@ public sealed class CloudJobsTests
             new { ownerEmail = Email, ownerPassword = password, managerPin = "1234", confirmationId = "r-1" }).Ok();
         Assert.False((await reset("wrong")).GetProperty("ok").GetBoolean());
         Assert.False(string.IsNullOrEmpty((await reset(Password)).Str("resetId")));
+        // The sync worker pulls the reset command, clears the till's data and acknowledges it.
+        await Until(async () => (await h.Stub.GetStringAsync("stub/resets")).Contains("\"applied\""));
 
         await h.Http.PostAsync("/api/local/auth/logout", null).Ok();
         Assert.Equal(HttpStatusCode.Unauthorized, await h.Http.GetAsync("/api/local/staff").Status());

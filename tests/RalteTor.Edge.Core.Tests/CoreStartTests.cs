@@ -78,6 +78,20 @@ public sealed class CoreStartTests(CoreFactory core) : IClassFixture<CoreFactory
         var first = await agent.PollAsync(paired.AgentId, paired.HmacSecret);
         Assert.Equal("unlock", Assert.Single(first).Kind);
         Assert.Empty(await agent.PollAsync(paired.AgentId, paired.HmacSecret));
+
+        // Opening and closing a session on the station's table unlocks, then locks, its PC.
+        using (var scope = core.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<EdgeDbContext>();
+            db.Tariffs.Add(new SnapshotTariff { Id = 1, Name = "Std", HourlyRate = 60, IsActive = true, Type = "hourly" });
+            db.Tables.Add(new SnapshotTable { Id = 7, Name = "PC 7", IsActive = true, Status = "available", PublicId = "t7" });
+            await db.SaveChangesAsync();
+        }
+        var open = await http.PostAsJsonAsync("/api/local/sessions", new { tableId = 7, tariffId = 1 });
+        var id = (await open.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetInt64();
+        Assert.Equal("unlock", Assert.Single(await agent.PollAsync(paired.AgentId, paired.HmacSecret)).Kind);
+        Assert.True((await http.PostAsJsonAsync($"/api/local/sessions/{id}/close", new { paymentMethod = "cash" })).IsSuccessStatusCode);
+        Assert.Equal("lock", Assert.Single(await agent.PollAsync(paired.AgentId, paired.HmacSecret)).Kind);
     }
 
     [Fact]
