@@ -64,6 +64,7 @@ namespace RalteTor.Edge.Core
                 Results.Ok(await reports.GetClosedTodayAsync(id, global::Program.StationSectionScope(ctx), ct)));
             api.MapPost("/tables/{id:long}/release-reservation", async (long id, ReservationService reservations, CancellationToken ct) =>
                 Results.Ok(await reservations.ReleaseTableAsync(id, ct)));
+            api.MapGet("/qr-code", OrderQrSheetAsync);
 
             // Orders
             api.MapGet("/orders", async (OrderService orders, CancellationToken ct) => Results.Ok(await orders.ListOpenAsync(ct)));
@@ -144,6 +145,27 @@ namespace RalteTor.Edge.Core
                 conflictCloudSessionId = open.ContainsKey(t.Id) ? remote.ForTable(t.Id)?.CloudSessionId : null,
                 adoptable = remote.ForTable(t.Id) is { OwnerTillName: null } && !open.ContainsKey(t.Id),
             }));
+        }
+
+        /// <summary>
+        /// The order QR sheet: the venue link on the cloud address with the cafe code, and the tables.
+        /// The local table snapshot keeps no table QR code, so every table is listed as without one.
+        /// </summary>
+        private static async Task<IResult> OrderQrSheetAsync(EdgeDbContext db, LoyaltyService loyalty, ConfigSyncService config, CancellationToken ct)
+        {
+            var cloudAddress = await config.GetMetaAsync(CloudPairingService.BaseUrlKey, ct);
+            if (OrderQrLink.RootOf(cloudAddress) is not { } linkRoot)
+                return Results.Conflict(new { message = OrderQrLink.RootProblem(cloudAddress) });
+            if ((await loyalty.GetProgramAsync(ct))?.CafeCode is not { Length: > 0 } cafeCode)
+                return Results.Conflict(new { message = "Kafe kodu henüz buluttan gelmedi. İnternet bağlantısını kontrol edip birkaç dakika sonra tekrar deneyin." });
+            var venue = OrderQrLink.Venue(linkRoot, cafeCode);
+            var tables = (await db.Tables.AsNoTracking().Where(t => t.IsActive).ToListAsync(ct))
+                .OrderBy(t => t.CategorySort).ThenBy(t => t.Name, NaturalNameOrder.Instance);
+            var tenantName = await config.GetMetaAsync("cloud.tenantName", ct);
+            return Results.Ok(new OrderQrSheetDto(cafeCode, string.IsNullOrWhiteSpace(tenantName) ? null! : tenantName.Trim(),
+                await config.IsWhiteLabelEnabledAsync(ct), await SettingsService.ReceiptLogoAsync(db, ct),
+                new OrderQrLinkDto(venue, QrImage.Rows(venue)), [],
+                tables.Select(t => new OrderQrMissingTableDto(t.Id, t.Name, t.Id <= 0)).ToList()));
         }
 
         /// <summary>The till's catalogue snapshot: tariffs, products, customers and product groups.</summary>

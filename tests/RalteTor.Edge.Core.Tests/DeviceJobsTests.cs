@@ -20,7 +20,7 @@ public sealed class DeviceJobsTests : IClassFixture<DeviceJobsTests.Host>
         public Host()
         {
             // Discovery broadcasts go to this machine, where the test's console answers.
-            var app = Core.WithWebHostBuilder(b => b.UseDefaultServiceProvider(o => o.ValidateOnBuild = false).UseSetting("Consoles:BroadcastAddresses", "127.0.0.1"));
+            var app = Core.WithWebHostBuilder(b => b.UseSetting("Consoles:BroadcastAddresses", "127.0.0.1"));
             Http = app.CreateClient();
             Services = app.Services;
             using var scope = Services.CreateScope();

@@ -20,7 +20,7 @@ public sealed class OpsJobsTests : IClassFixture<OpsJobsTests.Host>
         public readonly HttpClient Http;
         public Host()
         {
-            var app = Core.WithWebHostBuilder(b => b.UseDefaultServiceProvider(o => o.ValidateOnBuild = false)
+            var app = Core.WithWebHostBuilder(b => b
                 .ConfigureTestServices(s => s.AddSingleton<TimeProvider>(Clock)));
             Http = app.CreateClient();
             using var scope = app.Services.CreateScope();

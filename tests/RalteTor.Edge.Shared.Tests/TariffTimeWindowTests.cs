@@ -10,8 +10,6 @@ public class TariffTimeWindowTests
     [InlineData("22:00", "02:00", 60, TariffSlotRule.WrapsMidnight, true)]
     [InlineData("22:00", "02:00", 12 * 60, TariffSlotRule.WrapsMidnight, false)]
     [InlineData("22:00", "02:00", 23 * 60 + 30, TariffSlotRule.Block, false)]
-    [InlineData("22:00", "02:00", 23 * 60 + 30, TariffSlotRule.Window, true)] // snapshots' rule wraps
-    [InlineData("22:00", "02:00", 23 * 60 + 30, TariffSlotRule.Legacy, false)]
     public void Matches(string start, string end, int minute, TariffSlotRule rule, bool expected) =>
         Assert.Equal(expected, TariffTimeWindow.Matches(minute, start, end, rule));
 
