@@ -562,7 +562,7 @@ namespace RalteTor.Edge.CloudStub
                 if (signup is null) return Error(404, "customer_not_found", "Kayıt bulunamadı.");
                 if ((S(signup["status"]) ?? "pending") != "pending") return Error(422, "not_pending", "Kayıt zaten karara bağlandı.");
                 if (decision == "snooze") signup["snoozed"] = true;
-                else if (decision is "approve" or "reject") signup["status"] = decision + "d";
+                else if (decision is "approve" or "reject") signup["status"] = decision == "approve" ? "approved" : "rejected";
                 else return Error(404, "not_found", "Bilinmeyen karar.");
                 var pending = db["signups"].Where(s => (S(s["status"]) ?? "pending") == "pending").ToList();
                 return Json(new JsonObject { ["unreadCount"] = pending.Count(s => !B(s["snoozed"])), ["pendingCount"] = pending.Count });
