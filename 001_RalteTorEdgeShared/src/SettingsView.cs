@@ -44,4 +44,8 @@ public sealed record SettingsView(
     string? BusinessPhone = null,
     string? ReceiptLogo = null,
     bool ReceiptLogoOmitted = false,
-    IReadOnlyDictionary<string, bool>? Modules = null);
+    IReadOnlyDictionary<string, bool>? Modules = null)
+{
+    /// <summary>Whether the primary action opens an online-capable device straight away; off unless sent.</summary>
+    public bool AutoOpenSession { get; init; }
+}
