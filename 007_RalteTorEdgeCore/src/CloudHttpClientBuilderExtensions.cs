@@ -27,7 +27,8 @@ public static class CloudHttpClientBuilderExtensions
                     url = scope.ServiceProvider.GetRequiredService<EdgeDbContext>().Meta
                         .Where(m => m.Key == CloudPairingService.BaseUrlKey).Select(m => m.Value).FirstOrDefault();
                 }
-                if (Uri.TryCreate(url?.TrimEnd('/') + "/", UriKind.Absolute, out var baseUri)) http.BaseAddress = baseUri;
+                if (!string.IsNullOrWhiteSpace(url) && Uri.TryCreate(url.TrimEnd('/') + "/", UriKind.Absolute, out var baseUri))
+                    http.BaseAddress = baseUri;
             })
             .AddHttpMessageHandler<EdgeAuthHandler>();
     }
