@@ -118,13 +118,15 @@ public sealed class OpsJobsTests : IClassFixture<OpsJobsTests.Host>
     }
 
     [Fact]
-    public async Task Alarm_sound_is_saved_and_a_bad_volume_is_clamped()
+    public async Task Alarm_sound_is_saved_and_a_bad_volume_is_refused()
     {
         var saved = await Http.PutAsJsonAsync("/api/local/alarm-sound", new { expirySound = "bell", warningSound = "siren", volume = 70, repeat = true }).Ok();
         Assert.Equal("bell", saved.Str("expirySound"));
         var read = await Get("alarm-sound");
         Assert.Equal(70, read.GetProperty("volume").GetInt32());
         Assert.Equal("siren", read.Str("warningSound"));
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, await Http.PutAsJsonAsync("/api/local/alarm-sound", new { volume = 5 }).Status());
+        Assert.Equal(70, (await Get("alarm-sound")).GetProperty("volume").GetInt32());
     }
 
     [Fact]

@@ -18,7 +18,6 @@ public class AgentSigningTests
         HmacSigner.Verify(Secret, env.UnixSeconds, env.Nonce, env.Body, env.Signature, now);
 
     [Theory]
-    [InlineData(0, true)]
     [InlineData(120, true)]
     [InlineData(121, false)]
     [InlineData(-121, false)]

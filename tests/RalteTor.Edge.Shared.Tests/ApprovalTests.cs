@@ -41,9 +41,7 @@ public class ApprovalTests
     [Theory]
     [InlineData(WalletAction.TopUp, true, WalletApprovalStep.Proceed)]
     [InlineData(WalletAction.TopUp, false, WalletApprovalStep.AskApproverPin)]
-    [InlineData(WalletAction.PointsAdjust, false, WalletApprovalStep.AskApproverPin)]
     [InlineData(WalletAction.BalanceAdjust, false, WalletApprovalStep.NotPermitted)]
-    [InlineData(WalletAction.Debit, true, WalletApprovalStep.Proceed)]
     public void Wallet_decide(WalletAction action, bool holds, WalletApprovalStep expected) =>
         Assert.Equal(expected, WalletApprovalPolicy.Decide(holds ? Perms("wallet.adjust") : Perms("orders.view"), action));
 

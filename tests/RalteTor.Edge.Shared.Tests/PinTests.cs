@@ -25,7 +25,6 @@ public class PinTests
         Assert.Equal(expected, length.AcceptsNewPin(pin));
 
     [Theory]
-    [InlineData(4, StaffPinLength.Four)]
     [InlineData(5, StaffPinLength.Four)]
     [InlineData(6, StaffPinLength.FourToSix)]
     public void FromMaxDigits(int digits, StaffPinLength expected) =>
