@@ -25,8 +25,9 @@ public sealed class CatalogCloudJobsTests
         rename.Headers.Authorization = new AuthenticationHeaderValue("Bearer", other.Str("edgeToken"));
         (await h.Stub.SendAsync(rename)).EnsureSuccessStatusCode();
 
-        // The accepted push gives the row its cloud id.
-        var id = (await h.Get("product-categories/manage")).EnumerateArray().Single(c => c.Str("publicId") == pub).Id();
+        // The accepted push gives the row its cloud id (a positive one, once the local row is rekeyed).
+        long id = 0;
+        await PairedHost.Until(async () => (id = (await h.Get("product-categories/manage")).EnumerateArray().Single(c => c.Str("publicId") == pub).Id()) > 0);
         await h.Http.PutAsJsonAsync($"/api/local/product-categories/{id}", new ProductCategoryDraft("Kuruyemiş")).Ok();
         long conflict = 0;
         await PairedHost.Until(async () => (await h.Get("product-categories/manage")).EnumerateArray().Single(c => c.Id() == id)
