@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using RalteTor.Edge.Data;
+using RalteTor.Edge.Shared;
 using RalteTor.Edge.Sync;
 
 namespace RalteTor.Edge.Core;
@@ -11,7 +12,7 @@ public sealed record BootstrapResult(string? DataSource, IReadOnlyList<string> A
 /// Start-up work, run once per boot and safe to repeat: applies the Data migrations to the SQLite
 /// file and loads the stored cloud token into the token cache the cloud client reads.
 /// </summary>
-public sealed class BootstrapService(EdgeDbContext db, IEdgeTokenStore tokens)
+public sealed class BootstrapService(EdgeDbContext db, IEdgeTokenStore tokens, ReportOptions reportOptions)
 {
     /// <summary>The steps this run took, in order (read after <see cref="RunAsync"/>).</summary>
     public IReadOnlyList<string> Channels => _channels;
@@ -28,6 +29,10 @@ public sealed class BootstrapService(EdgeDbContext db, IEdgeTokenStore tokens)
         var token = SecretProtector.Unprotect(stored);
         tokens.SetCache(token);
         _channels.Add(string.IsNullOrWhiteSpace(token) ? "cloud: not paired" : "cloud: token loaded");
+
+        // The business day pulled with the settings last time holds until the next pull.
+        if (int.TryParse((await db.Meta.FindAsync([SettingsKeys.BusinessDayStartHourMetaKey], ct))?.Value, out var hour)) reportOptions.DayCutoverHour = hour;
+        reportOptions.TrySetTimeZone((await db.Meta.FindAsync([SettingsKeys.TimezoneMetaKey], ct))?.Value);
 
         return new BootstrapResult(db.Database.GetDbConnection().DataSource, pending, !string.IsNullOrWhiteSpace(token));
     }

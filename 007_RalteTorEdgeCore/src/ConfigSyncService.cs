@@ -13,13 +13,15 @@ public sealed partial class ConfigSyncService
     private readonly EdgeDbContext _db;
     private readonly ICloudClient _cloud;
     private readonly RemoteSessionStore _remote;
+    private readonly ReportOptions _reportOptions;
 
     /// <summary>Typed cloud client: the HttpClient comes through UseCloudHttpHandler.</summary>
-    public ConfigSyncService(HttpClient http, EdgeDbContext db, RemoteSessionStore remote)
+    public ConfigSyncService(HttpClient http, EdgeDbContext db, RemoteSessionStore remote, ReportOptions reportOptions)
     {
         _cloud = new HttpCloudClient(http);
         _db = db;
         _remote = remote;
+        _reportOptions = reportOptions;
     }
 
     public async Task<string?> GetMetaAsync(string key, CancellationToken ct) =>
@@ -217,7 +219,11 @@ public sealed partial class ConfigSyncService
             ("settings.businessAddress", s.BusinessAddress), ("settings.businessPhone", s.BusinessPhone),
             ("settings.receiptLogo", s.ReceiptLogo), ("settings.receiptLogoOmitted", s.ReceiptLogoOmitted),
             ("settings.modules", s.Modules is { ValueKind: JsonValueKind.Object } m ? m.GetRawText() : null),
+            (SettingsKeys.BusinessDayStartHourMetaKey, s.BusinessDayStartHour), (SettingsKeys.TimezoneMetaKey, s.Timezone),
         };
+        // Reports, visit discounts and the UI's business day read the cut-over hour and zone from here.
+        if (s.BusinessDayStartHour is { } hour) _reportOptions.DayCutoverHour = hour;
+        _reportOptions.TrySetTimeZone(s.Timezone);
         foreach (var (key, value) in values)
         {
             if (value is null) continue;

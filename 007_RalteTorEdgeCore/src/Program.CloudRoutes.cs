@@ -84,7 +84,7 @@ public partial class Program
 
         // ---- Diagnostics ----
         app.MapGet("/api/local/diag", async (EdgeDbContext db, IConfiguration cfg, IEdgeTokenStore tokens, RemoteSessionStore remote,
-            CloudAuthMonitor cloudAuth, ConfigSyncService config, UpdateInstallJournal journal, UpdateStagePaths stage, CancellationToken ct) =>
+            CloudAuthMonitor cloudAuth, ConfigSyncService config, UpdateInstallJournal journal, UpdateStagePaths stage, ReportOptions report, CancellationToken ct) =>
         {
             string? Meta(string key) => db.Meta.Where(m => m.Key == key).Select(m => m.Value).FirstOrDefault();
             var baseUrl = cfg[CloudHttpClientBuilderExtensions.BaseUrlSetting] ?? Meta(CloudPairingService.BaseUrlKey);
@@ -113,6 +113,7 @@ public partial class Program
                     skipped = await db.Outbox.CountAsync(o => o.SkippedAt != null && o.SyncedAt == null, ct),
                     synced = await db.Outbox.CountAsync(o => o.SyncedAt != null, ct),
                 },
+                timeZone = new { tenant = report.TimeZoneId, businessDayStartHour = report.DayCutoverHour },
                 lastSyncAt = lastSync?.FinishedAt,
                 lastSessionMirrorAt = remote.LastRefreshOkAt,
                 config = new { lastPullAt = await config.GetMetaAsync("config.lastPullAt", ct), etag = await config.GetMetaAsync("config.etag", ct) },

@@ -85,8 +85,11 @@ public sealed class CloudJobsTests
         await h.Pair();
 
         Assert.Contains("/auth/exchange#t=", (await h.Http.PostAsync("/api/local/panel/ticket", null).Ok()).Str("url"));
+        await h.Stub.PostAsJsonAsync("stub/config", new { settings = new { revision = 1, businessDayStartHour = 6 } });
         await h.Http.PostAsync("/api/local/config/pull", null).Ok();
         Assert.Equal("Kafe Yıldız", (await h.Http.GetAsync("/api/local/branding/status").Ok()).Str("tenantName"));
+        // The pulled business day reaches the reports' day cut-over that the UI reads from /diag.
+        Assert.Equal(6, (await h.Http.GetAsync("/api/local/diag").Ok()).GetProperty("timeZone").GetProperty("businessDayStartHour").GetInt32());
         // The stand-in's licence always refuses, and the till shows it so.
         var license = (await h.Http.GetAsync("/api/local/license-status").Ok()).GetProperty("licenseStatus");
         Assert.False(license.GetProperty("accessValid").GetBoolean());
