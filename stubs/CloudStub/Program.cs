@@ -226,6 +226,23 @@ namespace RalteTor.Edge.CloudStub
                 return Json(snapshot);
             });
 
+            // A customer's wallet, points or profile and a staff member's name or PINs changed at the
+            // till are kept, so later config pulls hand them back.
+            void Apply(string type, JsonObject p)
+            {
+                var staffList = db.Config["overrideCredentials"] as JsonArray ?? [];
+                if (type == "user.credential.updated" && staffList.OfType<JsonObject>().FirstOrDefault(c => L(c["id"]) == L(p["userId"])) is { } staff)
+                {
+                    foreach (var k in new[] { "name", "pinHash", "pinSalt", "approvalPinHash", "approvalPinSalt" }) if (p[k] is { } v) staff[k] = v.DeepClone();
+                    if (B(p["approvalPinCleared"])) { staff["approvalPinHash"] = null; staff["approvalPinSalt"] = null; }
+                }
+                if (!type.StartsWith("customer.") || db.Find("customers", "id", L(p["customerId"] ?? p["localId"] ?? p["ReferenceId"]) ?? 0) is not { } customer) return;
+                if (type.StartsWith("customer.balance.")) customer["balance"] = p["balanceAfter"]?.DeepClone();
+                else if (type.StartsWith("customer.points.")) customer["loyaltyPoints"] = p["pointsAfter"]?.DeepClone();
+                else if (type == "customer.bonus.used") customer["bonusMinutes"] = Math.Max(0, (L(customer["bonusMinutes"]) ?? 0) - (L(p["Minutes"]) ?? 0));
+                else if (type == "customer.updated") foreach (var k in new[] { "name", "phone", "email", "birthDate", "notes" }) customer[k] = p[k]?.DeepClone();
+            }
+
             // Each event is kept once per idempotency key; a repeat is acknowledged with the same id.
             app.MapPost("/api/edge/events", (HttpContext ctx, JsonArray events) =>
             {
@@ -249,7 +266,7 @@ namespace RalteTor.Edge.CloudStub
                         // A support ticket opened at the till becomes a cloud ticket with its first message.
                         if (S(e["eventType"]) == "support.ticket_created" && JsonNode.Parse(S(e["payloadJson"]) ?? "{}") is JsonObject p)
                         {
-                            var ticketId = db.NextId();
+                            var ticketId = L(known["cloudId"])!.Value;
                             known["ticketId"] = ticketId;
                             db["tickets"].Add(new JsonObject
                             {
@@ -257,11 +274,12 @@ namespace RalteTor.Edge.CloudStub
                                 ["priority"] = S(p["priority"]), ["subject"] = S(p["subject"]), ["createdAt"] = DateTimeOffset.UtcNow,
                                 ["messages"] = new JsonArray(new JsonObject
                                 {
-                                    ["id"] = db.NextId(), ["authorType"] = "edge", ["persona"] = "Kasa", ["body"] = S(p["body"]),
+                                    ["id"] = db.NextId(), ["authorType"] = "tenant", ["persona"] = "Kasa", ["body"] = S(p["body"]),
                                     ["createdAt"] = DateTimeOffset.UtcNow, ["attachments"] = new JsonArray(),
                                 }),
                             });
                         }
+                        else if (JsonNode.Parse(S(e["payloadJson"]) ?? "{}") is JsonObject change) Apply(S(e["eventType"])!, change);
                     }
                     results.Add(new JsonObject { ["idempotencyKey"] = key, ["accepted"] = true, ["cloudId"] = known["cloudId"]!.DeepClone(), ["ticketId"] = known["ticketId"]?.DeepClone() });
                 }
@@ -500,7 +518,7 @@ namespace RalteTor.Edge.CloudStub
                 var customer = new JsonObject
                 {
                     ["id"] = db.NextId(), ["name"] = S(body["name"]), ["balance"] = 0, ["phone"] = S(body["phone"]),
-                    ["birthDate"] = S(body["birthDate"]), ["notes"] = S(body["notes"]), ["guardianName"] = S(body["guardianName"]),
+                    ["birthDate"] = S(body["birthDate"]), ["notes"] = S(body["notes"]), ["email"] = S(body["email"]),
                 };
                 customer["portalCode"] = "C" + customer["id"];
                 db["customers"].Add(customer);
@@ -650,7 +668,7 @@ namespace RalteTor.Edge.CloudStub
             JsonObject? Ticket(long id) => db.Find("tickets", "id", id);
             JsonArray Messages(JsonObject t) => t["messages"] as JsonArray ?? (JsonArray)(t["messages"] = new JsonArray());
             IEnumerable<JsonObject> Unread() => db["tickets"].SelectMany(t => Messages(t).OfType<JsonObject>()
-                .Where(m => S(m["authorType"]) != "edge" && !B(m["read"])).Select(m => new JsonObject
+                .Where(m => S(m["authorType"]) != "tenant" && !B(m["read"])).Select(m => new JsonObject
                 {
                     ["messageId"] = L(m["id"]), ["ticketId"] = L(t["id"]), ["subject"] = S(t["subject"]), ["authorLabel"] = S(m["persona"]) ?? "Destek",
                     ["excerpt"] = new string((S(m["body"]) ?? "").Take(80).ToArray()), ["kind"] = "reply", ["createdAt"] = S(m["createdAt"]),
@@ -708,7 +726,7 @@ namespace RalteTor.Edge.CloudStub
                         return (422, new JsonObject { ["errors"] = new JsonObject { [$"attachments.{bad}"] = new JsonArray("PNG ya da JPEG olmalı.") } });
                     var message = new JsonObject
                     {
-                        ["id"] = db.NextId(), ["authorType"] = "edge", ["persona"] = "Kasa", ["body"] = text, ["createdAt"] = DateTimeOffset.UtcNow,
+                        ["id"] = db.NextId(), ["authorType"] = "tenant", ["persona"] = "Kasa", ["body"] = text, ["createdAt"] = DateTimeOffset.UtcNow,
                         ["attachments"] = new JsonArray(files.Select(f => (JsonNode)Attach(f.Bytes, f.Format!)).ToArray()),
                     };
                     Messages(t).Add(message);
@@ -736,7 +754,7 @@ namespace RalteTor.Edge.CloudStub
                     return Json(new JsonObject { ["errors"] = new JsonObject { ["file"] = new JsonArray("PNG ya da JPEG olmalı.") } }, 422);
                 var attachment = Attach(ms.ToArray(), format);
                 db["uploads"].Add(new JsonObject { ["attachmentUuid"] = uuid, ["ticketId"] = id, ["attachment"] = attachment.DeepClone() });
-                var last = Messages(t).OfType<JsonObject>().LastOrDefault(m => S(m["authorType"]) == "edge");
+                var last = Messages(t).OfType<JsonObject>().LastOrDefault(m => S(m["authorType"]) == "tenant");
                 if (last is not null) ((last["attachments"] as JsonArray) ?? (JsonArray)(last["attachments"] = new JsonArray())).Add(attachment.DeepClone());
                 return Json(new JsonObject { ["ok"] = true, ["duplicate"] = false, ["attachment"] = attachment });
             });
