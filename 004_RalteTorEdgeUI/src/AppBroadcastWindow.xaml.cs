@@ -14,7 +14,7 @@ public partial class AppBroadcastWindow : Wpf.Ui.Controls.FluentWindow
 {
     public sealed record AudiencePreview(bool Ok, int Count = 0, bool PushEnabled = false, string? Error = null, string? Message = null);
 
-    public sealed record SendResult(bool Ok, long? BroadcastId = null, int RecipientCount = 0, bool Replayed = false, string? Error = null, string? Message = null);
+    public sealed record SendResult(bool Ok, long? BroadcastId = null, [property: JsonPropertyName("recipients_count")] int RecipientCount = 0, bool Replayed = false, string? Error = null, string? Message = null);
 
     private const int TitleMax = 60;
     private const int MessageMax = 200;
@@ -25,7 +25,7 @@ public partial class AppBroadcastWindow : Wpf.Ui.Controls.FluentWindow
     // operator retries or discards it.
     private sealed record PendingBroadcast(string Audience, string Title, string Message);
 
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
     private static readonly HttpClient LocalHttp = new()
     {
         BaseAddress = new Uri("http://127.0.0.1:9477"),
@@ -390,9 +390,9 @@ public partial class AppBroadcastWindow : Wpf.Ui.Controls.FluentWindow
 
     private static string AudienceLabel(string audience) => audience switch
     {
-        "active" => "Aktif üyeler",
-        "inactive" => "Uzun süredir gelmeyen üyeler",
-        "birthday" => "Doğum gününde olan üyeler",
+        "active_30" => "Aktif üyeler",
+        "inactive_30" => "Uzun süredir gelmeyen üyeler",
+        "birthday_today" => "Doğum gününde olan üyeler",
         _ => "Uygulamayı kullanan tüm üyeler",
     };
 

@@ -607,12 +607,12 @@ public partial class ConsolesWindow : FluentWindow
                 return;
             }
 
-            // A success status alone does not mean a command was queued. When "queued" is missing,
+            // A success status alone does not mean a command was queued. When "created" is missing,
             // not a boolean, or false, the message says a wake was already queued within the last
             // 10 seconds. A non-boolean value makes GetBoolean throw, which lands in the catch.
             var root = await response.Content.ReadFromJsonAsync<JsonElement>(Json);
             var queued = root.ValueKind == JsonValueKind.Object &&
-                         root.TryGetProperty("queued", out var queuedValue) &&
+                         root.TryGetProperty("created", out var queuedValue) &&
                          queuedValue.GetBoolean();
             WakeResult.Text = queued
                 ? "Uyandırma komutu sıraya alındı. Sonucu komut geçmişinden yenileyebilirsiniz."

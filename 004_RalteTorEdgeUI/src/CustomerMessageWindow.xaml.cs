@@ -21,7 +21,7 @@ namespace RalteTor.Edge.UI;
 public partial class CustomerMessageWindow : FluentWindow
 {
     private static readonly JsonSerializerOptions Json =
-        new(JsonSerializerDefaults.Web);
+        new(JsonSerializerDefaults.Web) { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
 
     // Tema sözlüğünde kaynak bulunamazsa kullanılan yedek renkler.
     private static readonly Brush SuccessSoftFallback = new SolidColorBrush(Color.FromArgb(34, 0x16, 0xA3, 0x4A));

@@ -41,7 +41,7 @@ public sealed class PcStationRowVm
     /// </summary>
     public string StatusText => Status?.Trim().ToLowerInvariant() switch
     {
-        "idle" => "Hazır",
+        "idle" or "paired" => "Hazır",
         "loginrequested" => "Giriş bekliyor",
         "open" => "Açık oturum",
         "timed" => "Süreli oturum",

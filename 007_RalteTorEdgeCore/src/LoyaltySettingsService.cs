@@ -78,7 +78,7 @@ public sealed class LoyaltySettingsService
                     "Sadakat puani ayari kasadan kaydedildi: revision {Revision}, onaylayan #{ApproverId}, islem {OperationId}.",
                     saved?.Revision, approval.ApproverId, req.OperationId);
                 return Results.Ok(new { ok = true, revision = saved?.Revision ?? accepted.Revision,
-                    current = saved });
+                    program = saved });
             case ProgramSettingsOutcome.Conflict:
                 // The local program is read before parsing so that a device count or cafe code
                 // missing from the cloud body can be filled from it.
@@ -185,7 +185,7 @@ public sealed class LoyaltySettingsService
                     "Ziyaret indirimi ayari kasadan kaydedildi: revision {Revision}, {TierCount} kademe, onaylayan #{ApproverId}, islem {OperationId}.",
                     saved?.Revision, saved?.Tiers.Count, approval.ApproverId, req.OperationId);
                 return Results.Ok(new { ok = true, revision = saved?.Revision ?? accepted.Revision,
-                    current = saved });
+                    program = saved });
             case ProgramSettingsOutcome.Conflict:
                 var conflict = ReadVisitDiscount(result.ProgramJson, result.Revision);
                 if (conflict is not null)
@@ -210,7 +210,7 @@ public sealed class LoyaltySettingsService
         };
 
     /// <summary>Ayar onayı verebilecek kullanıcılar. <c>permission</c> verilmezse katalog yetkisi
-    /// aranır; kasada oturum açmış kullanıcı <c>self</c> ile işaretlenir.</summary>
+    /// aranır; kasada oturum açmış kullanıcı <c>isCurrent</c> ile işaretlenir.</summary>
     public static async Task<IResult> ApproversAsync(EdgeDbContext db, StationContext station,
         CancellationToken ct, string? permission = null)
     {
@@ -222,14 +222,14 @@ public sealed class LoyaltySettingsService
             .Select(row => new
             {
                 id = row.Id, name = row.Name,
-                self = station.CredentialId == row.Id
+                isCurrent = station.CredentialId == row.Id
             })
             .ToList();
         return Results.Ok(new { approvers = list });
     }
 
     /// <summary>Onay kullanıcısının onay kodunu bulutta belirleyen yazma endpoint'i. İstek yerelde
-    /// doğrulanır ve buluta iletilir. Yanıt her zaman aynı zarfı taşır: ok / code / message (+ field).</summary>
+    /// doğrulanır ve buluta iletilir. Yanıt her zaman aynı zarfı taşır: ok / code / error (+ field).</summary>
     public async Task<IResult> SetApprovalCodeAsync(ApprovalCodeSetRequest req,
         CancellationToken ct)
     {
@@ -404,7 +404,7 @@ public sealed class LoyaltySettingsService
         // and remaining attempts.
         return Results.Json(new
         {
-            ok = false, code, message,
+            ok = false, code, error = message,
             retryAfterSeconds = result.RetryAfterSeconds,
             remainingAttempts = result.RemainingAttempts
         }, statusCode: status);
@@ -415,12 +415,12 @@ public sealed class LoyaltySettingsService
         ok = false,
         code = "revision_conflict",
         message = "Bu ayar başka yerden değişmiş; güncel hali yüklendi, değişikliğiniz formda duruyor.",
-        revision = currentRevision,
+        currentRevision,
         current
     }, statusCode: 409);
 
     private static IResult Refuse(int status, string code, string message, string? field = null) =>
-        Results.Json(new { ok = false, code, message, field }, statusCode: status);
+        Results.Json(new { ok = false, code, error = message, field }, statusCode: status);
 
     /// <summary>Bulutun işlediği program okunur; gövdede cihaz sayısı ya da kafe kodu yoksa yerel
     /// değer kullanılır. Beklenmeyen şekil null döner — yerel hâl değişmez.</summary>

@@ -58,7 +58,7 @@ public partial class Program
             var insights = await insightBuilder.BuildAsync(days ?? 1, ct);
             if (!HasPermission(ctx, "reports.suspicious"))
                 insights = insights with { SuspiciousActivity = AiSuspiciousActivity.Empty };
-            return Results.Ok(new { answer = ai.Summarise(insights), insights });
+            return Results.Ok(new { text = ai.Summarise(insights), insights });
         });
         app.MapPost("/api/local/ai/ask", async (HttpContext ctx, AskAiRequest req, AiInsightBuilder insightBuilder, LocalAiProvider ai, CancellationToken ct) =>
         {
@@ -73,7 +73,7 @@ public partial class Program
             var insights = await insightBuilder.BuildAsync(req.Days ?? 1, ct);
             if (!canSeeStaff)
                 insights = insights with { SuspiciousActivity = AiSuspiciousActivity.Empty };
-            return Results.Ok(new { answer = ai.Answer(question, insights), insights });
+            return Results.Ok(new { text = ai.Answer(question, insights), insights });
         });
     }
 

@@ -237,7 +237,7 @@ public partial class Program
                 channel = cfg["Update:Channel"] ?? "stable",
                 manifestConfigured = !string.IsNullOrWhiteSpace(cfg["Update:ManifestUrl"]),
                 signatureVerifierActive = verifier is not StubSignatureVerifier,
-                staged = readiness.Staged,
+                staged = readiness.Staged ? new { targetVersion = readiness.TargetVersion, mandatory = readiness.Mandatory } : null,
                 stagedRelease = stagePaths.ReadStagedInfo(),
                 install = new
                 {
@@ -250,9 +250,9 @@ public partial class Program
                 pendingOutbox = floor.PendingOutbox,
                 installNow = new
                 {
-                    ready = readiness.Staged && readiness.ServiceReady, blockCode = readiness.BlockCode,
-                    blockMessage = readiness.BlockMessage, targetVersion = readiness.TargetVersion,
-                    sourceRevision = readiness.SourceRevision, logPath = readiness.LogPath, loopbackPort = LocalApiPort.Resolve(cfg),
+                    available = readiness.Staged && readiness.ServiceReady, code = readiness.BlockCode,
+                    reason = readiness.BlockMessage, targetVersion = readiness.TargetVersion,
+                    sourceRevision = readiness.SourceRevision, logPath = readiness.LogPath, healthPort = LocalApiPort.Resolve(cfg),
                 },
             });
         });

@@ -63,7 +63,7 @@ public partial class Program
         api.MapGet("/loyalty/approvers", (string? kind, EdgeDbContext db, StationContext station, CancellationToken ct) =>
             LoyaltySettingsService.ApproversAsync(db, station, ct, LoyaltySettingsService.ApproverPermissionForKind(kind)));
         api.MapPost("/approval-code", (ApprovalCodeSetRequest req, LoyaltySettingsService settings, CancellationToken ct) => settings.SetApprovalCodeAsync(req, ct));
-        api.MapGet("/visit-discount/program", async (VisitDiscountService visits, CancellationToken ct) => Results.Ok(await visits.GetProgramAsync(ct)));
+        api.MapGet("/visit-discount/program", async (VisitDiscountService visits, CancellationToken ct) => Results.Ok(await visits.GetProgramAsync(ct) ?? new VisitDiscountProgramDto(false, false, [])));
         api.MapPost("/visit-discount/program", (VisitDiscountProgramSaveRequest req, LoyaltySettingsService settings, CancellationToken ct) => settings.SaveVisitDiscountAsync(req, ct));
         // The cafe QR carries the cafe code the cloud assigned; until it arrives there is nothing to show or print.
         var noCafeCode = Results.Conflict(new { error = "Kafe kodu henüz buluttan gelmedi. İnternet bağlantısını kontrol edip birkaç dakika sonra tekrar deneyin." });

@@ -76,8 +76,8 @@ public sealed class TerminalStateService
     /// </summary>
     private static TerminalStatus Map(string? raw) => (raw?.Trim().ToLowerInvariant()) switch
     {
-        "idle" or "paired" => TerminalStatus.Paired, "login-requested" or "login_requested" => TerminalStatus.LoginRequested,
-        "open" => TerminalStatus.Open, "timed" => TerminalStatus.Timed, "expiring" => TerminalStatus.Expiring,
+        "idle" or "paired" or "locked" => TerminalStatus.Paired, "login-requested" or "login_requested" => TerminalStatus.LoginRequested,
+        "open" or "active" => TerminalStatus.Open, "timed" => TerminalStatus.Timed, "expiring" => TerminalStatus.Expiring,
         "member" => TerminalStatus.Member, "admin" => TerminalStatus.Admin, "free" => TerminalStatus.Free,
         "paused" => TerminalStatus.Paused, "offline" => TerminalStatus.Offline, _ => TerminalStatus.Unknown,
     };

@@ -227,7 +227,8 @@ public sealed class CloudJobsTests
             Assert.True((await h.Http.PostAsync("/api/local/update/download", null).Ok()).GetProperty("staged").GetBoolean());
 
             var status = await h.Http.GetAsync("/api/local/update/status").Ok();
-            Assert.True(status.GetProperty("installNow").GetProperty("ready").GetBoolean(), status.ToString());
+            Assert.Equal("9.9.9", status.GetProperty("staged").Str("targetVersion"));
+            Assert.True(status.GetProperty("installNow").GetProperty("available").GetBoolean(), status.ToString());
             var install = await h.Http.PostAsJsonAsync("/api/local/update/install-now", new { initiator = "cashier", confirmOpenSessions = true });
             Assert.Equal(HttpStatusCode.Accepted, install.StatusCode);
             var log = journal.LogPathFor("9.9.9");

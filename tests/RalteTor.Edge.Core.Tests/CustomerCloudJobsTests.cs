@@ -131,7 +131,9 @@ public sealed class CustomerCloudJobsTests
         Assert.Equal(1, all.GetProperty("tables_sent").GetInt32());
         Assert.Equal(2, JsonDocument.Parse(await h.Stub.GetStringAsync("stub/messages")).RootElement.GetArrayLength());
 
-        Assert.Equal(1, (await h.Get("app-broadcasts/audience?audience=all")).GetProperty("count").GetInt32());
+        var reach = await h.Get("app-broadcasts/audience?audience=inactive_30");
+        Assert.True(reach.GetProperty("push_enabled").GetBoolean(), reach.ToString());
+        Assert.Equal(1, reach.GetProperty("count").GetInt32());
         var app = await h.Post("app-broadcasts", new { audience = "all", title = "Turnuva", message = "Cumartesi FIFA", idempotency_key = "a-1" });
         Assert.True(app.GetProperty("ok").GetBoolean(), app.ToString());
         Assert.Equal(1, app.GetProperty("recipients_count").GetInt32());

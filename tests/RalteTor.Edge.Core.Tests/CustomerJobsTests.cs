@@ -73,6 +73,9 @@ public sealed class CustomerJobsTests : IClassFixture<CoreFactory>
         await Seed(db => db.Meta.Add(new EdgeMeta { Key = "policy.loyalty",
             Value = """{"pointsPerCurrency":1,"pointValue":0.5,"minPointsToRedeem":10,"isActive":true}""" }));
         Assert.Equal(0.5m, (await http.GetAsync("/api/local/loyalty/program").Ok()).GetProperty("pointValue").GetDecimal());
+        var visits = await http.GetAsync("/api/local/visit-discount/program").Ok();
+        Assert.False(visits.GetProperty("isActive").GetBoolean());
+        Assert.Empty(visits.GetProperty("tiers").EnumerateArray());
         var id = await NewCustomer("Zeynep");
         await http.PostAsJsonAsync($"/api/local/customers/{id}/points", new { points = 30, reason = "açılış" }).Ok();
         var history = await http.GetAsync($"/api/local/customers/{id}/points/history").Ok();

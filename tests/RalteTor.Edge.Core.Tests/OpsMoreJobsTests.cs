@@ -42,11 +42,11 @@ public sealed class OpsMoreJobsTests : IClassFixture<OpsJobsTests.Host>
         await CounterSale("Ayran", 7, 4m);
         var summary = await Get("ai/summary");
         Assert.Equal(before + 28m, D(summary.GetProperty("insights").GetProperty("revenue"), "total"));
-        Assert.Contains("Ayran (7)", summary.Str("answer"));
+        Assert.Contains("Ayran (7)", summary.Str("text"));
         var top = await Post("ai/ask", new { question = "En çok satan ürünler hangileri?" });
-        Assert.Contains("Ayran — 7 adet", top.Str("answer"));
+        Assert.Contains("Ayran — 7 adet", top.Str("text"));
         var revenue = await Post("ai/ask", new { question = "Bugün ciro ne kadar?" });
-        Assert.Contains((before + 28m).ToString("N2", new System.Globalization.CultureInfo("tr-TR")), revenue.Str("answer"));
+        Assert.Contains((before + 28m).ToString("N2", new System.Globalization.CultureInfo("tr-TR")), revenue.Str("text"));
         Assert.Equal(HttpStatusCode.BadRequest, await Http.PostAsJsonAsync("/api/local/ai/ask", new { question = " " }).Status());
     }
 
