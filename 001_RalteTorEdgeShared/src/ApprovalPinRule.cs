@@ -10,7 +10,8 @@ public static class ApprovalPinRule
    /// </summary>
    public static IReadOnlyList<string> SignerPermissions(ApprovalAction action) => action switch
    {
-      ApprovalAction.CustomerDelete => new[] { "wallet.adjust" },
+      // A forced undo of payments is the customer delete (with its debts), which Core checks as CustomerDelete.
+      ApprovalAction.CustomerDelete or ApprovalAction.ForceUndoPayment => new[] { "wallet.adjust" },
       ApprovalAction.CatalogDelete => new[] { "catalog.manage" },
       ApprovalAction.SessionReopen => new[] { "session.reopen" },
       ApprovalAction.LongOpenSession => new[] { "session.discount", "session.free" },

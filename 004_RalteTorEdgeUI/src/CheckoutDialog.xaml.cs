@@ -304,7 +304,7 @@ public partial class CheckoutDialog : FluentWindow
             CouponCode: _couponCode,
             PointsToRedeem: _points,
             UseBonus: BonusCheck.IsChecked == true,
-            FinalPayment: payable,
+            FinalPayment: PaymentMethod == "credit" ? 0m : null,
             DiscountReason: string.IsNullOrWhiteSpace(DiscountReasonBox.Text) ? null : DiscountReasonBox.Text.Trim(),
             FreeClose: free,
             FreeReason: free ? FreeReasonBox.Text.Trim() : null,

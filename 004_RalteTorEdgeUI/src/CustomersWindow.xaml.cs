@@ -316,6 +316,14 @@ public partial class CustomersWindow
         ShowCustomerForm(null);
     }
 
+    /// <summary>Sign-ups waiting for approval; an approved one joins the list, so it is reloaded after a decision.</summary>
+    private async void OnOpenSignups(object sender, RoutedEventArgs e)
+    {
+        var signups = new CustomerSignupsWindow(this, _http);
+        signups.ShowDialog();
+        if (signups.Changed) await LoadCustomersAsync();
+    }
+
     private void OnCancelCreate(object sender, RoutedEventArgs e)
     {
         _editingCustomerId = null;

@@ -61,8 +61,10 @@ internal static class FriendCreditSetup
         {
             for (var attempt = 0; ; attempt++)
             {
+                // Nothing is collected now (finalPayment 0), so Core leaves the whole remainder on the
+                // customer as a receivable.
                 using var r = await http.PostAsJsonAsync($"/api/local/sessions/{sessionId}/close",
-                    new { paymentMethod = PaymentMethods.Credit, customerId, managerPin });
+                    new { paymentMethod = PaymentMethods.Credit, customerId, managerPin, finalPayment = 0m });
                 if (r.IsSuccessStatusCode)
                 {
                     return CloseOutcome.Done;

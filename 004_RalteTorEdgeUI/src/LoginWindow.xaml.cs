@@ -9,7 +9,8 @@ namespace RalteTor.Edge.UI;
 
 /// <summary>
 /// Lock screen: the cashier signs in to Core with a PIN (POST /api/local/auth/login) or a pattern
-/// (POST /api/local/auth/pattern/login); the issued token and permissions open MainWindow.
+/// (POST /api/local/auth/pattern/login); the issued token and permissions open MainWindow. A fresh
+/// till is paired with the cloud and a sign-in pattern is set from here too.
 /// </summary>
 public partial class LoginWindow : FluentWindow
 {
@@ -32,10 +33,12 @@ public partial class LoginWindow : FluentWindow
         };
     }
 
-    private void OnLoaded(object sender, RoutedEventArgs e)
+    private async void OnLoaded(object sender, RoutedEventArgs e)
     {
         HintText.Text = StaffPinLengths.DigitsText(PinLengthContext.Current) + " haneli PIN'inizi girin ya da deseninizi çizin.";
         PinBox.Focus();
+        // The brand is read before anyone signs in (branding/status needs no sign-in).
+        await BrandContext.RefreshAsync(Http);
     }
 
     private async void OnPinLogin(object sender, RoutedEventArgs e) => await SubmitPinAsync();
@@ -107,4 +110,16 @@ public partial class LoginWindow : FluentWindow
             ? v.GetString() : null;
 
     private void OnForgotPin(object sender, RoutedEventArgs e) => new ForgotPinDialog { Owner = this }.ShowDialog();
+
+    /// <summary>A fresh till is paired with the cloud account (e-mail and password); staff PINs come with it.</summary>
+    private void OnPair(object sender, RoutedEventArgs e)
+    {
+        if (new CloudPairingWindow { Owner = this }.ShowDialog() == true) HintText.Text = "Kasa eşleştirildi — PIN'inizle giriş yapın.";
+    }
+
+    /// <summary>Sets the sign-in pattern of the staff member whose PIN is entered in the dialog.</summary>
+    private void OnSetPattern(object sender, RoutedEventArgs e)
+    {
+        if (new PatternSetupDialog { Owner = this }.ShowDialog() == true) HintText.Text = "Desen kaydedildi — deseninizle giriş yapabilirsiniz.";
+    }
 }

@@ -516,9 +516,9 @@ public partial class MainWindow : FluentWindow
 
         // A pending remote close takes priority over every local path, whether the table is
         // occupied or not.
-        if (it.RemoteCloudSessionId is long cloudId)
+        if (it.RemoteCloseCloudId is long cloudId)
         {
-            await CloseRemoteSessionAsync(it, cloudId, await FetchSnapshotAsync());
+            await CloseRemoteSessionAsync(it, cloudId, it.RemoteCloseSnapshot);
             return;
         }
 
@@ -526,6 +526,14 @@ public partial class MainWindow : FluentWindow
         {
             if (it.SessionId is not long sid)
             {
+                return;
+            }
+
+            // A plain local account is closed by the checkout (dialog, close request, receipt and
+            // status); open sales and friend-credit closes go on below.
+            if (!it.IsOpenSale && !FriendCreditSetup.NetUsageNeedsSetup(it.NetUsageBaseUnits, it.PayableBase))
+            {
+                await CheckoutSelectedAsync();
                 return;
             }
 
@@ -603,10 +611,8 @@ public partial class MainWindow : FluentWindow
                 return;
             }
 
-            // Only open sales post an explicit close here, using the running total as the amount
-            // paid. For other local sessions this path prints and reports without sending a close
-            // request, so the close itself must already have happened, for example in
-            // ConfirmLocalSessionClose.
+            // Only open sales reach this point (other local accounts were closed by the checkout
+            // above); their close posts the running total as the amount paid.
             if (it.IsOpenSale)
             {
                 var r = await Http.PostAsJsonAsync(

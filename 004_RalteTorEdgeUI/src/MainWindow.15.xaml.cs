@@ -26,7 +26,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             if (it.RemoteCloudSessionId is long remoteSessionId)
             {
                 if (!await EnsureShiftOpenAsync()) return;
-                await CloseRemoteSessionAsync(it, remoteSessionId, snapshot);
+                await CloseRemoteSessionAsync(it, remoteSessionId, it.RemoteCloseSnapshot);
             }
             else if (it.Occupied && it.SessionId is long sid)
             {
@@ -213,9 +213,9 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                 var closed = await SafeReadAsync<ClosedSessionView>(resp);
                 // A missing or unreadable close response is treated as nothing left on credit.
                 var remaining = closed?.RemainingAmount ?? 0m;
-                // The receipt prints after a successful close, and its note is appended to the
-                // status text below.
-                var receiptNote = await PrintSessionReceiptAsync(sid);
+                // The receipt prints after a successful close when the till prints receipts
+                // automatically, and its note is appended to the status text below.
+                var receiptNote = await AutoPrintReceiptAsync(sid);
 
                 if (result.FreeClose)
                 {

@@ -197,13 +197,15 @@ public partial class MainWindow
     private async Task LoadSettingsAsync()
     {
         if (Http == null) return;
-        try
-        {
-            var settings = await Http.GetFromJsonAsync<List<RegisterSetting>>("/api/local/settings", Json) ?? new();
-            SetRegisterHdr(settings.FirstOrDefault(x => x.Key == "register.header_text")?.Value);
-            SetRegisterFtr(settings.FirstOrDefault(x => x.Key == "register.footer_text")?.Value);
-        }
-        catch { }
+        // The settings object (receipt header and footer among it) and the shift rule box.
+        await LoadBusinessSettingsAsync();
+        await LoadShiftPolicyAsync();
+        // The open shift the cash moves, close and handover act on; an empty body means none.
+        var shiftBody = await Http.GetStringAsync("/api/local/shifts/current");
+        var shift = RalteTor.Edge.Shared.ShiftGate.HasOpenShift(shiftBody)
+            ? System.Text.Json.JsonSerializer.Deserialize<ShiftSummaryDto>(shiftBody, Json) : null;
+        _currentShiftId = shift?.Id;
+        _currentShiftExpectedCash = shift?.ExpectedCash ?? 0m;
         var sessions = await Http.GetFromJsonAsync<List<SessionRow>>("/api/local/sessions?status=active", Json) ?? new();
         ExpensesList.ItemsSource = await Http.GetFromJsonAsync<List<ExpenseViewDto>>("/api/local/expenses", Json) ?? new();
         // Tariff rates are cached per site and fetched again only when the site changes. Nothing

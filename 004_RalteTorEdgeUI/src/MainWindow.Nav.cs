@@ -305,6 +305,9 @@ namespace RalteTor.Edge.UI
 
         private void AppendWhatsNewEntries(ContextMenu menu)
         {
+            // The count shown beside the entry: notes of this version not yet marked seen.
+            _whatsNewUnreadCount = ReleaseNotesResolver.ForRunningVersion(_availableReleaseNotes, RunningVersion)
+                .Count(n => !UiPreferences.IsWhatsNewSeen(n.Version));
             var whatsNew = new MenuItem
             {
                 Header = _whatsNewUnreadCount > 0 ? $"Yenilikler ({_whatsNewUnreadCount})" : "Yenilikler",

@@ -349,7 +349,7 @@ public partial class ReceivablesWindow : FluentWindow
             // The Force flag asks the service to remove the customer even with open debts.
             using var request = new HttpRequestMessage(HttpMethod.Delete, $"/api/local/customers/{customerId}");
             request.Content = JsonContent.Create(
-                new { ApproverPin = approval.ManagerPin, Reason = "Alacak listesinden zorla silindi", Force = true }, options: Json);
+                new { ManagerPin = approval.ManagerPin, Reason = "Alacak listesinden zorla silindi", Force = true }, options: Json);
             using var response = await _http.SendAsync(request);
             if (!response.IsSuccessStatusCode)
             {
@@ -396,7 +396,7 @@ public partial class ReceivablesWindow : FluentWindow
         {
             using var request = new HttpRequestMessage(HttpMethod.Delete, $"/api/local/customers/{row.CustomerId}");
             request.Content = JsonContent.Create(
-                new { ApproverPin = approval.ManagerPin, Reason = "Alacak listesinden zorla silindi", Force = true }, options: Json);
+                new { ManagerPin = approval.ManagerPin, Reason = "Alacak listesinden zorla silindi", Force = true }, options: Json);
             using var response = await _http.SendAsync(request);
             if (!response.IsSuccessStatusCode)
             {

@@ -28,6 +28,8 @@ internal sealed partial class TableItem
         IsMaintenance = r.Status == "maintenance";
         RemoteCloudSessionId = r.RemoteSession?.CloudSessionId;
         RemoteAmount = r.RemoteSession?.CurrentAmount ?? 0m;
+        RemoteCloseCloudId = r.RemoteSession?.CloudSessionId;
+        RemoteCloseSnapshot = r.RemoteSession;
 
         SessionId = s?.Id;
         CustomerId = s?.CustomerId ?? remote?.CustomerId;

@@ -20,6 +20,12 @@ internal sealed partial class TableItem
     /// <summary>The base amount the customer pays for that usage.</summary>
     public decimal PayableBase { get; set; }
 
+    /// <summary>The web (cloud) session a close on this card goes to.</summary>
+    public long? RemoteCloseCloudId { get; private set; }
+
+    /// <summary>That web session's figures as the table list carried them.</summary>
+    public RemoteSessionRow? RemoteCloseSnapshot { get; private set; }
+
     /// <summary>Part of the account was already paid, so the close completes a multiple payment.</summary>
     public bool Multipayment => PaidSoFar > 0m;
 

@@ -12,8 +12,6 @@ namespace RalteTor.Edge.UI;
 /// </summary>
 internal static class ThemeService
 {
-    private static ThemeDictionary? _controlBrushes;
-
     /// <summary>Raised after a theme was applied.</summary>
     public static event EventHandler? Changed;
 
@@ -28,10 +26,8 @@ internal static class ThemeService
     public static void Apply(string themeId, bool persist)
     {
         var theme = EdgeThemes.ById(themeId);
+        ApplicationThemeManager.Apply(theme.IsDark ? ApplicationTheme.Dark : ApplicationTheme.Light);
         var resources = Application.Current.Resources;
-        if (_controlBrushes != null) resources.MergedDictionaries.Remove(_controlBrushes);
-        _controlBrushes = new ThemeDictionary(theme.IsDark);
-        resources.MergedDictionaries.Add(_controlBrushes);
 
         foreach (var (key, value) in theme.Colors)
         {
