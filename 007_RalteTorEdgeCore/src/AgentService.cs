@@ -163,9 +163,10 @@ public sealed class AgentService
     /// süreç-içi tetikleyicileri (ör. ek süre) için. İstasyonun ajanı yoksa sessiz geçer.</summary>
     public static async Task EnqueueForStationAsync(EdgeDbContext db, long stationId, string kind, object payload, CancellationToken ct)
     {
-        // This takes the first matching agent with no ordering, unlike QueueStationCommandAsync.
+        // The newest pairing wins, as in QueueStationCommandAsync.
         // It does not save; the caller's SaveChangesAsync persists the command.
-        var agent = await db.AgentDevices.FirstOrDefaultAsync(a => a.StationId == stationId, ct);
+        var agent = (await db.AgentDevices.Where(a => a.StationId == stationId).ToListAsync(ct))
+            .OrderByDescending(a => a.PairedAt).ThenByDescending(a => a.AgentId).FirstOrDefault();
         if (agent != null)
         {
             db.AgentCommands.Add(new AgentCommand

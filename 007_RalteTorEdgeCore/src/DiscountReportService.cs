@@ -91,7 +91,7 @@ public sealed class DiscountReportService
         {
             using var document = JsonDocument.Parse(payload);
             if (document.RootElement.ValueKind != JsonValueKind.Object
-                || !document.RootElement.TryGetProperty("discountBreakdown", out var items)
+                || !document.RootElement.TryGetProperty("DiscountBreakdown", out var items)
                 || items.ValueKind != JsonValueKind.Array)
             {
                 return Unknown(manual);
@@ -103,9 +103,9 @@ public sealed class DiscountReportService
                 // A single malformed or negative entry rejects the whole payload rather than
                 // skipping that entry.
                 if (item.ValueKind != JsonValueKind.Object
-                    || !item.TryGetProperty("type", out var rawType)
+                    || !item.TryGetProperty("Type", out var rawType)
                     || rawType.ValueKind != JsonValueKind.String
-                    || !item.TryGetProperty("amount", out var rawAmount)
+                    || !item.TryGetProperty("Amount", out var rawAmount)
                     || rawAmount.ValueKind != JsonValueKind.Number
                     || !rawAmount.TryGetDecimal(out var amount)
                     || amount < 0)

@@ -118,6 +118,7 @@ public sealed class GamepadAssetService
         if (_activity is not null)
         {
             await _activity.LogAsync("gamepad.created", $"Kol eklendi: {entity.AssetCode} ({entity.Model})", null, null, null, null, ct);
+            await _db.SaveChangesAsync(ct);
         }
 
         var tables = await _db.Tables.AsNoTracking().ToDictionaryAsync(t => t.Id, t => t.Name, ct);
@@ -173,6 +174,7 @@ public sealed class GamepadAssetService
             if (_activity is not null)
             {
                 await _activity.LogAsync("gamepad.batch_created", $"Toplu {createdCount} adet kol oluşturuldu ({prefix}{dto.StartNo}..)", null, null, null, null, ct);
+                await _db.SaveChangesAsync(ct);
             }
         }
 
@@ -209,6 +211,7 @@ public sealed class GamepadAssetService
         if (_activity is not null)
         {
             await _activity.LogAsync("gamepad.updated", $"Kol güncellendi: {entity.AssetCode} (Durum: {entity.Status})", null, null, null, null, ct);
+            await _db.SaveChangesAsync(ct);
         }
 
         var tables = await _db.Tables.AsNoTracking().ToDictionaryAsync(t => t.Id, t => t.Name, ct);
@@ -275,6 +278,7 @@ public sealed class GamepadAssetService
         if (_activity is not null)
         {
             await _activity.LogAsync("gamepad.service_sent", $"Kol servise gönderildi: {gamepad.AssetCode} ({record.RepairVendor} - {record.IssueDescription})", null, null, null, null, ct);
+            await _db.SaveChangesAsync(ct);
         }
 
         return new GamepadServiceRecordViewDto(
@@ -325,6 +329,7 @@ public sealed class GamepadAssetService
         if (_activity is not null)
         {
             await _activity.LogAsync("gamepad.service_returned", $"Kol servisten teslim alındı: {gamepad.AssetCode} (Maliyet: {record.Cost:N2} ₺)", null, null, null, null, ct);
+            await _db.SaveChangesAsync(ct);
         }
 
         return new GamepadServiceRecordViewDto(
@@ -391,6 +396,7 @@ public sealed class GamepadAssetService
             await _activity.LogAsync("gamepad.shift_counted",
                 $"Vardiya Kol Sayımı Teyidi: {dto.CountedTotal} kol sayıldı (Sistemde Toplam: {totalInDb} - Masalarda: {inUse}, Yedekte: {spare}, Serviste: {inService}) {(dto.Note != null ? "- Not: " + dto.Note : "")}",
                 null, null, null, null, ct);
+            await _db.SaveChangesAsync(ct);
         }
 
         // Always returns true. A mismatch between the physical and system counts is recorded only

@@ -51,6 +51,7 @@ public sealed class LocalDataResetService(EdgeDbContext db, DataResetFenceMonito
                 ["session_transfers"] = await db.SessionTransfers.ExecuteDeleteAsync(ct),
                 ["sessions"] = await db.Sessions.ExecuteDeleteAsync(ct),
                 ["cash_movements"] = await db.CashMovements.ExecuteDeleteAsync(ct),
+                ["stock_movements"] = await db.StockMovements.ExecuteDeleteAsync(ct),
                 ["shifts"] = await db.Shifts.ExecuteDeleteAsync(ct),
                 ["expenses"] = await db.Expenses.ExecuteDeleteAsync(ct),
                 ["outbox"] = await db.Outbox.ExecuteDeleteAsync(ct),

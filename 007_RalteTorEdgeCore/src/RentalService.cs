@@ -146,6 +146,13 @@ public sealed class RentalService(EdgeDbContext db)
 
         rental.IsPaid = true;
         rental.PaymentMethod = paymentMethod;
+        // The money goes into the open shift's drawer as a sale, like a ticket or session payment.
+        var payment = new LocalPayment
+        {
+            Amount = rental.Amount + rental.ExtraFee, DiscountAmount = 0, Method = paymentMethod ?? "", TakenAt = DateTimeOffset.UtcNow,
+        };
+        db.Payments.Add(payment);
+        await PaymentRouter.SettleAsync(db, payment, paymentMethod ?? "", null, null, null, ct);
 
         OutboxWriter.Enqueue(db, rental.LocalUuid, "rental.paid", new
         {

@@ -139,9 +139,9 @@ namespace RalteTor.Edge.Core
         private static SessionChangeEntry ExtendedChange(JsonElement payload, DateTimeOffset at)
         {
             var credentialName = Text(payload, "credentialName");
-            // A corrected arrival time wins over a corrected start time, and either one makes the
-            // row a start_time change, whatever other fields the payload holds.
-            var correctedAt = Time(payload, "correctedArrivedAt") ?? Time(payload, "correctedStartAt");
+            // A corrected arrival time makes the row a start_time change, whatever other fields the
+            // payload holds.
+            var correctedAt = Time(payload, "arrivedAt");
             if (correctedAt is { } corrected)
             {
                 var previous = Time(payload, "previousArrivedAt");
@@ -150,7 +150,7 @@ namespace RalteTor.Edge.Core
                 return new SessionChangeEntry(at, "start_time", credentialName, null, previous, corrected,
                     null, null, null, null, null, null, null, false, previous.HasValue);
             }
-            var action = Text(payload, "action");
+            var action = Text(payload, "kind");
             // Only "set" and "unlimited" mark a limit change; the totals may be null, and that is
             // passed on as-is.
             if (action == "set" || action == "unlimited")
@@ -164,7 +164,7 @@ namespace RalteTor.Edge.Core
                     null, null, null, null, null, playerCountFrom, Int(payload, "playerCount"), false, true);
             }
             // Zero or negative minutes are ignored, so such a payload yields no row at all.
-            if (Int(payload, "minutes") is { } minutes && minutes > 0)
+            if (Int(payload, "add") is { } minutes && minutes > 0)
             {
                 return new SessionChangeEntry(at, "add_time", credentialName, null, null, null,
                     null, null, null, null, minutes, null, null, false, true);
@@ -179,10 +179,10 @@ namespace RalteTor.Edge.Core
         private static SessionChangeEntry TariffChange(JsonElement payload, DateTimeOffset at, IReadOnlyDictionary<long, string> tariffNames)
         {
             var credentialName = Text(payload, "credentialName");
-            var applyFromArrival = payload.TryGetProperty("applyFromArrival", out var appliedElement)
+            var applyFromArrival = payload.TryGetProperty("fromArrival", out var appliedElement)
                 && appliedElement.ValueKind == JsonValueKind.True;
-            var from = Long(payload, "from");
-            var to = Long(payload, "to");
+            var from = Long(payload, "fromTariffId");
+            var to = Long(payload, "toTariffId");
             // Two missing ids also count as equal (null == null), so a payload with neither from
             // nor to falls into the player-count branch.
             if (from == to)

@@ -17,7 +17,7 @@ public sealed partial class SessionService
         var upTo = s.EndedAt ?? now;
         var isOpen = s.Status is SessionState.Open or SessionState.Paused;
         var table = await db.Tables.FindAsync(new object[] { s.TableId }, ct);
-        var (tariff, _) = await ResolvePricingAsync(s, ct);
+        var tariff = await db.Tariffs.FindAsync(new object[] { s.TariffId }, ct);
         var sources = await BuildSittingSourcesAsync(s, upTo, RunningMinutes(s, upTo), ct);
         var periods = sources.Select(x => x.Period).ToList();
         var timeAmount = periods.Count == 0 ? 0m : TariffPricing.CalculateSitting(periods);

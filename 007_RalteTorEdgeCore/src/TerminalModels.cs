@@ -37,9 +37,9 @@ public sealed class TerminalStateService
     {
         var states = await _db.TerminalStates.ToListAsync(ct);
         var agents = await _db.AgentDevices.ToListAsync(ct);
-        // Several devices may share a station; only the first one per station is kept, so the map
-        // never throws on duplicate keys.
-        var agentMap = agents.GroupBy(a => a.StationId).ToDictionary(g => g.Key, g => g.First().AgentId);
+        // Several devices may share a station; only the newest pairing per station is kept, so the
+        // map never throws on duplicate keys.
+        var agentMap = agents.GroupBy(a => a.StationId).ToDictionary(g => g.Key, g => g.OrderByDescending(a => a.PairedAt).ThenByDescending(a => a.AgentId).First().AgentId);
         return states.OrderBy(s => s.StationId).Select(s => new TerminalStateView(
             s.StationId, agentMap.GetValueOrDefault(s.StationId), s.Status.ToString(), s.LastSeen,
             s.SessionId, s.CustomerName, s.UpdatedAt)).ToList();
@@ -50,7 +50,8 @@ public sealed class TerminalStateService
     {
         var s = await _db.TerminalStates.FindAsync([stationId], ct);
         if (s is null) return null;
-        var a = await _db.AgentDevices.FirstOrDefaultAsync(x => x.StationId == stationId, ct);
+        var a = (await _db.AgentDevices.Where(x => x.StationId == stationId).ToListAsync(ct))
+            .OrderByDescending(x => x.PairedAt).ThenByDescending(x => x.AgentId).FirstOrDefault();
         return new TerminalStateView(s.StationId, a?.AgentId, s.Status.ToString(), s.LastSeen, s.SessionId, s.CustomerName, s.UpdatedAt);
     }
 

@@ -15,12 +15,14 @@ public sealed class TournamentService
     public const string CloudBackfillMetaKey = "tournaments.cloudBackfillV1";
 
     private readonly ShiftService _shiftService;
+    private readonly SessionService? _sessions;
 
-    public TournamentService(EdgeDbContext db, ShiftService? shiftService = null, StationContext? actor = null)
+    public TournamentService(EdgeDbContext db, ShiftService? shiftService = null, StationContext? actor = null, SessionService? sessions = null)
     {
         _db = db;
         _actor = actor;
         _shiftService = shiftService ?? new ShiftService(_db, _actor);
+        _sessions = sessions;
     }
 
     /// <summary>Tüm turnuvaları listeler.</summary>
@@ -159,7 +161,8 @@ public sealed class TournamentService
             EntryFee = Math.Max(0, req.EntryFee),
             HouseCutPercent = Math.Clamp(req.HouseCutPercent, 0, 100),
             Status = "registration",
-            Notes = req.Notes
+            Notes = req.Notes,
+            CreatedAt = DateTimeOffset.UtcNow
         };
 
         _db.Tournaments.Add(t);
@@ -233,7 +236,8 @@ public sealed class TournamentService
             Phone = req.Phone?.Trim(),
             Seed = existingCount + 1,
             PaidFee = fee,
-            PaymentMethod = req.PaymentMethod
+            PaymentMethod = req.PaymentMethod,
+            RegisteredAt = DateTimeOffset.UtcNow
         };
 
         _db.TournamentParticipants.Add(participant);
@@ -326,6 +330,9 @@ public sealed class TournamentService
         // The participant is removed before the refund is recorded, and the pool is recalculated
         // only after this save.
         _db.TournamentParticipants.Remove(p);
+        // Later seeds move up one, so seeds stay 1..n and the next registrant's count + 1 is free.
+        foreach (var later in await _db.TournamentParticipants.Where(x => x.TournamentId == p.TournamentId && x.Seed > p.Seed).ToListAsync(ct))
+            later.Seed--;
 
         if (refundsCash)
         {
@@ -640,6 +647,10 @@ public sealed class TournamentService
 
         var table = await _db.Tables.FindAsync(new object[] { req.TableId }, ct)
             ?? throw new InvalidOperationException("Masa bulunamadı.");
+
+        // autoStartSession opens the table's session under its default tariff.
+        if (req.AutoStartSession && _sessions is not null)
+            match.SessionId = (await _sessions.OpenAsync(table.Id, 0, null, null, ct)).Id;
 
         match.TableId = table.Id;
         match.TableName = table.Name;

@@ -146,4 +146,20 @@ public sealed class OpsJobsTests : IClassFixture<OpsJobsTests.Host>
         Assert.Equal(HttpStatusCode.BadRequest, await Http.PostAsync($"/api/local/tournaments/participants/{winner.Id()}/pay-prize", null).Status());
         Assert.Contains((await Get("tournaments")).EnumerateArray(), x => x.Id() == t.Id());
     }
+
+    [Fact]
+    public async Task Tournament_player_joining_after_a_removal_gets_a_free_seed_and_a_bracket_place()
+    {
+        var t = await Post("tournaments", new { name = "Kupa", game = "FC", format = "single_elimination", entryFee = 50m });
+        var removed = await Post($"tournaments/{t.Id()}/participants", new { name = "A" });
+        foreach (var name in new[] { "B", "C" })
+            await Post($"tournaments/{t.Id()}/participants", new { name });
+        await Http.DeleteAsync($"/api/local/tournaments/participants/{removed.Id()}");
+        await Post($"tournaments/{t.Id()}/participants", new { name = "D" });
+        var seeds = (await Get($"tournaments/{t.Id()}")).GetProperty("participants").EnumerateArray().Select(p => p.GetProperty("seed").GetInt32());
+        Assert.Equal(3, seeds.Distinct().Count());
+        var matches = (await Post($"tournaments/{t.Id()}/generate-bracket")).GetProperty("matches").EnumerateArray();
+        var seated = matches.SelectMany(m => new[] { m.Str("participant1Name"), m.Str("participant2Name") });
+        Assert.All(new[] { "B", "C", "D" }, name => Assert.Contains(name, seated));
+    }
 }

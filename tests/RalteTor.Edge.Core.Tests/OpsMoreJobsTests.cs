@@ -112,6 +112,7 @@ public sealed class OpsMoreJobsTests : IClassFixture<OpsJobsTests.Host>
             D((await Get("reports/monthly")).GetProperty("totals"), "totalRevenue"),
             (await Get("reports/hourly?days=1")).EnumerateArray().Sum(b => D(b, "revenue")),
             D((await Get($"reports/discounts?start={day}&end={day}")).GetProperty("totals"), "total"),
+            D((await Get($"reports/discounts?start={day}&end={day}")).GetProperty("totals"), "manual"),
         };
         var before = await Totals();
         h.Clock.Now = h.Clock.Now.AddMinutes(-60);
@@ -124,7 +125,7 @@ public sealed class OpsMoreJobsTests : IClassFixture<OpsJobsTests.Host>
         var after = await Totals();
 
         var billed = D(bill, "paidAmount");
-        Assert.Equal(new[] { billed + 18m, billed + 18m, billed, 10m }, after.Zip(before, (a, b) => a - b));
+        Assert.Equal(new[] { billed + 18m, billed + 18m, billed, 10m, 10m }, after.Zip(before, (a, b) => a - b));
         var table = Assert.Single((await Get("reports/top-tables?days=1")).EnumerateArray(), t => t.GetProperty("tableId").GetInt64() == 4);
         Assert.Equal(billed, D(table, "revenue"));
         var product = Assert.Single((await Get($"reports/products?start={day}&end={day}")).EnumerateArray(), p => p.Str("name") == "Gazoz");

@@ -110,6 +110,9 @@ public sealed class SessionJobsTests : IClassFixture<SessionJobsTests.Host>
         Assert.Equal(35, extended.GetProperty("plannedMinutes").GetInt32());
         var unlimited = await Post($"sessions/{id}/time-limit", new { minutes = (int?)null, amount = (decimal?)null });
         Assert.Equal(JsonValueKind.Null, unlimited.GetProperty("plannedMinutes").ValueKind);
+        await Ok(Http.PutAsJsonAsync($"/api/local/sessions/{id}/start-time", new { startedAt = h.Clock.Now.AddMinutes(-15) }));
+        var changes = (await Get($"sessions/{id}/changes")).GetProperty("items").EnumerateArray();
+        Assert.Equal(new[] { "start_time", "time_limit", "add_time", "tariff" }, changes.Select(c => c.Str("kind")));
     }
 
     [Fact]
