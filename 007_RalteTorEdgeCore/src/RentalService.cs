@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using RalteTor.Edge.Data;
+using RalteTor.Edge.Shared;
 
 namespace RalteTor.Edge.Core;
 
@@ -146,13 +147,17 @@ public sealed class RentalService(EdgeDbContext db)
 
         rental.IsPaid = true;
         rental.PaymentMethod = paymentMethod;
-        // The money goes into the open shift's drawer as a sale, like a ticket or session payment.
-        var payment = new LocalPayment
+        // The money taken goes into the open shift's drawer as a sale, like a ticket or session
+        // payment; a rental left on credit (it names no customer) takes none.
+        if (!PaymentMethods.NeedsCustomer(paymentMethod))
         {
-            Amount = rental.Amount + rental.ExtraFee, DiscountAmount = 0, Method = paymentMethod ?? "", TakenAt = DateTimeOffset.UtcNow,
-        };
-        db.Payments.Add(payment);
-        await PaymentRouter.SettleAsync(db, payment, paymentMethod ?? "", null, null, null, ct);
+            var payment = new LocalPayment
+            {
+                Amount = rental.Amount + rental.ExtraFee, DiscountAmount = 0, Method = paymentMethod ?? "", TakenAt = DateTimeOffset.UtcNow,
+            };
+            db.Payments.Add(payment);
+            await PaymentRouter.SettleAsync(db, payment, paymentMethod ?? "", null, null, null, ct);
+        }
 
         OutboxWriter.Enqueue(db, rental.LocalUuid, "rental.paid", new
         {

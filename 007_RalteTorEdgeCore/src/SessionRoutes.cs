@@ -99,6 +99,7 @@ namespace RalteTor.Edge.Core
             // Checkout discounts
             api.MapGet("/checkout-visibility", async (SettingsService settings, CancellationToken ct) =>
                 Results.Ok((await settings.GetAsync(ct)).Checkout));
+            api.MapGet("/approval-policy", async (ConfigSyncService config, CancellationToken ct) => Results.Ok(await config.GetApprovalPolicyAsync(ct)));
             api.MapGet("/coupons/usable", async (CouponService coupons, CancellationToken ct) =>
                 Results.Ok(new { usable = await coupons.HasUsableAsync(ct) }));
             api.MapPost("/coupons/validate", async (CouponValidateRequest req, CouponService coupons, CancellationToken ct) =>
