@@ -48,10 +48,10 @@ public sealed partial class HttpCloudClient : ICloudClient
 
     public async Task<CustomerDto> CreateCustomerAsync(CustomerProfileDraft draft, CancellationToken ct)
     {
-        var (name, phone, guardian, birthDate, notes) = draft;
+        var (name, phone, email, birthDate, notes) = draft;
         using var response = await _http.PostAsJsonAsync(
             "api/edge/customers",
-            new { name, phone, guardianName = guardian, birthDate = birthDate is null ? null : birthDate.Value.ToString("O"), notes },
+            new { name, phone, email, birthDate = birthDate is null ? null : birthDate.Value.ToString("O"), notes },
             ct);
         // The stale check runs before the status check, so a stale reply raises whatever
         // ThrowIfStaleAsync raises rather than the generic rejection.

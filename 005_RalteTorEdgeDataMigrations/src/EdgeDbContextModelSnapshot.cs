@@ -3057,6 +3057,9 @@ namespace RalteTor.Edge.Data.Migrations
                     b.Property<string>("PublicId")
                         .HasColumnType("TEXT");
 
+                    b.Property<string>("QrCode")
+                        .HasColumnType("TEXT");
+
                     b.Property<int>("Revision")
                         .HasColumnType("INTEGER");
 

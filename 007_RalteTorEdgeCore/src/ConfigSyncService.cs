@@ -79,12 +79,16 @@ public sealed partial class ConfigSyncService
             if (row is null) _db.OverrideCredentials.Add(row = new SnapshotOverrideCredential { Id = c.Id });
             row.Name = c.Name; row.Role = c.Role; row.RoleSlug = c.RoleSlug; row.CanDiscount = c.CanDiscount;
             row.PinHash = c.PinHash; row.PinSalt = c.PinSalt;
+            (row.RoleName, row.ApprovalPinHash, row.ApprovalPinSalt) = (c.RoleName, c.ApprovalPinHash, c.ApprovalPinSalt);
             row.PermissionsJson = c.Permissions is null ? null : JsonSerializer.Serialize(c.Permissions);
             row.SyncedAt = now;
         }
         await SetMetaAsync(LicenseKey, snap.LicenseStatus is null ? "" : JsonSerializer.Serialize(snap.LicenseStatus, Web), ct);
         await SetMetaAsync(FeaturesKey, snap.FeatureCatalog is null ? "" : JsonSerializer.Serialize(snap.FeatureCatalog, Web), ct);
         await SetMetaAsync("policy.maxDiscountPercent", snap.MaxDiscountPercent.ToString(System.Globalization.CultureInfo.InvariantCulture), ct);
+        await SetMetaAsync(SettingsKeys.AllowNegativeStockMetaKey, snap.AllowNegativeStock ? "true" : "false", ct);
+        if (snap.Checkout is not null) await SetMetaAsync(SettingsKeys.CheckoutMetaKey, JsonSerializer.Serialize(snap.Checkout), ct);
+        if (snap.Consoles is not null) await SetMetaAsync(SettingsKeys.ConsolesMetaKey, JsonSerializer.Serialize(snap.Consoles), ct);
         if (snap.ApprovalPolicy is not null)
             await SetMetaAsync(ApprovalPolicyStore.MetaKey, ApprovalPolicyStore.Serialize(snap.ApprovalPolicy), ct);
         if (snap.SupportAttachments is not null)
@@ -138,9 +142,11 @@ public sealed partial class ConfigSyncService
     }
 
     /// <summary>
-    /// Upserts the cloud's tables, tariffs, products, their categories and devices by id. A row
-    /// with a local edit still on its way to the cloud (an incomplete mutation) keeps the local
-    /// values; nothing is deleted here.
+    /// Upserts the cloud's tables, tariffs, products, their categories, promotions, customer
+    /// campaigns, coupons, games and devices by id. A row with a local edit still on its way to the
+    /// cloud (an incomplete mutation) keeps the local values. A tariff's schedules and a product's
+    /// recipe, when the snapshot carries them, become the cloud's rows; nothing else is deleted here.
+    /// A device with an open rental keeps its local status.
     /// </summary>
     private async Task ApplyCatalogAsync(ConfigSnapshotDto snap, DateTimeOffset now, CancellationToken ct)
     {
@@ -161,7 +167,7 @@ public sealed partial class ConfigSyncService
             var row = await _db.Tables.FindAsync([t.Id], ct) ?? _db.Tables.Add(new SnapshotTable { Id = t.Id }).Entity;
             (row.Name, row.Status, row.CategoryId, row.Zone, row.Type, row.CategorySort, row.CategoryName) = (t.Name, t.Status, t.CategoryId, t.Zone, t.Type, t.CategorySort, t.CategoryName);
             (row.DefaultTariffId, row.Icon, row.PublicId, row.Revision, row.IsActive) = (t.DefaultTariffId, t.Icon, t.PublicId, t.Revision, t.IsActive);
-            (row.OwnDefaultTariffId, row.DefaultTariffPublicId, row.TypeLabel, row.SyncedAt) = (t.OwnDefaultTariffId, t.DefaultTariffPublicId, t.TypeLabel, now);
+            (row.OwnDefaultTariffId, row.DefaultTariffPublicId, row.TypeLabel, row.QrCode, row.SyncedAt) = (t.OwnDefaultTariffId, t.DefaultTariffPublicId, t.TypeLabel, t.QrCode, now);
             row.LastSyncedJson = TableCloudState.BuildJson(CatalogLocalState.Describe(row));
         }
         foreach (var t in snap.Tariffs.Where(t => !Busy(t.PublicId)))
@@ -171,6 +177,15 @@ public sealed partial class ConfigSyncService
             (row.IncrementPrice, row.MinCharge, row.RoundingStep, row.RoundingType, row.IsActive) = (t.IncrementPrice, t.MinCharge, t.RoundingStep, t.RoundingType, t.IsActive);
             (row.DurationMinutes, row.MinDurationMinutes, row.CloudUpdatedAt, row.PublicId, row.Revision, row.SyncedAt) = (t.DurationMinutes, t.MinDurationMinutes, t.UpdatedAt, t.PublicId, t.Revision, now);
             row.CategoryIdsJson = t.CategoryIds is null ? null : JsonSerializer.Serialize(t.CategoryIds);
+            if (snap.TariffSchedules is null) continue;
+            var plan = snap.TariffSchedules.Where(s => s.TariffId == t.Id).ToList();
+            _db.TariffSchedules.RemoveRange((await _db.TariffSchedules.Where(s => s.TariffId == t.Id).ToListAsync(ct)).Where(r => plan.All(s => s.Id != r.Id)));
+            foreach (var s in plan)
+            {
+                var sr = await _db.TariffSchedules.FindAsync([s.Id], ct) ?? _db.TariffSchedules.Add(new SnapshotTariffSchedule { Id = s.Id }).Entity;
+                (sr.TariffId, sr.DayOfWeek, sr.StartTime, sr.EndTime, sr.Price) = (t.Id, s.DayOfWeek, TariffCloudState.NormalizeTime(s.StartTime), TariffCloudState.NormalizeTime(s.EndTime), s.Price);
+                (sr.OpeningFee, sr.MinCharge, sr.IsActive, sr.SyncedAt) = (s.OpeningFee, s.MinCharge, s.IsActive, now);
+            }
         }
         foreach (var c in (snap.ProductCategories ?? []).Where(c => !Busy(c.PublicId)))
         {
@@ -185,11 +200,48 @@ public sealed partial class ConfigSyncService
             (row.Name, row.Price, row.CategoryId, row.Stock, row.TracksStock, row.MinStock, row.IsActive) = (p.Name, p.Price, p.CategoryId, p.Stock, p.TracksStock, p.MinStock, p.IsActive);
             (row.PrepStation, row.Barcode, row.PublicId, row.Revision, row.CategoryPublicId) = (p.PrepStation, p.Barcode, state.PublicId, p.Revision, state.CategoryPublicId);
             (row.Cost, row.TaxRate, row.Description, row.Unit, row.IsIngredient, row.SortOrder, row.SyncedAt) = (state.Cost, state.TaxRate, state.Description, state.Unit ?? "", state.IsIngredient, state.SortOrder, now);
+            if (snap.Recipes is null) continue;
+            var recipe = snap.Recipes.Where(r => r.ProductId == p.Id).ToList();
+            _db.RecipeItems.RemoveRange((await _db.RecipeItems.Where(r => r.ProductId == p.Id).ToListAsync(ct)).Where(r => recipe.All(x => x.Id != r.Id)));
+            foreach (var r in recipe)
+            {
+                var rr = await _db.RecipeItems.FindAsync([r.Id], ct) ?? _db.RecipeItems.Add(new SnapshotRecipeItem { Id = r.Id }).Entity;
+                (rr.ProductId, rr.ComponentProductId, rr.Quantity, rr.SyncedAt) = (p.Id, r.ComponentProductId, r.Quantity, now);
+            }
         }
+        foreach (var p in (snap.Promotions ?? []).Where(p => !Busy(p.PublicId)))
+        {
+            var row = await _db.Promotions.FindAsync([p.Id], ct) ?? _db.Promotions.Add(new SnapshotPromotion { Id = p.Id }).Entity;
+            (row.Name, row.Type, row.Value, row.MaxDiscount, row.IsActive, row.StartsAt, row.EndsAt) = (p.Name, p.Type, p.Value, p.MaxDiscount, p.IsActive, p.StartsAt, p.EndsAt);
+            (row.DaysOfWeekCsv, row.StartTime, row.EndTime, row.MinBasket, row.ApplicableCategoriesCsv, row.OfflineAllowed) = (p.DaysOfWeekCsv, p.StartTime, p.EndTime, p.MinBasket, p.ApplicableCategoriesCsv, p.OfflineAllowed);
+            (row.UsageLimit, row.UsagePerCustomer, row.FirstTimeOnly, row.UsageCount, row.Priority) = (p.UsageLimit, p.UsagePerCustomer, p.FirstTimeOnly, p.UsageCount, p.Priority);
+            (row.PublicId, row.Revision, row.SyncedAt) = (p.PublicId, p.Revision, now);
+            row.LastSyncedJson = PromotionCloudState.BuildJson(PromotionEditorService.Describe(row));
+        }
+        foreach (var c in (snap.CustomerCampaigns ?? []).Where(c => !Busy(c.PublicId)))
+        {
+            var row = await _db.CustomerCampaigns.FindAsync([c.Id], ct) ?? _db.CustomerCampaigns.Add(new SnapshotCustomerCampaign { Id = c.Id }).Entity;
+            (row.Name, row.Type, row.IsActive, row.DiscountPercent, row.DaysOfWeekCsv, row.StartTime, row.EndTime) = (c.Name, c.Type, c.IsActive, c.DiscountPercent, c.DaysOfWeekCsv, c.StartTime, c.EndTime);
+            (row.StartsOn, row.EndsOn, row.StacksWithVisitDiscount, row.PublicId, row.Revision, row.SyncedAt) = (c.StartsOn, c.EndsOn, c.StacksWithVisitDiscount, c.PublicId, c.Revision, now);
+            row.LastSyncedJson = CustomerCampaignCloudState.BuildJson(CustomerCampaignEditorService.Describe(row));
+        }
+        foreach (var c in snap.Coupons ?? [])
+        {
+            var row = await _db.Coupons.FindAsync([c.Id], ct) ?? _db.Coupons.Add(new SnapshotCoupon { Id = c.Id }).Entity;
+            (row.Code, row.Name, row.Type, row.Value, row.MinAmount, row.MaxDiscount, row.IsActive, row.StartsAt, row.EndsAt) = (c.Code, c.Name, c.Type, c.Value, c.MinAmount, c.MaxDiscount, c.IsActive, c.StartsAt, c.EndsAt);
+            (row.UsageLimit, row.UsageCount, row.ValidFromTime, row.ValidToTime, row.ApplicableDays) = (c.UsageLimit, c.UsageCount, c.ValidFromTime, c.ValidToTime, c.ApplicableDays);
+            (row.FirstTimeOnly, row.UsagePerCustomer, row.SyncedAt) = (c.FirstTimeOnly, c.UsagePerCustomer, now);
+        }
+        foreach (var g in snap.Games ?? [])
+        {
+            var row = await _db.Games.FindAsync([g.Id], ct) ?? _db.Games.Add(new SnapshotGame { Id = g.Id }).Entity;
+            (row.Name, row.Platform, row.BuyPrice, row.SellPrice, row.Barcode, row.IsActive, row.ImageUrl, row.SyncedAt) = (g.Name, g.Platform, g.BuyPrice, g.SellPrice, g.Barcode, g.IsActive, g.ImageUrl, now);
+        }
+        var rented = (await _db.Rentals.Where(r => r.Status == "active").Select(r => r.DeviceId).ToListAsync(ct)).ToHashSet();
         foreach (var d in snap.Devices)
         {
             var row = await _db.Devices.FindAsync([d.Id], ct) ?? _db.Devices.Add(new SnapshotDevice { Id = d.Id }).Entity;
-            (row.DeviceNo, row.Name, row.Type, row.Status, row.SyncedAt) = (d.DeviceNo, d.Name ?? "", d.Type, d.Status, now);
+            (row.DeviceNo, row.Name, row.Type, row.Status, row.SyncedAt) = (d.DeviceNo, d.Name ?? "", d.Type, rented.Contains(d.Id) ? row.Status : d.Status, now);
         }
     }
 

@@ -148,8 +148,8 @@ namespace RalteTor.Edge.Core
         }
 
         /// <summary>
-        /// The order QR sheet: the venue link on the cloud address with the cafe code, and the tables.
-        /// The local table snapshot keeps no table QR code, so every table is listed as without one.
+        /// The order QR sheet: the venue link on the cloud address with the cafe code, and the tables:
+        /// each with the QR code the cloud gave it gets its menu link, the others are listed as without one.
         /// </summary>
         private static async Task<IResult> OrderQrSheetAsync(EdgeDbContext db, LoyaltyService loyalty, ConfigSyncService config, CancellationToken ct)
         {
@@ -162,10 +162,13 @@ namespace RalteTor.Edge.Core
             var tables = (await db.Tables.AsNoTracking().Where(t => t.IsActive).ToListAsync(ct))
                 .OrderBy(t => t.CategorySort).ThenBy(t => t.Name, NaturalNameOrder.Instance);
             var tenantName = await config.GetMetaAsync("cloud.tenantName", ct);
+            OrderQrLinkDto Link(string url) => new(url, QrImage.Rows(url));
             return Results.Ok(new OrderQrSheetDto(cafeCode, string.IsNullOrWhiteSpace(tenantName) ? null! : tenantName.Trim(),
                 await config.IsWhiteLabelEnabledAsync(ct), await SettingsService.ReceiptLogoAsync(db, ct),
-                new OrderQrLinkDto(venue, QrImage.Rows(venue)), [],
-                tables.Select(t => new OrderQrMissingTableDto(t.Id, t.Name, t.Id <= 0)).ToList()));
+                new OrderQrLinkDto(venue, QrImage.Rows(venue)),
+                tables.Where(t => !string.IsNullOrWhiteSpace(t.QrCode)).Select(t => new OrderQrTableDto(t.Id, t.Name, t.QrCode!.Trim(),
+                    Link(OrderQrLink.Table(linkRoot, cafeCode, t.QrCode.Trim())))).ToList(),
+                tables.Where(t => string.IsNullOrWhiteSpace(t.QrCode)).Select(t => new OrderQrMissingTableDto(t.Id, t.Name, t.Id <= 0)).ToList()));
         }
 
         /// <summary>The till's catalogue snapshot: tariffs, products, customers and product groups.</summary>

@@ -14,10 +14,10 @@ namespace RalteTor.Edge.Core;
 public sealed class TariffConflictService
 {
     /// <summary>
-    /// Only these states count as open. Operations in any other state are neither cancelled nor
-    /// allowed to block a resolution.
+    /// Only these states count as open, Conflict (the refused operation) included. Operations in
+    /// any other state are neither cancelled nor allowed to block a resolution.
     /// </summary>
-    private static readonly TariffMutationState[] UnresolvedStates = { TariffMutationState.PendingValidation, TariffMutationState.Sending, TariffMutationState.Failed };
+    private static readonly TariffMutationState[] UnresolvedStates = { TariffMutationState.PendingValidation, TariffMutationState.Sending, TariffMutationState.Failed, TariffMutationState.Conflict };
 
     private readonly EdgeDbContext db;
     private readonly TariffEditorService editor;

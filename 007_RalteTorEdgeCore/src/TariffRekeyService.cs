@@ -20,7 +20,7 @@ public sealed class TariffRekeyService
         long localNegativeId,
         long cloudId,
         int cloudRevision,
-        IReadOnlyList<CloudScheduleRow> cloudSchedules,
+        IReadOnlyList<CloudScheduleRow>? cloudSchedules,
         CancellationToken ct)
     {
         if (cloudId <= 0)
@@ -68,13 +68,21 @@ public sealed class TariffRekeyService
                     $"UPDATE TariffMutations SET RemoteTariffId = {cloudId} WHERE TariffPublicId = {publicId}", ct);
             }
 
-            await _db.Database.ExecuteSqlInterpolatedAsync(
-                $"DELETE FROM TariffSchedules WHERE TariffId = {localNegativeId}", ct);
+            // Cloud schedules replace the local ones outright; without them (null) the local rows
+            // move onto the cloud id.
+            if (cloudSchedules is null)
+            {
+                await _db.Database.ExecuteSqlInterpolatedAsync(
+                    $"UPDATE TariffSchedules SET TariffId = {cloudId} WHERE TariffId = {localNegativeId}", ct);
+            }
+            else
+            {
+                await _db.Database.ExecuteSqlInterpolatedAsync(
+                    $"DELETE FROM TariffSchedules WHERE TariffId = {localNegativeId}", ct);
+            }
 
             var syncedAt = DateTimeOffset.UtcNow;
 
-            // Cloud schedules replace the local ones outright; a null list leaves the tariff with
-            // no schedules.
             foreach (var schedule in cloudSchedules ?? Array.Empty<CloudScheduleRow>())
             {
                 await _db.Database.ExecuteSqlInterpolatedAsync(

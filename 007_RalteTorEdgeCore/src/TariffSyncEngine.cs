@@ -438,7 +438,7 @@ public sealed class TariffSyncEngine(
         {
             // Rekeying changes key values that the tracked entities depend on. Both entities are
             // therefore reloaded rather than used as held.
-            await rekey.RekeyAsync(tariff.Id, accepted.CloudId, accepted.Revision, accepted.Schedules, ct);
+            await rekey.RekeyAsync(tariff.Id, accepted.CloudId, accepted.Revision, accepted.HasSchedules ? accepted.Schedules : null, ct);
             op = await db.TariffMutations.FirstAsync(m => m.Id == op.Id, ct);
             tariff = await db.Tariffs.FirstOrDefaultAsync(t => t.PublicId == publicId, ct);
         }

@@ -20,4 +20,5 @@ public class SnapshotTable
     public string Type { get; set; } = "";
     public string Zone { get; set; } = "";
     public string? TypeLabel { get; set; }
+    public string? QrCode { get; set; }
 }
