@@ -46,6 +46,8 @@ public sealed class CustomerJobsTests : IClassFixture<CoreFactory>
         Assert.Contains("senkron", await (await delete(false)).Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.BadRequest, await delete(true).Status());
         await Seed(db => db.Meta.Add(new EdgeMeta { Key = "policy.approval", Value = ApprovalPolicyStore.Serialize(new ApprovalPolicyDto(ApprovalPromptsEnabled: false)) }));
+        // The till reads the same policy before it asks for a PIN.
+        Assert.False((await http.GetAsync("/api/local/approval-policy").Ok()).GetProperty("approvalPromptsEnabled").GetBoolean());
         await delete(true).Ok();
         Assert.Empty((await http.GetAsync("/api/local/customers?q=yildiz").Ok()).EnumerateArray());
     }
