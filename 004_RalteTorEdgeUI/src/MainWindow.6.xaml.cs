@@ -381,6 +381,7 @@ namespace RalteTor.Edge.UI
             await LoadBusinessSettingsAsync();
             await LoadRecentFeedAsync();
             await LoadActiveAsync();
+            await LoadPendingPaymentChipAsync();
             // The previous update's outcome is reported before a new check starts.
             await ReportPendingUpdateOutcomeAsync();
             // Not awaited, so the 5-second delay and the download do not hold up start-up; errors
