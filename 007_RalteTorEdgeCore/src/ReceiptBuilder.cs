@@ -49,7 +49,17 @@ public static class ReceiptBuilder
         var layout = new Layout(columns);
         var sb = new StringBuilder();
         layout.AppendHeader(sb, header);
-        sb.AppendLine(layout.Center("ADİSYON / FİŞ"));
+        AppendOrder(sb, layout, "ADİSYON / FİŞ", order, tableName);
+        sb.AppendLine($"Durum : {order.Status}");
+        sb.AppendLine(layout.Rule);
+        sb.AppendLine(layout.Center(Footer(footerMessage)));
+        return sb.ToString();
+    }
+
+    /// <summary>An order's title, table, number, time, lines and total, as both order receipts print them.</summary>
+    private static void AppendOrder(StringBuilder sb, Layout layout, string title, OrderView order, string? tableName)
+    {
+        sb.AppendLine(layout.Center(title));
         sb.AppendLine(layout.Rule);
         // TableId 0 denotes counter sale; a null tableName falls back to the numeric id.
         sb.AppendLine($"Masa : {(order.TableId != 0 ? (tableName ?? order.TableId.ToString()) : "Tezgah (Hızlı Satış)")}");
@@ -65,10 +75,6 @@ public static class ReceiptBuilder
         }
         sb.AppendLine(layout.Rule);
         sb.AppendLine(layout.Money("TOPLAM", order.Total));
-        sb.AppendLine($"Durum : {order.Status}");
-        sb.AppendLine(layout.Rule);
-        sb.AppendLine(layout.Center(Footer(footerMessage)));
-        return sb.ToString();
     }
 
     /// <summary>
@@ -89,19 +95,7 @@ public static class ReceiptBuilder
         var layout = new Layout(columns);
         var sb = new StringBuilder();
         layout.AppendHeader(sb, header);
-        sb.AppendLine(layout.Center("ÖDEME FİŞİ"));
-        sb.AppendLine(layout.Rule);
-        sb.AppendLine($"Masa : {(order.TableId != 0 ? (tableName ?? order.TableId.ToString()) : "Tezgah (Hızlı Satış)")}");
-        sb.AppendLine($"Fiş  : #{order.Id}");
-        sb.AppendLine($"Tarih: {DateTimeOffset.Now.ToString("dd.MM.yyyy HH:mm", Tr)}");
-        sb.AppendLine(layout.Rule);
-        foreach (var item in order.Items)
-        {
-            sb.AppendLine($"{item.Quantity,2} x {item.Name}");
-            sb.AppendLine(layout.Right(item.LineTotal.ToString("N2", Tr)));
-        }
-        sb.AppendLine(layout.Rule);
-        sb.AppendLine(layout.Money("TOPLAM", order.Total));
+        AppendOrder(sb, layout, "ÖDEME FİŞİ", order, tableName);
         foreach (var payment in payments)
             sb.AppendLine(layout.Money(PaymentLabel(payment.Method), payment.Amount));
         sb.AppendLine(layout.Money("ÖDENEN", paymentsTotal));
