@@ -27,7 +27,7 @@ public static class ReceiptOutcomes
             // rather than as printed.
             if (reply is null)
             {
-                return new(ReceiptOutcomeKind.Unreachable, UnreachableText);
+                return new(ReceiptOutcomeKind.ReceiverUnreachable, UnreachableText);
             }
             return reply.Printed
                 ? new(ReceiptOutcomeKind.Printed, "Fiş yazıcıya gönderildi.")
@@ -44,12 +44,12 @@ public static class ReceiptOutcomes
                 NonEmpty(reply?.Error) ?? "Bu hesap için fiş basılamıyor."),
             404 => new(ReceiptOutcomeKind.Refused, "Hesap bulunamadı."),
             403 => new(ReceiptOutcomeKind.Refused, NonEmpty(reply?.Error) ?? "Bu işlem için yetkiniz yok."),
-            _ => new(ReceiptOutcomeKind.Unreachable, NonEmpty(reply?.Error) ?? UnreachableText)
+            _ => new(ReceiptOutcomeKind.ReceiverUnreachable, NonEmpty(reply?.Error) ?? UnreachableText)
         };
     }
 
     /// <summary>A connection failure before any reply (the local service down, the PC off the network).</summary>
-    public static ReceiptOutcome ConnectionFailed() => new(ReceiptOutcomeKind.Unreachable, UnreachableText);
+    public static ReceiptOutcome ConnectionFailed() => new(ReceiptOutcomeKind.ReceiverUnreachable, UnreachableText);
 
     /// <summary>
     /// Blank or whitespace-only error text counts as absent so the fixed fallback shows instead of
