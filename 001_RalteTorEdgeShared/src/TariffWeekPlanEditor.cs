@@ -310,7 +310,7 @@ public sealed class TariffWeekPlanEditor
 			_cells[coord.day, coord.hour] = new TariffPlanCell(
 				price ?? previous!.Value.Price,
 				openingFee ?? previous?.OpeningFee ?? 0,
-				minCharge);
+				minCharge ?? previous?.MinCharge);
 		}
 		return TariffPlanEditResult.Applied(_selection.Count);
 	}
