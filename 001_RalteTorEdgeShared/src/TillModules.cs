@@ -65,8 +65,10 @@ public static class TillModules
             var root = document.RootElement;
             if (root.ValueKind == JsonValueKind.Object &&
                 root.TryGetProperty("code", out var code) &&
+                code.ValueKind == JsonValueKind.String &&
                 string.Equals(code.GetString(), "MODULE_DISABLED", StringComparison.Ordinal) &&
                 root.TryGetProperty("module", out var named) &&
+                named.ValueKind == JsonValueKind.String &&
                 FromCloudKey(named.GetString() ?? string.Empty) is { } resolved)
             {
                 module = resolved;
