@@ -155,7 +155,8 @@ public sealed partial class HttpCloudClient : ICloudClient
         // of 2.1 seconds rounds up to 3.
         int? retry = read.RetryAfterSeconds
             ?? (RetryAfter(response) is { } delta ? (int?)Math.Ceiling(delta.TotalSeconds) : null);
-        return new ProgramSettingsMutationResult(ProgramSettingsOutcome.Permanent, status, read.Code, read.Message, RetryAfterSeconds: retry, RemainingAttempts: read.RemainingAttempts);
+        bool transient = status >= 500 || response.StatusCode == HttpStatusCode.TooManyRequests;
+        return new ProgramSettingsMutationResult(transient ? ProgramSettingsOutcome.Transient : ProgramSettingsOutcome.Permanent, status, read.Code, read.Message, RetryAfterSeconds: retry, RemainingAttempts: read.RemainingAttempts);
     }
 
     private static ProgramReply ReadProgramReply(string body)
