@@ -423,7 +423,9 @@ public sealed partial class HttpCloudClient : ICloudClient
             var data = doc.RootElement;
             // Here the list must sit in a "data" array. A flat array at the root counts as an
             // unexpected reply.
-            if (!data.TryGetProperty("data", out var items) || items.ValueKind != JsonValueKind.Array)
+            if (data.ValueKind != JsonValueKind.Object
+                || !data.TryGetProperty("data", out var items)
+                || items.ValueKind != JsonValueKind.Array)
             {
                 return new MessageTemplatesResult(false, Array.Empty<MessageTemplateDto>(),
                     "cloud_error", "Bulut beklenmeyen bir yanıt verdi.", false);
