@@ -70,6 +70,8 @@ public partial class AlarmSoundSettingsCard : UserControl
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
         {
             StatusLine.Text = "Bildirim sesi okunamadı";
+            _canManage = false;
+            ApplyEnabled();
             ShowResult("Kasa servisine ulaşılamadı. Birkaç saniye sonra tekrar deneyin.", "StExpired");
             return null;
         }
