@@ -177,8 +177,9 @@ public partial class ConsolesWindow : FluentWindow
                 _tableChoices.Add(new(table.Id, table.Name));
             }
 
-            // ItemsSource is set again after the list is rebuilt in place. The combo box holds the
-            // same List instance, which does not raise change notifications.
+            // ItemsSource is cleared and set again after the list is rebuilt in place. The combo box
+            // holds the same List instance, which does not raise change notifications.
+            AutoTableCombo.ItemsSource = null;
             AutoTableCombo.ItemsSource = _tableChoices;
         }
         catch (Exception ex)
