@@ -243,7 +243,7 @@ public partial class DeviceServiceWindow : FluentWindow
                 return;
             }
             await LoadAsync();
-            await LoadDetailAsync(_selected.Id);
+            if (_selected != null) await LoadDetailAsync(_selected.Id);
         }
         catch (Exception ex)
         {
