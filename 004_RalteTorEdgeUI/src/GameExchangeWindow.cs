@@ -149,11 +149,13 @@ public sealed class ExchangeLineVm : INotifyPropertyChanged
     {
         if (string.IsNullOrWhiteSpace(text)) return 0m;
         // Önce geçerli kültürle okunur; olmazsa virgül noktaya çevrilip değişmez kültürle denenir.
-        if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out var value)) return value;
-        // "140.5" in a comma culture may be read as 1405 by the first parse, since the group
-        // separator is accepted; only text that fails it reaches here.
-        return decimal.TryParse(text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out var invariant)
-            ? invariant : 0m;
+        if (decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var value)) return value;
+        // The first parse accepts no group separator, so "140.5" in a comma culture reaches here
+        // and is read with the dot as the decimal mark.
+        if (decimal.TryParse(text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out var invariant))
+            return invariant;
+        return decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out var grouped)
+            ? grouped : 0m;
     }
 
     private void Raise([CallerMemberName] string? property = null) =>
