@@ -346,9 +346,15 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         var resumedText = pausedBillableMinutes ? "devam ettirildi — duraklatılan süre hesaba eklendi" : "devam ettirildi";
         try
         {
-            // The response status is not checked here; only a thrown exception marks the
+            // An error status is reported and stops here; only a thrown exception marks the
             // connection offline.
-            await Http.PostAsJsonAsync(path, new { });
+            var resp = await Http.PostAsJsonAsync(path, new { });
+            if (!resp.IsSuccessStatusCode)
+            {
+                var reason = await ServerErrorAsync(resp, "oturum aktif olmalı");
+                StatusError(resume ? $"{it.Name}: devam ettirilemedi — {reason}" : $"{it.Name}: duraklatılamadı — {reason}");
+                return;
+            }
             Status(resume ? $"{it.Name}: {resumedText}." : $"{it.Name}: duraklatıldı.");
             Feed(resume ? $"{it.Name}: Oturum {resumedText}" : $"{it.Name}: Oturum duraklatıldı", "warn", "session.paused");
             await RefreshSelectionAsync();
