@@ -240,13 +240,18 @@ public partial class MainWindow
         if (string.IsNullOrWhiteSpace(name)) { StatusError("Bekleyen müşteri için ad gerekli."); return; }
         try
         {
-            await Http.PostAsJsonAsync("/api/local/waiting", new
+            var resp = await Http.PostAsJsonAsync("/api/local/waiting", new
             {
                 customerName = name,
                 phone = string.IsNullOrWhiteSpace(WaitPhone.Text) ? null : WaitPhone.Text.Trim(),
                 partySize = (int)(WaitParty.Value ?? 2),
                 note = (string?)null,
             });
+            if (!resp.IsSuccessStatusCode)
+            {
+                StatusError("Sıraya eklenemedi: " + await ServerErrorAsync(resp, "işlem reddedildi"));
+                return;
+            }
             WaitName.Text = ""; WaitPhone.Text = "";
             // Clearing the signature makes the next load rebuild the waiting list instead of
             // treating it as unchanged. The same applies to _devSig, _resSig and _kitSig below.
