@@ -263,6 +263,7 @@ public partial class MainWindow : FluentWindow
         if (PageAllowed("stock"))
         foreach (var p in _cmdProducts.Where(p => Matches(p.Name)).Take(8))
             _cmd.Add(new CmdItem($"{p.Name} · ₺{p.Price:N2}", "Ürün", "product", null, null));
+        if (PageAllowed("settings"))
         foreach (var c in _cmdCustomers.Where(c => Matches(c.Name)).Take(8))
             _cmd.Add(new CmdItem(c.Name, "Müşteri", "customer", null, null));
         // The first result is preselected so Enter always has a target.
