@@ -351,9 +351,8 @@ namespace RalteTor.Edge.UI
                 ? v.Cast<object>().Count() : _tables.Count;
             _cardLayout.AutoFit = _floorAutoFit;
             if (!_floorAutoFit) _cardLayout.Columns = _floorColumns;
-            var feedHeight = FeedScroll.Visibility == Visibility.Visible ? FeedScroll.ActualHeight : 0;
             var avail = PageMasalar.ActualWidth - FloorSidePadding - 8.0;
-            var used = (PageMasalar.ActualHeight + feedHeight) - CategoryStrip.ActualHeight - 8.0 - 8.0;
+            var used = PageMasalar.ActualHeight - CategoryStrip.ActualHeight - 8.0 - 8.0;
             // Auto-fit and classic mode size cards for all tables, so the grid does not jump when
             // filters change. Otherwise only the visible cards are fitted.
             _cardLayout.Recalculate(avail, used, _floorAutoFit || _cardLayout.ClassicMode ? _tables.Count : visibleCount);
