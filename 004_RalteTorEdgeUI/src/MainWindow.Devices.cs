@@ -238,10 +238,12 @@ public partial class MainWindow
         try
         {
             bool paidFromDrawer = ExpFromDrawer.IsChecked == true;
-            await Http.PostAsJsonAsync("/api/local/expenses", new
+            var resp = await Http.PostAsJsonAsync("/api/local/expenses", new
             { category = ExpCategory.Text?.Trim() ?? "Genel", title, amount = amt,
                 incurredAt = (DateTimeOffset?)null, idempotencyKey = key,
                 paidFromDrawer }, cancellationToken: default);
+            if (!resp.IsSuccessStatusCode)
+            { StatusError("Gider eklenemedi: " + await ServerErrorAsync(resp, "yetki / tutar")); return; }
             ExpTitle.Text = "";
             ExpCategory.Text = "";
             Status(paidFromDrawer
