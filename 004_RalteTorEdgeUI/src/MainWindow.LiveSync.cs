@@ -33,6 +33,8 @@ public partial class MainWindow
                 return;
 
             await RefreshMemberDiscountLinesAsync(it, sid);
+            if (_selectedTableId != it.Id || it.SessionId != sid)
+                return;
             var detailLines = _selInfo.ToList();
             var tariffPeriods = new List<DetailLine>();
             var orderLines = new List<OrderLineVm>();
