@@ -254,11 +254,8 @@ public partial class MainWindow
         }
 
         var hasCategories = HasCategoryList;
-        var expiredHeight = FeedScroll.Visibility == Visibility.Visible
-            ? FeedScroll.ActualHeight
-            : 0;
-        // The floor without its footer row, with the feed's height added back.
-        var floorForMeasure = FloorHost.ActualHeight - FloorFooterRow.ActualHeight + expiredHeight;
+        // The floor without its footer row; the height the feed takes stays taken.
+        var floorForMeasure = FloorHost.ActualHeight - FloorFooterRow.ActualHeight;
 
         // While StayStart hosts the category chips the strip has been laid
         // out once: use that count instead of estimating it from the names.
@@ -267,8 +264,8 @@ public partial class MainWindow
             ? CategoryStrip.ActualHeight
             : ActionMenuLayout.CategoryStripHeight(hasCategories);
 
-        // Example: a floor 900 high with a 40 footer row and a 60 feed gives 900 - 40 + 60 = 920
-        // as the measured height.
+        // Example: a floor 900 high with a 40 footer row gives 900 - 40 = 860 as the measured
+        // height, whether or not the feed is shown.
         return new ActionMenuFitInput(
             FloorHost.ActualWidth,
             floorForMeasure,
