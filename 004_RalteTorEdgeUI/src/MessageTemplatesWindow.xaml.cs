@@ -225,7 +225,11 @@ public partial class MessageTemplatesWindow : Wpf.Ui.Controls.FluentWindow
         }
         catch (HttpRequestException)
         {
-            // Other exceptions, such as a timeout's TaskCanceledException, are not caught here.
+            return null;
+        }
+        catch (TaskCanceledException)
+        {
+            // A timeout surfaces as TaskCanceledException and is treated like a network failure.
             return null;
         }
     }
