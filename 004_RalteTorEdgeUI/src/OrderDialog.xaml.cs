@@ -366,7 +366,7 @@ public partial class OrderDialog : FluentWindow
         if (string.IsNullOrWhiteSpace(name)) return;
         // Invariant culture is tried first, then tr-TR. If neither parses, nothing is added and
         // the fields keep their text.
-        if (!decimal.TryParse(ManualPrice.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var price)
+        if (!decimal.TryParse(ManualPrice.Text, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var price)
             && !decimal.TryParse(ManualPrice.Text, NumberStyles.Any, Culture, out price))
             return;
 
