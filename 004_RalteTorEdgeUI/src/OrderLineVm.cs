@@ -52,7 +52,7 @@ internal sealed record OrderLineVm(
     public Brush KitchenBadgeBrush
         => Application.Current?.TryFindResource(EffectiveBadge.BrushKey) as Brush ?? Brushes.Gray;
 
-    public Visibility IncreaseVisibility => Visibility.Visible;
+    public Visibility IncreaseVisibility => CanEdit && CanIncrease ? Visibility.Visible : Visibility.Collapsed;
     public Visibility RemoveVisibility => CanEdit ? Visibility.Visible : Visibility.Collapsed;
     /// <summary>
     /// Decrease is hidden at quantity 1, so quantity cannot reach zero here, and removing the line
