@@ -1005,11 +1005,18 @@ public partial class ProductsWindow : Wpf.Ui.Controls.FluentWindow
         }
 
         // The product is saved before the recipe. A successful product save reloads the form from
-        // the server, which resets the recipe to its saved state, so the recipe check after it
-        // sees no changes.
+        // the server, which resets the recipe to its saved state, so the pending recipe lines are
+        // captured first and put back before the recipe is saved.
+        var recipeDirty = IsRecipeDirty();
+        var pendingRecipe = _recipe.ToList();
         var ok = !IsProductDirty() || await TrySaveProductAsync();
-        if (ok && IsRecipeDirty())
+        if (ok && recipeDirty)
         {
+            _recipe.Clear();
+            foreach (var line in pendingRecipe)
+            {
+                _recipe.Add(line);
+            }
             ok = await TrySaveRecipeAsync();
         }
         return ok;
