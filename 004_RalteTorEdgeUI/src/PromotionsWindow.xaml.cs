@@ -51,6 +51,7 @@ namespace RalteTor.Edge.UI
         private bool _refreshing;
         private bool _populatingForm;
         private bool _syncingSelection;
+        private bool _categoriesLoaded;
 
         public PromotionsWindow()
         {
@@ -146,6 +147,7 @@ namespace RalteTor.Edge.UI
                     .Select(c => new PromotionCategoryPickVm(
                         c.Id, c.IsActive ? c.Name : c.Name + " (pasif)"))
                     .ToList();
+                _categoriesLoaded = true;
             }
             catch (Exception ex)
             {
@@ -440,6 +442,7 @@ namespace RalteTor.Edge.UI
             }
             _selectedPromotion = row;
             _promotionId = row.Model.Id;
+            RestorePromotionSelection(row);
             PopulatePromotionForm(row.Model);
         }
 
@@ -605,6 +608,12 @@ namespace RalteTor.Edge.UI
         {
             if (_busy || !CanManage)
             {
+                return false;
+            }
+            if (!_categoriesLoaded && _selectedPromotion is not null &&
+                PromotionFormDraft.From(_selectedPromotion.Model).CategoryIds.Any())
+            {
+                ShowPromotionError("Kategoriler okunamadı — Core çalışıyor mu?");
                 return false;
             }
             var result = ReadPromotionForm().Parse();
@@ -812,6 +821,7 @@ namespace RalteTor.Edge.UI
             }
             _selectedCampaign = row;
             _campaignId = row.Model.Id;
+            RestoreCampaignSelection(row);
             PopulateCampaignForm(row.Model);
         }
 
