@@ -223,6 +223,10 @@ public partial class ReportsWindow
                 // query carries no filters, so it only holds because the fallback runs when none
                 // are set.
                 query = $"start={_rangeStart:yyyy-MM-dd}&end={_rangeEnd:yyyy-MM-dd}";
+                var fallbackReport = await GetAsync<RangeDto>(
+                    $"/api/local/reports/range?{query}", "Bu raporu görüntüleme yetkiniz yok.");
+                ShowRangeTotals(fallbackReport.Value?.Totals);
+                RenderRangeMethods(fallbackReport.Value?.PaymentDistribution);
             }
         }
 
