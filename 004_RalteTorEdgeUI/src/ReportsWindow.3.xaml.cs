@@ -43,9 +43,9 @@ public partial class ReportsWindow
         var freeHiddenN = showFree ? 0
             : _rangeSessions.Count(r => r.IsFree);
         // Net and discount skip refunded and free rows even when the show-refunded or show-free
-        // boxes make them visible. Cancelled rows are not excluded here, so they only count as far
-        // as NetOf allows.
-        var net = visible.Where(r => r.RefundedAt == null && !r.IsFree).Sum(NetOf);
+        // boxes make them visible. Cancelled rows are not excluded here, but RevenueOf counts them
+        // as 0.
+        var net = visible.Where(r => r.RefundedAt == null && !r.IsFree).Sum(RevenueOf);
         var discountTotal = visible.Where(r => r.RefundedAt == null && !r.IsFree).Sum(r => r.Discount);
         var count = visible.Count;
         // Duration and average use every visible row, including refunded, free and cancelled ones,
