@@ -272,10 +272,10 @@ public partial class ReportsWindow
 
         if (sessions.Count > 0)
         {
-            // Dates are taken in business time so a bill closed after midnight UTC still falls on
-            // the local calendar day shown in the pickers.
-            var from = ToBusinessTime(sessions.Min(r => r.EndedAt)).Date;
-            var to = ToBusinessTime(sessions.Max(r => r.EndedAt)).Date;
+            // Dates are taken as business days so a bill closed after midnight UTC still falls on
+            // the business day shown in the pickers.
+            var from = BusinessDay.Of(sessions.Min(r => r.EndedAt), _businessDayStartHour, _businessZone);
+            var to = BusinessDay.Of(sessions.Max(r => r.EndedAt), _businessDayStartHour, _businessZone);
             RangeStart.SelectedDate = from;
             RangeEnd.SelectedDate = to;
             _rangeStart = from;
