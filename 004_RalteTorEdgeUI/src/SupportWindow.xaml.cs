@@ -321,7 +321,7 @@ public partial class SupportWindow : FluentWindow
 
             return decoded;
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or ObjectDisposedException)
         {
             return null;
         }
@@ -721,7 +721,7 @@ public partial class SupportWindow : FluentWindow
             RatingDone.Text = body?.Message ?? SupportTicketCatalog.RatedLine(_selectedRating);
             RatingDone.Visibility = Visibility.Visible;
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
         {
             ShowLine(ReplyResultText, CoreUnreachable, true);
             RateButton.IsEnabled = true;
