@@ -466,6 +466,7 @@ internal sealed partial class TableItem : INotifyPropertyChanged
                 Raise(nameof(DisplayTime));
                 Raise(nameof(CardTime));
                 Raise(nameof(CardTooltip));
+                Raise(nameof(ClassicStatus));
             }
         }
     }
