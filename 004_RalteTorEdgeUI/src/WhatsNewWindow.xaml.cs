@@ -450,7 +450,7 @@ public partial class WhatsNewWindow : FluentWindow
         core.ProcessFailed += (_, _) => _ = Dispatcher.BeginInvoke(new Action(() => _ = FailAsync()));
         core.NavigationCompleted += (_, e) =>
         {
-            if (!e.IsSuccess)
+            if (!e.IsSuccess && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled)
             {
                 _ = Dispatcher.BeginInvoke(new Action(() => _ = FailAsync()));
             }
