@@ -78,9 +78,9 @@ public sealed class CatalogDeletionService(EdgeDbContext db, OverrideService ov,
         var (publicId, name) = await load(ct);
         // A blank or whitespace-only reason is stored as null rather than as an empty note.
         string? note = string.IsNullOrWhiteSpace(reason) ? null : reason.Trim();
-        // The event payload always carries Id = 1 rather than the local row id; the public id is
-        // what identifies the row.
-        OutboxWriter.Enqueue(db, publicId, eventType, new { Id = 1, PublicId = publicId, Reason = note, DeletedAt = DateTimeOffset.UtcNow.ToString("O") });
+        // The event payload carries the local row id alongside the public id that identifies the
+        // row.
+        OutboxWriter.Enqueue(db, publicId, eventType, new { Id = id, PublicId = publicId, Reason = note, DeletedAt = DateTimeOffset.UtcNow.ToString("O") });
         if (activity is not null)
             await activity.LogAsync("catalog.deleted", $"{name} {label} kasadan silindi{(note is null ? string.Empty : " — gerekçe: " + note)}"
                                                         + (approverPinWaived ? " [onaylayan PIN'i sorulmadı — işletme ayarı]" : string.Empty),
