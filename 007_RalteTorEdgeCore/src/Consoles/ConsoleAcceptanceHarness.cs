@@ -166,11 +166,10 @@ public sealed class ConsoleAcceptanceHarness
         try
         {
             // Passing ct here means a run that was already cancelled also fails the report write.
-            // That failure is recorded as an IOException or similar only when one of those is
-            // thrown.
+            // That failure, like an IOException or similar, is recorded in the failures list.
             await File.WriteAllTextAsync(markdownPath, markdown, Encoding.UTF8, ct).ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or OperationCanceledException)
         {
             failures.Add($"markdown: {ex.GetType().Name}");
         }
