@@ -223,9 +223,10 @@ public sealed class ConsoleCloudCommands
                 return new BindTableRequest(hostId, null);
             }
 
-            // TryGetInt64 fails on strings and fractions, so "5" or 5.5 is rejected, as are 0 and
+            // Non-numbers and fractions are refused, so "5" or 5.5 is rejected, as are 0 and
             // negative ids.
-            return tableIdElement.TryGetInt64(out var tableId) && tableId > 0
+            return tableIdElement.ValueKind == JsonValueKind.Number
+                   && tableIdElement.TryGetInt64(out var tableId) && tableId > 0
                 ? new BindTableRequest(hostId, tableId)
                 : null;
         }
