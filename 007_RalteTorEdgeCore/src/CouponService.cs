@@ -175,10 +175,10 @@ public sealed class CouponService
         if (!TimeSpan.TryParse(c.ValidFromTime, out var from)
             || !TimeSpan.TryParse(c.ValidToTime, out var to)) return true;
         // Seconds are floored so a window ending at e.g. 18:00:00 still matches at 18:00:00.9; the
-        // window uses terminal local time, and a window that wraps past midnight (from > to) never
-        // matches.
+        // window uses terminal local time, and a window that wraps past midnight (from > to)
+        // matches from its start time through midnight up to its end time.
         var t = TimeSpan.FromSeconds(Math.Floor(now.LocalDateTime.TimeOfDay.TotalSeconds));
-        return t >= from && t <= to;
+        return from <= to ? (t >= from && t <= to) : (t >= from || t <= to);
     }
 
     /// <summary>Gun uygunlugu — "1,5,6" .NET DayOfWeek (0=Sun..6=Sat).</summary>
