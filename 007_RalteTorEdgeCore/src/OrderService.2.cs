@@ -137,8 +137,11 @@ public sealed class OrderService
         var order = await _db.Orders.Include(o => o.Items).FirstOrDefaultAsync(o => o.Id == orderId, ct)
             ?? throw new KeyNotFoundException($"order {orderId} not found");
 
-        // Unlike CreateAsync, this path takes no skipKitchen flag and does not check the order's
-        // status or session before adding.
+        // Unlike CreateAsync, this path takes no skipKitchen flag. The order must still be open and
+        // its session billable before adding.
+        if (order.Status != "open")
+            throw new InvalidOperationException("Yalnızca açık adisyona kalem eklenebilir.");
+        await AssertBillableTargetAsync(order.TableId, order.SessionId, ct);
         var newItem = await ResolveItemAsync(input, await RoutesToKitchenAsync(source, ct), ct);
         order.Items.Add(newItem);
         order.Total = order.Items.Sum(i => i.Quantity * i.UnitPrice);
