@@ -369,7 +369,7 @@ try
         if (product is null)
             return Results.BadRequest(new { message = "Invalid product payload." });
 
-        db.Products.Add(product);
+        db.Products.Update(product);
         await db.SaveChangesAsync();
         return Results.Ok(new { message = "Product configuration updated locally." });
     });
@@ -751,15 +751,16 @@ try
     var webRoot = assets.WebRoot(() => assets.Exists(corePaths.WebRoot) ? corePaths.WebRoot : assets.GetRootDirectory());
 
     app.MapGet("/", () => Results.Redirect("/admin.html"))
-        .RequireRateLimiting("stationLookup");
+        .DisableRateLimiting();
 
     app.MapStaticAssets(new StaticAssetRouteOptions
     {
         Root = webRoot
     });
     app.MapFallbackToFile("index.html", new StaticFileOptions { FileProvider = assets.WebProvider() })
-        .RequireRateLimiting("stationLookup");
+        .DisableRateLimiting();
 
+    await app.RunAsync();
     return 0;
 }
 finally
