@@ -149,9 +149,6 @@ var app = builder.Build();
 // Request scope (method, path, traceId) flows into every log line emitted within the request.
 SerilogMiddlewareExtensions.AddSerilogRequestLogging(app);
 
-// === Auth middleware gate ===
-app.UseAuthGate();
-
 // Route the logging sink through the in-memory tail buffer.
 app.Services.GetRequiredService<ILoggingService>().AttachInMemorySink(logBuffer);
 
@@ -161,13 +158,6 @@ if (builder.Configuration.GetValue<bool?>("Edge:UseForwardedHeaders") is true
     && builder.Configuration.GetValue<bool?>("Edge:UseHttpsRedirection") is true
     && (builder.Configuration.GetSection("Edge:TrustedProxies").Get<string[]>() is not { Length: > 0 }))
     throw new InvalidOperationException("Edge:UseForwardedHeaders+UseHttpsRedirection require non-empty TrustedProxies — refuse to start with the bypass vector.");
-// HTTPS redirect is opt-in via Edge:UseHttpsRedirection.
-if (builder.Configuration.GetValue<bool?>("Edge:UseHttpsRedirection") is true)
-{
-    // HSTS is added before the redirect so that redirected responses also carry the header.
-    app.UseHsts();
-    app.UseHttpsRedirection();
-}
 if (builder.Configuration.GetValue<bool?>("Edge:UseForwardedHeaders") is true)
 {
     var fw = new ForwardedHeadersOptions
@@ -179,10 +169,20 @@ if (builder.Configuration.GetValue<bool?>("Edge:UseForwardedHeaders") is true)
     // stops startup.
     if (builder.Configuration.GetSection("Edge:TrustedProxies").Get<string[]>() is { Length: > 0 } proxies)
         foreach (var ip in proxies) fw.KnownProxies.Add(IPAddress.Parse(ip));
-    // Forwarded headers are applied after the auth gate and HTTPS redirect. Those earlier
-    // middlewares therefore see the connection's own address and scheme, not the forwarded ones.
+    // Forwarded headers are applied before the auth gate and HTTPS redirect. Those later
+    // middlewares therefore see the forwarded address and scheme from trusted proxies.
     app.UseForwardedHeaders(fw);
 }
+// HTTPS redirect is opt-in via Edge:UseHttpsRedirection.
+if (builder.Configuration.GetValue<bool?>("Edge:UseHttpsRedirection") is true)
+{
+    // HSTS is added before the redirect so that redirected responses also carry the header.
+    app.UseHsts();
+    app.UseHttpsRedirection();
+}
+
+// === Auth middleware gate ===
+app.UseAuthGate();
 
 // Root `/` and `/health` for the Windows service probe.
 app.MapGet("/", () => new { service = "RalteTor.Edge", version, ok = true });
@@ -228,7 +228,7 @@ app.UseStaticFiles();
 RalteTor.Edge.Data.Entities.IdGenerator.EnsureInitialized();
 
 // One-shot initial pull if the local DB looks empty (e.g. fresh install).
-var db = app.Services.GetRequiredService<EdgeDbContext>();
+var db = app.Services.CreateScope().ServiceProvider.GetRequiredService<EdgeDbContext>();
 // The startup pull runs only when customers, sessions and products are all empty. A single row in
 // any of the three skips it.
 if (!await db.Customers.AnyAsync() && !await db.Sessions.AnyAsync() && !await db.Products.AnyAsync())
