@@ -101,7 +101,13 @@ EdgeMenuMirror.Add<PersonnelSnapshot, SnapshotPersonnel>(builder.Services, "/api
 builder.Services.AddHostedService<SnapshotStalenessMonitor>();
 var cloudBaseUrl = builder.Configuration["Edge:CloudBaseUrl"]?.Trim();
 builder.Services.AddHttpClient(GoodsReceiptPdfRenderer.CloudClientName)
-    .ConfigureHttpClient(c => c.BaseAddress = new Uri(cloudBaseUrl));
+    .ConfigureHttpClient(c =>
+    {
+        if (!string.IsNullOrEmpty(cloudBaseUrl))
+        {
+            c.BaseAddress = new Uri(cloudBaseUrl);
+        }
+    });
 builder.Services.AddSingleton<ImagePackService>();
 builder.Services.AddSingleton<StagingLock>(_ => StagingLock.Resolve(updateDataDir));
 builder.Services.AddSingleton<InstallerLock>(_ => InstallerLock.Resolve(updateDataDir));
@@ -156,7 +162,8 @@ if (OperatingSystem.IsWindows() &&
 
 var app = builder.Build();
 
-var db = app.Services.GetRequiredService<EdgeDbContext>();
+var startupScope = app.Services.CreateScope();
+var db = startupScope.ServiceProvider.GetRequiredService<EdgeDbContext>();
 if (db.Database.IsRelational())
 {
     await DbSchemaBootstrap.EnsureAsync(db, CancellationToken.None);
@@ -182,6 +189,7 @@ if (!(await SettingsService.ReceiptLogoAsync(db, CancellationToken.None)).Equals
         "Fiş logosu markasız bırakıldı: {key} ayarı boş/geçersiz (bulut tekliş edilmediği için RalteTor tohumu üretilmedi) — fatura fişi varsayılan koltuğa yaslanır.",
         AppSetting.ReceiptLogoImage);
 }
+startupScope.Dispose();
 
 app.UseStaticFiles(new StaticFileOptions
 {
