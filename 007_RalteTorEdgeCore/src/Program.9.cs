@@ -61,10 +61,8 @@ builder.Services.AddSingleton<CloudAuthState>(sp => new CloudAuthState(tokenProt
 builder.Services.AddHostedService<CloudSyncHostedService>();
 builder.Services.AddHostedService<CloudInboundHostedService>();
 
-// Forwarded headers are honoured in every non-Development environment even when
-// Edge:TrustForwardedHeaders is false; the setting can only turn them on in Development.
-var honourForwardedHeaders = builder.Configuration.GetValue("Edge:TrustForwardedHeaders", false)
-    || !builder.Environment.IsDevelopment();
+// Forwarded headers are honoured only when Edge:TrustForwardedHeaders is true.
+var honourForwardedHeaders = builder.Configuration.GetValue("Edge:TrustForwardedHeaders", false);
 if (honourForwardedHeaders)
 {
     builder.Services.Configure<ForwardedHeadersOptions>(options =>
