@@ -196,7 +196,9 @@ public sealed partial class PromotionService
         if (!TimeSpan.TryParse(p.StartTime, out var start) || !TimeSpan.TryParse(p.EndTime, out var end)) return true;
         // Flooring to seconds makes an EndTime of 18:00:00 still match at 18:00:00.9.
         var nowOfDay = TimeSpan.FromSeconds(Math.Floor(now.LocalDateTime.TimeOfDay.TotalSeconds));
-        return nowOfDay >= start && nowOfDay <= end;
+        return start <= end
+            ? nowOfDay >= start && nowOfDay <= end
+            : nowOfDay >= start || nowOfDay <= end;
     }
 
     // Day-of-week gate. DateTime.DayOfWeek gives 0=Sun..6=Sat; DaysOfWeekCsv uses
