@@ -25,6 +25,7 @@ public sealed partial class ReportService
         // Entries with no entity id are dropped here, so every kept row has a value to group on.
         var rows = await _db.ActivityLogs.AsNoTracking()
             .Where(a => a.EntityType == entityType && a.EntityId != null && actions.Contains(a.Action))
+            .OrderBy(a => a.Id)
             .Select(a => new { a.Id, EntityId = a.EntityId!.Value, a.CredentialId })
             .ToListAsync(ct);
 
