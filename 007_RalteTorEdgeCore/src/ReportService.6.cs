@@ -225,9 +225,9 @@ public sealed partial class ReportService
                 g => g.OrderBy(t => t.Id).ThenBy(t => t.FromSessionId).ToList());
         var outgoingFromIds = transfers.Select(t => t.FromSessionId).ToHashSet();
 
-        // Only targets that were themselves transferred onward are processed, so a plain
-        // single-hop target gets no shares here.
-        var targetIds = incomingByTarget.Keys.Where(outgoingFromIds.Contains).OrderBy(id => id).ToList();
+        // Only final targets, never transferred onward, are processed; intermediate sessions are
+        // reached by walking back from the final target of their chain.
+        var targetIds = incomingByTarget.Keys.Where(id => !outgoingFromIds.Contains(id)).OrderBy(id => id).ToList();
 
         var shares = new List<TransferShare>();
         var activePath = new HashSet<long>();
@@ -287,9 +287,9 @@ public sealed partial class ReportService
                         : Math.Min(upperBound.Value, leg.DurationMinutes);
                     if (upd <= 0) continue;
 
-                    // A source that never transferred out, or one already on the current path, is
-                    // a leaf: its charge is scaled by the fraction of time carried forward.
-                    bool walk = outgoingFromIds.Contains(from) && !activePath.Contains(from);
+                    // A source that never received a transfer itself, or one already on the current
+                    // path, is a leaf: its charge is scaled by the fraction of time carried forward.
+                    bool walk = incomingByTarget.ContainsKey(from) && !activePath.Contains(from);
                     if (!walk)
                     {
                         if (!grossBySource.ContainsKey(from)) sourceOrder.Add(from);
