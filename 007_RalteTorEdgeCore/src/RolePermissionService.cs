@@ -146,12 +146,14 @@ public sealed class RolePermissionService
             throw new InvalidOperationException(
                 "Yönetici rolü düzenlenemez — tüm yetkilere sahiptir.");
 
-        // The slug is matched exactly here, while ListAsync groups case-insensitively; a role
-        // stored as "Manager" is not found when "manager" is passed. An empty RoleSlug is not
-        // replaced by Role here, unlike NormalizeSlug.
-        var rows = await _db.OverrideCredentials
-            .Where(c => (c.RoleSlug ?? c.Role) == slug)
-            .ToListAsync(ct);
+        // Rows are matched the same way ListAsync groups them: case-insensitively, with an empty
+        // RoleSlug replaced by Role through NormalizeSlug.
+        var rows = (await _db.OverrideCredentials
+            .OrderBy(c => c.Id)
+            .ToListAsync(ct))
+            .Where(c => string.Equals(
+                NormalizeSlug(c.RoleSlug, c.Role), slug, StringComparison.OrdinalIgnoreCase))
+            .ToList();
 
         if (rows.Count == 0)
             throw new InvalidOperationException("Rol bu kasada bulunamadı.");
