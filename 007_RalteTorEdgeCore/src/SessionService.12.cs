@@ -84,6 +84,7 @@ public sealed partial class SessionService
             var customerName = GetCustomerName(customers.GetValueOrDefault(customerId), customerSnapshots.GetValueOrDefault(customerId), $"顾客 #{customerId}");
 
             var customerRows = new List<ReceivableView>();
+            var sessionRows = new List<ReceivableView>();
 
             foreach (var session in customerSessions)
             {
@@ -97,6 +98,7 @@ public sealed partial class SessionService
                     !MatchesText(sessionRow.TableName, normalized))
                     continue;
                 customerRows.Add(sessionRow);
+                sessionRows.Add(sessionRow);
             }
 
             foreach (var row in await ManualReceivableViewsAsync(customerId, ct))
@@ -124,13 +126,13 @@ public sealed partial class SessionService
                 CustomerId = customerId,
                 CustomerName = customerName,
                 CustomerTags = customers.GetValueOrDefault(customerId)?.Tags ?? GetCustomerTags(customerSnapshots.GetValueOrDefault(customerId)),
-                TableSessionCount = customerRows.Count,
+                TableSessionCount = sessionRows.Count,
                 ManualReceivableCount = customerRecords.Count,
-                TotalAmount = customerRows.Sum(row => row.Amount) + customerRecords.Sum(record => record.Amount),
-                PaidAmount = customerRows.Sum(row => row.PaidAmount) +
+                TotalAmount = sessionRows.Sum(row => row.Amount) + customerRecords.Sum(record => record.Amount),
+                PaidAmount = sessionRows.Sum(row => row.PaidAmount) +
                     customerRecords.Sum(record =>
-                        (paymentsByReceivable.GetValueOrDefault(record.Id) ?? []).Sum(payment => payment.Amount) +
-                        (paymentsByCustomer.GetValueOrDefault(customerId) ?? []).Sum(payment => payment.Amount)),
+                        (paymentsByReceivable.GetValueOrDefault(record.Id) ?? []).Sum(payment => payment.Amount)) +
+                    (paymentsByCustomer.GetValueOrDefault(customerId) ?? []).Sum(payment => payment.Amount),
                 RemainingAmount = remainingTotal,
                 LastClosedAt = customerRows.OrderByDescending(row => row.ClosedAt).FirstOrDefault()?.ClosedAt
             };
