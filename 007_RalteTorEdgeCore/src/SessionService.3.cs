@@ -44,14 +44,15 @@ public sealed partial class SessionService
         var existingPayments = await db.Payments.AsNoTracking()
             .Where(payment => payment.IdempotencyKey != null && payment.IdempotencyKey.StartsWith(prefix))
             .ToListAsync(ct);
-        // A repeated request returns what was already collected under this key, with the open debt
-        // as it stands now. It reports zero settled debts and no allocations, because the earlier
-        // allocations are not rebuilt.
-        if (existingPayments.Count > 0)
+        var replayedCollected = decimal.Round(existingPayments.Sum(payment => payment.Amount), 2, MidpointRounding.AwayFromZero);
+        // A repeated request whose earlier payments already cover the amount returns what was
+        // collected under this key, with the open debt as it stands now. It reports zero settled
+        // debts and no allocations, because the earlier allocations are not rebuilt. A repeated
+        // request that stopped part way continues with the part not yet collected.
+        if (existingPayments.Count > 0 && replayedCollected >= amount)
         {
             // On replay the collected figure is the sum of the stored payments, which can differ
             // from the amount sent in this request.
-            var replayedCollected = decimal.Round(existingPayments.Sum(payment => payment.Amount), 2, MidpointRounding.AwayFromZero);
             var replayedDebt = await OpenDebtAsync(customerId, ct);
             return new CustomerCollectionResult(
                 customerId,
@@ -80,7 +81,7 @@ public sealed partial class SessionService
         var totalOpen = decimal.Round(rows.Sum(row => row.RemainingAmount), 2, MidpointRounding.AwayFromZero);
         // The total must not exceed the whole open debt, so the loop below always spends the full
         // amount and nothing is left unallocated.
-        if (amount > totalOpen)
+        if (amount - replayedCollected > totalOpen)
         {
             throw new InvalidOperationException($"Tahsilat toplam borç ₺{totalOpen:N2} tutarını aşamaz.");
         }
@@ -90,7 +91,7 @@ public sealed partial class SessionService
         if (normalizedMethod == "balance")
         {
             var snap = customer ?? throw new InvalidOperationException("Müşteri bulunamadı.");
-            if (snap.Balance < amount)
+            if (snap.Balance < amount - replayedCollected)
             {
                 throw new InvalidOperationException("Yetersiz bakiye.");
             }
@@ -98,7 +99,7 @@ public sealed partial class SessionService
 
         var allocations = new List<ReceivableAllocationView>();
         var settledCount = 0;
-        var left = amount;
+        var left = amount - replayedCollected;
 
         foreach (var row in rows)
         {
