@@ -110,7 +110,7 @@ public sealed partial class SessionService
         }
         var runningMinutes = RunningMinutes(session, billedUntil);
 
-        if (useBonus && effectiveCustomerId is long bonusCid)
+        if (useBonus && benefitsAllowed && effectiveCustomerId is long bonusCid)
         {
             var bonusCustomer = await db.Customers.FindAsync(new object[] { bonusCid }, ct);
             if (bonusCustomer is not null && bonusCustomer.BonusMinutes > 0)
