@@ -162,17 +162,30 @@ public sealed class SyncService
             }
 
             // If no single event was accepted, every row gets the batch error, not its own single
-            // error, and Attempts stays unchanged. If at least one was accepted, each row's own
-            // result goes through the normal loop, so rejected rows gain an attempt there.
+            // error, and a 4xx batch error counts as an attempt that can park the row. If at least
+            // one was accepted, each row's own result goes through the normal loop, so rejected
+            // rows gain an attempt there.
             if (anySuccess)
             {
                 results = fallbackResults;
             }
             else
             {
+                bool batchPermanentHttp = ex is System.Net.Http.HttpRequestException batchHre
+                    && batchHre.StatusCode is >= System.Net.HttpStatusCode.BadRequest
+                                           and < System.Net.HttpStatusCode.InternalServerError;
                 foreach (var item in pending)
                 {
                     item.LastError = ex.Message;
+                    if (batchPermanentHttp)
+                    {
+                        item.Attempts++;
+                        if (IsPermanentRejection(item.LastError) || item.Attempts >= MaxCloudRejections)
+                        {
+                            item.SkippedAt = now;
+                            item.SkipReason = $"bulut istemci hatası ({item.Attempts} deneme): {item.LastError}";
+                        }
+                    }
                 }
                 log.FailCount = pending.Count;
                 log.FinishedAt = DateTimeOffset.UtcNow;
