@@ -308,9 +308,10 @@ public sealed class TariffConflictService
     {
         try
         {
-            using var doc = JsonDocument.Parse(localSnapshotJson!);
+            using var doc = JsonDocument.Parse(localSnapshotJson ?? "{}");
             if (doc.RootElement.ValueKind == JsonValueKind.Object
                 && doc.RootElement.TryGetProperty("tariff", out var tariff)
+                && tariff.ValueKind == JsonValueKind.Object
                 && ReadString(tariff, "name") is { } name)
             {
                 return name;
