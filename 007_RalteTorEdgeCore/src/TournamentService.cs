@@ -217,8 +217,8 @@ public sealed class TournamentService
         if (fee < 0) fee = 0;
 
         // Nakit kasaya girdiği için açık vardiyaya nakit hareketi olarak işlenir.
-        // Seed, mevcut katılımcı sayısı + 1 olarak eklemeden önce hesaplanır.
-        var existingCount = await _db.TournamentParticipants.CountAsync(p => p.TournamentId == tournamentId, ct);
+        // Seed, mevcut en yüksek seed + 1 olarak eklemeden önce hesaplanır.
+        var highestSeed = await _db.TournamentParticipants.Where(p => p.TournamentId == tournamentId).MaxAsync(p => (int?)p.Seed, ct) ?? 0;
         // The till is touched only when real cash comes in. A cash entry with a fee of 0 records
         // no movement.
         var collectsCash = fee > 0 && req.PaymentMethod == "cash";
@@ -226,7 +226,7 @@ public sealed class TournamentService
             ? await _db.Shifts.FirstOrDefaultAsync(s => s.ClosedAt == null, ct)
             : null;
 
-        // The seed is the count of participants before this one is added, plus 1, so the first
+        // The seed is the highest existing seed before this one is added, plus 1, so the first
         // registrant is seed 1.
         var participant = new LocalTournamentParticipant
         {
@@ -234,7 +234,7 @@ public sealed class TournamentService
             CustomerId = req.CustomerId,
             Name = req.Name.Trim(),
             Phone = req.Phone?.Trim(),
-            Seed = existingCount + 1,
+            Seed = highestSeed + 1,
             PaidFee = fee,
             PaymentMethod = req.PaymentMethod,
             RegisteredAt = DateTimeOffset.UtcNow
@@ -330,7 +330,7 @@ public sealed class TournamentService
         // The participant is removed before the refund is recorded, and the pool is recalculated
         // only after this save.
         _db.TournamentParticipants.Remove(p);
-        // Later seeds move up one, so seeds stay 1..n and the next registrant's count + 1 is free.
+        // Later seeds move up one, so seeds stay 1..n and n + 1 is free for the next registrant.
         foreach (var later in await _db.TournamentParticipants.Where(x => x.TournamentId == p.TournamentId && x.Seed > p.Seed).ToListAsync(ct))
             later.Seed--;
 
@@ -557,10 +557,10 @@ public sealed class TournamentService
             var p1Seed = bracketPositions[i * 2];
             var p2Seed = bracketPositions[i * 2 + 1];
 
-            // Seats are matched by Seed value rather than by list position. A participant is only
-            // placed if their Seed equals one of the slot numbers 1..bracketSize.
-            var p1 = participants.FirstOrDefault(p => p.Seed == p1Seed);
-            var p2 = participants.FirstOrDefault(p => p.Seed == p2Seed);
+            // Seats are matched by position in the seed-ordered list, so gaps in Seed values
+            // still place every participant.
+            var p1 = p1Seed <= count ? participants[p1Seed - 1] : null;
+            var p2 = p2Seed <= count ? participants[p2Seed - 1] : null;
 
             match.Participant1Id = p1?.Id;
             match.Participant1Name = p1?.Name;
@@ -683,6 +683,9 @@ public sealed class TournamentService
 
         var t = await _db.Tournaments.FindAsync(new object[] { match.TournamentId }, ct)
             ?? throw new InvalidOperationException("Turnuva bulunamadı.");
+
+        if (match.Status == "completed")
+            throw new InvalidOperationException("Bu maçın skoru zaten girildi.");
 
         // Both slots must be filled. This blocks scoring a match whose feeder match is still open.
         if (match.Participant1Id == null || match.Participant2Id == null)
