@@ -262,6 +262,10 @@ public sealed partial class HttpCloudClient : ICloudClient
         {
             using var doc = JsonDocument.Parse(raw);
             var root = doc.RootElement;
+            if (root.ValueKind != JsonValueKind.Object)
+            {
+                return new AppBroadcastAudienceResult(false, 0, false, "cloud_error", "Bulut beklenmeyen bir yanıt verdi.");
+            }
             // The payload may be wrapped in a "data" object or sent flat. Both shapes are
             // accepted.
             var data = root.TryGetProperty("data", out var dataEl) && dataEl.ValueKind == JsonValueKind.Object
@@ -308,6 +312,10 @@ public sealed partial class HttpCloudClient : ICloudClient
             {
                 using var doc = JsonDocument.Parse(raw);
                 var root = doc.RootElement;
+                if (root.ValueKind != JsonValueKind.Object)
+                {
+                    return new AppBroadcastResult(true, null, 0, resp.StatusCode == HttpStatusCode.OK, null, null, false);
+                }
                 var data = root.TryGetProperty("data", out var dataEl) && dataEl.ValueKind == JsonValueKind.Object
                     ? dataEl
                     : root;
