@@ -47,6 +47,16 @@ public class TariffWeekPlanEditorTests
     }
 
     [Fact]
+    public void ApplyPrice_without_min_charge_keeps_the_cell_floor()
+    {
+        var editor = new TariffWeekPlanEditor();
+        editor.Load([new TariffManageScheduleView(1, 1, "10:00:00", "10:59:00", 50m, 0m, true, MinCharge: 30m)]);
+        editor.SelectSingle(1, 10);
+        Assert.True(editor.ApplyPrice(80m, null).Ok);
+        Assert.Equal(new TariffPlanCell(80m, 0m, 30m), editor.CellAt(1, 10));
+    }
+
+    [Fact]
     public void Untouched_midnight_row_is_saved_as_loaded_and_changed_one_is_rebuilt()
     {
         var editor = new TariffWeekPlanEditor();

@@ -8,6 +8,7 @@ public class TillModulesTests
     [InlineData(403, "{\"code\":\"FORBIDDEN\",\"module\":\"shifts\"}", false, TillModule.Reservations)]
     [InlineData(409, "{\"code\":\"MODULE_DISABLED\",\"module\":\"shifts\"}", false, TillModule.Reservations)]
     [InlineData(403, "not json", false, TillModule.Reservations)]
+    [InlineData(403, "{\"code\":403,\"module\":\"shifts\"}", false, TillModule.Reservations)]
     public void TryReadDisabled(int status, string body, bool expected, TillModule module)
     {
         Assert.Equal(expected, TillModules.TryReadDisabled(status, body, out var read));
