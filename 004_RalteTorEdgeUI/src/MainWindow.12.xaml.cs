@@ -274,7 +274,12 @@ public partial class MainWindow
         if (sender is not Wpf.Ui.Controls.Button b || b.Tag is not long id) return;
         try
         {
-            await Http.PutAsync($"/api/local/waiting/{id}/{verb}", null);
+            var resp = await Http.PutAsync($"/api/local/waiting/{id}/{verb}", null);
+            if (!resp.IsSuccessStatusCode)
+            {
+                StatusError("Bekleyen müşteri güncellenemedi: " + await ServerErrorAsync(resp, "işlem reddedildi"));
+                return;
+            }
             _waitSig = "";
             Status("Bekleyen müşteri " + label + ".");
             await LoadReservationsAsync();
