@@ -82,7 +82,9 @@ public partial class PrinterSettingsCard : UserControl
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
         {
             // On a read failure the method returns before Render. The controls keep whatever they
-            // showed before.
+            // showed before but are locked, so a save cannot overwrite the stored settings with them.
+            _canManage = false;
+            ApplyEnabled();
             ShowStatus("Yazıcı ayarı okunamadı", "", "StExpired");
             ShowResult("Kasa servisine ulaşılamadı. Birkaç saniye sonra tekrar deneyin.", "StExpired");
             return;
