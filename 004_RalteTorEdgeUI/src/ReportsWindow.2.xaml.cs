@@ -213,12 +213,12 @@ public partial class ReportsWindow
                 rows = recentRows;
                 // Min and Max are only reached when the list has at least one row, so they never
                 // throw on an empty sequence.
-                var minEnd = ToBusinessTime(recentRows.Min(r => r.EndedAt)).Date;
-                var maxEnd = ToBusinessTime(recentRows.Max(r => r.EndedAt)).Date;
+                var minEnd = BusinessDay.Of(recentRows.Min(r => r.EndedAt), _businessDayStartHour, _businessZone);
+                var maxEnd = BusinessDay.Of(recentRows.Max(r => r.EndedAt), _businessDayStartHour, _businessZone);
                 RangeStart.SelectedDate = minEnd;
                 RangeEnd.SelectedDate = maxEnd;
                 _rangeStart = minEnd; _rangeEnd = maxEnd; _rangeEndIsOpen = false;
-                // The query is rebuilt from the fallback rows' business-time end dates, so
+                // The query is rebuilt from the fallback rows' business days, so
                 // products and quick sales cover the same days as the recent sessions. This new
                 // query carries no filters, so it only holds because the fallback runs when none
                 // are set.
