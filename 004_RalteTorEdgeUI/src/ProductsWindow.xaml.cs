@@ -513,6 +513,7 @@ public partial class ProductsWindow : Wpf.Ui.Controls.FluentWindow
 
         _selectedProduct = row;
         _productId = row.Model.Id;
+        RestoreProductSelection(row);
         PopulateProductForm(row.Model);
     }
 
@@ -1184,6 +1185,9 @@ public partial class ProductsWindow : Wpf.Ui.Controls.FluentWindow
 
         _selectedCategory = row;
         _categoryId = row.Model.Id;
+        _syncingSelection = true;
+        CategoryList.SelectedItem = row;
+        _syncingSelection = false;
         PopulateCategoryForm(row.Model);
     }
 

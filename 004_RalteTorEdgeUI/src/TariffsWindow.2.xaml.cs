@@ -602,6 +602,7 @@ public partial class TariffsWindow
         }
 
         _selected = row;
+        RestoreSelection(row);
         RenderView(row);
     }
 
