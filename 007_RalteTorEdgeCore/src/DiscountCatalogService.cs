@@ -109,7 +109,7 @@ public sealed class DiscountCatalogService(
         if (promotion.StartsAt is { } start && now < start) return ("upcoming", $"{start.ToLocalTime():dd MMM HH:mm} tarihinde başlayacak.");
         if (promotion.EndsAt is { } end && now > end) return ("expired", $"{end.ToLocalTime():dd MMM HH:mm} tarihinde sona erdi.");
         if (!MatchesIsoDay(promotion.DaysOfWeekCsv, now)) return ("outside_schedule", "Bugün geçerli değil.");
-        if (!MatchesTime(promotion.StartTime, promotion.EndTime, now, allowMidnightWrap: false)) return ("outside_schedule", "Şu an saat aralığı dışında.");
+        if (!MatchesTime(promotion.StartTime, promotion.EndTime, now, allowMidnightWrap: true)) return ("outside_schedule", "Şu an saat aralığı dışında.");
         // These conditions depend on the basket or the customer, so the catalog can only say the
         // result is decided at checkout.
         if (promotion.MinBasket is > 0
@@ -139,7 +139,7 @@ public sealed class DiscountCatalogService(
         // numbering where Sunday is 7. For example, a Sunday coupon needs "0" and a Sunday
         // promotion needs "7".
         if (!MatchesSundayZeroDay(coupon.ApplicableDays, now)) return ("outside_schedule", "Bugün geçerli değil.");
-        if (!MatchesTime(coupon.ValidFromTime, coupon.ValidToTime, now, allowMidnightWrap: false)) return ("outside_schedule", "Şu an saat aralığı dışında.");
+        if (!MatchesTime(coupon.ValidFromTime, coupon.ValidToTime, now, allowMidnightWrap: true)) return ("outside_schedule", "Şu an saat aralığı dışında.");
         if (coupon.MinAmount is > 0 || coupon.FirstTimeOnly || coupon.UsagePerCustomer > 0)
             return ("checkout_context", "Sepet veya müşteri bilgisiyle kod doğrulamasında kesinleşir.");
 
@@ -201,8 +201,9 @@ public sealed class DiscountCatalogService(
         if (!TimeSpan.TryParse(startText, out var start) || !TimeSpan.TryParse(endText, out var end))
             return true;
         var current = now.TimeOfDay;
-        // Both ends of the range are inclusive. Every caller here passes allowMidnightWrap false,
-        // so a range like 22:00-02:00, where end comes before start, never matches.
+        // Both ends of the range are inclusive. Every caller here passes allowMidnightWrap true,
+        // so a range like 22:00-02:00, where end comes before start, matches either side of
+        // midnight.
         return allowMidnightWrap && end < start
             ? current >= start || current <= end
             : current >= start && current <= end;
