@@ -34,6 +34,11 @@ public sealed class SessionJobsTests : IClassFixture<SessionJobsTests.Host>
             db.Customers.Add(new SnapshotCustomer { Id = 1, Name = "Ayşe" });
             db.Products.Add(new SnapshotProduct { Id = 1, Name = "Tost", Price = 50, IsActive = true, PrepStation = "kitchen" });
             db.Coupons.Add(new SnapshotCoupon { Id = 1, Code = "ON", Name = "On", Type = "fixed", Value = 10, IsActive = true });
+            // An hour window that wraps past midnight and holds the present hour.
+            var local = DateTime.Now;
+            db.Coupons.Add(new SnapshotCoupon { Id = 2, Code = "GECE", Name = "Gece", Type = "fixed", Value = 5, IsActive = true,
+                ValidFromTime = local.AddHours(4).ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture),
+                ValidToTime = local.AddHours(3).ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture) });
             db.Meta.Add(new EdgeMeta { Key = "policy.approval", Value = "{\"SessionReopen\":false}" });
             db.SaveChanges();
         }
@@ -138,6 +143,8 @@ public sealed class SessionJobsTests : IClassFixture<SessionJobsTests.Host>
         var order = await Post("orders", new { tableId = 0, items = new[] { new { name = "Su", quantity = 2, unitPrice = 5m } } });
         var paid = await Post($"orders/{L(order, "id")}/pay", new { method = "card", customerId = (long?)null });
         Assert.Equal("paid", paid.GetProperty("status").GetString());
+        using var late = await Http.PostAsJsonAsync($"/api/local/orders/{L(order, "id")}/items", new { productId = 1, quantity = 1 });
+        Assert.False(late.IsSuccessStatusCode); // a settled order takes no new line
         await Post($"orders/{L(order, "id")}/refund", new { reason = "iade" });
         using var noReason = await Http.PostAsJsonAsync($"/api/local/orders/{L(paid, "id")}/refund", new { reason = "" });
         Assert.True(noReason.IsSuccessStatusCode); // already refunded: the repeat is a no-op
@@ -221,6 +228,7 @@ public sealed class SessionJobsTests : IClassFixture<SessionJobsTests.Host>
         Assert.True((await Get("coupons/usable")).GetProperty("usable").GetBoolean());
         var check = await Post("coupons/validate", new { code = "on", sessionAmount = 100m });
         Assert.Equal(10m, D(check, "discount"));
+        Assert.Equal(5m, D(await Post("coupons/validate", new { code = "gece", sessionAmount = 100m }), "discount"));
         var id = await Open(10);
         await Post("orders", new { tableId = 10, openedForSessionId = id, items = new[] { new { name = "Tost", quantity = 1, unitPrice = 100m } } });
         var closed = await Close(id, new { paymentMethod = "cash", customerId = (long?)null, discount = (object?)null, couponCode = "ON" });
