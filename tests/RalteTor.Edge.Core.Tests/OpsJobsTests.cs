@@ -88,6 +88,19 @@ public sealed class OpsJobsTests : IClassFixture<OpsJobsTests.Host>
     }
 
     [Fact]
+    public async Task Table_report_counts_the_time_a_transfer_carried_from_that_table()
+    {
+        var day = h.Clock.GetLocalNow().ToString("yyyy-MM-dd");
+        var source = await Post("sessions", new { tableId = 3, tariffId = 1 });
+        var target = await Post("sessions", new { tableId = 4, tariffId = 1 });
+        h.Clock.Now = h.Clock.Now.AddMinutes(60);
+        await Post($"sessions/{source.Id()}/transfer-to", new { targetSessionId = target.Id() });
+        await Post($"sessions/{target.Id()}/close", new { paymentMethod = "cash" });
+        var range = await Get($"reports/range?start={day}&end={day}&tableId=3");
+        Assert.True(D(range.GetProperty("totals"), "totalRevenue") > 0m);
+    }
+
+    [Fact]
     public async Task Printer_settings_send_the_test_receipt_and_a_kitchen_ticket_to_a_network_printer()
     {
         var printer = new TcpListener(IPAddress.Loopback, 0);
