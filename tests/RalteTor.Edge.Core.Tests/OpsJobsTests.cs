@@ -152,6 +152,7 @@ public sealed class OpsJobsTests : IClassFixture<OpsJobsTests.Host>
         var match = (await Get($"tournaments/{t.Id()}")).GetProperty("matches")[0];
         await Post($"tournaments/matches/{match.Id()}/assign-table", new { tableId = 2 });
         await Post($"tournaments/matches/{match.Id()}/score", new { score1 = 3, score2 = 1 });
+        Assert.Equal(HttpStatusCode.BadRequest, await Http.PostAsJsonAsync($"/api/local/tournaments/matches/{match.Id()}/score", new { score1 = 1, score2 = 3 }).Status());
         var detail = await Get($"tournaments/{t.Id()}");
         Assert.Equal("A", detail.Str("winnerName"));
         var winner = detail.GetProperty("participants").EnumerateArray().Single(p => p.Str("name") == "A");
