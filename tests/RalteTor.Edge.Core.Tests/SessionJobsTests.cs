@@ -284,6 +284,18 @@ public sealed class SessionJobsTests : IClassFixture<SessionJobsTests.Host>
     }
 
     [Fact]
+    public async Task A_collection_retried_after_its_first_debt_was_paid_collects_the_rest()
+    {
+        var debtBefore = (await Get("receivables")).EnumerateArray().Where(r => L(r, "customerId") == 1).Sum(r => D(r, "remainingAmount"));
+        var r1 = L(await Post("receivables", new { customerId = 1, amount = 50m }), "receivableId");
+        await Post("receivables", new { customerId = 1, amount = 30m });
+        // The first try paid one debt under its derived key, then stopped.
+        await Post($"receivables/manual/{r1}/collect", new { amount = 50m, method = "cash", idempotencyKey = "all#manual-" + r1 });
+        var retry = await Post("receivables/customers/1/collect", new { amount = 80m, method = "cash", idempotencyKey = "all" });
+        Assert.Equal(debtBefore, D(retry, "remainingDebt"));
+    }
+
+    [Fact]
     public async Task A_time_budget_buys_minutes_on_the_tariff_curve()
     {
         var s = await Post("sessions", new { tableId = 16, tariffId = 1, customerId = (long?)null, plannedMinutes = (int?)null, timeBudgetAmount = 30m });
