@@ -95,7 +95,7 @@ public partial class Program
             return Results.Ok(new { value = quote.Value, usablePoints = quote.UsablePoints, maxPoints = quote.MaxPoints, message = quote.Message });
         });
 
-        // ---- Customer inbox and messages (message handlers in Program.3.cs) ----
+        // ---- Customer inbox and messages (message handlers in Program.MessagingAndPatternHandlers.cs) ----
         api.MapGet("/customer-inbox", async (CustomerInboxService inbox, CancellationToken ct) => Results.Ok(await inbox.ListAsync(ct)));
         api.MapPost("/customer-inbox/{id:long}/approve", async (long id, CustomerInboxService inbox, CancellationToken ct) => Results.Ok(await inbox.ApproveOrderAsync(id, ct)));
         api.MapPost("/customer-inbox/{id:long}/done", async (long id, CustomerInboxService inbox, CancellationToken ct) => Results.Ok(await inbox.CompleteAsync(id, ct)));

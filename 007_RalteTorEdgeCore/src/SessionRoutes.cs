@@ -185,7 +185,7 @@ namespace RalteTor.Edge.Core
 
 }
 
-/// <summary>Maps the session-area handlers that live on Program (Program.10, Program.Handlers).</summary>
+/// <summary>Maps the session-area handlers that live on Program (Program.SessionAndTableHandlers, Program.Handlers).</summary>
 public partial class Program
 {
     internal static void MapSessionHandlers(IEndpointRouteBuilder app)
