@@ -2,15 +2,15 @@ namespace RalteTor.Edge.Shared;
 
 /// <summary>
 /// Frozen, negative-AC-free read projection the customer "Campanias" screen binds from
-/// (RalteTor.Kiosk CustomerCampaignManagePage / CustomerCampaignManageViewModel,
-/// issue #1273 child 12 of epic #1264) instead of a raw <c>OfflineCampaign</c> entity -- else
+/// (RalteTor.Kiosk CustomerCampaignManagePage / CustomerCampaignManageViewModel)
+/// instead of a raw <c>OfflineCampaign</c> entity -- else
 /// per the project's "never bind raw entities over frozen consumer contracts" rule <c>Id</c>,
 /// <c>PublicId</c> and <c>ServerRevision</c> would be pinned as breaking API surface.
 ///
 /// <c>DaysOfWeek</c> is the campaign's active weekdays as ISO 8601 day-of-week numbers
-/// (1=Monday .. 7=Sunday) -- the SAME numbering <c>CustomerCampaignRepository</c> (child 7)
-/// uses for its own <c>DateTimeOffset.DayOfWeek</c> applicability checks, so the BASE-5
-/// weekday chips (child 14) drive the EXACT same evaluation, zero parallel semantics, and
+/// (1=Monday .. 7=Sunday) -- the SAME numbering <c>CustomerCampaignRepository</c>
+/// uses for its own <c>DateTimeOffset.DayOfWeek</c> applicability checks, so the
+/// weekday chips drive the EXACT same evaluation, zero parallel semantics, and
 /// the kiosk page exposes no enum to the chip widget (mirrors <c>VisitCategoryOption</c>'s
 /// "never expose an enum to kiosk bindings" rule). <c>DiscountPercent</c> is the campaign's
 /// discount as a percentage.

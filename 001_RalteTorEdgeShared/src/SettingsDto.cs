@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace RalteTor.Edge.Shared;
 
-// PK-EDGE-0008 — DTO compartido del pull de settings (RalteTor.Web.API → Edge).
+// DTO compartido del pull de settings (RalteTor.Web.API → Edge).
 public sealed record SettingsDto(
     int Revision,
     decimal? LowStockThreshold = null,

@@ -1,10 +1,8 @@
 namespace RalteTor.Edge.Shared;
 
 /// <summary>
-/// Pure, presentation-free setup-completion guidance (Faz G N4/D5 - karar kaydı
-/// maddeleri 14(5)/17 + R74−#4). After the first admin's OWN PIN is set (or on
-/// the standard login when [S5-BEKCİ-JURİ-PASS2-DÜZELTME] lifted the forced
-/// setup) and the operator enters an incomplete setup (no stored table OR no
+/// Pure, presentation-free setup-completion guidance. After the first admin's OWN PIN is set (or on
+/// the standard login once the forced setup is lifted) and the operator enters an incomplete setup (no stored table OR no
 /// PIN-bearing staff), the POS renders a friendly blocking banner pointing at
 /// the existing cafe-settings route. No modal, no click-trap, no scheduled
 /// re-nag: one calm orienting step. Extracted from StartupOrchestration's

@@ -9,9 +9,8 @@ using System.Threading.Tasks;
 namespace RalteTor.Edge.Shared;
 
 /// <summary>
-/// P153 (#205): shared shift-open gate for every cashier-surface tile opener.
-/// Centralised so the pattern is not copy-pasted per route (maintainer
-/// "integrated/centralized"; karar kayıdı #39(4)). Default policy is
+/// Shared shift-open gate for every cashier-surface tile opener.
+/// Centralised so the pattern is not copy-pasted per route. Default policy is
 /// required=true: while the cafe setting exists and reports required, a
 /// tile opener ensures a shift first.
 ///
@@ -149,7 +148,7 @@ public static class ShiftGate
 
     /// <summary>
     /// Shift-is-open decision for a /api/local/shifts/current body (no I/O,
-    /// regression R143/#207 extracted for unit tests). Closed sentinels:
+    /// extracted for unit tests). Closed sentinels:
     /// an empty or whitespace body, a non-object root (e.g. <c>null</c>),
     /// any non-null `closedAt` (the publisher's OWN auto-close sentinel -
     /// shift-current auto-closes stale shifts and still emits the stale

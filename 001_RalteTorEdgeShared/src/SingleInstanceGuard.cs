@@ -4,14 +4,13 @@ using System.Threading;
 namespace RalteTor.Edge.Shared;
 
 /// <summary>
-/// Cross-host single-instance + activation-signal primitive (Faz E-3, B-NEW-2
-/// Lane B). The kiosk and the POS UI are TWO SEPARATE EXE hosts, so one host
+/// Cross-host single-instance + activation-signal primitive. The kiosk and the POS UI are TWO SEPARATE EXE hosts, so one host
 /// instance guard cannot cover the other blindly: each host builds one guard
 /// keyed on a distinct MUTEX name (UI vs kiosk) while BOTH share ONE
 /// activation NAMED EVENT. The UI's second launch (e.g. Başlat -> <c>-open</c>)
 /// sees the UI mutex held, signals the shared event so the INCUMBENT (whichever
 /// host holds it, kiosk or UI) raises the desired-state window/lock, and
-/// exits; P86 codec / Faz D resets are untouched because nothing re-enters
+/// exits; codec resets are untouched because nothing re-enters
 /// the resolver. Non-elevated; no firewall shim interaction.
 /// </summary>
 public sealed class SingleInstanceGuard : IDisposable

@@ -8,7 +8,7 @@ namespace RalteTor.Edge.Shared;
 /// authoritative settings_meta value read at calculator open
 /// (StaffPinLengths.StaffPinMax, key CafeSettingKeys.StaffPinMaxLength) and
 /// threaded into every calculator as a required input, so NO calculator ships a
-/// hardcoded PIN-length literal (P91-B / issue #748).
+/// hardcoded PIN-length literal.
 /// </summary>
 public enum StaffPinLength
 {

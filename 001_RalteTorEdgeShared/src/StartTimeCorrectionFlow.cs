@@ -4,11 +4,10 @@ using System.Threading.Tasks;
 namespace RalteTor.Edge.Shared;
 
 /// <summary>
-/// Edge-side start-time-only correction contract (Faz C FINAL, karar
-/// de3e20fc). The fast timer leaves correction to surfaces whose audience can
+/// Edge-side start-time-only correction contract. The fast timer leaves correction to surfaces whose audience can
 /// re-anchor the mutable timing row while the immutable session/order/charge
-/// identity stays untouched. The confirmed wording here is the exact Faz C
-/// text; renaming it needs a CTO decision note.
+/// identity stays untouched. The confirmed wording here is exact;
+/// renaming it needs a CTO decision note.
 /// </summary>
 public sealed record StartTimeSubmitResult(
     bool Ok,

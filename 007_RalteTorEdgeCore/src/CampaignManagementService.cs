@@ -23,7 +23,7 @@ public sealed record SessionDiscountOffers(
     public bool Any => TotalDiscount > 0m;
 
     /// <summary>
-    /// RD-0040 — varsayılan ödeme indirim satırları: uygulanan ziyaret ve kampanya indirimleri;
+    /// Varsayılan ödeme indirim satırları: uygulanan ziyaret ve kampanya indirimleri;
     /// ikisi de yoksa uygulanan promosyon (brüt tutarla sınırlı).
     /// </summary>
     public IReadOnlyList<DiscountPreviewLine> DefaultCheckoutLines(decimal gross)
@@ -57,11 +57,11 @@ public sealed record SessionDiscountOffers(
     private static string Pct(decimal percent) => percent.ToString("0.##", Tr);
 }
 
-/// <summary>RD-0040 — düşülecek her indirimin (ziyaret/kampanya/promosyon) adı + düşülecek tutar.</summary>
+/// <summary>Düşülecek her indirimin (ziyaret/kampanya/promosyon) adı + düşülecek tutar.</summary>
 public sealed record DiscountPreviewLine(string Label, decimal Amount);
 
 /// <summary>
-/// Müşteri kampanya hesabı — Faz 16.4a.
+/// Müşteri kampanya hesabı.
 ///
 /// Hangi kampanya uygulanır? Müşterinin doğum günü bilgisine +
 /// oturum başlangıç anına göre aktif kampanyalar değerlendirilir. Birden fazla
@@ -112,7 +112,7 @@ public sealed class CustomerCampaignService
     }
 
     /// <summary>
-    /// Sunucu-tarafı kampanya hesabı (RD-0035) — oturum varlığından + mevcut taban
+    /// Sunucu-tarafı kampanya hesabı — oturum varlığından + mevcut taban
     /// bedel ile kampanya teklifi. Sadakat doğrulaması gerekiyorsa ve oturumda geçerli
     /// müşteri kanıtı yoksa teklif verilmez.
     /// </summary>

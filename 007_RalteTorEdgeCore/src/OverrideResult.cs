@@ -3,7 +3,7 @@ using RalteTor.Edge.Shared;
 namespace RalteTor.Edge.Core;
 
 /// <summary>
-/// Resultado de validar una credencial de override (T085). Génerico — vale para descuentos, apertura de sesión anónima, etc.
+/// Resultado de validar una credencial de override. Génerico — vale para descuentos, apertura de sesión anónima, etc.
 /// </summary>
 public sealed record OverrideResult(
     bool Ok,
@@ -39,7 +39,7 @@ public sealed record OverrideResult(
     }
 
     /// <summary>
-    /// ¿Este cajero puede actuar sobre éste como <b>autoaprobación</b> (T125)? El admin siempre. Si vino del operador remoto (<c>Permissions</c>) manda ese permiso; si no, <c>CanDiscount</c>.
+    /// ¿Este cajero puede actuar sobre éste como <b>autoaprobación</b>? El admin siempre. Si vino del operador remoto (<c>Permissions</c>) manda ese permiso; si no, <c>CanDiscount</c>.
     /// </summary>
     public bool CanElevate(string permission)
     {

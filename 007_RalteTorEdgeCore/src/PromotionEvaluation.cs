@@ -1,5 +1,5 @@
 namespace RalteTor.Edge.Core;
 
-// Phase 5: read-only result of evaluating applicable catalog promotions against a
+// Read-only result of evaluating applicable catalog promotions against a
 // basket. Applies=false (every other field default) means "no promotion applies".
 public sealed record PromotionEvaluation(bool Applies, long PromotionId, string Name, decimal Discount, string DiscountType);

@@ -1,6 +1,6 @@
 namespace RalteTor.Edge.Core;
 
-// The offer shown to a customer at session start (Phase 5): the single best discount
+// The offer shown to a customer at session start: the single best discount
 // (what EvaluateAsync returns) plus the RAW promotion value (so the screen can show
 // "X% off" / "RM 5.00 off") and the pre/post-discount amounts. None (below) = nothing
 // applies / no active promo.

@@ -3,7 +3,7 @@ using RalteTor.Edge.Data;
 
 namespace RalteTor.Edge.Core;
 
-// Phase 5: evaluates the catalog promotions known to the edge against a basket. While the
+// Evaluates the catalog promotions known to the edge against a basket. While the
 // device is online every active promotion is considered; while offline only non-limited,
 // OfflineAllowed ones are, so a walk-in customer can still get an already-known discount
 // at session start instead of being charged full price.

@@ -5,13 +5,13 @@ namespace RalteTor.Edge.Core;
 /// <summary>Calificación de un ticket de soporte resuelto.</summary>
 public sealed record RateSupportTicketRequest(int Rating, string? Comment);
 
-/// <summary>V1.16 Cuentas por Cobrar. Fiar a un cliente del catálogo.</summary>
+/// <summary>Cuentas por Cobrar. Fiar a un cliente del catálogo.</summary>
 public sealed record CreateReceivableRequest(long CustomerId, decimal Amount, string? Note = null, string? ManagerPin = null);
 
-/// <summary>V1.16 Marcar todas las cuentas por cobrar como liquidadas. Reason opcional.</summary>
+/// <summary>Marcar todas las cuentas por cobrar como liquidadas. Reason opcional.</summary>
 public sealed record ClearReceivablesRequest(string? Reason = null, string? ManagerPin = null);
 
-/// <summary>V1.18 "Transferir" — mover la sesión activa de esta máquina a otra.</summary>
+/// <summary>"Transferir" — mover la sesión activa de esta máquina a otra.</summary>
 public sealed record TransferIntoRequest(long TargetId, string? ManagerPin = null, long? TargetSessionId = null)
 {
     public long TargetId { get; init; } = TargetSessionId ?? TargetId;

@@ -14,7 +14,7 @@ public sealed class ReservationService
         _sessions = sessions;
     }
     /// <summary>
-    /// Rezervasyonlu bir masaya müşteri oturduğunda çağrılır (#22).
+    /// Rezervasyonlu bir masaya müşteri oturduğunda çağrılır.
     /// SessionService.OpenAsync'i rezervasyon kimliğiyle çağırır.
     /// </summary>
     public async Task<SessionView> SeatAsync(long id, long tariffId, int? plannedMinutes, CancellationToken ct,
@@ -155,7 +155,7 @@ public sealed class ReservationService
     }
 
     /// <summary>
-    /// Edits a pending reservation (#24).
+    /// Edits a pending reservation.
     ///
     /// Table move keeps the overlap check (against the target table's own
     /// other bookings) and swaps the `reserved` nudge: moving off a table

@@ -7,7 +7,7 @@ namespace RalteTor.Edge.Core;
 public sealed partial class SessionService
 {
     /// <summary>
-    /// Yanlış açılmış oturumu iptal eder (14.16). İptal yetkisi veya iptal yetkili yönetici PIN'i ve
+    /// Yanlış açılmış oturumu iptal eder. İptal yetkisi veya iptal yetkili yönetici PIN'i ve
     /// zorunlu gerekçe gerekir. Açık adisyonların stoğu geri yüklenir ve adisyonlar iptal edilir;
     /// masa serbest kalır, mutfak kuyruğu temizlenir, canlı QR oturumu kapanır, istasyon kilitlenir.
     /// İptal kaydı ve denetim izi yazılır.
@@ -36,7 +36,7 @@ public sealed partial class SessionService
             o.Status = "cancelled";
             Enqueue(o.LocalUuid, "order.updated", new { o.Total, Status = "cancelled", Finalized = true });
             // Oturum iptali, içindeki açık adisyonları da siliyor — her biri ayrı bir
-            // silinen-adisyon kaydı (14.5).
+            // silinen-adisyon kaydı.
             var orderTable = await TableLabelAsync(s.TableId, ct);
             await LogAsync("order.removed", $"Masa {orderTable} adisyonu (#{o.Id}) oturum iptaliyle silindi",
                 ct, o.Total, null, o.Id, "order");
@@ -45,9 +45,9 @@ public sealed partial class SessionService
         s.EndedAt = _clock.GetUtcNow();
         await SetTableStatusAsync(s.TableId, "available", ct);
         await CloseSeatedReservationAsync(s.Id, true, ct);
-        // 16.3/16.4: iptal, oturumdaki mutfak kalemlerini ekrandan kaldırır.
+        // İptal, oturumdaki mutfak kalemlerini ekrandan kaldırır.
         await CloseOpenKitchenItemsAsync(s.Id, "cancelled", ct);
-        // 14.19: oturum iptali canlı QR "Açık" oturumu da kapatır (aksi halde telefondaki eski
+        // Oturum iptali canlı QR "Açık" oturumu da kapatır (aksi halde telefondaki eski
         // token/oturum iptali sonrası yeniden oturum açabilirdi).
         await CustomerInboxService.CloseForSessionAsync(db, s.LocalUuid, s.EndedAt!.Value, ct);
         await AgentService.EnqueueForStationAsync(db, s.TableId, "lock", new { reason = "session_cancelled" }, ct);
@@ -68,7 +68,7 @@ public sealed partial class SessionService
         return await ViewAsync(s, ct);
     }
 
-    /// <summary>Panelden kapatma: açık adisyonlar ödendi sayılır, tahsilatlar yazılır, masa boşalır. 15.1 ek: indirim.</summary>
+    /// <summary>Panelden kapatma: açık adisyonlar ödendi sayılır, tahsilatlar yazılır, masa boşalır. Ek: indirim.</summary>
     public async Task<PanelCommandResult> CloseFromPanelAsync(long id, PanelClosure closure, CancellationToken ct)
     {
         var s = await RequireAsync(id, ct);
@@ -90,7 +90,7 @@ public sealed partial class SessionService
             OutboxWriter.EnqueueOrderFinalized(db, o, s.LocalUuid, paymentMethod, actor);
         }
 
-        // 15.8: duraklatılmış oturumda açık kalan duraklatma aralığı kapanış anında kapatılır
+        // Duraklatılmış oturumda açık kalan duraklatma aralığı kapanış anında kapatılır
         // (negatif süre yasak).
         if (s.Status == SessionState.Paused)
         {
@@ -115,18 +115,18 @@ public sealed partial class SessionService
         s.Status = SessionState.Closed;
         s.AutoPauseEndsAt = null;
         s.TotalAmount = total;
-        // 15.8: negatif indirim yazılmaz.
+        // Negatif indirim yazılmaz.
         s.DiscountAmount = discount;
         s.DiscountReason = discount > 0m ? "Panelden kapatıldı" : null;
         s.DiscountAuthorizedBy = null;
-        // 15.9 ikram: ücretsiz kapanışta panelin toplam tutarı ikram tutarı olarak yazılır.
+        // İkram: ücretsiz kapanışta panelin toplam tutarı ikram tutarı olarak yazılır.
         s.IsFree = closure.IsFree;
         s.FreeReason = closure.IsFree ? closure.FreeReason : null;
         // A negative panel total becomes 0, and the free amount is rounded to two decimals away
         // from zero, so 12.345 becomes 12.35.
         s.FreeAmount = closure.IsFree ? Math.Round(Math.Max(0m, closure.TotalAmount), 2, MidpointRounding.AwayFromZero) : 0m;
         // Tahsilatın tutarı panelin hesaplamasıdır; Edge onu yeniden türetmez.
-        // İkramda tahsil edilen tutar 0 yazılır (15.9).
+        // İkramda tahsil edilen tutar 0 yazılır.
         s.PaidAmount = closure.IsFree ? 0m : Math.Round(Math.Max(0m, closure.PaidAmount), 2, MidpointRounding.AwayFromZero);
 
         // Zero and negative collection lines are skipped. Every recorded line carries the
@@ -149,12 +149,12 @@ public sealed partial class SessionService
 
         await SetTableStatusAsync(s.TableId, "available", ct);
         await CloseSeatedReservationAsync(s.Id, false, ct);
-        // 16.3: oturum panelden kapanınca da kart Bugün/Dün filtresinden düşer.
+        // Oturum panelden kapanınca da kart Bugün/Dün filtresinden düşer.
         await CloseOpenKitchenItemsAsync(s.Id, "served", ct);
         await AgentService.EnqueueForStationAsync(db, s.TableId, "lock", new { reason = "session_closed" }, ct);
         await CustomerInboxService.CloseForSessionAsync(db, s.LocalUuid, endedAt, ct);
 
-        // 14.5: panelden kapatma da oturum-kapanış kaydı bırakır.
+        // Panelden kapatma da oturum-kapanış kaydı bırakır.
         var masa = await TableLabelAsync(s.TableId, ct);
         var closedBy = string.IsNullOrWhiteSpace(closure.ClosedByName) ? string.Empty : " — kapatan: " + closure.ClosedByName;
         var note = s.IsFree
@@ -168,7 +168,7 @@ public sealed partial class SessionService
         return PanelCommandResult.Applied;
     }
 
-    /// <summary>14.12/15.8: Panel duraklat. Süresi dolup otomatik duraklamış oturumda duraklatma
+    /// <summary>Panel duraklat. Süresi dolup otomatik duraklamış oturumda duraklatma
     /// kalıcı yapılır. Yalnız duraklatıcı STATE geçişinde uygulanır; zaten duraklıysa ilk
     /// sinyalin anı korunur.</summary>
     public async Task<PanelCommandResult> PauseFromPanelAsync(long id, DateTimeOffset? pausedAt, CancellationToken ct)
@@ -202,7 +202,7 @@ public sealed partial class SessionService
         return PanelCommandResult.Applied;
     }
 
-    /// <summary>15.1 panel ara tahsilatı: oturuma bağlı.
+    /// <summary>Panel ara tahsilatı: oturuma bağlı.
     /// Kuyruktan mükerrer girerse anahtar ile tek kez işlenir.</summary>
     public async Task<PanelCommandResult> CollectFromPanelAsync(long id, PanelPayment panelPayment, CancellationToken ct)
     {
@@ -233,7 +233,7 @@ public sealed partial class SessionService
         return PanelCommandResult.Applied;
     }
 
-    /// <summary>14.13/15.1: panelden süre değişikliği — belirle, uzat, kaldır.</summary>
+    /// <summary>Panelden süre değişikliği — belirle, uzat, kaldır.</summary>
     public async Task<PanelCommandResult> ChangeTimeLimitFromPanelAsync(long id, string action, int? minutes, CancellationToken ct)
     {
         var before = await RequireAsync(id, ct);
@@ -252,7 +252,7 @@ public sealed partial class SessionService
         return PanelCommandResult.Applied;
     }
 
-    /// <summary>14.14/15.1: panel tarife girdisi PC'deki tek tarife değiştirme yoluna gider.</summary>
+    /// <summary>Panel tarife girdisi PC'deki tek tarife değiştirme yoluna gider.</summary>
     public async Task<PanelCommandResult> ChangeTariffFromPanelAsync(long id, long tariffId, CancellationToken ct)
     {
         var before = await RequireAsync(id, ct);

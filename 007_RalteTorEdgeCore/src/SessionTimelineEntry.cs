@@ -1,7 +1,7 @@
 namespace RalteTor.Edge.Core;
 
 /// <summary>
-/// Linha do histórico da sessão (Admin Desktop BR-OPSTATUS-12.A). Misto
+/// Linha do histórico da sessão (Admin Desktop). Misto
 /// cronológico de Movimentação (eventos operacionais — Iniciar, Finalizar,
 /// TrocarMesa) e Consumo (itens lançados), em ordem ascendente de
 /// <paramref name="At"/>. Sem PII além de UserName.

@@ -1,8 +1,8 @@
 namespace RalteTor.Edge.Core;
 
 /// <summary>
-/// Linha da grade de histórico de uma mesa (By Table, Admin Desktop
-/// BR-OPSTATUS-12.B/13.A). Uma linha = uma sessão de liquidação já
+/// Linha da grade de histórico de uma mesa (By Table, Admin Desktop).
+/// Uma linha = uma sessão de liquidação já
 /// encerrada. Todos os campos vêm de colunas já persistidas ou derivados
 /// para exibição — a sessão-mãe fechada cria registro imutável em
 /// dbo.sessions com payment_method, discount_amount, paid_amount e

@@ -14,7 +14,7 @@ using RalteTor.Edge.Shared;
 namespace RalteTor.Edge.Core.Consoles;
 
 /// <summary>
-/// Console V2 phase-3 acceptance harness.
+/// Console acceptance harness.
 ///
 /// Drives the SAME byte-exact discovery/status datagrams and wake path the
 /// production standby prober uses, against a console this machine already knows,

@@ -19,21 +19,21 @@ public class EdgeDbContext : DbContext
     public DbSet<SnapshotProductCategory> ProductCategories => Set<SnapshotProductCategory>();
     public DbSet<SnapshotRecipeItem>      RecipeItems    => Set<SnapshotRecipeItem>();
     public DbSet<SnapshotCustomer>        Customers      => Set<SnapshotCustomer>();
-    // Gaming Cafe Phase 12 — read-only device snapshot for the picker.
+    // Read-only device snapshot for the picker.
     public DbSet<SnapshotDevice>          Devices        => Set<SnapshotDevice>();
-    // Gaming Cafe Phase 13 — campaign definitions + the visit-discount
+    // Campaign definitions + the visit-discount
     // program (+ tiers) and per-customer campaign snapshots.
     public DbSet<SnapshotCoupon>              Coupons              => Set<SnapshotCoupon>();
     public DbSet<SnapshotPromotion>           Promotions           => Set<SnapshotPromotion>();
     public DbSet<SnapshotVisitDiscountProgram> VisitDiscountPrograms => Set<SnapshotVisitDiscountProgram>();
     public DbSet<SnapshotVisitDiscountTier>    VisitDiscountTiers    => Set<SnapshotVisitDiscountTier>();
     public DbSet<SnapshotCustomerCampaign>    CustomerCampaigns    => Set<SnapshotCustomerCampaign>();
-    // Gaming Cafe Phase 13 — game-exchange catalogue snapshot (picker feed).
+    // Game-exchange catalogue snapshot (picker feed).
     public DbSet<SnapshotGame>                Games                => Set<SnapshotGame>();
     // Shared operator-override credential mirror.
     public DbSet<SnapshotOverrideCredential>  OverrideCredentials  => Set<SnapshotOverrideCredential>();
     public DbSet<LocalDeviceRental> Rentals => Set<LocalDeviceRental>();
-    // Gaming Cafe Phase 16 — LOCAL ledgers + shifts + reservations + stock.
+    // LOCAL ledgers + shifts + reservations + stock.
     public DbSet<LocalBalanceMovement> BalanceMovements => Set<LocalBalanceMovement>();
     public DbSet<LocalSession>           Sessions       => Set<LocalSession>();
     public DbSet<LocalOrder>             Orders         => Set<LocalOrder>();
@@ -48,7 +48,7 @@ public class EdgeDbContext : DbContext
     public DbSet<LocalExpense>            Expenses        => Set<LocalExpense>();
     public DbSet<LocalWaitingCustomer>    WaitingCustomers => Set<LocalWaitingCustomer>();
     public DbSet<LocalLoyaltyMovement>    LoyaltyMovements => Set<LocalLoyaltyMovement>();
-    // Gaming Cafe Phase 17 — IP log.
+    // IP log.
     public DbSet<LocalIpLog>              IpLogs          => Set<LocalIpLog>();
     public DbSet<LocalTicket>             Tickets         => Set<LocalTicket>();
     public DbSet<LocalTerminalState>      TerminalStates  => Set<LocalTerminalState>();
@@ -61,7 +61,7 @@ public class EdgeDbContext : DbContext
     public DbSet<LocalSessionTariffPeriod> SessionTariffPeriods => Set<LocalSessionTariffPeriod>();
     public DbSet<LocalReversal>           Reversals       => Set<LocalReversal>();
     public DbSet<LocalActivityLog>        ActivityLogs    => Set<LocalActivityLog>();
-    // Gaming Cafe Phase 13 — local game-exchange rows.
+    // Local game-exchange rows.
     public DbSet<LocalGameExchange>       GameExchanges       => Set<LocalGameExchange>();
     public DbSet<LocalGameExchangeItem>   GameExchangeItems   => Set<LocalGameExchangeItem>();
     // Repair/Service mode — service intake, timeline events, commands.
@@ -71,14 +71,14 @@ public class EdgeDbContext : DbContext
     public DbSet<LocalConsoleCommand>     ConsoleCommands     => Set<LocalConsoleCommand>();
     // PSN/PlayStation game-load accounts.
     public DbSet<LocalPsnAccount>         PsnAccounts         => Set<LocalPsnAccount>();
-    // Gaming Cafe Phase 18 — gamepad assets + gamepad service records.
+    // Gamepad assets + gamepad service records.
     public DbSet<LocalGamepadAsset>       GamepadAssets          => Set<LocalGamepadAsset>();
     public DbSet<LocalGamepadServiceRecord> GamepadServiceRecords => Set<LocalGamepadServiceRecord>();
-    // Gaming Cafe Phase 24 — LAN tournaments + participants + bracket matches.
+    // LAN tournaments + participants + bracket matches.
     public DbSet<LocalTournament>              Tournaments            => Set<LocalTournament>();
     public DbSet<LocalTournamentParticipant>   TournamentParticipants => Set<LocalTournamentParticipant>();
     public DbSet<LocalTournamentMatch>         TournamentMatches      => Set<LocalTournamentMatch>();
-    // Gaming Cafe Phase 26 — issue & complaint system.
+    // Issue & complaint system.
     public DbSet<LocalSupportTicket>      SupportTickets      => Set<LocalSupportTicket>();
     public DbSet<LocalSupportAttachment>  SupportAttachments  => Set<LocalSupportAttachment>();
     public DbSet<OutboxEvent>       Outbox         => Set<OutboxEvent>();
@@ -95,7 +95,7 @@ public class EdgeDbContext : DbContext
     public DbSet<SyncLog>      SyncLogs    => Set<SyncLog>();
     // Edge-agent liveness row (latest heartbeat).
     public DbSet<AgentHeartbeat>  AgentHeartbeats  => Set<AgentHeartbeat>();
-    // Console Registry Phase 3 — the device an agent manages
+    // The device an agent manages
     // (AgentId → StationId) and its dispatched-command ledger.
     public DbSet<AgentDevice>   AgentDevices   => Set<AgentDevice>();
     public DbSet<AgentCommand>  AgentCommands  => Set<AgentCommand>();
@@ -166,7 +166,7 @@ public class EdgeDbContext : DbContext
 
         b.Entity<SnapshotPromotion>().HasIndex(x => x.PublicId).IsUnique();
 
-        // Gaming Cafe Phase 13 — per-customer campaign snapshot row.
+        // Per-customer campaign snapshot row.
         b.Entity<SnapshotCustomerCampaign>().HasIndex(x => x.PublicId).IsUnique();
 
         // Singleton heartbeat row — AgentId is the natural key.
@@ -203,11 +203,11 @@ public class EdgeDbContext : DbContext
                     x,
                     System.Globalization.CultureInfo.InvariantCulture,
                     System.Globalization.DateTimeStyles.AssumeUniversal));
-        // Gaming Cafe Phase 15 — console terminal state.
+        // Console terminal state.
         b.Entity<LocalTerminalState>().HasKey(x => x.StationId);
         b.Entity<LocalTerminalState>().HasIndex(x => x.Status);
 
-        // Console Registry Phase 3 — one row per agent; the command
+        // One row per agent; the command
         // ledger is looked up by agent and delivery time.
         b.Entity<AgentDevice>().HasKey(x => x.AgentId);
         // AgentId is the key, so each agent has one device row; the station lookup is only
@@ -272,7 +272,7 @@ public class EdgeDbContext : DbContext
         b.Entity<LocalConsoleCommand>()
             .HasIndex(x => new { x.State, x.DueAt });
 
-        // Gaming Cafe Phase 24 — tournaments.
+        // Tournaments.
         b.Entity<LocalTournament>().HasIndex(x => x.LocalUuid).IsUnique();
         b.Entity<LocalTournamentParticipant>().HasIndex(x => x.LocalUuid).IsUnique();
         b.Entity<LocalTournamentParticipant>().HasIndex(x => x.TournamentId);
@@ -286,7 +286,7 @@ public class EdgeDbContext : DbContext
         b.Entity<CustomerInboxItem>().HasIndex(x => x.SessionUuid);
     }
 
-    // ----- Outbox chain holds-back (Phase 31) ------------------------
+    // ----- Outbox chain holds-back ------------------------
     // Every new outbox row goes through this facade, which records it
     // for chain stamping at SaveChanges. Holding the row back until save
     // also means an Add that is later discarded never burns a chain seq.
