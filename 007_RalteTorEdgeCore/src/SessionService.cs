@@ -125,7 +125,7 @@ public sealed partial class SessionService(
         if (paymentNotes.Count == 0) return null;
         // Ordering by id picks the earliest matching sale, i.e. the shift that took the first
         // payment.
-        return await db.CashMovements.Where(m => m.Type == "sale" && m.Note != null && paymentNotes.Contains(m.Note)).OrderBy(m => m.Id).Select(m => (long?)m.ShiftId).FirstOrDefaultAsync(ct);
+        return await db.CashMovements.Where(m => m.Type == "sale" && m.Note != null && paymentNotes.Contains(m.Note)).OrderBy(m => m.Id).Select(m => m.ShiftId).FirstOrDefaultAsync(ct);
     }
 
     private Task LogAsync(string action, string description, CancellationToken ct, decimal? amount = null, string? via = null, long? entityId = null, string entityType = "session") =>
@@ -270,7 +270,7 @@ public sealed partial class SessionService(
         });
         // The session must be saved first so its Id exists for the reservation link and the
         // prepayment.
-        await ((DbContext)db).SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         openLease.Dispose();
 
         // The status is rechecked because the reservation may have reached a terminal state since
@@ -288,7 +288,7 @@ public sealed partial class SessionService(
                 session.CustomerBindVersion = 1;
             }
             Enqueue(seatableReservation.LocalUuid, "reservation.seated", new { tableId, tariffId, sessionId = session.Id, status = "seated" });
-            await ((DbContext)db).SaveChangesAsync(ct);
+            await db.SaveChangesAsync(ct);
         }
 
         if (prepaid > 0m)
@@ -311,7 +311,7 @@ public sealed partial class SessionService(
 
         var openedLabel = await TableLabelAsync(tableId, ct);
         await LogAsync("session.started", $"Masa {openedLabel} oturumu açıldı (#{session.Id})", ct, prepaid > 0m ? prepaid : null, entityId: session.Id);
-        await ((DbContext)db).SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         // Runs after the final save, so a diagnostic failure cannot undo the open.
         await LogPricingDiagnosticAsync(session);
 
@@ -326,7 +326,7 @@ public sealed partial class SessionService(
             {
                 var consoleLabel = await TableLabelAsync(tableId, ct);
                 await LogAsync("console.automation_skipped", $"Masa {consoleLabel} (#{session.Id}) konsol otomasyonu çalışmadı: {consoleNote}", ct, entityId: session.Id);
-                await ((DbContext)db).SaveChangesAsync(ct);
+                await db.SaveChangesAsync(ct);
             }
         }
 
@@ -382,7 +382,7 @@ public sealed partial class SessionService(
         });
         var label = await TableLabelAsync(s.TableId, ct);
         await LogAsync("session.tariff_changed", $"Masa {label} (#{s.Id}) tarifesi \"{closedPeriod.TariffName}\" → \"{target.Name}\" değiştirildi", ct, closedPeriod.VariableAmount, entityId: s.Id);
-        await ((DbContext)db).SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         return await ViewAsync(s, ct);
     }
 }
