@@ -132,8 +132,7 @@ public sealed class CustomerCampaignService
         {
             return NoOffer;
         }
-        var r = await ComputeAsync(session.StartedAt, session.CustomerId, baseAmount, now, ct);
-        return r;
+        return await ComputeAsync(session.StartedAt, session.CustomerId, baseAmount, now, ct);
     }
 
     public async Task<CampaignOffer> ComputeAsync(

@@ -191,8 +191,7 @@ public sealed class PsnAccountService
     public async Task<IReadOnlyList<PsnAccountViewDto>> GetAccountsForTableAsync(
         long tableId, CancellationToken ct = default)
     {
-        var all = await ListAsync(tableId: tableId, ct: ct);
-        return all;
+        return await ListAsync(tableId: tableId, ct: ct);
     }
 
     /// <summary>

@@ -115,7 +115,6 @@ public static class SessionMath
         if (session.PlannedMinutes is not { } plan) return null;
         // The result can be negative once the plan is exceeded, and whole seconds are truncated;
         // 30 planned minutes with 1900 active seconds gives -100.
-        var left = plan * 60 - (int)ActiveElapsed(session, now).TotalSeconds;
-        return left;
+        return plan * 60 - (int)ActiveElapsed(session, now).TotalSeconds;
     }
 }

@@ -294,9 +294,6 @@ public sealed partial class SessionService
         // A future arrival time can pass with a manager PIN, but the billed start is capped at now
         // so elapsed time never goes negative.
         if (newStartedAt > now) newStartedAt = now;
-        // The log shows the previous arrival time, not the billed start, so before and after in
-        // the message are the same kind of value.
-        var previousStartedAt = previousArrivedAt;
         var globalStartedAt = s.StartedAt;
         s.ArrivedAt = startedAt;
         s.StartedAt = newStartedAt;
@@ -307,8 +304,10 @@ public sealed partial class SessionService
             previousGlobalStartedAt = globalStartedAt,
             previousArrivedAt
         });
+        // The log shows the previous arrival time, not the billed start, so before and after in
+        // the message are the same kind of value.
         await LogAsync("session.start_edited",
-            $"Masa {await TableLabelAsync(s.TableId, ct)} (#{s.Id}) başlangıç saati {previousStartedAt.LocalDateTime:dd.MM.yyyy HH:mm} → {startedAt.LocalDateTime:dd.MM.yyyy HH:mm} değiştirildi" +
+            $"Masa {await TableLabelAsync(s.TableId, ct)} (#{s.Id}) başlangıç saati {previousArrivedAt.LocalDateTime:dd.MM.yyyy HH:mm} → {startedAt.LocalDateTime:dd.MM.yyyy HH:mm} değiştirildi" +
             (beyondTolerance
                 ? $" (tolerans aşımı, {shiftMinutes:N0} dk — {(pinApprover is null ? "PIN'siz düzeltme yetkisi" : "yönetici onayı, onaylayan: " + await ov.ApproverLabelAsync(pinApprover, ct))})"
                 : string.Empty),

@@ -187,8 +187,7 @@ public sealed partial class SessionService
             AuthBy = approver?.UserId, OriginShiftId = await OriginShiftIdAsync(s.Id, ct)
         };
         reversal.CreatedAt = now;
-        var rmov = reversal;
-        db.Reversals.Add(rmov);
+        db.Reversals.Add(reversal);
         Enqueue(s.LocalUuid, "session.refunded", new
         {
             reason = reasonText, authBy = approver?.UserId, refundedAt = now,
