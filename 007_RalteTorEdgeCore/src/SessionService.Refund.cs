@@ -21,7 +21,7 @@ public sealed partial class SessionService
         if (string.IsNullOrWhiteSpace(reason))
             throw new InvalidOperationException("İade gerekçesi zorunlu.");
 
-        var (approver, necessity, approverName) = await AuthorizeReversalAsync(
+        var (approver, viaPin, approverName) = await AuthorizeReversalAsync(
             rolePermit, managerPin, "session.refund",
             "İade için iade yetkisi veya iade yetkili yönetici PIN'i gerekli.", ct);
 
@@ -34,18 +34,18 @@ public sealed partial class SessionService
         var tz = Zone;
         // With no end time the session is treated as belonging to another business day, so it also
         // needs the manager gate below.
-        var isLastDay = s.EndedAt is not { } endedAt
+        var otherBusinessDay = s.EndedAt is not { } endedAt
             || BusinessDay.Of(endedAt, cutoverHour, tz) != BusinessDay.Of(now, cutoverHour, tz);
         // Approval comes from the authorization result, from a caller that already took a manager
         // PIN, or from a fresh PIN check that runs only when the bill is from another business
         // day.
-        var mornedByManager = necessity
+        var managerApproved = viaPin
             || crossDayApprovedByCaller   // cihaz/Sessions yanı yönetici PIN yolu
-            || (isLastDay
+            || (otherBusinessDay
                 && await ov.ApprovalNotAskedAsync(
                     managerPin, "Farklı iş gününe ait hesabın iadesi",
                     self => self.CanElevate("session.refund"), ct) is not null);
-        if (isLastDay && !mornedByManager)
+        if (otherBusinessDay && !managerApproved)
             throw new InvalidOperationException(
                 "Farklı iş gününe ait kapanış — iade için yönetici (admin/iskonto) PIN'i ile onay gerekli.");
 
@@ -140,22 +140,22 @@ public sealed partial class SessionService
 
         // Kuponlar: kullanım sayısı geri alınır, her kullanım ters kayıtla yansıtılır.
         var commRefunded = 0m;
-        var commOriginals = await db.CouponUsages.Where(u => u.SessionId == s.Id).ToListAsync(ct);
-        foreach (var u in commOriginals)
+        var couponUsages = await db.CouponUsages.Where(u => u.SessionId == s.Id).ToListAsync(ct);
+        foreach (var u in couponUsages)
         {
             // The usage count floors at zero and is not decremented when the coupon is missing.
             // The reversing usage row is written either way.
             if (await db.Coupons.FindAsync(new object[] { u.CouponId }, ct) is { } c0 && c0.UsageCount > 0)
                 c0.UsageCount -= 1;
-            var dto = new LocalCouponUsage
+            var reversalUsage = new LocalCouponUsage
             {
                 CouponId = u.CouponId, CustomerId = u.CustomerId, SessionId = s.Id,
                 DiscountAmount = -u.DiscountAmount,
                 CouponCode = u.CouponCode, DiscountType = u.DiscountType, BasketTotal = u.BasketTotal,
                 IdempotencyKey = "refund:" + u.LocalUuid, CreatedAt = now
             };
-            db.CouponUsages.Add(dto);
-            OutboxWriter.EnqueueCouponRefund(db, u, dto.LocalUuid, u.CouponId, s.LocalUuid);
+            db.CouponUsages.Add(reversalUsage);
+            OutboxWriter.EnqueueCouponRefund(db, u, reversalUsage.LocalUuid, u.CouponId, s.LocalUuid);
             // DiscountAmount on the reversal row is negative, but this total stays positive.
             commRefunded += u.DiscountAmount;  // pozitif toplam
         }
@@ -195,11 +195,11 @@ public sealed partial class SessionService
             loyaltyRefunded, commRefunded, orphan = shiftId is null
         });
 
-        var xmark = isLastDay ? " [farklı iş günü — yönetici onaylı]" : "";
+        var otherDayMark = otherBusinessDay ? " [farklı iş günü — yönetici onaylı]" : "";
         var orphanMark = shiftId is null ? " [vardiya dışı — açık vardiya yoktu]" : "";
-        var job = await TableLabelAsync(s.TableId, ct);
+        var tableLabel = await TableLabelAsync(s.TableId, ct);
         await LogAsync("session.refunded",
-            $"Masa {job} hesabı iade edildi (#{s.Id}) — gerekçe: {reasonText}{xmark}{orphanMark}",
+            $"Masa {tableLabel} hesabı iade edildi (#{s.Id}) — gerekçe: {reasonText}{otherDayMark}{orphanMark}",
             ct, refunded + balanceRefund, approverName, s.Id, "session");
 
         // All changes and queued outbox rows are written in one save and then committed, so a

@@ -41,7 +41,7 @@ public sealed partial class SessionService(
     /// <summary>The tenant's own wall time for a UTC instant.</summary>
     private DateTime Tenant(DateTimeOffset moment) => TimeZoneInfo.ConvertTime(moment, Zone).DateTime;
 
-    private async Task<(OverrideResult? Auth, bool CanDiscount, string Authority)> AuthorizeReversalAsync(
+    private async Task<(OverrideResult? Auth, bool ViaPin, string Authority)> AuthorizeReversalAsync(
         bool rolePermit, string? managerPin, string permission, string deniedMessage, CancellationToken ct)
     {
         OverrideResult? auth = null;
@@ -89,8 +89,8 @@ public sealed partial class SessionService(
     {
         // A policy waiver skips approval entirely and the caller gets null, the same as no PIN
         // needed.
-        var waved = await ApprovalPolicyStore.WaivesAsync(db, ApprovalAction.LongOpenClose, actorHoldsPermission, managerPin, ct);
-        if (waved) return null;
+        var waived = await ApprovalPolicyStore.WaivesAsync(db, ApprovalAction.LongOpenClose, actorHoldsPermission, managerPin, ct);
+        if (waived) return null;
 
         if (string.IsNullOrWhiteSpace(managerPin))
         {
