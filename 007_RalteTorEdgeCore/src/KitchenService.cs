@@ -137,7 +137,7 @@ public sealed class KitchenService
         var hasKitchenLine = false;
         var hasBarLine = false;
         var quantity = 0;
-        var name = new List<string>(payload.Items.Count);
+        var lineTexts = new List<string>(payload.Items.Count);
 
         foreach (var line in payload.Items)
         {
@@ -159,7 +159,7 @@ public sealed class KitchenService
             var itemName = string.IsNullOrWhiteSpace(line.Name)
                 ? (product?.Name is { Length: > 0 } productName ? productName : $"Ürün #{line.CloudProductId}")
                 : line.Name.Trim();
-            name.Add(string.IsNullOrWhiteSpace(line.Note) ? $"{qty}x {itemName}" : $"{qty}x {itemName} ({line.Note.Trim()})");
+            lineTexts.Add(string.IsNullOrWhiteSpace(line.Note) ? $"{qty}x {itemName}" : $"{qty}x {itemName} ({line.Note.Trim()})");
         }
 
         // Orders whose products all lack a known kitchen or bar station are not shown.
@@ -168,8 +168,8 @@ public sealed class KitchenService
         // Any kitchen line sends the whole order to the kitchen; it goes to the bar only when
         // every routed line is bar.
         var station = hasBarLine && !hasKitchenLine ? "bar" : "kitchen";
-        var name1 = string.Join(", ", name);
-        if (!string.IsNullOrWhiteSpace(payload.Note)) name1 += " (" + payload.Note.Trim() + ")";
+        var name = string.Join(", ", lineTexts);
+        if (!string.IsNullOrWhiteSpace(payload.Note)) name += " (" + payload.Note.Trim() + ")";
 
         long tableId = 0;
         // The inbox row's table name comes before the payload's. A table name found through the
@@ -191,7 +191,7 @@ public sealed class KitchenService
             OrderId: 0,
             TableId: tableId,
             TableName: tableName,
-            Name: name1,
+            Name: name,
             Quantity: quantity,
             Status: "preparing",
             Station: station,

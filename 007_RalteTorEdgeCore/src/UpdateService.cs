@@ -155,10 +155,10 @@ public sealed record SemVer(int Major, int Minor, int Patch, IReadOnlyList<strin
 
         // "release-v" is tested first; otherwise a leading "v" is stripped only when a digit
         // follows, so "vnext" is left to fail parsing.
-        const string darklyishStableUrlReleasePrefix = "release-v";
-        if (s.StartsWith(darklyishStableUrlReleasePrefix, StringComparison.OrdinalIgnoreCase))
+        const string releasePrefix = "release-v";
+        if (s.StartsWith(releasePrefix, StringComparison.OrdinalIgnoreCase))
         {
-            s = s[darklyishStableUrlReleasePrefix.Length..];
+            s = s[releasePrefix.Length..];
         }
         else if (s.Length > 1 && (s[0] == 'V' || s[0] == 'v') && char.IsAsciiDigit(s[1]))
         {
