@@ -44,7 +44,7 @@ public static class EscPosEncoder
         bytes.AddRange(Text(receipt.Header));
         bytes.AddRange(AlignCenter);
         // The QR raster is built 384 dots wide whatever the paper width is.
-        bytes.AddRange(QrImage.EscPosRaster(receipt.QrPayload, 384));
+        bytes.AddRange(QrImage.EscPosRaster(receipt.QrPayload, QrImage.ThermalPaperDots));
         // A line feed ends the raster line before alignment goes back to left for the footer.
         bytes.Add(0x0A);
         bytes.AddRange(AlignLeft);

@@ -159,7 +159,7 @@ public sealed class PrinterSettingsService
             // 253 is the maximum DNS name length; whitespace anywhere would break the address.
             if (host.Length > 253 || host.Any(char.IsWhiteSpace)) return (null, "Geçersiz yazıcı adresi: " + host);
             // A missing port means 9100; an explicit out-of-range port is an error.
-            var port = request.Port ?? 9100;
+            var port = request.Port ?? PrinterPaper.DefaultNetworkPort;
             if (port is < 1 or > 65535) return (null, "Port 1 ile 65535 arasında olmalı.");
             return (Build(role, mode, host, port, null, width, format, SourceDatabase), null);
         }
@@ -244,9 +244,9 @@ public sealed class PrinterSettingsService
     private static PrinterConfigView Build(string role, string mode, string? host, int? port, string? queue,
         int? width, string? format, string source)
     {
-        var width01 = width.HasValue && PrinterPaper.IsSupported(width.Value) ? width.Value : 58;
-        var port01 = port is >= 1 and <= 65535 ? port.Value : 9100;
-        var format01 = PrinterFormats.IsKnown(format) ? format! : "auto";
+        var effectiveWidth = width.HasValue && PrinterPaper.IsSupported(width.Value) ? width.Value : PrinterPaper.Narrow;
+        var effectivePort = port is >= 1 and <= 65535 ? port.Value : PrinterPaper.DefaultNetworkPort;
+        var effectiveFormat = PrinterFormats.IsKnown(format) ? format! : "auto";
         // Network needs a host and windows a queue; otherwise the effective mode is file and
         // Usable is false, while host and queue are still kept.
         var usable = mode == "network" ? !string.IsNullOrWhiteSpace(host)
@@ -255,9 +255,9 @@ public sealed class PrinterSettingsService
         return new PrinterConfigView(
             usable ? mode : "file",   // kullanılamıyorsa etkin mod file
             string.IsNullOrWhiteSpace(host) ? null : host.Trim(),
-            port01,
+            effectivePort,
             string.IsNullOrWhiteSpace(queue) ? null : queue.Trim(),
-            width01, usable, source, format01, role);
+            effectiveWidth, usable, source, effectiveFormat, role);
     }
 
     private async Task SetAsync(string key, string value, CancellationToken ct)
