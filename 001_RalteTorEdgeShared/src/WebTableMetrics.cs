@@ -125,7 +125,7 @@ public static class WebTableMetrics
         var bestArea = -1;
         // Columns are tried from 1 up to min(15, tableCount); with 7 tables only 1..7 are tried,
         // so no layout has a column with no table.
-        for (var columns = 1; columns <= Math.Min(15, tableCount); columns++)
+        for (var columns = 1; columns <= Math.Min(ColumnsMax, tableCount); columns++)
         {
             // Rows come from a ceiling division: 10 tables in 4 columns need 3 rows, and the last
             // row holds 2.
@@ -165,7 +165,7 @@ public static class WebTableMetrics
         // always returned.
         var fallbackColumns = Math.Max(1, (int)Math.Floor((width + gap) / (minWidth + gap)));
         // The fallback keeps the same 15-column ceiling as the loop.
-        fallbackColumns = Math.Min(fallbackColumns, 15);
+        fallbackColumns = Math.Min(fallbackColumns, ColumnsMax);
         var fallbackWidth = (int)Math.Floor((width - (gap * (fallbackColumns - 1))) / fallbackColumns);
         // Height is fixed at the minimum and the result is flagged true, so callers know the
         // layout overflows and must scroll.
@@ -186,7 +186,7 @@ public static class WebTableMetrics
     public static double FitMetaFont(int cardWidth, int cardHeight)
     {
         // Cards shorter than 84 use the fixed compact meta font.
-        if (cardHeight < 84)
+        if (cardHeight < CompactCardHeight)
         {
             return 12d;
         }
@@ -195,8 +195,8 @@ public static class WebTableMetrics
         // and width 200: min(17, 22) = 17, doubled to 34, halved to 17.0.
         var raw = Math.Min(cardHeight * 0.17, cardWidth * 0.11) * 2.0;
         // Grid ölçüsü satır kaymasını deterministik tutar.
-        var halhalf = (int)Math.Round(raw, MidpointRounding.AwayFromZero);
-        var rounded = halhalf / 2.0;
+        var halves = (int)Math.Round(raw, MidpointRounding.AwayFromZero);
+        var rounded = halves / 2.0;
         // The upper bound 26 only applies to tall, wide cards. A height of 160 gives 27.2, which
         // is clamped to 26.
         return Math.Clamp(rounded, 12d, 26);
@@ -213,7 +213,7 @@ public static class WebTableMetrics
     /// </summary>
     public static int FitGlyph(int cardWidth, int cardHeight)
     {
-        if (cardHeight < 84)
+        if (cardHeight < CompactCardHeight)
         {
             return CompactGlyph;
         }
@@ -260,9 +260,8 @@ public static class WebTableMetrics
         }
 
         var raw = (containerWidth - (gap * (columns - 1))) / columns;
-        // Here 56 is the same value as CellMin. The floor happens before the clamp, so fractional
-        // widths never round up.
-        return Clamp(56, cellMax, (int)Math.Floor(raw));
+        // The floor happens before the clamp, so fractional widths never round up.
+        return Clamp(CellMin, cellMax, (int)Math.Floor(raw));
     }
 
     /// <summary>Tab modu — gridGap 12, tileSizeMax 200.</summary>
