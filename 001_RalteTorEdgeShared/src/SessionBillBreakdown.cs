@@ -152,16 +152,16 @@ public sealed class SessionBillBreakdown
             var timeRows = transferLinesFromSource.Select(t =>
             {
                 var tariffLabel = string.IsNullOrWhiteSpace(t.TariffName) ? "Süre" : t.TariffName.Trim();
-                var durate = DurationLabel.Format(Math.Max(0, t.Minutes));
+                var durationLabel = DurationLabel.Format(Math.Max(0, t.Minutes));
                 return new BreakdownTransferTimeLine(
                     srcTable,
                     tariffLabel,
                     Math.Max(0, t.Minutes),
                     t.Amount,
                     t.At,
-                    Label: tariffLabel + " · " + durate,
-                    PanelLabel: fromAblative + " süre · " + durate,
-                    PeriodsGroupLabel: $"{srcTable} · {tariffLabel} · {durate}");
+                    Label: tariffLabel + " · " + durationLabel,
+                    PanelLabel: fromAblative + " süre · " + durationLabel,
+                    PeriodsGroupLabel: $"{srcTable} · {tariffLabel} · {durationLabel}");
             }).ToList();
 
             var timeSub = timeRows.Sum(r => r.Amount);
@@ -386,10 +386,10 @@ public sealed class SessionBillBreakdown
         {
             var minutes = Math.Max(0, activeMinutes);
             var startLabel = FormatTimeSpan(sessionStartedAt, sessionEndedAt, false, "…");
-            var durateLabel = DurationLabel.Format(minutes);
+            var durationLabel = DurationLabel.Format(minutes);
             var detail = string.IsNullOrEmpty(startLabel)
-                ? $"{fallbackTariff} · {durateLabel}"
-                : $"{fallbackTariff} · {startLabel} · {durateLabel}";
+                ? $"{fallbackTariff} · {durationLabel}"
+                : $"{fallbackTariff} · {startLabel} · {durationLabel}";
             var panel = "Süre · " + fallbackTariff;
             var checkout = detail;
             return new List<BreakdownPeriodLine>
@@ -415,11 +415,11 @@ public sealed class SessionBillBreakdown
 
             var timeRange = FormatTimeSpan(p.StartedAt, endedAt, true, "…");
             var rangeLabel = FormatTimeSpan(p.StartedAt, p.EndedAt, true, "şimdi");
-            var durate = DurationLabel.Format(minutes);
+            var durationLabel = DurationLabel.Format(minutes);
 
-            var detail = $"{tariffName} · {timeRange} · {durate}";
+            var detail = $"{tariffName} · {timeRange} · {durationLabel}";
             var panel = $"Süre · {tariffName} ({rangeLabel})";
-            var checkout = $"{tariffName} · {rangeLabel} · {durate}";
+            var checkout = $"{tariffName} · {rangeLabel} · {durationLabel}";
 
             result.Add(new BreakdownPeriodLine(
                 p.TariffId,
