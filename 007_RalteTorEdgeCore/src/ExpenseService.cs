@@ -10,13 +10,13 @@ namespace RalteTor.Edge.Core;
 /// </summary>
 public sealed class ExpenseService
 {
-    private readonly EdgeDbContext epz;
-    private readonly StationContext? eqa;
+    private readonly EdgeDbContext _db;
+    private readonly StationContext? _actor;
 
     public ExpenseService(EdgeDbContext db, StationContext? actor = null)
     {
-        epz = db;
-        eqa = actor;
+        _db = db;
+        _actor = actor;
     }
 
     public async Task<ExpenseView> CreateAsync(
@@ -42,7 +42,7 @@ public sealed class ExpenseService
         var expenseDate = new DateTimeOffset(
             effectiveDate.Date,
             effectiveDate.Offset);
-        var existing = await epz.Expenses.FirstOrDefaultAsync(
+        var existing = await _db.Expenses.FirstOrDefaultAsync(
             expense => expense.LocalUuid == localUuid,
             ct);
         if (existing is not null)
@@ -72,14 +72,14 @@ public sealed class ExpenseService
             CreatedAt = DateTimeOffset.UtcNow
         };
 
-        epz.Expenses.Add(e);
+        _db.Expenses.Add(e);
 
         // Sadece kasadan ödenen giderler kasadan çıkış hareketi üretir.
         if (e.PaidFromDrawer && normalizedAmount > 0m)
         {
             // With no open shift the movement is still written, with a null ShiftId.
-            var open = await epz.Shifts.FirstOrDefaultAsync(s => s.ClosedAt == null, ct);
-            epz.CashMovements.Add(new LocalCashMovement
+            var open = await _db.Shifts.FirstOrDefaultAsync(s => s.ClosedAt == null, ct);
+            _db.CashMovements.Add(new LocalCashMovement
             {
                 ShiftId = open?.Id,
                 Amount = normalizedAmount,
@@ -87,26 +87,26 @@ public sealed class ExpenseService
                 PaymentMethod = "cash",
                 Note = $"expense {e.LocalUuid}",
                 CreatedAt = e.CreatedAt,
-                CredentialId = eqa?.CredentialId
+                CredentialId = _actor?.CredentialId
             });
         }
 
         // The outbox row is added to the same context before the single save, so the expense, its
         // cash movement and the sync message are committed together.
-        OutboxWriter.Enqueue(epz, e.LocalUuid, "expense.created", new
+        OutboxWriter.Enqueue(_db, e.LocalUuid, "expense.created", new
         {
             category = e.Category,
             title = e.Title,
             amount = e.Amount,
             expenseDate = e.ExpenseDate,
             paidFromDrawer = e.PaidFromDrawer
-        }, eqa);
-        await epz.SaveChangesAsync(ct);
+        }, _actor);
+        await _db.SaveChangesAsync(ct);
         return ToView(e);
     }
 
     public async Task<IReadOnlyList<ExpenseView>> ListAsync(CancellationToken ct) =>
-        (await epz.Expenses.ToListAsync(ct))
+        (await _db.Expenses.ToListAsync(ct))
             .OrderByDescending(x => x.CreatedAt)
             .Select(e => new ExpenseView(e.Id, e.Category, e.Title, e.Amount, e.ExpenseDate))
             .ToList();
@@ -123,7 +123,7 @@ public sealed class ExpenseService
         var note = $"expense {expense.LocalUuid}";
         // The movement is found by the note text written in CreateAsync; changing either format
         // breaks the reversal.
-        var movement = await epz.CashMovements.FirstOrDefaultAsync(m => m.Note == note, ct);
+        var movement = await _db.CashMovements.FirstOrDefaultAsync(m => m.Note == note, ct);
         if (movement is null)
         {
             return;
@@ -131,16 +131,16 @@ public sealed class ExpenseService
 
         // If a shift closed after the movement was made, that shift's totals already include it,
         // so a compensating cash-in is added instead of deleting the row.
-        var active = (await epz.Shifts.ToListAsync(ct))
+        var active = (await _db.Shifts.ToListAsync(ct))
             .Any(s => s.ClosedAt is { } closed && closed > movement.CreatedAt);
         if (!active)
         {
-            epz.CashMovements.Remove(movement);
+            _db.CashMovements.Remove(movement);
             return;
         }
 
-        var open = await epz.Shifts.FirstOrDefaultAsync(s => s.ClosedAt == null, ct);
-        epz.CashMovements.Add(new LocalCashMovement
+        var open = await _db.Shifts.FirstOrDefaultAsync(s => s.ClosedAt == null, ct);
+        _db.CashMovements.Add(new LocalCashMovement
         {
             ShiftId = open?.Id,
             Amount = movement.Amount,
@@ -148,14 +148,14 @@ public sealed class ExpenseService
             PaymentMethod = "cash",
             Note = $"expense-void {expense.LocalUuid}",
             CreatedAt = DateTimeOffset.UtcNow,
-            CredentialId = eqa?.CredentialId
+            CredentialId = _actor?.CredentialId
         });
     }
 
     public async Task DeleteAsync(long id, CancellationToken ct)
     {
         // An unknown id is a silent no-op and queues nothing.
-        var e = await epz.Expenses.FindAsync([id], ct);
+        var e = await _db.Expenses.FindAsync([id], ct);
         if (e is null)
         {
             return;
@@ -164,8 +164,8 @@ public sealed class ExpenseService
         // Reversal runs before removal so the lookup still sees the expense; all changes are saved
         // together at the end.
         await ReverseDrawerEffectAsync(e, ct);
-        epz.Expenses.Remove(e);
-        OutboxWriter.Enqueue(epz, e.LocalUuid, "expense.deleted", new { id, amount = e.Amount }, eqa);
-        await epz.SaveChangesAsync(ct);
+        _db.Expenses.Remove(e);
+        OutboxWriter.Enqueue(_db, e.LocalUuid, "expense.deleted", new { id, amount = e.Amount }, _actor);
+        await _db.SaveChangesAsync(ct);
     }
 }
