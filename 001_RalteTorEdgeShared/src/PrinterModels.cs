@@ -17,7 +17,7 @@ public static class PrinterStatusText
     /// The paper widths a settings screen offers; these are the same two values GuessWidthMm can
     /// return.
     /// </summary>
-    public static IReadOnlyList<int> Widths { get; } = [58, 80];
+    public static IReadOnlyList<int> Widths { get; } = [PrinterPaper.Narrow, PrinterPaper.Wide];
 
     public const string NotConfigured = "Yazıcı ayarlı değil — fişler dosyaya kaydediliyor";
 

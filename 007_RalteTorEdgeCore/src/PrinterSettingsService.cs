@@ -146,7 +146,7 @@ public sealed class PrinterSettingsService
         if (!PrinterModes.IsKnown(mode)) return (null, "Bilinmeyen yazıcı türü: " + request!.Mode);
 
         // Varsayılan kağıt genişliği 58 mm.
-        var width = request!.Width ?? 58;
+        var width = request!.Width ?? PrinterPaper.Narrow;
         if (!PrinterPaper.IsSupported(width)) return (null, "Kağıt genişliği 58 mm ya da 80 mm olmalı.");
 
         var format = string.IsNullOrWhiteSpace(request.Format) ? "auto" : request.Format.Trim().ToLowerInvariant();

@@ -43,7 +43,7 @@ public static class ReceiptBuilder
         OrderView order,
         string tableName,
         string? footerMessage = null,
-        int columns = 32,
+        int columns = PrinterPaper.NarrowColumns,
         ReceiptHeader? header = null)
     {
         var layout = new Layout(columns);
@@ -89,7 +89,7 @@ public static class ReceiptBuilder
         decimal remaining,
         decimal? balanceDue,
         string? footerMessage = null,
-        int columns = 32,
+        int columns = PrinterPaper.NarrowColumns,
         ReceiptHeader? header = null)
     {
         var layout = new Layout(columns);
@@ -119,7 +119,7 @@ public static class ReceiptBuilder
         decimal freeAmount = 0m,
         int? pointsEarned = null,
         int? pointsBalanceAfter = null,
-        int columns = 32,
+        int columns = PrinterPaper.NarrowColumns,
         ReceiptHeader? header = null)
     {
         var layout = new Layout(columns);
@@ -257,7 +257,7 @@ public static class ReceiptBuilder
         ReceiptHeader header,
         string cafeCode,
         string? footerMessage = null,
-        int columns = 32,
+        int columns = PrinterPaper.NarrowColumns,
         Shared.BrandIdentity? brand = null)
     {
         var appName = (brand ?? Shared.BrandIdentity.Platform).AppName;
@@ -321,7 +321,7 @@ public static class ReceiptBuilder
         DateTimeOffset printedAt,
         ReceiptHeader? header = null,
         string? footerMessage = null,
-        int columns = 32,
+        int columns = PrinterPaper.NarrowColumns,
         IReadOnlyList<DiscountPreviewLine>? discountLines = null)
     {
         var layout = new Layout(columns);
@@ -561,7 +561,7 @@ internal sealed class Layout
     /// <summary>
     /// Widths under 32 are raised to 32, so every receipt has at least 32 columns.
     /// </summary>
-    public Layout(int width) => Width = Math.Max(32, width);
+    public Layout(int width) => Width = Math.Max(PrinterPaper.NarrowColumns, width);
 
     public int Width { get; }
 
