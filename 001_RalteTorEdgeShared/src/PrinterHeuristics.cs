@@ -69,7 +69,7 @@ public static class PrinterHeuristics
         var joined = $"{name} {driver}";
         // Narrow is tested first, so a name holding both 58 and 80 counts as 58; anything without
         // a standalone 58 yields 80.
-        return NarrowRoll.IsMatch(joined) ? 58 : WideRoll.IsMatch(joined) ? 80 : 80;
+        return NarrowRoll.IsMatch(joined) ? PrinterPaper.Narrow : WideRoll.IsMatch(joined) ? PrinterPaper.Wide : PrinterPaper.Wide;
     }
 
     /// <summary>
