@@ -159,7 +159,7 @@ public sealed partial class SessionService
             .FirstOrDefaultAsync(ct);
         // Zero is accepted as a tolerance; only a missing, non-integer or negative setting falls
         // back to 30.
-        return int.TryParse(raw, out var minutes) && minutes >= 0 ? minutes : 30;
+        return int.TryParse(raw, out var minutes) && minutes >= 0 ? minutes : DefaultStartToleranceMinutes;
     }
 
     /// <summary>
