@@ -63,9 +63,9 @@ public sealed partial class ReportService
             // Own gross is the master total minus what was moved in and minus all its orders,
             // floored at zero so a larger transfer never yields a negative share.
             decimal gross = Math.Max(0m, target.TotalAmount - target.TransferredAmount - ownOrdersSum);
-            decimal gross2 = originSales.GetValueOrDefault(target.Id);
-            parts.Add(new SectionRevenuePart(target.Id, target.Id, false, gross, gross2,
-                checkOut ? Math.Max(0m, gross + gross2 - remainingTotal) : 0m, remainingTotal));
+            decimal targetOrders = originSales.GetValueOrDefault(target.Id);
+            parts.Add(new SectionRevenuePart(target.Id, target.Id, false, gross, targetOrders,
+                checkOut ? Math.Max(0m, gross + targetOrders - remainingTotal) : 0m, remainingTotal));
         }
         return parts;
     }
