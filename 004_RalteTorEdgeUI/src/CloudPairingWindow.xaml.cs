@@ -41,10 +41,10 @@ public partial class CloudPairingWindow : FluentWindow
 
         // A null Text becomes an empty string, so the check below treats it as missing.
         var email = EmailBox.Text?.Trim() ?? "";
-        var acct = PassBox.Password;
+        var password = PassBox.Password;
         string stationName = Environment.MachineName;
 
-        if (string.IsNullOrWhiteSpace(email) || string.IsNullOrWhiteSpace(acct))
+        if (string.IsNullOrWhiteSpace(email) || string.IsNullOrWhiteSpace(password))
         { Err.Text = "E-posta ve şifre zorunludur."; return; }
 
         _busy = true;
@@ -53,8 +53,8 @@ public partial class CloudPairingWindow : FluentWindow
 
         try
         {
-            var social = new { StationName = "", username = email, password = acct, Name = stationName };
-            var resp = await Http.PostAsJsonAsync("/api/local/cloud/pair", social);
+            var body = new { StationName = "", username = email, password, Name = stationName };
+            var resp = await Http.PostAsJsonAsync("/api/local/cloud/pair", body);
             var data = await resp.Content.ReadFromJsonAsync<JsonElement>();
 
             // Success only when the reply has "ok" set to true. Any other body falls through to
