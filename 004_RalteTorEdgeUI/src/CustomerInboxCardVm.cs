@@ -71,7 +71,7 @@ public sealed class CustomerInboxCardVm : INotifyPropertyChanged
             ? model.Items.Select(line => new CustomerInboxOrderLineVm
                 {
                     TitleText = $"{line.Quantity} × {line.Name}",
-                    LineAmountText = $"{(decimal)line.Quantity * line.UnitPrice:N2} ₺",
+                    LineAmountText = $"{line.Quantity * line.UnitPrice:N2} ₺",
                     NoteText = string.IsNullOrWhiteSpace(line.Note)
                         ? null
                         : "Not: " + line.Note.Trim(),
