@@ -12,7 +12,7 @@ namespace RalteTor.Edge.UI;
 /// row with the first six values.
 /// </summary>
 internal sealed record TableRow(long Id, string Name, string Zone, string Type, bool Occupied, SessionRow? Session, int CategorySort = 9999, string CategoryName = "", long? DefaultTariffId = null, bool RemoteOccupied = false, RemoteSessionRow? RemoteSession = null,
-    bool Conflict = false,   // izlenim çakışması — gerçek çakışma Conflicts sekmesinde (B4)
+    bool Conflict = false,   // izlenim çakışması — gerçek çakışma Conflicts sekmesinde
     long? CategoryId = null, string Status = "available", bool Adoptable = false, long? ConflictCloudSessionId = null,
     string Icon = "", string? TypeLabel = null);
 

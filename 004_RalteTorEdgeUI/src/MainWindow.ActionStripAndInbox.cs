@@ -30,7 +30,7 @@ namespace RalteTor.Edge.UI;
 
 public partial class MainWindow : FluentWindow
 {
-    // —— Kategori sekme rayı (Kavram v3 §5) ——
+    // —— Kategori sekme rayı ——
 
     // Raydaki tek bir kategori satırı: solda seçim işareti şeridi, ortada etiket,
     // sağda sayı rozeti. Seçili satır dolu mor gövdeyle ve solda 3 px Primary şeritle
@@ -125,7 +125,7 @@ public partial class MainWindow : FluentWindow
         return button;
     }
 
-    // ----- Aksiyon şeridi yapışma noktası (Kavram v3 §6) -----
+    // ----- Aksiyon şeridi yapışma noktası -----
 
     // İşlem menüsü üstteyken bir aksiyon taşma listesine düştüyse, açılan menü o
     // düğmeye yapışamaz: "Daha fazla"ya yapışmalı. Aksi hâlde düğmenin kendisi
@@ -259,7 +259,7 @@ public partial class MainWindow : FluentWindow
         return (AutomationProperties.GetName(button), SymbolRegular.EyeShow24);
     }
 
-    // ----- İşlem menüsü önizlemesi ve geçiş bildirimi (v.next Task 2.4/2.5) -----
+    // ----- İşlem menüsü önizlemesi ve geçiş bildirimi -----
 
     private void RenderActionMenuSetting()
     {
@@ -392,7 +392,7 @@ public partial class MainWindow : FluentWindow
         HideLayoutNotice();
     }
 
-    // Ses ayarları (v.next Görev 4.3): ayar okunamazsa varsayılan politika kullanılır,
+    // Ses ayarları: ayar okunamazsa varsayılan politika kullanılır,
     // istasyon çalışmaya devam eder.
     private async Task FetchAlarmSoundSettingsAsync()
     {

@@ -16,7 +16,7 @@ namespace RalteTor.Edge.UI;
 
 public partial class MainWindow
 {
-    // ---- rezervasyonlar (§6.4) ----
+    // ---- rezervasyonlar ----
 
     private async Task CancelTableReservationFromMenuAsync(TableItem it)
     {
@@ -441,7 +441,7 @@ public partial class MainWindow
         }
     }
 
-    // ---- sadakat (§7.9) ----
+    // ---- sadakat ----
 
     private async Task<(bool Valid, decimal Discount, string Message)> ValidateCouponAsync(string code, decimal amount)
     {

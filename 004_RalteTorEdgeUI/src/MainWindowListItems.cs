@@ -307,7 +307,7 @@ internal sealed class KitchenItem
     public string WaitText { get; init; } = "";
     public string WaitUrgency { get; init; } = "normal";
     public Visibility WaitVisibility { get; init; } = Visibility.Collapsed;
-    // Hazır→Teslim — [v1.13.31.22]
+    // Hazır→Teslim
     public Visibility ActionVisibility { get; init; } = Visibility.Visible;
     public long? InboxItemId { get; init; } // masa-QR siparişi
 
@@ -363,7 +363,7 @@ internal sealed class KitchenItem
     }
 }
 
-// [v1.13.31.18] Ürün = stok, tek yerden — POS stok sekmesi.
+// Ürün = stok, tek yerden — POS stok sekmesi.
 internal sealed class StockItem
 {
     public long ProductId { get; init; }
