@@ -5,11 +5,10 @@ using System.Linq;
 using System.Net.Http.Json;
 using System.Threading.Tasks;
 using System.Windows;
-using ControllistWindow = Wpf.Ui.Controls.FluentWindow;
 
 namespace RalteTor.Edge.UI;
 
-public partial class MainWindow : ControllistWindow
+public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
 {
     async Task LoadDetailListsAsync(TableItem it)
     {

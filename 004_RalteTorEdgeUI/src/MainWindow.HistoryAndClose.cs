@@ -12,7 +12,6 @@ using RalteTor.Edge.Shared;
 using Button = Wpf.Ui.Controls.Button;
 using Clipboard = System.Windows.Clipboard;
 using TextBox = Wpf.Ui.Controls.TextBox;
-using IconKind = Wpf.Ui.Controls.SymbolRegular;
 
 namespace RalteTor.Edge.UI;
 

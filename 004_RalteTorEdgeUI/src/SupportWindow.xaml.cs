@@ -11,7 +11,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Wpf.Ui.Controls;
-using WpfTextBoxes = System.Windows.Controls.TextBox;
+using WpfTextBox = System.Windows.Controls.TextBox;
 using TextBlock = System.Windows.Controls.TextBlock;
 
 namespace RalteTor.Edge.UI;
@@ -93,7 +93,7 @@ public partial class SupportWindow : FluentWindow
     internal Window? CaptureTarget() => Owner;
 
     /// <summary>Hands a clipboard image to the strip on Ctrl+V instead of the text box.</summary>
-    static void RoutePasteToStrip(WpfTextBoxes box, SupportAttachmentStrip strip)
+    static void RoutePasteToStrip(WpfTextBox box, SupportAttachmentStrip strip)
     {
         CommandManager.AddPreviewCanExecuteHandler(box, (_, args) =>
         {
