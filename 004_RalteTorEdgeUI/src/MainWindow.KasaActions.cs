@@ -256,13 +256,13 @@ public partial class MainWindow
                       MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
 
         // Without device permission, a manager approval PIN is required.
-        string? approver = null;
+        string? approvalPin = null;
         if (!Can("device.manage"))
         {
             // Without device.manage, a manager PIN is required; a cancelled prompt aborts before
             // any request.
-            approver = PinDialog.AskApproval(this, ApprovalPromptSite.TableStatus, "Masa durumunu değiştirmek için yönetici PIN'i girin", false, true);
-            if (approver is null) return;
+            approvalPin = PinDialog.AskApproval(this, ApprovalPromptSite.TableStatus, "Masa durumunu değiştirmek için yönetici PIN'i girin", false, true);
+            if (approvalPin is null) return;
         }
 
         try
@@ -270,7 +270,7 @@ public partial class MainWindow
             // approverUserId is always sent as null; the server identifies the approver from
             // managerPin only.
             var resp = await Http.PutAsJsonAsync($"/api/local/tables/{it.Id}/status",
-                new { status, managerPin = approver, approverUserId = (string?)null });
+                new { status, managerPin = approvalPin, approverUserId = (string?)null });
             if (!resp.IsSuccessStatusCode)
             {
                 StatusError("Masa durumu değiştirilemedi: " + await ServerErrorAsync(resp, "yetki/uygunluk"));
