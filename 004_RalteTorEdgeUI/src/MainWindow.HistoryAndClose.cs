@@ -751,7 +751,7 @@ public partial class MainWindow : FluentWindow
         do
         {
             outcome = await PostRemoteCloseAsync(cloudId, body);
-            if (outcome.Code != "CLOUD_UNREACHABLE")
+            if (outcome.Code != RemoteCloseOutcome.CloudUnreachable)
             {
                 return outcome;
             }
@@ -812,7 +812,7 @@ public partial class MainWindow : FluentWindow
             // A refusal body's own code wins. Without one, any 5xx status is treated as
             // CLOUD_UNREACHABLE, which makes it retryable, while a 4xx with no readable body gets
             // a null code and is returned as final.
-            var code = refusal?.Code ?? ((int)resp.StatusCode >= 500 ? "CLOUD_UNREACHABLE" : null);
+            var code = refusal?.Code ?? ((int)resp.StatusCode >= 500 ? RemoteCloseOutcome.CloudUnreachable : null);
             var error = string.IsNullOrWhiteSpace(refusal?.Error) ? $"HTTP {(int)resp.StatusCode}" : refusal.Error;
             return new RemoteCloseOutcome(
                 false, null, error, code,
@@ -824,7 +824,7 @@ public partial class MainWindow : FluentWindow
             // Transport failures and timeouts map to CLOUD_UNREACHABLE with no HTTP status, so
             // SendRemoteCloseAsync offers a retry for them just as it does for 5xx responses.
             return new RemoteCloseOutcome(
-                false, null, $"Kasa servisinden cevap alınamadı ({ex.GetType().Name}: {ex.Message}).", "CLOUD_UNREACHABLE",
+                false, null, $"Kasa servisinden cevap alınamadı ({ex.GetType().Name}: {ex.Message}).", RemoteCloseOutcome.CloudUnreachable,
                 null, null, null, false, null);
         }
     }
