@@ -75,7 +75,7 @@ namespace RalteTor.Edge.UI
             var content = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
             content.Children.Add(label);
             content.Children.Add(countBadge);
-            var underline = new Border { BorderThickness = new Thickness(0, 0, 0, 3), Padding = new Thickness(16, MarqueeStartDistance, 16, MarqueeStartDistance), HorizontalAlignment = HorizontalAlignment.Left, Child = content };
+            var underline = new Border { BorderThickness = new Thickness(0, 0, 0, 3), Padding = new Thickness(16, 12, 16, 12), HorizontalAlignment = HorizontalAlignment.Left, Child = content };
             underline.SetResourceReference(Border.BorderBrushProperty, chip.IsSelected ? "Primary" : "WebTabUnderlineIdle");
             var button = new Button { Content = underline, Tag = chip.Key, Padding = new Thickness(0), Background = Brushes.Transparent, BorderThickness = new Thickness(0), Cursor = System.Windows.Input.Cursors.Hand };
             AutomationProperties.SetName(button, chip.Label + " bölümü");
@@ -339,7 +339,7 @@ namespace RalteTor.Edge.UI
         {
             // The 3-pixel tolerance keeps the scrollbar hidden when only rounding leftovers would
             // scroll.
-            TablesGridScroll.VerticalScrollBarVisibility = TablesGridScroll.ScrollableHeight > 3
+            TablesGridScroll.VerticalScrollBarVisibility = TablesGridScroll.ScrollableHeight > FloorScrollTolerance
                 ? ScrollBarVisibility.Auto : ScrollBarVisibility.Hidden;
         }
 
@@ -352,7 +352,7 @@ namespace RalteTor.Edge.UI
             _cardLayout.AutoFit = _floorAutoFit;
             if (!_floorAutoFit) _cardLayout.Columns = _floorColumns;
             var avail = PageMasalar.ActualWidth - FloorSidePadding - 8.0;
-            var used = PageMasalar.ActualHeight - CategoryStrip.ActualHeight - 8.0 - 8.0;
+            var used = PageMasalar.ActualHeight - CategoryStrip.ActualHeight - FloorVerticalPadding - FloorVerticalPadding;
             // Auto-fit and classic mode size cards for all tables, so the grid does not jump when
             // filters change. Otherwise only the visible cards are fitted.
             _cardLayout.Recalculate(avail, used, _floorAutoFit || _cardLayout.ClassicMode ? _tables.Count : visibleCount);

@@ -81,8 +81,7 @@ public partial class MainWindow
 
     private DispatcherTimer CreatePrinterNoticeTimer()
     {
-        // The auto-hide interval reuses the FloorSidePadding value as a number of seconds.
-        var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(FloorSidePadding) };
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(20) };
         timer.Tick += (_, _) => HidePrinterNotice();
         return timer;
     }

@@ -97,7 +97,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     /// Starts as a value no computed signature is expected to equal, so the first kitchen load
     /// always counts as a change and renders.
     /// </summary>
-    private string _kitSig = "<stale>";
+    private string _kitSig = KitchenSignatureStale;
     private string _stkSig = "";
     private string _unpSig = "";
     private string _userName = "";
@@ -226,9 +226,9 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             // overwritten by a background refresh.
             if (_active is "settings" or "status")
                 return;
-            // Reports are reloaded at most once per DetailStripWidth seconds, so the 2.5 s timer
+            // Reports are reloaded at most once per 30 seconds, so the 2.5 s timer
             // does not refetch heavy report data on every tick while that page is open.
-            if (_active == "reports" && DateTime.UtcNow - _reportsRefreshedAt < TimeSpan.FromSeconds(DetailStripWidth))
+            if (_active == "reports" && DateTime.UtcNow - _reportsRefreshedAt < TimeSpan.FromSeconds(30))
                 return;
 
             // The timer is stopped for the length of the load so a slow request cannot overlap the
@@ -397,7 +397,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     {
         _statusClear.Stop();
         PageSub.Text = message;
-        PageSub.FontSize = MarqueeStartDistance;
+        PageSub.FontSize = 12;
         PageSub.SetResourceReference(TextBlock.ForegroundProperty, "Teal");
     }
 

@@ -537,11 +537,11 @@ public partial class MainWindow
             Grid.SetRow(SettingsBalanceCard, 1);
             Grid.SetColumn(SettingsBalanceCard, 0);
             Grid.SetColumnSpan(SettingsBalanceCard, 2);
-            SettingsBalanceCard.Margin = new Thickness(0, MarqueeStartDistance, 0, 0);
+            SettingsBalanceCard.Margin = new Thickness(0, 12, 0, 0);
             Grid.SetRow(SettingsExpenseCard, 2);
             Grid.SetColumn(SettingsExpenseCard, 0);
             Grid.SetColumnSpan(SettingsExpenseCard, 2);
-            SettingsExpenseCard.Margin = new Thickness(0, MarqueeStartDistance, 0, 0);
+            SettingsExpenseCard.Margin = new Thickness(0, 12, 0, 0);
             Grid.SetRow(SettingsSyncCard, 3);
             Grid.SetRow(SettingsCheckoutCard, 4);
             Grid.SetRow(SettingsBusinessCard, 5);
@@ -555,11 +555,11 @@ public partial class MainWindow
             Grid.SetRow(SettingsBalanceCard, 1);
             Grid.SetColumn(SettingsBalanceCard, 0);
             Grid.SetColumnSpan(SettingsBalanceCard, 1);
-            SettingsBalanceCard.Margin = new Thickness(0, MarqueeStartDistance, 6, 0);
+            SettingsBalanceCard.Margin = new Thickness(0, 12, 6, 0);
             Grid.SetRow(SettingsExpenseCard, 1);
             Grid.SetColumn(SettingsExpenseCard, 1);
             Grid.SetColumnSpan(SettingsExpenseCard, 1);
-            SettingsExpenseCard.Margin = new Thickness(6, MarqueeStartDistance, 0, 0);
+            SettingsExpenseCard.Margin = new Thickness(6, 12, 0, 0);
             Grid.SetRow(SettingsSyncCard, 2);
             Grid.SetRow(SettingsCheckoutCard, 3);
             Grid.SetRow(SettingsBusinessCard, 4);
@@ -577,28 +577,28 @@ public partial class MainWindow
                 : ActualWidth > 0 ? ActualWidth : PageSettings.ActualWidth;
             // Below 1180 px the kitchen and bar printer cards take rows 8 and 9 at full width.
             // From 1180 px up they share row 8 as two columns.
-            var stack = layoutWidth < 1180;
+            var stack = layoutWidth < StationPrinterSingleColumnWidth;
             if (stack)
             {
                 Grid.SetRow(SettingsKitchenPrinterCard, 8);
                 Grid.SetColumn(SettingsKitchenPrinterCard, 0);
                 Grid.SetColumnSpan(SettingsKitchenPrinterCard, 2);
-                SettingsKitchenPrinterCard.Margin = new Thickness(0, MarqueeStartDistance, 0, 0);
+                SettingsKitchenPrinterCard.Margin = new Thickness(0, 12, 0, 0);
                 Grid.SetRow(SettingsBarPrinterCard, 9);
                 Grid.SetColumn(SettingsBarPrinterCard, 0);
                 Grid.SetColumnSpan(SettingsBarPrinterCard, 2);
-                SettingsBarPrinterCard.Margin = new Thickness(0, MarqueeStartDistance, 0, 0);
+                SettingsBarPrinterCard.Margin = new Thickness(0, 12, 0, 0);
             }
             else
             {
                 Grid.SetRow(SettingsKitchenPrinterCard, 8);
                 Grid.SetColumn(SettingsKitchenPrinterCard, 0);
                 Grid.SetColumnSpan(SettingsKitchenPrinterCard, 1);
-                SettingsKitchenPrinterCard.Margin = new Thickness(0, MarqueeStartDistance, 6, 0);
+                SettingsKitchenPrinterCard.Margin = new Thickness(0, 12, 6, 0);
                 Grid.SetRow(SettingsBarPrinterCard, 8);
                 Grid.SetColumn(SettingsBarPrinterCard, 1);
                 Grid.SetColumnSpan(SettingsBarPrinterCard, 1);
-                SettingsBarPrinterCard.Margin = new Thickness(6, MarqueeStartDistance, 0, 0);
+                SettingsBarPrinterCard.Margin = new Thickness(6, 12, 0, 0);
             }
         }
     }
