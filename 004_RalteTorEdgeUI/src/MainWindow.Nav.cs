@@ -98,7 +98,7 @@ namespace RalteTor.Edge.UI
                         (null, "Günlük Kasa Hesaplayıcı", (SymbolRegular)0xE233, null, OpenCashCalculator),
                         (null, "Alacaklar", (SymbolRegular)0xF550, null, OpenReceivables),
                         (null, "İşlem Kayıtları", (SymbolRegular)0xF47F, null, OpenActivityLogs),
-                        (null, "Müşteriler", (SymbolRegular)0xF5A9, null, OpenCustomers),
+                        (null, "Müşteriler", Symbols.Customers, null, OpenCustomers),
                         (null, "Rezervasyon", (SymbolRegular)0xE24F, NavReservationsPage, null)
                     };
                 case "cihazlar":
@@ -125,7 +125,7 @@ namespace RalteTor.Edge.UI
                         (null, "Duyuru Gönder", (SymbolRegular)0xF538, null, OpenAppBroadcast),
                         (null, "Mesaj Şablonları", (SymbolRegular)0xF387, null, OpenMessageTemplates),
                         (null, "İndirimler", (SymbolRegular)0xF550, null, OpenDiscountCatalog),
-                        (null, "Sadakat", (SymbolRegular)0xF710, null, OpenLoyalty)
+                        (null, "Sadakat", Symbols.LoyaltyStar, null, OpenLoyalty)
                     };
                 case "raporlar":
                     return new NavEntry[]

@@ -435,7 +435,7 @@ public partial class MainWindow
                 () => OnOrder(this, new RoutedEventArgs()), null, null));
             if (Can("session.transfer"))
             {
-                menu.Items.Add(MenuAction(it.CustomerId == null ? "Müşteri Tanıt" : "Müşteriyi Değiştir", (SymbolRegular)62910,
+                menu.Items.Add(MenuAction(it.CustomerId == null ? "Müşteri Tanıt" : "Müşteriyi Değiştir", Symbols.Customer,
                     () => OnAttachCustomer(this, new RoutedEventArgs()), null, null));
             }
             if (Can("session.message_customer"))
