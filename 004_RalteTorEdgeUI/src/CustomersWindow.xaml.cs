@@ -359,8 +359,8 @@ public partial class CustomersWindow
 
         // The approver policy is fetched before every delete, so a change to it takes effect
         // without reopening the window.
-        var approver = await ApprovalPolicyClient.LoadAsync(_http);
-        var approval = PinDialog.ResolveApproverPin(this, approver, Permissions,
+        var policy = await ApprovalPolicyClient.LoadAsync(_http);
+        var approval = PinDialog.ResolveApproverPin(this, policy, Permissions,
             ApprovalAction.CustomerDelete, $"{customer.Name} silinecek — yönetici PIN'i");
         if (!approval.Proceed)
         {

@@ -466,8 +466,8 @@ public partial class MainWindow : FluentWindow
         SelChangesPanel.Visibility = _selChanges.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
 
         // Üç satırdan çoksa geçiş düğmesi görünür.
-        var canManage = _selChanges.Count > 3;
-        BtnSelChangesMore.Visibility = canManage ? Visibility.Visible : Visibility.Collapsed;
+        var hasMore = _selChanges.Count > 3;
+        BtnSelChangesMore.Visibility = hasMore ? Visibility.Visible : Visibility.Collapsed;
         BtnSelChangesMore.Content = SessionChangeText.ToggleText(_selChanges.Count, _selChangesExpanded);
     }
 

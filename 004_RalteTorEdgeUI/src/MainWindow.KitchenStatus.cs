@@ -74,8 +74,7 @@ public partial class MainWindow
         var pending = OrderLineKitchenStatus.CountActiveInKitchen(
             lines.SelectMany(l => l.MemberItems.Select(_ => l.KitchenStage)),
             _kitchenGate.CanRequest);
-        var s = OrderLineKitchenStatus.FormatChipText(pending);
-        OrderKitchenChipText.Text = s;
+        OrderKitchenChipText.Text = OrderLineKitchenStatus.FormatChipText(pending);
         OrderKitchenChip.Visibility = pending > 0 ? Visibility.Visible : Visibility.Collapsed;
         // The order lines header is shown or hidden together with the chip.
         OrderLinesHeader.Visibility = OrderKitchenChip.Visibility;
