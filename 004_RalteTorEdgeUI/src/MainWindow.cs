@@ -72,7 +72,7 @@ public partial class MainWindow
     {
         if (TablesGridScroll == null || TablesListHost == null) return;
 
-        var isList = _tableFloorViewMode != TableFloorViewMode.List;
+        var showsGrid = _tableFloorViewMode != TableFloorViewMode.List;
         var isClassic = _tableFloorViewMode == TableFloorViewMode.Classic;
         // Captures the template from the markup once, before any swap, so leaving Classic mode can
         // put the card template back.
@@ -81,11 +81,11 @@ public partial class MainWindow
             ? (DataTemplate)TablesGridScroll.FindResource("TableClassicTile")
             : _floorCardTemplate;
         _cardLayout.ClassicMode = isClassic;
-        TablesGridScroll.Visibility = isList ? Visibility.Visible : Visibility.Collapsed;
-        TablesListHost.Visibility = isList ? Visibility.Collapsed : Visibility.Visible;
+        TablesGridScroll.Visibility = showsGrid ? Visibility.Visible : Visibility.Collapsed;
+        TablesListHost.Visibility = showsGrid ? Visibility.Collapsed : Visibility.Visible;
         BtnGridView.IsChecked = _tableFloorViewMode == TableFloorViewMode.Grid;
         BtnClassicView.IsChecked = isClassic;
-        BtnListView.IsChecked = !isList;
+        BtnListView.IsChecked = !showsGrid;
         RenderColumnStepper();
         RelayoutFloor();
     }
