@@ -51,8 +51,8 @@ public partial class MainWindow : FluentWindow
             var r = await Http.GetAsync(url);
             if (!r.IsSuccessStatusCode)
             {
-                var (olcuk, detay) = await DescribeEndpointFailureAsync(r, "bilinmeyen hata");
-                HistoryEmpty.Text = olcuk ? "Geçmiş hesaplar bu sürümde henüz yok." : "Geçmiş okunamadı: " + detay;
+                var (missing, message) = await DescribeEndpointFailureAsync(r, "bilinmeyen hata");
+                HistoryEmpty.Text = missing ? "Geçmiş hesaplar bu sürümde henüz yok." : "Geçmiş okunamadı: " + message;
                 HistoryEmpty.Visibility = Visibility.Visible;
                 return;
             }
@@ -602,9 +602,9 @@ public partial class MainWindow : FluentWindow
                 }
 
                 await LoadTablesAsync();
-                if (_tables.FirstOrDefault(x => x.Id == it.Id) is { } frefreshed)
+                if (_tables.FirstOrDefault(x => x.Id == it.Id) is { } refreshed)
                 {
-                    await SelectAsync(frefreshed);
+                    await SelectAsync(refreshed);
                 }
 
                 return;
