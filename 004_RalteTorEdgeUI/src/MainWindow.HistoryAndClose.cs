@@ -404,9 +404,9 @@ public partial class MainWindow : FluentWindow
             var elapsed = LongOpenSessionGuard.CalendarElapsed(started, DateTimeOffset.UtcNow);
             var warning = LongOpenSessionGuard.FormatWarningBody(it.Name, it.Id, elapsed, it.RunningTotal);
             var needsApproverPin = await LongOpenApproverPinNeededAsync();
-            var (confirmRemainder, managerPin) = await PromptLongOpenApprovalAsync(
+            var (approved, managerPin) = await PromptLongOpenApprovalAsync(
                 warning, "Bu hesap çok uzun süredir açık", it, needsApproverPin);
-            if (!confirmRemainder)
+            if (!approved)
             {
                 return;
             }
@@ -439,12 +439,12 @@ public partial class MainWindow : FluentWindow
                 if (err?.Code == "long_open_approval_required" || err?.RequiresManagerApproval == true)
                 {
                     var target = ResolveTableForLongOpenError(err, it);
-                    var (retryReminder, retryPin) = await PromptLongOpenApprovalAsync(
+                    var (retryApproved, retryPin) = await PromptLongOpenApprovalAsync(
                         err?.Error ?? "Bu hesap çok uzun süredir açık",
                         err?.Title,
                         target,
                         true);
-                    if (!retryReminder)
+                    if (!retryApproved)
                     {
                         return;
                     }
