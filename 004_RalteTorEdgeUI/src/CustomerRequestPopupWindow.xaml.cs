@@ -657,7 +657,7 @@ public partial class CustomerRequestPopupWindow : global::Wpf.Ui.Controls.Fluent
             _http,
             () =>
             {
-                var dialog = new OpenShiftDialog(_http, (string?)null)
+                var dialog = new OpenShiftDialog(_http, null)
                 {
                     Owner = Owner ?? (IsLoaded ? this : null)
                 };

@@ -322,8 +322,8 @@ public partial class MessageTemplatesWindow : Wpf.Ui.Controls.FluentWindow
             : new
             {
                 key = Template.Key,
-                title = Title.Length > 0 ? (string?)Title : null,
-                body = Body.Length > 0 ? (string?)Body : null,
+                title = Title.Length > 0 ? Title : null,
+                body = Body.Length > 0 ? Body : null,
             };
     }
 }

@@ -80,7 +80,7 @@ public partial class OrderDialog : FluentWindow
         // Until the window has a handle there is no monitor to measure. DpiChanged can fire before
         // that, so this returns and leaves the size alone.
         if (new WindowInteropHelper(this).Handle == IntPtr.Zero) return;
-        ApplyWorkArea(MonitorWorkArea.GetForWindow(Owner ?? (Window)this, this));
+        ApplyWorkArea(MonitorWorkArea.GetForWindow(Owner ?? this, this));
     }
 
     internal void ApplyWorkArea(Rect workArea)
