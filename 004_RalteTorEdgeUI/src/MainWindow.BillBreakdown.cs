@@ -59,7 +59,7 @@ public partial class MainWindow
             .ToList();
 
         var tableName = it.Name;
-        var runningTotal = freshSession?.LiveAmount ?? it.LiveAmount;
+        var liveAmount = freshSession?.LiveAmount ?? it.LiveAmount;
         var tariffName = resolvedTariffName ?? freshSession?.TariffName ?? it.TariffName;
         // The display start from the live row wins over arrival time, and arrival over the session
         // start, so the shown start can differ from the billing start.
@@ -78,7 +78,7 @@ public partial class MainWindow
         // The 0m argument is passed as a fixed zero here, whatever the session holds.
         return SessionBillBreakdown.Build(
             tableName,
-            runningTotal,
+            liveAmount,
             tariffName,
             startedAt,
             endedAt,
