@@ -495,28 +495,28 @@ public partial class WhatsNewWindow : FluentWindow
         // The icon is chosen by keyword match on the lowercased title, body and UI path; the first
         // matching group wins, so an item that mentions both a table and a customer gets the table
         // icon.
-        var seed = $"{item.Title} {item.What} {item.UiPath}".ToLowerInvariant();
-        if (seed.Contains("masa") || seed.Contains("table"))
+        var text = $"{item.Title} {item.What} {item.UiPath}".ToLowerInvariant();
+        if (text.Contains("masa") || text.Contains("table"))
         {
             return SymbolRegular.Table24;
         }
-        if (seed.Contains("müşteri") || seed.Contains("customer"))
+        if (text.Contains("müşteri") || text.Contains("customer"))
         {
             return SymbolRegular.PeopleList24;
         }
-        if (seed.Contains("alacak") || seed.Contains("para") || seed.Contains("kasa") || seed.Contains("ödeme"))
+        if (text.Contains("alacak") || text.Contains("para") || text.Contains("kasa") || text.Contains("ödeme"))
         {
             return SymbolRegular.Money24;
         }
-        if (seed.Contains("düzenle") || seed.Contains("edit"))
+        if (text.Contains("düzenle") || text.Contains("edit"))
         {
             return SymbolRegular.Edit24;
         }
-        if (seed.Contains("uyarı") || seed.Contains("hata") || seed.Contains("warn"))
+        if (text.Contains("uyarı") || text.Contains("hata") || text.Contains("warn"))
         {
             return SymbolRegular.Warning24;
         }
-        if (seed.Contains("hız") || seed.Contains("performans"))
+        if (text.Contains("hız") || text.Contains("performans"))
         {
             return SymbolRegular.Flash24;
         }
