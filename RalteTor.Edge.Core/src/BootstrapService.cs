@@ -15,20 +15,20 @@ public sealed record BootstrapResult(string? DataSource, IReadOnlyList<string> A
 public sealed class BootstrapService(EdgeDbContext db, IEdgeTokenStore tokens, ReportOptions reportOptions)
 {
     /// <summary>The steps this run took, in order (read after <see cref="RunAsync"/>).</summary>
-    public IReadOnlyList<string> Channels => _channels;
-    private readonly List<string> _channels = [];
+    public IReadOnlyList<string> Steps => _steps;
+    private readonly List<string> _steps = [];
 
     public async Task<BootstrapResult> RunAsync(CancellationToken ct)
     {
         var pending = (await db.Database.GetPendingMigrationsAsync(ct)).ToList();
         await db.Database.MigrateAsync(ct);
-        _channels.Add($"migrations: {pending.Count} applied");
+        _steps.Add($"migrations: {pending.Count} applied");
 
         // The token is stored protected (SecretProtector); an unreadable one leaves the edge unpaired.
         var stored = (await db.Meta.FindAsync([CloudPairingService.TokenKey], ct))?.Value;
         var token = SecretProtector.Unprotect(stored);
         tokens.SetCache(token);
-        _channels.Add(string.IsNullOrWhiteSpace(token) ? "cloud: not paired" : "cloud: token loaded");
+        _steps.Add(string.IsNullOrWhiteSpace(token) ? "cloud: not paired" : "cloud: token loaded");
 
         // The business day pulled with the settings last time holds until the next pull.
         if (int.TryParse((await db.Meta.FindAsync([SettingsKeys.BusinessDayStartHourMetaKey], ct))?.Value, out var hour)) reportOptions.DayCutoverHour = hour;

@@ -149,7 +149,7 @@ using (var scope = app.Services.CreateScope())
     {
         // Channels is read after RunAsync completes, so the summary reflects what this run
         // actually did.
-        reporting.Report(await bootstrap.RunAsync(CancellationToken.None), bootstrap.Channels);
+        reporting.Report(await bootstrap.RunAsync(CancellationToken.None), bootstrap.Steps);
     }
     catch (Exception ex)
     {
