@@ -423,11 +423,10 @@ public sealed partial class CommandInboxService
             "Cloud komutu {Kind} (#{Id}) → hesap #{SessionId}: {Result}.",
             command.Kind, command.Id, session.Id, result);
 
-        // Despite its name, this flag is true for both pause and resume commands.
-        var paused = string.Equals(command.Kind, SessionPausedInPanelKind, StringComparison.Ordinal)
+        var pauseOrResume = string.Equals(command.Kind, SessionPausedInPanelKind, StringComparison.Ordinal)
             || string.Equals(command.Kind, SessionResumedInPanelKind, StringComparison.Ordinal);
         // Duraklatma/devam dışındaki komutlar, hesap kasada açık değilse "not_open" olarak bildirilir.
-        if (result == PanelCommandResult.NotOpen && !paused)
+        if (result == PanelCommandResult.NotOpen && !pauseOrResume)
         {
             await AckCommandAsync(command, false, AckNotOpen,
                 $"Hesap kasada açık değildi ({session.Status}).", ct);
@@ -449,8 +448,8 @@ public sealed partial class CommandInboxService
     {
         // Copied to a list because detaching entries while enumerating the tracker would change
         // the collection.
-        var loggedHere = _db.ChangeTracker.Entries().ToList();
-        foreach (var entry in loggedHere)
+        var trackedNow = _db.ChangeTracker.Entries().ToList();
+        foreach (var entry in trackedNow)
         {
             if (!trackedBefore.TryGetValue(entry.Entity, out var previousState))
             {
