@@ -13,11 +13,11 @@ public sealed class CustomerCampaignEditorService
     /// <summary>The kinds a campaign can be.</summary>
     public static readonly string[] ValidTypes = ["happy_hour", "birthday"];
 
-    private readonly EdgeDbContext edb;
+    private readonly EdgeDbContext _db;
 
     public CustomerCampaignEditorService(EdgeDbContext db)
     {
-        edb = db;
+        _db = db;
     }
 
     /// <summary>
@@ -38,12 +38,12 @@ public sealed class CustomerCampaignEditorService
         };
 
         Apply(row, clean);
-        edb.CustomerCampaigns.Add(row);
+        _db.CustomerCampaigns.Add(row);
         // A create has no base revision because the cloud has never seen the row.
         Enqueue(row, CatalogMutationType.Create, baseRevision: null, Body(clean));
 
         // The row and its outbox mutation are saved together, so a failed save queues nothing.
-        await edb.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         return row;
     }
 
@@ -62,7 +62,7 @@ public sealed class CustomerCampaignEditorService
         // version this edit was made against.
         Enqueue(row, CatalogMutationType.Update, row.Revision, Body(clean));
 
-        await edb.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
     }
 
     public async Task SetActiveAsync(long campaignId, bool isActive, CancellationToken ct)
@@ -74,7 +74,7 @@ public sealed class CustomerCampaignEditorService
             isActive ? CatalogMutationType.CampaignActivate : CatalogMutationType.CampaignDeactivate,
             row.Revision, new { isActive });
 
-        await edb.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
     }
 
     /// <summary>A campaign's current values as an edit draft; a blank type reads as happy_hour.</summary>
@@ -164,14 +164,14 @@ public sealed class CustomerCampaignEditorService
 
     private void Enqueue(SnapshotCustomerCampaign row, CatalogMutationType type, int? baseRevision, object payload)
     {
-        edb.CatalogMutations.Add(
+        _db.CatalogMutations.Add(
             ProductEditorService.NewMutation("customerCampaign", row.PublicId, row.Id, type, baseRevision, payload));
     }
 
     /// <summary>Loads a campaign row, giving it a public id if it has none yet.</summary>
     private async Task<SnapshotCustomerCampaign> LoadAsync(long campaignId, CancellationToken ct)
     {
-        var row = await edb.CustomerCampaigns.FindAsync(new object[] { campaignId }, ct)
+        var row = await _db.CustomerCampaigns.FindAsync(new object[] { campaignId }, ct)
             ?? throw new CatalogValidationException("Kampanya bulunamadı.");
 
         // Older rows may lack a public id; one is given before any mutation is queued so the
@@ -189,7 +189,7 @@ public sealed class CustomerCampaignEditorService
     {
         // Only id and name are loaded, and the case-insensitive match runs in memory so it does
         // not depend on the database collation.
-        var all = await edb.CustomerCampaigns
+        var all = await _db.CustomerCampaigns
             .Select(c => new { c.Id, c.Name })
             .ToListAsync(ct);
 
@@ -207,7 +207,7 @@ public sealed class CustomerCampaignEditorService
     {
         // Local ids count down from -1 below the lowest existing id, so they never collide with
         // positive cloud ids. Example: ids {5, -2} give -3; an empty table gives -1.
-        var minId = await edb.CustomerCampaigns.MinAsync(c => (long?)c.Id, ct) ?? 0;
+        var minId = await _db.CustomerCampaigns.MinAsync(c => (long?)c.Id, ct) ?? 0;
         // Clamping to 0 keeps the result negative when every existing id is positive: a minimum of
         // 7 still yields -1.
         return Math.Min(minId, 0L) - 1;
