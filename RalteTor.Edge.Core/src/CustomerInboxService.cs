@@ -80,7 +80,7 @@ public sealed class CustomerInboxService
             .Where(x => x.Status == "pending")
             .ToListAsync(ct);
 
-        var expiredTableOpens = 0;
+        var expiredCount = 0;
         var activePending = new List<CustomerInboxItem>(pending.Count);
         foreach (var row in pending)
         {
@@ -90,7 +90,7 @@ public sealed class CustomerInboxService
                 row.Status = "done";
                 row.Resolution = "expired";
                 row.ResolvedAt = now;
-                expiredTableOpens++;
+                expiredCount++;
                 continue;
             }
 
@@ -102,7 +102,7 @@ public sealed class CustomerInboxService
                     row.Status = "done";
                     row.Resolution = "expired";
                     row.ResolvedAt = now;
-                    expiredTableOpens++;
+                    expiredCount++;
                     continue;
                 }
             }
@@ -110,7 +110,7 @@ public sealed class CustomerInboxService
             activePending.Add(row);
         }
 
-        if (expiredTableOpens > 0)
+        if (expiredCount > 0)
             await _db.SaveChangesAsync(ct);
 
         var sorted = activePending.OrderBy(x => x.CreatedAt).ThenBy(x => x.Id).ToList();
@@ -208,7 +208,7 @@ public sealed class CustomerInboxService
                 x.ResolvedAt ?? x.CreatedAt))
             .ToList();
 
-        var wbLabel = await _db.Meta.FindAsync(new object[] { "settings.qrWaiterCallLabel" }, ct);
+        var waiterCallLabel = await _db.Meta.FindAsync(new object[] { "settings.qrWaiterCallLabel" }, ct);
 
         return new CustomerInboxListResponse(
             items.Count,
@@ -216,7 +216,7 @@ public sealed class CustomerInboxService
             recentAutoOpens,
             deliveredItems,
             recentCustomerJoins,
-            WaiterCallLabels.CloudValue(WaiterCallLabels.FromCloud(wbLabel?.Value)));
+            WaiterCallLabels.CloudValue(WaiterCallLabels.FromCloud(waiterCallLabel?.Value)));
     }
 
     /// <summary>Onay: siparişi hazırlanıyor olarak işaretle ve buluta bildir.</summary>
@@ -705,8 +705,8 @@ public sealed class CustomerInboxService
         foreach (var row in pending)
         {
             var payload = DeserializePayload<CustomerTournamentJoinCommandPayload>(row.PayloadJson);
-            var paymentTournamentUuid = TrimOrNull(payload?.TournamentLocalUuid) ?? TrimOrNull(row.TablePublicId);
-            if (!string.Equals(paymentTournamentUuid, trimmedUuid, StringComparison.Ordinal))
+            var rowTournamentUuid = TrimOrNull(payload?.TournamentLocalUuid) ?? TrimOrNull(row.TablePublicId);
+            if (!string.Equals(rowTournamentUuid, trimmedUuid, StringComparison.Ordinal))
                 continue;
 
             RejectTournamentJoinRow(db, row, trimmedReason, effectiveNow, handledByName, actor);
