@@ -85,9 +85,9 @@ public sealed class CouponService
         if (customerId is { } cid)
         {
             // "İlk kullanım" = müşterinin bitmiş seansı varsa kupon reddedilir.
-            var firstTime = coupon.FirstTimeOnly
+            var notFirstTime = coupon.FirstTimeOnly
                 && await _db.Sessions.AnyAsync(x => x.CustomerId == cid && x.EndedAt != null, ct);
-            if (firstTime)
+            if (notFirstTime)
                 return new CouponValidation(false, 0, "İlk kez kullanım kuponu (müşteri daha önce kullanmış)");
 
             if (coupon.UsagePerCustomer is > 0)

@@ -131,9 +131,9 @@ public sealed class ExpenseService
 
         // If a shift closed after the movement was made, that shift's totals already include it,
         // so a compensating cash-in is added instead of deleting the row.
-        var active = (await _db.Shifts.ToListAsync(ct))
+        var closedAfterMovement = (await _db.Shifts.ToListAsync(ct))
             .Any(s => s.ClosedAt is { } closed && closed > movement.CreatedAt);
-        if (!active)
+        if (!closedAfterMovement)
         {
             _db.CashMovements.Remove(movement);
             return;
