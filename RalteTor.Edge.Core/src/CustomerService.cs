@@ -347,10 +347,10 @@ public sealed partial class CustomerService
         {
             return null;
         }
-        var lastVisit = await db.Sessions
+        var visits = await db.Sessions
             .Where(s => s.CustomerId == match.Id)
             .ToListAsync(ct);
-        return ToView(match, lastVisit.Count == 0 ? null : lastVisit.Max(s => s.StartedAt), lastVisit.Count);
+        return ToView(match, visits.Count == 0 ? null : visits.Max(s => s.StartedAt), visits.Count);
     }
 
     private static SnapshotCustomer? MatchQr(List<SnapshotCustomer> rows, string input)
@@ -401,10 +401,10 @@ public sealed partial class CustomerService
     private static SnapshotCustomer? Unambiguous(List<SnapshotCustomer> rows, Func<SnapshotCustomer, bool> predicate)
     {
         // Two matches is an ambiguity, not a hit.
-        var two = rows.Where(predicate).Take(2).ToList();
+        var matches = rows.Where(predicate).Take(2).ToList();
         // Zero or two or more matches both yield null, so an ambiguous code never anchors a sale
         // to the wrong customer.
-        return two.Count == 1 ? two[0] : null;
+        return matches.Count == 1 ? matches[0] : null;
     }
 
     private static string Digits(string value) => new(value.Where(char.IsAsciiDigit).ToArray());
