@@ -183,11 +183,11 @@ public sealed class OverrideService {
         if (string.IsNullOrWhiteSpace(pattern))
             return new OverrideResult(false, null, null, false, "Desen gerekli");
         var patterns = await db.StaffPatterns.ToListAsync(ct);
-        foreach (var lp in patterns) {
-            if (PinHasher.Verify(pattern, lp.PatternSalt, lp.PatternHash)) {
+        foreach (var staffPattern in patterns) {
+            if (PinHasher.Verify(pattern, staffPattern.PatternSalt, staffPattern.PatternHash)) {
                 // A pattern whose credential row is gone is skipped and the loop goes on to the
                 // next pattern.
-                if (await db.OverrideCredentials.FindAsync([lp.CredentialId], ct) is { } c) {
+                if (await db.OverrideCredentials.FindAsync([staffPattern.CredentialId], ct) is { } c) {
                     ResetFails();
                     return new OverrideResult(true, c.Id, c.Role, c.CanDiscount, null, c.RoleSlug, ParsePermissions(c.PermissionsJson));
                 }

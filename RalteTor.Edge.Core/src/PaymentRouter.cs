@@ -47,10 +47,10 @@ public static class PaymentRouter {
 			};
 			db.BalanceMovements.Add(mv);
 			// An unknown session Id yields a null session uuid rather than an error.
-			var sid = sessionId is long s ? await db.Sessions.Where(x => x.Id == s).Select(x => x.LocalUuid).FirstOrDefaultAsync(ct) : null;
+			var sessionLocalUuid = sessionId is long s ? await db.Sessions.Where(x => x.Id == s).Select(x => x.LocalUuid).FirstOrDefaultAsync(ct) : null;
 			// The payment's own LocalUuid goes with the event so it can be tied to this payment;
 			// the caller's transaction must commit for it to be sent.
-			OutboxWriter.EnqueueBalanceMovement(db, mv, "customer.balance.used", sid, payment.LocalUuid, actor);
+			OutboxWriter.EnqueueBalanceMovement(db, mv, "customer.balance.used", sessionLocalUuid, payment.LocalUuid, actor);
 		}
 	}
 }
