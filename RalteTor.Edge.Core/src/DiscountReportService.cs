@@ -81,10 +81,10 @@ public sealed class DiscountReportService
     private static DiscountReportTotals Breakdown(LocalSession session, string? payload)
     {
         // Clamped so a free amount above the discount never yields a negative total.
-        var manual = Math.Max(0m, session.DiscountAmount - session.FreeAmount);
+        var nonFree = Math.Max(0m, session.DiscountAmount - session.FreeAmount);
         if (payload is null)
         {
-            return Unknown(manual);
+            return Unknown(nonFree);
         }
 
         try
@@ -94,7 +94,7 @@ public sealed class DiscountReportService
                 || !document.RootElement.TryGetProperty("DiscountBreakdown", out var items)
                 || items.ValueKind != JsonValueKind.Array)
             {
-                return Unknown(manual);
+                return Unknown(nonFree);
             }
 
             var values = new Dictionary<string, decimal>();
@@ -110,7 +110,7 @@ public sealed class DiscountReportService
                     || !rawAmount.TryGetDecimal(out var amount)
                     || amount < 0)
                 {
-                    return Unknown(manual);
+                    return Unknown(nonFree);
                 }
 
                 var type = rawType.GetString() ?? string.Empty;
@@ -123,7 +123,7 @@ public sealed class DiscountReportService
             if (values.Values.Sum() != session.DiscountAmount
                 || values.GetValueOrDefault("free") != session.FreeAmount)
             {
-                return Unknown(manual);
+                return Unknown(nonFree);
             }
 
             var loyalty = values.GetValueOrDefault("loyalty");
@@ -132,14 +132,14 @@ public sealed class DiscountReportService
             var promotion = values.GetValueOrDefault("promotion");
             var backOffice = values.GetValueOrDefault("manual");
             // Unknown is the remainder after the named types. Entry types not listed here end up
-            // in it. Example: discount 50 and free 10 give manual 40. With loyalty 15, coupon 5
+            // in it. Example: discount 50 and free 10 give nonFree 40. With loyalty 15, coupon 5
             // and an unrecognised type worth 20, unknown is 40 - 15 - 5 = 20.
             return new DiscountReportTotals(1, loyalty, campaign, coupon, promotion, backOffice,
-                manual - loyalty - campaign - coupon - promotion - backOffice);
+                nonFree - loyalty - campaign - coupon - promotion - backOffice);
         }
         catch (JsonException)
         {
-            return Unknown(manual);
+            return Unknown(nonFree);
         }
     }
 
