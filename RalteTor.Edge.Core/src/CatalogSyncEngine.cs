@@ -169,13 +169,12 @@ public sealed class CatalogSyncEngine
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         // Henüz buluta ulaşmamış kategori oluşturmaları — bu kategorilere bağlı ürünler bir tur ertelenir.
-        var pendingCategoryIdList = await _db.CatalogMutations
+        var pendingCategoryIds = (await _db.CatalogMutations
             .Where(m => m.EntityType == "productCategory"
                         && m.OperationType == CatalogMutationType.Create
                         && (m.State == CatalogMutationState.Pending || m.State == CatalogMutationState.Syncing))
             .Select(m => m.EntityPublicId)
-            .ToListAsync(ct);
-        var pendingCategoryIds = pendingCategoryIdList.ToHashSet(StringComparer.OrdinalIgnoreCase);
+            .ToListAsync(ct)).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         var chunk = new List<long>();
         var deferred = 0;

@@ -249,9 +249,8 @@ public sealed partial class CustomerService
         var waived = await ApprovalPolicyStore.WaivesAsync(db, ApprovalAction.CustomerDelete, actorHoldsPermission, managerPin, ct);
         if (!waived)
         {
-            var overrideService = overrides;
-            var verified = await overrideService.VerifyAsync(managerPin, ct);
-            var result = overrideService.RejectSelfApproval(verified);
+            var verified = await overrides.VerifyAsync(managerPin, ct);
+            var result = overrides.RejectSelfApproval(verified);
             if (!result.Ok)
             {
                 throw new InvalidOperationException("Müşteri silmek için yönetici onayı gerekli.");

@@ -60,7 +60,7 @@ public sealed class DiscountReportService
                 Totals = Breakdown(session, payloads.GetValueOrDefault(session.LocalUuid))
             })
             .ToList();
-        var report = new DiscountReport(start, end, Sum(rows.Select(row => row.Totals)), rows
+        return new DiscountReport(start, end, Sum(rows.Select(row => row.Totals)), rows
                 .GroupBy(row => row.CustomerId)
                 .Select(group =>
                 {
@@ -75,7 +75,6 @@ public sealed class DiscountReportService
                 .OrderByDescending(row => row.Totals.Total)
                 .ThenBy(row => row.CustomerName)
                 .ToList());
-        return report;
     }
 
     private static DiscountReportTotals Breakdown(LocalSession session, string? payload)

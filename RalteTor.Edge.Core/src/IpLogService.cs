@@ -32,8 +32,7 @@ public sealed class IpLogService(EdgeDbContext db)
     public async Task<IReadOnlyList<IpLogView>> ListAsync(DateTime? date, CancellationToken ct)
     {
         // All rows are loaded before filtering and sorting, which then run in memory.
-        var q = await db.IpLogs.ToListAsync(ct);
-        IEnumerable<LocalIpLog> e = q;
+        IEnumerable<LocalIpLog> e = await db.IpLogs.ToListAsync(ct);
         // The day filter compares the local-time calendar date, so a record near midnight UTC may
         // fall on the neighbouring day.
         if (date is { } d) e = e.Where(x => x.Timestamp.ToLocalTime().Date == d.Date);
