@@ -162,7 +162,7 @@ public sealed partial class CustomerService
         }
         // Status 0 and 1 are treated as open sessions. Status 2 below is treated as closed and
         // possibly unpaid.
-        var open = await db.Sessions.AnyAsync(s => s.CustomerId == customerId && (s.Status == 0 || s.Status == SessionState.Paused), ct);
+        var open = await db.Sessions.AnyAsync(s => s.CustomerId == customerId && (s.Status == SessionState.Open || s.Status == SessionState.Paused), ct);
         if (open)
         {
             throw new InvalidOperationException("Müşterinin açık oturumu var — önce masadaki hesabı kapatın.");

@@ -107,7 +107,7 @@ public static partial class SessionFeature
         if (!await sections.CoversTableAsync(SectionScope(ctx), req.TableId, ct)) return SectionForbidden();
         // Forcing an opening needs the "session.open_blocked" authority on top of section
         // coverage; a plain opening does not.
-        if (req.Force && !ctx.HasAuthority("session.open_blocked")) return Results.StatusCode(403);
+        if (req.Force && !ctx.HasAuthority("session.open_blocked")) return Results.StatusCode(StatusCodes.Status403Forbidden);
         // Openings from this endpoint seat a matching reservation by default (seatReservation).
         var view = await sessions.OpenAsync(req.TableId, req.TariffId, req.CustomerId, req.PlannedMinutes, ct,
             req.PrepaidAmount, req.PrepaidMethod, req.PlayerCount, req.Force,
