@@ -5,7 +5,7 @@ using RalteTor.Edge.Shared;
 
 namespace RalteTor.Edge.Core;
 
-// Edge.md §3.4 — tek tran içinde DB yazma + Outbox satırı eklenir; ayrı tran YASAK.
+// Tek tran içinde DB yazma + Outbox satırı eklenir; ayrı tran YASAK.
 // Çağıran aynı tranı paylaşır, o yüzden SaveChanges burada YAPILMAZ; çağıran bir kez
 // atar (atomiklik). Aktör varsa zarfın payload'una eklenir.
 public static class OutboxWriter
@@ -46,7 +46,7 @@ public static class OutboxWriter
         return node.ToJsonString();
     }
 
-    // §6.2: tam payload. Toplam siparişin kendi toplamıdır.
+    // Tam payload. Toplam siparişin kendi toplamıdır.
     public static void EnqueueOrderFinalized(EdgeDbContext db, LocalOrder order, string sessionLocalUuid, string paymentMethod, StationContext? actor = null)
     {
         // Each item's totalPrice is quantity times unit price, e.g. 3 x 12.50 = 37.50; the order
@@ -222,7 +222,7 @@ public static class OutboxWriter
         }, null);
     }
 
-    // md.6 — edge'den bulut destek biletine zarf (key = {localUuid}:support.ticket_created).
+    // Edge'den bulut destek biletine zarf (key = {localUuid}:support.ticket_created).
     public static string SupportTicketKey(string localUuid) => localUuid + ":support.ticket_created";
 
     /// <summary>

@@ -9,7 +9,7 @@ namespace RalteTor.Edge.Core;
 /// <summary>
 /// The LIVE count-up bill, from the local mirror only (offline-first — no solver, no
 /// pairing, no cloud). The same `SessionBillBreakdown` the final-bill preview and the
-/// legacy web app use, so the figures the customer sees add up exactly (prebill-spec.md).
+/// legacy web app use, so the figures the customer sees add up exactly.
 /// A pure function: the caller builds the `SessionView` (via `CashierRules.ElapsedSeconds`)
 /// and the table's `OrderView`s.
 /// </summary>

@@ -8,7 +8,7 @@ using RalteTor.Edge.Shared;
 namespace RalteTor.Edge.Core;
 
 /// <summary>
-/// Yazıcı ayarının KAYNAĞI ve KAYDETME yolu (docs/08 §7.3). İki katman vardır:
+/// Yazıcı ayarının KAYNAĞI ve KAYDETME yolu. İki katman vardır:
 /// <list type="bullet">
 /// <item><description><b>appsettings.json</b> (<c>Printer</c>) — sürümle gelen varsayılan + kurulum/fabrika ayarı.</description></item>
 /// <item><description><b>Yerel DB (<c>Meta</c>)</b> — ödül masasındaki "Yazıcı Ayarları" ekranından girilen değer; varsa appsettings'i EZER.</description></item>

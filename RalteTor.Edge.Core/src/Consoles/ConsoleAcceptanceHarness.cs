@@ -91,7 +91,7 @@ public sealed class ConsoleAcceptanceHarness
     }
 
     /// <summary>
-    /// Runs the full phase-3 experiment sequence and writes the two report files.
+    /// Runs the full experiment sequence and writes the two report files.
     /// Cancellation and file errors are recorded as failures, so the caller
     /// always gets a report and can persist the evidence.
     /// </summary>
@@ -187,7 +187,7 @@ public sealed class ConsoleAcceptanceHarness
     // ================= experiment driver =================
 
     /// <summary>
-    /// Runs the phase-3 sequence for one family. Returns quietly when the family
+    /// Runs the experiment sequence for one family. Returns quietly when the family
     /// has no known console: every question that depends on it then derives to
     /// <see cref="Blocked"/> from the missing attempts — there is no fake device.
     /// </summary>
