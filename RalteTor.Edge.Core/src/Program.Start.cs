@@ -59,7 +59,7 @@ public partial class Program
         app.MapGet("/health", () => Results.Ok(new { ok = true, service = "RalteTor.Edge", version }));
         app.MapStatusEndpoints();
 
-        // The agent signs its calls (HMAC, 002 Protocol); these live outside /api/local.
+        // The agent signs its calls (HMAC, Agent.Protocol); these live outside /api/local.
         app.MapPost("/api/agent/pair", PairAgentAsync);
         app.MapPost("/api/agent/heartbeat", AgentHeartbeatAsync);
         app.MapPost("/api/agent/poll", PollAgentCommandsAsync);

@@ -7,7 +7,7 @@ using RalteTor.Edge.Shared;
 namespace RalteTor.Edge.Core;
 
 /// <summary>
-/// Last-known CLOUD-managed (web account) table sessions — the read half of the spec-14 phase-2a
+/// Last-known CLOUD-managed (web account) table sessions — the read half of the
 /// "web account managed at the edge" gate, mirrored from the cloud's `GET /api/edge/sessions`
 /// truth. Replaced wholesale by the 2 s agent poll (empty list == nothing cloud-managed here);
 /// while the refresh has never succeeded or the link is down <see cref="Online"/> is false and
