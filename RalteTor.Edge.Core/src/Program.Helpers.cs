@@ -51,7 +51,7 @@ public partial class Program
     internal static ReportScope ResolveOperator(HttpContext ctx) => StationSectionScope(ctx);
 
     internal static IResult SectionForbidden() =>
-        Results.Json(new { error = "Bu masa yetkili olduğunuz bölümde değil.", code = "SECTION_SCOPE" },
+        Results.Json(new { error = TableSectionGuard.DeniedMessage, code = TableSectionGuard.Code },
             statusCode: StatusCodes.Status403Forbidden);
 
     /// <summary>The role permit comes from the actor's session, not from the client.</summary>

@@ -177,7 +177,7 @@ app.Use(async (ctx, next) =>
             .LogWarning("403 {Method} {Path}: rapor bölüm kapsamı dışı istek ({Reason}).",
                 ctx.Request.Method, ctx.Request.Path, ex.Message);
         ctx.Response.StatusCode = StatusCodes.Status403Forbidden;
-        await ctx.Response.WriteAsJsonAsync(new { error = ex.Message, code = "REPORT_SCOPE" });
+        await ctx.Response.WriteAsJsonAsync(new { error = ex.Message, code = ReportScopeDeniedException.Code });
     }
     catch (LongOpenSessionException ex)
     {
@@ -185,7 +185,7 @@ app.Use(async (ctx, next) =>
         await ctx.Response.WriteAsJsonAsync(new
         {
             error = ex.Message, title = ex.Title,
-            kind = "long_open_approval_required", requiresManagerApproval = true,
+            kind = LongOpenSessionException.Code, requiresManagerApproval = true,
             sessionId = ex.SessionId, tableId = ex.TableId, tableLabel = ex.TableLabel,
             durationText = ex.DurationText, totalAmount = ex.TotalAmount,
         });
@@ -195,7 +195,7 @@ app.Use(async (ctx, next) =>
         ctx.Response.StatusCode = StatusCodes.Status400BadRequest;
         await ctx.Response.WriteAsJsonAsync(new
         {
-            error = ex.Message, kind = "amount_below_minimum", minimumAmount = ex.MinimumAmount,
+            error = ex.Message, kind = TimeBudgetTooLowException.Code, minimumAmount = ex.MinimumAmount,
         });
     }
     catch (CustomerBindChangedException ex)
@@ -338,7 +338,7 @@ app.Use(async (ctx, next) =>
                 ctx.Response.StatusCode = StatusCodes.Status403Forbidden;
                 await ctx.Response.WriteAsJsonAsync(new
                 {
-                    error = "Bu masa yetkili olduğunuz bölümde değil.", code = "SECTION_SCOPE",
+                    error = TableSectionGuard.DeniedMessage, code = TableSectionGuard.Code,
                 });
                 return;
             }
@@ -352,8 +352,8 @@ app.Use(async (ctx, next) =>
                 ctx.Response.StatusCode = StatusCodes.Status403Forbidden;
                 await ctx.Response.WriteAsJsonAsync(new
                 {
-                    error = "Bu rapora yetkiniz yok. Yalnızca yetkili olduğunuz bölümlerin raporunu görebilirsiniz.",
-                    code = "REPORT_SCOPE",
+                    error = ReportScopeDeniedException.VenueWideMessage,
+                    code = ReportScopeDeniedException.Code,
                 });
                 return;
             }

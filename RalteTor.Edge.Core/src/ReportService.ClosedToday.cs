@@ -49,7 +49,7 @@ public sealed partial class ReportService
         // skips the check and gets an empty list for it.
         if (scope.IsRestricted && (table is null || !scope.Allows(table.CategoryId)))
         {
-            throw new ReportScopeDeniedException("Bu bölümün raporuna yetkiniz yok.");
+            throw new ReportScopeDeniedException(ReportScopeDeniedException.SectionMessage);
         }
 
         var sessions = await SessionsAsync(CreateFilter(null, null, null, null, null, null, null, null, false, null), ct);

@@ -168,7 +168,7 @@ public sealed partial class ReportService
 
         if (filter.Counter)
         {
-            throw new ReportScopeDeniedException("Hızlı satış (tezgâh) raporu yalnızca tüm bölümleri görebilen rollere açıktır.");
+            throw new ReportScopeDeniedException(ReportScopeDeniedException.CounterMessage);
         }
 
         // Tables are loaded once and reused for both the table check and the zone-name check
@@ -181,7 +181,7 @@ public sealed partial class ReportService
             // response does not reveal which ids exist.
             if (table is null || !scope.Allows(table.CategoryId))
             {
-                throw new ReportScopeDeniedException("Bu bölümün raporuna yetkiniz yok.");
+                throw new ReportScopeDeniedException(ReportScopeDeniedException.SectionMessage);
             }
         }
 
@@ -206,7 +206,7 @@ public sealed partial class ReportService
             // zones.
             if (selectedZones.Any(zone => !allowedNames.Contains(zone)))
             {
-                throw new ReportScopeDeniedException("Bu bölümün raporuna yetkiniz yok.");
+                throw new ReportScopeDeniedException(ReportScopeDeniedException.SectionMessage);
             }
         }
 

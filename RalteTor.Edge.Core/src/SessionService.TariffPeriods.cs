@@ -266,7 +266,7 @@ public sealed partial class SessionService
         {
             var table = await db.Tables.AsNoTracking().FirstOrDefaultAsync(t => t.Id == session.TableId, ct);
             if (table is null || !scope.Allows(table.CategoryId))
-                throw new ReportScopeDeniedException("Bu bölümün raporuna yetkiniz yok.");
+                throw new ReportScopeDeniedException(ReportScopeDeniedException.SectionMessage);
         }
 
         return await PricingDiagnosticAsync(session, ct);
