@@ -305,7 +305,7 @@ api.MapGet("/update", async (IConfiguration cfg, IUpdateSignatureVerifier verifi
         {
             targetVersion = install.TargetVersion,
             attempts = install.Attempts,
-            maxAttempts = 3,
+            maxAttempts = UpdateInstallJournal.MaxAttempts,
             lastAttemptAt = install.LastAttemptAt,
             result = install.Result,
             error = install.Error

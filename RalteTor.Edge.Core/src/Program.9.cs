@@ -186,7 +186,7 @@ app.MapGet("/api/status", async (EdgeDbContext db, IConfiguration cfg, CloudToke
             manifestConfigured = !string.IsNullOrWhiteSpace(cfg["Update:ManifestUrl"]),
             targetVersion = update.TargetVersion,
             attempts = update.Attempts,
-            maxAttempts = 3,
+            maxAttempts = UpdateInstallJournal.MaxAttempts,
             lastAttemptAt = update.LastAttemptAt,
             result = update.Result,
             error = update.Error,

@@ -315,7 +315,7 @@ try
 
     app.MapPost("/ai/ask", async (HttpContext ctx, AskAiRequest req, AiInsightBuilder insightBuilder, LocalAiProvider ai, CancellationToken ct) =>
     {
-        const int maxQuestionLength = 500;
+        const int maxQuestionLength = AskAiRequest.MaxQuestionLength;
         var question = req.Question?.Trim() ?? string.Empty;
         if (question.Length == 0)
         {

@@ -15,7 +15,7 @@ namespace RalteTor.Edge.Core;
 public static class ReceiptLogoRenderer
 {
     /// <summary>Tallest logo, in dots, that is printed at the top of a receipt.</summary>
-    private const double MaxHeightDots = 160;
+    private const double MaxHeightDots = ReceiptLogo.MaxHeightDots;
 
     /// <summary>
     /// Scales the image down to the paper's printable width and <see cref="MaxHeightDots"/>

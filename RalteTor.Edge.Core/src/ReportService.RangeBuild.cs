@@ -180,7 +180,7 @@ public sealed partial class ReportService
     {
         if (product.MinStock > 0m) return product.MinStock;
         // A floor of zero or below counts as unset, so the result is never zero or negative.
-        return configuredFloor is > 0m and var floor ? floor : 5m;
+        return configuredFloor is > 0m and var floor ? floor : DefaultLowStockFloor;
     }
 
     /// <summary>

@@ -327,7 +327,7 @@ public sealed class SyncWorker : BackgroundService
                 state.Result,
                 state.Error,
                 state.Attempts,
-                3);
+                UpdateInstallJournal.MaxAttempts);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {

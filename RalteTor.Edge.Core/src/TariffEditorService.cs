@@ -83,7 +83,7 @@ public sealed class TariffEditorDiagnostics
 public sealed class TariffEditorService(EdgeDbContext db)
 {
     private const decimal MaxMoney = 99_999_999.99m;
-    private const int MaxNameLength = 255;
+    private const int MaxNameLength = TariffLimits.MaxNameLength;
 
     private static readonly JsonSerializerOptions PayloadJson = new()
     {

@@ -8,7 +8,7 @@ public sealed class UpdateStagePaths
     public UpdateStagePaths(string coreDirectory) => CoreDirectory = coreDirectory;
 
     public string CoreDirectory { get; }
-    public string StageDirectory => Path.Combine(CoreDirectory, "update-staged");
+    public string StageDirectory => Path.Combine(CoreDirectory, UpdateDownloadService.StageDirName);
     public string PackagePath => Path.Combine(StageDirectory, "package.zip");
     public string StagedRecordPath => Path.Combine(StageDirectory, "staged.json");
 

@@ -137,7 +137,7 @@ public sealed class UpdateScheduler : BackgroundService
                 {
                     logger.LogWarning(
                         "v{Version} için {Max} deneme hakkı doldu; otomatik kurulum duruyor, elle kurulum gerekli.",
-                        state.TargetVersion, 3);
+                        state.TargetVersion, UpdateInstallJournal.MaxAttempts);
                 }
                 break;
 
