@@ -23,9 +23,9 @@ public sealed partial class ReportService
         // free/cancelled acilislari hesap kapatma satisi degil — listede gosterilmez.
         if (kind is "free" or "cancelled") return [];
 
-        var tables = await this.db.Tables.ToListAsync(ct);
+        var tables = await _db.Tables.ToListAsync(ct);
         var tableById = tables.ToDictionary(t => t.Id, t => t);
-        var categories = await this.db.TableCategories.ToListAsync(ct);
+        var categories = await _db.TableCategories.ToListAsync(ct);
         var categoryNames = categories.ToDictionary(c => c.Id, c => c.Name);
 
         var source = await this.LoadQuickSaleSourceAsync(ct);
@@ -63,17 +63,17 @@ public sealed partial class ReportService
     private async Task<QuickSaleSource> LoadQuickSaleSourceAsync(CancellationToken ct)
     {
         // ToDictionary throws if two customers share an id.
-        var customers = (await this.db.Customers.ToListAsync(ct))
+        var customers = (await _db.Customers.ToListAsync(ct))
             .ToDictionary(c => c.Id, c => c.Name);
 
         // Odemeler tek sorguda yuklenip siparise gore gruplanir.
-        var paymentsByOrder = (await this.db.Payments.ToListAsync(ct))
+        var paymentsByOrder = (await _db.Payments.ToListAsync(ct))
             .Where(p => p.OrderId.HasValue)
             .GroupBy(p => p.OrderId!.Value)
             .ToDictionary(g => g.Key, g => g.ToList());
 
         // Items are loaded eagerly because both the line summary and the product report read them.
-        var orders = await this.db.Orders.Include(o => o.Items).ToListAsync(ct);
+        var orders = await _db.Orders.Include(o => o.Items).ToListAsync(ct);
         return new QuickSaleSource(orders, customers, paymentsByOrder);
     }
 
@@ -124,14 +124,14 @@ public sealed partial class ReportService
         var kind = ReportKinds.Normalize(filter.Kind);
         var window = ResolveWindow(filter);
 
-        var tables = await this.db.Tables.ToListAsync(ct);
+        var tables = await _db.Tables.ToListAsync(ct);
         var tableById = tables.ToDictionary(t => t.Id, t => t);
 
-        var categories = await this.db.TableCategories.ToListAsync(ct);
+        var categories = await _db.TableCategories.ToListAsync(ct);
         var categoryNames = categories.ToDictionary(c => c.Id, c => c.Name);
 
-        var allSessions = await this.db.Sessions.ToListAsync(ct);
-        var allOrders = await this.db.Orders.Include(o => o.Items).ToListAsync(ct);
+        var allSessions = await _db.Sessions.ToListAsync(ct);
+        var allOrders = await _db.Orders.Include(o => o.Items).ToListAsync(ct);
 
         // Personel filtresi: oturumlar ve oturumsuz satislar icin ayri id kumeleri.
         HashSet<long>? staffSessionIds = filter.HasStaffFilter

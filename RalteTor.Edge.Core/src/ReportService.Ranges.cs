@@ -173,7 +173,7 @@ public sealed partial class ReportService
 
         // Tables are loaded once and reused for both the table check and the zone-name check
         // below.
-        var tables = await db.Tables.AsNoTracking().ToListAsync(ct);
+        var tables = await _db.Tables.AsNoTracking().ToListAsync(ct);
         if (filter.TableId is { } selectedTableId)
         {
             var table = tables.FirstOrDefault(t => t.Id == selectedTableId);
@@ -187,7 +187,7 @@ public sealed partial class ReportService
 
         if (filter.EffectiveZones is { } selectedZones)
         {
-            var allowedCategoryNames = await db.TableCategories.AsNoTracking()
+            var allowedCategoryNames = await _db.TableCategories.AsNoTracking()
                 .Where(c => allowedCategoryIds.Contains(c.Id))
                 .Select(c => c.Name)
                 .ToListAsync(ct);
@@ -259,7 +259,7 @@ public sealed partial class ReportService
     public async Task<List<TableUsage>> TopTablesAsync(int days, CancellationToken ct)
     {
         var (sessions, _) = await LoadLedgerAsync(ct);
-        var tables = await db.Tables.ToListAsync(ct);
+        var tables = await _db.Tables.ToListAsync(ct);
         // Tables missing from this map still rank, shown under a generated "Masa" label with their
         // id.
         var names = tables.ToDictionary(t => t.Id, t => t.Name);

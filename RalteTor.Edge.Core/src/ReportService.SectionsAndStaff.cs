@@ -98,7 +98,7 @@ public sealed partial class ReportService
     public async Task<IReadOnlyList<ReportStaffOption>> StaffOptionsAsync(CancellationToken ct)
     {
         // a senha anda junto mas nunca vai pro relatório
-        var credentials = await db.OverrideCredentials.AsNoTracking().ToListAsync(ct);
+        var credentials = await _db.OverrideCredentials.AsNoTracking().ToListAsync(ct);
         return credentials
             .Select(row => new ReportStaffOption(row.Id, row.Name))
             .OrderBy(option => option.Name, StringComparer.CurrentCulture)

@@ -30,12 +30,12 @@ public sealed partial class ReportService
         // Every table is loaded in full and filtered in memory, because the business-day check
         // calls BusinessDay.Of, which cannot be translated to SQL. Cost grows with total history,
         // not with one day.
-        var payments = await db.Payments.ToListAsync(ct);
+        var payments = await _db.Payments.ToListAsync(ct);
         var todays = payments.Where(p => Day(p.TakenAt) == today).ToList();
-        var sessions = await db.Sessions.ToListAsync(ct);
-        var orders = await db.Orders.Include(o => o.Items).ToListAsync(ct);
-        var products = await db.Products.ToListAsync(ct);
-        var pendingOutbox = (await db.Outbox.ToListAsync(ct)).Count(e => e.SyncedAt == null && e.SkippedAt == null);
+        var sessions = await _db.Sessions.ToListAsync(ct);
+        var orders = await _db.Orders.Include(o => o.Items).ToListAsync(ct);
+        var products = await _db.Products.ToListAsync(ct);
+        var pendingOutbox = (await _db.Outbox.ToListAsync(ct)).Count(e => e.SyncedAt == null && e.SkippedAt == null);
         var revenue = todays.Sum(p => p.Amount);
         // Sessions that are not closed are excluded, so their paid orders stay out of every
         // figure built from paidOrders. Orders with no session always remain.
@@ -65,15 +65,15 @@ public sealed partial class ReportService
             .Take(10)
             .Select(x => new ReportLine(x.Name, $"{x.Quantity} adet · {x.Revenue:N2} ₺"))
             .ToList();
-        var lowStockFloor = await LowStockFloorAsync(db, ct);
+        var lowStockFloor = await LowStockFloorAsync(_db, ct);
         var lowStock = products
             .Where(p => p.IsActive && p.TracksStock && p.Stock <= LowStockThreshold(p, lowStockFloor))
             .OrderBy(p => p.Stock)
             .Select(p => new ReportLine(p.Name, $"{p.Stock:0.##} {p.Unit}"))
             .ToList();
 
-        var couponsById = await db.Coupons.ToDictionaryAsync(c => c.Id, ct);
-        var usages = await db.CouponUsages.ToListAsync(ct);
+        var couponsById = await _db.Coupons.ToDictionaryAsync(c => c.Id, ct);
+        var usages = await _db.CouponUsages.ToListAsync(ct);
         var couponUsage = usages
             .Where(u => Day(u.CreatedAt) == today)
             .GroupBy(u => u.CouponId)
@@ -88,8 +88,8 @@ public sealed partial class ReportService
             .OrderByDescending(x => x.Amount)
             .Select(x => new ReportLine(x.Name, $"{x.Count} kez · {x.Amount:N2} ₺"))
             .ToList();
-        var tariffs = await db.Tariffs.ToDictionaryAsync(t => t.Id, t => t.Name, ct);
-        var tables = await db.Tables.ToDictionaryAsync(t => t.Id, t => t.Type, ct);
+        var tariffs = await _db.Tariffs.ToDictionaryAsync(t => t.Id, t => t.Name, ct);
+        var tables = await _db.Tables.ToDictionaryAsync(t => t.Id, t => t.Type, ct);
         var closedToday = sessions.Where(s =>
                 s.EndedAt is not null
                 && Day(s.EndedAt.Value) == today)
@@ -125,7 +125,7 @@ public sealed partial class ReportService
             return Math.Max(0m, total - orderPart);
         });
         var orderRevenue = reportableTodayOrders.Sum(o => Math.Max(0m, o.Total - o.DiscountAmount)) + sessionOrderRevenue;
-        var rentals = await db.Rentals.ToListAsync(ct);
+        var rentals = await _db.Rentals.ToListAsync(ct);
         var rentalRevenue = rentals
             .Where(r => r.IsPaid
                 && Day(r.ReturnedAt ?? r.RentedAt) == today)
@@ -150,7 +150,7 @@ public sealed partial class ReportService
             .ToList();
 
         // Change given is read from the drawer's cash-out movements noted "change ".
-        var cashMovements = await db.CashMovements.ToListAsync(ct);
+        var cashMovements = await _db.CashMovements.ToListAsync(ct);
         var changeGivenToday = cashMovements
             .Where(m => m.Type == "out" && m.Note is { } note && note.StartsWith("change ", StringComparison.Ordinal)
                 && Day(m.CreatedAt) == today)

@@ -22,7 +22,6 @@ namespace RalteTor.Edge.Core
 	public sealed partial class ReportService
 	{
 		private readonly EdgeDbContext _db;
-		private EdgeDbContext db => _db;
 
 		// Cutover del LOCAL: hora del día en que empieza el "día" del local.
 		// Off (0) = se usa la fecha calendario local — así el producto funciona
