@@ -244,33 +244,33 @@ public sealed partial class ReportService
 
             WalkIncoming(targetId, null, 1);
 
-            var targetNet = target.TotalAmount;
+            var targetGross = target.TotalAmount;
             // A share is made only when the target would count as revenue; otherwise each source
             // gets zero with its gross kept.
-            var applyTax = target.Status == SessionState.Closed
+            var countsAsRevenue = target.Status == SessionState.Closed
                            && !target.IsFree
                            && !target.RefundedAt.HasValue
-                           && targetNet > 0m;
-            var taxTotal = applyTax ? NetSessionRevenue(target) : 0m;
+                           && targetGross > 0m;
+            var netRevenue = countsAsRevenue ? NetSessionRevenue(target) : 0m;
 
-            var remaining = taxTotal;
+            var remaining = netRevenue;
             foreach (var source in sourceOrder)
             {
                 var grossRaw = grossBySource[source];
                 var grossCharged = Math.Round(grossRaw, 2, MidpointRounding.AwayFromZero);
-                if (!applyTax || taxTotal <= 0m)
+                if (!countsAsRevenue || netRevenue <= 0m)
                 {
                     shares.Add(new TransferShare(source, targetId, 0m, grossCharged));
                     continue;
                 }
 
                 // Example: target gross 100, net 80; a source with gross 25 gets 25 × 0.8 = 20.
-                var taxRaw = Math.Round(grossRaw * (taxTotal / targetNet), 2, MidpointRounding.AwayFromZero);
+                var shareRaw = Math.Round(grossRaw * (netRevenue / targetGross), 2, MidpointRounding.AwayFromZero);
                 // Clamping to what remains keeps rounded shares from summing above the net; later
                 // sources absorb any shortfall and may get less.
-                var taxCharged = Math.Clamp(taxRaw, 0m, remaining);
-                remaining -= taxCharged;
-                shares.Add(new TransferShare(source, targetId, taxCharged, grossCharged));
+                var netShare = Math.Clamp(shareRaw, 0m, remaining);
+                remaining -= netShare;
+                shares.Add(new TransferShare(source, targetId, netShare, grossCharged));
             }
 
             void WalkIncoming(long cur, decimal? upperBound, double factor)
@@ -282,10 +282,10 @@ public sealed partial class ReportService
                     var from = leg.FromSessionId;
                     // A leg's minutes are capped by the minutes carried out of the session walked
                     // from, so upstream time cannot exceed what reached the target.
-                    var upd = upperBound == null
+                    var carriedMinutes = upperBound == null
                         ? leg.DurationMinutes
                         : Math.Min(upperBound.Value, leg.DurationMinutes);
-                    if (upd <= 0) continue;
+                    if (carriedMinutes <= 0) continue;
 
                     // A source that never received a transfer itself, or one already on the current
                     // path, is a leaf: its charge is scaled by the fraction of time carried forward.
@@ -303,9 +303,9 @@ public sealed partial class ReportService
                         : 0;
                     if (sessionDur <= 0) continue;
 
-                    // factor2 is the share of this source's occupied time that reached the target;
+                    // carriedFactor is the share of this source's occupied time that reached the target;
                     // example, 30 of 60 minutes under factor 1 gives 0.5.
-                    var factor2 = factor * ((double)upd / sessionDur);
+                    var carriedFactor = factor * ((double)carriedMinutes / sessionDur);
                     // A session met again on the current path is booked at its full charge instead
                     // of recursing, which ends the cycle.
                     if (!activePath.Add(from))
@@ -315,7 +315,7 @@ public sealed partial class ReportService
                                               + leg.Amount;
                         continue;
                     }
-                    WalkIncoming(from, upd, factor2);
+                    WalkIncoming(from, carriedMinutes, carriedFactor);
                     // Removing on return lets the same session be reached again through a
                     // different branch.
                     activePath.Remove(from);
