@@ -111,11 +111,11 @@ public sealed partial class ReportService
             var sess = ledgerSessions.Where(s => s.Day == day).ToList();
             // Session revenue for a day is its own usage plus the time part of consumption shares
             // paid that day.
-            var ord = sess.Sum(s => s.UsageAmount)
+            var sessionRevenue = sess.Sum(s => s.UsageAmount)
                 + hoursByPaidDay.GetValueOrDefault(day);
             var direct = directOrders.Where(o => o.Day == day).Sum(o => o.Total);
             daily.Add(new DayBucket(day, day.ToString("dd.MM", CultureInfo.CurrentCulture),
-                sess.Count, ord, direct, ord + direct));
+                sess.Count, sessionRevenue, direct, sessionRevenue + direct));
         }
 
         var windowSessionRevenue = ledgerSessions.Sum(s => s.UsageAmount)
@@ -182,18 +182,18 @@ public sealed partial class ReportService
         // A null filter behaves like no filter with kind "all", which resolves to the current
         // business day.
         filter ??= new ReportFilter(null, null, null, null, null, "all", false, null, null);
-        DateTime window;
+        DateTime today;
         DateTimeOffset windowStartTime, windowEndTime;
         if (filter.From is null && filter.To is null)
         {
-            window = BusinessDay.Of(_clock.GetUtcNow(), _cutoverHour, _zone);
-            var dayStart = window.Date;
+            today = BusinessDay.Of(_clock.GetUtcNow(), _cutoverHour, _zone);
+            var dayStart = today.Date;
             windowStartTime = ToZoneInstant(dayStart.AddHours(_cutoverHour));
-            var nextDay = window.Date.AddDays(1);
+            var nextDay = today.Date.AddDays(1);
             // The end instant is one tick before the next cutover, so the window is inclusive on
             // both ends and never overlaps the following business day.
             windowEndTime = ToZoneInstant(nextDay.AddHours(_cutoverHour)).AddTicks(-1);
-            return new ResolvedWindow(windowStartTime, windowEndTime, window, window, true);
+            return new ResolvedWindow(windowStartTime, windowEndTime, today, today, true);
         }
 
         // With no end given, the current instant is the end.
@@ -235,11 +235,11 @@ public sealed partial class ReportService
     /// geçersiz (ileri alınmış) saat bir saat kaydırılır.</summary>
     private DateTimeOffset ToZoneInstant(DateTime wallClock)
     {
-        var locals = DateTime.SpecifyKind(wallClock, DateTimeKind.Unspecified);
+        var local = DateTime.SpecifyKind(wallClock, DateTimeKind.Unspecified);
         // A wall-clock hour skipped by a daylight-saving jump has no instant; moving it one hour
         // forward gives the first valid instant after the gap.
-        if (_zone.IsInvalidTime(locals)) locals = locals.AddHours(1);
-        return new DateTimeOffset(locals, _zone.GetUtcOffset(locals));
+        if (_zone.IsInvalidTime(local)) local = local.AddHours(1);
+        return new DateTimeOffset(local, _zone.GetUtcOffset(local));
     }
 
     private static TimeOnly? ParseClockTime(string? text, string fieldLabel)

@@ -243,13 +243,13 @@ public sealed partial class ReportService
         var (sessions, _) = await LoadLedgerAsync(ct);
         // Sessions are grouped by business day, so the window counts business days, not calendar
         // days.
-        var window = sessions.Where(s => s.Day >= WindowStart(days)).ToList();
+        var windowSessions = sessions.Where(s => s.Day >= WindowStart(days)).ToList();
         return Enumerable.Range(0, 24)
             .Select(hour =>
             {
                 // Each of the 24 hours always gets a bucket, with zero count and zero revenue when
                 // no session started in it.
-                var inHour = window.Where(s => s.StartHour == hour).ToList();
+                var inHour = windowSessions.Where(s => s.StartHour == hour).ToList();
                 return new HourBucket(hour, $"{hour:00}:00", inHour.Count, inHour.Sum(s => s.TotalAmount));
             })
             .ToList();

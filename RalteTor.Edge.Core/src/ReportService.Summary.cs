@@ -156,11 +156,11 @@ public sealed partial class ReportService
                 && Day(m.CreatedAt) == today)
             .Sum(m => m.Amount);
         var collectionsByMethod = CollectionsByMethod(todays, reversedPaymentsToday, changeGivenToday);
-        var collectedCash = collectionsByMethod
+        var methodLines = collectionsByMethod
             .Select(c => new ReportLine(c.Method, c.Text))
             .ToList();
-        // Only collected methods go into the collected total. collectedCash lists every method.
-        var collectedByMethod = collectionsByMethod.Where(c => c.IsCollected)
+        // Only collected methods go into the collected total. methodLines lists every method.
+        var collectedTotal = collectionsByMethod.Where(c => c.IsCollected)
             .Sum(c => c.Net);
         var closedTodaySessionIds = closedToday.Select(s => s.Id).ToHashSet();
         // Money taken today for a session that closed on an earlier day settles an old bill.
@@ -171,7 +171,7 @@ public sealed partial class ReportService
             FromEarlier: fromEarlier,
             Refunds: reversedPaymentsToday.Sum(p => p.Amount),
             ChangeGiven: changeGivenToday,
-            Total: collectedByMethod);
+            Total: collectedTotal);
         var receivableToday = reportableClosedToday.Sum(s => Math.Max(0m, NetSessionRevenue(s) - s.PaidAmount));
         var freeToday = closedToday.Where(s => s.Status == SessionState.Closed && s.IsFree).ToList();
 
@@ -184,7 +184,7 @@ public sealed partial class ReportService
             sessions.Count(s => s.Status is SessionState.Active or SessionState.Paused),
             paidOrders.Count,
             pendingOutbox,
-            collectedCash,
+            methodLines,
             topProducts,
             lowStock,
             sessionRevenue,
@@ -202,7 +202,7 @@ public sealed partial class ReportService
                 .ToList(),
             couponUsage,
             billedRevenue,
-            collectedByMethod,
+            collectedTotal,
             receivableToday,
             freeToday.Count,
             freeToday.Sum(s => s.FreeAmount),
