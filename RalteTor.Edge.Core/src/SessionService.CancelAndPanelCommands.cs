@@ -23,7 +23,7 @@ public sealed partial class SessionService
             throw new InvalidOperationException("İptal gerekçesi zorunlu.");
         // Authorization is checked after the reason is validated and before any change, so a
         // rejected PIN leaves orders and stock untouched.
-        var (ovRes, _, via) = await AuthorizeReversalAsync(rolePermit, managerPin, "session.cancel",
+        var (approver, _, via) = await AuthorizeReversalAsync(rolePermit, managerPin, "session.cancel",
             "Oturum iptali için iptal yetkisi veya iptal yetkili yönetici PIN'i gerekli.", ct);
         // Açık adisyonların içindeki ürüne bağlı stok geri yüklenir.
         var orders = await db.Orders.Include(o => o.Items)
@@ -53,10 +53,10 @@ public sealed partial class SessionService
         await AgentService.EnqueueForStationAsync(db, s.TableId, "lock", new { reason = "session_cancelled" }, ct);
         // The trimmed reason is used in the event, the reversal and the log, so all three store
         // the same text.
-        Enqueue(s.LocalUuid, "session.cancelled", new { Reason = reason.Trim(), AuthorizedBy = ovRes?.UserId, Ended = s.EndedAt });
+        Enqueue(s.LocalUuid, "session.cancelled", new { Reason = reason.Trim(), AuthorizedBy = approver?.UserId, Ended = s.EndedAt });
         db.Reversals.Add(new LocalReversal
         {
-            SessionId = s.Id, Reason = reason.Trim(), AuthBy = ovRes?.UserId,
+            SessionId = s.Id, Reason = reason.Trim(), AuthBy = approver?.UserId,
             OriginShiftId = await OriginShiftIdAsync(s.Id, ct), CreatedAt = s.EndedAt!.Value
         });
         var iptalTable = await TableLabelAsync(s.TableId, ct);

@@ -155,7 +155,7 @@ public sealed partial class SessionService
         // The gross total is time charges plus paid orders plus any amount transferred into this
         // session.
         session.TotalAmount = rentalSum + ordersSum + session.TransferredAmount;
-        var safe = session.TotalAmount;
+        var gross = session.TotalAmount;
 
         var discountLines = new List<DiscountLine>(); var autoDiscount = 0m;
         // Visit and campaign discounts are only computed when neither a coupon nor points are
@@ -165,12 +165,12 @@ public sealed partial class SessionService
         {
             var localNow = _clock.GetLocalNow();
             VisitDiscountOffer visit = applyVisitDiscount && visitDiscounts is not null && effectiveCustomerId is long visitCustomer
-                ? await visitDiscounts.ComputeForCustomerAsync(visitCustomer, safe, localNow, ct,
+                ? await visitDiscounts.ComputeForCustomerAsync(visitCustomer, gross, localNow, ct,
                     session.CustomerVerifiedVisitDaysJson)
                 : new(false, 0, 0m, 0m, 0m, 0, 0m);
             var campaign = applyCampaign && campaigns is not null
                 ? await campaigns.ComputeAsync(session.ArrivedAt ?? session.StartedAt, effectiveCustomerId,
-                    safe, localNow, ct)
+                    gross, localNow, ct)
                 : new CampaignOffer(false, 0L, string.Empty, string.Empty, 0m, 0m, 0m, true);
             // Combine decides whether the visit discount, the campaign or both may apply together.
             // Each applying offer adds its own line and amount.
@@ -199,18 +199,18 @@ public sealed partial class SessionService
         var discountAmount = 0m;
         if (!string.IsNullOrEmpty(couponCode))
         {
-            var check = await coupons.ValidateAsync(couponCode, safe, effectiveCustomerId, ct);
+            var check = await coupons.ValidateAsync(couponCode, gross, effectiveCustomerId, ct);
             discountAmount = check.Valid ? check.Discount : 0m;
             discountReason = check.Valid ? $"Kupon: {check.Code}" : $"Kupon (geçersiz): {couponCode}";
             discountKind = "coupon";
             if (check.Valid && discountAmount > 0)
                 await coupons.RecordUsageAsync(couponCode, effectiveCustomerId, session.Id, discountAmount,
-                    ct, safe, session.LocalUuid, null, null);
+                    ct, gross, session.LocalUuid, null, null);
         }
         else if (pointsToRedeem is > 0 && effectiveCustomerId is long cid)
         {
             var redeem = await loyalty.RedeemAsync(cid, pointsToRedeem.Value, ct,
-                session.Id, session.LocalUuid, safe, session.CustomerVerificationCode,
+                session.Id, session.LocalUuid, gross, session.CustomerVerificationCode,
                 session.CustomerBindVersion <= 0 ? null : session.CustomerBindVersion);
             if (!redeem.Ok)
                 throw new InvalidOperationException(redeem.Message);
@@ -220,7 +220,7 @@ public sealed partial class SessionService
         }
         else if (discount is not null)
         {
-            (manualDiscount, authorizedBy) = await DiscountPolicy.ApplyAsync(ov, db, safe, discount, ct);
+            (manualDiscount, authorizedBy) = await DiscountPolicy.ApplyAsync(ov, db, gross, discount, ct);
             // A manual discount adds to any visit or campaign discount already gathered, rather
             // than replacing it.
             discountAmount = manualDiscount + autoDiscount;
@@ -253,18 +253,18 @@ public sealed partial class SessionService
                 ? new List<long>()
                 : (await db.Products.Where(p => productIds.Contains(p.Id) && p.CategoryId != null)
                     .Select(p => p.CategoryId!.Value).ToListAsync(ct)).Distinct().ToList();
-            var promo = await promotions.EvaluateAsync(safe, effectiveCustomerId, categoryIds, ct);
+            var promo = await promotions.EvaluateAsync(gross, effectiveCustomerId, categoryIds, ct);
             if (promo.Applies && promo.Discount > 0)
             {
                 discountAmount = promo.Discount;
                 discountReason = $"Kampanya: {promo.Name}";
                 discountKind = "promotion";
                 await promotions.RecordRedemptionAsync(promo.PromotionId, effectiveCustomerId,
-                    session.Id, discountAmount, safe, ct, session.LocalUuid);
+                    session.Id, discountAmount, gross, ct, session.LocalUuid);
             }
         }
         // The discount never exceeds the gross total, so net cannot go below zero.
-        if (discountAmount > safe) discountAmount = safe;
+        if (discountAmount > gross) discountAmount = gross;
         discountAmount = Math.Round(discountAmount, 2, MidpointRounding.AwayFromZero);
 
         var paidSoFar = Math.Round((await db.Payments.Where(p => p.SessionId == session.Id)
@@ -279,7 +279,7 @@ public sealed partial class SessionService
             // already paid leave a remainder of 150. The discount grows to 200, net becomes 100
             // and outstanding becomes 0, so nothing more is collected. A negative remainder is
             // clamped to 0, so prepayments above the bill add no free amount.
-            freeRemainder = Math.Round(Math.Max(0m, safe - discountBeforeFree - paidSoFar), 2,
+            freeRemainder = Math.Round(Math.Max(0m, gross - discountBeforeFree - paidSoFar), 2,
                 MidpointRounding.AwayFromZero);
             if (freeRemainder > 0)
             {
@@ -301,7 +301,7 @@ public sealed partial class SessionService
         if (freeRemainder > 0)
             breakdown = [.. breakdown, new DiscountLine("free", freeRemainder, $"İkram: kalan ({resolvedFreeReason})")];
 
-        var net = Math.Round(safe - discountAmount, 2, MidpointRounding.AwayFromZero);
+        var net = Math.Round(gross - discountAmount, 2, MidpointRounding.AwayFromZero);
         var outstanding = Math.Round(net - paidSoFar, 2, MidpointRounding.AwayFromZero);
         // Outstanding is clamped at zero when prepayments exceed net. The excess is handled as an
         // overpayment below.
@@ -316,8 +316,8 @@ public sealed partial class SessionService
         {
             Enqueue($"discount-{session.LocalUuid}", "discount.applied", new
             {
-                scope = "session", safe, amount = discountAmount,
-                percent = DiscountMath.EffectivePercent(safe, discountAmount),
+                scope = "session", safe = gross, amount = discountAmount,
+                percent = DiscountMath.EffectivePercent(gross, discountAmount),
                 authorizedBy, reason = discountReason,
                 autoAmount = autoDiscount, manualAmount = manualDiscount, freeAmount = freeRemainder
             });
@@ -400,7 +400,7 @@ public sealed partial class SessionService
             OrdersAmount = ordersSum,
             DiscountAmount = discountAmount,
             NetAmount = net,
-            TotalAmount = safe,
+            TotalAmount = gross,
             DiscountAuthorizedBy = authorizedBy,
             PaymentMethod = paymentMethod,
             CustomerId = effectiveCustomerId,

@@ -75,20 +75,20 @@ public sealed partial class SessionService
                     break;
                 case "balance":
                     // Bakiye-pays: ön ödemeli bakiyeye GERİ YÜKLE (tahsil yansımaz), snapshot bırak.
-                    if (p.CustomerId is { } wuid &&
-                        await db.Customers.FindAsync(new object[] { wuid }, ct) is { } wu)
+                    if (p.CustomerId is { } customerId &&
+                        await db.Customers.FindAsync(new object[] { customerId }, ct) is { } customer)
                     {
-                        var before = wu.Balance;
-                        wu.Balance += p.Amount;
-                        var wm = new LocalBalanceMovement
+                        var before = customer.Balance;
+                        customer.Balance += p.Amount;
+                        var movement = new LocalBalanceMovement
                         {
-                            CustomerId = wuid, Delta = p.Amount, Reason = "refund",
-                            BalanceBefore = before, BalanceAfter = wu.Balance,
+                            CustomerId = customerId, Delta = p.Amount, Reason = "refund",
+                            BalanceBefore = before, BalanceAfter = customer.Balance,
                             AuthBy = approver?.UserId, PaymentMethod = "balance",
                             SessionId = s.Id, PaymentId = p.Id, CreatedAt = now
                         };
-                        db.BalanceMovements.Add(wm);
-                        OutboxWriter.EnqueueBalanceMovement(db, wm, "customer.balance.refunded", s.LocalUuid, p.LocalUuid);
+                        db.BalanceMovements.Add(movement);
+                        OutboxWriter.EnqueueBalanceMovement(db, movement, "customer.balance.refunded", s.LocalUuid, p.LocalUuid);
                         balanceRefund += p.Amount;
                     }
                     break;
@@ -98,43 +98,43 @@ public sealed partial class SessionService
         // Puanlar: bu seans kazandırdıysa kazanılan puan geri alınır (bakiyeyi aşmaz),
         // bu seans harcattıysa harcanan puan geri yüklenir.
         var loyaltyRefunded = 0m;
-        var lmovs = await db.LoyaltyMovements.Where(m => m.SessionId == s.Id).ToListAsync(ct);
-        foreach (var m in lmovs.Where(m => m.Reason == "earn" && m.Delta > 0))
+        var loyaltyMovements = await db.LoyaltyMovements.Where(m => m.SessionId == s.Id).ToListAsync(ct);
+        foreach (var m in loyaltyMovements.Where(m => m.Reason == "earn" && m.Delta > 0))
         {
-            if (await db.Customers.FindAsync(new object[] { m.CustomerId }, ct) is { } lu)
+            if (await db.Customers.FindAsync(new object[] { m.CustomerId }, ct) is { } customer)
             {
                 // Points already spent are not pushed below zero. Example: earned 50, holding 30,
                 // so 30 is taken back and loyaltyRefunded grows by 30, not 50.
-                var take = Math.Min(m.Delta, lu.LoyaltyPoints);
-                var pbefore = lu.LoyaltyPoints;
-                lu.LoyaltyPoints -= take;
-                var lm = new LocalLoyaltyMovement
+                var take = Math.Min(m.Delta, customer.LoyaltyPoints);
+                var pointsBefore = customer.LoyaltyPoints;
+                customer.LoyaltyPoints -= take;
+                var movement = new LocalLoyaltyMovement
                 {
                     CustomerId = m.CustomerId, Delta = -take, Reason = "refund",
-                    SessionId = s.Id, PointsBefore = pbefore, PointsAfter = lu.LoyaltyPoints, CreatedAt = now
+                    SessionId = s.Id, PointsBefore = pointsBefore, PointsAfter = customer.LoyaltyPoints, CreatedAt = now
                 };
-                db.LoyaltyMovements.Add(lm);
-                OutboxWriter.EnqueueLoyaltyMovement(db, lm, "customer.points.adjusted", s.LocalUuid);
+                db.LoyaltyMovements.Add(movement);
+                OutboxWriter.EnqueueLoyaltyMovement(db, movement, "customer.points.adjusted", s.LocalUuid);
                 loyaltyRefunded += take;
             }
         }
         // Spent points are always restored in full. They are not added to loyaltyRefunded, which
         // counts only points clawed back.
-        foreach (var m in lmovs.Where(m => m.Reason == "redeem" && m.Delta < 0))
+        foreach (var m in loyaltyMovements.Where(m => m.Reason == "redeem" && m.Delta < 0))
         {
-            if (await db.Customers.FindAsync(new object[] { m.CustomerId }, ct) is { } lu)
+            if (await db.Customers.FindAsync(new object[] { m.CustomerId }, ct) is { } customer)
             {
                 var back = -m.Delta;
-                var pbefore = lu.LoyaltyPoints;
-                lu.LoyaltyPoints += back;
-                var lm = new LocalLoyaltyMovement
+                var pointsBefore = customer.LoyaltyPoints;
+                customer.LoyaltyPoints += back;
+                var movement = new LocalLoyaltyMovement
                 {
                     CustomerId = m.CustomerId, Delta = back, Reason = "refund",
                     SessionId = s.Id, MonetaryValue = m.MonetaryValue,
-                    PointsBefore = pbefore, PointsAfter = lu.LoyaltyPoints, CreatedAt = now
+                    PointsBefore = pointsBefore, PointsAfter = customer.LoyaltyPoints, CreatedAt = now
                 };
-                db.LoyaltyMovements.Add(lm);
-                OutboxWriter.EnqueueLoyaltyMovement(db, lm, "customer.points.refunded", s.LocalUuid);
+                db.LoyaltyMovements.Add(movement);
+                OutboxWriter.EnqueueLoyaltyMovement(db, movement, "customer.points.refunded", s.LocalUuid);
             }
         }
 
@@ -145,8 +145,8 @@ public sealed partial class SessionService
         {
             // The usage count floors at zero and is not decremented when the coupon is missing.
             // The reversing usage row is written either way.
-            if (await db.Coupons.FindAsync(new object[] { u.CouponId }, ct) is { } c0 && c0.UsageCount > 0)
-                c0.UsageCount -= 1;
+            if (await db.Coupons.FindAsync(new object[] { u.CouponId }, ct) is { } coupon && coupon.UsageCount > 0)
+                coupon.UsageCount -= 1;
             var reversalUsage = new LocalCouponUsage
             {
                 CouponId = u.CouponId, CustomerId = u.CustomerId, SessionId = s.Id,

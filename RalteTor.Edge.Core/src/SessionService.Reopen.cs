@@ -72,7 +72,7 @@ public sealed partial class SessionService
         await using var tx = db.Database.IsRelational() ? await db.Database.BeginTransactionAsync(ct) : null;
 
         var now = _clock.GetUtcNow();
-        var why = reason.Trim();
+        var reasonText = reason.Trim();
         var originShiftId = await OriginShiftIdAsync(sessionId, ct);
 
         var payments = await db.Payments.Where(p => p.SessionId == sessionId).ToListAsync(ct);
@@ -131,7 +131,7 @@ public sealed partial class SessionService
             db.Payments.Add(new LocalPayment
             {
                 SessionId = sessionId, CustomerId = payment.CustomerId, Amount = -payment.Amount, Method = payment.Method,
-                Type = "reversal", Note = "Geri alma: " + why, TakenAt = now,
+                Type = "reversal", Note = "Geri alma: " + reasonText, TakenAt = now,
                 IdempotencyKey = ReopenLinkPrefix + payment.LocalUuid
             });
         }
@@ -253,7 +253,7 @@ public sealed partial class SessionService
 
         db.Reversals.Add(new LocalReversal
         {
-            SessionId = sessionId, Reason = why, AuthBy = authBy, OriginShiftId = originShiftId, CreatedAt = now
+            SessionId = sessionId, Reason = reasonText, AuthBy = authBy, OriginShiftId = originShiftId, CreatedAt = now
         });
 
         var eventKeyPrefix = s.LocalUuid + ":";
@@ -265,7 +265,7 @@ public sealed partial class SessionService
         OutboxWriter.EnqueueSessionReopened(db, s.LocalUuid, sequence, new
         {
             version = 1,
-            reason = why,
+            reason = reasonText,
             authBy,
             reopenedAt = now,
             sequence,
@@ -285,7 +285,7 @@ public sealed partial class SessionService
         var tableLabel = await TableLabelAsync(tableId, ct);
         await LogAsync("session.reopened",
             string.Format("Masa {0} hesabı geri alındı (#{1}) — gerekçe: {2}{3}{4}",
-                tableLabel, sessionId, why, offShiftNote,
+                tableLabel, sessionId, reasonText, offShiftNote,
                 waived ? " [onaylayan PIN'i sorulmadı — işletme ayarı]" : string.Empty),
             ct, cashOut + cardOut + balanceBack, waived ? "permission" : "password", sessionId, "session");
 

@@ -112,27 +112,27 @@ public sealed partial class SessionService
             var sourceTable = await db.Tables.FindAsync(new object[] { source.TableId }, ct);
             var sourceTableName = sourceTable?.Name ?? source.TableId.ToString();
 
-            var listSrcOrders = await db.Orders.Where(o => o.SessionId == source.Id && o.Status == "open")
+            var sourceOrders = await db.Orders.Where(o => o.SessionId == source.Id && o.Status == "open")
                 .ToListAsync(ct);
 
             decimal transferOrderAmount = 0m;
-            foreach (var op in listSrcOrders)
+            foreach (var order in sourceOrders)
             {
-                transferOrderAmount += op.Total;
+                transferOrderAmount += order.Total;
                 // An order moved more than once keeps the first table it came from.
-                if (op.TransferredFromTable is null)
-                    op.TransferredFromTable = sourceTableName;
+                if (order.TransferredFromTable is null)
+                    order.TransferredFromTable = sourceTableName;
 
-                op.SessionId = target.Id;
-                op.TableId = target.TableId;
-                Enqueue(op.LocalUuid, "order.updated", new
+                order.SessionId = target.Id;
+                order.TableId = target.TableId;
+                Enqueue(order.LocalUuid, "order.updated", new
                 {
-                    total = op.Total,
-                    status = op.Status,
+                    total = order.Total,
+                    status = order.Status,
                     sessionId = target.Id,
                     tableId = target.TableId,
                     transferred = true,
-                    transferredFromTable = op.TransferredFromTable,
+                    transferredFromTable = order.TransferredFromTable,
                 });
             }
 

@@ -96,10 +96,10 @@ public sealed partial class SessionService(
         {
             // Signal, never a money write: the endpoint turns this into a PIN challenge and the client re-sends with the manager PIN.
             var timeAmount = await ComputeAmountAsync(s, now, ct);
-            var groupTotals = await db.Orders.Where(o => o.SessionId == s.Id && o.Status == "open").Select(o => o.Total).ToListAsync(ct);
-            var groupProducts = groupTotals.Sum();
+            var openOrderTotals = await db.Orders.Where(o => o.SessionId == s.Id && o.Status == "open").Select(o => o.Total).ToListAsync(ct);
+            var openOrdersTotal = openOrderTotals.Sum();
             // Rounded to cents away from zero, so 12.345 shows as 12.35.
-            var gross = Math.Round(timeAmount + groupProducts + s.TransferredAmount, 2, MidpointRounding.AwayFromZero);
+            var gross = Math.Round(timeAmount + openOrdersTotal + s.TransferredAmount, 2, MidpointRounding.AwayFromZero);
             // Missing row => null, and the client keeps its own fallback.
             var closingTable = await db.Tables.FindAsync(new object[] { s.TableId }, ct);
             throw new LongOpenSessionException(s.Id, s.TableId, closingTable?.Name, SessionMath.CalendarElapsed(s, now), gross);
@@ -150,8 +150,8 @@ public sealed partial class SessionService(
     // Seat on a reservation: a booking seats from its start minus the early-arrival grace until its end. Earliest ReservedAt wins when several apply.
     private async Task<LocalReservation?> FindSeatableReservationAsync(long tableId, DateTimeOffset now, CancellationToken ct)
     {
-        var cands = await db.Reservations.Where(r => r.TableId == tableId && (r.Status == "booked" || r.Status == "confirmed")).ToListAsync(ct);
-        return cands
+        var candidates = await db.Reservations.Where(r => r.TableId == tableId && (r.Status == "booked" || r.Status == "confirmed")).ToListAsync(ct);
+        return candidates
             .Where(r => now >= r.ReservedAt.AddMinutes(-EarlyArrivalGraceMinutes) && now <= r.ReservedAt.AddMinutes(r.DurationMinutes))
             .OrderBy(r => r.ReservedAt).FirstOrDefault();
     }
