@@ -213,8 +213,7 @@ public partial class Program
                 // when there is no user id or no matching credential record.
                 incomingName = owner?.Name ?? incomingName;
             }
-            var value = await shifts.HandoverAsync(id, req.CountedCash, incomingName, req.OpeningFloat, ct);
-            return Results.Ok(value);
+            return Results.Ok(await shifts.HandoverAsync(id, req.CountedCash, incomingName, req.OpeningFloat, ct));
         });
         app.MapPost("/api/local/shifts", async (OpenShiftRequest req, ShiftService shifts, CancellationToken ct) => {
             var shift = await shifts.OpenAsync(req.OpenedBy, req.OpeningFloat, ct);
@@ -246,26 +245,22 @@ public partial class Program
     {
         app.MapPost("/api/local/sync/now", async (SyncService sync, CancellationToken ct) =>
         {
-            var value = await sync.FlushAsync(ct);
-            return Results.Ok(value);
+            return Results.Ok(await sync.FlushAsync(ct));
         });
         app.MapGet("/api/local/sync/status", async (SyncService sync, CancellationToken ct) =>
         {
-            var value = await sync.StatusAsync(ct);
-            return Results.Ok(value);
+            return Results.Ok(await sync.StatusAsync(ct));
         });
         app.MapGet("/api/local/sync/outbox/skipped", async (SyncService sync, CancellationToken ct) =>
         {
-            var value = await sync.SkippedDetailsAsync(ct);
-            return Results.Ok(value);
+            return Results.Ok(await sync.SkippedDetailsAsync(ct));
         });
         // Defaults to the last 10 sync log entries when take is not given.
         app.MapGet("/api/local/sync/log", async (SyncService sync, int? take, CancellationToken ct)
             => Results.Ok(await sync.RecentLogsAsync(take ?? 10, ct)));
         app.MapPost("/api/local/sync/verify-chain", async (SyncService sync, CancellationToken ct) =>
         {
-            var value = await sync.VerifyChainAsync(ct);
-            return Results.Ok(value);
+            return Results.Ok(await sync.VerifyChainAsync(ct));
         });
         app.MapPost("/api/local/sync/outbox/requeue-skipped", async (RequeueSkippedRequest? req, SyncService sync, ActivityLogService activity, EdgeDbContext db, ILoggerFactory logs, CancellationToken ct) =>
         {
@@ -305,8 +300,7 @@ public partial class Program
         // Pricing snapshot diagnostics for a session.
         app.MapGet("/api/local/diag/sessions/{id:long}/pricing", async (HttpContext ctx, long id, SessionService sessions, CancellationToken ct) => {
             // The resolved operator is passed along with the inspection request.
-            var value = await sessions.InspectPricingSnapshotAsync(id, Program.ResolveOperator(ctx), ct);
-            return Results.Ok(value);
+            return Results.Ok(await sessions.InspectPricingSnapshotAsync(id, Program.ResolveOperator(ctx), ct));
         });
     }
 }

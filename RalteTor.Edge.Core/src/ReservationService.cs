@@ -33,10 +33,9 @@ public sealed class ReservationService
         var method = string.IsNullOrWhiteSpace(prepaidMethod) ? "cash" : prepaidMethod.Trim();
         // The session opens linked to this reservation id. Status changes for the reservation and
         // table are left to SessionService.OpenAsync.
-        var view = await _sessions.OpenAsync(tableId, tariffId, customerId ?? res.CustomerId, plannedMinutes, ct,
+        return await _sessions.OpenAsync(tableId, tariffId, customerId ?? res.CustomerId, plannedMinutes, ct,
             prepaidAmount, method, playerCount,
             reservationId: res.Id, timeBudgetAmount: timeBudgetAmount);
-        return view;
     }
 
     public async Task<ReservationView> ConfirmAsync(long id, CancellationToken ct)

@@ -174,8 +174,7 @@ public sealed partial class SessionService
             query = query.Where(row => row.CustomerId == cid);
         }
 
-        var rows = await query.ToListAsync(ct);
-        var receivables = rows.ToList();
+        var receivables = await query.ToListAsync(ct);
         if (receivables.Count == 0)
         {
             return new List<ReceivableView>();

@@ -78,9 +78,8 @@ public sealed partial class SessionService
         {
             // A shop policy can waive the PIN. The reason is still required below, and the log
             // marks that no PIN was asked.
-            var waived = await ApprovalPolicyStore.WaivesAsync(
+            approvedByPolicy = await ApprovalPolicyStore.WaivesAsync(
                 db, ApprovalAction.SessionEdit, actorHoldsPermission, change.ManagerPin, ct);
-            approvedByPolicy = waived;
         }
         if (approvedByPolicy && reasonText is null)
             throw new InvalidOperationException(

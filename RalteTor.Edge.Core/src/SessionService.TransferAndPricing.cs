@@ -264,8 +264,7 @@ public sealed partial class SessionService
         var contract = SessionPricingContract.FromJson(snapshotJson);
         if (contract is not null)
         {
-            var (frozenTariff, frozenSchedules) = contract.Materialize();
-            return (frozenTariff, frozenSchedules);
+            return contract.Materialize();
         }
 
         var liveTariff = await db.Tariffs.AsNoTracking().FirstOrDefaultAsync(x => x.Id == tariffId, ct);
