@@ -40,7 +40,7 @@ public sealed partial class SessionService
             // 120.005 - 20 gives 100.01, while a discount above the total gives 0.
             var baseDebt = System.Math.Max(0m, Math.Round(s.TotalAmount - s.DiscountAmount, 2, MidpointRounding.AwayFromZero));
             if (baseDebt <= 0m) continue;
-            var related = sessionPayments.Where(p => p.SessionId == (long?)s.Id).ToList();
+            var related = sessionPayments.Where(p => p.SessionId == s.Id).ToList();
             // Borç kaydı her zaman seans bitiş saatiyle yapılır; sonradan eklenen ödemeler ilgili tutarda
             // ayrıca Alacak satırı olarak görünür.
             var debitAt = s.EndedAt ?? s.StartedAt;

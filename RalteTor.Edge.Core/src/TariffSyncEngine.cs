@@ -633,13 +633,13 @@ public sealed class TariffSyncEngine(
     /// therefore cannot tell the two apart.
     /// </summary>
     private static long? ReadLong(JsonElement parent, string name) =>
-        parent.TryGetProperty(name, out var e) && e.ValueKind == JsonValueKind.Number && e.TryGetInt64(out var v) ? v : (long?)null;
+        parent.TryGetProperty(name, out var e) && e.ValueKind == JsonValueKind.Number && e.TryGetInt64(out var v) ? v : null;
 
     private static int? ReadInt(JsonElement parent, string name) =>
-        parent.TryGetProperty(name, out var e) && e.ValueKind == JsonValueKind.Number && e.TryGetInt32(out var v) ? v : (int?)null;
+        parent.TryGetProperty(name, out var e) && e.ValueKind == JsonValueKind.Number && e.TryGetInt32(out var v) ? v : null;
 
     private static decimal? ReadDecimal(JsonElement parent, string name) =>
-        parent.TryGetProperty(name, out var e) && e.ValueKind == JsonValueKind.Number && e.TryGetDecimal(out var v) ? v : (decimal?)null;
+        parent.TryGetProperty(name, out var e) && e.ValueKind == JsonValueKind.Number && e.TryGetDecimal(out var v) ? v : null;
 
     private static string? ReadString(JsonElement parent, string name) =>
         parent.TryGetProperty(name, out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : null;
