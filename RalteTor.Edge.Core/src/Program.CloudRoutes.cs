@@ -284,17 +284,17 @@ public partial class Program
     static async Task<IResult> PinLogin(PinLoginRequest req, OverrideService ov, LocalAuthService auth, EdgeDbContext db,
         ILoggerFactory loggers, CancellationToken ct)
     {
-        OverrideResult ok;
-        try { ok = await ov.VerifyLoginAsync(req.Pin ?? "", ct); }
+        OverrideResult result;
+        try { result = await ov.VerifyLoginAsync(req.Pin ?? "", ct); }
         catch (InvalidOperationException e) { return Results.Ok(new { ok = false, error = e.Message }); }
-        if (!ok.Ok) return Results.Ok(new { ok = false, error = ok.Error });
+        if (!result.Ok) return Results.Ok(new { ok = false, error = result.Error });
 
-        var user = ok.UserId is null ? null : await db.OverrideCredentials.FindAsync([ok.UserId], ct);
-        var session = auth.Issue(ok.UserId, user?.Name, ok.Role, user?.RoleSlug,
+        var user = result.UserId is null ? null : await db.OverrideCredentials.FindAsync([result.UserId], ct);
+        var session = auth.Issue(result.UserId, user?.Name, result.Role, user?.RoleSlug,
             ParsePermissions(user?.PermissionsJson), ResolveReportScope(user, loggers));
         return Results.Ok(new
         {
-            ok = true, adminName = user?.Name, role = ok.Role, roleName = user?.RoleName, roleSlug = session.RoleSlug,
+            ok = true, adminName = user?.Name, role = result.Role, roleName = user?.RoleName, roleSlug = session.RoleSlug,
             permissions = session.Permissions, permissionsMirrored = session.PermissionsMirrored, isAdmin = session.IsAdmin,
             reportCategoryIds = session.ReportScope.CategoryIds, token = session.Token, error = (string?)null,
         });

@@ -273,10 +273,10 @@ public partial class Program
         <Microsoft.AspNetCore.Http.IResult> PatternLogin
         (PatternLoginRequest req, OverrideService ov, LocalAuthService auth, EdgeDbContext db, ILoggerFactory loggers, CancellationToken ct)
     {
-        OverrideResult ok;
+        OverrideResult result;
         try
         {
-            ok = await ov.VerifyPatternAsync(req.Pattern, ct);
+            result = await ov.VerifyPatternAsync(req.Pattern, ct);
         }
         catch (InvalidOperationException e)
         {
@@ -285,21 +285,21 @@ public partial class Program
             return Results.Ok(new { ok = false, role = (string?)null, roleName = (string?)null, token = (string?)null, error = e.Message });
         }
 
-        if (!ok.Ok)
-            return Results.Ok(new { ok = false, role = (string?)null, roleName = (string?)null, token = (string?)null, error = ok.Error });
+        if (!result.Ok)
+            return Results.Ok(new { ok = false, role = (string?)null, roleName = (string?)null, token = (string?)null, error = result.Error });
 
         // The credential row is looked up only when a user id came back. Without one, the session
         // is issued with null name and role slug.
-        var user = ok.UserId is null ? null : await db.OverrideCredentials.FindAsync([ok.UserId], ct);
+        var user = result.UserId is null ? null : await db.OverrideCredentials.FindAsync([result.UserId], ct);
         var session = auth.Issue(
-            ok.UserId, user?.Name, ok.Role, user?.RoleSlug,
+            result.UserId, user?.Name, result.Role, user?.RoleSlug,
             ParsePermissions(user?.PermissionsJson),
             ResolveReportScope(user, loggers));
         return Results.Ok(new
         {
             ok = true,
             adminName = user?.Name,
-            role = ok.Role,
+            role = result.Role,
             roleName = user?.RoleName,
             roleSlug = session.RoleSlug,
             permissions = session.Permissions,
