@@ -22,21 +22,21 @@ public static class TariffPricing
         var dur   = Math.Max(durationMinutes, tariff.MinimumMinutes);
 
         // taxa de abertura vem do schedule ativo no instante; fallback para o tariff
-        double openingFee = OpeningFeeAt(tariff, sched, periodStart);
+        double total = OpeningFeeAt(tariff, sched, periodStart);
 
         // Only the opening fee at the start is added; it is never weighted across the period.
-        openingFee += VariableOnly(tariff, sched, dur, periodStart, periodEnd);
+        total += VariableOnly(tariff, sched, dur, periodStart, periodEnd);
 
         // Rounding happens before the minimum charge, so the minimum is never rounded up.
-        openingFee = ApplyRounding(openingFee, tariff.RoundingType, tariff.RoundingStep);
+        total = ApplyRounding(total, tariff.RoundingType, tariff.RoundingStep);
 
         // minCharge é teto (garantia), não taxa fixa: se a cobrança apurada ficar
         // abaixo dele, equalizar esse gap. Usa o maior minCharge do período —
         // consistente com SittingCalculated.Total, que recalcula minCharge
         // máximo pela lista de períodos (anterior "fatura parcial" no Detail).
-        openingFee = Math.Max(openingFee, MaxMinChargeOver(tariff, sched, periodStart, periodEnd));
+        total = Math.Max(total, MaxMinChargeOver(tariff, sched, periodStart, periodEnd));
 
-        return Math.Round((decimal)openingFee, 2, MidpointRounding.AwayFromZero);
+        return Math.Round((decimal)total, 2, MidpointRounding.AwayFromZero);
     }
 
     /// <summary>Só o componente variável (hora cheia ponderada / pacote / diária), sem openingFee e sem arredondamento.</summary>
@@ -113,17 +113,17 @@ public static class TariffPricing
 
         // taxa de abertura do schedule ativo no início do período âncora; fallback tariff.openingFee
         double total = OpeningFeeAt(tariff, periods[anchor].Schedules, periods[anchor].PeriodStart);
-        bool absorbCharged = tariff.MinChargePerPeriod;
-        int lastPrimeIdx = periods.Count - 1;
+        bool minChargePerPeriod = tariff.MinChargePerPeriod;
+        int lastIndex = periods.Count - 1;
         bool packageRateCharged = false;
 
         for (int i = 0; i < periods.Count; i++)
         {
             var item = periods[i];
-            int minutes = i == lastPrimeIdx ? item.Minutes + remainingQuota : item.Minutes;
+            int minutes = i == lastIndex ? item.Minutes + remainingQuota : item.Minutes;
             // Zero-minute periods are skipped, except the anchor and, under per-period minimums,
             // the last period, which still owes its own minimum.
-            if (minutes <= 0 && i != anchor && !(absorbCharged && i == lastPrimeIdx)) continue;
+            if (minutes <= 0 && i != anchor && !(minChargePerPeriod && i == lastIndex)) continue;
 
             double variable = VariableOnly(item.Tariff, item.Schedules, minutes, item.PeriodStart, item.PeriodEnd, item.Pauses);
 
@@ -141,7 +141,7 @@ public static class TariffPricing
 
             // Under per-period minimums each period pays at least its own minimum; otherwise the
             // variable amounts are summed and a single floor is applied after rounding.
-            total += absorbCharged
+            total += minChargePerPeriod
                 ? Math.Max(variable, MaxMinChargeOver(item.Tariff, item.Schedules, item.PeriodStart, item.PeriodEnd))
                 : variable;
         }
@@ -149,7 +149,7 @@ public static class TariffPricing
         total = ApplyRounding(total, tariff.RoundingType, tariff.RoundingStep);
         // Per-period minimums are already inside the total, so the session floor is not applied
         // again.
-        if (absorbCharged) return Math.Round((decimal)total, 2, MidpointRounding.AwayFromZero);
+        if (minChargePerPeriod) return Math.Round((decimal)total, 2, MidpointRounding.AwayFromZero);
 
         // Cada período cobra o mínimo da própria operação e logo depois a próxima, sem
         // reinício — o piso é uma das tabelas da route, como no cobrado.
