@@ -210,26 +210,26 @@ public sealed class RentalService(EdgeDbContext db)
 
     /// <summary>
     /// Ortak projeksiyon — ViewAsync ve ListRentalsAsync aynı hesabı kullanır.
-    /// RemainingMinutes = DueAt - now (dakika); DueSoon = süre geçmiş (kalan &lt; 0).
+    /// RemainingMinutes = DueAt - now (dakika); Overdue = süre geçmiş (kalan &lt; 0).
     /// </summary>
     private async Task<RentalView> ToViewAsync(LocalDeviceRental r, CancellationToken ct)
     {
         var device = await db.Devices.FindAsync([r.DeviceId], ct);
         int? remaining = null;
-        var dueSoon = false;
+        var overdue = false;
         if (r.Status == "active" && r.DueAt is { } due)
         {
             // Rounded to whole minutes, away from zero: 2.5 minutes left gives 3, and 0.5 minutes
             // overdue gives -1.
             remaining = (int)Math.Round((due - DateTimeOffset.UtcNow).TotalMinutes, MidpointRounding.AwayFromZero);
-            // Only an overdue rental sets dueSoon; a returned rental or one with no due time
-            // leaves remaining null and dueSoon false.
-            dueSoon = remaining < 0;
+            // Only an overdue rental sets overdue; a returned rental or one with no due time
+            // leaves remaining null and overdue false.
+            overdue = remaining < 0;
         }
         return new RentalView(
             r.Id, r.DeviceId, device?.Name, r.CustomerName,
             r.RentedAt, r.ReturnedAt, r.Amount, r.Status,
-            remaining, dueSoon, r.ExtraFee, r.IsPaid, r.PaymentMethod,
+            remaining, overdue, r.ExtraFee, r.IsPaid, r.PaymentMethod,
             r.RenterPhone, r.RenterIdNumber);
     }
 }

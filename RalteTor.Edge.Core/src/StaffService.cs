@@ -286,10 +286,10 @@ public sealed class StaffService
             throw new InvalidOperationException(
                 $"Onay PIN'i {StaffPinLengths.DigitsText(length)} haneli olmalı ve yalnız rakam içermeli.");
 
-        var settings = await SettingsService.ReceiptHeaderAsync(_db, ct);
+        var header = await SettingsService.ReceiptHeaderAsync(_db, ct);
         // The station's receipt-header phone is passed to the guessable-PIN check. The login PIN
         // does not go through this check.
-        if (GuessablePin.IsGuessable(approvalPin, settings.Phone))
+        if (GuessablePin.IsGuessable(approvalPin, header.Phone))
             throw new InvalidOperationException(
                 "Bu PIN tahmin edilmesi çok kolay. Aynı rakam, ardışık dizi (1234, 4321) " +
                 "veya yaygın kalıp kullanmayın.");

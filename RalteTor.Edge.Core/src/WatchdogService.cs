@@ -114,9 +114,9 @@ public sealed class WatchdogService : BackgroundService
 
                     // The setting is read at most once per tick. The cached value is shared with
                     // the pause branch below.
-                    bool shouldAutoLock = autoPauseEnabled ?? (autoPauseEnabled =
+                    bool shouldAutoPause = autoPauseEnabled ?? (autoPauseEnabled =
                         await SettingsService.AutoCloseExpiredSessionsAsync(db, ct)).Value;
-                    if (!shouldAutoLock)
+                    if (!shouldAutoPause)
                     {
                         await AgentService.EnqueueForStationAsync(db, s.TableId, "lock",
                             new { reason = "time_expired" }, ct);
