@@ -198,8 +198,8 @@ namespace RalteTor.Edge.Core
                 return new SessionChangeEntry(at, "players", credentialName, null, null, null,
                     null, null, null, null, null, playerCountFrom, playerCountTo, applyFromArrival, true);
             }
-            var fromName = ResponseText(payload, "fromTariffName", from, tariffNames);
-            var toName = ResponseText(payload, "toTariffName", to, tariffNames);
+            var fromName = TariffName(payload, "fromTariffName", from, tariffNames);
+            var toName = TariffName(payload, "toTariffName", to, tariffNames);
             return new SessionChangeEntry(at, "tariff", credentialName, null, null, null,
                 null, null, fromName, toName, null, null, null, applyFromArrival, true);
         }
@@ -208,9 +208,9 @@ namespace RalteTor.Edge.Core
         /// Name fallback order: payload text, then catalog name, then "#id". For id 7 missing from
         /// the catalog the result is "#7"; with no id the result is null.
         /// </summary>
-        private static string ResponseText(JsonElement payload, string name, long? id, IReadOnlyDictionary<long, string> tariffNames)
+        private static string TariffName(JsonElement payload, string name, long? id, IReadOnlyDictionary<long, string> tariffNames)
             => Text(payload, name)
-                ?? (id is { } presetId && tariffNames.TryGetValue(presetId, out var tariffName) ? tariffName : id is { } tariffId ? $"#{tariffId}" : null);
+                ?? (id is { } catalogId && tariffNames.TryGetValue(catalogId, out var tariffName) ? tariffName : id is { } tariffId ? $"#{tariffId}" : null);
 
         #region payload yardımcıları
 

@@ -23,7 +23,7 @@ public sealed partial class SessionService
         // customer id.
         var customer = await db.Customers.FindAsync(new object[] { customerId }, ct);
 
-        var debits = new List<(DateTimeOffset At, string Description, decimal Debit, decimal Credit, string Source, string? Method)>();
+        var movements = new List<(DateTimeOffset At, string Description, decimal Debit, decimal Credit, string Source, string? Method)>();
 
         // 1) Seanslar — toplam (indirim sonrası) borç; ücretsiz ve iade edilenler hariç.
         var sessions = await db.Sessions
@@ -55,10 +55,10 @@ public sealed partial class SessionService
             // so that its later payment rows have a matching debit.
             if (unpaidDebt <= 0m && !hasPayments) continue;
             var label = await TableLabelAsync(s.TableId, ct);
-            debits.Add((debitAt, $"Masa {label} hesabı (#{s.Id})", baseDebt, 0m, "session", null));
+            movements.Add((debitAt, $"Masa {label} hesabı (#{s.Id})", baseDebt, 0m, "session", null));
             foreach (var p in related)
             {
-                debits.Add((p.TakenAt, string.IsNullOrWhiteSpace(p.Note) ? $"Masa {label} tahsilatı" : p.Note!.Trim(), 0m, Math.Round(p.Amount, 2, MidpointRounding.AwayFromZero), "session", p.Method));
+                movements.Add((p.TakenAt, string.IsNullOrWhiteSpace(p.Note) ? $"Masa {label} tahsilatı" : p.Note!.Trim(), 0m, Math.Round(p.Amount, 2, MidpointRounding.AwayFromZero), "session", p.Method));
             }
         }
 
@@ -73,20 +73,20 @@ public sealed partial class SessionService
         foreach (var r in receivables)
         {
             var desc = string.IsNullOrWhiteSpace(r.Note) ? "Cari hesap" : r.Note.Trim();
-            debits.Add((r.CreatedAt, desc, Math.Max(0m, Math.Round(r.Amount, 2, MidpointRounding.AwayFromZero)), 0m, "manual", null));
+            movements.Add((r.CreatedAt, desc, Math.Max(0m, Math.Round(r.Amount, 2, MidpointRounding.AwayFromZero)), 0m, "manual", null));
             foreach (var p in receivablePayments.Where(p => p.ReceivableId == r.Id))
             {
-                debits.Add((p.TakenAt, string.IsNullOrWhiteSpace(p.Note) ? $"{desc} tahsilatı" : p.Note!.Trim(), 0m, Math.Round(p.Amount, 2, MidpointRounding.AwayFromZero), "manual", p.Method));
+                movements.Add((p.TakenAt, string.IsNullOrWhiteSpace(p.Note) ? $"{desc} tahsilatı" : p.Note!.Trim(), 0m, Math.Round(p.Amount, 2, MidpointRounding.AwayFromZero), "manual", p.Method));
             }
         }
 
         // Kümülatif bakiye (Borç+ veya Alacak- olarak soldan-sağa) sonradan
         // ödeme eklenirse geriye doğru bozulmasın diye okunuşta hesaplanır.
         decimal runningBalance = 0m;
-        var entries = new List<CustomerLedgerEntry>(debits.Count);
+        var entries = new List<CustomerLedgerEntry>(movements.Count);
         // Entries sort by time, and at equal times debits come before credits. So a payment taken
         // at the exact moment of its debt never shows the balance dipping below zero first.
-        foreach (var item in debits.OrderBy(x => x.At).ThenByDescending(x => x.Debit))
+        foreach (var item in movements.OrderBy(x => x.At).ThenByDescending(x => x.Debit))
         {
             // Rounding at each step keeps every shown running balance at cents, and the last one
             // equals the net total.

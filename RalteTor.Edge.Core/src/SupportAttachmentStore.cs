@@ -102,10 +102,10 @@ public sealed partial class SupportAttachmentStore
     {
         if (!Directory.Exists(this.root)) return false;
         var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(this.root));
-        var rootCut = Path.GetPathRoot(full);
+        var driveRoot = Path.GetPathRoot(full);
         // A drive root such as "C:\" is refused even if a marker sits there, so a sweep can never
         // run across a whole volume.
-        return !string.Equals(Path.TrimEndingDirectorySeparator(rootCut ?? string.Empty),
+        return !string.Equals(Path.TrimEndingDirectorySeparator(driveRoot ?? string.Empty),
                    full, StringComparison.OrdinalIgnoreCase)
                && File.Exists(Path.Combine(this.root, MarkerFileName));
     }

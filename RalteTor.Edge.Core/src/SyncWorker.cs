@@ -92,11 +92,11 @@ public sealed class SyncWorker : BackgroundService
                 var now = DateTimeOffset.UtcNow;
 
                 // Konfigürasyon aynası — periyot dolunca ya da bekleyen bir çekim isteği varsa.
-                var configAdmit = _configPull?.TryTake() ?? false;
+                var pullRequested = _configPull?.TryTake() ?? false;
                 // A value of zero or below turns the config pull off, and the refresh branch then
                 // runs on every tick. The pending pull request is taken before that check, so
                 // while pulling is off a request is consumed without a pull.
-                if (pullMinutes > 0 && (configAdmit || now - lastConfigPull >= configPullEvery))
+                if (pullMinutes > 0 && (pullRequested || now - lastConfigPull >= configPullEvery))
                 {
                     // The stamp is set before the pull, and PullConfigAsync swallows its own
                     // errors. So a failed pull is retried only after a full period, unless a pull

@@ -614,7 +614,7 @@ public sealed class TariffSyncEngine(
                         EndTime: TariffCloudState.NormalizeTime(ReadString(e, "endTime") ?? ReadString(e, "end_time") ?? "23:59:59"),
                         Price: ReadDecimal(e, "price") ?? 0m,
                         OpeningFee: ReadDecimal(e, "openingFee") ?? ReadDecimal(e, "opening_fee") ?? 0m,
-                        IsActive: !e.TryGetProperty("isActive", out var ia) && !e.TryGetProperty("is_active", out ia) || ia.ValueKind != JsonValueKind.False,
+                        IsActive: !e.TryGetProperty("isActive", out var active) && !e.TryGetProperty("is_active", out active) || active.ValueKind != JsonValueKind.False,
                         MinCharge: ReadDecimal(e, "minCharge") ?? ReadDecimal(e, "min_charge")));
                 }
             }
