@@ -178,7 +178,7 @@ public partial class Program
         return Results.Ok(new
         {
             ok = result.TablesSent > 0,
-            error = result.Offline ? "offline" : result.StaleGeneration ? "stale" : (string?)null,
+            error = result.Offline ? "offline" : result.StaleGeneration ? "stale" : null,
             tables_sent = result.TablesSent,
             tables_without_app = result.TablesWithoutApp,
             tables_failed = result.TablesFailed,
