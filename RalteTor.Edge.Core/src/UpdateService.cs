@@ -222,10 +222,10 @@ public sealed record SemVer(int Major, int Minor, int Patch, IReadOnlyList<strin
         {
             var a = PreRelease[i];
             var b = other.PreRelease[i];
-            var aNum = int.TryParse(a, out var an);
-            var bNum = int.TryParse(b, out var bn);
+            var aNumeric = int.TryParse(a, out var an);
+            var bNumeric = int.TryParse(b, out var bn);
 
-            var compare = (aNum, bNum) switch
+            var compare = (aNumeric, bNumeric) switch
             {
                 (true, true) => an.CompareTo(bn),
                 (true, false) => -1,
