@@ -135,7 +135,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         _floorAutoFit = UiPreferences.FloorAutoFit;
         if (UiPreferences.FloorClassicView)
             _tableFloorViewMode = TableFloorViewMode.Classic;
-        ((ToggleButton)FloorAutoFitCheck).IsChecked = _floorAutoFit;
+        FloorAutoFitCheck.IsChecked = _floorAutoFit;
         FillSalesGridColumnsChoices();
         FillProductNameSizeChoices();
         _pricesHidden = UiPreferences.PricesHidden;
@@ -184,7 +184,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         ReservationsItems.ItemsSource = _reservations;
         KitchenItems.ItemsSource = _kitchen;
         StockItems.ItemsSource = _stock;
-        ((ItemsControl)StockCategoryFilter).ItemsSource = new List<StockCategoryFilterItem>
+        StockCategoryFilter.ItemsSource = new List<StockCategoryFilterItem>
         {
             new StockCategoryFilterItem(null, "Tüm kategoriler"),
         };
@@ -203,7 +203,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         RepByTableType.ItemsSource = _repByTableType;
         ExpenseItems.ItemsSource = _expenses;
         WaitingItems.ItemsSource = _waiting;
-        ((ItemsControl)CmdResults).ItemsSource = _cmd;
+        CmdResults.ItemsSource = _cmd;
         DiagDeviceLines.ItemsSource = _diagDevice;
         DiagErrorItems.ItemsSource = _diagErrors;
 

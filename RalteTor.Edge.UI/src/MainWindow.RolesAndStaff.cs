@@ -336,8 +336,8 @@ namespace RalteTor.Edge.UI
             await SendStaffUpdateAsync(member, new
             {
                 name,
-                pin = pin.Length > 0 ? pin : (string?)null,
-                approvalPin = approvalPin.Length > 0 ? approvalPin : (string?)null,
+                pin = pin.Length > 0 ? pin : null,
+                approvalPin = approvalPin.Length > 0 ? approvalPin : null,
                 clearApprovalPin = clearApproval,
             }, string.Join(", ", parts) + " kaydedildi — buluta gönderilecek.");
         }
