@@ -14,7 +14,7 @@ public sealed class CardLayout : INotifyPropertyChanged
     /// </summary>
     public const double Gap = 8;
 
-    private int _columns = 6, _cell = 110, _cardWidth = 110, _cardHeight = 68;
+    private int _columns = WebTableMetrics.ColumnsDefault, _cell = WebTableMetrics.CellInitial, _cardWidth = 110, _cardHeight = 68;
 
     public bool AutoFit { get; set; } = true;
 

@@ -452,8 +452,8 @@ public partial class MainWindow : FluentWindow
     private void RenderSessionChanges()
     {
         var zone = TimeZoneInfo.Local;
-        // When collapsed, Take(3) shows at most three entries. A list of two shows both.
-        var shown = _selChangesExpanded ? _selChanges : _selChanges.Take(3);
+        // When collapsed, Take(CollapsedCount) shows at most three entries. A list of two shows both.
+        var shown = _selChangesExpanded ? _selChanges : _selChanges.Take(SessionChangeText.CollapsedCount);
         SelChangesItems.ItemsSource = shown
             // Kullanıcı adı, ad maskeleme açıksa maskelenerek verilir.
             .Select(entry => new SessionChangeVm(RalteTor.Edge.Shared.SessionChangeText.Describe(
@@ -466,7 +466,7 @@ public partial class MainWindow : FluentWindow
         SelChangesPanel.Visibility = _selChanges.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
 
         // Üç satırdan çoksa geçiş düğmesi görünür.
-        var hasMore = _selChanges.Count > 3;
+        var hasMore = _selChanges.Count > SessionChangeText.CollapsedCount;
         BtnSelChangesMore.Visibility = hasMore ? Visibility.Visible : Visibility.Collapsed;
         BtnSelChangesMore.Content = SessionChangeText.ToggleText(_selChanges.Count, _selChangesExpanded);
     }

@@ -47,7 +47,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     private readonly ObservableCollection<TableItem> _tables = new();
     private TableIconColorPreferences _tableIconColors = TableIconColorPreferences.Default;
     private bool _suppressPrivacyEvents = true;
-    private int _floorColumns = 6;
+    private int _floorColumns = WebTableMetrics.ColumnsDefault;
     private readonly ObservableCollection<DeviceItem> _devices = new();
     private readonly ObservableCollection<RentalItem> _unpaid = new();
     private readonly ObservableCollection<ReservationItem> _reservations = new();
