@@ -133,8 +133,6 @@ public partial class FreeCloseDialog : Wpf.Ui.Controls.FluentWindow
         var layout = new[] { "1", "2", "3", "4", "5", "6", "7", "8", "9", "⌫", "0", "C" };
         foreach (var key in layout)
         {
-            // Captured per iteration so each button's handler gets its own label.
-            var pin = key;
             var button = new Wpf.Ui.Controls.Button
             {
                 Content = key,
@@ -145,7 +143,7 @@ public partial class FreeCloseDialog : Wpf.Ui.Controls.FluentWindow
                 HorizontalContentAlignment = HorizontalAlignment.Center,
                 Focusable = false,
             };
-            button.Click += (_, _) => OnPadButton(pin);
+            button.Click += (_, _) => OnPadButton(key);
             Pad.Children.Add(button);
         }
     }

@@ -204,14 +204,13 @@ namespace RalteTor.Edge.UI
             ApplyQuickActionButton(BtnQuickBarCustomer, state.AttachCustomer);
             // Pause and Resume share one slot; only the one that fits the selected table's paused
             // state is shown.
-            var pausedTable = table?.Paused == true;
-            SetActionMenuVisibility(BtnQuickResume, pausedTable);
-            SetActionMenuVisibility(BtnQuickPause, !pausedTable);
-            var sessionsTable = table?.Occupied == true && table.SessionId.HasValue;
-            BtnQuickPrint.IsEnabled = sessionsTable;
+            SetActionMenuVisibility(BtnQuickResume, paused);
+            SetActionMenuVisibility(BtnQuickPause, !paused);
+            var hasSession = table?.Occupied == true && table.SessionId.HasValue;
+            BtnQuickPrint.IsEnabled = hasSession;
             // Auto-paused tables whose time ran out get no panel resume button; they are shown
             // only as paused.
-            BtnPanelResume.Visibility = pausedTable && table?.IsExpiredAutoPaused != true
+            BtnPanelResume.Visibility = paused && table?.IsExpiredAutoPaused != true
                 ? Visibility.Visible
                 : Visibility.Collapsed;
 

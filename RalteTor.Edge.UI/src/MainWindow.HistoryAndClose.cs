@@ -583,7 +583,7 @@ public partial class MainWindow : FluentWindow
                 switch (await FriendCreditSetup.CloseSessionAsync(
                     Http, sid, CustomerPickerAsync, approver,
                     req => req is null
-                        ? (Task<PinDialog.ElevationModalResult?>)Task.FromResult<PinDialog.ElevationModalResult?>(null)
+                        ? Task.FromResult<PinDialog.ElevationModalResult?>(null)
                         : approver.Kind == FriendCreditApproverKind.Remote
                             ? ApproverSelfPinModal.AskAsync(this, approver.ApproverId!.Value, approver.ApproverName!, req)
                             : ApproverSelfPinModal.AskAsync(this, approver.ApproverId!.Value, approver.ApproverName!, req)))

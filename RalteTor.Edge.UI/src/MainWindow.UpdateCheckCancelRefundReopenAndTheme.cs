@@ -414,9 +414,7 @@ namespace RalteTor.Edge.UI
                     IsCheckable = true,
                     IsChecked = t.Id == ThemeService.CurrentId,
                 };
-                // The id is copied to a local so each menu item's handler keeps its own theme id.
-                var id = t.Id;
-                item.Click += (_, _) => SelectTheme(id);
+                item.Click += (_, _) => SelectTheme(t.Id);
                 menu.Items.Add(item);
             }
             menu.IsOpen = true;
