@@ -539,7 +539,7 @@ public partial class MainWindow : FluentWindow
         // The kitchen signature is marked stale so the next kitchen load redraws even if the data
         // looks unchanged. The kitchen reload runs only while the kitchen screen is active, and
         // its errors are swallowed.
-        _kitSig = KitchenSignatureStale;
+        _kitchenSig = KitchenSignatureStale;
         if (_active == "kitchen")
         {
             try
@@ -655,7 +655,7 @@ public partial class MainWindow : FluentWindow
 
             // On success, the stale signature forces the kitchen view to redraw before the inbox
             // header is refreshed.
-            _kitSig = KitchenSignatureStale;
+            _kitchenSig = KitchenSignatureStale;
             await LoadKitchenAsync();
             await RefreshCustomerInboxHeaderAsync();
         }

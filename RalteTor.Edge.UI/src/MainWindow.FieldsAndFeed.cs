@@ -86,20 +86,20 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     private readonly HashSet<long> _manualToastDismissed = new();
     private List<SnapProduct> _cmdProducts = new();
     private List<SnapCustomer> _cmdCustomers = new();
-    private readonly DispatcherTimer _data = new() { Interval = TimeSpan.FromSeconds(2.5) };
+    private readonly DispatcherTimer _dataRefresh = new() { Interval = TimeSpan.FromSeconds(2.5) };
     private readonly DispatcherTimer _clock = new() { Interval = TimeSpan.FromSeconds(1) };
     private readonly DispatcherTimer _statusClear = new() { Interval = TimeSpan.FromSeconds(5) };
     private string _active = "masalar";
     private readonly HashSet<long> _multiSelection = new();
-    private string _devSig = "";
-    private string _resSig = "";
+    private string _devicesSig = "";
+    private string _reservationsSig = "";
     /// <summary>
     /// Starts as a value no computed signature is expected to equal, so the first kitchen load
     /// always counts as a change and renders.
     /// </summary>
-    private string _kitSig = KitchenSignatureStale;
-    private string _stkSig = "";
-    private string _unpSig = "";
+    private string _kitchenSig = KitchenSignatureStale;
+    private string _stockSig = "";
+    private string _unpaidSig = "";
     private string _userName = "";
     private string _role = "";
     private StationPermissions _perms = StationPermissions.Legacy(null);
@@ -220,7 +220,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                 RequestUpdateCheckOnExit();
         };
 
-        _data.Tick += async (_, _) =>
+        _dataRefresh.Tick += async (_, _) =>
         {
             // Settings and status pages are never polled, so edits in progress there are not
             // overwritten by a background refresh.
@@ -233,14 +233,14 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
 
             // The timer is stopped for the length of the load so a slow request cannot overlap the
             // next tick; the finally block restarts it even when the load throws.
-            _data.Stop();
+            _dataRefresh.Stop();
             try
             {
                 await LoadActiveAsync();
             }
             finally
             {
-                _data.Start();
+                _dataRefresh.Start();
             }
         };
 

@@ -438,8 +438,8 @@ public partial class MainWindow
         var sig = string.Join("|", list.Select(r => $"{r.Id}:{r.Status}:{r.CustomerName}"));
         // Skipping equal signatures avoids clearing and refilling the collection, which would
         // reset the list view on every poll.
-        if (sig == _devSig) return;
-        _devSig = sig;
+        if (sig == _devicesSig) return;
+        _devicesSig = sig;
         _devices.Clear();
         foreach (var r in list) _devices.Add(DeviceItem.From(r));
     }
@@ -450,8 +450,8 @@ public partial class MainWindow
         {
             var list = await GetModulePageAsync<List<RentalRow>>("/api/local/rentals/unpaid") ?? [];
             var sig = string.Join("|", list.Select(r => $"{r.Id}:{r.Status}:{r.Overdue}:{r.Amount}:{r.ExtraFee}"));
-            if (sig == _unpSig) return;
-            _unpSig = sig;
+            if (sig == _unpaidSig) return;
+            _unpaidSig = sig;
             _unpaid.Clear();
             foreach (var r in list) _unpaid.Add(RentalItem.From(r));
             UnpaidEmpty.Visibility = _unpaid.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -480,8 +480,8 @@ public partial class MainWindow
         // Unlike the waiting list, a failure here is not caught and goes to the caller.
         var list = await GetModulePageAsync<List<ReservationRow>>("/api/local/reservations?upcoming=true") ?? [];
         var sig = string.Join("|", list.Select(r => $"{r.Id}:{r.TableId}:{r.TableName}:{r.CustomerName}:{r.Phone}:{r.ReservedAt:O}:{r.PartySize}:{r.Status}:{r.Note}:{r.DurationMinutes}"));
-        if (sig == _resSig) return;
-        _resSig = sig;
+        if (sig == _reservationsSig) return;
+        _reservationsSig = sig;
         _reservations.Clear();
         foreach (var r in list) _reservations.Add(ReservationItem.From(r));
     }
@@ -496,7 +496,7 @@ public partial class MainWindow
             _kitchenCancelled.Clear();
             // The stale marker makes the next allowed fetch differ from any real signature,
             // forcing one full refresh after access returns.
-            _kitSig = KitchenSignatureStale; // rol yeniden verilince değişiklik olmasa bile bir kez tazelensin
+            _kitchenSig = KitchenSignatureStale; // rol yeniden verilince değişiklik olmasa bile bir kez tazelensin
             RenderKitchen();
             return;
         }
@@ -504,14 +504,14 @@ public partial class MainWindow
         if (list == null) return; // 403: bu oturumda mutfak istekleri durduruldu
         // Bekleme dakikası da imzaya girer; imza aynıysa yalnızca süresi dolan iptaller düşürülür.
         var sig = string.Join("|", list.Select(r => $"{r.Id}:{r.Status}:{r.Quantity}:{r.Station}:{KitchenItem.WaitMinutes(r.CreatedAt)}"));
-        if (sig == _kitSig)
+        if (sig == _kitchenSig)
         {
             // On an unchanged list only expired cancelled items are dropped, and the view is
             // redrawn only if something was removed.
             if (ExpireCancelledKitchenItems()) RenderKitchen();
             return;
         }
-        _kitSig = sig;
+        _kitchenSig = sig;
         // Cancellations are tracked against the new list before the old items are replaced.
         TrackCancelledKitchenItems(list);
         _kitchenAll.Clear();
@@ -544,7 +544,7 @@ public partial class MainWindow
         KpiKitchen.Text = "—";
         _kitchenAll.Clear();
         _kitchenCancelled.Clear();
-        _kitSig = KitchenSignatureStale;
+        _kitchenSig = KitchenSignatureStale;
         RenderKitchen();
         ApplyStationVisibility();
         // Sipariş satırlarındaki mutfak rozetleri de gizlenir.

@@ -58,7 +58,7 @@ public partial class MainWindow
             }
             // Clearing the reservation signature forces the next table load to treat reservations
             // as changed.
-            _resSig = "";
+            _reservationsSig = "";
             await LoadTablesAsync();
             Status($"{it.Name}: rezervasyon kaldırıldı.");
         }

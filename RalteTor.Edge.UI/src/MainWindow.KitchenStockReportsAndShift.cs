@@ -72,8 +72,8 @@ public partial class MainWindow
         // filter and view are left as they are, which keeps the user's selection and scroll.
         string sig = string.Join("|", list.Select(r =>
             $"{r.ProductId}:{r.Stock}:{r.Low}:{r.CategoryId}:{r.Price}:{r.Barcode}:{r.MinStock}:{r.PrepStation}"));
-        if (sig == _stkSig) return;
-        _stkSig = sig;
+        if (sig == _stockSig) return;
+        _stockSig = sig;
         _stockAll.Clear();
         _stockAll.AddRange(list);
 

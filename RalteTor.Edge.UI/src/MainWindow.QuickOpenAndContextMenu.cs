@@ -551,7 +551,7 @@ public partial class MainWindow
             }
             // The cached signature is cleared so the reservation reload below is not skipped as
             // unchanged.
-            _resSig = "";
+            _reservationsSig = "";
             await LoadReservationsAsync();
             await LoadTablesAsync();
             Status($"Rezervasyon eklendi: {draft.CustomerName} ({draft.DurationMinutes} dk)");

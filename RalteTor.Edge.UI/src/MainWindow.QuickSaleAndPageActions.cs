@@ -254,7 +254,7 @@ public partial class MainWindow
             }
             WaitName.Text = ""; WaitPhone.Text = "";
             // Clearing the signature makes the next load rebuild the waiting list instead of
-            // treating it as unchanged. The same applies to _devSig, _resSig and _kitSig below.
+            // treating it as unchanged. The same applies to _devicesSig, _reservationsSig and _kitchenSig below.
             _waitSig = "";
             Status("Sıraya eklendi: " + name);
             await LoadReservationsAsync();
@@ -332,7 +332,7 @@ public partial class MainWindow
                     return;
                 }
             }
-            _devSig = "";
+            _devicesSig = "";
             await LoadDevicesAsync();
             await LoadUnpaidAsync();   // az önce oluşan/kapanan kira satırı borç listesine yansısın
         }
@@ -386,7 +386,7 @@ public partial class MainWindow
                 StatusError("Rezervasyon iptal edilemedi: " + await ServerErrorAsync(resp, "işlem reddedildi"));
                 return;
             }
-            _resSig = "";
+            _reservationsSig = "";
             await LoadReservationsAsync();
             Status(r.Title + ": rezervasyon iptal edildi.");
         }
@@ -421,7 +421,7 @@ public partial class MainWindow
                 StatusError("Rezervasyon eklenemedi: " + await ServerErrorAsync(resp, "çakışma veya geçersiz zaman"));
                 return;
             }
-            _resSig = "";
+            _reservationsSig = "";
             await LoadReservationsAsync();
             Status($"Rezervasyon eklendi: {r.CustomerName} ({r.DurationMinutes} dk)");
         }
@@ -458,7 +458,7 @@ public partial class MainWindow
                 StatusError("Rezervasyon güncellenemedi: " + await ServerErrorAsync(resp, "çakışma veya geçersiz bilgi"));
                 return;
             }
-            _resSig = "";
+            _reservationsSig = "";
             await LoadReservationsAsync();
             Status("Rezervasyon güncellendi: " + v.CustomerName);
         }
@@ -499,7 +499,7 @@ public partial class MainWindow
                 Status("Müşteri oturtulamadı: " + await ServerErrorAsync(resp, "masa uygun olmayabilir"));
                 return;
             }
-            _resSig = "";
+            _reservationsSig = "";
             await LoadReservationsAsync();
             Status(r.Title + ": masaya oturtuldu.");
         }
@@ -531,7 +531,7 @@ public partial class MainWindow
                 return;
             }
             // The stale marker forces the next kitchen load to redraw.
-            _kitSig = KitchenSignatureStale;
+            _kitchenSig = KitchenSignatureStale;
             await LoadKitchenAsync();
         }
         catch { SetConn(false); }

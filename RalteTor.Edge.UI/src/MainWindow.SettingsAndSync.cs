@@ -37,7 +37,7 @@ public partial class MainWindow
                 }
                 // Clearing the signature makes the next load treat the list as changed, so the
                 // edited row is redrawn with the server's value.
-                _stkSig = "";               // bir sonraki tik listeyi tazeler → değişen satır güncellenir
+                _stockSig = "";               // bir sonraki tik listeyi tazeler → değişen satır güncellenir
                 await LoadStockAsync();
             }
             catch { SetConn(false); }   // ağ/bağlantı hatası
@@ -66,7 +66,7 @@ public partial class MainWindow
                 StatusError($"Mal girişi yapılamadı: {await ServerErrorAsync(r, "geçersiz miktar/ürün")}");
                 return;
             }
-            _stkSig = "";
+            _stockSig = "";
             await LoadStockAsync();
         }
         catch { SetConn(false); }

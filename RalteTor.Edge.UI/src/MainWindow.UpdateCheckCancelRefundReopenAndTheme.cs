@@ -389,7 +389,7 @@ namespace RalteTor.Edge.UI
             _ = CheckForUpdatesOnStartupAsync();
             StartUpdateWindow();
             // The data timer starts last, after the first page has loaded.
-            _data.Start();
+            _dataRefresh.Start();
             // After sign-in, once the first page is up: the shift rule notice, if it applies; when
             // it could not show yet, it is tried again once start-up work has settled.
             await GuardShiftRequiredAsync(afterLogin: true);
