@@ -263,14 +263,14 @@ public partial class MainWindow : FluentWindow
 
     private void RenderActionMenuSetting()
     {
-        var effective = UiPreferences.ActionMenuPosition;
-        BtnActionMenuTop.IsChecked = effective == ActionMenuPosition.Top;
-        BtnActionMenuLeft.IsChecked = effective == ActionMenuPosition.Left;
+        var preferred = UiPreferences.ActionMenuPosition;
+        BtnActionMenuTop.IsChecked = preferred == ActionMenuPosition.Top;
+        BtnActionMenuLeft.IsChecked = preferred == ActionMenuPosition.Left;
 
         // The note appears only when the saved preference is Top but the effective position is
         // Left, meaning the screen forced the fallback. If Left was chosen directly, the note
         // stays empty and collapsed.
-        var fallback = effective == ActionMenuPosition.Top && _actionMenuEffective == ActionMenuPosition.Left;
+        var fallback = preferred == ActionMenuPosition.Top && _actionMenuEffective == ActionMenuPosition.Left;
         ActionMenuFallbackNote.Text = fallback
             ? "Bu ekranda masalar sığmadığı için işlem menüsü solda gösteriliyor."
             : "";

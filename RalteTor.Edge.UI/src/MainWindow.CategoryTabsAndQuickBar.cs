@@ -220,7 +220,7 @@ namespace RalteTor.Edge.UI
             KpiRevenue.Cursor = reportsOk ? System.Windows.Input.Cursors.Hand : System.Windows.Input.Cursors.Arrow;
             KpiRevenue.TextDecorations = reportsOk ? TextDecorations.Underline : null;
 
-            BtnPanelAdisyon.Visibility = sessionsTable ? Visibility.Visible : Visibility.Collapsed;
+            BtnPanelAdisyon.Visibility = hasSession ? Visibility.Visible : Visibility.Collapsed;
             ApplyQuickEditsRowVisibility();
 
             if (QuickCustomerBadge != null && QuickCustomerBadgeText != null)
@@ -350,11 +350,11 @@ namespace RalteTor.Edge.UI
                 ? v.Cast<object>().Count() : _tables.Count;
             _cardLayout.AutoFit = _floorAutoFit;
             if (!_floorAutoFit) _cardLayout.Columns = _floorColumns;
-            var avail = PageMasalar.ActualWidth - FloorSidePadding - 8.0;
-            var used = PageMasalar.ActualHeight - CategoryStrip.ActualHeight - FloorVerticalPadding - FloorVerticalPadding;
+            var availableWidth = PageMasalar.ActualWidth - FloorSidePadding - 8.0;
+            var availableHeight = PageMasalar.ActualHeight - CategoryStrip.ActualHeight - FloorVerticalPadding - FloorVerticalPadding;
             // Auto-fit and classic mode size cards for all tables, so the grid does not jump when
             // filters change. Otherwise only the visible cards are fitted.
-            _cardLayout.Recalculate(avail, used, _floorAutoFit || _cardLayout.ClassicMode ? _tables.Count : visibleCount);
+            _cardLayout.Recalculate(availableWidth, availableHeight, _floorAutoFit || _cardLayout.ClassicMode ? _tables.Count : visibleCount);
             RenderColumnStepper();
             RefreshFloorEmptyState(visibleCount);
         }

@@ -53,7 +53,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     private readonly ObservableCollection<ReservationItem> _reservations = new();
     private readonly ObservableCollection<KitchenItem> _kitchen = new();
     private readonly List<KitchenItem> _kitchenAll = new();
-    private readonly Dictionary<long, (KitchenItem Item, DateTimeOffset Until)> _kitchenCancelled = new();
+    private readonly Dictionary<long, (KitchenItem Item, DateTimeOffset DetectedAt)> _kitchenCancelled = new();
     private string _kdsStation = "all";
     private readonly ObservableCollection<StockItem> _stock = new();
     private readonly List<StockRow> _stockAll = new();

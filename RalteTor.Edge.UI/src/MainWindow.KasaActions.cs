@@ -116,7 +116,7 @@ public partial class MainWindow
             var snap = await FetchSnapshotAsync();
             // Only tariffs offerable for this table's category (or its default tariff) are listed;
             // an empty list still lets the untimed path fall back to DefaultTariffId.
-            List<SnapTariff> cat = (snap?.Tariffs ?? []).Where(t => t.OfferableFor(it.CategoryId, it.DefaultTariffId)).ToList();
+            List<SnapTariff> offerable = (snap?.Tariffs ?? []).Where(t => t.OfferableFor(it.CategoryId, it.DefaultTariffId)).ToList();
             decimal prepaid = 0m;
             string prepaidMethod = "cash";     // tahsilat yöntemi — her çıkış noktası gönderir
             decimal? timeBudget = null;   // tutara göre süreli açılışta uygulanan zaman bütçesi
@@ -128,10 +128,10 @@ public partial class MainWindow
             if (untimed)
             {
                 // Önseçim: CheckoutMath.PreselectTariffIndex; uygun tarife yoksa masanın varsayılan tarifesi.
-                int sel = CheckoutMath.PreselectTariffIndex(cat, t => t.Id, t => t.Name, it.DefaultTariffId);
+                int sel = CheckoutMath.PreselectTariffIndex(offerable, t => t.Id, t => t.Name, it.DefaultTariffId);
                 // When neither a preselection nor a default tariff exists, tariffId becomes 0 and
                 // opening is refused.
-                tariffId = sel >= 0 ? cat[sel].Id : it.DefaultTariffId ?? 0;
+                tariffId = sel >= 0 ? offerable[sel].Id : it.DefaultTariffId ?? 0;
                 if (tariffId == 0) { StatusError("Tarife bulunamadı."); return; }
                 planned = null;
             }
@@ -139,12 +139,12 @@ public partial class MainWindow
             {
                 // Tarife seçimiyle aç — her tarifenin güncel etkin ücreti sırayla alınır.
                 List<TariffOption> tariffs = new();
-                foreach (var t in cat)
+                foreach (var t in offerable)
                 {
                     // Rates are fetched one by one so each option shows the current effective
                     // rate; a null result leaves the effective fields null.
-                    var raw = await FetchTariffRateAsync(t.Id);
-                    tariffs.Add(new TariffOption(t.Id, t.Name, t.HourlyRate, raw?.EffectiveRate, raw?.EffectiveMinCharge));
+                    var rate = await FetchTariffRateAsync(t.Id);
+                    tariffs.Add(new TariffOption(t.Id, t.Name, t.HourlyRate, rate?.EffectiveRate, rate?.EffectiveMinCharge));
                 }
                 var dlg = new TariffDialog(it.Name, tariffs, it.DefaultTariffId)
                 {

@@ -21,13 +21,13 @@ public partial class MainWindow
         var missing = _kitchenAll.Where(k => !k.InboxItemId.HasValue
             && k.Status is "pending" or "preparing"
             && !present.Contains(k.Id)).ToList();
-        var until = DateTimeOffset.UtcNow;
+        var detectedAt = DateTimeOffset.UtcNow;
         foreach (var item in missing)
         {
             // Each cancelled item is stored with the time it was detected.
             // `ExpireCancelledKitchenItems` drops it once more than 60 seconds have passed since
             // then. If the same Id is detected again, the entry and its timestamp are overwritten.
-            _kitchenCancelled[item.Id] = (KitchenItem.Cancelled(item), until);
+            _kitchenCancelled[item.Id] = (KitchenItem.Cancelled(item), detectedAt);
             Feed($"KDS: {item.Title} iptal edildi ({item.SubText})", "error", "order.item_cancelled");
         }
         // The sound plays once per refresh, not once per cancelled item.
@@ -40,7 +40,7 @@ public partial class MainWindow
         var now = DateTimeOffset.UtcNow;
         // Entries stay while the difference is 60 seconds or less. An item detected at 12:00:00 is
         // still listed at 12:01:00 and removed on the first call after that.
-        var expired = _kitchenCancelled.Where(e => (now - e.Value.Until).TotalSeconds > 60).Select(e => e.Key).ToList();
+        var expired = _kitchenCancelled.Where(e => (now - e.Value.DetectedAt).TotalSeconds > 60).Select(e => e.Key).ToList();
         foreach (var id in expired) _kitchenCancelled.Remove(id);
         return expired.Count > 0;
     }

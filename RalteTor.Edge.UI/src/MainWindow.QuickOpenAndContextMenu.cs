@@ -72,10 +72,10 @@ public partial class MainWindow
         {
             return;
         }
-        var amount = QoModeAmount.IsChecked == true;
-        QoMinutesChips.Visibility = amount ? Visibility.Collapsed : Visibility.Visible;
-        QoAmountSection.Visibility = amount ? Visibility.Visible : Visibility.Collapsed;
-        QoPrepaidSection.Visibility = amount ? Visibility.Collapsed : Visibility.Visible;
+        var amountMode = QoModeAmount.IsChecked == true;
+        QoMinutesChips.Visibility = amountMode ? Visibility.Collapsed : Visibility.Visible;
+        QoAmountSection.Visibility = amountMode ? Visibility.Visible : Visibility.Collapsed;
+        QoPrepaidSection.Visibility = amountMode ? Visibility.Collapsed : Visibility.Visible;
         RefreshQuickOpenAmount();
     }
 

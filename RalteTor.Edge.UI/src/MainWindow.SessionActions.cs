@@ -332,7 +332,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         // pause request for it instead.
         var resume = it.Paused && !it.IsExpiredAutoPaused;
         // The include-paused question is asked only when resuming; a pause never prompts.
-        var pausedBillableMinutes = resume ? await AskIncludePausedTimeAsync(it) : false;
+        var includePaused = resume ? await AskIncludePausedTimeAsync(it) : false;
         // The prompt awaits user input, so the table can change meanwhile. Re-checking Paused and
         // the session id keeps a resume from reaching a different or already resumed session.
         if (resume && (!it.Paused || it.SessionId != sid))
@@ -341,9 +341,9 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             return;
         }
         var path = resume
-            ? $"/api/local/sessions/{sid}/resume" + (pausedBillableMinutes ? "?includePaused=true" : string.Empty)
+            ? $"/api/local/sessions/{sid}/resume" + (includePaused ? "?includePaused=true" : string.Empty)
             : $"/api/local/sessions/{sid}/pause";
-        var resumedText = pausedBillableMinutes ? "devam ettirildi — duraklatılan süre hesaba eklendi" : "devam ettirildi";
+        var resumedText = includePaused ? "devam ettirildi — duraklatılan süre hesaba eklendi" : "devam ettirildi";
         try
         {
             // An error status is reported and stops here; only a thrown exception marks the

@@ -84,8 +84,8 @@ public partial class MainWindow : FluentWindow
     private async void OnSplitBill(object sender, RoutedEventArgs e)
     {
         if (_selectedTableId is not { } id) return;
-        var tab = _tables.FirstOrDefault(x => x.Id == id);
-        if (tab is not { Occupied: true, SessionId: { } sid })
+        var table = _tables.FirstOrDefault(x => x.Id == id);
+        if (table is not { Occupied: true, SessionId: { } sid })
         {
             StatusError("Hesap bölmek için açık (yerel) bir oturum seçin.");
             return;
@@ -94,11 +94,11 @@ public partial class MainWindow : FluentWindow
         {
             // Bu seans'ın SNAPSHOT'ına bakıyoruz — admin'e gösterilen kalan
             // tutar sunucudaki güncel kalan tutardır.
-            var snapArr = await Http.GetFromJsonAsync<JsonElement>("/api/local/sessions");
+            var sessions = await Http.GetFromJsonAsync<JsonElement>("/api/local/sessions");
             decimal collectTotal = 0m;
             bool found = false;
-            if (snapArr.ValueKind == JsonValueKind.Array)
-                foreach (var el in snapArr.EnumerateArray())
+            if (sessions.ValueKind == JsonValueKind.Array)
+                foreach (var el in sessions.EnumerateArray())
                     if (el.TryGetProperty("id", out var idProp) && idProp.GetInt64() == sid)
                     {
                         // A missing or non-numeric "remainingAmount" is read as zero, which the
@@ -112,12 +112,12 @@ public partial class MainWindow : FluentWindow
             // collect.
             if (!found || collectTotal < 0.01m)
             {
-                StatusError($"{tab.Name}: bölünecek kalan tutar yok.");
+                StatusError($"{table.Name}: bölünecek kalan tutar yok.");
                 return;
             }
             // Parça ödeme = tahsilat (nakit girer): kasa açık olmalı.
             if (!await EnsureShiftOpenAsync()) return;
-            var dlg = new SplitBillDialog(tab.Name, collectTotal) { Owner = this };
+            var dlg = new SplitBillDialog(table.Name, collectTotal) { Owner = this };
             if (dlg.ShowDialog() != true) return;
             // A fresh key per confirmed dialog lets the server recognise a resend of the same
             // collection; a second click makes a new key and counts as a new payment.
@@ -139,8 +139,8 @@ public partial class MainWindow : FluentWindow
             // Local estimate for the message only; with 150 remaining and 200 entered it shows 0,
             // not -50.
             var kalan = Math.Max(0m, collectTotal - dlg.Amount);
-            Status($"{tab.Name}: ₺{dlg.Amount:N2} {(dlg.Method == "card" ? "kart" : "nakit")} tahsil edildi. Kalan: ₺{kalan:N2}");
-            Feed($"{tab.Name}: Parçalı tahsilat ₺{dlg.Amount:N2} ({(dlg.Method == "card" ? "kart" : "nakit")}) · Kalan ₺{kalan:N2}", "money", "payment.partial");
+            Status($"{table.Name}: ₺{dlg.Amount:N2} {(dlg.Method == "card" ? "kart" : "nakit")} tahsil edildi. Kalan: ₺{kalan:N2}");
+            Feed($"{table.Name}: Parçalı tahsilat ₺{dlg.Amount:N2} ({(dlg.Method == "card" ? "kart" : "nakit")}) · Kalan ₺{kalan:N2}", "money", "payment.partial");
         }
         catch (Exception ex) { SetConn(false); StatusError($"Hesap bölme tamamlanamadı: {ex.GetType().Name}: {ex.Message}"); }
     }
@@ -153,14 +153,14 @@ public partial class MainWindow : FluentWindow
         // Leaves any pending table move before a dialog takes over the selection.
         CancelMoveMode();
         if (_selectedTableId is not { } id) return;
-        var tab = _tables.FirstOrDefault(x => x.Id == id);
-        if (tab?.SessionId is not { } sid) return;
+        var table = _tables.FirstOrDefault(x => x.Id == id);
+        if (table?.SessionId is not { } sid) return;
         if (!CanAny(TimeLimitPermission.AnyOf))
         {
             StatusError("Süre sınırını değiştirmek için yetkiniz yok.");
             return;
         }
-        var dlg = new TimeLimitDialog(tab.Name,
+        var dlg = new TimeLimitDialog(table.Name,
             (mode, minutes, amount) => QuoteSessionTimeAsync(sid, minutes, amount),
             submission => SubmitTimeLimitAsync(sid, submission))
         { Owner = this };
@@ -180,7 +180,7 @@ public partial class MainWindow : FluentWindow
         string para = sub.PrepaidDelta > 0
             ? $" · peşin {TimeLimitRules.Money(sub.PrepaidDelta)} ({(sub.PrepaidMethod == "card" ? "kart" : "nakit")})"
             : "";
-        string msg = $"{tab.Name}: süre sınırı {kalan}{para}.";
+        string msg = $"{table.Name}: süre sınırı {kalan}{para}.";
         Status(msg);
         Feed(msg, "open", "session.time");
         await RefreshSelectionAsync();
