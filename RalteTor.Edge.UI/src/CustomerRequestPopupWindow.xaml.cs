@@ -94,16 +94,16 @@ public partial class CustomerRequestPopupWindow : global::Wpf.Ui.Controls.Fluent
             if (work.Height > 0)
             {
                 // Popup max is 70 % of the work-area height; the minimum height must never exceed it.
-                var max70 = Math.Floor(work.Height * 0.7);
-                if (MinHeight > max70)
+                var maxHeight = Math.Floor(work.Height * 0.7);
+                if (MinHeight > maxHeight)
                 {
-                    MinHeight = max70;
+                    MinHeight = maxHeight;
                 }
 
-                MaxHeight = max70;
-                if (double.IsFinite(Height) && Height > max70)
+                MaxHeight = maxHeight;
+                if (double.IsFinite(Height) && Height > maxHeight)
                 {
-                    Height = max70;
+                    Height = maxHeight;
                 }
             }
 

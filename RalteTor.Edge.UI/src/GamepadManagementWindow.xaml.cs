@@ -113,8 +113,8 @@ public partial class GamepadManagementWindow : FluentWindow
 
             if (InitialTableId is > 0)
             {
-                var initTid = InitialTableId.Value;
-                var match = filterTables.FirstOrDefault(x => x.Id == initTid);
+                var tableId = InitialTableId.Value;
+                var match = filterTables.FirstOrDefault(x => x.Id == tableId);
                 if (match != null)
                     TableFilterCombo.SelectedItem = match;
                 else
@@ -128,8 +128,8 @@ public partial class GamepadManagementWindow : FluentWindow
 
             if (InitialTableId is > 0)
             {
-                var formTid = InitialTableId.Value;
-                var formMatch = _tables.FirstOrDefault(x => x.Id == formTid);
+                var tableId = InitialTableId.Value;
+                var formMatch = _tables.FirstOrDefault(x => x.Id == tableId);
                 if (formMatch != null)
                     FormTableCombo.SelectedItem = formMatch;
                 else

@@ -738,7 +738,7 @@ public partial class LoyaltyWindow
                     return new ApprovalAttempt(false,
                         "Kasa servisinden cevap alınamadı — ayar kaydedilmemiş olabilir. Onayla'ya yeniden basın; aynı işlem iki kez uygulanmaz.");
 
-                var code2 = ReadString(reply.Body, "code");
+                var errorCode = ReadString(reply.Body, "code");
                 var error = ReadString(reply.Body, "error");
                 // The dialog gets true for saved, conflict and unknown-failure replies, and
                 // records the matching outcome. It gets false for problems the user can retry in
@@ -749,7 +749,7 @@ public partial class LoyaltyWindow
                         Revision: ReadInt(reply.Body, "revision"), ApproverName: approverName);
                     return new ApprovalAttempt(true);
                 }
-                switch (code2)
+                switch (errorCode)
                 {
                     case "revision_conflict":
                         outcome = new SaveOutcome(SaveKind.Conflict,

@@ -589,10 +589,10 @@ public partial class MainWindow : FluentWindow
                             : ApproverSelfPinModal.AskAsync(this, approver.ApproverId!.Value, approver.ApproverName!, req)))
                 {
                     case FriendCreditSetup.CloseOutcome.Done:
-                        var printNoteP = await PrintSessionReceiptAsync(sid);
-                        var paymentNote = it.Multipayment ? "Çoklu ödemeyle kapandı" : "Ödendi";
-                        Status($"{it.Name}: {paymentNote} (₺{it.RunningTotal:N2}){printNoteP}");
-                        Feed($"Oturum #{sid} · ₺{it.RunningTotal:N2} {paymentNote}");
+                        var creditPrintNote = await PrintSessionReceiptAsync(sid);
+                        var creditPaymentNote = it.Multipayment ? "Çoklu ödemeyle kapandı" : "Ödendi";
+                        Status($"{it.Name}: {creditPaymentNote} (₺{it.RunningTotal:N2}){creditPrintNote}");
+                        Feed($"Oturum #{sid} · ₺{it.RunningTotal:N2} {creditPaymentNote}");
                         break;
                     case FriendCreditSetup.CloseOutcome.Unreachable:
                         StatusError("RalteTor web'e ulaşılamadı — oturum KAPATILMADI. Bağlantı gelince tekrar deneyin.");
@@ -625,13 +625,13 @@ public partial class MainWindow : FluentWindow
             }
 
             var printNote = await PrintSessionReceiptAsync(sid);
-            var paymentNote2 = it.Multipayment ? "Çoklu ödemeyle kapandı" : "Ödendi";
+            var paymentNote = it.Multipayment ? "Çoklu ödemeyle kapandı" : "Ödendi";
             Status(it.IsOpenSale
                 ? $"{it.Name}: Harika alış kaydedildi (₺{it.RunningTotal:N2}){printNote}"
-                : $"{it.Name}: {paymentNote2} (₺{it.RunningTotal:N2}){printNote}");
+                : $"{it.Name}: {paymentNote} (₺{it.RunningTotal:N2}){printNote}");
             Feed(it.IsOpenSale
                 ? $"Harika alış oturumu #{sid} · ₺{it.RunningTotal:N2} kaydedildi"
-                : $"Oturum #{sid} · ₺{it.RunningTotal:N2} {paymentNote2}");
+                : $"Oturum #{sid} · ₺{it.RunningTotal:N2} {paymentNote}");
             await LoadTablesAsync();
             if (_tables.FirstOrDefault(x => x.Id == it.Id) is { } refreshedRow)
             {

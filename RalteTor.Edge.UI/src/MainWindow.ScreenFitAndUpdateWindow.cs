@@ -115,14 +115,14 @@ public partial class MainWindow : FluentWindow
         _factsLayout = layout;
         // Both compact and wide two-column layouts place the start row beside the tariff row; only
         // SingleColumn stacks it in row 2.
-        var two = layout != SessionFactsLayout.SingleColumn;
-        SelFactsGapColumn.Width = new(two ? 4 : 0);
-        SelFactsSecondColumn.Width = two ? new GridLength(1, GridUnitType.Star) : new GridLength(0);
-        SelFactsGapRow.Height = new(two ? 0 : 4);
-        Grid.SetRow(SelStartRow, two ? 0 : 2);
-        Grid.SetColumn(SelStartRow, two ? 2 : 0);
-        SelTariffRow.Compact = two;
-        SelStartRow.Compact = two;
+        var twoColumns = layout != SessionFactsLayout.SingleColumn;
+        SelFactsGapColumn.Width = new(twoColumns ? 4 : 0);
+        SelFactsSecondColumn.Width = twoColumns ? new GridLength(1, GridUnitType.Star) : new GridLength(0);
+        SelFactsGapRow.Height = new(twoColumns ? 0 : 4);
+        Grid.SetRow(SelStartRow, twoColumns ? 0 : 2);
+        Grid.SetColumn(SelStartRow, twoColumns ? 2 : 0);
+        SelTariffRow.Compact = twoColumns;
+        SelStartRow.Compact = twoColumns;
         var compact = layout == SessionFactsLayout.SingleColumnCompact;
         // Kompakt düzende üst boşluklar daraltılır.
         SelSessionFacts.Margin = new(0, compact ? 2 : 6, 0, 0);

@@ -273,15 +273,15 @@ public partial class MainWindow
         SetCustomerAppShowHistory.IsChecked = s.CustomerAppShowHistory;
         SetCustomerSignupRequiresApproval.IsChecked = s.CustomerSignupRequiresApproval;
         // Sadakat politikası — gönderilmeyen alanlar kapalı/0 olarak gösterilir.
-        var verReq = s.LoyaltyVerificationRequired ?? false;
-        SetLoyaltyVerificationRequired.IsChecked = verReq;
+        var verificationRequired = s.LoyaltyVerificationRequired ?? false;
+        SetLoyaltyVerificationRequired.IsChecked = verificationRequired;
         SetVisitMinMinutes.Value = s.VisitMinMinutes ?? 0;
         SetVisitMinAmount.Value = (double)(s.VisitMinAmount ?? 0m);
-        LoyaltyPolicyState.Text = verReq
+        LoyaltyPolicyState.Text = verificationRequired
             ? $"Durum: Doğrulama AÇIK (politika sürümü v{s.LoyaltyPolicyVersion})"
             : $"Durum: Doğrulama kapalı — varsayılan davranış aktif (politika sürümü v{s.LoyaltyPolicyVersion})";
         LoyaltyPolicyState.SetResourceReference(TextBlock.ForegroundProperty,
-            verReq ? "StBusy" : "Ink3");
+            verificationRequired ? "StBusy" : "Ink3");
     }
 
     private IEnumerable<System.Windows.Controls.Control> BusinessEditors() => new System.Windows.Controls.Control[]

@@ -449,9 +449,9 @@ namespace RalteTor.Edge.UI
         {
             // Guards calls made before the button exists.
             if (ThemeBtn is null) return;
-            var d = ThemeService.Current;
-            ThemeBtn.Icon = new SymbolIcon { Symbol = d.IsDark ? SymbolRegular.WeatherMoon20 : SymbolRegular.WeatherSunny20 };
-            ThemeBtn.ToolTip = "Tema: " + d.Label + " — değiştirmek için tıklayın";
+            var theme = ThemeService.Current;
+            ThemeBtn.Icon = new SymbolIcon { Symbol = theme.IsDark ? SymbolRegular.WeatherMoon20 : SymbolRegular.WeatherSunny20 };
+            ThemeBtn.ToolTip = "Tema: " + theme.Label + " — değiştirmek için tıklayın";
         }
     }
 }

@@ -303,8 +303,8 @@ public partial class MainWindow : FluentWindow
             await LoadTablesAsync();
             // The target is fetched again after LoadTablesAsync because the earlier TableItem
             // instance may have been replaced.
-            var nt = _tables.FirstOrDefault(x => x.Id == target.Id);
-            if (nt is not null) await SelectAsync(nt);
+            var refreshed = _tables.FirstOrDefault(x => x.Id == target.Id);
+            if (refreshed is not null) await SelectAsync(refreshed);
         }
         catch
         {
