@@ -23,8 +23,8 @@ namespace RalteTor.Edge.UI;
 /// "Bugün" ve "Tarih Aralığı" paneli oturum listesini aynı sözleşmeden beslerir:
 /// tarih aralığı seçiciden (belirsizse işletmenin gün üst sınırına, --:00 ile
 /// Ayarlar → Genel) hesaplanır ve
-/// GET /api/local/sessions?from=&to= ile okunur (P0037). Filtreler (dönem,
-/// personel, masa) istemcide — sunucu turu zaten kendi başına gösterir; P0038 ne
+/// GET /api/local/sessions?from=&to= ile okunur. Filtreler (dönem,
+/// personel, masa) istemcide — sunucu turu zaten kendi başına gösterir; sunucu ne
 /// getirirse o filtrelenir. Satırda da sunucunun taşıdığı kolonlar korunur: TÜR,
 /// PROMOSYON, BEDELSİZ, brüt/ödenen ayrımı ve personel. Satıra tıklayınca GET
 /// /api/local/sessions/{id} — aynı sözleşme, "detay paneli yok, uydurma yok".

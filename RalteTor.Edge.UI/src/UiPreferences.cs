@@ -27,37 +27,34 @@ public static class UiPreferences
         string? UpdateBannerDismissedVersion = null, DateTimeOffset? UpdateBannerDismissedUntil = null,
         bool FloorAutoFit = true, bool FloorClassicView = false,
         bool GuidedTourSeen = false, bool ShiftRequiredNoticeSeen = false,
-        /// <summary>Görülmüş yenilik sürümleri (NEW/201610).</summary>
+        /// <summary>Görülmüş yenilik sürümleri.</summary>
         IReadOnlyList<string>? WhatsNewSeenVersions = null,
-        /// <summary>Açılışta otomatik göster kutucuğu (NEW/201610).</summary>
+        /// <summary>Açılışta otomatik göster kutucuğu.</summary>
         bool WhatsNewAutoShowEnabled = true,
         /// <summary>Backend manifestinde görülmüş update sürümleri.</summary>
         IReadOnlyList<string>? WhatsNewManifestSeenVersions = null,
-        /// <summary>Satış vitrini sütun seçimi
-        /// (SALES_GRID_DENSITY_001).</summary>
+        /// <summary>Satış vitrini sütun seçimi.</summary>
         string? SalesGridColumns = null,
-        /// <summary>Icon rengi ayarı (EDGE_TABLE_ICON_COLOR_SETTINGS_001).</summary>
+        /// <summary>Icon rengi ayarı.</summary>
         string? TableIconColorMode = null,
         string? TableIconOpenColor = null,
         string? TableIconClosedColor = null,
         string? TableIconFixedColor = null,
-        /// <summary>Masa/ürün 3 nokta menüsünün konumu
-        /// (BTN_ACTION_MENU_POSITION_001). null → varsayılan.</summary>
+        /// <summary>Masa/ürün 3 nokta menüsünün konumu. null → varsayılan.</summary>
         string? ActionMenuPosition = null,
         /// <summary>Tek seferlik taşınma bildirimi: "pending" → gösterilecek,
-        /// "done" → görüldü (BTN_ACTION_MENU_POSITION_001).</summary>
+        /// "done" → görüldü.</summary>
         string? ActionMenuNotice = null,
         /// <summary>Seçilen konumun uygulanamayıp varsayılana düştüğünü gösteren
-        /// teşhis bayrağı (BTN_ACTION_MENU_POSITION_001).</summary>
+        /// teşhis bayrağı.</summary>
         bool ActionMenuFellBack = false,
-        /// <summary>Ürün kart adı punto modu (PRODUCT_NAME_SIZE_MODE_001).</summary>
+        /// <summary>Ürün kart adı punto modu.</summary>
         string? ProductNameSize = null,
         /// <summary>Çekmeceli eylem listesinin sırası: işlem tipi id'lerinin virgülle
-        /// ayrılmış hâli (null → varsayılan sıra) (RALTETOR_ISLEM_CATALOG_SEAM_001).</summary>
+        /// ayrılmış hâli (null → varsayılan sıra).</summary>
         string? ActionMenuOrder = null,
         /// <summary>Çekmeceli eylem listesinden gizlenen işlem tipi
-        /// id'leri, virgülle ayrılmış (null → hiçbiri gizli değil)
-        /// (RALTETOR_ISLEM_CATALOG_SEAM_001).</summary>
+        /// id'leri, virgülle ayrılmış (null → hiçbiri gizli değil).</summary>
         string? ActionMenuHidden = null,
         /// <summary>Seçilen tema (EdgeThemes id'si); null → varsayılan tema.</summary>
         string? ThemeId = null);
@@ -72,8 +69,7 @@ public static class UiPreferences
         TableIconColorMode: "state", TableIconOpenColor: "emerald",
         TableIconClosedColor: "slate", TableIconFixedColor: "indigo");
 
-    /// <summary>Masa/ürün işlem düğmesinin konumu
-    /// (BTN_ACTION_MENU_POSITION_001).</summary>
+    /// <summary>Masa/ürün işlem düğmesinin konumu.</summary>
     public static ActionMenuPosition ActionMenuPosition
     {
         get => ActionMenuLayout.Parse(Load().ActionMenuPosition);
@@ -87,7 +83,7 @@ public static class UiPreferences
         });
     }
 
-    /// <summary>Kayıtlı bir konum yoksa true (BTN_ACTION_MENU_POSITION_001).</summary>
+    /// <summary>Kayıtlı bir konum yoksa true.</summary>
     public static bool ActionMenuPositionIsDefault => string.IsNullOrWhiteSpace(Load().ActionMenuPosition);
 
     /// <summary>Bekleyen taşınma bildirimi durumu. Yazarken yalnız "pending" aynen
@@ -106,8 +102,8 @@ public static class UiPreferences
         set => Store(Load() with { ActionMenuNotice = value == "pending" ? value : "done" });
     }
 
-    /// <summary>Seçilen konumun varsayılana düştüğünü gösteren teşhis bayrağı
-    /// (BTN_ACTION_MENU_POSITION_001). Değer değişmedikçe yazılmaz.</summary>
+    /// <summary>Seçilen konumun varsayılana düştüğünü gösteren teşhis bayrağı.
+    /// Değer değişmedikçe yazılmaz.</summary>
     public static bool ActionMenuFellBack
     {
         get => Load().ActionMenuFellBack;
@@ -254,22 +250,21 @@ public static class UiPreferences
         set => Store(Load() with { FloorAutoFit = value });
     }
 
-    /// <summary>Satış vitrini sütun seçimi (SALES_GRID_DENSITY_001).</summary>
+    /// <summary>Satış vitrini sütun seçimi.</summary>
     public static SalesGridColumns SalesGridColumns
     {
         get => SalesGridLayout.Parse(Load().SalesGridColumns);
         set => Store(Load() with { SalesGridColumns = SalesGridLayout.GetKey(value) });
     }
 
-    /// <summary>Ürün kart adı punto modu
-    /// (PRODUCT_NAME_SIZE_MODE_001).</summary>
+    /// <summary>Ürün kart adı punto modu.</summary>
     public static ProductNameSize ProductNameSize
     {
         get => ProductNameFit.Parse(Load().ProductNameSize);
         set => Store(Load() with { ProductNameSize = ProductNameFit.GetKey(value) });
     }
 
-    /// <summary>Çekmeceli eylem listesinin sırası (RALTETOR_ISLEM_CATALOG_SEAM_001) —
+    /// <summary>Çekmeceli eylem listesinin sırası —
     /// işlem tipi id'lerinin virgülle ayrılmış hâli. Boş değer null olarak
     /// okunur ve saklanır.</summary>
     public static string? ActionMenuOrder
@@ -287,9 +282,8 @@ public static class UiPreferences
         set => Store(Load() with { ThemeId = string.IsNullOrWhiteSpace(value) ? null : value!.Trim() });
     }
 
-    /// <summary>Çekmeceli eylem listesinden gizlenen işlem tipi id'leri
-    /// (RALTETOR_ISLEM_CATALOG_SEAM_001). Boş değer null olarak okunur ve
-    /// saklanır.</summary>
+    /// <summary>Çekmeceli eylem listesinden gizlenen işlem tipi id'leri.
+    /// Boş değer null olarak okunur ve saklanır.</summary>
     public static string? ActionMenuHidden
     {
         get { var v = Load().ActionMenuHidden; return string.IsNullOrWhiteSpace(v) ? null : v; }
@@ -303,7 +297,7 @@ public static class UiPreferences
         set => Store(Load() with { FloorClassicView = value });
     }
 
-    /// <summary>Eski tek anahtar (AMENITY_PRIVACY_TRIGGER_001) — artık iki alanın
+    /// <summary>Eski tek anahtar — artık iki alanın
     /// ortak okuma/yazma kolaylığı; eski ayar dosyaları PricesHidden/
     /// DurationsHidden yoksa Get tarafında bunu referans alarak geçiş yapar.</summary>
     public static bool AmountsHidden
@@ -314,7 +308,7 @@ public static class UiPreferences
         set => Store(Load() with { AmountsHidden = value, PricesHidden = value, DurationsHidden = value });
     }
 
-    /// <summary>Fiyatlar kart üzerinde gizli (AMENITY_PRIVACY_TRIGGER_001).
+    /// <summary>Fiyatlar kart üzerinde gizli.
     /// Ayrı alan yoksa eski tek alandan okunur (geriye dönük).</summary>
     public static bool PricesHidden
     {
@@ -325,7 +319,7 @@ public static class UiPreferences
         set { var s = Load(); var dur = s.DurationsHidden ?? s.AmountsHidden; Store(s with { PricesHidden = value, DurationsHidden = dur, AmountsHidden = value && dur }); }
     }
 
-    /// <summary>Süre bilgisi kart üzerinde gizli (AMENITY_PRIVACY_TRIGGER_001).
+    /// <summary>Süre bilgisi kart üzerinde gizli.
     /// Ayrı alan yoksa eski tek alandan okunur (geriye dönük).</summary>
     public static bool DurationsHidden
     {
@@ -335,7 +329,7 @@ public static class UiPreferences
         set { var s = Load(); var price = s.PricesHidden ?? s.AmountsHidden; Store(s with { PricesHidden = price, DurationsHidden = value, AmountsHidden = price && value }); }
     }
 
-    /// <summary>Aktivite akışının gizlilik modu (PANEL_UI_CLEANUP_018).</summary>
+    /// <summary>Aktivite akışının gizlilik modu.</summary>
     public static FeedPrivacyMode FeedPrivacyMode
     {
         get => ViewPrivacy.ParseFeedMode(Load().FeedPrivacyMode);
