@@ -107,8 +107,8 @@ public partial class PrinterSettingsCard : UserControl
         HostBox.Text = config?.Host ?? HostBox.Text;
         // When there is no config the port defaults to 9100. It is written with the invariant
         // culture so BuildRequest parses it back the same way.
-        PortBox.Text = (config?.Port ?? 9100).ToString(CultureInfo.InvariantCulture);
-        (config?.Width == 80 ? Width80 : Width58).IsChecked = true;
+        PortBox.Text = (config?.Port ?? PrinterPaper.DefaultNetworkPort).ToString(CultureInfo.InvariantCulture);
+        (config?.Width == PrinterPaper.Wide ? Width80 : Width58).IsChecked = true;
         (config?.Format switch { "escpos" => FormatEscPos, "text" => FormatText, _ => FormatAuto }).IsChecked = true;
         (config?.Mode switch { "windows" => ModeWindows, "network" => ModeNetwork, _ => ModeFile }).IsChecked = true;
 
@@ -200,8 +200,8 @@ public partial class PrinterSettingsCard : UserControl
     /// Mirrors the "no printer" defaults: file mode, port 9100, 58 mm, auto format, tagged with
     /// this card's role.
     /// </summary>
-    private PrinterConfigView EmptyConfig() => new("file", null, 9100,
-        null, 58, false, "unset", "auto", _role);
+    private PrinterConfigView EmptyConfig() => new("file", null, PrinterPaper.DefaultNetworkPort,
+        null, PrinterPaper.Narrow, false, "unset", "auto", _role);
 
     private string SourceText(PrinterConfigView? config)
     {
@@ -285,7 +285,7 @@ public partial class PrinterSettingsCard : UserControl
                 pre = rows.First(r => r.Queue == pick);
                 QueueList.SelectedItem = pre;
                 ModeWindows.IsChecked = true;
-                (PrinterHeuristics.GuessWidthMm(pick.Name, pick.Driver) == 58 ? Width58 : Width80).IsChecked = true;
+                (PrinterHeuristics.GuessWidthMm(pick.Name, pick.Driver) == PrinterPaper.Narrow ? Width58 : Width80).IsChecked = true;
             }
         }
         UpdateSelectionHint();
@@ -387,7 +387,7 @@ public partial class PrinterSettingsCard : UserControl
             // Virtual queues are left out of the count shown to staff.
             var found = queues.Count(q => !q.Virtual);
             if (pre is not null)
-                ShowResult($"{found} yazıcı bulundu. {pre.Name} önceden seçildi ({(Width80.IsChecked == true ? 80 : 58)} mm); Test Yazdır'a basın, kağıt düzgün çıkarsa Kaydet.", "Ink2");
+                ShowResult($"{found} yazıcı bulundu. {pre.Name} önceden seçildi ({(Width80.IsChecked == true ? PrinterPaper.Wide : PrinterPaper.Narrow)} mm); Test Yazdır'a basın, kağıt düzgün çıkarsa Kaydet.", "Ink2");
             else
                 ShowResult(found == 0
                     ? "Fiş basabilecek yazıcı bulunamadı. Yazıcıyı takıp açın, gerekirse \"Windows'ta Yazıcı Ekle\" ile kurun."
@@ -497,7 +497,7 @@ public partial class PrinterSettingsCard : UserControl
     {
         // Anything other than an explicit 80 mm choice is sent as 58 mm. Format likewise falls
         // back to auto.
-        var width = Width80.IsChecked == true ? 80 : 58;
+        var width = Width80.IsChecked == true ? PrinterPaper.Wide : PrinterPaper.Narrow;
         var format = FormatText.IsChecked == true ? "text" : FormatEscPos.IsChecked == true ? "escpos" : "auto";
 
         if (ModeWindows.IsChecked == true)

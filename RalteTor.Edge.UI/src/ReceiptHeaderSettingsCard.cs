@@ -229,7 +229,7 @@ public partial class ReceiptHeaderSettingsCard : UserControl
         {
             // Size is checked before reading so files over 200 KB (204800 bytes) are never loaded
             // into memory.
-            if (new System.IO.FileInfo(dialog.FileName).Length > 200 * 1024)
+            if (new System.IO.FileInfo(dialog.FileName).Length > ReceiptLogoDataUrl.MaxFileBytes)
             {
                 ShowResult("Logo dosyası 200 KB'tan büyük; daha küçük bir PNG ya da JPEG seçin.", "StExpired");
                 return;

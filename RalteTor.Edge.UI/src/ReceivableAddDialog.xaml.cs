@@ -16,7 +16,7 @@ public partial class ReceivableAddDialog : FluentWindow
         // The placeholder shows the configured digit count, but MaxLength is fixed at 6 and
         // confirmation accepts 4 or more digits.
         PinBox.PlaceholderText = StaffPinLengths.DigitsText(PinLengthContext.Current) + " haneli PIN";
-        PinBox.MaxLength = 6;
+        PinBox.MaxLength = PinEntry.MaxLength;
         _pinRequired = pinRequired;
         if (_pinRequired)
         {

@@ -229,7 +229,7 @@ public partial class ReportsWindow
     private async Task LoadRecentQuickSalesAsync()
     {
         var result = await GetAsync<List<QuickSaleDto>>(
-            $"/api/local/reports/recent-quick-sales?limit={20}",
+            $"/api/local/reports/recent-quick-sales?limit={RecentClosedPermission.Limit}",
             "Bu raporu görüntüleme yetkiniz yok.");
         _rangeQuickSales = result.Value ?? new List<QuickSaleDto>();
         RenderRangeQuickSales(result.Error);
@@ -244,7 +244,7 @@ public partial class ReportsWindow
         _rangeEndIsOpen = false;
 
         var result = await GetAsync<List<SessionDto>>(
-            $"/api/local/reports/recent-closed?limit={20}",
+            $"/api/local/reports/recent-closed?limit={RecentClosedPermission.Limit}",
             "Bu raporu görüntüleme yetkiniz yok.");
         var sessions = result.Value;
         // On failure the quick-sales list is still refreshed in recent-closed-only mode, so that

@@ -207,7 +207,7 @@ public partial class ReportsWindow
         {
             _recentFallbackAttempted = true;
             var recent = await GetAsync<List<SessionDto>>(
-                $"/api/local/reports/recent-closed?limit={20}", "Bu raporu görüntüleme yetkiniz yok.");
+                $"/api/local/reports/recent-closed?limit={RecentClosedPermission.Limit}", "Bu raporu görüntüleme yetkiniz yok.");
             if (recent.Value is { Count: > 0 } recentRows)
             {
                 rows = recentRows;

@@ -18,7 +18,7 @@ namespace RalteTor.Edge.UI;
 public partial class SupportAttachmentStrip : UserControl
 {
     private const int ThumbnailWidth = 152;
-    private const long MaxSourceBytes = 20L * 1024 * 1024;
+    private const long MaxSourceBytes = SupportAttachmentCatalog.MaxSourceBytes;
 
     private readonly ObservableCollection<SupportDraftImage> _images = new();
     private System.Func<Window?>? _captureSource;

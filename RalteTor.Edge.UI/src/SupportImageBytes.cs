@@ -21,7 +21,7 @@ static class SupportImageBytes
     {
       var info = new FileInfo(path);
       // Files over 20 MB (20,971,520 bytes) give null, as does a missing file.
-      return info.Exists && info.Length <= 20 * 1024 * 1024 ? File.ReadAllBytes(path) : null;
+      return info.Exists && info.Length <= RalteTor.Edge.Shared.SupportAttachmentCatalog.MaxSourceBytes ? File.ReadAllBytes(path) : null;
     }
     catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
     {

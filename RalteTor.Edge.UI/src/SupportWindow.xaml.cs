@@ -65,10 +65,10 @@ public partial class SupportWindow : FluentWindow
         TicketList.ItemsSource = _rows;
         MessageList.ItemsSource = _messages;
 
-        SubjectBox.MaxLength = 120;
-        BodyBox.MaxLength = 4000;
-        ReplyBox.MaxLength = 4000;
-        RatingCommentBox.MaxLength = 1000;
+        SubjectBox.MaxLength = SupportTicketCatalog.MaxSubjectLength;
+        BodyBox.MaxLength = SupportTicketCatalog.MaxBodyLength;
+        ReplyBox.MaxLength = SupportTicketCatalog.MaxBodyLength;
+        RatingCommentBox.MaxLength = SupportTicketCatalog.MaxRatingCommentLength;
 
         PriorityBox.ItemsSource = SupportTicketCatalog.Priorities;
         PriorityBox.SelectedValue = "normal";

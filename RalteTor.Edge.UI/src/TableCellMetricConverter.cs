@@ -54,6 +54,6 @@ public sealed class TableCellMetricConverter : IValueConverter
         int i => i,
         // JSON sayıları çoğunlukla double gelir; Round, kesme yerine en yakın sayıya yuvarlar.
         double d when double.IsFinite(d) => (int)Math.Round(d, MidpointRounding.AwayFromZero),
-        _ => 110,
+        _ => WebTableMetrics.CellInitial,
     };
 }
