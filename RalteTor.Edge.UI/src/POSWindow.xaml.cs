@@ -32,7 +32,6 @@ internal sealed record StockMovementItem(
     public static StockMovementItem From(StockMovementDto row)
     {
         var createdAtText = row.CreatedAt.ToLocalTime().ToString("dd.MM.yyyy HH:mm", Tr);
-        var productName = row.ProductName;
         var typeLabel = row.Type switch
         {
             "sale" => "Satış", "entry" => "Mal girişi",
@@ -58,7 +57,7 @@ internal sealed record StockMovementItem(
 
         return new StockMovementItem(
             createdAtText,
-            productName,
+            row.ProductName,
             typeLabel,
             deltaText,
             stockBeforeText,

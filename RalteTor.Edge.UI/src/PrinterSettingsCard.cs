@@ -76,8 +76,7 @@ public partial class PrinterSettingsCard : UserControl
         if (Http is null) return;
         try
         {
-            var config = await Http.GetFromJsonAsync<PrinterConfigView>(PrinterUrl, Json);
-            _current = config;
+            _current = await Http.GetFromJsonAsync<PrinterConfigView>(PrinterUrl, Json);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
         {

@@ -59,7 +59,7 @@ public partial class ReceiptPrintProblemDialog
 
         // Odak görünen ilk düğmeye: Tekrar Dene, yoksa Yazıcı Ayarları, yoksa Kapat.
         Loaded += (_, _) => (RetryBtn.Visibility == Visibility.Visible
-            ? (System.Windows.UIElement)RetryBtn
+            ? RetryBtn
             : SettingsBtn.Visibility == Visibility.Visible ? SettingsBtn : CloseBtn).Focus();
     }
 

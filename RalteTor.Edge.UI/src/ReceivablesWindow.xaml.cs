@@ -484,9 +484,9 @@ public partial class ReceivablesWindow : FluentWindow
 
             // The accounts list never passes includeSettled. Only the customer list honours the
             // checkbox.
-            var rows = await _http.GetFromJsonAsync<List<ReceivableRowVm>>(
-                "/api/local/receivables" + (string.IsNullOrWhiteSpace(search) ? string.Empty : "?q=" + Uri.EscapeDataString(search)), Json);
-            var accounts = rows ?? [];
+            var accounts = await _http.GetFromJsonAsync<List<ReceivableRowVm>>(
+                "/api/local/receivables" + (string.IsNullOrWhiteSpace(search) ? string.Empty : "?q=" + Uri.EscapeDataString(search)), Json)
+                ?? [];
             ReceivableList.ItemsSource = accounts;
             EmptyPane.Visibility = accounts.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
 
@@ -553,10 +553,9 @@ public partial class ReceivablesWindow : FluentWindow
             var entries = doc.TryGetProperty("entries", out var entriesEl)
                 ? JsonSerializer.Deserialize<List<AccountLedgerVm>>(entriesEl, Json) ?? []
                 : [];
-            var items = entries;
-            LedgerItems.ItemsSource = items;
+            LedgerItems.ItemsSource = entries;
             LedgerEmptyText.Text = "Cari hareket yok.";
-            LedgerEmptyText.Visibility = items.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+            LedgerEmptyText.Visibility = entries.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
             LedgerTotalText.Text = Money(
                 doc.TryGetProperty("openDebt", out var openDebtEl) && openDebtEl.TryGetDecimal(out var openDebt)
                     ? openDebt

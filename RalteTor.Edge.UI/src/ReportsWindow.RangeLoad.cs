@@ -153,8 +153,7 @@ public partial class ReportsWindow
         var counter = SelectedCounter;
         var tableId = (RangeTableFilter.SelectedItem as FilterIdOption)?.Id;
         var productId = (RangeProductFilter.SelectedItem as FilterIdOption)?.Id;
-        var staffChoice = RangeStaffFilter.SelectedItem as FilterIdOption;
-        var staffId = staffChoice?.Id;
+        var staffId = (RangeStaffFilter.SelectedItem as FilterIdOption)?.Id;
         var kind = SelectedRangeKind;
 
         // _rangeStart/_rangeEnd are always set to whole dates. An empty end date with no end time

@@ -243,7 +243,7 @@ internal sealed partial class TableItem : INotifyPropertyChanged
     /// <summary>One countdown reading, shared by the badge tooltip and every
     /// refresh so they can never disagree about the time left.</summary>
     private int? LiveRemainingSeconds(DateTimeOffset now) => _clockAnchor is { CountsDown: true } anchor
-        ? (int?)SessionClock.RemainingSeconds(anchor, now)
+        ? SessionClock.RemainingSeconds(anchor, now)
         : RemainingSeconds;
     private bool _paused;
     public bool Paused

@@ -414,8 +414,7 @@ public partial class TariffsWindow
             _dragAnchor is not { } anchor ||
             e.LeftButton != MouseButtonState.Pressed) return;
 
-        var point = e.GetPosition(PlanHost);
-        if (CoordAt(point) is not { } coord) return;
+        if (CoordAt(e.GetPosition(PlanHost)) is not { } coord) return;
         // Moves inside the same cell rebuild nothing.
         if (_dragLast == coord) return; // ignore repeated events on the same cell
 
