@@ -541,7 +541,7 @@ public partial class MainWindow : FluentWindow
             {
                 // An open sale flagged as having no table needs its own permission. Without it the
                 // close is blocked before any note or confirmation is asked for.
-                if (it.RemoteOpenSaleCharsWithoutTable
+                if (it.RemoteOpenSaleWithoutTable
                     && !Can("session.remote.openSale.withoutTable"))
                 {
                     AuthFlow.ShowPermissionRequired("Ödeme noktalarının yetkisi olmadan harika alına ödeme alınamaz!");

@@ -626,7 +626,7 @@ namespace RalteTor.Edge.UI
 
             _busy = true;
             BtnPromotionSave.IsEnabled = false;
-            var saved = BtnPromotionSave.Content;
+            var savedContent = BtnPromotionSave.Content;
             BtnPromotionSave.Content = "Kaydediliyor…";
             ClearPromotionError();
             try
@@ -660,7 +660,7 @@ namespace RalteTor.Edge.UI
             {
                 _busy = false;
                 BtnPromotionSave.IsEnabled = true;
-                BtnPromotionSave.Content = saved;
+                BtnPromotionSave.Content = savedContent;
             }
         }
 

@@ -375,7 +375,7 @@ public partial class ReportsWindow
         RangeStartTime.Text = "";
         RangeEndTime.Text = "";
         var today = BusinessToday();
-        var (s, en) = mode switch
+        var (start, end) = mode switch
         {
             "yesterday" => (today.AddDays(-1), today.AddDays(-1)),
             "week" => (StartOfWeek(today), today),
@@ -383,7 +383,7 @@ public partial class ReportsWindow
             "lastmonth" => LastMonthRange(today),
             _ => (today, today),
         };
-        RangeStart.SelectedDate = s; RangeEnd.SelectedDate = en;
+        RangeStart.SelectedDate = start; RangeEnd.SelectedDate = end;
         await LoadRangeAsync();
     }
 

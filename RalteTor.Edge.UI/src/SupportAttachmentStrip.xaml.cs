@@ -238,7 +238,7 @@ public partial class SupportAttachmentStrip : UserControl
             reason = prepared == null ? reason ?? "Görsel okunamadı, dosya bozuk olabilir." : null;
         }
 
-        if (reason != null) { ShowLine(position is int after ? SupportAttachmentCatalog.RefusedImage(after, reason) : reason, isError: true); }
+        if (reason != null) { ShowLine(position is int number ? SupportAttachmentCatalog.RefusedImage(number, reason) : reason, isError: true); }
         return prepared;
     }
 

@@ -32,7 +32,7 @@ internal sealed class TableHistoryVm
     {
         // Only the long dates in the detail text use this culture; the title is formatted with the
         // current thread culture.
-        var cu = System.Globalization.CultureInfo.GetCultureInfo("tr-TR");
+        var culture = System.Globalization.CultureInfo.GetCultureInfo("tr-TR");
         var start = row.StartedAt.ToLocalTime();
         var end = row.EndedAt?.ToLocalTime();
         var title = end is { } e
@@ -60,8 +60,8 @@ internal sealed class TableHistoryVm
         var detail = string.Join(Environment.NewLine, new[]
         {
             $"Hesap #{row.SessionId}",
-            "Başlangıç: " + start.ToString("dd MMMM yyyy HH:mm", cu),
-            "Kapanış: " + (end is { } ends ? ends.ToString("dd MMMM yyyy HH:mm", cu) : "—"),
+            "Başlangıç: " + start.ToString("dd MMMM yyyy HH:mm", culture),
+            "Kapanış: " + (end is { } ends ? ends.ToString("dd MMMM yyyy HH:mm", culture) : "—"),
             $"Süre: {row.DurationMinutes} dk",
             $"Brüt toplam: ₺{row.TotalAmount:N2}",
             row.DiscountAmount > 0 ? $"İskonto: −₺{row.DiscountAmount:N2}" : "İskonto: yok",

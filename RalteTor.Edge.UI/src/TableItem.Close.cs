@@ -12,7 +12,7 @@ internal sealed partial class TableItem
     public bool IsOpenSale { get; set; }
 
     /// <summary>An open sale taken on the web with no table attached.</summary>
-    public bool RemoteOpenSaleCharsWithoutTable { get; set; }
+    public bool RemoteOpenSaleWithoutTable { get; set; }
 
     /// <summary>Net usage, in base units, that friend credit would have to cover.</summary>
     public int NetUsageBaseUnits { get; set; }

@@ -354,7 +354,7 @@ internal sealed partial class TableItem : INotifyPropertyChanged
             {
                 // The brush follows the key, so a switch between occupied and paused recolours the
                 // badge without new raw data.
-                StatusBrush = S(value);
+                StatusBrush = ThemeBrush(value);
             }
         }
     }
@@ -368,7 +368,7 @@ internal sealed partial class TableItem : INotifyPropertyChanged
     {
         // The key is unchanged, so the StatusKey setter would not fire. The brush is read again
         // directly instead.
-        StatusBrush = S(_statusKey);
+        StatusBrush = ThemeBrush(_statusKey);
         RefreshCardAppearance();
     }
 
@@ -533,7 +533,7 @@ internal sealed partial class TableItem : INotifyPropertyChanged
 
     public Brush ClassicBackgroundBrush =>
         IsMember && MemberHighlight.UsesGoldFill(HighlightVariant)
-            ? S("WebCardFillMember") : Brushes.Transparent;
+            ? ThemeBrush("WebCardFillMember") : Brushes.Transparent;
 
     public string CardAmount => TableCardText.CompactAmount(DisplayAmount);
 
@@ -599,7 +599,7 @@ internal sealed partial class TableItem : INotifyPropertyChanged
     /// Looks up the brush in the application resources each time, so it picks up the current theme.
     /// It throws if the key is absent or the resource is not a Brush.
     /// </summary>
-    static Brush S(string key) => (Brush)System.Windows.Application.Current.Resources[key];
+    static Brush ThemeBrush(string key) => (Brush)System.Windows.Application.Current.Resources[key];
 
     /// <summary>Map from a web-shaped row (already shared/contract tested).</summary>
     public static TableItem From(TableRow r)
@@ -722,7 +722,7 @@ internal sealed partial class TableItem : INotifyPropertyChanged
         _memberBorder = memberBorder;
         // The order of the checks is the priority. The member border wins over every state, and
         // auto-pause shows the warning border ahead of paused, expired and warning.
-        CardBorderBrush = S(memberBorder ? "WebCardBorderMember" :
+        CardBorderBrush = ThemeBrush(memberBorder ? "WebCardBorderMember" :
             _expiredAutoPaused ? "WebCardBorderWarning" :
             Paused ? "WebCardBorderPaused" :
             _expired ? "WebCardBorderExpired" :
@@ -730,19 +730,19 @@ internal sealed partial class TableItem : INotifyPropertyChanged
             busy ? "WebCardBorderOccupied" : "WebCardBorderFree");
         CardBorderThickness = memberBorder ? new Thickness(2.2)
             : busy ? new Thickness(1.8) : new Thickness(1);
-        CardBackgroundBrush = S(IsMember && MemberHighlight.UsesGoldFill(HighlightVariant)
+        CardBackgroundBrush = ThemeBrush(IsMember && MemberHighlight.UsesGoldFill(HighlightVariant)
             ? "WebCardFillMember" : busy ? "WebCardFillOccupied" : "WebCardFill");
         DeviceIconOpacity = busy ? 1.0 : 0.90;
         // Auto-pause borrows the reserved dot colour. Maintenance only reaches its dot on a table
         // that is not busy, because busy is checked first.
-        CardDotBrush = S(_expiredAutoPaused ? "WebDotReserved" :
+        CardDotBrush = ThemeBrush(_expiredAutoPaused ? "WebDotReserved" :
             Paused ? "WebDotPaused" :
             busy ? "WebDotOccupied" :
             IsMaintenance ? "WebDotMaintenance" :
             "WebDotFree");
         CardDotVisibility = busy || Paused || _expiredAutoPaused || IsMaintenance
             ? Visibility.Visible : Visibility.Collapsed;
-        CardSubBrush = S(_expiredAutoPaused ? "WebCardTimedInk" :
+        CardSubBrush = ThemeBrush(_expiredAutoPaused ? "WebCardTimedInk" :
             Paused ? "WebSubInk" :
             _expired ? "WebSubInkExpired" :
             _warning ? "WebSubInkWarning" :

@@ -404,8 +404,8 @@ public partial class TournamentsWindow : Wpf.Ui.Controls.FluentWindow
     private void RenderTournament(TournamentDetailDto d)
     {
         // Yeniden çizimde bracket'in kaymaması için mevcut kaydırma konumunu sakla
-        var prevHx = BracketScrollViewer.HorizontalOffset;
-        var prevVy = BracketScrollViewer.VerticalOffset;
+        var previousHorizontalOffset = BracketScrollViewer.HorizontalOffset;
+        var previousVerticalOffset = BracketScrollViewer.VerticalOffset;
 
         // 1. KPI ve İstatistikleri Kaydet
         GameNameLabel.Text = d.Game;
@@ -457,8 +457,8 @@ public partial class TournamentsWindow : Wpf.Ui.Controls.FluentWindow
 
         // Restored after RenderBracketTree has replaced the content, so a refresh does not jump
         // the view back to the first round.
-        BracketScrollViewer.ScrollToHorizontalOffset(prevHx);
-        BracketScrollViewer.ScrollToVerticalOffset(prevVy);
+        BracketScrollViewer.ScrollToHorizontalOffset(previousHorizontalOffset);
+        BracketScrollViewer.ScrollToVerticalOffset(previousVerticalOffset);
 
         // 5. TV Canlı Yayın Ekranını Güncelle
         RenderTvScreen(d);

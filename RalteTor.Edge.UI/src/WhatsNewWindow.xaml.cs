@@ -152,15 +152,15 @@ public partial class WhatsNewWindow : FluentWindow
             VerticalAlignment = System.Windows.VerticalAlignment.Top
         };
         iconBox.SetResourceReference(System.Windows.Controls.Border.BackgroundProperty, "PrimaryTint");
-        var iconBrush = new SymbolIcon
+        var icon = new SymbolIcon
         {
             Symbol = PickIcon(item),
             FontSize = 18,
             HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
             VerticalAlignment = System.Windows.VerticalAlignment.Center
         };
-        iconBrush.SetResourceReference(IconElement.ForegroundProperty, "Primary");
-        iconBox.Child = iconBrush;
+        icon.SetResourceReference(IconElement.ForegroundProperty, "Primary");
+        iconBox.Child = icon;
         Grid.SetColumn(iconBox, 0);
         grid.Children.Add(iconBox);
 
