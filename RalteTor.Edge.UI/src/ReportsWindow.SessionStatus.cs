@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace RalteTor.Edge.UI;
 
-/// <summary>The members the other ReportsWindow pieces call but that no piece declared.</summary>
+/// <summary>The Turkish culture, the last-month range and the session status and void-button texts of the reports.</summary>
 public partial class ReportsWindow
 {
     private static readonly CultureInfo TrCulture = CultureInfo.GetCultureInfo("tr-TR");
