@@ -7,7 +7,7 @@ namespace RalteTor.Edge.Shared;
 /// Canonical, CLR-free, immutable product acceptance state: the cloud snapshot the edge receives
 /// (Id/Revision/PublicId) followed by the value fields both the cloud and local validators
 /// require. Field editors build the next state from accepted or submitted state; no edit mutates
-/// accepted state (invariant 5). Names/order match the outbox product payload.
+/// accepted state. Names/order match the outbox product payload.
 /// </summary>
 public sealed record ProductStateInput(
     [property: JsonPropertyName("id")] long Id,
@@ -49,7 +49,7 @@ public sealed record ProductCategoryStateInput(
 /// <summary>
 /// Cloud's authored current catalog entity (its full product JSON — the editor baseline a moved
 /// edit rebuilds on — and its current Revision), carried in the rejection detail by the cloud's
-/// dual generated catalog result (invariant 11), never client constants.
+/// dual generated catalog result, never client constants.
 /// </summary>
 public sealed record CatalogCloudConflictState(
     [property: JsonPropertyName("json")] string Json,

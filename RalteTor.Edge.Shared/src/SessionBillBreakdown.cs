@@ -131,7 +131,7 @@ public sealed class SessionBillBreakdown
         {
             var transferLinesFromSource = transferLines.Where(t => TableNamesEqual(t.FromTable, srcTable)).ToList();
             // Transferred order lines stay in ownOrderLines for the gross total; only
-            // untransferred ones become OwnOrderLines (line 172).
+            // untransferred ones become OwnOrderLines.
             var orderLinesFromSource = ownOrderLines
                 .Where(o => !string.IsNullOrWhiteSpace(o.TransferredFromTable)
                             && TableNamesEqual(o.TransferredFromTable!, srcTable))

@@ -3,7 +3,7 @@ using System.Linq;
 namespace RalteTor.Edge.Shared;
 
 /// <summary>
-/// Charter v2 section 6 staff PIN length policy, edge-side calculator twin of
+/// Staff PIN length policy, edge-side calculator twin of
 /// the API's EmployeePinLengthPolicy. The per-cafe length is a single
 /// authoritative settings_meta value read at calculator open
 /// (StaffPinLengths.StaffPinMax, key CafeSettingKeys.StaffPinMaxLength) and
