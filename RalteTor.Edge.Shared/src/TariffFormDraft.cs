@@ -130,7 +130,7 @@ public sealed class TariffFormDraft
         var name = Name?.Trim() ?? string.Empty;
         if (name.Length == 0)
             errors.Add(new TariffFieldError(FieldName, "Tarife adı gerekli."));
-        else if (name.Length > 255)
+        else if (name.Length > TariffLimits.MaxNameLength)
             errors.Add(new TariffFieldError(FieldName, TariffLimits.NameTooLong));
 
         // An unknown type is saved as hourly, but the visibility chosen above still comes from the
@@ -154,11 +154,11 @@ public sealed class TariffFormDraft
 
         // The ceiling is 99,999,999.99; a negative value fails the earlier check and never reaches
         // this one.
-        if (rate is > 99_999_999.99m)
+        if (rate > TariffLimits.MaxMoney)
             errors.Add(new TariffFieldError(FieldRate, TariffLimits.MoneyTooLarge(type == "hourly" ? "Saatlik ücret" : "Paket fiyatı")));
-        if (openingFee is > 99_999_999.99m)
+        if (openingFee > TariffLimits.MaxMoney)
             errors.Add(new TariffFieldError(FieldOpeningFee, TariffLimits.MoneyTooLarge("Açılış ücreti")));
-        if (minCharge is > 99_999_999.99m)
+        if (minCharge > TariffLimits.MaxMoney)
             errors.Add(new TariffFieldError(FieldMinCharge, TariffLimits.MoneyTooLarge("Taban ücret")));
 
         var minimumMinutes = Count(MinimumMinutes, FieldMinimumMinutes, "Asgari süre", errors);
@@ -187,7 +187,7 @@ public sealed class TariffFormDraft
             var price = Number(IncrementPrice, FieldIncrementPrice, "Ek dilim ücreti", errors);
             if (price is { } p && p < 0)
                 errors.Add(new TariffFieldError(FieldIncrementPrice, "Ek dilim ücreti negatif olamaz."));
-            else if (price is > 99_999_999.99m)
+            else if (price > TariffLimits.MaxMoney)
                 errors.Add(new TariffFieldError(FieldIncrementPrice, TariffLimits.MoneyTooLarge("Ek dilim ücreti")));
             // A zero increment price counts as no increment, so the minutes pairing rule below
             // fires only for a positive price.

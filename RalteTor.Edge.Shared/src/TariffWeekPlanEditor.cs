@@ -297,7 +297,7 @@ public sealed class TariffWeekPlanEditor
 		if (minCharge < 0)
 			return TariffPlanEditResult.Failed("Taban ücret negatif olamaz.");
 		// Each amount is capped at 99,999,999.99.
-		if (price > 99999999.99m || openingFee > 99999999.99m || minCharge > 99999999.99m)
+		if (price > TariffLimits.MaxMoney || openingFee > TariffLimits.MaxMoney || minCharge > TariffLimits.MaxMoney)
 			return TariffPlanEditResult.Failed(TariffLimits.MoneyTooLarge("Fiyat, açılış ve taban ücreti"));
 		// A null price keeps each cell's existing price, so every selected cell must already have
 		// one. This check is what makes previous! non-null below.
