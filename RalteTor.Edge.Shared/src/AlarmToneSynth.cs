@@ -17,7 +17,7 @@ public static class AlarmToneSynth
       if (pattern.Count == 0) return null;
       // Volume is clamped to 10..100 and squared for a perceptual curve, capped at 0.85 of full
       // scale; e.g. volume 50 gives 0.25 * 0.85 = 0.2125.
-      double amplitude = Math.Pow(Math.Clamp(volume, 10, 100) / 100.0, 2) * 0.85;
+      double amplitude = Math.Pow(Math.Clamp(volume, AlarmSoundPolicy.MinVolume, AlarmSoundPolicy.MaxVolume) / 100.0, 2) * 0.85;
       var samples = new List<short>();
       foreach (var tone in pattern)
       {

@@ -22,8 +22,8 @@ public static class OrderQrCards
         IEnumerable<OrderQrCard> CardsOf(OrderQrTableDto table, bool fillSheet) => set switch
         {
             OrderQrCardSet.JoinAndOrder => [new OrderQrCard(table.TableName, table.Link, OrderQrCardKind.Join), new OrderQrCard(table.TableName, table.Link, OrderQrCardKind.Order)],
-            OrderQrCardSet.OrderOnly => Enumerable.Repeat(new OrderQrCard(table.TableName, table.Link, OrderQrCardKind.Order), fillSheet ? 2 : 1),
-            _ => Enumerable.Repeat(new OrderQrCard(table.TableName, table.Link, OrderQrCardKind.Join), fillSheet ? 2 : 1),
+            OrderQrCardSet.OrderOnly => Enumerable.Repeat(new OrderQrCard(table.TableName, table.Link, OrderQrCardKind.Order), fillSheet ? OrderQrGeometry.CardsPerSheet : 1),
+            _ => Enumerable.Repeat(new OrderQrCard(table.TableName, table.Link, OrderQrCardKind.Join), fillSheet ? OrderQrGeometry.CardsPerSheet : 1),
         };
         if (tableId is null)
         {
@@ -46,5 +46,5 @@ public static class OrderQrCards
     /// sheets of 2, 2 and 1.
     /// </summary>
     public static IReadOnlyList<IReadOnlyList<OrderQrCard>> Sheets(IReadOnlyList<OrderQrCard> cards)
-        => cards.Chunk(2).Select(sheet => (IReadOnlyList<OrderQrCard>)sheet).ToList();
+        => cards.Chunk(OrderQrGeometry.CardsPerSheet).Select(sheet => (IReadOnlyList<OrderQrCard>)sheet).ToList();
 }

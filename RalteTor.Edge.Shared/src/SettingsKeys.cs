@@ -199,7 +199,7 @@ public static class SettingsKeys
             Nullable: true, Label: "Adres"),
         new SettingsField("phone", SettingsValueKind.String, BusinessPhoneMetaKey, MaxLength: 20,
             Nullable: true, Label: "Telefon"),
-        new SettingsField("receipt_logo", SettingsValueKind.Data, ReceiptLogoMetaKey, MaxLength: 280_000,
+        new SettingsField("receipt_logo", SettingsValueKind.Data, ReceiptLogoMetaKey, MaxLength: ReceiptLogoDataUrl.MaxLength,
             Nullable: true, Label: "Fiş logosu"),
     };
 
