@@ -273,7 +273,7 @@ public static class WebTableMetrics
     public static int NormalizeColumns(int columns) => Clamp(ColumnsMin, ColumnsMax, columns);
 
     /// <summary>iconSize = clamp(18, 64, round(cell*0.44)).</summary>
-    public static int IconPx(int cell) => Clamp(NameRowBadgeHeight, 64, Round(cell * 0.44));
+    public static int IconPx(int cell) => Clamp(18, 64, Round(cell * 0.44));
 
     /// <summary>
     /// İkon içindeki gerçek logo boyutu (orantılı ölçek, 20–40).
