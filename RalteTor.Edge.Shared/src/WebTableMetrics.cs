@@ -342,7 +342,7 @@ public static class WebTableMetrics
             return ArmBadgeArrangement.None;
         }
 
-        var icon = Math.Min(iconCount, 4);
+        var icons = Math.Min(iconCount, 4);
         // When other badges already occupy the name row, their height (18) is taken off the
         // vertical room.
         var band = ArmBadgeNameBand(cardWidth, cardHeight) - ArmBadgeTopInset
@@ -354,17 +354,17 @@ public static class WebTableMetrics
             return ArmBadgeArrangement.None;
         }
 
-        var single = new ArmBadgeArrangement(icon, 1);
+        var single = new ArmBadgeArrangement(icons, 1);
         // The 1-2 icon threshold equals the minimum width that passed the first check, so 1-2
         // icons always stay in a single row.
-        var threeInRowMinWidth = icon switch
+        var singleRowMinWidth = icons switch
         {
             <= 2 => FitCardMinWidth,
             3 => ArmBadgeThreeInRowMinWidth,
             _ => ArmBadgeFourInRowMinWidth,
         };
 
-        if (cardWidth >= threeInRowMinWidth)
+        if (cardWidth >= singleRowMinWidth)
         {
             return single;
         }
@@ -378,7 +378,7 @@ public static class WebTableMetrics
 
         // The width check uses the single-row layout, since that is the only layout still possible
         // here.
-        if (ArmBadgeNameRoom(cardWidth, icon) < ArmBadgeNameRoomFloor)
+        if (ArmBadgeNameRoom(cardWidth, icons) < ArmBadgeNameRoomFloor)
         {
             return ArmBadgeArrangement.None;
         }
