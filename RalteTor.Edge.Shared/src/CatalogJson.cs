@@ -316,7 +316,7 @@ internal static class CatalogJson
         }
     }
 
-    internal static (JsonElement Entity, long Id, int Revision)? OpenAccepted(string? json, string entityKey)
+    internal static (JsonElement Root, long Id, int Revision)? OpenAccepted(string? json, string entityKey)
     {
         if (string.IsNullOrWhiteSpace(json))
         {

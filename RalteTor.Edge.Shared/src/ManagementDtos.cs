@@ -107,7 +107,7 @@ public static class ProductCloudState
             return null;
         }
 
-        var (document, payload, revision) = root.Value;
+        var (_, payload, revision) = root.Value;
         // id and publicId come from the local record, not from the reply, so both snapshots
         // identify the same product. revision comes from the reply, or from fallbackRevision when
         // the reply has none.
@@ -143,10 +143,10 @@ public static class ProductCloudState
             state["recipeItems"] = ConflictRecipe(recipe);
         }
         else if (payload.ValueKind == System.Text.Json.JsonValueKind.Object &&
-                 payload.TryGetProperty("recipeItems", out var snakeRecipe) &&
-                 snakeRecipe.ValueKind == System.Text.Json.JsonValueKind.Array)
+                 payload.TryGetProperty("recipeItems", out var camelRecipe) &&
+                 camelRecipe.ValueKind == System.Text.Json.JsonValueKind.Array)
         {
-            state["recipeItems"] = ConflictRecipe(snakeRecipe);
+            state["recipeItems"] = ConflictRecipe(camelRecipe);
         }
 
         return new CatalogCloudConflictState(state.ToJsonString(), revision);
@@ -163,12 +163,12 @@ public static class ProductCloudState
             return false;
         }
 
-        var (product, serverId, revision) = root.Value;
+        var (reply, serverId, revision) = root.Value;
         var recipe = new List<ProductRecipeState>();
         // includesRecipes records whether the reply carried a recipe array at all. An empty array
         // still counts as true, while a missing or non-array property counts as false, so callers
         // can tell "no recipe rows" apart from "recipe not sent".
-        var includesRecipes = product.TryGetProperty("recipeItems", out var rows) &&
+        var includesRecipes = reply.TryGetProperty("recipeItems", out var rows) &&
                               rows.ValueKind == System.Text.Json.JsonValueKind.Array;
         if (includesRecipes)
         {
