@@ -102,7 +102,7 @@ public sealed class SessionBillBreakdown
         // Açılış ücreti, tahsilat gösterimini vurgulamaktan bağımsız olarak zaten zaman dönemi
         // toplamının içindedir; burada bileşen olarak yalnızca raporlamak için çıkarılır.
         var openingFeeTotal = OpeningFeeWithin(timeTotal, openingFee);
-        var transferrableTimeTotal = Math.Max(
+        var transferredTimeTotal = Math.Max(
             0,
             Math.Round(transferredAmount, 2, MidpointRounding.AwayFromZero));
 
@@ -118,7 +118,7 @@ public sealed class SessionBillBreakdown
             periods);
 
         var transferLines = BuildReconciledTransfers(
-            transferrableTimeTotal,
+            transferredTimeTotal,
             transferredFrom,
             transfers,
             ownOrderLines);
@@ -195,7 +195,7 @@ public sealed class SessionBillBreakdown
         // Gross uses the raw time and transferred totals, not the reconciled row sums, so
         // AllLinesSum can differ from GrossTotal when the transfer rows cannot reach
         // transferredAmount (for example, when every row has already been cut to zero).
-        var grossTotal = timeTotal + transferrableTimeTotal + ownOrderLines.Sum(o => o.LineTotal);
+        var grossTotal = timeTotal + transferredTimeTotal + ownOrderLines.Sum(o => o.LineTotal);
         var effectiveDiscount = CheckoutMath.FlatDiscount(
             grossTotal,
             discountAmount > 0 ? discountAmount : (decimal?)null);
@@ -373,7 +373,7 @@ public sealed class SessionBillBreakdown
     }
 
     private static List<BreakdownPeriodLine> BuildReconciledPeriods(
-        decimal liveAmount,
+        decimal timeCharge,
         string? sessionTariffName,
         DateTimeOffset? sessionStartedAt,
         DateTimeOffset? sessionEndedAt,
@@ -394,13 +394,13 @@ public sealed class SessionBillBreakdown
             var checkout = detail;
             return new List<BreakdownPeriodLine>
             {
-                new(0, fallbackTariff, sessionStartedAt, sessionEndedAt, minutes, liveAmount, false, detail, panel, checkout)
+                new(0, fallbackTariff, sessionStartedAt, sessionEndedAt, minutes, timeCharge, false, detail, panel, checkout)
             };
         }
 
         // Period amounts are forced to sum exactly to the time charge, so the rows always add up
         // to the charge.
-        var amounts = ReconcileAmounts(periods.Select(p => p.Amount).ToList(), liveAmount);
+        var amounts = ReconcileAmounts(periods.Select(p => p.Amount).ToList(), timeCharge);
         var result = new List<BreakdownPeriodLine>(periods.Count);
 
         for (var i = 0; i < periods.Count; i++)
