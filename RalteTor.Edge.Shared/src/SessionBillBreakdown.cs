@@ -147,7 +147,7 @@ public sealed class SessionBillBreakdown
                 .LastOrDefault();
             var accordionSub = transferredAt is { } last
                 ? $"{last.ToLocalTime():HH:mm}'de aktarıldı"
-                : (string?)null;
+                : null;
 
             var timeRows = transferLinesFromSource.Select(t =>
             {
