@@ -87,14 +87,14 @@ public static class SessionStartCorrection
     {
         // An unknown start has nothing to confirm against, and a start moved back by less
         // than the threshold is not worth confirming.
-        if (currentStart is not { } currentStart1
-            || currentStart1 - todaysOccurrence < BackwardConfirmationThreshold)
+        if (currentStart is not { } current
+            || current - todaysOccurrence < BackwardConfirmationThreshold)
         {
             return null;
         }
 
         return "Başlangıç bugün, "
-            + $"{PromptStart(todaysOccurrence, zone)} — {FormatDuration(currentStart1 - todaysOccurrence)} geri alınacak. Onaylıyor musunuz?";
+            + $"{PromptStart(todaysOccurrence, zone)} — {FormatDuration(current - todaysOccurrence)} geri alınacak. Onaylıyor musunuz?";
     }
 
     /// <summary>
@@ -113,16 +113,16 @@ public static class SessionStartCorrection
             ? current - yesterdaysOccurrence
             : (TimeSpan?)null;
         // A missing current start leads to the plain announcement, without a duration.
-        if (change is not { } circa)
+        if (change is not { } shift)
         {
             return $"Başlangıç dün, {yesterday} olacak. Onaylıyor musunuz?";
         }
 
         // A start behind the current one is taken back, one ahead of it moved forward.
-        var explanation = circa >= TimeSpan.Zero ? "geri" : "ileri";
+        var direction = shift >= TimeSpan.Zero ? "geri" : "ileri";
         // The duration is printed unsigned and the word carries the direction. A current start of
         // 09:00 and a resolved start of yesterday at 22:00 give "11 saat geri".
-        return $"Başlangıç dün, {yesterday} — {FormatDuration(circa.Duration())} {explanation} alınacak. Onaylıyor musunuz?";
+        return $"Başlangıç dün, {yesterday} — {FormatDuration(shift.Duration())} {direction} alınacak. Onaylıyor musunuz?";
     }
 
     private static string FormatDuration(TimeSpan duration)
