@@ -120,9 +120,9 @@ public static class SessionChangeText
         // Both sides get the same format so the arrow reads evenly; e.g. 23:50 on the 3rd
         // corrected to 00:10 on the 4th shows "03.MM 23:50 → 04.MM 00:10" style with day and
         // month.
-        var dated = previous.Date == current.Date ? "HH:mm" : "dd.MM HH:mm";
+        var format = previous.Date == current.Date ? "HH:mm" : "dd.MM HH:mm";
 
-        return $"Başlangıç {previous.ToString(dated, Tr)} → {current.ToString(dated, Tr)}";
+        return $"Başlangıç {previous.ToString(format, Tr)} → {current.ToString(format, Tr)}";
     }
 
     /// <summary>Open ended sessions have no minutes to show, and the word for it beats an em dash.</summary>
