@@ -49,10 +49,10 @@ public static partial class TableCardText
             var hours = match.Groups[2].Success ? int.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture) : 0;
             var minutes = int.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture);
             var totalMinutes = hours * 60 + minutes;
-            var accent = match.Groups[1].Value;
+            var sign = match.Groups[1].Value;
             display = totalMinutes == 0
-                ? accent + "<1 dk"
-                : accent + totalMinutes + " dk";
+                ? sign + "<1 dk"
+                : sign + totalMinutes + " dk";
         }
 
         // The pause mark is put back with a single space, whatever separator the input had.
