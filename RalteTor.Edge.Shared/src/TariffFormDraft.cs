@@ -138,10 +138,10 @@ public sealed class TariffFormDraft
         var type = ValidTypes.Contains(Type) ? Type : "hourly";
         // Strips the trailing " (₺)" so the rate error names the field by its type-specific label,
         // e.g. "PAKET FİYATI (₺)" becomes "PAKET FİYATI".
-        var rateLabeled = visibility.RateLabel.TrimEnd(' ', '(', '₺', ')');
+        var rateLabel = visibility.RateLabel.TrimEnd(' ', '(', '₺', ')');
         // An empty rate reads as zero rather than failing, because TryMoney accepts an empty
         // field.
-        var rate = Number(Rate, FieldRate, rateLabeled, errors);
+        var rate = Number(Rate, FieldRate, rateLabel, errors);
         if (rate is { } r && r < 0)
             errors.Add(new TariffFieldError(
                 FieldRate, type == "hourly" ? "Saatlik ücret negatif olamaz." : "Paket fiyatı negatif olamaz."));
