@@ -20,14 +20,14 @@ public static class TurkishSuffix
         // not from its letters.
         if (char.IsDigit(t[end]))
         {
-            var ds = end;
-            while (ds > 0 && char.IsDigit(t[ds - 1])) ds--;
-            return GetNumberAblativeSuffix(t.Slice(ds, end - ds + 1));
+            var digitStart = end;
+            while (digitStart > 0 && char.IsDigit(t[digitStart - 1])) digitStart--;
+            return GetNumberAblativeSuffix(t.Slice(digitStart, end - digitStart + 1));
         }
 
-        var ls = end;
-        while (ls > 0 && char.IsLetter(t[ls - 1])) ls--;
-        var token = t.Slice(ls, end - ls + 1);
+        var letterStart = end;
+        while (letterStart > 0 && char.IsLetter(t[letterStart - 1])) letterStart--;
+        var token = t.Slice(letterStart, end - letterStart + 1);
         // "VIP" is read letter by letter and ends in a front vowel, so it always takes "'den". The
         // dotted-İ spelling is checked as well.
         if (MemoryExtensions.Equals(token, "VIP".AsSpan(), StringComparison.OrdinalIgnoreCase) ||
@@ -79,13 +79,13 @@ public static class TurkishSuffix
         // When there are no digits, or only zeros, the back-vowel default is used.
         if (end < 0) return dative ? "'a" : "'ı";
         var digits = text.AsSpan(start, end - start + 1);
-        var value = -1; for (var i = digits.Length - 1; i >= 0; i--) if (digits[i] != '0') { value = i; break; }
-        if (value < 0) return dative ? "'a" : "'ı";
-        var first = digits[value] - '0';
-        var power = digits.Length - 1 - value;
+        var significantIndex = -1; for (var i = digits.Length - 1; i >= 0; i--) if (digits[i] != '0') { significantIndex = i; break; }
+        if (significantIndex < 0) return dative ? "'a" : "'ı";
+        var digit = digits[significantIndex] - '0';
+        var power = digits.Length - 1 - significantIndex;
         // Only the last non-zero digit and its place value decide the spoken word: "120" ends in
         // "yirmi", "300" in "yüz", and any place of four or more digits in "bin".
-        var sound = power switch { 0 => first switch { 1 => "bir", 2 => "iki", 3 => "üç", 4 => "dört", 5 => "beş", 6 => "altı", 7 => "yedi", 8 => "sekiz", _ => "dokuz" }, 1 => first switch { 1 => "on", 2 => "yirmi", 3 => "otuz", 4 => "kırk", 5 => "elli", 6 => "altmış", 7 => "yetmiş", 8 => "seksen", _ => "doksan" }, 2 => "yüz", _ => "bin" };
+        var sound = power switch { 0 => digit switch { 1 => "bir", 2 => "iki", 3 => "üç", 4 => "dört", 5 => "beş", 6 => "altı", 7 => "yedi", 8 => "sekiz", _ => "dokuz" }, 1 => digit switch { 1 => "on", 2 => "yirmi", 3 => "otuz", 4 => "kırk", 5 => "elli", 6 => "altmış", 7 => "yetmiş", 8 => "seksen", _ => "doksan" }, 2 => "yüz", _ => "bin" };
         var last = sound.Last(c => "aıoueiöü".Contains(c));
         // When the word ends in a vowel, a "y" buffer goes before the suffix, giving "iki'ye" and
         // "iki'yi".
