@@ -16,10 +16,10 @@ public static class UpdateVersionMatch
         if (string.IsNullOrWhiteSpace(raw)) return "";
         var value = raw.Trim();
         // Any leading text such as "v" is skipped. The result starts at the first digit.
-        var number = value.IndexOfAny([.. "0123456789"]);
-        if (number < 0) return "";
+        var firstDigit = value.IndexOfAny([.. "0123456789"]);
+        if (firstDigit < 0) return "";
 
-        var tail = value[number..];
+        var tail = value[firstDigit..];
         var numeric = new string(tail.TakeWhile(c => char.IsDigit(c) || c == '.').ToArray()).TrimEnd('.');
         // A separator left after the trailing dots are trimmed is stripped here.
         var prerelease = tail[numeric.Length..].TrimStart('.');
