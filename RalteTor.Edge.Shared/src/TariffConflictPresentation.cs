@@ -270,10 +270,10 @@ namespace RalteTor.Edge.Shared
                 return new TariffPlanDiff(false, "Cihazdaki plan bilgisi okunamadı.", Array.Empty<TariffPlanDiffLine>());
             }
 
-            var lm = new TariffWeekPlanEditor();
-            lm.Load(local);
-            var rm = new TariffWeekPlanEditor();
-            rm.Load(remote);
+            var localPlan = new TariffWeekPlanEditor();
+            localPlan.Load(local);
+            var remotePlan = new TariffWeekPlanEditor();
+            remotePlan.Load(remote);
 
             var lines = new List<TariffPlanDiffLine>();
             var openingDiffCount = 0;
@@ -285,8 +285,8 @@ namespace RalteTor.Edge.Shared
                 // days.
                 for (var h = 0; h < 24; h++)
                 {
-                    var l = lm.CellAt(day, h);
-                    var r = rm.CellAt(day, h);
+                    var l = localPlan.CellAt(day, h);
+                    var r = remotePlan.CellAt(day, h);
                     if (l != r)
                     {
                         diff++;
