@@ -221,8 +221,8 @@ public static class CatalogConflictPresentation
             case "cost":
             case "price":
                 // The value is passed to ProductFormats.Money unchanged, with no scaling here.
-                return element.ValueKind == JsonValueKind.Number && element.TryGetDecimal(out decimal cents)
-                    ? ProductFormats.Money(cents)
+                return element.ValueKind == JsonValueKind.Number && element.TryGetDecimal(out decimal money)
+                    ? ProductFormats.Money(money)
                     : Unknown;
             case "taxRate":
                 return element.ValueKind == JsonValueKind.Number && element.TryGetDecimal(out decimal rate)
