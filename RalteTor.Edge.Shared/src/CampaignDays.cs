@@ -49,7 +49,7 @@ public static class CampaignDays
         var distinct = (dayIndexes ?? Array.Empty<int>())
             .Where(IsValidIndex)
             .Distinct()
-            .OrderBy(indexed => indexed)
+            .OrderBy(index => index)
             .ToList();
 
         // No valid days and all seven days both read "Her gün", so an empty selection means every
@@ -72,7 +72,7 @@ public static class CampaignDays
         var encoded = (dayIndexes ?? Array.Empty<int>())
             .Where(IsValidIndex)
             .Distinct()
-            .OrderBy(indexed => indexed)
+            .OrderBy(index => index)
             .Select(map)
             .ToList();
 
@@ -92,7 +92,7 @@ public static class CampaignDays
             .Where(valid)
             .Select(map)
             .Distinct()
-            .OrderBy(indexed => indexed)
+            .OrderBy(index => index)
             .ToList();
     }
 }
