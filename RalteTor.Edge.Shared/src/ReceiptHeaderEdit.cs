@@ -87,10 +87,10 @@ public static class ReceiptHeaderEdit
         Dictionary<string, object?> changes, string cloudKey, string? typed, string? current)
     {
         // A blanked optional field is sent as null, which clears it.
-        var blanked = string.IsNullOrWhiteSpace(typed) ? null : typed.Trim();
-        if (!string.Equals(blanked, string.IsNullOrWhiteSpace(current) ? null : current.Trim(), StringComparison.Ordinal))
+        var normalized = string.IsNullOrWhiteSpace(typed) ? null : typed.Trim();
+        if (!string.Equals(normalized, string.IsNullOrWhiteSpace(current) ? null : current.Trim(), StringComparison.Ordinal))
         {
-            changes[cloudKey] = blanked;
+            changes[cloudKey] = normalized;
         }
     }
 }
