@@ -30,9 +30,7 @@ public static class HmacSigner
 
     public static bool SignaturesEqual(string  a, string  b)
     {
-        var ba = Encoding.UTF8.GetBytes(a);
-        var bb = Encoding.UTF8.GetBytes(b);
-        return CryptographicOperations.FixedTimeEquals(ba, bb);
+        return CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(a), Encoding.UTF8.GetBytes(b));
     }
 
     public static bool Verify(string  secret, long unixSeconds, string nonce, string body,
