@@ -451,8 +451,8 @@ public sealed partial class HttpCloudClient : ICloudClient
                     ? new SupportCloudRateResult(false, "cloud_error", "Bulut yanıtı okunamadı.", null, null, null)
                     : new SupportCloudRateResult(true, null, null, body.Rating ?? rating, body.RatingComment ?? comment, body.RatedAt);
             }
-            var (code, message2) = ClassifyRatingFailure(resp.StatusCode, raw);
-            return new SupportCloudRateResult(false, code, message2, null, null, null);
+            var (code, failureMessage) = ClassifyRatingFailure(resp.StatusCode, raw);
+            return new SupportCloudRateResult(false, code, failureMessage, null, null, null);
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
         {
