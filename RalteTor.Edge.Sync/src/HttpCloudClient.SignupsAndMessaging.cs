@@ -518,7 +518,7 @@ public sealed partial class HttpCloudClient : ICloudClient
             // are present.
             var dispatchUuid = ReadString(root, "dispatch_uuid")
                 ?? ReadString(root, "dispatchUuid");
-            var messagesCount = ReadInt(root, "recipients_count")
+            var recipientsCount = ReadInt(root, "recipients_count")
                 ?? ReadInt(root, "recipientsCount")
                 ?? 0;
             var pushReachableCount = ReadInt(root, "push_reachable_count")
@@ -549,7 +549,7 @@ public sealed partial class HttpCloudClient : ICloudClient
                     }
                 }
             }
-            return new CustomerMessageResult(true, dispatchUuid, messagesCount, pushReachableCount, ids, replayed, null, null, false);
+            return new CustomerMessageResult(true, dispatchUuid, recipientsCount, pushReachableCount, ids, replayed, null, null, false);
         }
         catch (JsonException)
         {
