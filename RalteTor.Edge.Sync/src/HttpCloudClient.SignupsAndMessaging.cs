@@ -356,8 +356,8 @@ public sealed partial class HttpCloudClient : ICloudClient
             }
         }
 
-        var (concreteKind, concreteMessage) = ClassifyAppBroadcastFailure(resp.StatusCode, raw);
-        return new AppBroadcastResult(false, null, 0, false, concreteKind, concreteMessage, false);
+        var (failureKind, failureMessage) = ClassifyAppBroadcastFailure(resp.StatusCode, raw);
+        return new AppBroadcastResult(false, null, 0, false, failureKind, failureMessage, false);
     }
 
     public async Task<MessageTemplatesResult> GetMessageTemplatesAsync(CancellationToken ct = default)
