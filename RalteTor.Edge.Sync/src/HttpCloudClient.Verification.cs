@@ -392,9 +392,9 @@ public sealed partial class HttpCloudClient : ICloudClient
                 // The camelCase customerId wins, then snake_case customer_id, then the Id of the
                 // embedded customer object. A non-integer or fractional number in either field is
                 // skipped rather than failing the parse.
-                long? customerId = root.TryGetProperty("customerId", out var cid) && cid.ValueKind == JsonValueKind.Number && cid.TryGetInt64(out var cid64)
-                    ? cid64
-                    : root.TryGetProperty("customer_id", out var cid2) && cid2.ValueKind == JsonValueKind.Number && cid2.TryGetInt64(out var cidb) ? cidb
+                long? customerId = root.TryGetProperty("customerId", out var camelIdJson) && camelIdJson.ValueKind == JsonValueKind.Number && camelIdJson.TryGetInt64(out var camelId)
+                    ? camelId
+                    : root.TryGetProperty("customer_id", out var snakeIdJson) && snakeIdJson.ValueKind == JsonValueKind.Number && snakeIdJson.TryGetInt64(out var snakeId) ? snakeId
                     : customer?.Id;
 
                 // The server's method wins. Otherwise the endpoint's kind ("qr" or "approval") is
