@@ -106,8 +106,7 @@ public sealed partial class HttpCloudClient : ICloudClient
                     return string.Join(" ", bag);
             }
 
-            var msg = ReadString(root, "message");
-            return msg ?? ReadString(root, "error");
+            return ReadString(root, "message") ?? ReadString(root, "error");
         }
         catch (JsonException)
         {
