@@ -351,14 +351,14 @@ namespace RalteTor.Edge.CloudStub
 
         static void MapSessions(WebApplication app, StubStore db)
         {
-            JsonObject? Open(long id) => db["sessions"].FirstOrDefault(s => L(s["cloudSessionId"]) == id);
+            JsonObject? Session(long id) => db["sessions"].FirstOrDefault(s => L(s["cloudSessionId"]) == id);
             bool IsOpen(JsonObject s) => (S(s["status"]) ?? "open") == "open";
 
             app.MapGet("/api/edge/sessions", () => Json(new JsonObject { ["sessions"] = Arr(db["sessions"].Where(IsOpen)) }));
 
             app.MapPost("/api/edge/sessions/{id:long}/adopt", (long id, JsonObject body) =>
             {
-                var s = Open(id);
+                var s = Session(id);
                 if (s is null || !IsOpen(s)) return Error(404, "not_found", "Oturum bulunamadı.");
                 var owner = S(s["localUuid"]);
                 if (owner is not null && owner != S(body["localUuid"]))
@@ -377,7 +377,7 @@ namespace RalteTor.Edge.CloudStub
 
             app.MapPost("/api/edge/sessions/{id:long}/cancel", (long id, JsonObject body) =>
             {
-                var s = Open(id);
+                var s = Session(id);
                 if (s is null) return Results.NotFound();
                 if (!IsOpen(s)) return Json(new JsonObject { ["alreadyClosed"] = true });
                 if ((D(s["currentAmount"]) ?? 0) > 0)
@@ -390,7 +390,7 @@ namespace RalteTor.Edge.CloudStub
             // Close: the quoted gross must still match the session's amount; the payment is billed from it.
             app.MapPost("/api/edge/sessions/{id:long}/close", (long id, JsonObject cmd) =>
             {
-                var s = Open(id);
+                var s = Session(id);
                 if (s is null) return Results.NotFound();
                 var requestId = S(cmd["closeRequestId"]);
                 if (!IsOpen(s))
