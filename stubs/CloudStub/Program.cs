@@ -678,10 +678,10 @@ namespace RalteTor.Edge.CloudStub
                 var id = db.NextId();
                 db.Blobs[id] = bytes;
                 bool png = format == "png" && bytes.Length >= 24;
-                int Be(int at) => (bytes[at] << 24) | (bytes[at + 1] << 16) | (bytes[at + 2] << 8) | bytes[at + 3];
+                int BigEndianAt(int at) => (bytes[at] << 24) | (bytes[at + 1] << 16) | (bytes[at + 2] << 8) | bytes[at + 3];
                 return new JsonObject
                 {
-                    ["id"] = id, ["format"] = format, ["width"] = png ? Be(16) : 0, ["height"] = png ? Be(20) : 0,
+                    ["id"] = id, ["format"] = format, ["width"] = png ? BigEndianAt(16) : 0, ["height"] = png ? BigEndianAt(20) : 0,
                     ["sizeBytes"] = bytes.Length, ["expired"] = false,
                 };
             }
