@@ -1,5 +1,5 @@
 // Stand-in for the RalteTor cloud server (the /api/edge/* back office), which is not part of this
-// repo. It answers every call of 003 HttpCloudClient under the same paths, verbs and JSON shapes,
+// repo. It answers every call of HttpCloudClient (RalteTor.Edge.Sync) under the same paths, verbs and JSON shapes,
 // from what it is sent and what it keeps in memory (StubStore). Pairing hands out an edge token that
 // every later /api/edge call must carry as "Authorization: Bearer" (EdgeAuthHandler sends it); a
 // missing, unknown, revoked or expired token gets 401. The licence it reports in the config pull is

@@ -1,5 +1,5 @@
 // Stand-in for the WPF-UI library (Wpf.Ui), which is not served here. It holds only the surface
-// that the till UI (004) uses; each control derives from the matching WPF control and does its work.
+// that the till UI (RalteTor.Edge.UI) uses; each control derives from the matching WPF control and does its work.
 using System.Windows;
 using System.Windows.Markup;
 
