@@ -105,7 +105,7 @@ public sealed partial class HttpCloudClient : ICloudClient
     }
 
     /// <summary>Çalışma istasyonu kimliği varsa gövdeye eklenir.</summary>
-    internal static Dictionary<string, long> ReadBody(long ticketId, long? credentialId)
+    internal static Dictionary<string, long> MarkReadBody(long ticketId, long? credentialId)
     {
         // A dictionary is used instead of an anonymous object so credentialId is left out entirely
         // when absent, rather than sent as null.
@@ -413,7 +413,7 @@ public sealed partial class HttpCloudClient : ICloudClient
     {
         try
         {
-            using var resp = await _http.PostAsJsonAsync("api/edge/support/notifications/read", ReadBody(ticketId, credentialId), ct);
+            using var resp = await _http.PostAsJsonAsync("api/edge/support/notifications/read", MarkReadBody(ticketId, credentialId), ct);
             var raw = await resp.Content.ReadAsStringAsync(ct);
             if (!resp.IsSuccessStatusCode)
             {
