@@ -59,9 +59,10 @@ public async Task<SessionView> ExtendAsync(long id, int minutes, CancellationTok
                               await TableLabelAsync(s.TableId, ct), s.Id),
                 ct, entityId: s.Id, entityType: "session");
         }
-        // Computed after resuming, so the unlock reflects the now-active session.
+        // Computed after resuming, so the unlock reflects the now-active session; a session still
+        // paused by hand stays locked.
         var remaining = SessionMath.RemainingSeconds(s, now);
-        if (remaining is > 0)
+        if (remaining is > 0 && s.Status == SessionState.Active)
             await AgentService.EnqueueForStationAsync(db, s.TableId, "unlock",
                 new { maxSeconds = Math.Max(0, remaining!.Value) }, ct);
         // Saves the session change and the queued unlock together.

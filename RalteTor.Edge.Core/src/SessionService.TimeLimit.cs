@@ -138,9 +138,9 @@ public sealed partial class SessionService
                 ct, null, null, s.Id, "session");
         }
 
-        // The station is unlocked only when time remains or the session is unlimited; otherwise it
-        // stays locked.
-        if (s.PlannedMinutes is null || SessionMath.RemainingSeconds(s, now) > 0)
+        // The station is unlocked only when the session runs and time remains or it is unlimited;
+        // otherwise it stays locked.
+        if (s.Status == SessionState.Active && (s.PlannedMinutes is null || SessionMath.RemainingSeconds(s, now) > 0))
         {
             await AgentService.EnqueueForStationAsync(db, s.TableId, "unlock",
                 new { remainingSeconds = Math.Max(0, SessionMath.RemainingSeconds(s, now) ?? 0) }, ct);
