@@ -29,11 +29,10 @@ public sealed partial class ReportService
             .Select(a => new { a.Id, EntityId = a.EntityId!.Value, a.CredentialId })
             .ToListAsync(ct);
 
-        // An entity counts only when the first fetched row of its group carries this credential,
-        // so later entries by the same credential do not add it.
+        // An entity counts when any of its rows carries this credential.
         return rows
             .GroupBy(row => row.EntityId)
-            .Where(group => group.First().CredentialId == credentialId)
+            .Where(group => group.Any(row => row.CredentialId == credentialId))
             .Select(group => group.Key)
             .ToHashSet();
     }

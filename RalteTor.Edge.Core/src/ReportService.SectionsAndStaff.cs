@@ -107,7 +107,7 @@ public sealed partial class ReportService
 
     // Sessões de uma funcionária: as que ela começou ou encerrou.
     private async Task<HashSet<long>> CashierSessionIdsAsync(long credentialId, CancellationToken ct)
-        => await CashierEntityIdsAsync(credentialId, "session", ["session.closed", "session.cancelled"], ct);
+        => await CashierEntityIdsAsync(credentialId, "session", ["session.started", "session.closed", "session.cancelled"], ct);
 
     // Vendas avulsas de uma funcionária.
     private async Task<HashSet<long>> CashierQuickSaleIdsAsync(long credentialId, CancellationToken ct)
