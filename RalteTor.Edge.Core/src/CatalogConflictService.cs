@@ -165,6 +165,8 @@ public sealed class CatalogConflictService
         // The recipe draft is read before any save, while the local recipe still holds the
         // operator's lines.
         List<ProductRecipeLineDraft> recipe = await RecipeDraftAsync(product.Id, ct);
+        // Whether the recipe was edited has to be read before CancelOperations, as for a table.
+        bool recipeWasEdited = openOps.Any(op => op.OperationType == CatalogMutationType.ReplaceRecipe);
 
         CancelOperations(openOps);
 
@@ -173,9 +175,9 @@ public sealed class CatalogConflictService
         product.Revision = conflict.RemoteRevision;
         await _db.SaveChangesAsync(ct);
         await _productEditor.UpdateAsync(product.Id, ProductEditorService.DraftFrom(product), ct);
-        // The recipe is set again only when the conflict lists recipeItems, so a scalar-only
-        // conflict never queues a recipe edit.
-        if (ParseList(conflict.ConflictingFieldsJson).Contains("recipeItems", StringComparer.Ordinal))
+        // The recipe is set again when the conflict lists recipeItems or a queued recipe edit was
+        // cancelled above, so a scalar-only conflict queues no recipe edit of its own.
+        if (recipeWasEdited || ParseList(conflict.ConflictingFieldsJson).Contains("recipeItems", StringComparer.Ordinal))
         {
             await _productEditor.SetRecipeAsync(product.Id, recipe, ct);
         }
