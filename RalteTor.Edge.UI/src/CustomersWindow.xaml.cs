@@ -48,6 +48,7 @@ public partial class CustomersWindow
     // A fresh dedup key is generated each time the points-adjust form opens;
     // retries while the form stays open reuse it.
     private string? _pointsAdjustIdempotencyKey;
+    private string? _topUpIdempotencyKey;
     private bool _busy;
 
     public CustomersWindow()
@@ -186,12 +187,14 @@ public partial class CustomersWindow
         {
             var summary = await _http.GetFromJsonAsync<JsonElement>(
                 $"/api/local/customers/{customerId}/receivables", Json);
+            if (_selected?.Id != customerId) return;
             AccountDebtText.Text = Money(Decimal(summary, "openDebt"));
             AccountCollectedText.Text = Money(Decimal(summary, "collectedTotal"));
             AccountBalanceText.Text = Money(Decimal(summary, "balance"));
         }
         catch (Exception)
         {
+            if (_selected?.Id != customerId) return;
             AccountDebtText.Text = "—";
             AccountCollectedText.Text = "—";
             AccountBalanceText.Text = "—";
@@ -203,6 +206,7 @@ public partial class CustomersWindow
         {
             var ledger = await _http.GetFromJsonAsync<JsonElement>(
                 $"/api/local/customers/{customerId}/ledger", Json);
+            if (_selected?.Id != customerId) return;
             List<AccountLedgerVm> rows;
             // A response without an "entries" array is treated as a healthy empty ledger; only a
             // failed request or bad JSON shows the read-error text.
@@ -222,6 +226,7 @@ public partial class CustomersWindow
         }
         catch (Exception)
         {
+            if (_selected?.Id != customerId) return;
             AccountLedgerItems.ItemsSource = null;
             AccountLedgerEmpty.Text = "Cari defter okunamadı.";
             AccountLedgerEmpty.Visibility = Visibility.Visible;
@@ -242,14 +247,15 @@ public partial class CustomersWindow
         {
             var rows = await _http.GetFromJsonAsync<List<CustomerSessionVm>>(
                 $"/api/local/customers/{customerId}/sessions", Json) ?? new List<CustomerSessionVm>();
+            if (_selected?.Id != customerId) return;
             SessionItems.ItemsSource = rows;
+            SessionsEmpty.Text = "Oturum yok.";
             SessionsEmpty.Visibility = rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         }
         catch (Exception)
         {
+            if (_selected?.Id != customerId) return;
             SessionItems.ItemsSource = null;
-            // Once replaced, this error text stays for later customers, because the success path
-            // changes only visibility.
             SessionsEmpty.Text = "Oturum geçmişi okunamadı.";
             SessionsEmpty.Visibility = Visibility.Visible;
         }
@@ -261,6 +267,7 @@ public partial class CustomersWindow
         {
             var balance = await _http.GetFromJsonAsync<JsonElement>(
                 $"/api/local/customers/{customerId}/balance", Json);
+            if (_selected?.Id != customerId) return;
             List<LedgerRowVm> rows;
             if (balance.TryGetProperty("movements", out var movements))
             {
@@ -271,10 +278,12 @@ public partial class CustomersWindow
                 rows = new List<LedgerRowVm>();
             }
             LedgerItems.ItemsSource = rows;
+            LedgerEmpty.Text = "Bakiye hareketi yok.";
             LedgerEmpty.Visibility = rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         }
         catch (Exception)
         {
+            if (_selected?.Id != customerId) return;
             LedgerItems.ItemsSource = null;
             LedgerEmpty.Text = "Bakiye geçmişi okunamadı.";
             LedgerEmpty.Visibility = Visibility.Visible;
@@ -287,6 +296,7 @@ public partial class CustomersWindow
         {
             var body = await _http.GetFromJsonAsync<PointsHistoryResponse>(
                 $"/api/local/customers/{customerId}/points/history", Json);
+            if (_selected?.Id != customerId) return;
             var rows = (body?.Movements ?? new List<PointsHistoryMovement>())
                 .Select(m => new PointsHistoryRowVm
                 {
@@ -303,6 +313,7 @@ public partial class CustomersWindow
         }
         catch (Exception)
         {
+            if (_selected?.Id != customerId) return;
             PointsHistoryItems.ItemsSource = null;
             PointsHistoryEmpty.Text = "Puan geçmişi okunamadı.";
             PointsHistoryEmpty.Visibility = Visibility.Visible;
@@ -543,6 +554,7 @@ public partial class CustomersWindow
         TopUpNote.Text = "";
         TopUpCash.IsChecked = true;
         TopUpErr.Text = "";
+        _topUpIdempotencyKey = Guid.NewGuid().ToString("N");
         ShowPane(TopUpPane);
     }
 
@@ -586,7 +598,7 @@ public partial class CustomersWindow
                     amount,
                     method,
                     managerPin = approval.ManagerPin,
-                    idempotencyKey = Guid.NewGuid().ToString("N"),
+                    idempotencyKey = _topUpIdempotencyKey ?? Guid.NewGuid().ToString("N"),
                     note = Blank(TopUpNote.Text),
                 },
                 Json);
