@@ -212,7 +212,7 @@ app.UseStaticFiles(new StaticFileOptions
         Path.Combine(AppContext.BaseDirectory, "wwwroot", "uploads"))
 });
 
-app.UseCors(b => b.AllowAnyOrigin().AllowAnyHeader().AllowAnyMethod());
+app.UseCors(b => b.WithOrigins(webUrl).AllowAnyHeader().AllowAnyMethod());
 
 var api = app.MapGroup("/api");
 
