@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using RalteTor.Edge.Data;
+using RalteTor.Edge.Shared;
 
 namespace RalteTor.Edge.Core.Tests;
 
@@ -98,6 +99,26 @@ public sealed class OpsJobsTests : IClassFixture<OpsJobsTests.Host>
         await Post($"sessions/{target.Id()}/close", new { paymentMethod = "cash" });
         var range = await Get($"reports/range?start={day}&end={day}&tableId=3");
         Assert.True(D(range.GetProperty("totals"), "totalRevenue") > 0m);
+    }
+
+    [Fact]
+    public async Task Staff_filter_finds_a_session_under_the_cashier_who_opened_it_and_the_one_who_closed_it()
+    {
+        await using var p = await PairedHost.StartAsync();
+        object Cred(long id, string name, string pin)
+        {
+            var salt = PinHasher.NewSaltB64();
+            return new { id, name, role = "admin", roleSlug = "admin", canDiscount = true, pinSalt = salt, pinHash = PinHasher.HashB64(pin, salt) };
+        }
+        await p.Stub.PostAsJsonAsync("stub/config", new { overrideCredentials = new[] { Cred(1, "Sahip", "1234"), Cred(2, "Ali", "5678") } });
+        await p.Post("config/pull");
+        var ali = p.App.CreateClient();
+        ali.DefaultRequestHeaders.Add("X-Edge-Auth", (await ali.PostAsJsonAsync("/api/local/auth/login", new { pin = "5678" }).Ok()).Str("token"));
+        var session = await p.Post("sessions", new { tableId = 1, tariffId = 1 });
+        await ali.PostAsJsonAsync($"/api/local/sessions/{session.Id()}/close", new { paymentMethod = "cash" }).Ok();
+        var day = DateTime.Now.ToString("yyyy-MM-dd");
+        foreach (var staff in new[] { 1, 2 })
+            Assert.Contains((await p.Get($"reports/sessions?start={day}&end={day}&staffId={staff}")).EnumerateArray(), r => r.Id() == session.Id());
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
+using RalteTor.Edge.Agent;
 using RalteTor.Edge.Data;
 
 namespace RalteTor.Edge.Core.Tests;
@@ -118,6 +119,19 @@ public sealed class SessionJobsTests : IClassFixture<SessionJobsTests.Host>
         await Ok(Http.PutAsJsonAsync($"/api/local/sessions/{id}/start-time", new { startedAt = h.Clock.Now.AddMinutes(-15) }));
         var changes = (await Get($"sessions/{id}/changes")).GetProperty("items").EnumerateArray();
         Assert.Equal(new[] { "start_time", "time_limit", "add_time", "tariff" }, changes.Select(c => c.Str("kind")));
+    }
+
+    [Fact]
+    public async Task Time_added_to_a_session_paused_by_hand_leaves_its_station_locked()
+    {
+        var agent = new EdgeAgentClient(Http);
+        var paired = await agent.PairAsync(25);
+        var id = await Open(25, new { tableId = 25, tariffId = 1, customerId = (long?)null, plannedMinutes = 30 });
+        Assert.Equal(1, St(await Post($"sessions/{id}/pause")));
+        await agent.PollAsync(paired.AgentId, paired.HmacSecret);
+        Assert.Equal(1, St(await Post($"sessions/{id}/time-limit", new { action = "extend", minutes = 15 })));
+        Assert.Equal(1, St(await Post($"sessions/{id}/time-limit", new { action = "set", minutes = 60 })));
+        Assert.Empty(await agent.PollAsync(paired.AgentId, paired.HmacSecret));
     }
 
     [Fact]
