@@ -72,6 +72,9 @@ public partial class MainWindow : FluentWindow
     }
 
     // ---- wallet / balance + ledger ---------------------------------
+    // Kept from a failed or unanswered top-up until one succeeds or another customer is picked.
+    private string? _topupIdempotencyKey;
+
     private async void OnTopup(object sender, RoutedEventArgs e)
     {
         if (BalanceCustCombo.SelectedItem is not CustomerOption cust) { StatusError("Önce bir müşteri seçin."); return; }
@@ -85,8 +88,9 @@ public partial class MainWindow : FluentWindow
         {
             // idempotency_key guards double-submit (double-click, network retry)
             // against double wallet credit — same key = same result, no new row.
+            _topupIdempotencyKey ??= Guid.NewGuid().ToString("N");
             var resp = await Http.PostAsJsonAsync($"/api/local/customers/{cust.Id}/topup",
-                new TopupRequest(amt, "cash", approval.ManagerPin, Guid.NewGuid().ToString("N")));
+                new TopupRequest(amt, "cash", approval.ManagerPin, _topupIdempotencyKey));
             if (!resp.IsSuccessStatusCode)
             {
                 var err = await ServerErrorAsync(resp, "yönetici PIN");
@@ -96,6 +100,7 @@ public partial class MainWindow : FluentWindow
             // The amount field is reset only after success, so a refused top-up keeps the value
             // for another try.
             TopupAmount.Value = 0;
+            _topupIdempotencyKey = null;
             Status($"{cust.Name}: ₺{amt:N0} bakiye yüklendi.");
             Feed($"{cust.Name}: Bakiye yüklendi (₺{amt:N0})", "money", "balance.topup");
             await LoadSettingsAsync();
@@ -132,6 +137,7 @@ public partial class MainWindow : FluentWindow
 
     private async void OnBalanceCustChanged(object sender, SelectionChangedEventArgs e)
     {
+        _topupIdempotencyKey = null;
         // A cleared selection leaves the previous ledger on screen.
         if (BalanceCustCombo.SelectedItem is CustomerOption cust) await LoadLedgerAsync(cust.Id);
     }
