@@ -40,6 +40,41 @@ public sealed class CatalogCloudJobsTests
     }
 
     [Fact]
+    public async Task Keep_local_on_a_product_scalar_conflict_carries_the_queued_recipe_edit_to_the_cloud()
+    {
+        await using var h = await PairedHost.StartAsync();
+        var cat = (await h.Post("product-categories", new ProductCategoryDraft("İçecek"))).Str("publicId");
+        // Products wait for their category to reach the cloud, one sync pass each.
+        await PairedHost.Until(async () => (await h.Get("product-categories/manage")).EnumerateArray().Single(c => c.Str("publicId") == cat).Id() > 0);
+        var milk = (await h.Post("products", new ProductDraft("Süt", cat, 10m, IsIngredient: true))).Str("publicId");
+        var pub = (await h.Post("products", new ProductDraft("Latte", cat, 50m))).Str("publicId");
+        JsonElement Cloud(string list) => JsonDocument.Parse(list).RootElement.EnumerateArray().FirstOrDefault(e => e.Str("publicId") == pub);
+        long id = 0;
+        await PairedHost.Until(async () => (id = (await h.Get("products/manage")).EnumerateArray().Single(p => p.Str("publicId") == pub).Id()) > 0);
+
+        // Another till renames it in the cloud first.
+        var other = await h.Stub.PostAsJsonAsync("api/edge/pair-with-account", new { email = "o@cafe.test", password = "pw", deviceName = "Kasa 2" }).Ok();
+        using var rename = new HttpRequestMessage(HttpMethod.Post, "api/edge/catalog/mutations")
+        {
+            Content = JsonContent.Create(new { entityType = "product", publicId = pub, operationType = "update", baseRevision = 1, payload = new { name = "Latte Büyük" } }),
+        };
+        rename.Headers.Authorization = new AuthenticationHeaderValue("Bearer", other.Str("edgeToken"));
+        (await h.Stub.SendAsync(rename)).EnsureSuccessStatusCode();
+
+        // This till edits the price and sets a recipe, both on the old revision.
+        await h.Http.PutAsJsonAsync($"/api/local/products/{id}", new ProductDraft("Latte", cat, 60m)).Ok();
+        await h.Post($"products/{id}/recipe", new { lines = new[] { new { componentPublicId = milk, quantity = 0.2m } } });
+        long conflict = 0;
+        await PairedHost.Until(async () => (await h.Get("products/manage")).EnumerateArray().Single(p => p.Id() == id)
+            .TryGetProperty("openConflictId", out var x) && x.ValueKind == JsonValueKind.Number && (conflict = x.GetInt64()) > 0);
+        // The conflict lists only scalars; the recipe edit is queued behind it.
+        Assert.Equal("""["name","price"]""", (await h.Get($"catalog-conflicts/{conflict}")).GetProperty("summary").Str("conflictingFields"));
+
+        await h.Post($"catalog-conflicts/{conflict}/resolve-keep-local");
+        await PairedHost.Until(async () => Cloud(await h.Stub.GetStringAsync("stub/catalog")).TryGetProperty("lines", out var l) && l[0].Str("componentPublicId") == milk);
+    }
+
+    [Fact]
     public async Task Tariff_edit_refused_by_a_newer_cloud_revision_reaches_the_cloud_after_keep_local()
     {
         await using var h = await PairedHost.StartAsync();
