@@ -45,7 +45,7 @@ public partial class CustomersWindow
     private decimal _pointValue = 0.01m;
     private CustomerRowVm? _selected;
     private long? _editingCustomerId;
-    // A fresh dedup key is generated each time the points-adjust form opens;
+    // A fresh dedup key is generated each time the points-adjust or top-up form opens;
     // retries while the form stays open reuse it.
     private string? _pointsAdjustIdempotencyKey;
     private string? _topUpIdempotencyKey;
